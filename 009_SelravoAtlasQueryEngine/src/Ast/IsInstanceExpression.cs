@@ -1,0 +1,3 @@
+namespace Selravo.Atlas.QueryEngine.Ast;
+
+public sealed record IsInstanceExpression(CypherExpression Operand) : CypherExpression;

@@ -1,0 +1,16 @@
+using MessagePack;
+using Selravo.Portal.Shared.Notifications;
+
+namespace Selravo.Pulse.Application.Instances;
+
+/// <summary>
+/// Bundle holds the packed licence set for one instance; each result row reports a licence as added
+/// or changed.
+/// </summary>
+public record ImportInstanceLicensesCommand(string InstanceId, byte[] Bundle)
+    : ICommand<List<ImportedLicense>>;
+
+/// <summary>
+/// One row of the import result.
+/// </summary>
+public sealed record ImportedLicense(Domain.Licenses.License License, ChangeType ChangeType);

@@ -1,0 +1,6 @@
+namespace Selravo.Core.Logging.Streaming;
+
+public interface ISelravoLogHubClient
+{
+    Task ReceiveLogEntry(SelravoLogEntry entry);
+}

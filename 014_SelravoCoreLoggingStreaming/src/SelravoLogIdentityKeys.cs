@@ -1,0 +1,3 @@
+namespace Selravo.Core.Logging.Streaming;
+
+public sealed record SelravoLogIdentityKeys(IReadOnlyList<string> Keys);

@@ -1,0 +1,15 @@
+using Timebase.Core.Domain.Storage;
+
+
+namespace Timebase.Core.Storage.Json;
+
+
+public class JsonStorageOptions : StorageOptions
+{
+    /// <summary>
+    /// Directory that holds the file; it is created on first initialization if absent.
+    /// </summary>
+    public required string Path { get; set; }
+    
+    public required string File { get; set; }
+}

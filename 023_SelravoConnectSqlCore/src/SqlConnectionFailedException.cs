@@ -1,0 +1,14 @@
+using Selravo.Core.Plugins.Abstractions;
+
+namespace Selravo.Connect.Sql.Core;
+
+/// <summary>
+/// A failed connection attempt, carrying its classified result.
+/// </summary>
+internal sealed class SqlConnectionFailedException : Exception
+{
+    /// <summary>
+    /// The classification of the failure, either unreachable or refused.
+    /// </summary>
+    public PluginConnectionResult Result { get; }
+}

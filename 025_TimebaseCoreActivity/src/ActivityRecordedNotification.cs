@@ -1,0 +1,8 @@
+using MediatR;
+
+namespace Timebase.Core.Activity;
+
+/// <summary>
+/// Published once per recorded event, after it enters the store.
+/// </summary>
+public sealed record ActivityRecordedNotification(ActivityEvent Event) : INotification;

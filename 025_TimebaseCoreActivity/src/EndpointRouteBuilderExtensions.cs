@@ -1,0 +1,28 @@
+using MediatR;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.AspNetCore.Mvc;
+
+namespace Timebase.Core.Activity;
+
+public static class EndpointRouteBuilderExtensions
+{
+    public const string DefaultTimebaseActivityRoute = "/app/activity";
+
+    public static IEndpointConventionBuilder MapTimebaseActivity(this IEndpointRouteBuilder endpoints, string route = DefaultTimebaseActivityRoute)
+    {
+        // Declares an event array response for endpoint metadata; the handler returns a read-only
+        // list.
+        return endpoints.MapGet(route, GetActivity)
+            .Produces<ActivityEvent[]>();
+    }
+
+    private static async Task<IResult> GetActivity([FromQuery] int? count, ISender sender, CancellationToken ct)
+    {
+        // A missing count asks for 100; zero, negative or oversized values are clamped by the
+        // store.
+        var events = await sender.Send(new GetActivityQuery(count ?? 100), ct);
+        return Results.Ok(events);
+    }
+}

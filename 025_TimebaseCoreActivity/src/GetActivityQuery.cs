@@ -1,0 +1,8 @@
+using MediatR;
+
+namespace Timebase.Core.Activity;
+
+/// <summary>
+/// Count is passed through unchecked; the reader decides how it is bounded.
+/// </summary>
+public sealed record GetActivityQuery(int Count) : IRequest<IReadOnlyList<ActivityEvent>>;

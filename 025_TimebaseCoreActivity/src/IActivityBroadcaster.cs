@@ -1,0 +1,9 @@
+namespace Timebase.Core.Activity;
+
+/// <summary>
+/// Pushes a newly recorded event to live listeners.
+/// </summary>
+public interface IActivityBroadcaster
+{
+    Task BroadcastAsync(ActivityEvent activityEvent, CancellationToken cancellationToken = default);
+}

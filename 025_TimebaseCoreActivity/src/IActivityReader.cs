@@ -1,0 +1,9 @@
+namespace Timebase.Core.Activity;
+
+/// <summary>
+/// Returns newest events first, at most the requested count.
+/// </summary>
+public interface IActivityReader
+{
+    Task<IReadOnlyList<ActivityEvent>> GetAsync(int count, CancellationToken cancellationToken = default);
+}

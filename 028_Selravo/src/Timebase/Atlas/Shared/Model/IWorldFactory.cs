@@ -1,0 +1,7 @@
+namespace Timebase.Atlas.Shared.Model;
+
+// Builds a World.
+public interface IWorldFactory
+{
+    World Create();
+}

@@ -1,0 +1,11 @@
+using Microsoft.Extensions.AI;
+using Timebase.Core.Agent.Models;
+
+namespace Timebase.Core.Agent.Abstractions;
+
+/// <summary>Resolves the chat client an agent's manifest calls for.</summary>
+public interface IAgentModelResolver
+{
+    /// <summary>Returns the chat client for <paramref name="manifest"/>'s model.</summary>
+    IChatClient ResolveChatClient(AgentManifest manifest);
+}

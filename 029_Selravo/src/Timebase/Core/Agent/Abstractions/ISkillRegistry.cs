@@ -1,0 +1,19 @@
+using Timebase.Core.Agent.Models;
+
+namespace Timebase.Core.Agent.Abstractions;
+
+/// <summary>The skills known to the host.</summary>
+public interface ISkillRegistry
+{
+    /// <summary>Every available skill.</summary>
+    IEnumerable<SkillManifest> GetAvailableSkills();
+
+    /// <summary>Skills matching <paramref name="query"/>.</summary>
+    IEnumerable<SkillManifest> SearchSkills(string query);
+
+    /// <summary>Loads the skill with the given name.</summary>
+    SkillManifest LoadSkill(string skillName);
+
+    /// <summary>Re-reads the skill definitions.</summary>
+    void Reload();
+}

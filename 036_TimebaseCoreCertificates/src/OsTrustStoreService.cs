@@ -1,0 +1,33 @@
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+
+namespace Timebase.Core.Certificates;
+
+/// <summary>
+/// What happened when Timebase's custom root was installed into the OS's shared trust store.
+/// </summary>
+public enum OsTrustInstallOutcome
+{
+  /// <summary>System store write succeeded.</summary>
+  Installed,
+  /// <summary>System store write failed — the root is in this process's own trust store only.</summary>
+  ProcessStoreOnly,
+  /// <summary>Nothing was attempted.</summary>
+  Skipped,
+  /// <summary>The root is already present in the OS's shared trust store.</summary>
+  AlreadyTrusted,
+}
+
+/// <summary>
+/// Choice of whether to install the custom root into the OS trust store.
+/// </summary>
+public enum OsTrustInstallMode
+{
+  /// <summary>Attempt the OS install where the platform supports it.</summary>
+  Auto,
+  /// <summary>Always attempt the OS install.</summary>
+  Always,
+  /// <summary>Do not touch the OS store.</summary>
+  Never,
+}

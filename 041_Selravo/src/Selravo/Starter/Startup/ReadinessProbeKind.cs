@@ -1,0 +1,10 @@
+namespace Selravo.Starter.Startup;
+
+/// <summary>
+/// How a service is judged ready.
+/// </summary>
+public enum ReadinessProbeKind
+{
+    ProcessStableForT,
+    PortOpen
+}

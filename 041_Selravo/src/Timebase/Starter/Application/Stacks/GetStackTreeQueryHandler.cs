@@ -1,0 +1,32 @@
+using Timebase.Core.Domain.Abstractions;
+using Timebase.Starter.Application.Processes;
+using Timebase.Starter.Config.Migration;
+using Timebase.Starter.Domain.Errors;
+
+namespace Timebase.Starter.Application.Stacks;
+
+/// <summary>
+/// Builds the group tree from the current service summaries and the configured group records; it
+/// holds no state between requests.
+/// </summary>
+internal sealed class GetStackTreeQueryHandler : IRequestHandler<GetStackTreeQuery, Result<IReadOnlyList<StackNode>>>
+{
+    private readonly ConfigService _configService;
+    private readonly IService _service;
+
+    public GetStackTreeQueryHandler(ConfigService configService, IService service)
+    {
+        _configService = configService;
+        _service = service;
+    }
+
+    public Task<Result<IReadOnlyList<StackNode>>> Handle(GetStackTreeQuery request, CancellationToken cancellationToken)
+    {
+        var summaries = _service.GetProcessSummaries();
+        var stacks = _configService.GetStackRecords();
+        // The builder works synchronously, so the result is wrapped in a completed task rather
+        // than awaited.
+        var tree = StackTreeBuilder.Build(summaries, stacks);
+        return Task.FromResult(Result.Success(tree));
+    }
+}

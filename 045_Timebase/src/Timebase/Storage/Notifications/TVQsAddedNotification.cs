@@ -1,0 +1,11 @@
+using MediatR;
+using Timebase.Storage.Domain;
+
+namespace Timebase.Storage.Notifications
+{
+    /// <summary>
+    /// MediatR notification carrying the dataset name, the tag name and the list of values just
+    /// added to that tag.
+    /// </summary>
+    public sealed record TVQsAddedNotification(string Dataset, string Tagname, List<TVQ> TVQs) : INotification;
+}

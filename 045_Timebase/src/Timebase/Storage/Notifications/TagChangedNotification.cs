@@ -1,0 +1,15 @@
+using System;
+using MediatR;
+
+namespace Timebase.Storage.Notifications
+{
+  /// <summary>
+  /// Broadcast whenever tag metadata changes.
+  /// </summary>
+  public sealed record TagChangedNotification(
+      string Dataset,
+      string Tagname,
+      TagInfo TagInfo,
+      NotificationType Type,
+      DateTime Timestamp) : INotification;
+}

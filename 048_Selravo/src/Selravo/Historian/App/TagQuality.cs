@@ -1,0 +1,17 @@
+using System.Text.Json.Serialization;
+
+namespace Selravo.Historian.App;
+
+/// <summary>
+/// Quality bucket reported for a tag.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum TagQuality
+{
+    /// <summary>Value is good.</summary>
+    Good = 0,
+    /// <summary>Value is uncertain.</summary>
+    Uncertain = 1,
+    /// <summary>Value is bad.</summary>
+    Bad = 2,
+}

@@ -1,0 +1,45 @@
+using MediatR;
+
+using Timebase.Core.API.I3x;
+using Timebase.Historian.I3X;
+using Timebase.Historian.I3X.DTOs;
+using Timebase.Storage.Notifications;
+
+namespace Timebase.Historian.Application.Data;
+
+/// <summary>
+/// Fans TVQsAddedNotification out to matching I3X subscriptions.
+/// </summary>
+internal sealed class TVQsAddedI3xHandler(I3xSubscriptionManager manager)
+    : INotificationHandler<TVQsAddedNotification>
+{
+    private readonly I3xSubscriptionManager _manager = manager;
+
+
+    public Task Handle(TVQsAddedNotification notification, CancellationToken cancellationToken)
+    {
+        var elementId = I3xHelpers.CreateElementId(notification.Dataset, notification.Tagname);
+        // The list is built once, so every matching subscription receives the same entries and the
+        // projection is not re-run per subscriber.
+        var entries = notification.TVQs.Select(tvq =>
+        {
+            var (value, quality) = I3xQuality.Pair(tvq.Value, I3xQuality.FromOpc(tvq.Quality));
+            return new SyncUpdateEntry
+            {
+                ElementId = elementId,
+                Value = value,
+                Quality = quality,
+                Timestamp = I3xHelpers.FormatTimestamp(tvq.Timestamp),
+            };
+        }).ToList();
+
+        // An empty batch delivers nothing and skips the subscription lookup.
+        if (entries.Count == 0)
+            return Task.CompletedTask;
+
+        foreach (var sub in _manager.GetMatchingSubscriptions(notification.Dataset, notification.Tagname))
+            sub.Deliver(entries);
+
+        return Task.CompletedTask;
+    }
+}

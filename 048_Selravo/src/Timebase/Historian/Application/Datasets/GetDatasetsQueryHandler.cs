@@ -1,0 +1,34 @@
+using Timebase.Core.Application.Abstractions.Queries;
+using Timebase.Core.Domain.Abstractions;
+using Timebase.Historian.Shared;
+using Timebase.Storage;
+
+namespace Timebase.Historian.Application.Datasets;
+
+/// <summary>
+/// Retrieves data from the historian based on the specified query parameters.
+/// </summary>
+internal sealed class GetDatasetsQueryHandler(IHistorian historian) : IQueryHandler<GetDatasetsQuery, List<Dataset>>
+{
+    private readonly IHistorian _historian = historian;
+
+    public async Task<Result<List<Dataset>>> Handle(GetDatasetsQuery request, CancellationToken cancellationToken)
+    {
+        // A null from storage becomes an empty list, so the query succeeds with no entries instead
+        // of failing.
+        var datasets = await _historian.GetDatasetsAsync() ?? [];
+
+        // This is the same mapping as in GetDatasetQueryHandler, and the two must change together.
+        return datasets.Select(d => new Dataset()
+        {
+            Name = d.Name,
+            PurgeAge = d.PurgeAge,
+            PurgeSize = d.PurgeSize,
+            LateDataTolerance = d.LateDataTolerance,
+            LateDataAge = d.LateDataAge,
+            Size = d.Size,
+            Count = d.Count,
+            Age = d.Age
+        }).ToList();
+    }
+}

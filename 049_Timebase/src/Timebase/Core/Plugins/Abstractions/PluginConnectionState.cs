@@ -1,0 +1,25 @@
+namespace Timebase.Core.Plugins.Abstractions;
+
+/// <summary>
+/// Connecting is the first member and so the default value; an uninitialised result reads as a link
+/// still being established.
+/// </summary>
+public enum PluginConnectionState
+{
+    Connecting,
+    Connected,
+
+    /// <summary>
+    /// The last thing measured against the external system failed.
+    /// </summary>
+    Failed,
+
+    /// <summary>
+    /// The plugin keeps a connection, but its instance is not in a state to be
+    /// asked.
+    /// </summary>
+    NotApplicable,
+
+    /// <summary>No connection and not trying for one.</summary>
+    NotChecked,
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace Timebase.Core.Licensing;
+
+public readonly record struct LicenseEvaluation(
+    LicenseOutcome Outcome,
+    EnforcementPolicy Policy,
+    double? Limit,
+    double? Threshold,
+    double? Remaining,
+    DateTime? WindowResetsAt,
+    string Reason)
+{
+    /// <summary>
+    /// Only these two outcomes permit use; every other outcome denies, including any added later.
+    /// </summary>
+    public bool Allowed => Outcome is LicenseOutcome.Unlimited or LicenseOutcome.WithinLimit;
+}

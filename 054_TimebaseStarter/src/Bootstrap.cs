@@ -1,0 +1,162 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.ServiceProcess;
+
+namespace Timebase.Starter
+{
+    /// <summary>
+    /// Windows service that hosts Timebase.Starter.dll in a child "dotnet" process and relays its
+    /// stdout and stderr to this process's console.
+    /// </summary>
+    internal class Bootstrap : System.ServiceProcess.ServiceBase
+    {
+        private const int SERVICE_ACCEPT_PRESHUTDOWN = 0x100;
+        private const int SERVICE_CONTROL_PRESHUTDOWN = 0xF;
+
+        private Process _bootstrapProcess;
+
+        private bool _stopped = false;
+
+        private System.ComponentModel.IContainer components;
+
+        public Bootstrap()
+        {
+            this.InitializeComponent();
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            // Services start with the system directory as the working directory, so the relative
+            // DLL path below only resolves after switching to the executable's folder.
+            System.IO.Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
+
+            // Arguments are joined with spaces unquoted, so an argument containing a space reaches
+            // the child split in two.
+            var startInfo = new ProcessStartInfo("dotnet", string.Join(" ", new[]{"\"Timebase.Starter.dll\"" }.Concat(args)))
+            {
+                CreateNoWindow = true,
+                ErrorDialog = false,
+                RedirectStandardError = true,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                UseShellExecute = false,
+                WindowStyle = ProcessWindowStyle.Hidden
+            };
+
+            _bootstrapProcess = new Process();
+            _bootstrapProcess.OutputDataReceived += (sender, e) => { Console.WriteLine(e.Data); };
+            _bootstrapProcess.ErrorDataReceived += (sender, e) => { Console.WriteLine(e.Data); };
+
+            _bootstrapProcess.StartInfo = startInfo;
+            _bootstrapProcess.Start();
+            // Asynchronous reads keep both redirected pipes drained; a full pipe would block the
+            // child's writes.
+            _bootstrapProcess.BeginErrorReadLine();
+            _bootstrapProcess.BeginOutputReadLine();
+
+            // Must run before the service reports started, since accepted commands are read from
+            // ServiceBase's private field when status is sent.
+            this.EnablePreShutdown();
+            base.OnStart(args);
+        }
+
+
+        protected override void OnStop()
+        {
+            // Both stop and pre-shutdown reach here, so the flag makes a second call return before
+            // touching a disposed process.
+            if (_stopped)
+            {
+                return;
+            }
+            _stopped = true;
+
+            try
+            {
+                // Attempt graceful shutdown
+                _bootstrapProcess.StandardInput.WriteLine();
+                // An empty line on stdin is the child's request to exit; waits up to 40000 ms,
+                // i.e. forty seconds.
+                _bootstrapProcess.WaitForExit(40000);
+            }
+            catch (Exception)
+            {
+                // ignored
+            }
+
+            //
+            // Otherwise ... kill :-)
+            //
+            if (!_bootstrapProcess.HasExited)
+            {
+                _bootstrapProcess.Kill();
+            }
+
+            _bootstrapProcess.Dispose();
+            base.OnStop();
+        }
+
+        protected override void OnCustomCommand(int command)
+        {
+            // Pre-shutdown command received - stop gracefully
+            if (command == SERVICE_CONTROL_PRESHUTDOWN)
+            {
+                Console.WriteLine("Bootstrap pre-shutdown received");
+                this.OnStop();
+                return;
+            }
+
+            base.OnCustomCommand(command);
+        }
+
+        private void EnablePreShutdown()
+        {
+            try
+            {
+                // The private field name differs between ServiceBase builds, so both spellings are
+                // tried; if neither exists, only normal stop handling remains.
+                var field = typeof(System.ServiceProcess.ServiceBase).GetField("_acceptedCommands", BindingFlags.NonPublic | BindingFlags.Instance)
+                    ?? typeof(System.ServiceProcess.ServiceBase).GetField("acceptedCommands", BindingFlags.NonPublic | BindingFlags.Instance);
+                if (field == null)
+                {
+                    Console.WriteLine("Bootstrap pre-shutdown not enabled (acceptedCommands field not found)");
+                    return;
+                }
+
+                var current = (int)field.GetValue(this);
+                // Pre-shutdown gives the service time before shutdown begins, unlike the plain
+                // shutdown notice.
+                field.SetValue(this, current | SERVICE_ACCEPT_PRESHUTDOWN);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine($"Bootstrap pre-shutdown registration failed: {ex.Message}");
+            }
+        }
+
+        public void StartService(string[] args)
+        {
+            OnStart(args);
+        }
+
+        public void StopService()
+        {
+            OnStop();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null)) components.Dispose();
+            base.Dispose(disposing);
+        }
+        
+        private void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            this.ServiceName = "Timebase Service";
+        }
+    }
+}

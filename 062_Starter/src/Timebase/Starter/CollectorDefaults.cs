@@ -1,0 +1,11 @@
+namespace Timebase.Starter;
+
+/// <summary>
+/// Default folder paths used by the constructor; they must match the matching Prompt hints.
+/// </summary>
+internal static class CollectorDefaults
+{
+    public const string ConfigPath = "C:\\ProgramData\\QuaviBex\\Timebase\\Collector\\Config";
+    public const string DataPath = "C:\\ProgramData\\QuaviBex\\Timebase\\Collector\\Data";
+    public const string LogsPath = "C:\\ProgramData\\QuaviBex\\Timebase\\Collector\\Logs";
+}

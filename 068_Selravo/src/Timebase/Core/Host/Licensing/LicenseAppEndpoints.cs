@@ -1,0 +1,48 @@
+using System.Linq;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Timebase.Core.Configuration;
+using Timebase.Core.Licensing;
+using Timebase.Core.Metrics;
+
+namespace Timebase.Core.Host.Licensing;
+
+public static class LicenseAppEndpoints
+{
+    // Read-only license state, available to any UiAccess user. Each host passes its own
+    // license component.
+    public static IEndpointRouteBuilder MapTimebaseLicense(this IEndpointRouteBuilder app, string component, IConfiguration configuration)
+        => app.MapTimebaseLicense(component, PulseConnection.IsAuthEnabled(configuration));
+
+    public static IEndpointRouteBuilder MapTimebaseLicense(this IEndpointRouteBuilder app, string component, bool authEnabled)
+    {
+        // An empty or whitespace component throws at mapping time, before any request is served.
+        ArgumentException.ThrowIfNullOrWhiteSpace(component);
+        var route = app.MapGroup("/app").MapGet("/license", (
+            [FromServices] ILicenseCache cache,
+            [FromServices] IServiceProvider services) =>
+        {
+            // Resolve the local usage snapshot from whatever tracker this host registered (if
+            // any). Hosts that don't register one simply contribute no local counts.
+            var tracker = services.GetService<IUsageTracker>();
+            // Keys compare ordinally, so names differing only in case stay distinct. ToDictionary
+            // throws on duplicate keys. Without a registered tracker localUsage is null.
+            var localUsage = tracker?.Snapshot().ToDictionary(
+                kv => kv.Key,
+                kv => kv.Value.Value,
+                StringComparer.Ordinal);
+            // Optional license defaults registered by the host.
+            var defaults = services.GetService<LicenseDefaults>();
+            // A missing LicenseDefaults registration passes null defaults to the mapper.
+            return Results.Ok(LicenseStatusMapper.Map(cache, component, localUsage, defaults));
+        }).ExcludeFromDescription();
+
+        // The route is gated only when auth is enabled.
+        if (authEnabled) route.RequireAuthorization("UiAccess");
+        return app;
+    }
+}

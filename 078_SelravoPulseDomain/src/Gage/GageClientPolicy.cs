@@ -1,0 +1,6 @@
+namespace Selravo.Pulse.Domain.Gage;
+
+/// <summary>
+/// A Gage policy for clients.
+/// </summary>
+public sealed class GageClientPolicy : GagePolicy;

@@ -1,0 +1,15 @@
+namespace Timebase.Core.Domain.Abstractions;
+
+public enum ErrorType
+{
+    /// <summary>
+    /// Zero is explicit, so default(ErrorType) means no error.
+    /// </summary>
+    None = 0,
+    NotFound, 
+    Invalid,
+    Conflict,
+    Unauthorized,
+    Forbidden, 
+    InternalError
+}

@@ -1,0 +1,6 @@
+namespace Timebase.Core.Domain.Abstractions;
+
+/// <summary>
+/// Equality covers both members, so one entity in two states gives two unequal changes.
+/// </summary>
+public sealed record TrackedChange<T>(T Entity, ChangeState State);

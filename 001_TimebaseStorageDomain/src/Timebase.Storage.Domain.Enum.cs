@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.ComponentModel.DataAnnotations;
 
-namespace Timebase.Storage.Domain
+namespace Selravo.Storage.Domain
 {
     public static class EnumHelper
     {

@@ -1,4 +1,4 @@
-namespace Timebase.Storage.Domain
+namespace Selravo.Storage.Domain
 {
     public struct PeriodValue
     {

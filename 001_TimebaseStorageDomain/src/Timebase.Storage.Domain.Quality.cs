@@ -1,8 +1,8 @@
 using MessagePack;
-using Timebase.Storage.Domain.Resources;
+using Selravo.Storage.Domain.Resources;
 using System.ComponentModel.DataAnnotations;
 
-namespace Timebase.Storage.Domain
+namespace Selravo.Storage.Domain
 {
     /// <summary>
     /// Wraps one quality byte: bits 7-6 status, bits 5-2 sub-status, bits 1-0 limit. For example

@@ -1,9 +1,9 @@
 using MessagePack;
 using System;
 using System.ComponentModel.DataAnnotations;
-using Timebase.Storage.Domain.Resources;
+using Selravo.Storage.Domain.Resources;
 
-namespace Timebase.Storage.Domain
+namespace Selravo.Storage.Domain
 {
     /// <summary>
     /// Serialized through the generated BaseTVQFormatter; the Key indexes fix the array positions.

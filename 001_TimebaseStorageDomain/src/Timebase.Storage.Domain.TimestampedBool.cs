@@ -1,6 +1,6 @@
 using System;
 
-namespace Timebase.Storage.Domain
+namespace Selravo.Storage.Domain
 {
     public struct TimestampedBool
     {

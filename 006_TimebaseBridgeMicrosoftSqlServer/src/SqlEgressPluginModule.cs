@@ -1,10 +1,10 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Timebase.Bridge.Abstractions;
-using Timebase.Bridge.Sql.Core;
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Bridge.Abstractions;
+using Selravo.Bridge.Sql.Core;
+using Selravo.Core.Plugins.Abstractions;
 
-namespace Timebase.Bridge.Microsoft.SqlServer;
+namespace Selravo.Bridge.Microsoft.SqlServer;
 
 /// <summary>Built-in Microsoft SQL Server bridge plugin. Binds the settings once on create and
 /// hands the instance a reload callback that re-binds from the nested <see cref="IConfiguration"/>

@@ -2,10 +2,10 @@ using System.Data;
 using System.Data.Common;
 using System.Text;
 using Microsoft.Data.SqlClient;
-using Timebase.Bridge.Sql.Core;
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Bridge.Sql.Core;
+using Selravo.Core.Plugins.Abstractions;
 
-namespace Timebase.Bridge.Microsoft.SqlServer;
+namespace Selravo.Bridge.Microsoft.SqlServer;
 
 /// <summary>
 /// Microsoft SQL Server Atlas-egress dialect. Two paths, picked by the batch size — everything

@@ -1,10 +1,10 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Timebase.Bridge.Abstractions;
-using Timebase.Bridge.Sql.Core;
-using Timebase.Core.UI.Annotations;
+using Selravo.Bridge.Abstractions;
+using Selravo.Bridge.Sql.Core;
+using Selravo.Core.UI.Annotations;
 
-namespace Timebase.Bridge.Microsoft.SqlServer;
+namespace Selravo.Bridge.Microsoft.SqlServer;
 
 /// <summary>Settings for the Microsoft SQL Server bridge plugin instance.</summary>
 /// <remarks>
@@ -21,7 +21,7 @@ public sealed class SqlServerEgressOptions : IBridgeSettings
     [Display(GroupName = "Connection", Name = "Connection string",
         Description = "Microsoft.Data.SqlClient connection string. Stored in plain text in the " +
                       "configuration. Leave blank to keep the stored secret.",
-        Prompt = "e.g. Server=localhost;Database=TimebaseEgress;Trusted_Connection=True;TrustServerCertificate=True;",
+        Prompt = "e.g. Server=localhost;Database=SelravoEgress;Trusted_Connection=True;TrustServerCertificate=True;",
         Order = 1)]
     [Required, DataType(DataType.Password)]
     public string ConnectionString { get; set; } = string.Empty;

@@ -1,11 +1,11 @@
 using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Core.Domain.Storage;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Core.Domain.Storage;
 
 
-namespace Timebase.Core.Storage.Json;
+namespace Selravo.Core.Storage.Json;
 
 
 public abstract class EntityStorage<T,TEnt, TId> : IStorage<T, TId> where T : AggregateRoot<TId> 

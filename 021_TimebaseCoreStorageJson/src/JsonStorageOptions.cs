@@ -1,7 +1,7 @@
-using Timebase.Core.Domain.Storage;
+using Selravo.Core.Domain.Storage;
 
 
-namespace Timebase.Core.Storage.Json;
+namespace Selravo.Core.Storage.Json;
 
 
 public class JsonStorageOptions : StorageOptions

@@ -2,7 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 
 
-namespace Timebase.Core.Storage.Json;
+namespace Selravo.Core.Storage.Json;
 
 
 internal static class JsonStorageSerializerOptions

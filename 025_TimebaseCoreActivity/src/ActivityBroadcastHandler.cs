@@ -1,6 +1,6 @@
 using MediatR;
 
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 /// <summary>
 /// Forwards each recorded event to the broadcaster; a fault here is logged by the store, not

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 /// <summary>
 /// Stored on events as the name string, not the number.

@@ -1,6 +1,6 @@
 using MediatR;
 
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 /// <summary>
 /// Published once per recorded event, after it enters the store.

@@ -4,13 +4,13 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.AspNetCore.Mvc;
 
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 public static class EndpointRouteBuilderExtensions
 {
-    public const string DefaultTimebaseActivityRoute = "/app/activity";
+    public const string DefaultSelravoActivityRoute = "/app/activity";
 
-    public static IEndpointConventionBuilder MapTimebaseActivity(this IEndpointRouteBuilder endpoints, string route = DefaultTimebaseActivityRoute)
+    public static IEndpointConventionBuilder MapSelravoActivity(this IEndpointRouteBuilder endpoints, string route = DefaultSelravoActivityRoute)
     {
         // Declares an event array response for endpoint metadata; the handler returns a read-only
         // list.

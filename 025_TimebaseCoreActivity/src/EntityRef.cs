@@ -1,7 +1,7 @@
 using MessagePack;
 using System.Text.Json.Serialization;
 
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 /// <summary>
 /// The same lowercase names are used as MessagePack keys and JSON property names.

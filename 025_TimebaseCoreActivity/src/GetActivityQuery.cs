@@ -1,6 +1,6 @@
 using MediatR;
 
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 /// <summary>
 /// Count is passed through unchecked; the reader decides how it is bounded.

@@ -1,6 +1,6 @@
 using MediatR;
 
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 /// <summary>
 /// Thin adapter from the MediatR query to the activity reader.

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 /// <summary>
 /// Pushes a newly recorded event to live listeners.

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 /// <summary>
 /// Returns newest events first, at most the requested count.

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 /// <summary>
 /// Records an event and returns it with its assigned id and UTC time.

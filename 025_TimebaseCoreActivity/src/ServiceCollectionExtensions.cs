@@ -1,13 +1,13 @@
 using Microsoft.Extensions.DependencyInjection;
 
-namespace Timebase.Core.Activity;
+namespace Selravo.Core.Activity;
 
 public static class ServiceCollectionExtensions
 {
     /// <summary>
     /// One store instance backs both interfaces, so reads see what was recorded.
     /// </summary>
-    public static IServiceCollection AddTimebaseActivity(this IServiceCollection services)
+    public static IServiceCollection AddSelravoActivity(this IServiceCollection services)
     {
         services.AddSingleton<InMemoryActivityStore>();
         // Resolving through the concrete type avoids creating separate stores per interface.

@@ -3,7 +3,7 @@ using System.Net;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Configuration;
 
-namespace Timebase.Core.Certificates;
+namespace Selravo.Core.Certificates;
 
 public static class CertificateNames
 {

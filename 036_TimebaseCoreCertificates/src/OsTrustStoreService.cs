@@ -2,10 +2,10 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
-namespace Timebase.Core.Certificates;
+namespace Selravo.Core.Certificates;
 
 /// <summary>
-/// What happened when Timebase's custom root was installed into the OS's shared trust store.
+/// What happened when Selravo's custom root was installed into the OS's shared trust store.
 /// </summary>
 public enum OsTrustInstallOutcome
 {

@@ -4,13 +4,13 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
 
-namespace Timebase.Core.Certificates;
+namespace Selravo.Core.Certificates;
 
 /// <summary>
 /// Trust Core places in a Pulse server certificate.
 /// </summary>
 /// <remarks>
-/// A pinned leaf thumbprint goes stale whenever the bundle regenerates. Pinning the Timebase
+/// A pinned leaf thumbprint goes stale whenever the bundle regenerates. Pinning the Selravo
 /// root's public key (SHA-256 of its SubjectPublicKeyInfo) survives every regeneration while
 /// impostors still fail.
 /// </remarks>
@@ -21,9 +21,9 @@ public sealed class PulseServerTrust
     public const string RootCertificateFileName = "pulse-ca.cer";
 
     /// <summary>
-    /// The common-name prefix of Timebase Pulse root CAs.
+    /// The common-name prefix of Selravo Pulse root CAs.
     /// </summary>
-    public const string RootCaCommonNamePrefix = "Timebase Pulse Root CA";
+    public const string RootCaCommonNamePrefix = "Selravo Pulse Root CA";
 
     private readonly string _leafPinPath;
     private readonly string _rootPinPath;
@@ -41,7 +41,7 @@ public sealed class PulseServerTrust
     }
 
     /// <summary>
-    /// Where this host caches the pinned Timebase root certificate.
+    /// Where this host caches the pinned Selravo root certificate.
     /// </summary>
     public string RootCertificatePath => _rootCertificatePath;
 
@@ -52,23 +52,23 @@ public sealed class PulseServerTrust
 
     /// <summary>
     /// Accepted when the OS already validates the chain, when the certificate is a Pulse
-    /// server bundle issued by the pinned Timebase root, or when its leaf thumbprint matches
+    /// server bundle issued by the pinned Selravo root, or when its leaf thumbprint matches
     /// the local pin (self-signed bundles, and hosts whose root pin has not been learnt yet).
     /// </summary>
     public bool Validate(X509Certificate2? certificate, X509Chain? chain, SslPolicyErrors errors)
     {
         if (certificate is null) return false;
 
-        var rootPin = TimebaseCertificateStore.LoadPin(_rootPinPath);
+        var rootPin = SelravoCertificateStore.LoadPin(_rootPinPath);
         var presentedRoot = chain?.ChainElements is { Count: > 0 } elements ? elements[^1].Certificate : null;
 
-        // OS trust is used only when the presented chain does not end in a Timebase root, so a
-        // Timebase-rooted chain the OS happens to trust still has to pass the pin checks below.
-        if (errors is SslPolicyErrors.None && !IsTimebaseRoot(presentedRoot, rootPin))
+        // OS trust is used only when the presented chain does not end in a Selravo root, so a
+        // Selravo-rooted chain the OS happens to trust still has to pass the pin checks below.
+        if (errors is SslPolicyErrors.None && !IsSelravoRoot(presentedRoot, rootPin))
             return true;
 
         // The Pulse marker extension gates both acceptance routes.
-        if (TimebasePulseIdentity.HasMarker(certificate))
+        if (SelravoPulseIdentity.HasMarker(certificate))
         {
             // Once a root pin exists, a marked certificate is accepted only by rebuilding the
             // chain against the cached root; the peer's own chain is not enough.
@@ -78,16 +78,16 @@ public sealed class PulseServerTrust
                     return true;
             }
             else if (errors is (SslPolicyErrors.None or SslPolicyErrors.RemoteCertificateNameMismatch)
-                     && IsTimebaseRoot(presentedRoot, rootPin: null))
+                     && IsSelravoRoot(presentedRoot, rootPin: null))
             {
-                // Unpinned host: a chain sent by the peer that names a Timebase root and has
+                // Unpinned host: a chain sent by the peer that names a Selravo root and has
                 // no error other than a name mismatch. An empty chain is no evidence.
                 return true;
             }
         }
 
         var leafHash = certificate.GetCertHashString(HashAlgorithmName.SHA256);
-        var leafPin = TimebaseCertificateStore.LoadPin(_leafPinPath);
+        var leafPin = SelravoCertificateStore.LoadPin(_leafPinPath);
         if (leafPin is not null && string.Equals(leafHash, leafPin, StringComparison.OrdinalIgnoreCase))
             return true;
 
@@ -106,20 +106,20 @@ public sealed class PulseServerTrust
     /// <summary>
     /// Pins a root learnt out of band. Trust-on-first-use for the root itself: a different
     /// root on a host that already pinned one is refused, and deleting the pin file is the
-    /// only way to move a host to a new Timebase root.
+    /// only way to move a host to a new Selravo root.
     /// </summary>
     public bool AcceptRoot(X509Certificate2 root)
     {
         ArgumentNullException.ThrowIfNull(root);
 
         var offered = SpkiSha256(root);
-        var pinned = TimebaseCertificateStore.LoadPin(_rootPinPath);
+        var pinned = SelravoCertificateStore.LoadPin(_rootPinPath);
         if (pinned is null)
         {
-            TimebaseCertificateStore.SavePin(_rootPinPath, offered);
+            SelravoCertificateStore.SavePin(_rootPinPath, offered);
             // The pin is read back after saving, so acceptance depends on what is actually on disk
             // and a failed write falls through to the comparison and error below.
-            pinned = TimebaseCertificateStore.LoadPin(_rootPinPath);
+            pinned = SelravoCertificateStore.LoadPin(_rootPinPath);
             if (string.Equals(pinned, offered, StringComparison.OrdinalIgnoreCase))
             {
                 _logger.LogInformation(
@@ -149,7 +149,7 @@ public sealed class PulseServerTrust
     {
         ArgumentNullException.ThrowIfNull(certificate);
 
-        var rootPin = TimebaseCertificateStore.LoadPin(_rootPinPath);
+        var rootPin = SelravoCertificateStore.LoadPin(_rootPinPath);
         return rootPin is not null && ChainsToPinnedRoot(certificate, chain: null, rootPin);
     }
 
@@ -157,11 +157,11 @@ public sealed class PulseServerTrust
     public static string SpkiSha256(X509Certificate2 certificate) =>
         Convert.ToHexString(SHA256.HashData(certificate.PublicKey.ExportSubjectPublicKeyInfo()));
 
-    private static bool IsTimebaseRoot(X509Certificate2? root, string? rootPin)
+    private static bool IsSelravoRoot(X509Certificate2? root, string? rootPin)
     {
         if (root is null) return false;
         if (rootPin is not null && string.Equals(SpkiSha256(root), rootPin, StringComparison.OrdinalIgnoreCase)) return true;
-        // A common-name prefix match alone counts as a Timebase root, which is why Validate treats
+        // A common-name prefix match alone counts as a Selravo root, which is why Validate treats
         // such chains as not OS-trusted and sends them through the marker checks.
         return root.GetNameInfo(X509NameType.SimpleName, forIssuer: false).StartsWith(RootCaCommonNamePrefix, StringComparison.Ordinal);
     }
@@ -196,12 +196,12 @@ public sealed class PulseServerTrust
 
     private bool PinLeafOnFirstContact(string leafHash)
     {
-        var pinned = TimebaseCertificateStore.LoadPin(_leafPinPath);
+        var pinned = SelravoCertificateStore.LoadPin(_leafPinPath);
         // The leaf pin is reloaded here so that a pin written since Validate's read is compared
         // instead of being overwritten.
         if (pinned is not null) return string.Equals(leafHash, pinned, StringComparison.OrdinalIgnoreCase);
 
-        TimebaseCertificateStore.SavePin(_leafPinPath, leafHash);
+        SelravoCertificateStore.SavePin(_leafPinPath, leafHash);
         _logger.LogWarning(
             "First contact with Pulse: trusting its certificate {Thumbprint} without verification and pinning it. Compare it with the thumbprint on Pulse's Certificates page",
             leafHash);

@@ -1,9 +1,9 @@
 using System.Diagnostics;
 using System.Text.Json.Serialization;
 
-namespace Timebase.Core.Certificates;
+namespace Selravo.Core.Certificates;
 
-public class TimebaseCertificateConfiguration
+public class SelravoCertificateConfiguration
 {
     public required string Path { get; init; }
     

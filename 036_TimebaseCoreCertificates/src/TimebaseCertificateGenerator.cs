@@ -5,9 +5,9 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
-namespace Timebase.Core.Certificates;
+namespace Selravo.Core.Certificates;
 
-public static class TimebaseCertificateGenerator
+public static class SelravoCertificateGenerator
 {
     private const int RsaKeySize = 2048;
     /// <summary>
@@ -17,7 +17,7 @@ public static class TimebaseCertificateGenerator
     private const int MaxValidityDays = 825;
 
     public static X509Certificate2 GenerateSelfSignedCertificate(string subjectName, string[] dnsNames,
-        int validityDays, string organization = "QuaviBex", string organizationalUnit = "Timebase",
+        int validityDays, string organization = "QuaviBex", string organizationalUnit = "Selravo",
         string? country = null, string? state = null, string? locality = null, bool includeEnvironmentNames = true)
     {
         if (validityDays < 1 || validityDays > MaxValidityDays)
@@ -57,7 +57,7 @@ public static class TimebaseCertificateGenerator
     /// </summary>
     public static CertificateRequest BuildCertificateRequest(string subjectName, string[] dnsNames,
         RSA rsa,
-        string organization = "QuaviBex", string organizationalUnit = "Timebase",
+        string organization = "QuaviBex", string organizationalUnit = "Selravo",
         string? country = null, string? state = null, string? locality = null,
         bool includeEnvironmentNames = true)
     {

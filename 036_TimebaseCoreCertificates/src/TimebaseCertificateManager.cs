@@ -11,17 +11,17 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Auth;
-using Timebase.Core.Configuration;
+using Selravo.Core.Auth;
+using Selravo.Core.Configuration;
 
-namespace Timebase.Core.Certificates;
+namespace Selravo.Core.Certificates;
 
 /// <summary>
-/// Manages the TLS certificate a Timebase component serves: generates a self-signed
+/// Manages the TLS certificate a Selravo component serves: generates a self-signed
 /// certificate when needed, synchronizes a CA-signed certificate from Pulse, and keeps
 /// the generated certificate's path and password out of settings files.
 /// </summary>
-public static class TimebaseCertificateManager
+public static class SelravoCertificateManager
 {
     private static readonly object _certificateLock = new();
     private static X509Certificate2? _pulseCertificate;
@@ -98,7 +98,7 @@ public static class TimebaseCertificateManager
         ArgumentException.ThrowIfNullOrWhiteSpace(settingsFilePath);
         ArgumentException.ThrowIfNullOrWhiteSpace(componentName);
 
-        var logger = loggerFactory.CreateLogger(typeof(TimebaseCertificateManager).FullName!);
+        var logger = loggerFactory.CreateLogger(typeof(SelravoCertificateManager).FullName!);
 
         // Remove the generated certificate's entries from the settings file before
         // deciding whether a certificate is needed at all.
@@ -111,8 +111,8 @@ public static class TimebaseCertificateManager
         {
             try
             {
-                var password = TimebaseCertificateStore.LoadPassword(
-                    TimebaseCertificateStore.ResolvePasswordPath(certificatePath, configuration));
+                var password = SelravoCertificateStore.LoadPassword(
+                    SelravoCertificateStore.ResolvePasswordPath(certificatePath, configuration));
 
                 using var existing = X509CertificateLoader.LoadPkcs12FromFile(
                     certificatePath, password, X509KeyStorageFlags.Exportable);
@@ -159,17 +159,17 @@ public static class TimebaseCertificateManager
             try
             {
                 var (names, autoNames) = RequiredNames(configuration);
-                var cert = TimebaseCertificateGenerator.GenerateSelfSignedCertificate(
-                    $"Timebase {componentName} Self-Signed",
+                var cert = SelravoCertificateGenerator.GenerateSelfSignedCertificate(
+                    $"Selravo {componentName} Self-Signed",
                     names.ToArray(),
                     validityDays: 825, // Max allowed by most browsers/clients for self-signed
                     autoNames: autoNames);
 
-                var password = TimebaseCertificateStore.ResolveOrCreatePassword(
-                    TimebaseCertificateStore.ResolvePasswordPath(certificatePath, configuration));
+                var password = SelravoCertificateStore.ResolveOrCreatePassword(
+                    SelravoCertificateStore.ResolvePasswordPath(certificatePath, configuration));
 
                 var pkcs12 = cert.Export(X509ContentType.Pfx, password);
-                TimebaseCertificateStore.WriteOwnerOnly(certificatePath, pkcs12);
+                SelravoCertificateStore.WriteOwnerOnly(certificatePath, pkcs12);
 
                 logger.LogInformation(
                     "Generated self-signed certificate for {ComponentName}: {Subject}, expires {Expiry}",
@@ -250,7 +250,7 @@ public static class TimebaseCertificateManager
             // for trusting it manually.
             try
             {
-                switch (TimebaseCertificateStore.InstallForHost(rootCA, "timebase", trustInstallMode))
+                switch (SelravoCertificateStore.InstallForHost(rootCA, "timebase", trustInstallMode))
                 {
                     case OsTrustInstallOutcome.Installed:
                         logger.LogInformation(
@@ -260,7 +260,7 @@ public static class TimebaseCertificateManager
                     case OsTrustInstallOutcome.ProcessStoreOnly:
                         logger.LogInformation(
                             "Trusted Pulse Root CA in this process only; the system trust store needs root, so it was skipped. {Guidance}",
-                            TimebaseCertificateStore.DescribeManualTrust(caFilePath));
+                            SelravoCertificateStore.DescribeManualTrust(caFilePath));
                         break;
 
                     case OsTrustInstallOutcome.AlreadyTrusted:
@@ -271,7 +271,7 @@ public static class TimebaseCertificateManager
                         logger.LogInformation(
                             "Not installing Pulse Root CA to any trust store ({Key} is false). {Guidance}",
                             "Pulse:Cert:Install",
-                            TimebaseCertificateStore.DescribeManualTrust(caFilePath));
+                            SelravoCertificateStore.DescribeManualTrust(caFilePath));
                         break;
                 }
             }
@@ -279,7 +279,7 @@ public static class TimebaseCertificateManager
             {
                 logger.LogWarning(
                     "Failed to install Pulse Root CA to OS trust store: {Exception}. {Guidance} Set {Key} to false to stop trying.",
-                    ex.Message, TimebaseCertificateStore.DescribeManualTrust(caFilePath), "Pulse:Cert:Install");
+                    ex.Message, SelravoCertificateStore.DescribeManualTrust(caFilePath), "Pulse:Cert:Install");
             }
 
             // Update in-process pin
@@ -357,8 +357,8 @@ public static class TimebaseCertificateManager
         using var rsa = RSA.Create(2048);
 
         var names = RequiredNames(configuration);
-        var request = TimebaseCertificateGenerator.BuildCertificateRequest(
-            $"Timebase {componentName} Pulse-Signed",
+        var request = SelravoCertificateGenerator.BuildCertificateRequest(
+            $"Selravo {componentName} Pulse-Signed",
             names.Names.ToArray(),
             rsa,
             autoNames: names.AutoNames);
@@ -406,13 +406,13 @@ public static class TimebaseCertificateManager
             using var serverCert = signedCert.CopyWithPrivateKey(rsa);
 
             // Write the CA-signed cert to a temporary file, then move it over the certificate path.
-            var password = TimebaseCertificateStore.ResolveOrCreatePassword(
-                TimebaseCertificateStore.ResolvePasswordPath(certificatePath, configuration));
+            var password = SelravoCertificateStore.ResolveOrCreatePassword(
+                SelravoCertificateStore.ResolvePasswordPath(certificatePath, configuration));
 
             // Save to a sibling file and then move it over the target, so a reader never loads a
             // half-written certificate; the move replaces any existing file.
             var tempPath = certificatePath + ".tmp";
-            TimebaseCertificateStore.Save(serverCert, tempPath, password);
+            SelravoCertificateStore.Save(serverCert, tempPath, password);
             File.Move(tempPath, certificatePath, overwrite: true);
 
             logger.LogInformation(
@@ -448,7 +448,7 @@ public static class TimebaseCertificateManager
 
         try
         {
-            var password = TimebaseCertificateStore.LoadCertificatePassword(
+            var password = SelravoCertificateStore.LoadCertificatePassword(
                 certificatePath, configuration);
 
             using var existing = X509CertificateLoader.LoadPkcs12FromFile(
@@ -515,7 +515,7 @@ public static class TimebaseCertificateManager
         ArgumentNullException.ThrowIfNull(loggerFactory);
         ArgumentException.ThrowIfNullOrWhiteSpace(certificatePath);
 
-        var logger = loggerFactory.CreateLogger(typeof(TimebaseCertificateManager).FullName!);
+        var logger = loggerFactory.CreateLogger(typeof(SelravoCertificateManager).FullName!);
 
         if (!IsPulseEnabled(configuration))
         {
@@ -538,7 +538,7 @@ public static class TimebaseCertificateManager
         // directory.
         var certificateDirectory = Path.GetDirectoryName(certificatePath) ?? Path.GetTempPath();
         var trust = new PulseServerTrust(certificateDirectory, logger);
-        var trustInstallMode = TimebaseCertificateStore.ReadOsTrustInstallMode(
+        var trustInstallMode = SelravoCertificateStore.ReadOsTrustInstallMode(
             configuration["Pulse:Cert:Install"]);
 
         // Fetch Root CA and install it in the OS trust store.
@@ -570,7 +570,7 @@ public static class TimebaseCertificateManager
     }
 
     /// <summary>
-    /// Configuration paths a Timebase service writes generated certificate details
+    /// Configuration paths a Selravo service writes generated certificate details
     /// to. See <see cref="ManagedIgnoredCertificateKeys"/>.
     /// </summary>
     private static readonly string[] CertificatePathPath =
@@ -734,7 +734,7 @@ public static class TimebaseCertificateManager
 /// <summary>
 /// Loads a certificate from disk and reloads it when the file changes.
 /// </summary>
-public sealed class TimebaseCertificateReloadService : IDisposable
+public sealed class SelravoCertificateReloadService : IDisposable
 {
     private readonly ILogger _logger;
     private readonly object _lock = new();
@@ -746,9 +746,9 @@ public sealed class TimebaseCertificateReloadService : IDisposable
     
     private const string Component = "Certificate Reload";
 
-    public TimebaseCertificateReloadService(ILoggerFactory loggerFactory)
+    public SelravoCertificateReloadService(ILoggerFactory loggerFactory)
     {
-        _logger = loggerFactory.CreateLogger<TimebaseCertificateReloadService>();
+        _logger = loggerFactory.CreateLogger<SelravoCertificateReloadService>();
     }
 
     /// <summary>
@@ -766,7 +766,7 @@ public sealed class TimebaseCertificateReloadService : IDisposable
             // The password path is fixed here; later reloads reuse it even if the certificate file
             // changes.
             _passwordPath = passwordPath
-                            ?? TimebaseCertificateStore.GetPasswordFilePath(certificatePath);
+                            ?? SelravoCertificateStore.GetPasswordFilePath(certificatePath);
             LoadCertificate();
         }
     }
@@ -816,8 +816,8 @@ public sealed class TimebaseCertificateReloadService : IDisposable
 
         try
         {
-            var password = TimebaseCertificateStore.LoadPassword(
-                _passwordPath ?? TimebaseCertificateStore.GetPasswordFilePath(_certificatePath));
+            var password = SelravoCertificateStore.LoadPassword(
+                _passwordPath ?? SelravoCertificateStore.GetPasswordFilePath(_certificatePath));
             var loaded = X509CertificateLoader.LoadPkcs12FromFile(
                 _certificatePath,
                 password,

@@ -4,21 +4,21 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Primitives;
 using System.Net.Http;
 
-namespace Timebase.Core.Certificates;
+namespace Selravo.Core.Certificates;
 
 /// <summary>
 /// Keeps a component's client certificate in sync with Pulse at runtime: re-fetches and reloads the
 /// certificate whenever Pulse rotates certificates (a <c>CertificateNotification</c>) or the hub
 /// connection is re-established.
 /// </summary>
-public sealed class TimebaseCertificateSyncService : IAsyncDisposable
+public sealed class SelravoCertificateSyncService : IAsyncDisposable
 {
   private const string Component = "Certificate Sync";
   private readonly HubConnection _hubConnection;
   private readonly IConfiguration _configuration;
   private readonly ILoggerFactory _loggerFactory;
   private readonly string _certificatePath;
-  private readonly TimebaseCertificateReloadService? _reloadService;
+  private readonly SelravoCertificateReloadService? _reloadService;
   private readonly ILogger _logger;
   private bool _isDisposed;
   private Task? _reconnectTask;
@@ -43,20 +43,20 @@ public sealed class TimebaseCertificateSyncService : IAsyncDisposable
 
   private readonly CancellationTokenSource _disposeCts = new();
 
-  private TimebaseCertificateSyncService(
+  private SelravoCertificateSyncService(
         string pulseHubUrl,
         IConfiguration configuration,
         ILoggerFactory loggerFactory,
         string certificatePath,
     string componentName = "Component",
-    TimebaseCertificateReloadService? reloadService = null)
+    SelravoCertificateReloadService? reloadService = null)
   {
     _configuration = configuration;
     _loggerFactory = loggerFactory;
     _certificatePath = certificatePath;
     _componentName = componentName;
     _reloadService = reloadService;
-    _logger = loggerFactory.CreateLogger<TimebaseCertificateSyncService>();
+    _logger = loggerFactory.CreateLogger<SelravoCertificateSyncService>();
 
     // A bare file name has no directory part and yields an empty string rather than null, so the
     // temp-path fallback only covers null results, such as a root path.
@@ -96,16 +96,16 @@ public sealed class TimebaseCertificateSyncService : IAsyncDisposable
         OnConfigurationReloaded);
   }
 
-  public static async Task<TimebaseCertificateSyncService> CreateAsync(
+  public static async Task<SelravoCertificateSyncService> CreateAsync(
         string pulseHubUrl,
         IConfiguration configuration,
         ILoggerFactory loggerFactory,
         string certificatePath,
     string componentName = "Component",
-    TimebaseCertificateReloadService? reloadService = null,
+    SelravoCertificateReloadService? reloadService = null,
         CancellationToken cancellationToken = default)
   {
-    var service = new TimebaseCertificateSyncService(
+    var service = new SelravoCertificateSyncService(
         pulseHubUrl, configuration, loggerFactory, certificatePath, componentName, reloadService);
 
     try
@@ -129,7 +129,7 @@ public sealed class TimebaseCertificateSyncService : IAsyncDisposable
     {
       // The notification's thumbprint is not used. Every notification re-syncs whatever
       // certificate is current, which is why the config watcher can pass an empty string.
-      if (await TimebaseCertificateManager.SyncFromPulseAsync(_configuration, _loggerFactory, _certificatePath, _componentName))
+      if (await SelravoCertificateManager.SyncFromPulseAsync(_configuration, _loggerFactory, _certificatePath, _componentName))
       {
         _reloadService?.Reload();
       }
@@ -205,7 +205,7 @@ public sealed class TimebaseCertificateSyncService : IAsyncDisposable
   {
     try
     {
-      if (await TimebaseCertificateManager.SyncFromPulseAsync(_configuration, _loggerFactory, _certificatePath, _componentName))
+      if (await SelravoCertificateManager.SyncFromPulseAsync(_configuration, _loggerFactory, _certificatePath, _componentName))
       {
         _reloadService?.Reload();
       }

@@ -1,13 +1,13 @@
 using System.Formats.Asn1;
 using System.Security.Cryptography.X509Certificates;
 
-namespace Timebase.Core.Certificates;
+namespace Selravo.Core.Certificates;
 
 /// <summary>
-/// Marks Timebase's own Pulse server certificate. Pulse stamps it with this marker URI as an extra
+/// Marks Selravo's own Pulse server certificate. Pulse stamps it with this marker URI as an extra
 /// Subject Alternative Name so the certificate can be recognised reliably.
 /// </summary>
-public static class TimebasePulseIdentity
+public static class SelravoPulseIdentity
 {
   public const string MarkerUri = "urn:timebase:pulse";
 

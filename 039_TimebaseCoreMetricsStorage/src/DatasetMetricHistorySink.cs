@@ -2,14 +2,14 @@ using MediatR;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Timebase.Core.Metrics;
-using Timebase.Storage;
-using Timebase.Storage.Domain;
+using Selravo.Core.Metrics;
+using Selravo.Storage;
+using Selravo.Storage.Domain;
 
-namespace Timebase.Core.Metrics.Storage;
+namespace Selravo.Core.Metrics.Storage;
 
 /// <summary>
-/// The sink storage registers: writes samples as tags in Timebase.Storage's own dataset,
+/// The sink storage registers: writes samples as tags in Selravo.Storage's own dataset,
 /// whose retention settings purge old samples, so this holds no files, no timer and no parser.
 /// </summary>
 public sealed class DatasetMetricHistorySink : IMetricHistorySink, IHostedService, IDisposable
@@ -51,7 +51,7 @@ public sealed class DatasetMetricHistorySink : IMetricHistorySink, IHostedServic
             // The block folder is created before the dataset opens so its history files have a
             // place to go.
             Directory.CreateDirectory(Path.Combine(_options.Path, BlockFolder));
-            _dataset = await Timebase.Storage.Dataset.CreateAsync(_options.Path, _loggerFactory, (IMediator?)null);
+            _dataset = await Selravo.Storage.Dataset.CreateAsync(_options.Path, _loggerFactory, (IMediator?)null);
             // A null dataset leaves the sink off rather than failing host startup; Write then
             // drops samples.
             if (_dataset is null)

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Metrics.Storage;
+namespace Selravo.Core.Metrics.Storage;
 
 /// <summary>Options for retaining metric history with the application's own dataset.</summary>
 public sealed class MetricHistoryStorageOptions
@@ -8,7 +8,7 @@ public sealed class MetricHistoryStorageOptions
     /// <c>data</c> and its children.
     /// 
     /// Required: <see cref="DatasetMetricHistorySink"/> and
-    /// <see cref="ServiceCollectionExtensions.AddTimebaseMetricHistoryStorage"/> both reject an empty path.
+    /// <see cref="ServiceCollectionExtensions.AddSelravoMetricHistoryStorage"/> both reject an empty path.
     /// </summary>
     public required string Path { get; set; }
 

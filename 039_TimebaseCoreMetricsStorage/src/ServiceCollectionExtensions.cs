@@ -1,9 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Metrics;
+using Selravo.Core.Metrics;
 
-namespace Timebase.Core.Metrics.Storage;
+namespace Selravo.Core.Metrics.Storage;
 
 public static class ServiceCollectionExtensions
 {
@@ -13,7 +13,7 @@ public static class ServiceCollectionExtensions
     /// The dataset is opened at <paramref name="metricsPath"/> and applies its own retention,
     /// see <see cref="DatasetMetricHistorySink"/>; <paramref name="metricsPath"/> is required.
     /// </summary>
-    public static IServiceCollection AddTimebaseMetricHistoryStorage(this IServiceCollection services,
+    public static IServiceCollection AddSelravoMetricHistoryStorage(this IServiceCollection services,
         string metricsPath, Action<MetricHistoryStorageOptions, MetricHistoryOptions>? configure = null)
     {
         ArgumentNullException.ThrowIfNull(services);
@@ -38,7 +38,7 @@ public static class ServiceCollectionExtensions
         services.AddHostedService(sp => sp.GetRequiredService<DatasetMetricHistorySink>());
         // Only the sample interval from the callback reaches the sampler; other sampling settings
         // set in configure are not passed on.
-        services.AddTimebaseMetricHistory(options => options.SampleInterval = sampling.SampleInterval);
+        services.AddSelravoMetricHistory(options => options.SampleInterval = sampling.SampleInterval);
 
         return services;
     }

@@ -2,10 +2,10 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using MessagePack;
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Core.Domain.Storage;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Core.Domain.Storage;
 
-namespace Timebase.Core.Storage.Mpac;
+namespace Selravo.Core.Storage.Mpac;
 
 /// <summary>
 ///     Simple file-based storage for entities.

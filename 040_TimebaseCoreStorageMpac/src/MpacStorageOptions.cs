@@ -1,6 +1,6 @@
-using Timebase.Core.Domain.Storage;
+using Selravo.Core.Domain.Storage;
 
-namespace Timebase.Core.Storage.Mpac;
+namespace Selravo.Core.Storage.Mpac;
 
 public class MpacStorageOptions: StorageOptions
 {

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using MessagePack;
 
-namespace Timebase.Core.Storage.Mpac;
+namespace Selravo.Core.Storage.Mpac;
 
 internal static class MpacStorageSerializerOptions
 {

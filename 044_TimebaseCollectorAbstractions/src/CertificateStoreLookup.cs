@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
-namespace Timebase.Collector.Abstractions;
+namespace Selravo.Collector.Abstractions;
 
 /// <summary>
 /// Pure helpers for interpreting certificate lookup criteria. Kept free of X509 store access

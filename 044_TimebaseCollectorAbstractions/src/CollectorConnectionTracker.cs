@@ -1,6 +1,6 @@
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Core.Plugins.Abstractions;
 
-namespace Timebase.Collector.Abstractions;
+namespace Selravo.Collector.Abstractions;
 
 /// <summary>
 /// Remembers the last connection state a collector reported, so <c>IPluginInstance.OnStatusRequest</c>

@@ -1,8 +1,8 @@
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Plugins.Abstractions;
-using Timebase.Historian.Shared;
+using Selravo.Core.Plugins.Abstractions;
+using Selravo.Historian.Shared;
 
-namespace Timebase.Collector.Abstractions;
+namespace Selravo.Collector.Abstractions;
 
 /// <summary>
 /// Base class for data collector IPluginInstance implementations.

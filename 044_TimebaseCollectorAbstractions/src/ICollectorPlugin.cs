@@ -1,7 +1,7 @@
-using Timebase.Core.Plugins.Abstractions;
-using Timebase.Historian.Shared;
+using Selravo.Core.Plugins.Abstractions;
+using Selravo.Historian.Shared;
 
-namespace Timebase.Collector.Abstractions;
+namespace Selravo.Collector.Abstractions;
 
 /// <summary>
 /// <para>

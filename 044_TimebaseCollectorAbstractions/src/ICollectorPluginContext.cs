@@ -1,8 +1,8 @@
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Core.Plugins.Abstractions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
-namespace Timebase.Collector.Abstractions;
+namespace Selravo.Collector.Abstractions;
 
 /// <summary>
 /// Narrowed plugin context for collector plugins. Exposes the per-plugin <c>Id</c>

@@ -1,6 +1,6 @@
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Core.Plugins.Abstractions;
 
-namespace Timebase.Collector.Abstractions;
+namespace Selravo.Collector.Abstractions;
 
 /// <summary>
 /// Loader-facing entry point for a collector plugin DLL. Implementations live in

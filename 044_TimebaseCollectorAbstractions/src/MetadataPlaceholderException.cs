@@ -1,4 +1,4 @@
-namespace Timebase.Collector.Abstractions;
+namespace Selravo.Collector.Abstractions;
 
 /// <summary>
 /// Raised when metadata placeholder resolution encounters an unrecognised source prefix

@@ -5,10 +5,10 @@ using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
 
-namespace Timebase.Starter
+namespace Selravo.Starter
 {
     /// <summary>
-    /// Windows service that hosts Timebase.Starter.dll in a child "dotnet" process and relays its
+    /// Windows service that hosts Selravo.Starter.dll in a child "dotnet" process and relays its
     /// stdout and stderr to this process's console.
     /// </summary>
     internal class Bootstrap : System.ServiceProcess.ServiceBase
@@ -35,7 +35,7 @@ namespace Timebase.Starter
 
             // Arguments are joined with spaces unquoted, so an argument containing a space reaches
             // the child split in two.
-            var startInfo = new ProcessStartInfo("dotnet", string.Join(" ", new[]{"\"Timebase.Starter.dll\"" }.Concat(args)))
+            var startInfo = new ProcessStartInfo("dotnet", string.Join(" ", new[]{"\"Selravo.Starter.dll\"" }.Concat(args)))
             {
                 CreateNoWindow = true,
                 ErrorDialog = false,
@@ -156,7 +156,7 @@ namespace Timebase.Starter
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.ServiceName = "Timebase Service";
+            this.ServiceName = "Selravo Service";
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.ServiceProcess;
 
-namespace Timebase.Starter
+namespace Selravo.Starter
 {
     internal class Program
     {

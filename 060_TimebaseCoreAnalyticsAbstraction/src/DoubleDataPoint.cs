@@ -1,6 +1,6 @@
 using System;
 
-namespace Timebase.Core.Analytics.Abstractions.Data
+namespace Selravo.Core.Analytics.Abstractions.Data
 {
     /// <summary>
     /// A numeric sample; Value may be null, and Boundary marks a point added for consistency across

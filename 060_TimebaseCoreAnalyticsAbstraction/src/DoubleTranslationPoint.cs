@@ -1,4 +1,4 @@
-namespace Timebase.Core.Analytics.Abstractions.Data
+namespace Selravo.Core.Analytics.Abstractions.Data
 {
     /// <summary>
     /// A numeric cell in a row; Carried is true when the value was repeated from an earlier sample.

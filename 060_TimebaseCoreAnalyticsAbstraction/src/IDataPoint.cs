@@ -1,9 +1,9 @@
 using System;
 
-namespace Timebase.Core.Analytics.Abstractions.Data
+namespace Selravo.Core.Analytics.Abstractions.Data
 {
     /// <summary>
-    /// Represents a single Timebase point
+    /// Represents a single Selravo point
     /// </summary>
     public interface IDataPoint
     {

@@ -1,7 +1,7 @@
-namespace Timebase.Core.Analytics.Abstractions.Data
+namespace Selravo.Core.Analytics.Abstractions.Data
 {
     /// <summary>
-    /// Represents a double Timebase point
+    /// Represents a double Selravo point
     /// </summary>
     public interface IDoubleDataPoint : IDataPoint
     {

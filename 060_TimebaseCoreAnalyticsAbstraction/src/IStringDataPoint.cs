@@ -1,7 +1,7 @@
-namespace Timebase.Core.Analytics.Abstractions.Data
+namespace Selravo.Core.Analytics.Abstractions.Data
 {
     /// <summary>
-    /// Represents a string Timebase point
+    /// Represents a string Selravo point
     /// </summary>
     public interface IStringDataPoint : IDataPoint
     {

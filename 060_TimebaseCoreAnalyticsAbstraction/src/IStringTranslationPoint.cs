@@ -1,4 +1,4 @@
-namespace Timebase.Core.Analytics.Abstractions.Data
+namespace Selravo.Core.Analytics.Abstractions.Data
 {
     /// <summary>
     /// A data point in a Translation row that has a string value

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Analytics.Abstractions.Data
+namespace Selravo.Core.Analytics.Abstractions.Data
 {
     /// <summary>
     /// Represents a data point in a normalized / translated set

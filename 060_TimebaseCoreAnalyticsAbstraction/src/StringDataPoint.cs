@@ -1,6 +1,6 @@
 using System;
 
-namespace Timebase.Core.Analytics.Abstractions.Data
+namespace Selravo.Core.Analytics.Abstractions.Data
 {
     /// <summary>
     /// A text sample; Boundary marks a point added for consistency across streams rather than a

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Timebase.Core.Analytics.Abstractions.Data
+namespace Selravo.Core.Analytics.Abstractions.Data
 {
     /// <summary>
     /// One timestamp with one point per stream, kept in the order the streams were given.

@@ -1,54 +1,54 @@
 using System.ComponentModel.DataAnnotations;
-using Timebase.Core.UI.Annotations;
-using Timebase.Core.UI.Enums;
+using Selravo.Core.UI.Annotations;
+using Selravo.Core.UI.Enums;
 
-namespace Timebase.Starter;
+namespace Selravo.Starter;
 
 /// <summary>
-/// Settings for the Timebase Bridge service.
+/// Settings for the Selravo Bridge service.
 /// </summary>
-[ServiceMeta(icon: "sync_alt", description: "Publishes Timebase data out to external systems.")]
+[ServiceMeta(icon: "sync_alt", description: "Publishes Selravo data out to external systems.")]
 public sealed class BridgeConfig : IServiceConfig, IHasNetwork
 {
 	/// <summary>
 	/// Gets or sets the directory containing plugin binaries.
 	/// </summary>
-	[Display(Name = "Plugins", Description = "Path to the plugins directory", GroupName = "Paths", Order = 1, Prompt = "C:\\Program Files\\Northwind Labs\\Timebase\\Bridge\\Plugins")]
+	[Display(Name = "Plugins", Description = "Path to the plugins directory", GroupName = "Paths", Order = 1, Prompt = "C:\\Program Files\\Northwind Labs\\Selravo\\Bridge\\Plugins")]
 	[PropertyFieldType(PropertyFieldType.Folder)]
 	public string Plugins { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Gets or sets the directory containing configuration files.
 	/// </summary>
-	[Display(Name = "Config", Description = "Path to the configuration directory", GroupName = "Paths", Order = 2, Prompt = "C:\\ProgramData\\Northwind Labs\\Timebase\\Bridge\\Config")]
+	[Display(Name = "Config", Description = "Path to the configuration directory", GroupName = "Paths", Order = 2, Prompt = "C:\\ProgramData\\Northwind Labs\\Selravo\\Bridge\\Config")]
 	[PropertyFieldType(PropertyFieldType.Folder)]
 	public string Config { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Gets or sets the directory containing data files.
 	/// </summary>
-	[Display(Name = "Data", Description = "Path to the data directory", GroupName = "Paths", Order = 3, Prompt = "C:\\ProgramData\\Northwind Labs\\Timebase\\Bridge\\Data")]
+	[Display(Name = "Data", Description = "Path to the data directory", GroupName = "Paths", Order = 3, Prompt = "C:\\ProgramData\\Northwind Labs\\Selravo\\Bridge\\Data")]
 	[PropertyFieldType(PropertyFieldType.Folder)]
 	public string Data { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Gets or sets the directory containing log files.
 	/// </summary>
-	[Display(Name = "Logs", Description = "Path to the logs directory", GroupName = "Paths", Order = 4, Prompt = "C:\\ProgramData\\Northwind Labs\\Timebase\\Bridge\\Logs")]
+	[Display(Name = "Logs", Description = "Path to the logs directory", GroupName = "Paths", Order = 4, Prompt = "C:\\ProgramData\\Northwind Labs\\Selravo\\Bridge\\Logs")]
 	[PropertyFieldType(PropertyFieldType.Folder)]
 	public string Logs { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Gets or sets the directory containing setting files.
 	/// </summary>
-	[Display(Name = "Settings", Description = "Path to the settings directory", GroupName = "Paths", Order = 5, Prompt = "C:\\ProgramData\\Northwind Labs\\Timebase\\Bridge\\Settings")]
+	[Display(Name = "Settings", Description = "Path to the settings directory", GroupName = "Paths", Order = 5, Prompt = "C:\\ProgramData\\Northwind Labs\\Selravo\\Bridge\\Settings")]
 	[PropertyFieldType(PropertyFieldType.Folder)]
 	public string Settings { get; set; } = string.Empty;
 
 	/// <summary>
 	/// Gets or sets the directory containing certificates.
 	/// </summary>
-	[Display(Name = "Certificates", Description = "Path to the certificates directory", GroupName = "Paths", Order = 6, Prompt = "C:\\ProgramData\\Northwind Labs\\Timebase\\Bridge\\Certificates")]
+	[Display(Name = "Certificates", Description = "Path to the certificates directory", GroupName = "Paths", Order = 6, Prompt = "C:\\ProgramData\\Northwind Labs\\Selravo\\Bridge\\Certificates")]
 	[PropertyFieldType(PropertyFieldType.Folder)]
 	public string Certificates { get; set; } = string.Empty;
 

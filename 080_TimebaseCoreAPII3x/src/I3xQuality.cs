@@ -1,4 +1,4 @@
-namespace Timebase.Core.API.I3x
+namespace Selravo.Core.API.I3x
 {
     /// <summary>
     /// OPC quality codes mapped to i3X wire qualities: <c>QUALITY_GOOD = 192</c>,

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Text.RegularExpressions;
 
-namespace Timebase.Core.API.I3x
+namespace Selravo.Core.API.I3x
 {
     /// <summary>
     /// RFC 3339 timestamp parsing for i3X: only a 'T' date/time separator, a 4-digit year with

@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace Timebase.Core.API.I3x
+namespace Selravo.Core.API.I3x
 {
     /// <summary>
     /// RFC 3339 formatting for i3X wire timestamps: fixed-microsecond UTC with an explicit Z

@@ -60,8 +60,8 @@ namespace MessagePack
                 // adding both an entry here and a case there.
                 lookup = new global::System.Collections.Generic.Dictionary<global::System.Type, int>(2)
                 {
-                    { typeof(global::Timebase.Storage.Domain.BaseTVQ), 0 },
-                    { typeof(global::Timebase.Storage.Domain.TimeValueQuality), 1 },
+                    { typeof(global::Selravo.Storage.Domain.BaseTVQ), 0 },
+                    { typeof(global::Selravo.Storage.Domain.TimeValueQuality), 1 },
                 };
             }
 
@@ -75,14 +75,14 @@ namespace MessagePack
 
                 switch (key)
                 {
-                    case 0: return new MessagePack.GeneratedMessagePackResolver.Timebase.Storage.Domain.BaseTVQFormatter();
-                    case 1: return new MessagePack.GeneratedMessagePackResolver.Timebase.Storage.Domain.TVQFormatter();
+                    case 0: return new MessagePack.GeneratedMessagePackResolver.Selravo.Storage.Domain.BaseTVQFormatter();
+                    case 1: return new MessagePack.GeneratedMessagePackResolver.Selravo.Storage.Domain.TVQFormatter();
                     default: return null;
                 }
             }
         }
 
-        internal class Timebase
+        internal class Selravo
         {
             internal class Storage
             {
@@ -92,10 +92,10 @@ namespace MessagePack
                     /// Writes a three-element array in key order: timestamp, nullable value,
                     /// quality byte. Index order must match the Key attributes on BaseTVQ.
                     /// </summary>
-                    internal sealed class BaseTVQFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Storage.Domain.BaseTVQ>
+                    internal sealed class BaseTVQFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.Domain.BaseTVQ>
                     {
 
-                        public void Serialize(ref MessagePackWriter writer, global::Timebase.Storage.Domain.BaseTVQ value, MessagePackSerializerOptions options)
+                        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.Domain.BaseTVQ value, MessagePackSerializerOptions options)
                         {
                             var formatterResolver = options.Resolver;
                             writer.WriteArrayHeader(3);
@@ -104,7 +104,7 @@ namespace MessagePack
                             writer.Write(value.@Quality);
                         }
 
-                        public global::Timebase.Storage.Domain.BaseTVQ Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+                        public global::Selravo.Storage.Domain.BaseTVQ Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
                         {
                             // A nil token cannot become a struct, so it is rejected rather than
                             // returning a default sample.
@@ -144,7 +144,7 @@ namespace MessagePack
                             // Goes through the constructor, so a read timestamp is again
                             // normalized to UTC and whole microseconds, and a read double.MinValue
                             // becomes null.
-                            var ____result = new global::Timebase.Storage.Domain.BaseTVQ(__Timestamp__, __Value__, __Quality__);
+                            var ____result = new global::Selravo.Storage.Domain.BaseTVQ(__Timestamp__, __Value__, __Quality__);
                             // Balances the DepthStep above; leaving it out would make nested reads
                             // exhaust the depth limit early.
                             reader.Depth--;
@@ -152,10 +152,10 @@ namespace MessagePack
                         }
                     }
 
-                    internal sealed class TVQFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Storage.Domain.TimeValueQuality>
+                    internal sealed class TVQFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.Domain.TimeValueQuality>
                     {
 
-                        public void Serialize(ref MessagePackWriter writer, global::Timebase.Storage.Domain.TimeValueQuality value, MessagePackSerializerOptions options)
+                        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.Domain.TimeValueQuality value, MessagePackSerializerOptions options)
                         {
                             var formatterResolver = options.Resolver;
                             writer.WriteArrayHeader(3);
@@ -167,7 +167,7 @@ namespace MessagePack
                             writer.Write(value.@Quality);
                         }
 
-                        public global::Timebase.Storage.Domain.TimeValueQuality Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+                        public global::Selravo.Storage.Domain.TimeValueQuality Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
                         {
                             if (reader.TryReadNil())
                             {
@@ -200,7 +200,7 @@ namespace MessagePack
                                 }
                             }
 
-                            var ____result = new global::Timebase.Storage.Domain.TimeValueQuality(__Timestamp__, __Value__, __Quality__);
+                            var ____result = new global::Selravo.Storage.Domain.TimeValueQuality(__Timestamp__, __Value__, __Quality__);
                             reader.Depth--;
                             return ____result;
                         }

@@ -1,4 +1,4 @@
-namespace Timebase.Storage.Domain.Resources {
+namespace Selravo.Storage.Domain.Resources {
     /// <summary>
     ///   A strongly-typed resource class, for looking up localized strings, etc.
     /// </summary>
@@ -26,7 +26,7 @@ namespace Timebase.Storage.Domain.Resources {
         public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
-                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Timebase.Storage.Domain.Resources.EnumDescriptions", typeof(EnumDescriptions).Assembly);
+                    global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Selravo.Storage.Domain.Resources.EnumDescriptions", typeof(EnumDescriptions).Assembly);
                     resourceMan = temp;
                 }
                 return resourceMan;

@@ -1,10 +1,10 @@
 using System;
 using System.Runtime.CompilerServices;
-using Timebase.Core.Domain.Abstraction.Messages.Data.Query;
-using Timebase.Core.Query.Abstractions.Constants;
-using Timebase.Storage;
-using Timebase.Storage.Dataset;
-using Timebase.Storage.Domain;
+using Selravo.Core.Domain.Abstraction.Messages.Data.Query;
+using Selravo.Core.Query.Abstractions.Constants;
+using Selravo.Storage;
+using Selravo.Storage.Dataset;
+using Selravo.Storage.Domain;
 
 
 #pragma warning disable MsgPack008
@@ -59,14 +59,14 @@ namespace MessagePack
                 {typeof(global::System.Collections.Generic.Dictionary<object, uint>), 0},
                 {typeof(global::System.Collections.Generic.Dictionary<string, string>), 1},
                 {typeof(global::System.Collections.Generic.Dictionary<short, string>), 2},
-                {typeof(global::System.Collections.Generic.SortedDictionary<global::System.DateTime, global::Timebase.Storage.Domain.BaseTVQ>), 3},
-                {typeof(global::Timebase.Storage.Dataset.DatasetState), 4},
-                {typeof(global::Timebase.Storage.TagType), 5},
-                {typeof(global::Timebase.Storage.Dataset.DatasetConfig), 6},
-                {typeof(global::Timebase.Storage.Dataset.DatasetData), 7},
-                {typeof(global::Timebase.Storage.TagData), 8},
-                {typeof(global::Timebase.Storage.TagInfo), 9},
-                {typeof(global::Timebase.Storage.ObjectBlockData), 10},
+                {typeof(global::System.Collections.Generic.SortedDictionary<global::System.DateTime, global::Selravo.Storage.Domain.BaseTVQ>), 3},
+                {typeof(global::Selravo.Storage.Dataset.DatasetState), 4},
+                {typeof(global::Selravo.Storage.TagType), 5},
+                {typeof(global::Selravo.Storage.Dataset.DatasetConfig), 6},
+                {typeof(global::Selravo.Storage.Dataset.DatasetData), 7},
+                {typeof(global::Selravo.Storage.TagData), 8},
+                {typeof(global::Selravo.Storage.TagInfo), 9},
+                {typeof(global::Selravo.Storage.ObjectBlockData), 10},
             };
 
             internal static object GetFormatter(Type t)
@@ -79,14 +79,14 @@ namespace MessagePack
                         case 0: return new global::MessagePack.Formatters.DictionaryFormatter<object, uint>();
                         case 1: return new global::MessagePack.Formatters.DictionaryFormatter<string, string>();
                         case 2: return new global::MessagePack.Formatters.DictionaryFormatter<short, string>();
-                        case 3: return new global::MessagePack.Formatters.SortedDictionaryFormatter<global::System.DateTime, global::Timebase.Storage.Domain.BaseTVQ>();
-                        case 4: return new GeneratedMessagePackResolver.Timebase.Storage.Dataset.DatasetStateFormatter();
-                        case 5: return new GeneratedMessagePackResolver.Timebase.Storage.TagTypeFormatter();
-                        case 6: return new GeneratedMessagePackResolver.Timebase.Storage.Dataset.DatasetConfigFormatter();
-                        case 7: return new GeneratedMessagePackResolver.Timebase.Storage.Dataset.DatasetDataFormatter();
-                        case 8: return new GeneratedMessagePackResolver.Timebase.Storage.TagDataFormatter();
-                        case 9: return new GeneratedMessagePackResolver.Timebase.Storage.TagInfoFormatter();
-                        case 10: return new GeneratedMessagePackResolver.Timebase.Storage.ObjectBlockDataFormatter();
+                        case 3: return new global::MessagePack.Formatters.SortedDictionaryFormatter<global::System.DateTime, global::Selravo.Storage.Domain.BaseTVQ>();
+                        case 4: return new GeneratedMessagePackResolver.Selravo.Storage.Dataset.DatasetStateFormatter();
+                        case 5: return new GeneratedMessagePackResolver.Selravo.Storage.TagTypeFormatter();
+                        case 6: return new GeneratedMessagePackResolver.Selravo.Storage.Dataset.DatasetConfigFormatter();
+                        case 7: return new GeneratedMessagePackResolver.Selravo.Storage.Dataset.DatasetDataFormatter();
+                        case 8: return new GeneratedMessagePackResolver.Selravo.Storage.TagDataFormatter();
+                        case 9: return new GeneratedMessagePackResolver.Selravo.Storage.TagInfoFormatter();
+                        case 10: return new GeneratedMessagePackResolver.Selravo.Storage.ObjectBlockDataFormatter();
                         default: return null;
                     }
                 }

@@ -1,10 +1,10 @@
 using System;
 using System.Runtime.CompilerServices;
-using Timebase.Core.Domain.Abstraction.Messages.Data.Query;
-using Timebase.Core.Query.Abstractions.Constants;
-using Timebase.Storage;
-using Timebase.Storage.Dataset;
-using Timebase.Storage.Domain;
+using Selravo.Core.Domain.Abstraction.Messages.Data.Query;
+using Selravo.Core.Query.Abstractions.Constants;
+using Selravo.Storage;
+using Selravo.Storage.Dataset;
+using Selravo.Storage.Domain;
 
 
 #pragma warning disable MsgPack008
@@ -24,24 +24,24 @@ namespace MessagePack
 
     partial class GeneratedMessagePackResolver
     {
-        internal class Timebase
+        internal class Selravo
         {
             internal class Storage
             {
                 internal class Dataset
                 {
-    #region Timebase.Storage.Dataset.DatasetConfigFormatter
+    #region Selravo.Storage.Dataset.DatasetConfigFormatter
 
-#region Timebase.Storage.Dataset.DatasetConfigFormatter
+#region Selravo.Storage.Dataset.DatasetConfigFormatter
 
     /// <summary>
-    /// Serializer/Deserializer for <see cref="Timebase.Storage.Dataset.DatasetConfig"/>.
+    /// Serializer/Deserializer for <see cref="Selravo.Storage.Dataset.DatasetConfig"/>.
     /// </summary>
 #pragma warning disable CS0618
-    internal sealed class DatasetConfigFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Storage.Dataset.DatasetConfig>
+    internal sealed class DatasetConfigFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.Dataset.DatasetConfig>
 #pragma warning restore CS0618
     {
-        public void Serialize(ref MessagePackWriter writer, global::Timebase.Storage.Dataset.DatasetConfig value, global::MessagePack.MessagePackSerializerOptions options)
+        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.Dataset.DatasetConfig value, global::MessagePack.MessagePackSerializerOptions options)
         {
 			writer.WriteArrayHeader(4);
 			writer.Write(value.PurgeAge);
@@ -50,7 +50,7 @@ namespace MessagePack
 			writer.Write(value.LateDataAge);
         }
 
-        public global::Timebase.Storage.Dataset.DatasetConfig Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
+        public global::Selravo.Storage.Dataset.DatasetConfig Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
         {
             if (reader.TryReadNil())
             {
@@ -59,7 +59,7 @@ namespace MessagePack
 
             options.Security.DepthStep(ref reader);
 			var length = reader.ReadArrayHeader();
-            global::Timebase.Storage.Dataset.DatasetConfig result = new global::Timebase.Storage.Dataset.DatasetConfig();
+            global::Selravo.Storage.Dataset.DatasetConfig result = new global::Selravo.Storage.Dataset.DatasetConfig();
             
 
             for (int i = 0; i < length; i++)
@@ -95,26 +95,26 @@ namespace MessagePack
 
 #endregion
 
-    #region Timebase.Storage.Dataset.DatasetDataFormatter
+    #region Selravo.Storage.Dataset.DatasetDataFormatter
 
-#region Timebase.Storage.Dataset.DatasetDataFormatter
+#region Selravo.Storage.Dataset.DatasetDataFormatter
 
     /// <summary>
-    /// Serializer/Deserializer for <see cref="Timebase.Storage.Dataset.DatasetData"/>.
+    /// Serializer/Deserializer for <see cref="Selravo.Storage.Dataset.DatasetData"/>.
     /// </summary>
 #pragma warning disable CS0618
-    internal sealed class DatasetDataFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Storage.Dataset.DatasetData>
+    internal sealed class DatasetDataFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.Dataset.DatasetData>
 #pragma warning restore CS0618
     {
-        public void Serialize(ref MessagePackWriter writer, global::Timebase.Storage.Dataset.DatasetData value, global::MessagePack.MessagePackSerializerOptions options)
+        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.Dataset.DatasetData value, global::MessagePack.MessagePackSerializerOptions options)
         {
             var formatterResolver = options.Resolver;
 			writer.WriteArrayHeader(2);
 			formatterResolver.GetFormatterWithVerify<global::System.DateTime>().Serialize(ref writer, value.Timestamp, options);
-			formatterResolver.GetFormatterWithVerify<global::Timebase.Storage.Dataset.DatasetState>().Serialize(ref writer, value.State, options);
+			formatterResolver.GetFormatterWithVerify<global::Selravo.Storage.Dataset.DatasetState>().Serialize(ref writer, value.State, options);
         }
 
-        public global::Timebase.Storage.Dataset.DatasetData Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
+        public global::Selravo.Storage.Dataset.DatasetData Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
         {
             if (reader.TryReadNil())
             {
@@ -124,7 +124,7 @@ namespace MessagePack
             options.Security.DepthStep(ref reader);
 			var formatterResolver = options.Resolver;
 			var length = reader.ReadArrayHeader();
-            var result = new global::Timebase.Storage.Dataset.DatasetData();
+            var result = new global::Selravo.Storage.Dataset.DatasetData();
 
             for (int i = 0; i < length; i++)
             {
@@ -134,7 +134,7 @@ namespace MessagePack
                         result.Timestamp = formatterResolver.GetFormatterWithVerify<global::System.DateTime>().Deserialize(ref reader, options);
                         continue;
                     case 1:
-                        result.State = formatterResolver.GetFormatterWithVerify<global::Timebase.Storage.Dataset.DatasetState>().Deserialize(ref reader, options);
+                        result.State = formatterResolver.GetFormatterWithVerify<global::Selravo.Storage.Dataset.DatasetState>().Deserialize(ref reader, options);
                         continue;
                     default:
                         reader.Skip();
@@ -153,25 +153,25 @@ namespace MessagePack
 
 #endregion
 
-    #region Timebase.Storage.Dataset.DatasetStateFormatter
+    #region Selravo.Storage.Dataset.DatasetStateFormatter
 
-#region Timebase.Storage.Dataset.DatasetStateFormatter
+#region Selravo.Storage.Dataset.DatasetStateFormatter
 
     /// <summary>
-    /// Serializer/Deserializer for <see cref="Timebase.Storage.Dataset.DatasetState"/>.
+    /// Serializer/Deserializer for <see cref="Selravo.Storage.Dataset.DatasetState"/>.
     /// </summary>
 #pragma warning disable CS0618
-    internal sealed class DatasetStateFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Storage.Dataset.DatasetState>
+    internal sealed class DatasetStateFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.Dataset.DatasetState>
 #pragma warning restore CS0618
     {
-        public void Serialize(ref MessagePackWriter writer, global::Timebase.Storage.Dataset.DatasetState value, global::MessagePack.MessagePackSerializerOptions options)
+        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.Dataset.DatasetState value, global::MessagePack.MessagePackSerializerOptions options)
         {
             writer.Write((Int32)value);
         }
 
-        public global::Timebase.Storage.Dataset.DatasetState Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
+        public global::Selravo.Storage.Dataset.DatasetState Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
         {
-            return (global::Timebase.Storage.Dataset.DatasetState)reader.ReadInt32();
+            return (global::Selravo.Storage.Dataset.DatasetState)reader.ReadInt32();
         }
     }
 
@@ -182,18 +182,18 @@ namespace MessagePack
 #endregion
                 }
 
-    #region Timebase.Storage.TagDataFormatter
+    #region Selravo.Storage.TagDataFormatter
 
-#region Timebase.Storage.TagDataFormatter
+#region Selravo.Storage.TagDataFormatter
 
     /// <summary>
-    /// Serializer/Deserializer for <see cref="Timebase.Storage.TagData"/>.
+    /// Serializer/Deserializer for <see cref="Selravo.Storage.TagData"/>.
     /// </summary>
 #pragma warning disable CS0618
-    internal sealed class TagDataFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Storage.TagData>
+    internal sealed class TagDataFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.TagData>
 #pragma warning restore CS0618
     {
-        public void Serialize(ref MessagePackWriter writer, global::Timebase.Storage.TagData value, global::MessagePack.MessagePackSerializerOptions options)
+        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.TagData value, global::MessagePack.MessagePackSerializerOptions options)
         {
             if (value == null)
             {
@@ -203,11 +203,11 @@ namespace MessagePack
 
             var formatterResolver = options.Resolver;
 			writer.WriteArrayHeader(2);
-			formatterResolver.GetFormatterWithVerify<global::Timebase.Storage.Domain.BaseTVQ>().Serialize(ref writer, value._last, options);
-			formatterResolver.GetFormatterWithVerify<global::System.Collections.Generic.SortedDictionary<global::System.DateTime, global::Timebase.Storage.Domain.BaseTVQ>>().Serialize(ref writer, value._boundaries, options);
+			formatterResolver.GetFormatterWithVerify<global::Selravo.Storage.Domain.BaseTVQ>().Serialize(ref writer, value._last, options);
+			formatterResolver.GetFormatterWithVerify<global::System.Collections.Generic.SortedDictionary<global::System.DateTime, global::Selravo.Storage.Domain.BaseTVQ>>().Serialize(ref writer, value._boundaries, options);
         }
 
-        public global::Timebase.Storage.TagData Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
+        public global::Selravo.Storage.TagData Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
         {
             if (reader.TryReadNil())
             {
@@ -217,7 +217,7 @@ namespace MessagePack
             options.Security.DepthStep(ref reader);
             var formatterResolver = options.Resolver;
 			var length = reader.ReadArrayHeader();
-            global::Timebase.Storage.TagData result = new global::Timebase.Storage.TagData();
+            global::Selravo.Storage.TagData result = new global::Selravo.Storage.TagData();
             
 
             for (int i = 0; i < length; i++)
@@ -225,10 +225,10 @@ namespace MessagePack
                 switch (i)
                 {
                     case 0:
-                        result._last = formatterResolver.GetFormatterWithVerify<global::Timebase.Storage.Domain.BaseTVQ>().Deserialize(ref reader, options);
+                        result._last = formatterResolver.GetFormatterWithVerify<global::Selravo.Storage.Domain.BaseTVQ>().Deserialize(ref reader, options);
                         continue;
                     case 1:
-                        result._boundaries = formatterResolver.GetFormatterWithVerify<global::System.Collections.Generic.SortedDictionary<global::System.DateTime, global::Timebase.Storage.Domain.BaseTVQ>>().Deserialize(ref reader, options);
+                        result._boundaries = formatterResolver.GetFormatterWithVerify<global::System.Collections.Generic.SortedDictionary<global::System.DateTime, global::Selravo.Storage.Domain.BaseTVQ>>().Deserialize(ref reader, options);
                         continue;
                     default:
                         reader.Skip();
@@ -247,18 +247,18 @@ namespace MessagePack
 
 #endregion
 
-    #region Timebase.Storage.TagInfoFormatter
+    #region Selravo.Storage.TagInfoFormatter
 
-#region Timebase.Storage.TagInfoFormatter
+#region Selravo.Storage.TagInfoFormatter
 
     /// <summary>
-    /// Serializer/Deserializer for <see cref="Timebase.Storage.TagInfo"/>.
+    /// Serializer/Deserializer for <see cref="Selravo.Storage.TagInfo"/>.
     /// </summary>
 #pragma warning disable CS0618
-    internal sealed class TagInfoFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Storage.TagInfo>
+    internal sealed class TagInfoFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.TagInfo>
 #pragma warning restore CS0618
     {
-        public void Serialize(ref MessagePackWriter writer, global::Timebase.Storage.TagInfo value, global::MessagePack.MessagePackSerializerOptions options)
+        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.TagInfo value, global::MessagePack.MessagePackSerializerOptions options)
         {
             if (value == null)
             {
@@ -268,7 +268,7 @@ namespace MessagePack
 
             var formatterResolver = options.Resolver;
 			writer.WriteArrayHeader(8);
-			formatterResolver.GetFormatterWithVerify<global::Timebase.Storage.TagType>().Serialize(ref writer, value.Type, options);
+			formatterResolver.GetFormatterWithVerify<global::Selravo.Storage.TagType>().Serialize(ref writer, value.Type, options);
 			formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.Name, options);
 			formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.Description, options);
 			formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.Format, options);
@@ -278,7 +278,7 @@ namespace MessagePack
 			formatterResolver.GetFormatterWithVerify<short?>().Serialize(ref writer, value.State, options);
         }
 
-        public global::Timebase.Storage.TagInfo Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
+        public global::Selravo.Storage.TagInfo Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
         {
             if (reader.TryReadNil())
             {
@@ -288,14 +288,14 @@ namespace MessagePack
             options.Security.DepthStep(ref reader);
             var formatterResolver = options.Resolver;
 			var length = reader.ReadArrayHeader();
-            var result = new global::Timebase.Storage.TagInfo();
+            var result = new global::Selravo.Storage.TagInfo();
 
             for (int i = 0; i < length; i++)
             {
                 switch (i)
                 {
                     case 0:
-                        result.Type = formatterResolver.GetFormatterWithVerify<global::Timebase.Storage.TagType>().Deserialize(ref reader, options);
+                        result.Type = formatterResolver.GetFormatterWithVerify<global::Selravo.Storage.TagType>().Deserialize(ref reader, options);
                         continue;
                     case 1:
                         result.Name = formatterResolver.GetFormatterWithVerify<string>().Deserialize(ref reader, options);
@@ -335,18 +335,18 @@ namespace MessagePack
 
 #endregion
 
-    #region Timebase.Storage.ObjectBlockDataFormatter
+    #region Selravo.Storage.ObjectBlockDataFormatter
 
-#region Timebase.Storage.ObjectBlockDataFormatter
+#region Selravo.Storage.ObjectBlockDataFormatter
 
     /// <summary>
-    /// Serializer/Deserializer for <see cref="Timebase.Storage.ObjectBlockData"/>.
+    /// Serializer/Deserializer for <see cref="Selravo.Storage.ObjectBlockData"/>.
     /// </summary>
 #pragma warning disable CS0618
-    internal sealed class ObjectBlockDataFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Storage.ObjectBlockData>
+    internal sealed class ObjectBlockDataFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.ObjectBlockData>
 #pragma warning restore CS0618
     {
-        public void Serialize(ref MessagePackWriter writer, global::Timebase.Storage.ObjectBlockData value, global::MessagePack.MessagePackSerializerOptions options)
+        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.ObjectBlockData value, global::MessagePack.MessagePackSerializerOptions options)
         {
             var formatterResolver = options.Resolver;
 			writer.WriteArrayHeader(3);
@@ -355,7 +355,7 @@ namespace MessagePack
 			formatterResolver.GetFormatterWithVerify<global::System.Collections.Generic.Dictionary<object, uint>>().Serialize(ref writer, value.Data, options);
         }
 
-        public global::Timebase.Storage.ObjectBlockData Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
+        public global::Selravo.Storage.ObjectBlockData Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
         {
             if (reader.TryReadNil())
             {
@@ -365,7 +365,7 @@ namespace MessagePack
             options.Security.DepthStep(ref reader);
 			var formatterResolver = options.Resolver;
 			var length = reader.ReadArrayHeader();
-            var result = new global::Timebase.Storage.ObjectBlockData();
+            var result = new global::Selravo.Storage.ObjectBlockData();
 
             for (int i = 0; i < length; i++)
             {
@@ -397,25 +397,25 @@ namespace MessagePack
 
 #endregion
 
-    #region Timebase.Storage.TagTypeFormatter
+    #region Selravo.Storage.TagTypeFormatter
 
-#region Timebase.Storage.TagTypeFormatter
+#region Selravo.Storage.TagTypeFormatter
 
     /// <summary>
-    /// Serializer/Deserializer for <see cref="Timebase.Storage.TagType"/>.
+    /// Serializer/Deserializer for <see cref="Selravo.Storage.TagType"/>.
     /// </summary>
 #pragma warning disable CS0618
-    internal sealed class TagTypeFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Storage.TagType>
+    internal sealed class TagTypeFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.TagType>
 #pragma warning restore CS0618
     {
-        public void Serialize(ref MessagePackWriter writer, global::Timebase.Storage.TagType value, global::MessagePack.MessagePackSerializerOptions options)
+        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.TagType value, global::MessagePack.MessagePackSerializerOptions options)
         {
             writer.Write((Int32)value);
         }
 
-        public global::Timebase.Storage.TagType Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
+        public global::Selravo.Storage.TagType Deserialize(ref MessagePackReader reader, global::MessagePack.MessagePackSerializerOptions options)
         {
-            return (global::Timebase.Storage.TagType)reader.ReadInt32();
+            return (global::Selravo.Storage.TagType)reader.ReadInt32();
         }
     }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MessagePack;
-using Timebase.Core.Licensing;
+using Selravo.Core.Licensing;
 namespace MessagePack
 {
  internal class GeneratedMessagePackResolver : IFormatterResolver
@@ -30,11 +30,11 @@ namespace MessagePack
   {
     private static readonly global::System.Collections.Generic.Dictionary<global::System.Type, int> closedTypeLookup = new global::System.Collections.Generic.Dictionary<global::System.Type, int>(5)
     {
-      { typeof(global::System.Collections.Generic.Dictionary<string, global::Timebase.Core.Licensing.RateAccumulatorEnt>), 0 },
-      { typeof(global::Timebase.Core.Licensing.InstanceInfo), 1 },
-      { typeof(global::Timebase.Core.Licensing.LicenseAnchorEnt), 2 },
-      { typeof(global::Timebase.Core.Licensing.LicenseStateEnt), 3 },
-      { typeof(global::Timebase.Core.Licensing.RateAccumulatorEnt), 4 },
+      { typeof(global::System.Collections.Generic.Dictionary<string, global::Selravo.Core.Licensing.RateAccumulatorEnt>), 0 },
+      { typeof(global::Selravo.Core.Licensing.InstanceInfo), 1 },
+      { typeof(global::Selravo.Core.Licensing.LicenseAnchorEnt), 2 },
+      { typeof(global::Selravo.Core.Licensing.LicenseStateEnt), 3 },
+      { typeof(global::Selravo.Core.Licensing.RateAccumulatorEnt), 4 },
     };
 
     internal static object GetFormatter(global::System.Type t)
@@ -44,11 +44,11 @@ namespace MessagePack
       {
         switch (key)
         {
-        case 0: return new global::MessagePack.Formatters.DictionaryFormatter<string, global::Timebase.Core.Licensing.RateAccumulatorEnt>();
-        case 1: return new MessagePack.GeneratedMessagePackResolver.Timebase.Core.Licensing.InstanceInfoFormatter();
-        case 2: return new MessagePack.GeneratedMessagePackResolver.Timebase.Core.Licensing.LicenseAnchorEntFormatter();
-        case 3: return new MessagePack.GeneratedMessagePackResolver.Timebase.Core.Licensing.LicenseStateEntFormatter();
-        case 4: return new MessagePack.GeneratedMessagePackResolver.Timebase.Core.Licensing.RateAccumulatorEntFormatter();
+        case 0: return new global::MessagePack.Formatters.DictionaryFormatter<string, global::Selravo.Core.Licensing.RateAccumulatorEnt>();
+        case 1: return new MessagePack.GeneratedMessagePackResolver.Selravo.Core.Licensing.InstanceInfoFormatter();
+        case 2: return new MessagePack.GeneratedMessagePackResolver.Selravo.Core.Licensing.LicenseAnchorEntFormatter();
+        case 3: return new MessagePack.GeneratedMessagePackResolver.Selravo.Core.Licensing.LicenseStateEntFormatter();
+        case 4: return new MessagePack.GeneratedMessagePackResolver.Selravo.Core.Licensing.RateAccumulatorEntFormatter();
         default: return null;
         }
       }
@@ -59,17 +59,17 @@ namespace MessagePack
     }
   }
 
-  internal class Timebase
+  internal class Selravo
   {
   internal class Core
   {
   internal class Licensing
   {
 
-  internal sealed class InstanceInfoFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Core.Licensing.InstanceInfo>
+  internal sealed class InstanceInfoFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Core.Licensing.InstanceInfo>
   {
 
-      public void Serialize(ref MessagePackWriter writer, global::Timebase.Core.Licensing.InstanceInfo value, global::MessagePack.MessagePackSerializerOptions options)
+      public void Serialize(ref MessagePackWriter writer, global::Selravo.Core.Licensing.InstanceInfo value, global::MessagePack.MessagePackSerializerOptions options)
       {
         var formatterResolver = options.Resolver;
           writer.WriteArrayHeader(5);
@@ -80,7 +80,7 @@ namespace MessagePack
       formatterResolver.GetFormatterWithVerify<string>().Serialize(ref writer, value.Version, options);
   }
 
-      public global::Timebase.Core.Licensing.InstanceInfo Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+      public global::Selravo.Core.Licensing.InstanceInfo Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
       {
         if (reader.TryReadNil())
         {
@@ -121,7 +121,7 @@ namespace MessagePack
           }
         }
 
-        var ____result = new global::Timebase.Core.Licensing.InstanceInfo();
+        var ____result = new global::Selravo.Core.Licensing.InstanceInfo();
         ____result.Created = __Created__;
         ____result.Key = __Key__;
         ____result.Name = __Name__;
@@ -132,17 +132,17 @@ namespace MessagePack
       }
   }
 
-  internal sealed class LicenseAnchorEntFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Core.Licensing.LicenseAnchorEnt>
+  internal sealed class LicenseAnchorEntFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Core.Licensing.LicenseAnchorEnt>
   {
 
-      public void Serialize(ref MessagePackWriter writer, global::Timebase.Core.Licensing.LicenseAnchorEnt value, global::MessagePack.MessagePackSerializerOptions options)
+      public void Serialize(ref MessagePackWriter writer, global::Selravo.Core.Licensing.LicenseAnchorEnt value, global::MessagePack.MessagePackSerializerOptions options)
       {
         var formatterResolver = options.Resolver;
           writer.WriteArrayHeader(1);
       formatterResolver.GetFormatterWithVerify<global::System.DateTime>().Serialize(ref writer, value.AnchorUtc, options);
   }
 
-      public global::Timebase.Core.Licensing.LicenseAnchorEnt Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+      public global::Selravo.Core.Licensing.LicenseAnchorEnt Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
       {
         if (reader.TryReadNil())
         {
@@ -167,25 +167,25 @@ namespace MessagePack
           }
         }
 
-        var ____result = new global::Timebase.Core.Licensing.LicenseAnchorEnt();
+        var ____result = new global::Selravo.Core.Licensing.LicenseAnchorEnt();
         ____result.AnchorUtc = __AnchorUtc__;
         reader.Depth--;
         return ____result;
       }
   }
 
-  internal sealed class LicenseStateEntFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Core.Licensing.LicenseStateEnt>
+  internal sealed class LicenseStateEntFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Core.Licensing.LicenseStateEnt>
   {
 
-      public void Serialize(ref MessagePackWriter writer, global::Timebase.Core.Licensing.LicenseStateEnt value, global::MessagePack.MessagePackSerializerOptions options)
+      public void Serialize(ref MessagePackWriter writer, global::Selravo.Core.Licensing.LicenseStateEnt value, global::MessagePack.MessagePackSerializerOptions options)
       {
         var formatterResolver = options.Resolver;
           writer.WriteArrayHeader(2);
       formatterResolver.GetFormatterWithVerify<global::System.DateTime>().Serialize(ref writer, value.LastSeenUtc, options);
-      formatterResolver.GetFormatterWithVerify<global::System.Collections.Generic.Dictionary<string, global::Timebase.Core.Licensing.RateAccumulatorEnt>>().Serialize(ref writer, value.Accumulators, options);
+      formatterResolver.GetFormatterWithVerify<global::System.Collections.Generic.Dictionary<string, global::Selravo.Core.Licensing.RateAccumulatorEnt>>().Serialize(ref writer, value.Accumulators, options);
   }
 
-      public global::Timebase.Core.Licensing.LicenseStateEnt Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+      public global::Selravo.Core.Licensing.LicenseStateEnt Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
       {
         if (reader.TryReadNil())
         {
@@ -196,7 +196,7 @@ namespace MessagePack
         var formatterResolver = options.Resolver;
         var length = reader.ReadArrayHeader();
         var __LastSeenUtc__ = default(global::System.DateTime);
-        var __Accumulators__ = default(global::System.Collections.Generic.Dictionary<string, global::Timebase.Core.Licensing.RateAccumulatorEnt>);
+        var __Accumulators__ = default(global::System.Collections.Generic.Dictionary<string, global::Selravo.Core.Licensing.RateAccumulatorEnt>);
 
         for (int i = 0; i < length; i++)
         {
@@ -206,7 +206,7 @@ namespace MessagePack
               __LastSeenUtc__ = formatterResolver.GetFormatterWithVerify<global::System.DateTime>().Deserialize(ref reader, options);
               break;
             case 1:
-              __Accumulators__ = formatterResolver.GetFormatterWithVerify<global::System.Collections.Generic.Dictionary<string, global::Timebase.Core.Licensing.RateAccumulatorEnt>>().Deserialize(ref reader, options);
+              __Accumulators__ = formatterResolver.GetFormatterWithVerify<global::System.Collections.Generic.Dictionary<string, global::Selravo.Core.Licensing.RateAccumulatorEnt>>().Deserialize(ref reader, options);
               break;
             default:
               reader.Skip();
@@ -214,7 +214,7 @@ namespace MessagePack
           }
         }
 
-        var ____result = new global::Timebase.Core.Licensing.LicenseStateEnt();
+        var ____result = new global::Selravo.Core.Licensing.LicenseStateEnt();
         ____result.LastSeenUtc = __LastSeenUtc__;
         ____result.Accumulators = __Accumulators__;
         reader.Depth--;
@@ -222,10 +222,10 @@ namespace MessagePack
       }
   }
 
-  internal sealed class RateAccumulatorEntFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Timebase.Core.Licensing.RateAccumulatorEnt>
+  internal sealed class RateAccumulatorEntFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Core.Licensing.RateAccumulatorEnt>
   {
 
-      public void Serialize(ref MessagePackWriter writer, global::Timebase.Core.Licensing.RateAccumulatorEnt value, global::MessagePack.MessagePackSerializerOptions options)
+      public void Serialize(ref MessagePackWriter writer, global::Selravo.Core.Licensing.RateAccumulatorEnt value, global::MessagePack.MessagePackSerializerOptions options)
       {
         var formatterResolver = options.Resolver;
           writer.WriteArrayHeader(2);
@@ -233,7 +233,7 @@ namespace MessagePack
       writer.Write(value.Value);
   }
 
-      public global::Timebase.Core.Licensing.RateAccumulatorEnt Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+      public global::Selravo.Core.Licensing.RateAccumulatorEnt Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
       {
         if (reader.TryReadNil())
         {
@@ -262,7 +262,7 @@ namespace MessagePack
           }
         }
 
-        var ____result = new global::Timebase.Core.Licensing.RateAccumulatorEnt();
+        var ____result = new global::Selravo.Core.Licensing.RateAccumulatorEnt();
         ____result.WindowStart = __WindowStart__;
         ____result.Value = __Value__;
         reader.Depth--;

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Channels;
 
-namespace Timebase.Core.API.I3x.Subscriptions
+namespace Selravo.Core.API.I3x.Subscriptions
 {
     /// <summary>
     /// One i3X sync window: a positive per-subscription sequence number plus the hydrated

@@ -3,7 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Channels;
 
-namespace Timebase.Core.API.I3x.Subscriptions
+namespace Selravo.Core.API.I3x.Subscriptions
 {
     /// <summary>
     /// Shared stateful-subscription knobs. Buffered delta retention must not grow without

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
-namespace Timebase.Core.API.I3x.Subscriptions
+namespace Selravo.Core.API.I3x.Subscriptions
 {
     /// <summary>
     /// Shared background reaper for i3X stateful subscriptions: calls

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Domain.Abstractions;
+namespace Selravo.Core.Domain.Abstractions;
 
 /// <summary>
 /// Provides a base type for aggregate root entities that encapsulate a cluster of associated domain objects.

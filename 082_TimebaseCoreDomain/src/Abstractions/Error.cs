@@ -1,4 +1,4 @@
-namespace Timebase.Core.Domain.Abstractions;
+namespace Selravo.Core.Domain.Abstractions;
 
 /// <summary>
 /// Records compare by value: two errors are equal only when Key, Message and ErrorCode all match.

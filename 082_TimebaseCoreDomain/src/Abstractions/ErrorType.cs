@@ -1,4 +1,4 @@
-namespace Timebase.Core.Domain.Abstractions;
+namespace Selravo.Core.Domain.Abstractions;
 
 public enum ErrorType
 {

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Domain.Abstractions;
+namespace Selravo.Core.Domain.Abstractions;
 
 /// <summary>
 /// Defines a contract for tracking added, modified and deleted entities.

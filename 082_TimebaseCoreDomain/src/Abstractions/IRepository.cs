@@ -1,4 +1,4 @@
-namespace Timebase.Core.Domain.Abstractions;
+namespace Selravo.Core.Domain.Abstractions;
 
 public interface IRepository<T, TId>
 	where T : AggregateRoot<TId>

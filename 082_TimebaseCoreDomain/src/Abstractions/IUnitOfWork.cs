@@ -1,4 +1,4 @@
-namespace Timebase.Core.Domain.Abstractions;
+namespace Selravo.Core.Domain.Abstractions;
 
 /// <summary>
 /// Defines a contract for managing database transactions and persisting changes made within a transaction to the data

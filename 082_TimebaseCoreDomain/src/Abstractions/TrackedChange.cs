@@ -1,4 +1,4 @@
-namespace Timebase.Core.Domain.Abstractions;
+namespace Selravo.Core.Domain.Abstractions;
 
 /// <summary>
 /// Equality covers both members, so one entity in two states gives two unequal changes.

@@ -1,5 +1,5 @@
-using Timebase.Core.Domain.Abstractions;
-namespace Timebase.Core.Domain.Storage;
+using Selravo.Core.Domain.Abstractions;
+namespace Selravo.Core.Domain.Storage;
 
 /// <summary>
 /// Defines a generic interface for performing CRUD operations on aggregate roots stored in a data store.

@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 
-namespace Timebase.Core.Domain.Storage;
+namespace Selravo.Core.Domain.Storage;
 
 /// <summary>
 /// Provides a base type for configuring storage providers.

@@ -1,8 +1,8 @@
 using System.ComponentModel.DataAnnotations;
-using Timebase.Core.UI.Annotations;
-using Timebase.Core.UI.Enums;
+using Selravo.Core.UI.Annotations;
+using Selravo.Core.UI.Enums;
 
-namespace Timebase.Starter;
+namespace Selravo.Starter;
 
 /// <summary>Strongly-typed mirror of the <c>Connector</c> section in services.config.</summary>
 [ServiceMeta("input", "Ingests data from external systems into Atlas.")]
@@ -12,27 +12,27 @@ public sealed class ConnectorConfig : IServiceConfig, IHasNetwork
     /// Prompt shows the usual install path as a hint only, while the stored value stays empty until
     /// the user sets a folder.
     /// </summary>
-    [Display(Name = "Plugins", Description = "Path to the plugins directory", GroupName = "Paths", Order = 1, Prompt = @"C:\Program Files\Contoso Systems\Timebase\Connector\Plugins")]
+    [Display(Name = "Plugins", Description = "Path to the plugins directory", GroupName = "Paths", Order = 1, Prompt = @"C:\Program Files\Contoso Systems\Selravo\Connector\Plugins")]
     [PropertyFieldType(PropertyFieldType.Directory)]
     public string Plugins { get; set; } = string.Empty;
 
-    [Display(Name = "Config", Description = "Path to the configuration directory", GroupName = "Paths", Order = 2, Prompt = @"C:\ProgramData\Contoso Systems\Timebase\Connector\Config")]
+    [Display(Name = "Config", Description = "Path to the configuration directory", GroupName = "Paths", Order = 2, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Config")]
     [PropertyFieldType(PropertyFieldType.Directory)]
     public string Config { get; set; } = string.Empty;
 
-    [Display(Name = "Data", Description = "Path to the data directory", GroupName = "Paths", Order = 3, Prompt = @"C:\ProgramData\Contoso Systems\Timebase\Connector\Data")]
+    [Display(Name = "Data", Description = "Path to the data directory", GroupName = "Paths", Order = 3, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Data")]
     [PropertyFieldType(PropertyFieldType.Directory)]
     public string Data { get; set; } = string.Empty;
 
-    [Display(Name = "Logs", Description = "Path to the logs directory", GroupName = "Paths", Order = 4, Prompt = @"C:\ProgramData\Contoso Systems\Timebase\Connector\Logs")]
+    [Display(Name = "Logs", Description = "Path to the logs directory", GroupName = "Paths", Order = 4, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Logs")]
     [PropertyFieldType(PropertyFieldType.Directory)]
     public string Logs { get; set; } = string.Empty;
 
-    [Display(Name = "Settings", Description = "Path to the settings directory", GroupName = "Paths", Order = 5, Prompt = @"C:\ProgramData\Contoso Systems\Timebase\Connector\Settings")]
+    [Display(Name = "Settings", Description = "Path to the settings directory", GroupName = "Paths", Order = 5, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Settings")]
     [PropertyFieldType(PropertyFieldType.Directory)]
     public string Settings { get; set; } = string.Empty;
 
-    [Display(Name = "Certificates", Description = "Path to the certificates directory", GroupName = "Paths", Order = 6, Prompt = @"C:\ProgramData\Contoso Systems\Timebase\Connector\Certificates")]
+    [Display(Name = "Certificates", Description = "Path to the certificates directory", GroupName = "Paths", Order = 6, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Certificates")]
     [PropertyFieldType(PropertyFieldType.Directory)]
     public string Certificates { get; set; } = string.Empty;
 

@@ -1,7 +1,7 @@
-using Timebase.Core.Domain.Abstraction.Messages.Data.Query;
-using Timebase.Core.Query.Abstractions.Constants;
+using Selravo.Core.Domain.Abstraction.Messages.Data.Query;
+using Selravo.Core.Query.Abstractions.Constants;
 
-namespace Timebase.Storage;
+namespace Selravo.Storage;
 
 /// <summary>
 /// Counts per call: values accepted, and values dropped for each rejection reason.

@@ -5,10 +5,10 @@ using System.Collections.Concurrent;
 using System.Resources;
 using System.Runtime.InteropServices;
 using System.Text;
-using Timebase.Storage.Domain;
-using Timebase.Storage.Resources;
+using Selravo.Storage.Domain;
+using Selravo.Storage.Resources;
 
-namespace Timebase.Storage;
+namespace Selravo.Storage;
 
 /// <summary>
 /// Holds one hour of one tag partition in a ".data" file, with sibling ".last", ".late" and ".temp"

@@ -1,6 +1,6 @@
 using System;
 
-namespace Timebase.Storage
+namespace Selravo.Storage
 {
     [Serializable]
     public class BlockException : Exception

@@ -1,7 +1,7 @@
 using System;
-using Timebase.Storage.Domain;
+using Selravo.Storage.Domain;
 
-namespace Timebase.Storage
+namespace Selravo.Storage
 {
     internal class BoundaryTVQ
     {

@@ -1,4 +1,4 @@
-namespace Timebase.Storage;
+namespace Selravo.Storage;
 
 internal static class Constants
 {

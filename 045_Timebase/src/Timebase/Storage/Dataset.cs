@@ -5,9 +5,9 @@ using System.Globalization;
 using MediatR;
 using MessagePack;
 using Microsoft.Extensions.Logging;
-using Timebase.Storage.Domain;
+using Selravo.Storage.Domain;
 
-namespace Timebase.Storage
+namespace Selravo.Storage
 {
     /// <summary>
     /// Owns one dataset directory. Tag definitions live in tag.config and last values in
@@ -113,7 +113,7 @@ namespace Timebase.Storage
             dataset._datasetConfigFilePath = System.IO.Path.Combine(dataset.Path, "dataset.config");
             dataset._datasetConfigTempPath = System.IO.Path.Combine(dataset.Path, "dataset.config.temp");
 
-            dataset._logger = loggerFactory.CreateLogger($"Timebase.Dataset.{dataset.Name}");
+            dataset._logger = loggerFactory.CreateLogger($"Selravo.Dataset.{dataset.Name}");
             dataset._mediator = mediator;
 
             var sw = Stopwatch.StartNew();

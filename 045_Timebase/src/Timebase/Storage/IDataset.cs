@@ -1,6 +1,6 @@
-using Timebase.Storage.Domain;
+using Selravo.Storage.Domain;
 
-namespace Timebase.Storage
+namespace Selravo.Storage
 {
     /// <summary>
     /// A dataset of tags holding timestamped quality values, with purge and late-data settings.

@@ -9,9 +9,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using MessagePack;
 using Microsoft.Extensions.Logging;
-using Timebase.Storage.Resources;
+using Selravo.Storage.Resources;
 
-namespace Timebase.Storage
+namespace Selravo.Storage
 {
   /// <summary>
   /// Maps each distinct non-numeric value in one hour-long block to a uint key. The forward map in

@@ -1,6 +1,6 @@
 using MessagePack;
 
-namespace Timebase.Storage;
+namespace Selravo.Storage;
 
 /// <summary>
 /// MessagePack keys fix the serialized layout; changing or reusing a key stops earlier written data

@@ -1,9 +1,9 @@
-using Timebase.Storage.Domain;
+using Selravo.Storage.Domain;
 using MessagePack;
 using System;
 using System.Collections.Generic;
 
-namespace Timebase.Storage
+namespace Selravo.Storage
 {
   /// <summary>
   /// Only _last and _boundaries are serialized; Last and GetBoundary are views over them.

@@ -1,9 +1,9 @@
 using MessagePack;
 using System;
 using System.Collections.Generic;
-using Timebase.Core.Query.Attributes;
+using Selravo.Core.Query.Attributes;
 
-namespace Timebase.Storage
+namespace Selravo.Storage
 {
   /// <summary>
   /// Key numbers define the persisted layout and differ from declaration order: DataType is Key 6

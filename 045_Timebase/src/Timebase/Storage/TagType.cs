@@ -1,4 +1,4 @@
-namespace Timebase.Storage;
+namespace Selravo.Storage;
 
 /// <summary>
 /// Numbers are set explicitly so reordering members does not change their values.

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Timebase.Storage
+namespace Selravo.Storage
 {
   /// <summary>
   /// Formats a raw tag value into a display string using the tag's <see cref="TagInfo.UOM"/>

@@ -1,9 +1,9 @@
 using System.ComponentModel.DataAnnotations;
-using Timebase.Core.UI.Annotations;
-using Timebase.Core.UI.Enums;
-using Timebase.Core.UI.Interfaces;
+using Selravo.Core.UI.Annotations;
+using Selravo.Core.UI.Enums;
+using Selravo.Core.UI.Interfaces;
 
-namespace Timebase.Starter;
+namespace Selravo.Starter;
 
 /// <summary>
 /// Service metadata for the launcher; the first argument is taken to name an icon, the second is
@@ -22,7 +22,7 @@ public sealed class CollectorConfig : IServiceConfig, IHasNetwork
         Description = "Path to the plugins directory containing data collection plugins",
         GroupName = "Paths",
         Order = 1,
-        Prompt = @"C:\Program Files\QuaviBex\Timebase\Collector\Plugins")]
+        Prompt = @"C:\Program Files\QuaviBex\Selravo\Collector\Plugins")]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Plugins { get; set; } = string.Empty;
 
@@ -31,7 +31,7 @@ public sealed class CollectorConfig : IServiceConfig, IHasNetwork
         Description = "Path to the configuration directory",
         GroupName = "Paths",
         Order = 2,
-        Prompt = @"C:\ProgramData\QuaviBex\Timebase\Collector\Config")]
+        Prompt = @"C:\ProgramData\QuaviBex\Selravo\Collector\Config")]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Config { get; set; } = string.Empty;
 
@@ -40,7 +40,7 @@ public sealed class CollectorConfig : IServiceConfig, IHasNetwork
         Description = "Path to the data directory",
         GroupName = "Paths",
         Order = 3,
-        Prompt = @"C:\ProgramData\QuaviBex\Timebase\Collector\Data")]
+        Prompt = @"C:\ProgramData\QuaviBex\Selravo\Collector\Data")]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Data { get; set; } = string.Empty;
 
@@ -49,7 +49,7 @@ public sealed class CollectorConfig : IServiceConfig, IHasNetwork
         Description = "Path to the logs directory",
         GroupName = "Paths",
         Order = 4,
-        Prompt = @"C:\ProgramData\QuaviBex\Timebase\Collector\Logs")]
+        Prompt = @"C:\ProgramData\QuaviBex\Selravo\Collector\Logs")]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Logs { get; set; } = string.Empty;
 
@@ -58,7 +58,7 @@ public sealed class CollectorConfig : IServiceConfig, IHasNetwork
         Description = "Path to the settings directory",
         GroupName = "Paths",
         Order = 5,
-        Prompt = @"C:\ProgramData\QuaviBex\Timebase\Collector\Settings")]
+        Prompt = @"C:\ProgramData\QuaviBex\Selravo\Collector\Settings")]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Settings { get; set; } = string.Empty;
 
@@ -67,7 +67,7 @@ public sealed class CollectorConfig : IServiceConfig, IHasNetwork
         Description = "Path to the certificates directory",
         GroupName = "Paths",
         Order = 6,
-        Prompt = @"C:\ProgramData\QuaviBex\Timebase\Collector\Certificates")]
+        Prompt = @"C:\ProgramData\QuaviBex\Selravo\Collector\Certificates")]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Certificates { get; set; } = string.Empty;
 

@@ -1,7 +1,7 @@
-using Timebase.Core.Configuration.Abstractions;
-using Timebase.Core.Configuration.Migration;
+using Selravo.Core.Configuration.Abstractions;
+using Selravo.Core.Configuration.Migration;
 
-namespace Timebase.Starter.Services.Bridge;
+namespace Selravo.Starter.Services.Bridge;
 
 /// <summary>
 /// Declares the schema-migration steps for the Bridge's plugin-owned entry, which lives in
@@ -10,7 +10,7 @@ namespace Timebase.Starter.Services.Bridge;
 public sealed class BridgeConfigMigrations : IPluginSchemaMigrations
 {
 	/// <inheritdoc />
-	public string PluginType => "Timebase.Bridge";
+	public string PluginType => "Selravo.Bridge";
 
 	/// <inheritdoc />
 	public string TargetConfigFile => "services.config";

@@ -1,14 +1,14 @@
-using Timebase.Starter.Services.Abstractions;
+using Selravo.Starter.Services.Abstractions;
 
-namespace Timebase.Starter.Services.Bridge;
+namespace Selravo.Starter.Services.Bridge;
 
 /// <summary>
-/// Service module for the Timebase Bridge service.
+/// Service module for the Selravo Bridge service.
 /// </summary>
 public sealed class BridgeModule : IServiceModule
 {
 	/// <inheritdoc />
-	public string TypeName => "Timebase.Bridge";
+	public string TypeName => "Selravo.Bridge";
 
 	/// <inheritdoc />
 	public string DisplayName => "Bridge";
@@ -18,6 +18,6 @@ public sealed class BridgeModule : IServiceModule
 
 	/// <inheritdoc />
 	public LaunchDescriptor? Launch => new LaunchDescriptor(
-		@"..\Bridge\Timebase.Bridge.exe",
-		@"..\..\..\Timebase.Bridge\src\Timebase.Bridge\bin\Debug\" + BuildInfo.Tfm + @"\Timebase.Bridge.exe");
+		@"..\Bridge\Selravo.Bridge.exe",
+		@"..\..\..\Selravo.Bridge\src\Selravo.Bridge\bin\Debug\" + BuildInfo.Tfm + @"\Selravo.Bridge.exe");
 }

@@ -1,4 +1,4 @@
-namespace Timebase.Starter.Services.Bridge;
+namespace Selravo.Starter.Services.Bridge;
 
 /// <summary>
 /// Holds build constants shared by the module's launch paths.

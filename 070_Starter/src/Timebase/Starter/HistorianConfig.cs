@@ -1,9 +1,9 @@
 using System.ComponentModel.DataAnnotations;
-using Timebase.Core.UI.Annotations;
-using Timebase.Core.UI.Enums;
-using Timebase.Core.Configuration.Abstractions;
+using Selravo.Core.UI.Annotations;
+using Selravo.Core.UI.Enums;
+using Selravo.Core.Configuration.Abstractions;
 
-namespace Timebase.Starter;
+namespace Selravo.Starter;
 
 /// <summary>
 /// Configuration settings for the Historian.
@@ -15,21 +15,21 @@ public sealed class HistorianConfig : IServiceConfig, IHasNetwork
     /// <summary>
     /// The path to the directory for data files.
     /// </summary>
-    [Display(Prompt = @"C:\ProgramData\Northwind Labs\Timebase\Historian\Data", Name = "Data", Description = "Path to the data directory where time-series data is stored", GroupName = "Paths", Order = 1)]
+    [Display(Prompt = @"C:\ProgramData\Northwind Labs\Selravo\Historian\Data", Name = "Data", Description = "Path to the data directory where time-series data is stored", GroupName = "Paths", Order = 1)]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Data { get; set; } = string.Empty;
 
     /// <summary>
     /// The path to the directory for log files.
     /// </summary>
-    [Display(Prompt = @"C:\ProgramData\Northwind Labs\Timebase\Historian\Logs", Name = "Logs", Description = "Path to the logs directory", GroupName = "Paths", Order = 2)]
+    [Display(Prompt = @"C:\ProgramData\Northwind Labs\Selravo\Historian\Logs", Name = "Logs", Description = "Path to the logs directory", GroupName = "Paths", Order = 2)]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Logs { get; set; } = string.Empty;
 
     /// <summary>
     /// The path to the directory for settings files.
     /// </summary>
-    [Display(Prompt = @"C:\ProgramData\Northwind Labs\Timebase\Historian\Settings", Name = "Settings", Description = "Path to the settings directory", GroupName = "Paths", Order = 3)]
+    [Display(Prompt = @"C:\ProgramData\Northwind Labs\Selravo\Historian\Settings", Name = "Settings", Description = "Path to the settings directory", GroupName = "Paths", Order = 3)]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Settings { get; set; } = string.Empty;
 
@@ -37,7 +37,7 @@ public sealed class HistorianConfig : IServiceConfig, IHasNetwork
     /// <summary>
     /// The path to the directory for certificate files.
     /// </summary>
-    [Display(Prompt = @"C:\ProgramData\Northwind Labs\Timebase\Historian\Certificates", Name = "Certificates", Description = "Path to the certificates directory", GroupName = "Paths", Order = 4)]
+    [Display(Prompt = @"C:\ProgramData\Northwind Labs\Selravo\Historian\Certificates", Name = "Certificates", Description = "Path to the certificates directory", GroupName = "Paths", Order = 4)]
     [PropertyFieldType(PropertyFieldType.Folder)]
     public string Certificates { get; set; } = string.Empty;
 

@@ -3,9 +3,9 @@ using System.ComponentModel.DataAnnotations;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.Extensions.Configuration;
-using Timebase.Core.Auth;
+using Selravo.Core.Auth;
 
-namespace Timebase.Collector;
+namespace Selravo.Collector;
 
 /// <summary>
 /// The configuration of one collector instance: the plugin it runs, whether it is

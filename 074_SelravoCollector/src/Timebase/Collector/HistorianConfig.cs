@@ -1,9 +1,9 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Timebase.Core.Auth;
-using Timebase.Historian.Client;
+using Selravo.Core.Auth;
+using Selravo.Historian.Client;
 
-namespace Timebase.Collector;
+namespace Selravo.Collector;
 
 /// <summary>
 /// One configured historian connection that collector instances can send data to.
@@ -17,10 +17,10 @@ public sealed class HistorianConfig
     /// Host, Port and UseTls are part of each linked collector's fingerprint, so editing them
     /// signals a restart.
     /// </summary>
-    [Display(Name = "Host", Description = "The hostname or IP address of the Timebase Historian", Order = 3)]
+    [Display(Name = "Host", Description = "The hostname or IP address of the Selravo Historian", Order = 3)]
     public string? Host { get; set; }
 
-    [Display(Name = "Port", Description = "The port number of the Timebase Historian", Order = 4)]
+    [Display(Name = "Port", Description = "The port number of the Selravo Historian", Order = 4)]
     public uint? Port { get; set; }
 
     [Display(Name = "Use TLS", Description = "Whether to use TLS for the connection", Order = 5)]

@@ -1,4 +1,4 @@
-namespace Timebase.Collector;
+namespace Selravo.Collector;
 
 /// <summary>
 /// A collector instance's link to one historian connection, and the dataset

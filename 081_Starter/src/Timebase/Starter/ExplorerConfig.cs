@@ -1,8 +1,8 @@
 using System.ComponentModel.DataAnnotations;
-using Timebase.Core.UI.Annotations;
-using Timebase.Core.UI.Enums;
+using Selravo.Core.UI.Annotations;
+using Selravo.Core.UI.Enums;
 
-namespace Timebase.Starter;
+namespace Selravo.Starter;
 
 /// <summary>
 /// Settings-screen metadata for this service; the properties below are grouped by GroupName and
@@ -20,7 +20,7 @@ public sealed class ExplorerConfig : IServiceConfig, IHasNetwork
         GroupName = "Paths",
         Description = "Path to the configuration directory",
         Order = 1,
-        Prompt = @"C:\ProgramData\Example Vendor\Timebase\Explorer\Config")]
+        Prompt = @"C:\ProgramData\Example Vendor\Selravo\Explorer\Config")]
     [PropertyFieldType(PropertyFieldType.FilePath)]
     public string Config { get; set; } = string.Empty;
 
@@ -28,14 +28,14 @@ public sealed class ExplorerConfig : IServiceConfig, IHasNetwork
         GroupName = "Paths",
         Description = "Path to the data directory",
         Order = 2,
-        Prompt = @"C:\ProgramData\Example Vendor\Timebase\Explorer\Data")]
+        Prompt = @"C:\ProgramData\Example Vendor\Selravo\Explorer\Data")]
     [PropertyFieldType(PropertyFieldType.FilePath)]
     public string Data { get; set; } = string.Empty;
     [Display(Name = "Logs",
         GroupName = "Paths",
         Description = "Path to the logs directory",
         Order = 3,
-        Prompt = @"C:\ProgramData\Example Vendor\Timebase\Explorer\Logs")]
+        Prompt = @"C:\ProgramData\Example Vendor\Selravo\Explorer\Logs")]
     [PropertyFieldType(PropertyFieldType.FilePath)]
     public string Logs { get; set; } = string.Empty;
 
@@ -43,14 +43,14 @@ public sealed class ExplorerConfig : IServiceConfig, IHasNetwork
         GroupName = "Paths",
         Description = "Path to the settings directory",
         Order = 4,
-        Prompt = @"C:\ProgramData\Example Vendor\Timebase\Explorer\Settings")]
+        Prompt = @"C:\ProgramData\Example Vendor\Selravo\Explorer\Settings")]
     [PropertyFieldType(PropertyFieldType.FilePath)]
     public string Settings { get; set; } = string.Empty;
     [Display(Name = "Certificates",
         GroupName = "Paths",
         Description = "Path to the certificates directory",
         Order = 5,
-        Prompt = @"C:\ProgramData\Example Vendor\Timebase\Explorer\Certificates")]
+        Prompt = @"C:\ProgramData\Example Vendor\Selravo\Explorer\Certificates")]
     [PropertyFieldType(PropertyFieldType.FilePath)]
     public string Certificates { get; set; } = string.Empty;
 

@@ -2,9 +2,9 @@ using System.Text.Json.Serialization;
 
 using MessagePack;
 
-using Timebase.Core.UI.Contracts;
+using Selravo.Core.UI.Contracts;
 
-namespace Timebase.Explorer.Shared;
+namespace Selravo.Explorer.Shared;
 
 /// <summary>
 /// Request body for adding a folder.

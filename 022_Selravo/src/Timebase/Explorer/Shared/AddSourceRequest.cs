@@ -1,9 +1,9 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using Timebase.Core.UI.Contracts;
+using Selravo.Core.UI.Contracts;
 
-namespace Timebase.Explorer.Shared;
+namespace Selravo.Explorer.Shared;
 
 /// <summary>
 /// Request body for adding a source.

@@ -1,4 +1,4 @@
-namespace Timebase.Explorer.Shared;
+namespace Selravo.Explorer.Shared;
 using System;
 using System.Buffers;
 using System.Collections.Generic;
@@ -7,7 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using MessagePack;
-using Timebase.Core.UI.Contracts;
+using Selravo.Core.UI.Contracts;
 
 /// <summary>
 /// Short keys keep each cell small on the wire; JSON and MessagePack names must stay the same.

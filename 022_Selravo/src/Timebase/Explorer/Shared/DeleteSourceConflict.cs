@@ -4,9 +4,9 @@ using System.Text.Json.Serialization;
 
 using MessagePack;
 
-using Timebase.Core.UI.Contracts;
+using Selravo.Core.UI.Contracts;
 
-namespace Timebase.Explorer.Shared;
+namespace Selravo.Explorer.Shared;
 
 /// <summary>
 /// Typed body for the conflict reported when deleting a source that one or

@@ -2,9 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 
-using Timebase.Core.UI.Contracts;
+using Selravo.Core.UI.Contracts;
 
-namespace Timebase.Explorer.Shared;
+namespace Selravo.Explorer.Shared;
 
 /// <summary>
 /// Bulk-query request. Asks for data for a set of items over a time window.

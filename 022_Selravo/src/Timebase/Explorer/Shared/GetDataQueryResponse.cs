@@ -1,8 +1,8 @@
 using System.Text.Json.Serialization;
 
-using Timebase.Core.UI.Contracts;
+using Selravo.Core.UI.Contracts;
 
-namespace Timebase.Explorer.Shared;
+namespace Selravo.Explorer.Shared;
 
 /// <summary>
 /// Per-item result of a get-data-query.

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 
-namespace Timebase.Explorer.Shared;
+namespace Selravo.Explorer.Shared;
 
 /// <summary>
 /// Min/max/mean folding over a numeric metric across a stepped hold of a

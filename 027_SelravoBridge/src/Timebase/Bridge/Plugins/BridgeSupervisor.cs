@@ -2,12 +2,12 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
-using Timebase.Bridge.Abstractions;
-using Timebase.Core.Plugins;
-using Timebase.Core.Plugins.Abstractions;
-using Timebase.Core.UI.Contracts;
+using Selravo.Bridge.Abstractions;
+using Selravo.Core.Plugins;
+using Selravo.Core.Plugins.Abstractions;
+using Selravo.Core.UI.Contracts;
 
-namespace Timebase.Bridge.Plugins;
+namespace Selravo.Bridge.Plugins;
 
 /// <summary>Hot-reloading supervisor for plugin instances on the bridge.</summary>
 public sealed class BridgeSupervisor : IAsyncDisposable
@@ -15,7 +15,7 @@ public sealed class BridgeSupervisor : IAsyncDisposable
     /// <summary>
     /// These assemblies are passed to the plugin host as shared across the plugin boundary.
     /// </summary>
-    private static readonly IReadOnlyList<string> SharedAssemblies = ["Timebase.Bridge.Abstractions", "Timebase.Atlas.Shared.DTOs", .. PluginFrameworkAssemblies.All];
+    private static readonly IReadOnlyList<string> SharedAssemblies = ["Selravo.Bridge.Abstractions", "Selravo.Atlas.Shared.DTOs", .. PluginFrameworkAssemblies.All];
 
     private readonly IConfiguration _configuration;
     private readonly ILoggerFactory _loggerFactory;

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent;
+namespace Selravo.Core.Agent;
 
 /// <summary>Role names the agent host checks against the caller's claims.</summary>
 public static class GageRoles

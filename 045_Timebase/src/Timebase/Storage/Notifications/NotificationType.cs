@@ -1,4 +1,4 @@
-namespace Timebase.Storage.Notifications
+namespace Selravo.Storage.Notifications
 {
     /// <summary>
     /// Numbers are set explicitly so reordering members does not change their values.

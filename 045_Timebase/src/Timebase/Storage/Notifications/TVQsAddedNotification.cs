@@ -1,7 +1,7 @@
 using MediatR;
-using Timebase.Storage.Domain;
+using Selravo.Storage.Domain;
 
-namespace Timebase.Storage.Notifications
+namespace Selravo.Storage.Notifications
 {
     /// <summary>
     /// MediatR notification carrying the dataset name, the tag name and the list of values just

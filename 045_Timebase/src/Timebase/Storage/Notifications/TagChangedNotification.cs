@@ -1,7 +1,7 @@
 using System;
 using MediatR;
 
-namespace Timebase.Storage.Notifications
+namespace Selravo.Storage.Notifications
 {
   /// <summary>
   /// Broadcast whenever tag metadata changes.

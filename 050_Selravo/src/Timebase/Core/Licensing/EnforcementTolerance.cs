@@ -1,4 +1,4 @@
-namespace Timebase.Core.Licensing;
+namespace Selravo.Core.Licensing;
 
 public static class EnforcementTolerance
 {

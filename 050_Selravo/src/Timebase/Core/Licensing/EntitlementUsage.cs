@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Timebase.Core.Metrics;
-using Timebase.Portal.Shared.Metrics;
+using Selravo.Core.Metrics;
+using Selravo.Portal.Shared.Metrics;
 
-namespace Timebase.Core.Licensing;
+namespace Selravo.Core.Licensing;
 
 public static class EntitlementUsage
 {

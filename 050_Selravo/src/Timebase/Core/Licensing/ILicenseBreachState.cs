@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Timebase.Core.Licensing;
+namespace Selravo.Core.Licensing;
 
 public readonly record struct MetricBreach(
     string Metric,

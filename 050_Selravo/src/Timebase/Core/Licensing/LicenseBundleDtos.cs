@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using Timebase.Portal.Shared.Licenses;
+using Selravo.Portal.Shared.Licenses;
 
-namespace Timebase.Core.Licensing;
+namespace Selravo.Core.Licensing;
 
 /// <summary>Wire shape of <c>timebase-licenses.json</c> — the license bundle (§12.11.1).</summary>
 public sealed record LicenseBundleEnvelope(

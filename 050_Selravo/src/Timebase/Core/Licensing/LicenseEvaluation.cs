@@ -1,6 +1,6 @@
 using System;
 
-namespace Timebase.Core.Licensing;
+namespace Selravo.Core.Licensing;
 
 public readonly record struct LicenseEvaluation(
     LicenseOutcome Outcome,

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Timebase.Core.Licensing;
+namespace Selravo.Core.Licensing;
 
 /// <summary>
 /// The per-instance license state: the last time seen

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
-using Timebase.Connect.Abstractions;
+using Selravo.Connect.Abstractions;
 
-namespace Timebase.Connect.Activity;
+namespace Selravo.Connect.Activity;
 
 public sealed record RouteEmit(string Path, string Kind, int RowCount, long LatencyMs, DateTimeOffset At);
 

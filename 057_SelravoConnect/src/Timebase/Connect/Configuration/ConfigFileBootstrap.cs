@@ -1,6 +1,6 @@
-using Timebase.Core.Configuration.Migration;
+using Selravo.Core.Configuration.Migration;
 
-namespace Timebase.Connect.Configuration;
+namespace Selravo.Connect.Configuration;
 
 /// <summary>
 /// The result of preparing one <c>*-settings.json</c> file before its config

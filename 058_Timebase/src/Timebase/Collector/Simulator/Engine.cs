@@ -9,9 +9,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using MessagePack;
 using Microsoft.Extensions.Logging;
-using Timebase.Historian.Shared;
+using Selravo.Historian.Shared;
 
-namespace Timebase.Collector.Simulator
+namespace Selravo.Collector.Simulator
 {
     /// <summary>
     /// Generates tag data from a simulator sequence.  One sequence can be expanded into many instances
@@ -303,7 +303,7 @@ namespace Timebase.Collector.Simulator
                 }
 
                 // Announce the tags this instance creates.
-                var tagsCreatedArgs = new TagsCreatedEventArgs(instance.Tags.Select(t => new Timebase.Historian.Shared.Tag
+                var tagsCreatedArgs = new TagsCreatedEventArgs(instance.Tags.Select(t => new Selravo.Historian.Shared.Tag
                 {
                     Name = t.Name,
                     Description = t.Description,

@@ -1,9 +1,9 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Timebase.Collector.Abstractions;
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Collector.Abstractions;
+using Selravo.Core.Plugins.Abstractions;
 
-namespace Timebase.Collector.Simulator;
+namespace Selravo.Collector.Simulator;
 
 /// <summary>
 /// Host-facing factory: binds the plug-in's settings section and builds one Plugin per collector

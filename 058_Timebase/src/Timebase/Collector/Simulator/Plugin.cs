@@ -1,8 +1,8 @@
 using Microsoft.Extensions.Logging;
-using Timebase.Collector.Abstractions;
-using Timebase.Historian.Shared;
+using Selravo.Collector.Abstractions;
+using Selravo.Historian.Shared;
 
-namespace Timebase.Collector.Simulator;
+namespace Selravo.Collector.Simulator;
 
 public sealed class Plugin : CollectorPlugin
 {

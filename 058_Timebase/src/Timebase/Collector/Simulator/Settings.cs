@@ -1,9 +1,9 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
-using Timebase.Collector.Abstractions;
-using Timebase.Core.UI.Annotations;
+using Selravo.Collector.Abstractions;
+using Selravo.Core.UI.Annotations;
 
-namespace Timebase.Collector.Simulator;
+namespace Selravo.Collector.Simulator;
 
 /// <summary>
 /// Sequences are hidden from the standard property grid and edited only through the custom editor.

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Auth;
+namespace Selravo.Core.Auth;
 
 /// <summary>
 /// What a connection should do about authentication, resolved from its <see cref="ConnectionAuthBlock"/>.

@@ -1,9 +1,9 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Plugins.Abstractions;
-using Timebase.Core.UI.Contracts;
+using Selravo.Core.Plugins.Abstractions;
+using Selravo.Core.UI.Contracts;
 
-namespace Timebase.Core.Plugins;
+namespace Selravo.Core.Plugins;
 
 /// <summary>
 /// The host's plugin-connectivity aggregator. Every plugin link in the

@@ -1,6 +1,6 @@
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Core.Plugins.Abstractions;
 
-namespace Timebase.Core.Plugins;
+namespace Selravo.Core.Plugins;
 
 /// <summary>
 /// One loaded plugin module: where it came from on disk, the context it

@@ -1,9 +1,9 @@
 using Microsoft.Extensions.Logging;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Core.Plugins.Abstractions;
 
-namespace Timebase.Core.Plugins;
+namespace Selravo.Core.Plugins;
 
 /// <summary>
 /// Generic engine that discovers, isolate-loads, exposes and (re)loads plugin modules
@@ -88,13 +88,13 @@ public sealed class PluginHost<TModule> : IAsyncDisposable
         _sharedAssemblies = sharedAssemblies;
         _onBindingsChanged = onBindingsChanged;
         _isBindingInUse = isBindingInUse;
-        _log = loggerFactory.CreateLogger("Timebase.Core.Plugins.PluginHost");
+        _log = loggerFactory.CreateLogger("Selravo.Core.Plugins.PluginHost");
         // The watchdog calls back into SweepDeferredRetirements on its timer, so deferred bindings
         // are retired even when no further reload happens.
         _watchdog = new PluginUnloadWatchdog(
             options.UnloadWatchdogInterval,
             options.UnloadDeadline,
-            loggerFactory.CreateLogger("Timebase.Core.Plugins.PluginUnloadWatchdog"),
+            loggerFactory.CreateLogger("Selravo.Core.Plugins.PluginUnloadWatchdog"),
             SweepDeferredRetirements);
     }
 

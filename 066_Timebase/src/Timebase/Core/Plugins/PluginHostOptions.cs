@@ -1,6 +1,6 @@
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Core.Plugins.Abstractions;
 
-namespace Timebase.Core.Plugins;
+namespace Selravo.Core.Plugins;
 
 /// <summary>Options controlling where a <see cref="PluginHost{TModule}"/> discovers plugins and how it reloads them.</summary>
 public sealed class PluginHostOptions

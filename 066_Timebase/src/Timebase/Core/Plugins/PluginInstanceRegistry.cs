@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 
-namespace Timebase.Core.Plugins;
+namespace Selravo.Core.Plugins;
 
 /// <summary>
 /// Thread-safe registry of running plugin instances keyed by id, with a separate

@@ -1,7 +1,7 @@
 using System.Reflection;
 using System.Runtime.Loader;
 
-namespace Timebase.Core.Plugins;
+namespace Selravo.Core.Plugins;
 
 /// <summary>
 /// Collectible per-plugin load context. Assemblies whose simple name appears in the

@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
-using Timebase.Core.Plugins.Abstractions;
+using Selravo.Core.Plugins.Abstractions;
 
-namespace Timebase.Core.Plugins;
+namespace Selravo.Core.Plugins;
 
 /// <summary>
 ///     The in-memory runtime truth for every plugin instance: its lifecycle state,

@@ -1,7 +1,7 @@
-using Timebase.Core.Plugins.Abstractions;
-using Timebase.Core.UI.Contracts;
+using Selravo.Core.Plugins.Abstractions;
+using Selravo.Core.UI.Contracts;
 
-namespace Timebase.Core.Plugins;
+namespace Selravo.Core.Plugins;
 
 /// <summary>
 /// Maps plugin runtime state to the string-based status shown to operators; overall values are

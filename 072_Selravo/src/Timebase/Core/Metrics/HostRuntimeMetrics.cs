@@ -1,4 +1,4 @@
-namespace Timebase.Core.Metrics;
+namespace Selravo.Core.Metrics;
 
 /// <summary>
 /// The names the host's own runtime gauges report under, and the series that keep their history — the

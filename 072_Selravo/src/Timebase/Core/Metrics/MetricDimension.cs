@@ -1,4 +1,4 @@
-namespace Timebase.Core.Metrics;
+namespace Selravo.Core.Metrics;
 
 /// <summary> One name-value pair in a <see cref="MetricSeries"/> Key. </summary>
 /// <param name="Name"> The dimension's name. </param>

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Metrics;
+namespace Selravo.Core.Metrics;
 
 /// <summary>
 /// Tunes <see cref="MetricHistorySampler"/>: how often it cuts a sample, and whether the host

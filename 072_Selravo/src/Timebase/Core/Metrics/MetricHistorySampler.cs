@@ -4,7 +4,7 @@ using System.Linq;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
-namespace Timebase.Core.Metrics;
+namespace Selravo.Core.Metrics;
 
 /// <summary>
 /// Windows each registered <see cref="MetricSeries"/> (see <see cref="IMetricSeriesRegistry"/>)

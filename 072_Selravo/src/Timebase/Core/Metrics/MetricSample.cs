@@ -1,4 +1,4 @@
-namespace Timebase.Core.Metrics;
+namespace Selravo.Core.Metrics;
 
 /// <summary>
 /// One stored reading of a <see cref="MetricSeries"/>, carrying the series (and so the

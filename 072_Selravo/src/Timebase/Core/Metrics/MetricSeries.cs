@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace Timebase.Core.Metrics;
+namespace Selravo.Core.Metrics;
 
 /// <summary>
 /// One metric's tallying: its name, dimensions, and how its observations roll into a time bucket.

@@ -1,6 +1,6 @@
 using System.Collections.Concurrent;
 
-namespace Timebase.Core.Metrics;
+namespace Selravo.Core.Metrics;
 
 /// <summary>
 /// Holds the registered <see cref="MetricSeries"/>, keyed on <see cref="MetricSeries.Key"/>.

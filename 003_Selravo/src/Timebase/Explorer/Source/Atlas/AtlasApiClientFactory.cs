@@ -1,8 +1,8 @@
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Auth;
-using Timebase.Explorer.Shared.Atlas;
+using Selravo.Core.Auth;
+using Selravo.Explorer.Shared.Atlas;
 
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 /// <summary>
 /// Thin seam over <see cref="AtlasV1Client"/> so tests can inject a fake/scripted client without

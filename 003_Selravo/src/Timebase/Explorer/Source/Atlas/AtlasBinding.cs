@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 public sealed record AtlasBinding(
     [property: JsonPropertyName("branch")] string Branch,

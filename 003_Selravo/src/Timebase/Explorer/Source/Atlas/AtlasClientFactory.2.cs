@@ -1,6 +1,6 @@
-using Timebase.Atlas.Client;
+using Selravo.Atlas.Client;
 
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 /// <summary>
 /// Creates a <see cref="AtlasClient"/> scoped to one (branch, domain) container.

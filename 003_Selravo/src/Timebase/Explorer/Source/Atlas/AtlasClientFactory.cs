@@ -1,15 +1,15 @@
 using System.Collections.Concurrent;
 
-using Timebase.Atlas.Client;
-using Timebase.Core.Auth;
-using Timebase.Explorer.Source.Abstractions.Connection;
+using Selravo.Atlas.Client;
+using Selravo.Core.Auth;
+using Selravo.Explorer.Source.Abstractions.Connection;
 
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 /// <summary>
-/// Builds a branch/domain-scoped <see cref="Timebase.Atlas.Client.AtlasClient"/> from a
+/// Builds a branch/domain-scoped <see cref="Selravo.Atlas.Client.AtlasClient"/> from a
 /// <see cref="AtlasSourceDetails"/> descriptor + the supported PULSE OAuth handler. The
-/// <see cref="Timebase.Atlas.Client.AtlasClient"/> wraps a single base URL, so this base URL
+/// <see cref="Selravo.Atlas.Client.AtlasClient"/> wraps a single base URL, so this base URL
 /// is the PULSE host root (no <c>/atlas</c> suffix here).
 /// </summary>
 internal static class AtlasClientFactoryProvider

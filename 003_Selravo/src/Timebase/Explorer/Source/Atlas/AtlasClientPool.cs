@@ -1,8 +1,8 @@
 using System.Collections.Concurrent;
 
-using Timebase.Atlas.Client;
+using Selravo.Atlas.Client;
 
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 /// <summary>
 /// Owns the lifetime of <see cref="AtlasClient"/> instances keyed by (branch, domain), enforcing

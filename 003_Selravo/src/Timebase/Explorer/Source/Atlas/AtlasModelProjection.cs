@@ -1,4 +1,4 @@
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 /// <summary>An (Atlas ontology URI of a property) paired with its declared value RANGE.</summary>
 internal sealed record AtlasPropertyRecord(

@@ -1,17 +1,17 @@
 using System.Text.Json.Serialization.Metadata;
 using Microsoft.Extensions.Logging;
-using Timebase.Atlas.Client;
-using Timebase.Explorer.Source.Abstractions.Interfaces;
-using Timebase.Core.Plugins.Abstractions;
-using Timebase.Explorer.Shared;
+using Selravo.Atlas.Client;
+using Selravo.Explorer.Source.Abstractions.Interfaces;
+using Selravo.Core.Plugins.Abstractions;
+using Selravo.Explorer.Shared;
 
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 public sealed class AtlasModule : ISourcePluginModule
 {
     public string TypeName { get; } = typeof(AtlasModule).Assembly.GetName().Name!;
 
-    public string DisplayName { get; } = "Timebase Atlas";
+    public string DisplayName { get; } = "Selravo Atlas";
 
     public Type DetailsType { get; } = typeof(AtlasSourceDetails);
     public JsonTypeInfo DetailsTypeInfo { get; } = AtlasSourceJsonContext.Default.AtlasSourceDetails;

@@ -1,9 +1,9 @@
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Explorer.Source.Abstractions.Interfaces;
-using Timebase.Core.Plugins.Abstractions;
-using Timebase.Explorer.Shared;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Explorer.Source.Abstractions.Interfaces;
+using Selravo.Core.Plugins.Abstractions;
+using Selravo.Explorer.Shared;
 
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 /// <summary>
 /// Facade that routes each plug-in call to one service; only the realtime service is built lazily.

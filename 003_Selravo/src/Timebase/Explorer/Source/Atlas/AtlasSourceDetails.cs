@@ -1,11 +1,11 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using System.Text.Json.Serialization;
-using Timebase.Explorer.Shared;
-using Timebase.Core.UI.Annotations;
-using Timebase.Core.UI.Enums;
+using Selravo.Explorer.Shared;
+using Selravo.Core.UI.Annotations;
+using Selravo.Core.UI.Enums;
 
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum AtlasBrowseView

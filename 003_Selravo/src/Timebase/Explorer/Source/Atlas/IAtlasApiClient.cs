@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
-using Timebase.Atlas.Shared.Ingestion;
+using Selravo.Atlas.Shared.Ingestion;
 
-namespace Timebase.Explorer.Source.Atlas;
+namespace Selravo.Explorer.Source.Atlas;
 
 /// <summary>
 /// Seam over the <c>AtlasClient</c> for the Atlas source plugin: the plugin codes against

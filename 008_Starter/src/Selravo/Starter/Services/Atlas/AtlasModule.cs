@@ -13,5 +13,5 @@ public sealed class AtlasModule : IServiceModule
     /// </summary>
     public LaunchDescriptor? Launch => new(
         Release: @"..\Atlas\Selravo.Atlas.exe",
-        Debug: @"..\..\..\Timebase.Atlas\src\Selravo.Atlas\bin\Debug\" + BuildInfo.Tfm + @"\Timebase.Atlas.exe");
+        Debug: @"..\..\..\Selravo.Atlas\src\Selravo.Atlas\bin\Debug\" + BuildInfo.Tfm + @"\Selravo.Atlas.exe");
 }

@@ -1,13 +1,13 @@
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Core.Logging;
-using Timebase.Core.Plugins;
-using Timebase.Core.Plugins.Abstractions;
-using Timebase.Explorer.Services;
-using Timebase.Explorer.Shared;
-using Timebase.Explorer.Source.Abstractions.Interfaces;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Core.Logging;
+using Selravo.Core.Plugins;
+using Selravo.Core.Plugins.Abstractions;
+using Selravo.Explorer.Services;
+using Selravo.Explorer.Shared;
+using Selravo.Explorer.Source.Abstractions.Interfaces;
 using Microsoft.Extensions.Logging;
 
-namespace Timebase.Explorer.Providers.Orchestrators;
+namespace Selravo.Explorer.Providers.Orchestrators;
 
 internal sealed class HistoricalDataOrchestrator
 {

@@ -1,4 +1,4 @@
-namespace Timebase.Atlas.Shared.Model;
+namespace Selravo.Atlas.Shared.Model;
 
 // Builds a World.
 public interface IWorldFactory

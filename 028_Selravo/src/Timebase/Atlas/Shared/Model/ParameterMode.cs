@@ -1,4 +1,4 @@
-namespace Timebase.Atlas.Shared.Model;
+namespace Selravo.Atlas.Shared.Model;
 
 /// <summary>
 /// How a parameter's collection passes its elements to a function.

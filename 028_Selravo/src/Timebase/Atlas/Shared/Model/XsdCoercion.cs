@@ -1,6 +1,6 @@
 using System.Globalization;
 
-namespace Timebase.Atlas.Shared.Model;
+namespace Selravo.Atlas.Shared.Model;
 
 /// <summary>
 /// Bidirectional type coercion between XSD wire types, storage column representations,

@@ -1,4 +1,4 @@
-namespace Timebase.Atlas.Shared.Model;
+namespace Selravo.Atlas.Shared.Model;
 
 // XSD Simple Types — the wire's type system, represented as full XSD type URIs.
 public static class XsdTypes

@@ -1,6 +1,6 @@
-using Timebase.Atlas.Shared.Model;
+using Selravo.Atlas.Shared.Model;
 
-namespace Timebase.Atlas.Shared.Subscriptions;
+namespace Selravo.Atlas.Shared.Subscriptions;
 
 public interface IPropertyChangeBus
 {

@@ -1,7 +1,7 @@
 using System.Threading.Channels;
-using Timebase.Atlas.Shared.Model;
+using Selravo.Atlas.Shared.Model;
 
-namespace Timebase.Atlas.Shared.Subscriptions;
+namespace Selravo.Atlas.Shared.Subscriptions;
 
 /// <summary>
 /// Events are read from Reader. Dispose asynchronously to end the subscription.

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>
 /// Signals that a skill-file upload's extension is not on the allowlist. Handled at the rest edge by

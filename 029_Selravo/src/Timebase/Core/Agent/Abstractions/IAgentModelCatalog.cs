@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>The set of models an agent may be authored against.</summary>
 public interface IAgentModelCatalog

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.AI;
-using Timebase.Core.Agent.Models;
+using Selravo.Core.Agent.Models;
 
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>Resolves the chat client an agent's manifest calls for.</summary>
 public interface IAgentModelResolver

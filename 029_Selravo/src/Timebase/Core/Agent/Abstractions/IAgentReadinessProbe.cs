@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>Reports whether the agent host is ready to serve.</summary>
 public interface IAgentReadinessProbe

@@ -1,6 +1,6 @@
-using Timebase.Core.Agent.Models;
+using Selravo.Core.Agent.Models;
 
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>The agents known to the host.</summary>
 public interface IAgentRegistry

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.AI;
-using Timebase.Core.Agent.Models;
+using Selravo.Core.Agent.Models;
 
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>Runs a user message through an agent and streams its reply.</summary>
 public interface IAgentRuntime

@@ -1,6 +1,6 @@
 using Microsoft.Extensions.AI;
 
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>Wraps a tool before it is handed to an agent.</summary>
 public interface IAgentToolDecorator

@@ -1,6 +1,6 @@
-using Timebase.Core.Agent.Models;
+using Selravo.Core.Agent.Models;
 
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>Stores the files attached to a session.</summary>
 public interface ISessionFileStore

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>Turns uploaded audio into text for dictation.</summary>
 public interface ITranscriptionService

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>
 /// Signals that a session-file name was structurally unsafe or malformed (path separators, traversal,

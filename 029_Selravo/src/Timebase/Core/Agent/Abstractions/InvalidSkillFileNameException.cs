@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>
 /// Signals that a skill-file name was structurally unsafe or malformed. Thrown by the validator and

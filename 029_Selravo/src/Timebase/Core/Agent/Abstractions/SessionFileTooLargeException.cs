@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>
 /// Signals that a session-file upload (or a candidate directory's combined size) exceeded an 8a.4 cap.

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>
 /// Signals that a skill-file upload (or a candidate directory's combined size) exceeded the 8e.1b cap.

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>
 /// Thrown when the Whisper runtime or its model cannot be prepared. The dictation endpoint maps this to 503,

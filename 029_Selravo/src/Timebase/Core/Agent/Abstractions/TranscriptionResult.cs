@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Abstractions;
+namespace Selravo.Core.Agent.Abstractions;
 
 /// <summary>
 /// The outcome of transcribing one audio upload. Durations are measured by the service itself, so a client

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Api;
+namespace Selravo.Core.Agent.Api;
 
 /// <summary>
 /// Metadata for a single file attachment.

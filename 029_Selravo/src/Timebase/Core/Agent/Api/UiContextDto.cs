@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Api;
+namespace Selravo.Core.Agent.Api;
 
 /// <summary>
 /// UI context payload carrying the tab, selection and chrome state lists.

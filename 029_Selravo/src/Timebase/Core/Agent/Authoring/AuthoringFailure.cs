@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Authoring;
+namespace Selravo.Core.Agent.Authoring;
 
 /// <summary>
 /// The outcome tier of an authoring-operation failure. Each maps to a distinct HTTP status at the

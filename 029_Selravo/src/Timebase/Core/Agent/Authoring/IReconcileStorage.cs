@@ -1,6 +1,6 @@
-using Timebase.Core.Agent.Markdown;
+using Selravo.Core.Agent.Markdown;
 
-namespace Timebase.Core.Agent.Authoring;
+namespace Selravo.Core.Agent.Authoring;
 
 /// <summary>
 /// Raw filesystem operations the reconciliation loop performs. Kept separate from

@@ -1,6 +1,6 @@
-using Timebase.Core.Agent.Models;
+using Selravo.Core.Agent.Models;
 
-namespace Timebase.Core.Agent.Mcp;
+namespace Selravo.Core.Agent.Mcp;
 
 /// <summary>
 /// Resolves the bearer token a remote MCP server's definition names via <c>auth_token_env</c>, read from

@@ -1,7 +1,7 @@
-using Timebase.Core.Agent.Models;
+using Selravo.Core.Agent.Models;
 using ModelContextProtocol.Client;
 
-namespace Timebase.Core.Agent.Mcp;
+namespace Selravo.Core.Agent.Mcp;
 
 /// <summary>
 /// Establishes ONE MCP server connection from its <see cref="McpServerConfig"/> — transport selection

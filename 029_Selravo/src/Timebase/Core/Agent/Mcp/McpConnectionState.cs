@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Mcp;
+namespace Selravo.Core.Agent.Mcp;
 
 /// <summary>
 /// Observable per-server connection state (T-221). Deliberately finer than "did the last connect

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Runtime;
+namespace Selravo.Core.Agent.Runtime;
 
 /// <summary>
 /// Inference only — everything else the transcription service needs (decoding the upload, deciding it is too

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.Skills;
+namespace Selravo.Core.Agent.Skills;
 
 /// <summary>
 /// Is the choke point every in-core gated external-process path composes over rather than owning a runner.

@@ -3,7 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Serilog.Events;
 
-namespace Timebase.Core.Agent.Tools;
+namespace Selravo.Core.Agent.Tools;
 
 /// <summary>
 /// Reads the flat-file sink's own output — the reader over what the writer writes.

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Agent.UiMap;
+namespace Selravo.Core.Agent.UiMap;
 
 /// <summary>
 /// Host-scoped, immutable registry of the loaded UI map (ch18 §4.3). Populated once at startup and

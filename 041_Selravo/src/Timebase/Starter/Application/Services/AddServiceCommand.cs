@@ -1,11 +1,11 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Starter.Domain.Errors;
-using Timebase.Starter.Services;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Starter.Domain.Errors;
+using Selravo.Starter.Services;
 
-namespace Timebase.Starter.Application.Services;
+namespace Selravo.Starter.Application.Services;
 
 public sealed record AddServiceCommand(
     string StackId,

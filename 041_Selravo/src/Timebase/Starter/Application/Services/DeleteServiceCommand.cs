@@ -1,7 +1,7 @@
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Starter.Domain.Errors;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Starter.Domain.Errors;
 
-namespace Timebase.Starter.Application.Services;
+namespace Selravo.Starter.Application.Services;
 
 public sealed record DeleteServiceCommand(string Id) : IRequest<Result>;
 

@@ -1,10 +1,10 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Timebase.Core.Configuration;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Starter.Domain.Errors;
+using Selravo.Core.Configuration;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Starter.Domain.Errors;
 
-namespace Timebase.Starter.Application.Services;
+namespace Selravo.Starter.Application.Services;
 
 public sealed record GetServiceQuery(string Id) : IRequest<Result<string>>;
 

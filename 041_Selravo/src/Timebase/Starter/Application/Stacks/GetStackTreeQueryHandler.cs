@@ -1,9 +1,9 @@
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Starter.Application.Processes;
-using Timebase.Starter.Config.Migration;
-using Timebase.Starter.Domain.Errors;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Starter.Application.Processes;
+using Selravo.Starter.Config.Migration;
+using Selravo.Starter.Domain.Errors;
 
-namespace Timebase.Starter.Application.Stacks;
+namespace Selravo.Starter.Application.Stacks;
 
 /// <summary>
 /// Builds the group tree from the current service summaries and the configured group records; it

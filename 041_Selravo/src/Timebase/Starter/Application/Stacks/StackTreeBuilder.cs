@@ -1,9 +1,9 @@
 using System.Text.Json.Serialization;
-using Timebase.Core.UI.Contracts;
-using Timebase.Starter.Application.Processes;
-using Timebase.Starter.Config.Migration;
+using Selravo.Core.UI.Contracts;
+using Selravo.Starter.Application.Processes;
+using Selravo.Starter.Config.Migration;
 
-namespace Timebase.Starter.Application.Stacks;
+namespace Selravo.Starter.Application.Stacks;
 
 [WireContract]
 public sealed record StackNode(

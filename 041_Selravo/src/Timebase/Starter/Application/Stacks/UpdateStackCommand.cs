@@ -1,7 +1,7 @@
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Starter.Domain.Errors;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Starter.Domain.Errors;
 
-namespace Timebase.Starter.Application.Stacks;
+namespace Selravo.Starter.Application.Stacks;
 
 public sealed record UpdateStackCommand(string Id, string NewName) : IRequest<Result>;
 

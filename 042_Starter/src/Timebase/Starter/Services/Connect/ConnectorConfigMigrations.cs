@@ -1,13 +1,13 @@
 using System.Collections.Generic;
-using Timebase.Core.Configuration.Abstractions;
-using Timebase.Core.Configuration.Migration;
+using Selravo.Core.Configuration.Abstractions;
+using Selravo.Core.Configuration.Migration;
 
-namespace Timebase.Starter.Services.Connect;
+namespace Selravo.Starter.Services.Connect;
 
-/// <summary>Plugin-owned schema migrations for Timebase.Connector.</summary>
+/// <summary>Plugin-owned schema migrations for Selravo.Connector.</summary>
 public sealed class ConnectorConfigMigrations : IPluginSchemaMigrations
 {
-    public string PluginType => "Timebase.Connector";
+    public string PluginType => "Selravo.Connector";
 
     /// <remarks>
     /// Connector's config is embedded in services.config under the "Connector" section.

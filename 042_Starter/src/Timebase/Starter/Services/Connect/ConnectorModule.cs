@@ -1,11 +1,11 @@
 using System;
-using Timebase.Starter.Services.Abstractions;
+using Selravo.Starter.Services.Abstractions;
 
-namespace Timebase.Starter.Services.Connect;
+namespace Selravo.Starter.Services.Connect;
 
 public sealed class ConnectorModule : IServiceModule
 {
-    public string TypeName => "Timebase.Connector";
+    public string TypeName => "Selravo.Connector";
     public string DisplayName => "Connect";
 
     public Type ConfigType => typeof(ConnectorConfig);
@@ -15,6 +15,6 @@ public sealed class ConnectorModule : IServiceModule
     /// framework.
     /// </summary>
     public LaunchDescriptor Launch => new(
-            "..\\Connector\\Timebase.Connect.exe",
-            "..\\..\\..\\Timebase.Connect\\src\\Timebase.Connect\\bin\\Debug\\net10.0\\Timebase.Connect.exe");
+            "..\\Connector\\Selravo.Connect.exe",
+            "..\\..\\..\\Selravo.Connect\\src\\Selravo.Connect\\bin\\Debug\\net10.0\\Selravo.Connect.exe");
 }

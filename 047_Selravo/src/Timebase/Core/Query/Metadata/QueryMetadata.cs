@@ -1,4 +1,4 @@
-namespace Timebase.Core.Query.Metadata;
+namespace Selravo.Core.Query.Metadata;
 
 /// <summary>
 /// Represents a single-word alias that stands for a specific field value.

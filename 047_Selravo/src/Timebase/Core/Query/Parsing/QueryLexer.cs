@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 
-namespace Timebase.Core.Query.Parsing;
+namespace Selravo.Core.Query.Parsing;
 
 /// <summary>
 /// Tokenizes query strings into tokens for parsing.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Timebase.Core.Query.Parsing;
+namespace Selravo.Core.Query.Parsing;
 
 /// <summary>
 /// Base class for all query AST node types.

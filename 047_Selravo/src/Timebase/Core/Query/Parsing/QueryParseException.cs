@@ -1,6 +1,6 @@
 using System;
 
-namespace Timebase.Core.Query.Parsing;
+namespace Selravo.Core.Query.Parsing;
 
 /// <summary>
 /// Exception thrown when query parsing fails due to syntax errors.

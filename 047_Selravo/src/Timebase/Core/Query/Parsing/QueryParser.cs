@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Timebase.Core.Query.Metadata;
+using Selravo.Core.Query.Metadata;
 
-namespace Timebase.Core.Query.Parsing;
+namespace Selravo.Core.Query.Parsing;
 
 /// <summary>
 /// Parses tokenized query strings into an Abstract Syntax Tree (AST).

@@ -1,6 +1,6 @@
 using System;
 
-namespace Timebase.Core.Query.Parsing;
+namespace Selravo.Core.Query.Parsing;
 
 /// <summary>
 /// Represents a single token in a tokenized query string.

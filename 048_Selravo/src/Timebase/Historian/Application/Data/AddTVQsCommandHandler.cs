@@ -1,14 +1,14 @@
 using MediatR;
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Application.Abstractions.Commands;
-using Timebase.Core.Application.Abstractions.Events;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Historian.Domain.Datasets;
-using Timebase.Historian.Shared;
-using Timebase.Storage.Domain;
-using TVQ = Timebase.Storage.Domain.TVQ;
+using Selravo.Core.Application.Abstractions.Commands;
+using Selravo.Core.Application.Abstractions.Events;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Historian.Domain.Datasets;
+using Selravo.Historian.Shared;
+using Selravo.Storage.Domain;
+using TVQ = Selravo.Storage.Domain.TVQ;
 
-namespace Timebase.Historian.Application.Data;
+namespace Selravo.Historian.Application.Data;
 
 internal sealed class AddTVQsCommandHandler(IHistorian historian, IMediator mediator)
     : ICommandHandler<AddTVQsCommand, WriteResult>

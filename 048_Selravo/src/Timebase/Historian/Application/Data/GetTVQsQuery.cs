@@ -1,7 +1,7 @@
-using Timebase.Core.Application.Abstractions.Queries;
-using Timebase.Historian.Shared;
+using Selravo.Core.Application.Abstractions.Queries;
+using Selravo.Historian.Shared;
 
-namespace Timebase.Historian.Application.Data;
+namespace Selravo.Historian.Application.Data;
 
 /// <summary>
 /// Query to get the TVQs for a tag. Supports both absolute and relative time ranges.

@@ -1,14 +1,14 @@
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Application.Abstractions.Queries;
-using Timebase.Core.Application.Utilities;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Historian.Domain.Datasets;
-using Timebase.Historian.Shared;
-using Timebase.Storage;
-using Timebase.Storage.Domain;
+using Selravo.Core.Application.Abstractions.Queries;
+using Selravo.Core.Application.Utilities;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Historian.Domain.Datasets;
+using Selravo.Historian.Shared;
+using Selravo.Storage;
+using Selravo.Storage.Domain;
 
-namespace Timebase.Historian.Application.Data;
+namespace Selravo.Historian.Application.Data;
 
 internal sealed class GetTVQsQueryHandler(IHistorian historian)
     : IQueryHandler<GetTVQsQuery, TVQsResponse>

@@ -1,11 +1,11 @@
 using MediatR;
 
-using Timebase.Core.API.I3x;
-using Timebase.Historian.I3X;
-using Timebase.Historian.I3X.DTOs;
-using Timebase.Storage.Notifications;
+using Selravo.Core.API.I3x;
+using Selravo.Historian.I3X;
+using Selravo.Historian.I3X.DTOs;
+using Selravo.Storage.Notifications;
 
-namespace Timebase.Historian.Application.Data;
+namespace Selravo.Historian.Application.Data;
 
 /// <summary>
 /// Fans TVQsAddedNotification out to matching I3X subscriptions.

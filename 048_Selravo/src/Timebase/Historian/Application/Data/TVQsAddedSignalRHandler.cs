@@ -2,10 +2,10 @@ using MediatR;
 
 using Microsoft.AspNetCore.SignalR;
 
-using Timebase.Historian.Shared;
-using Timebase.Storage.Notifications;
+using Selravo.Historian.Shared;
+using Selravo.Storage.Notifications;
 
-namespace Timebase.Historian.Application.Data;
+namespace Selravo.Historian.Application.Data;
 
 /// <summary>
 /// Handles TVQsAddedNotification and pushes data to SignalR clients subscribed to the specific tagname.

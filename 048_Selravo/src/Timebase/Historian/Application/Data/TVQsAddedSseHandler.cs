@@ -1,10 +1,10 @@
 using MediatR;
 
-using Timebase.Historian.Shared;
-using Timebase.Historian.Sse;
-using Timebase.Storage.Notifications;
+using Selravo.Historian.Shared;
+using Selravo.Historian.Sse;
+using Selravo.Storage.Notifications;
 
-namespace Timebase.Historian.Application.Data;
+namespace Selravo.Historian.Application.Data;
 
 /// <summary>
 /// Handles TVQsAddedNotification and pushes data to SSE connections subscribed to the specific tagname.

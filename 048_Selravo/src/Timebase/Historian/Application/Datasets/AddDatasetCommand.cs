@@ -1,8 +1,8 @@
-using Timebase.Core.Application.Abstractions.Commands;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Historian.Shared;
+using Selravo.Core.Application.Abstractions.Commands;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Historian.Shared;
 
-namespace Timebase.Historian.Application.Datasets;
+namespace Selravo.Historian.Application.Datasets;
 
 /// <summary>
 /// A null Name is treated as empty and rejected as invalid.

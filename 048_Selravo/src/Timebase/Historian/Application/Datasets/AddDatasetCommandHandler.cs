@@ -1,10 +1,10 @@
-using Timebase.Core.Application.Abstractions.Commands;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Historian.Domain.Datasets;
-using Timebase.Storage;
+using Selravo.Core.Application.Abstractions.Commands;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Historian.Domain.Datasets;
+using Selravo.Storage;
 
 
-namespace Timebase.Historian.Application.Datasets;
+namespace Selravo.Historian.Application.Datasets;
 
 /// <summary>
 /// Creates a dataset in the historian and applies its optional purge and late-data settings.

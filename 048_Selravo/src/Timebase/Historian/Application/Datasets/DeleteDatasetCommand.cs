@@ -1,6 +1,6 @@
-using Timebase.Core.Application.Abstractions.Commands;
-using Timebase.Core.Domain.Abstractions;
+using Selravo.Core.Application.Abstractions.Commands;
+using Selravo.Core.Domain.Abstractions;
 
-namespace Timebase.Historian.Application.Datasets;
+namespace Selravo.Historian.Application.Datasets;
 
 public record DeleteDatasetCommand(string DatasetName) : ICommand;

@@ -1,8 +1,8 @@
-using Timebase.Core.Application.Abstractions.Queries;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Historian.Shared;
+using Selravo.Core.Application.Abstractions.Queries;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Historian.Shared;
 
-namespace Timebase.Historian.Application.Datasets;
+namespace Selravo.Historian.Application.Datasets;
 
 /// <summary>
 /// Dataset is the name to look up. An unknown name yields DatasetNotFound.

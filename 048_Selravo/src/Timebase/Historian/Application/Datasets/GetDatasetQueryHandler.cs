@@ -1,10 +1,10 @@
-using Timebase.Core.Application.Abstractions.Queries;
-using Timebase.Core.Domain.Abstractions;
-using Timebase.Historian.Domain.Datasets;
-using Timebase.Historian.Shared;
-using Timebase.Storage;
+using Selravo.Core.Application.Abstractions.Queries;
+using Selravo.Core.Domain.Abstractions;
+using Selravo.Historian.Domain.Datasets;
+using Selravo.Historian.Shared;
+using Selravo.Storage;
 
-namespace Timebase.Historian.Application.Datasets;
+namespace Selravo.Historian.Application.Datasets;
 
 /// <summary>
 /// Retrieves data from the historian based on the specified query parameters.

@@ -3,7 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Configuration;
 
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// Reads one key of a plugin's configuration as the text the plugin's settings page stores it as.

@@ -1,7 +1,7 @@
 using System.Net;
 using System.Net.Http;
 
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// A connection attempt that did not succeed, judged from the exception that surfaced — the test
@@ -44,7 +44,7 @@ public static class ConnectionFailureClassifier
     /// The fault is matched by its full type name, so renaming or moving that type turns off this
     /// first rule without any error.
     /// </summary>
-    private const string AuthFaultType = "Timebase.Core.Auth.ConnectionAuthException";
+    private const string AuthFaultType = "Selravo.Core.Auth.ConnectionAuthException";
 
     /// <param name="failure">The exception a connection attempt surfaced.</param>
     /// <param name="target">What is being reached — "server", "identity provider" — for the message.</param>

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// Sequences a connection's retries: a quick, jittered ladder while the failure is transient,

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// The exception and every cause beneath it.

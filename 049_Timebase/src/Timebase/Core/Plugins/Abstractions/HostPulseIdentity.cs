@@ -1,6 +1,6 @@
 using System.Text;
 
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// The Pulse client identity a driver uses to sign in to its host's identity provider.

@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Configuration;
 
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>PLG-05: plugin context exposing its configuration subtree.</summary>
 public interface IConfigurablePluginContext : IPluginContext

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// Plugin-facing seam for reporting a failure the plugin itself knows about,

@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// Exercise a configuration *before* it is saved, and answer with what went

@@ -1,4 +1,4 @@
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// Connecting is the first member and so the default value; an uninitialised result reads as a link

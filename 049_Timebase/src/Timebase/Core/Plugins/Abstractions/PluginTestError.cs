@@ -1,4 +1,4 @@
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// One reason a candidate configuration does not work — or <see cref="Field"/>

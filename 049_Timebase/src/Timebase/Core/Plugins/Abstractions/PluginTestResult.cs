@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// What testing a candidate configuration found out.

@@ -1,6 +1,6 @@
 using System.Linq;
 
-namespace Timebase.Core.Plugins.Abstractions;
+namespace Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
 /// A TLS trust rejection, recognised by the exceptions a layer actually

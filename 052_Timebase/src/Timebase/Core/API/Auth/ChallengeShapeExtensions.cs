@@ -2,11 +2,11 @@ using System;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.DependencyInjection;
 
-namespace Timebase.Core.API.Auth;
+namespace Selravo.Core.API.Auth;
 
 public static class ChallengeShapeExtensions
 {
-    public static IServiceCollection AddTimebaseChallengeShape(this IServiceCollection services)
+    public static IServiceCollection AddSelravoChallengeShape(this IServiceCollection services)
     {
         ArgumentNullException.ThrowIfNull(services);
         // Registered as a singleton, so it replaces the default result handler only if resolved

@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.Extensions.Options;
 
-namespace Timebase.Core.API.Auth;
+namespace Selravo.Core.API.Auth;
 
 /// <summary>
 /// Authorization policy provider for when auth is turned off: the default policy lets every request

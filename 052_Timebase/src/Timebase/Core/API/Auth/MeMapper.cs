@@ -1,6 +1,6 @@
 using System.Security.Claims;
 
-namespace Timebase.Core.API.Auth;
+namespace Selravo.Core.API.Auth;
 
 /// <summary>Flattens a <see cref="ClaimsPrincipal"/> into
 /// <see cref="MeDto"/>.</summary>

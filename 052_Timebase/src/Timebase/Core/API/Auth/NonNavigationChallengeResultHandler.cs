@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Authorization.Policy;
 
-namespace Timebase.Core.API.Auth;
+namespace Selravo.Core.API.Auth;
 
 /// <summary>Turns an unanswered protected data request into a 401/403 when an
 /// interactive challenge scheme would otherwise convert it into a 302.</summary>
@@ -32,7 +32,7 @@ public sealed class NonNavigationChallengeResultHandler : IAuthorizationMiddlewa
 
         // Navigations keep the stock behaviour so a page load can still be redirected to sign-in.
         var defeated = (authorizeResult.Challenged || authorizeResult.Forbidden)
-            && !TimebaseRequestPurpose.IsNavigation(context.Request);
+            && !SelravoRequestPurpose.IsNavigation(context.Request);
 
         if (defeated && await ShapeAsync(context, policy, authorizeResult.Challenged).ConfigureAwait(false))
             return;

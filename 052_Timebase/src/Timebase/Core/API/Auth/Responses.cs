@@ -1,4 +1,4 @@
-namespace Timebase.Core.API.Auth;
+namespace Selravo.Core.API.Auth;
 
 /// <summary>A single claim as sent to the browser. Separate from
 /// <see cref="System.Security.Claims.Claim"/>, which is not serialisable in any

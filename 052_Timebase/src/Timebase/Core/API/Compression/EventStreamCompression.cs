@@ -7,7 +7,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 
-namespace Timebase.Core.API.Compression;
+namespace Selravo.Core.API.Compression;
 
 /// <summary>
 /// Opt-in marker for response compression: an endpoint tagged with it also gets
@@ -92,7 +92,7 @@ public sealed class EventStreamCompressionProvider(
 
 public static class ResponseCompressionExtensions
 {
-    public static IServiceCollection AddTimebaseResponseCompression(
+    public static IServiceCollection AddSelravoResponseCompression(
         this IServiceCollection services)
     {
         services.AddResponseCompression(options =>

@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 
-namespace Timebase.Core.API.Errors;
+namespace Selravo.Core.API.Errors;
 
 public static class ApiNotFoundFallback
 {

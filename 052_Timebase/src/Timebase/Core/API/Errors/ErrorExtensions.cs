@@ -1,8 +1,8 @@
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
-using Timebase.Core.Domain.Abstractions;
+using Selravo.Core.Domain.Abstractions;
 
-namespace Timebase.Core.API.Errors;
+namespace Selravo.Core.API.Errors;
 
 public static class ErrorExtensions
 {

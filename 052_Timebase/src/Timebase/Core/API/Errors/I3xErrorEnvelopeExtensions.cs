@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.WebUtilities;
 
-namespace Timebase.Core.API.Errors;
+namespace Selravo.Core.API.Errors;
 
 /// <summary>
 /// Rewrites empty client-error responses and unreadable requests for routes under

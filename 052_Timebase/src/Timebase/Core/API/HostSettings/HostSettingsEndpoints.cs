@@ -7,12 +7,12 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Timebase.Core.Auth;
-using Timebase.Core.Configuration;
-using Timebase.Core.UI.Enums;
-using Timebase.Core.UI.Schema;
+using Selravo.Core.Auth;
+using Selravo.Core.Configuration;
+using Selravo.Core.UI.Enums;
+using Selravo.Core.UI.Schema;
 
-namespace Timebase.Core.API.HostSettings;
+namespace Selravo.Core.API.HostSettings;
 
 /// <summary>
 /// Settings editor endpoints for the host settings file.
@@ -158,7 +158,7 @@ public static class HostSettingsEndpoints
                     // the file.
                     var contentionLogger = httpContext.RequestServices
                             .GetRequiredService<ILoggerFactory>()
-                            .CreateLogger("Timebase.Core.API.HostSettings");
+                            .CreateLogger("Selravo.Core.API.HostSettings");
                     ConfigFileWriter.WriteAtomic(
                             filePath,
                             existingMerged.ToJsonString(ConfigurationJson.WriteOptions),

@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 
-namespace Timebase.Core.API.HostSettings;
+namespace Selravo.Core.API.HostSettings;
 
 /// <summary>
 /// How an admin-configured identity provider is addressed [the <c>Host/Port/UseTls</c> sub-fields of the

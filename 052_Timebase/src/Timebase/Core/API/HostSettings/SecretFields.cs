@@ -2,11 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
-using Timebase.Core.Auth;
-using Timebase.Core.UI.Enums;
-using Timebase.Core.UI.Schema;
+using Selravo.Core.Auth;
+using Selravo.Core.UI.Enums;
+using Selravo.Core.UI.Schema;
 
-namespace Timebase.Core.API.HostSettings;
+namespace Selravo.Core.API.HostSettings;
 
 public static class SecretFields
 {

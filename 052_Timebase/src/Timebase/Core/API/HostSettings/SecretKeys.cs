@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Timebase.Core.API.HostSettings;
+namespace Selravo.Core.API.HostSettings;
 
 /// <summary>
 /// The secret-bearing keys of a settings document: the schema's own <c>Password</c> fields

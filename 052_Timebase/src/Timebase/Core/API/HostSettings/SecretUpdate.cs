@@ -3,9 +3,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Http;
-using Timebase.Core.Auth;
+using Selravo.Core.Auth;
 
-namespace Timebase.Core.API.HostSettings;
+namespace Selravo.Core.API.HostSettings;
 
 /// <summary>
 /// The single shared contract for writing a secret in settings (across the connection <c>Auth</c>

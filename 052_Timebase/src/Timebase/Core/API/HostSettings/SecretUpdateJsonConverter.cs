@@ -2,7 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
-namespace Timebase.Core.API.HostSettings;
+namespace Selravo.Core.API.HostSettings;
 
 /// <summary>
 /// JSON contract for <see cref="SecretUpdate"/> across the wire (the Auth panel's PATCH) and the

@@ -5,9 +5,9 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Timebase.Core.Analytics.Abstractions.Data;
+using Selravo.Core.Analytics.Abstractions.Data;
 
-namespace Timebase.Core.Analytics.Normalization
+namespace Selravo.Core.Analytics.Normalization
 {
     /// <summary>
     /// Merges several time-ordered point lists into rows keyed by timestamp, each row holding one

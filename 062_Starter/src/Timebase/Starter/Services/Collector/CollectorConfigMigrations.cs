@@ -1,7 +1,7 @@
-using Timebase.Core.Configuration.Abstractions;
-using Timebase.Core.Configuration.Migration;
+using Selravo.Core.Configuration.Abstractions;
+using Selravo.Core.Configuration.Migration;
 
-namespace Timebase.Starter.Services.Collector;
+namespace Selravo.Starter.Services.Collector;
 
 /// <summary>
 /// Per-plugin config schema migrations for the Collector.
@@ -10,7 +10,7 @@ namespace Timebase.Starter.Services.Collector;
 public sealed class CollectorConfigMigrations : IPluginSchemaMigrations
 {
     /// <inheritdoc />
-    public string PluginType => "Timebase.Collector";
+    public string PluginType => "Selravo.Collector";
 
     /// <inheritdoc />
     public string TargetConfigFile => "services.config";

@@ -1,6 +1,6 @@
-using Timebase.Starter.Services.Abstractions;
+using Selravo.Starter.Services.Abstractions;
 
-namespace Timebase.Starter.Services.Collector;
+namespace Selravo.Starter.Services.Collector;
 
 /// <summary>
 /// Starter module that launches the Collector service.
@@ -8,7 +8,7 @@ namespace Timebase.Starter.Services.Collector;
 public sealed class CollectorModule : IServiceModule
 {
     /// <inheritdoc />
-    public string TypeName => "Timebase.Collector";
+    public string TypeName => "Selravo.Collector";
 
     /// <inheritdoc />
     public string DisplayName => "Collector";
@@ -18,6 +18,6 @@ public sealed class CollectorModule : IServiceModule
 
     /// <inheritdoc />
     public LaunchDescriptor Launch => new(
-        ReleaseRelativePath: @"..\Collector\Timebase.Collector.exe",
-        SiblingRelativePath: @"..\..\..\Timebase.Collector\src\Timebase.Collector\bin\Debug\" + BuildInfo.Tfm + @"\Timebase.Collector.exe");
+        ReleaseRelativePath: @"..\Collector\Selravo.Collector.exe",
+        SiblingRelativePath: @"..\..\..\Selravo.Collector\src\Selravo.Collector\bin\Debug\" + BuildInfo.Tfm + @"\Selravo.Collector.exe");
 }

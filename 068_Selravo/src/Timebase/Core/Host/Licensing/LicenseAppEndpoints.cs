@@ -5,20 +5,20 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Timebase.Core.Configuration;
-using Timebase.Core.Licensing;
-using Timebase.Core.Metrics;
+using Selravo.Core.Configuration;
+using Selravo.Core.Licensing;
+using Selravo.Core.Metrics;
 
-namespace Timebase.Core.Host.Licensing;
+namespace Selravo.Core.Host.Licensing;
 
 public static class LicenseAppEndpoints
 {
     // Read-only license state, available to any UiAccess user. Each host passes its own
     // license component.
-    public static IEndpointRouteBuilder MapTimebaseLicense(this IEndpointRouteBuilder app, string component, IConfiguration configuration)
-        => app.MapTimebaseLicense(component, PulseConnection.IsAuthEnabled(configuration));
+    public static IEndpointRouteBuilder MapSelravoLicense(this IEndpointRouteBuilder app, string component, IConfiguration configuration)
+        => app.MapSelravoLicense(component, PulseConnection.IsAuthEnabled(configuration));
 
-    public static IEndpointRouteBuilder MapTimebaseLicense(this IEndpointRouteBuilder app, string component, bool authEnabled)
+    public static IEndpointRouteBuilder MapSelravoLicense(this IEndpointRouteBuilder app, string component, bool authEnabled)
     {
         // An empty or whitespace component throws at mapping time, before any request is served.
         ArgumentException.ThrowIfNullOrWhiteSpace(component);

@@ -5,21 +5,21 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.Configuration;
-using Timebase.Core.Configuration;
+using Selravo.Core.Configuration;
 
-namespace Timebase.Core.Host.Plugins;
+namespace Selravo.Core.Host.Plugins;
 
 public static class AppPluginEndpoints
 {
     // Reading plugin metadata requires the UiAccess policy; running a plugin test requires
     // the UiAdministratorAccess policy.
-    public static IEndpointRouteBuilder MapTimebasePlugins(this IEndpointRouteBuilder app, IConfiguration configuration)
-        => app.MapTimebasePlugins(PulseConnection.IsAuthEnabled(configuration));
+    public static IEndpointRouteBuilder MapSelravoPlugins(this IEndpointRouteBuilder app, IConfiguration configuration)
+        => app.MapSelravoPlugins(PulseConnection.IsAuthEnabled(configuration));
 
     /// <summary>
     /// All routes share the /app/plugins prefix; typeName comes straight from the path segment.
     /// </summary>
-    public static IEndpointRouteBuilder MapTimebasePlugins(this IEndpointRouteBuilder app, bool authEnabled)
+    public static IEndpointRouteBuilder MapSelravoPlugins(this IEndpointRouteBuilder app, bool authEnabled)
     {
         var group = app.MapGroup("/app/plugins");
 

@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace Timebase.Core.Host.Plugins;
+namespace Selravo.Core.Host.Plugins;
 
 /// <summary>
 /// SupportsReset, ExampleSettingsJson and Examples default to off or null, so callers may leave

@@ -1,7 +1,7 @@
-using Timebase.Core.Configuration.Abstractions;
-using Timebase.Core.Configuration.Migration;
+using Selravo.Core.Configuration.Abstractions;
+using Selravo.Core.Configuration.Migration;
 
-namespace Timebase.Starter.Services.Historian;
+namespace Selravo.Starter.Services.Historian;
 
 /// <summary>
 /// The Historian's per-plugin schema migrations. Targets <c>services.config</c>; there are no
@@ -12,7 +12,7 @@ public sealed class HistorianConfigMigrations : IPluginSchemaMigrations
     /// <summary>
     /// Must equal HistorianModule.TypeName so migrations attach to the same plugin entry.
     /// </summary>
-    public string PluginType => "Timebase.Historian";
+    public string PluginType => "Selravo.Historian";
     public string TargetConfigFile => "services.config";
     public SemVer CurrentVersion => PluginRelease.Of<HistorianConfigMigrations>();
     /// <summary>

@@ -1,19 +1,19 @@
-using Timebase.Starter.Services.Abstractions;
+using Selravo.Starter.Services.Abstractions;
 
-namespace Timebase.Starter.Services.Historian;
+namespace Selravo.Starter.Services.Historian;
 
 /// <summary>
 /// The Historian module.
 /// </summary>
 public sealed class HistorianModule : IServiceModule
 {
-    public string TypeName => "Timebase.Historian";
+    public string TypeName => "Selravo.Historian";
     public string DisplayName => "Historian";
     public Type ConfigType => typeof(HistorianConfig);
     /// <summary>
     /// Both paths are relative; debug walks up to the sibling project's net10.0 build output, which
     /// must track the target framework.
     /// </summary>
-    public LaunchDescriptor Launch => new(published: @"..\Historian\Timebase.Historian.exe",
-        debug: @"..\..\..\Timebase.Historian\src\Timebase.Historian\bin\Debug\net10.0\Timebase.Historian.exe");
+    public LaunchDescriptor Launch => new(published: @"..\Historian\Selravo.Historian.exe",
+        debug: @"..\..\..\Selravo.Historian\src\Selravo.Historian\bin\Debug\net10.0\Selravo.Historian.exe");
 }

@@ -1,9 +1,9 @@
 using System.Text;
-using Timebase.Core.Agent.Abstractions;
-using Timebase.Core.Agent.Models;
-using Timebase.Core.Plugins;
+using Selravo.Core.Agent.Abstractions;
+using Selravo.Core.Agent.Models;
+using Selravo.Core.Plugins;
 
-namespace Timebase.Collector.Infrastructure.Agent;
+namespace Selravo.Collector.Infrastructure.Agent;
 
 /// <summary>
 /// Builds a single plain-text fragment summarising every configured collector instance, grouped by

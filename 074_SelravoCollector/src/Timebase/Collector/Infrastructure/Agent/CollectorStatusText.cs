@@ -1,7 +1,7 @@
-using Timebase.Core.Plugins;
-using Timebase.Core.UI.Contracts;
+using Selravo.Core.Plugins;
+using Selravo.Core.UI.Contracts;
 
-namespace Timebase.Collector.Infrastructure.Agent;
+namespace Selravo.Collector.Infrastructure.Agent;
 
 internal static class CollectorStatusText
 {

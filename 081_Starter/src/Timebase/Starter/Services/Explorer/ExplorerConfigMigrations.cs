@@ -1,8 +1,8 @@
 using System.Collections.Generic;
-using Timebase.Core.Configuration.Abstractions;
-using Timebase.Core.Configuration.Migration;
+using Selravo.Core.Configuration.Abstractions;
+using Selravo.Core.Configuration.Migration;
 
-namespace Timebase.Starter.Services.Explorer;
+namespace Selravo.Starter.Services.Explorer;
 
 /// <summary>
 /// Plugin-side migrations for the Explorer service's <c>services.config</c>.
@@ -15,7 +15,7 @@ public sealed class ExplorerConfigMigrations : IPluginSchemaMigrations
     /// <summary>
     /// Must equal ExplorerModule.TypeName so these migrations apply to the same service.
     /// </summary>
-    public string PluginType => "Timebase.Explorer";
+    public string PluginType => "Selravo.Explorer";
     public string TargetConfigFile => "services.config";
     /// <summary>
     /// Derived from the assembly file version, so a release bump moves the schema version even with

@@ -1,12 +1,12 @@
 using System;
-using Timebase.Starter.Services.Abstractions;
-namespace Timebase.Starter.Services.Explorer;
+using Selravo.Starter.Services.Abstractions;
+namespace Selravo.Starter.Services.Explorer;
 public sealed class ExplorerModule : IServiceModule
 {
     /// <summary>
     /// Shared identifier with ExplorerConfigMigrations.PluginType; keep both strings identical.
     /// </summary>
-    public string TypeName => "Timebase.Explorer";
+    public string TypeName => "Selravo.Explorer";
     public string DisplayName => "Explorer";
 
     public Type ConfigType => typeof(ExplorerConfig);
@@ -16,8 +16,8 @@ public sealed class ExplorerModule : IServiceModule
     /// output.
     /// </summary>
     public LaunchDescriptor Launch => new(
-        ExeName: @"..\Explorer\Timebase.Explorer.exe",
-        DevPath: @"..\..\..\Timebase.Explorer\src\Timebase.Explorer\bin\Debug\net10.0\Timebase.Explorer.exe");
+        ExeName: @"..\Explorer\Selravo.Explorer.exe",
+        DevPath: @"..\..\..\Selravo.Explorer\src\Selravo.Explorer\bin\Debug\net10.0\Selravo.Explorer.exe");
 
     public ServiceConfigTransport ConfigTransport => ServiceConfigTransport.Structured;
 }

@@ -1,8 +1,8 @@
-namespace Timebase.Core.Agent.Tools.Internal;
+namespace Selravo.Core.Agent.Tools.Internal;
 
 /// <summary>
 /// The tool seam's OWN choke point — the callable-seam tools' analog of
-/// <see cref="Timebase.Core.Agent.Skills.IScriptExecutor"/> (8e.4
+/// <see cref="Selravo.Core.Agent.Skills.IScriptExecutor"/> (8e.4
 /// T-198). Deliberately extension-point-free and NOT the script runner, reused, or shared with the
 /// frontmatter feature: the seam's sanitized inheritance and its gate-before-spawn posture differ
 /// structurally from the runner's full-inherit discovery-script path, and promoting a shared runner would

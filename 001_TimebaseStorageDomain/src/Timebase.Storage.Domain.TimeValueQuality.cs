@@ -1,6 +1,7 @@
 using MessagePack;
 using System;
 using System.ComponentModel.DataAnnotations;
+using KeyAttribute = MessagePack.KeyAttribute;
 using Selravo.Storage.Domain.Resources;
 
 namespace Selravo.Storage.Domain

@@ -11,5 +11,12 @@ public enum ErrorType
     Conflict,
     Unauthorized,
     Forbidden, 
-    InternalError
+    InternalError,
+    Validation,
+    Failure,
+    AlreadyExists,
+    BadRequest,
+    Problem,
+    Unavailable,
+    Unexpected
 }

@@ -46,7 +46,7 @@ internal sealed class ExportCertificateQueryHandler : IQueryHandler<ExportCertif
         }
         catch (Exception ex)
         {
-            return Result.Failure<byte[]>(new Error(Error.InternalError.Key, ex.Message, ErrorType.Internal));
+            return Result.Failure<byte[]>(new Error(Error.InternalError.Key, ex.Message, ErrorType.InternalError));
         }
     }
 }

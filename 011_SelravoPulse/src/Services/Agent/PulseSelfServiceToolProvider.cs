@@ -241,7 +241,7 @@ public sealed class PulseSelfServiceToolProvider : IToolProvider
         {
             // Any dispatch exception becomes an internal-type failure, so callers only ever handle
             // a Result.
-            return Result.Failure<TValue>(new Error("Error.AgentToolDispatch", ex.Message, ErrorType.Internal));
+            return Result.Failure<TValue>(new Error("Error.AgentToolDispatch", ex.Message, ErrorType.InternalError));
         }
     }
 }

@@ -111,7 +111,7 @@ internal sealed class SourceOrchestrator
             return Result.Failure<Source>(new Error(
                 $"{MovedIdentityProviderKey}:{movedProvider.Field}",
                 movedProvider.Message,
-                ErrorType.ValidationError));
+                ErrorType.Validation));
         }
 
         // This parse only gates the merge; the candidate is parsed again below after stored

@@ -51,7 +51,7 @@ namespace Selravo.Storage.Domain
     }
 
     [MessagePackObject]
-    public readonly struct TimeValueQuality
+    public readonly struct TVQ
     {
         internal readonly DateTime _timestampUtc;
         internal readonly object _value;
@@ -60,7 +60,7 @@ namespace Selravo.Storage.Domain
         /// <summary>
         /// Value may be any object or null and is serialized by its runtime type.
         /// </summary>
-        public TimeValueQuality(DateTime timestamp, object value, byte quality)
+        public TVQ(DateTime timestamp, object value, byte quality = 192)
         {
             if (timestamp.Kind == DateTimeKind.Utc && timestamp.Ticks % 10 == 0)
             {

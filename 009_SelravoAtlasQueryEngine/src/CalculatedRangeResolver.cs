@@ -133,7 +133,7 @@ public sealed class CalculatedRangeResolver
             ParameterMode parameterMode = index.ClassifyParameter(functionUri, arg.ParameterName);
             // Non-driving (combining) inputs receive the whole input list, so narrowing their
             // retrieval by the outer filter would change what the function sees.
-            PushdownRequest perParamRequest = parameterMode == ParameterMode.Driving
+            PushdownRequest perParamRequest = parameterMode == ParameterMode.PointAligned
                 ? RewriteRequestForParameter(functionUri, arg.ParameterName, request, index)
                 : PushdownRequest.Empty;
 
@@ -166,7 +166,7 @@ public sealed class CalculatedRangeResolver
         // enforcing the user's predicate after the materialised output set
         // is built.
         long[] normalizationAnchors;
-        if (mode == FunctionMode.WholeHistory)
+        if (mode == FunctionMode.MultiRow)
         {
             // Only PropRef parameters with an edge flagged as contributing to the normalization
             // anchor add times, and only inputs that were actually retrieved (scalar inputs are
@@ -218,7 +218,7 @@ public sealed class CalculatedRangeResolver
 
             // Capacity allows one extra slot for the anchor parameter added in WholeHistory mode.
             var inputParams = new Dictionary<string, object?>(perInputArgs.Count + 1);
-            if (mode == FunctionMode.WholeHistory)
+            if (mode == FunctionMode.MultiRow)
             {
                 // The anchor is passed under a name derived from the function URI, so it cannot
                 // collide with a declared parameter name unless one is spelled the same way.
@@ -245,7 +245,7 @@ public sealed class CalculatedRangeResolver
                         ParameterMode paramMode = index.ClassifyParameter(functionUri, arg.ParameterName);
                         RangeRetrievalResult? perInput =
                             perInputResults.GetValueOrDefault(arg.ParameterName);
-                        if (paramMode == ParameterMode.Driving)
+                        if (paramMode == ParameterMode.PointAligned)
                         {
                             // Sample-and-hold against this anchor.
                             inputParams[arg.ParameterName] = perInput?.SampleAt(t);
@@ -569,13 +569,13 @@ public sealed class CalculatedRangeResolver
                 if (found) { ticks = min; return true; }
                 return false;
 
-            case ComparePredicate { Op: PushdownCompareOp.LessThanOrEqual or PushdownCompareOp.LessThan } cmp
+            case ComparePredicate { Op: PushdownCompareOp.Lte or PushdownCompareOp.Lt } cmp
                 when cmp.Left is FieldRefExpr f
                   && f.Path.Count == 1
                   && string.Equals(f.Path[0], ScalarRangeAxisField, StringComparison.Ordinal):
                 return TryExtractTicks(cmp.Right, out ticks);
 
-            case ComparePredicate { Op: PushdownCompareOp.GreaterThanOrEqual or PushdownCompareOp.GreaterThan } cmp
+            case ComparePredicate { Op: PushdownCompareOp.Gte or PushdownCompareOp.Gt } cmp
                 when cmp.Right is FieldRefExpr f
                   && f.Path.Count == 1
                   && string.Equals(f.Path[0], ScalarRangeAxisField, StringComparison.Ordinal):

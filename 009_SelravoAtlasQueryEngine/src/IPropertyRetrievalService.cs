@@ -5,10 +5,10 @@ using Microsoft.Extensions.Logging;
 using Selravo.Atlas.QueryEngine.Execution;
 using Selravo.Atlas.QueryEngine.Pushdown;
 using Selravo.Atlas.Shared;
-using Selravo.Atlas.Shared.DTOs;
 using Selravo.Atlas.Shared.Ingestion;
 using Selravo.Atlas.Shared.Model;
 using Selravo.Atlas.Shared.Pushdown;
+using ExecutionContext = Selravo.Atlas.QueryEngine.Execution.ExecutionContext;
 
 namespace Selravo.Atlas.QueryEngine
 {

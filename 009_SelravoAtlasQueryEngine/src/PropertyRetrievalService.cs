@@ -1,12 +1,11 @@
 using System.Runtime.CompilerServices;
 
 using Selravo.Atlas.QueryEngine.Execution;
-using Selravo.Atlas.QueryEngine.Optimization;
 using Selravo.Atlas.QueryEngine.Pushdown;
-using Selravo.Atlas.QueryEngine.Traversal;
 using Selravo.Atlas.Shared.Model;
 using Selravo.Atlas.Shared.Pushdown;
 using Selravo.Atlas.Shared.Subscriptions;
+using ExecutionContext = Selravo.Atlas.QueryEngine.Execution.ExecutionContext;
 
 namespace Selravo.Atlas.QueryEngine;
 
@@ -218,9 +217,9 @@ public class PropertyRetrievalService : IPropertyRetrievalService
             return null;
         }
 
-        // A context built here is given no function registry and no cancellation token; the token
+        // A context built here is given no parameters and no cancellation token; the token
         // passed in is still used for each member read.
-        var ctx = executionContext ?? new ExecutionContext(_world, functionRegistry: null, ct: default, this);
+        var ctx = executionContext ?? new ExecutionContext(_world, parameters: null, ct: default, this);
         var descriptor = binding.Descriptor;
         var values = new object?[descriptor.Fields.Length];
         for (int i = 0; i < descriptor.Fields.Length; i++)
@@ -349,7 +348,7 @@ public class PropertyRetrievalService : IPropertyRetrievalService
         var ownerArch = _world.GetEntityArchetype(entityId);
         if (_world.TryGetCompoundPropertyBinding(ownerArch, componentId, out var binding) && binding is not null)
         {
-            var ctx = executionContext ?? new ExecutionContext(_world, functionRegistry: null, ct: default, this);
+            var ctx = executionContext ?? new ExecutionContext(_world, parameters: null, ct: default, this);
             return await MaterializeCompoundAsync(ctx, entityId, binding, timestamp);
         }
         return ReadFromColumn(entityId, componentId);
@@ -761,7 +760,7 @@ public class PropertyRetrievalService : IPropertyRetrievalService
 
         // Unlike the point path, a new context is always created here, and it carries the caller's
         // token.
-        var ctx = new ExecutionContext(_world, functionRegistry: null, ct, this);
+        var ctx = new ExecutionContext(_world, parameters: null, ct, this);
         var descriptor = binding.Descriptor;
         var memberInputs = new List<PointNormalizer.AlignerInput>(descriptor.Fields.Length);
         foreach (var field in descriptor.Fields)
@@ -786,8 +785,8 @@ public class PropertyRetrievalService : IPropertyRetrievalService
             }
 
             var memberResult = await ResolveRangeAsync(entityId, memberComponentId, request, ct);
-            // Series points lacking a value are dropped so they create no rows.
-            memberInputs.Add(new PointNormalizer.SeriesInput(field.Name, memberResult, DiscardPointsWithoutValues: true));
+            // Every member series adds its timestamps to the anchor timeline.
+            memberInputs.Add(new PointNormalizer.SeriesInput(field.Name, memberResult, ContributesToAnchor: true));
         }
 
         var aligned = await PointNormalizer.AlignAsync(memberInputs, ct);

@@ -13,7 +13,7 @@ using Selravo.Pulse.Application.Users;
 using Selravo.Pulse.Auth;
 using Selravo.Pulse.Domain.Users;
 using Selravo.Pulse.Extensions;
-using Selravo.Pulse.Presentation.Handlers.Clients;
+using Selravo.Pulse.Application.Clients;
 using Selravo.Pulse.Presentation.Mapping.Users;
 using Selravo.Pulse.Services.Certificates;
 using Selravo.Pulse.Shared.Clients;
@@ -32,7 +32,7 @@ public static partial class PulseEndpoints
 
         clients.MapPost("/", async (ClientDto clientDto, ISender sender, CancellationToken cancellationToken) =>
         {
-            var result = await sender.Send(new CreateClientCommand(clientDto), cancellationToken);
+            var result = await sender.Send(new AddClientCommand(clientDto), cancellationToken);
             // Failures are turned into HTTP responses by ToHttpResult. The status codes each error
             // maps to are decided there, not here.
             return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();

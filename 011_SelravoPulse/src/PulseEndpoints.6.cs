@@ -13,7 +13,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 using Selravo.Core.API.Auth;
-using Selravo.Core.UI.Abstractions.Users;
 using Selravo.Pulse.App;
 using Selravo.Pulse.Domain.Users;
 

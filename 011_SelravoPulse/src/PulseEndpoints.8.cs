@@ -18,17 +18,12 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Caching.Memory;
 using Selravo.Core.Domain.Abstractions;
-using Selravo.Pulse.Application.Services.EOL;
 using Selravo.Pulse.Application.Users;
 using Selravo.Pulse.App;
 using Selravo.Pulse.Domain.Messages;
-using Selravo.Pulse.Domain.Messages.Contracts;
 using Selravo.Pulse.Services;
 using Selravo.Pulse.Services.Instances;
 using Selravo.Pulse.Services.Messages;
-using Selravo.Pulse.ApiContracts.Messages;
-using Selravo.Pulse.MessageFilters;
-using Selravo.Start.Application.Filters;
 using Selravo.Portal.Shared;
 using Selravo.Portal.Shared.Messages;
 using Selravo.Core.Configuration;
@@ -78,6 +73,7 @@ public static partial class PulseEndpoints
         });
     }
 
+#if PULSE_EARLIER_AUTH_ROUTES // An earlier generation: its discovery builder and the module endpoints from MapClientEndpoints on, replaced by PulseEndpoints.cs's builder and the MapClients/MapUsers/MapCA/MapCertificates/MapMessages/MapInstances routes; kept out of the build.
     /// <summary>
     /// Logs a warning naming the configured public URL when it was refused.
     /// </summary>
@@ -608,4 +604,5 @@ public static partial class PulseEndpoints
             return result.IsSuccess ? Results.NoContent() : result.Error.ToHttpResult();
         });
     }
+#endif
 }

@@ -17,14 +17,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
 
-using Selravo.Starter.Services.Pulse.App;
 
 using Selravo.Pulse.App;
 using Selravo.Pulse.Auth;
-using Selravo.Pulse.Commands;
-using Selravo.Pulse.Queries;
-using Selravo.Pulse.Auth.Commands;
-using Selravo.Pulse.Auth.Queries;
 using Selravo.Pulse.Shared.Auth;
 using Selravo.Pulse.Shared.Users;
 
@@ -75,8 +70,6 @@ public static partial class PulseEndpoints
             return Unauthorized();
         }).DisableAntiforgery();
 
-        app.MapExternalLogin();
-
         app.MapAppOverview();
         app.MapAppClients();
         app.MapAppUsers();
@@ -115,6 +108,7 @@ public static partial class PulseEndpoints
 
     private static string StripWhitespace(string value) => new(value.Where(c => !char.IsWhiteSpace(c)).ToArray());
 
+#if PULSE_EARLIER_AUTH_ROUTES // An earlier generation of the external-login routes, replaced by the /app/api/auth endpoints; kept out of the build.
     internal static IEndpointRouteBuilder MapExternalLogin(this IEndpointRouteBuilder app)
     {
         app.MapGet("/external-providers", async Task<IResult> ([FromServices] SignInManager<Domain.Users.User> signInManager, [FromServices] IConfiguration configuration) => Ok((await signInManager.GetExternalAuthenticationSchemesAsync())
@@ -322,6 +316,7 @@ public static partial class PulseEndpoints
 
         return app;
     }
+#endif
 
     public static IEndpointRouteBuilder MapAgent(this IEndpointRouteBuilder app)
     {
@@ -403,6 +398,7 @@ public static partial class PulseEndpoints
         return clientId.Length > 0;
     }
 
+#if PULSE_EARLIER_AUTH_ROUTES // An earlier generation of the /auth routes, replaced by MapPulseEndpoints and MapAuthEndpoints; kept out of the build.
     public static IEndpointRouteBuilder MapAuth(this IEndpointRouteBuilder builder)
     {
         var app = builder.MapGroup("/auth");
@@ -654,6 +650,7 @@ public static partial class PulseEndpoints
         .WithTags("Identity");
         return builder;
     }
+#endif
 
     // The discovery document is requested again and again - this fires once per distinct refusal,
     // so the operator notices the fallback without the log filling up with it.
@@ -684,7 +681,7 @@ public static partial class PulseEndpoints
             AuthorizationEndpoint = $"{browserBase}/authorize",
             TokenEndpoint = $"{baseUrl}/token",
             UserInfoEndpoint = $"{baseUrl}/userinfo",
-            JwksUri = $"{baseUrl}/.well-known/jwks.json",
+            JwksUri = $"{baseUrl}/.well-known/jwks",
             EndSessionEndpoint = $"{browserBase}/logout"
         };
 

@@ -393,7 +393,7 @@ internal sealed class MessageOutbox : System.IAsyncDisposable
                 return delivered;
             }
 
-            if (result.Outcome.Result == MessageSendResult.Taken)
+            if (result.Outcome.Result == MessageSendResult.Sent)
             {
                 Remove(entry);
                 delivered++;

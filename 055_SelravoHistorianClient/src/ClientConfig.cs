@@ -45,7 +45,7 @@ public sealed class ClientConfig
 public sealed class AuthConfig
 {
     [Display(Name = "Authentication", Description = "Whether the component you are connecting to requires sign-in, and which identity to use. None: it does not require sign-in and nothing is sent. This host: it requires sign-in and this host's own identity from settings.config is used. Custom client: it requires sign-in and the client and identity provider below are used.", Order = 1)]
-    [DefaultValue(ConnectionAuthMode.None)]
+    [DefaultValue(ConnectionAuthMode.Off)]
     public ConnectionAuthMode Mode { get; set; }
 
     [Display(Name = "Client ID", Description = "The OAuth client this caller presents. Must be registered at the identity provider below.", Order = 2)]

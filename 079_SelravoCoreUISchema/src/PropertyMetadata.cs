@@ -42,7 +42,7 @@ public class PropertyMetadata
     public string? Pattern         { get; set; }
 
     // Select / radio
-    public List<PropertyOption>? Options { get; set; }
+    public List<PropertyOptionValue>? Options { get; set; }
 
     // Composed pickers (TargetPicker, etc.) and nested groups
     public List<PropertyMetadata>? Fields { get; set; }

@@ -61,7 +61,7 @@ namespace MessagePack
                 lookup = new global::System.Collections.Generic.Dictionary<global::System.Type, int>(2)
                 {
                     { typeof(global::Selravo.Storage.Domain.BaseTVQ), 0 },
-                    { typeof(global::Selravo.Storage.Domain.TimeValueQuality), 1 },
+                    { typeof(global::Selravo.Storage.Domain.TVQ), 1 },
                 };
             }
 
@@ -152,10 +152,10 @@ namespace MessagePack
                         }
                     }
 
-                    internal sealed class TVQFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.Domain.TimeValueQuality>
+                    internal sealed class TVQFormatter : global::MessagePack.Formatters.IMessagePackFormatter<global::Selravo.Storage.Domain.TVQ>
                     {
 
-                        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.Domain.TimeValueQuality value, MessagePackSerializerOptions options)
+                        public void Serialize(ref MessagePackWriter writer, global::Selravo.Storage.Domain.TVQ value, MessagePackSerializerOptions options)
                         {
                             var formatterResolver = options.Resolver;
                             writer.WriteArrayHeader(3);
@@ -167,7 +167,7 @@ namespace MessagePack
                             writer.Write(value.@Quality);
                         }
 
-                        public global::Selravo.Storage.Domain.TimeValueQuality Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
+                        public global::Selravo.Storage.Domain.TVQ Deserialize(ref MessagePackReader reader, MessagePackSerializerOptions options)
                         {
                             if (reader.TryReadNil())
                             {
@@ -200,7 +200,7 @@ namespace MessagePack
                                 }
                             }
 
-                            var ____result = new global::Selravo.Storage.Domain.TimeValueQuality(__Timestamp__, __Value__, __Quality__);
+                            var ____result = new global::Selravo.Storage.Domain.TVQ(__Timestamp__, __Value__, __Quality__);
                             reader.Depth--;
                             return ____result;
                         }

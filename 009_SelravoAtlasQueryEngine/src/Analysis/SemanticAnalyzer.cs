@@ -881,7 +881,7 @@ public class SemanticAnalyzer
     {
         // Shortest-path forms must be exactly node-relationship-node, with a variable-length
         // relationship whose lower bound is at most 1.
-        if (path.Algorithm != PatternPathAlgorithm.None)
+        if (path.Algorithm != PathAlgorithm.None)
         {
             if (path.Elements.Count != 3)
             {

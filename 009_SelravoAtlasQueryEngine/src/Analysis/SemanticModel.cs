@@ -1,3 +1,5 @@
+using Selravo.Atlas.Shared.Model;
+
 namespace Selravo.Atlas.QueryEngine.Analysis
 {
     /// <summary>

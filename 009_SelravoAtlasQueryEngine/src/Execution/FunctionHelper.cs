@@ -242,4 +242,36 @@ public static class FunctionHelper
         try { return Convert.ToDouble(value); }
         catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException) { return null; }
     }
+
+    /// <summary>
+    /// Cypher <c>toInteger(value)</c>. Parses a string with invariant culture or converts a numeric
+    /// input to long; fractional values are truncated toward zero ("2.7" and 2.7 give 2).
+    /// Returns null for unparseable strings and for non-convertible inputs rather than
+    /// throwing mid-query.
+    /// </summary>
+    public static long? ToInteger(object? value)
+    {
+        if (value == null) return null;
+        if (value is string s)
+        {
+            if (long.TryParse(s, System.Globalization.NumberStyles.Integer,
+                              System.Globalization.CultureInfo.InvariantCulture, out var l))
+                return l;
+            return double.TryParse(s, System.Globalization.NumberStyles.Float,
+                                   System.Globalization.CultureInfo.InvariantCulture, out var d)
+                ? ToInteger(d)
+                : null;
+        }
+        try
+        {
+            return value switch
+            {
+                double d => (long)Math.Truncate(d),
+                float f => (long)Math.Truncate(f),
+                decimal m => (long)Math.Truncate(m),
+                _ => Convert.ToInt64(value),
+            };
+        }
+        catch (Exception e) when (e is FormatException or InvalidCastException or OverflowException) { return null; }
+    }
 }

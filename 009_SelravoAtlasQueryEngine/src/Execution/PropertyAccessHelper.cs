@@ -111,7 +111,7 @@ public static class PropertyAccessHelper
         // Segments are passed along with the final descriptor so the materialiser can locate the
         // nested slice within the root binding.
         return CompoundValueMaterializer.MaterializeSubAsync(
-                ctx, entityId, binding, targetDescriptor, segments, asOfTicks: 0).GetAwaiter().GetResult();
+                ctx, entityId, binding, targetDescriptor, segments, timestamp: 0).GetAwaiter().GetResult();
     }
 
     /// <summary>

@@ -651,7 +651,7 @@ public class CypherAstBuilder : CypherParserBaseVisitor<CypherNode>
         {
             // "*" becomes a variable named "*". Any explicit items that follow are appended after
             // it.
-            items.Add(new ReturnItem(new VariableExpression("*")));
+            items.Add(new ReturnItem(new VariableExpression("*"), null));
         }
 
         foreach (var item in context.projectionItem())

@@ -4,6 +4,7 @@ using Selravo.Atlas.QueryEngine.Execution;
 using Selravo.Atlas.QueryEngine.Execution.Operators;
 using Selravo.Atlas.QueryEngine.Pushdown;
 using Selravo.Atlas.Shared.Model;
+using ExecutionContext = Selravo.Atlas.QueryEngine.Execution.ExecutionContext;
 
 namespace Selravo.Atlas.QueryEngine.Planning;
 

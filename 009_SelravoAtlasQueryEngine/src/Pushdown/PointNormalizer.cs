@@ -1,5 +1,3 @@
-using Selravo.Atlas.Shared.Model.DataTypes;
-
 namespace Selravo.Atlas.QueryEngine.Pushdown;
 
 /// <summary>Point-level normalization making multi-variable points arrive together, one row per anchor timestamp.</summary>

@@ -253,7 +253,7 @@ public static class PushdownAnalyzer
                 // list.
                 if (TryExtractFieldRef(item.Expression, out var fr))
                     pushedSorts.Add(new PushdownSortKey(fr!,
-                        item.Ascending ? SortDirection.Ascending : SortDirection.Descending));
+                        item.Ascending ? SortDirection.Asc : SortDirection.Desc));
                 else
                     keep.Add(item);
             }
@@ -693,12 +693,12 @@ public static class PushdownAnalyzer
 
         private static PushdownCompareOp MapOp(ComparisonOp op) => op switch
         {
-            ComparisonOp.Equal => PushdownCompareOp.Equal,
-            ComparisonOp.NotEqual => PushdownCompareOp.NotEqual,
-            ComparisonOp.LessThan => PushdownCompareOp.LessThan,
-            ComparisonOp.LessOrEqual => PushdownCompareOp.LessOrEqual,
-            ComparisonOp.GreaterThan => PushdownCompareOp.GreaterThan,
-            ComparisonOp.GreaterOrEqual => PushdownCompareOp.GreaterOrEqual,
+            ComparisonOp.Equal => PushdownCompareOp.Eq,
+            ComparisonOp.NotEqual => PushdownCompareOp.Neq,
+            ComparisonOp.LessThan => PushdownCompareOp.Lt,
+            ComparisonOp.LessOrEqual => PushdownCompareOp.Lte,
+            ComparisonOp.GreaterThan => PushdownCompareOp.Gt,
+            ComparisonOp.GreaterOrEqual => PushdownCompareOp.Gte,
             _ => throw new NotSupportedException($"Comparison op '{op}' is not mappable to pushdown."),
         };
     }

@@ -107,11 +107,11 @@ public static class PushdownEvaluator
         return cmp.Op switch
         {
             PushdownCompareOp.Eq => cmpResult == 0,
-            PushdownCompareOp.Ne => cmpResult != 0,
+            PushdownCompareOp.Neq => cmpResult != 0,
             PushdownCompareOp.Lt => cmpResult < 0,
-            PushdownCompareOp.Le => cmpResult <= 0,
+            PushdownCompareOp.Lte => cmpResult <= 0,
             PushdownCompareOp.Gt => cmpResult > 0,
-            PushdownCompareOp.Ge => cmpResult >= 0,
+            PushdownCompareOp.Gte => cmpResult >= 0,
             _ => throw new NotSupportedException($"Compare op '{cmp.Op}' is not supported."),
         };
     }
@@ -173,13 +173,13 @@ public static class PushdownEvaluator
             Func<CompoundValue, object?> selector = v => ResolveFieldPath(v, key.Field.Path);
             if (ordered == null)
             {
-                ordered = key.Direction == SortDirection.Ascending
+                ordered = key.Direction == SortDirection.Asc
                     ? source.OrderBy(selector, NullAwareComparer.Instance)
                     : source.OrderByDescending(selector, NullAwareComparer.Instance);
             }
             else
             {
-                ordered = key.Direction == SortDirection.Ascending
+                ordered = key.Direction == SortDirection.Asc
                     ? ordered.ThenBy(selector, NullAwareComparer.Instance)
                     : ordered.ThenByDescending(selector, NullAwareComparer.Instance);
             }

@@ -105,7 +105,7 @@ public sealed class CalculatedPropertyWorker
         if (_runTask != null) return;
         foreach (var compId in _inputComponentIds)
         {
-            var sub = _bus.Subscribe(compId, entityFilter: null, mode: SubscriberMode.FullFidelity);
+            var sub = _bus.Subscribe(compId, entityIdFilter: null, mode: SubscriberMode.Unbounded);
             _inputSubs.Add(sub);
             _pumpTasks.Add(Task.Run(() => PumpAsync(sub.Reader, _cts.Token)));
         }
@@ -240,7 +240,8 @@ public sealed class CalculatedPropertyWorker
         {
             // Constant inputs get no watermark, so they never hold back readyUpTo. The check uses
             // the strategy edge active at creation time and is not revisited for this state.
-            if (IsConstantInput(input.entityId, input.componentId)) continue;
+            var (entityId, componentId) = input;
+            if (IsConstantInput(entityId, componentId)) continue;
             // MinValue marks an input with no progress yet; TryDrainAsync waits while any input
             // still holds it.
             watermarks[input] = long.MinValue;
@@ -260,7 +261,7 @@ public sealed class CalculatedPropertyWorker
             sourceEntityId, _world.GetRelTypeId(relTypeUri), DateTime.UtcNow.Ticks);
         if (edge == null) return false;
 
-        var targetArchetype = _world.GetEntity(edge.Value.TargetId).archetype;
+        var targetArchetype = _world.GetEntity(edge.Value.TargetId).Archetype;
         var typeId = targetArchetype.Name;
         return typeId == "urn:atlas:vocab:StaticStrategyNode"
             || typeId == "urn:atlas:vocab:NullStrategyNode";
@@ -370,10 +371,10 @@ public sealed class CalculatedPropertyWorker
         var visited = new HashSet<(int, int)>();
         return _resolver.ResolveAsync(
             calcEntity, strategyArchetype, strategyRow, eventTimestamp,
-            visited, ct, insertedCell: null,
-            changedComponentId: trigger.ComponentId,
-            changedValue: trigger.Value,
-            changedEntityId: trigger.EntityId);
+            visited, ct, executionContext: null,
+            triggerComponentId: trigger.ComponentId,
+            triggerValue: trigger.Value,
+            triggerSourceEntityId: trigger.EntityId);
     }
 
     private void WriteCalcCell(int entityId, object? value)
@@ -535,15 +536,13 @@ public sealed class CalculatedPropertyWorker
                     ?? leafValue;
                 // Each leaf gets a value and a watermark at the same timestamp, so workers that
                 // depend on a single leaf can drain right away.
-                _bus.Publish(new PropertyValueChanged
+                _bus.Publish(new PropertyValueChanged(entityId, leafCompId, timestamp, typedLeaf!)
                 {
-                    EntityId = entityId, ComponentId = leafCompId,
-                    Timestamp = timestamp, Value = typedLeaf, WorldGeneration = currentGen
+                    WorldGeneration = currentGen
                 });
-                _bus.Publish(new PropertyWatermarkAdvanced
+                _bus.Publish(new PropertyWatermarkAdvanced(entityId, leafCompId, timestamp)
                 {
-                    EntityId = entityId, ComponentId = leafCompId,
-                    Timestamp = timestamp, WorldGeneration = currentGen
+                    WorldGeneration = currentGen
                 });
                 // Collect typed leaf value for the synthetic compound snapshot.
                 // `path` is a sub-path like "amount" or "vendor.name".
@@ -551,31 +550,26 @@ public sealed class CalculatedPropertyWorker
             }
             // The compound itself is published last as a snapshot keyed by leaf component id,
             // after all its leaves.
-            _bus.Publish(new PropertyValueChanged
+            _bus.Publish(new PropertyValueChanged(entityId, _calcComponentId, timestamp,
+                new CompoundLeafSnapshot(snapshot))
             {
-                EntityId = entityId, ComponentId = _calcComponentId,
-                Timestamp = timestamp,
-                Value = new CompoundLeafSnapshot(snapshot),
                 WorldGeneration = currentGen
             });
-            _bus.Publish(new PropertyWatermarkAdvanced
+            _bus.Publish(new PropertyWatermarkAdvanced(entityId, _calcComponentId, timestamp)
             {
-                EntityId = entityId, ComponentId = _calcComponentId, Timestamp = timestamp,
                 WorldGeneration = currentGen
             });
             return;
         }
 
-        _bus.Publish(new PropertyValueChanged
+        _bus.Publish(new PropertyValueChanged(entityId, _calcComponentId, timestamp, value!)
         {
-            EntityId = entityId, ComponentId = _calcComponentId,
-            Timestamp = timestamp, Value = value, WorldGeneration = currentGen
+            WorldGeneration = currentGen
         });
         // The watermark follows the value so downstream workers that read this calc as an input
         // can advance.
-        _bus.Publish(new PropertyWatermarkAdvanced
+        _bus.Publish(new PropertyWatermarkAdvanced(entityId, _calcComponentId, timestamp)
         {
-            EntityId = entityId, ComponentId = _calcComponentId, Timestamp = timestamp,
             WorldGeneration = currentGen
         });
     }

@@ -47,7 +47,7 @@ public sealed class ReferenceForwarder
 
         // Subscribing before the snapshot means a change landing during seeding is still queued
         // and relayed afterwards, at worst twice, rather than lost.
-        _sub = _bus.Subscribe(_targetComponentId, null, SubscriberMode.DeltaOnly);
+        _sub = _bus.Subscribe(_targetComponentId, null, SubscriberMode.Unbounded);
         PublishStartupSnapshot();
         _runTask = Task.Run(() => RunAsync(_cts.Token));
     }

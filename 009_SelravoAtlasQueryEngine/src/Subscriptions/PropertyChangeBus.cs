@@ -267,12 +267,12 @@ public sealed class PropertyChangeBus : IPropertyChangeBus
                 entityId, componentId,
                 LastWatermarkT: long.MinValue,
                 LastValueEmitT: long.MinValue,
-                PendingChannelDepth: pending,
+                PendingDepth: pending,
                 SubscriberCount: subscriberCount,
                 LateDropCount: 0L,
                 WatermarkRegressionCount: 0L,
                 WorkerExceptionCount: 0L,
-                Generation: 0L);
+                WorldGeneration: 0L);
         }
         return Snapshot(entityId, componentId, state, subscriberCount, pending);
     }
@@ -320,12 +320,12 @@ public sealed class PropertyChangeBus : IPropertyChangeBus
             ComponentId: componentId,
             LastWatermarkT: Interlocked.Read(ref state.LastWatermarkT),
             LastValueEmitT: Interlocked.Read(ref state.LastValueEmitT),
-            PendingChannelDepth: pendingDepth,
+            PendingDepth: pendingDepth,
             SubscriberCount: subscriberCount,
             LateDropCount: Interlocked.Read(ref state.LateDropCount),
             WatermarkRegressionCount: Interlocked.Read(ref state.WatermarkRegressionCount),
             WorkerExceptionCount: Interlocked.Read(ref state.WorkerExceptionCount),
-            Generation: Interlocked.Read(ref state.Generation));
+            WorldGeneration: Interlocked.Read(ref state.Generation));
     }
 
     private static PropertyChangeDiagnostics Empty(int entityId, int componentId)

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using Selravo.Pulse.Application.Clients;
-using Selravo.Pulse.Public.Clients;
 using Selravo.Core.Domain.Abstractions;
 using Selravo.Pulse.Extensions;
 using Selravo.Pulse.Shared.Clients;

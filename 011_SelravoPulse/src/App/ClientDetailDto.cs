@@ -1,4 +1,3 @@
-using Selravo.Pulse.Application.Identity;
 
 namespace Selravo.Pulse.App;
 

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Selravo.Portal.Client;
 using Selravo.Pulse.Domain;
-using Selravo.Starter.Services.Pulse.Views;
 
 namespace Selravo.Pulse.App;
 

@@ -1,4 +1,3 @@
-using Selravo.Core.Host.Services.Overview;
 
 namespace Selravo.Pulse.App;
 

@@ -1,4 +1,3 @@
-using Selravo.Core.Host.Mediator.V2;
 
 namespace Selravo.Pulse.App;
 

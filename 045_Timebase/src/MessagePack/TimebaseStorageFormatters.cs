@@ -1,9 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
-using Selravo.Core.Domain.Abstraction.Messages.Data.Query;
-using Selravo.Core.Query.Abstractions.Constants;
 using Selravo.Storage;
-using Selravo.Storage.Dataset;
 using Selravo.Storage.Domain;
 
 

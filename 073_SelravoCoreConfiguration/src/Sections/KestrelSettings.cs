@@ -47,7 +47,7 @@ public sealed class KestrelHttpsEndpoint
 /// </summary>
 public sealed class KestrelCertificate
 {
-    [PropertyFieldType(UI.Enums.PropertyFieldType.File)]
+    [PropertyFieldType(UI.Enums.PropertyFieldType.FilePath)]
     [Display(Name = "Path", Description = "Path to the PFX / PEM certificate file. Used only when certificate management is off; while it is on, the host serves its own certificate and ignores this.")]
     public string? Path { get; set; }
 

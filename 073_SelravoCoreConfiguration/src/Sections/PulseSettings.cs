@@ -77,10 +77,10 @@ public sealed class PulseAuthSettings
     /// Client fields appear only when Enabled is true; a blank ClientId falls back to the product
     /// name when read.
     /// </summary>
-    [DisplayWhen(nameof(Enabled), UI.Enums.Condition.Equal, true), Display(Name = "Client ID")]
+    [DisplayWhen(nameof(Enabled), UI.Enums.Condition.EqualTo, true), Display(Name = "Client ID")]
     public string? ClientId { get; set; }
 
-    [DisplayWhen(nameof(Enabled), UI.Enums.Condition.Equal, true), DataType(DataType.Password)]
+    [DisplayWhen(nameof(Enabled), UI.Enums.Condition.EqualTo, true), DataType(DataType.Password)]
     [Display(Name = "Client secret", Description = "Leave blank to keep the current value.")]
     public string? ClientSecret { get; set; }
 }

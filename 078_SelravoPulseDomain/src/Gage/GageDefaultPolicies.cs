@@ -9,7 +9,7 @@ public static class GageDefaultPolicies
     public static GageClientPolicy ClientDefault(DateTime now)
     {
         // Both defaults use the Id [default], so policies are told apart by their type, not by Id.
-        GageClientPolicy policy = new GageClientPolicy { Id = "[default]" };
+        GageClientPolicy policy = new GageClientPolicy { Id = "[default]", CreatedAt = now, UpdatedAt = now };
         policy.Metrics["Current session"] = new Metric
         {
             Limit = 10_000_000,
@@ -24,15 +24,13 @@ public static class GageDefaultPolicies
         };
         // The caller supplies the time, so the result is deterministic; each call returns a new
         // instance that the caller may change.
-        policy.CreatedAt = now;
-        policy.UpdatedAt = now;
         return policy;
     }
 
     /// <summary>The built-in user policy.</summary>
     public static GageUserPolicy UserDefault(DateTime now)
     {
-        GageUserPolicy policy = new GageUserPolicy { Id = "[default]" };
+        GageUserPolicy policy = new GageUserPolicy { Id = "[default]", CreatedAt = now, UpdatedAt = now };
         policy.Metrics["Current session"] = new Metric
         {
             Limit = 1_000_000,
@@ -45,8 +43,6 @@ public static class GageDefaultPolicies
             Window = TimeSpan.FromDays(7),
             Policy = EnforcementPolicy.Block
         };
-        policy.CreatedAt = now;
-        policy.UpdatedAt = now;
         return policy;
     }
 }

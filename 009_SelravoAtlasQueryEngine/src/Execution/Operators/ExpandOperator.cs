@@ -86,7 +86,7 @@ public class ExpandOperator : PhysicalOperator
                     // For Both, a self-loop appears in both the outgoing and incoming lists with
                     // the same key, so it is emitted only once.
                     EntityRef? both = (EntityRef?)_currentInputRow![_sourceSlot];
-                    int srcId = both!.Value.EntityId;
+                    int srcId = both!.EntityId;
                     int tgtId = targetId;
                     int canonSrc = Math.Min(srcId, tgtId);
                     int canonTgt = Math.Max(srcId, tgtId);

@@ -1,7 +1,6 @@
 using Selravo.Core.Application.Abstractions.Commands;
 using Selravo.Core.Domain.Abstractions;
 using Selravo.Pulse.Domain.Clients;
-using Selravo.Pulse.Services.Clients;
 using Selravo.Pulse.Shared.Clients;
 
 namespace Selravo.Pulse.Application.Clients;

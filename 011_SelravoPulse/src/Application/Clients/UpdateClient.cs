@@ -4,7 +4,6 @@ using Selravo.Pulse.Application.Auth;
 using Selravo.Pulse.Domain.Auth;
 using Selravo.Pulse.Extensions;
 using Selravo.Pulse.Presentation.Mapping.Clients;
-using Selravo.Pulse.Services.Clients;
 using Selravo.Pulse.Shared.Clients;
 
 namespace Selravo.Pulse.Application.Clients;

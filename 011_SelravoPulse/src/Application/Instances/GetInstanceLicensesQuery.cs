@@ -1,3 +1,6 @@
+using Selravo.Core.Application.Abstractions.Queries;
+using Selravo.Core.Domain.Abstractions;
+
 namespace Selravo.Pulse.Application.Instances;
 
 public record GetInstanceLicensesQuery(string InstanceId)

@@ -1,4 +1,5 @@
 using MessagePack;
+using Selravo.Core.Application.Abstractions.Commands;
 using Selravo.Portal.Shared.Notifications;
 
 namespace Selravo.Pulse.Application.Instances;

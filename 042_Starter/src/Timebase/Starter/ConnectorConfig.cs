@@ -13,27 +13,27 @@ public sealed class ConnectorConfig : IServiceConfig, IHasNetwork
     /// the user sets a folder.
     /// </summary>
     [Display(Name = "Plugins", Description = "Path to the plugins directory", GroupName = "Paths", Order = 1, Prompt = @"C:\Program Files\Contoso Systems\Selravo\Connector\Plugins")]
-    [PropertyFieldType(PropertyFieldType.Directory)]
+    [PropertyFieldType(PropertyFieldType.Folder)]
     public string Plugins { get; set; } = string.Empty;
 
     [Display(Name = "Config", Description = "Path to the configuration directory", GroupName = "Paths", Order = 2, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Config")]
-    [PropertyFieldType(PropertyFieldType.Directory)]
+    [PropertyFieldType(PropertyFieldType.Folder)]
     public string Config { get; set; } = string.Empty;
 
     [Display(Name = "Data", Description = "Path to the data directory", GroupName = "Paths", Order = 3, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Data")]
-    [PropertyFieldType(PropertyFieldType.Directory)]
+    [PropertyFieldType(PropertyFieldType.Folder)]
     public string Data { get; set; } = string.Empty;
 
     [Display(Name = "Logs", Description = "Path to the logs directory", GroupName = "Paths", Order = 4, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Logs")]
-    [PropertyFieldType(PropertyFieldType.Directory)]
+    [PropertyFieldType(PropertyFieldType.Folder)]
     public string Logs { get; set; } = string.Empty;
 
     [Display(Name = "Settings", Description = "Path to the settings directory", GroupName = "Paths", Order = 5, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Settings")]
-    [PropertyFieldType(PropertyFieldType.Directory)]
+    [PropertyFieldType(PropertyFieldType.Folder)]
     public string Settings { get; set; } = string.Empty;
 
     [Display(Name = "Certificates", Description = "Path to the certificates directory", GroupName = "Paths", Order = 6, Prompt = @"C:\ProgramData\Contoso Systems\Selravo\Connector\Certificates")]
-    [PropertyFieldType(PropertyFieldType.Directory)]
+    [PropertyFieldType(PropertyFieldType.Folder)]
     public string Certificates { get; set; } = string.Empty;
 
     /// <summary>

@@ -1,6 +1,3 @@
-using Selravo.Core.Domain.Abstraction.Messages.Data.Query;
-using Selravo.Core.Query.Abstractions.Constants;
-
 namespace Selravo.Storage;
 
 /// <summary>

@@ -6,6 +6,7 @@ using MediatR;
 using MessagePack;
 using Microsoft.Extensions.Logging;
 using Selravo.Storage.Domain;
+using KeyAttribute = MessagePack.KeyAttribute;
 
 namespace Selravo.Storage
 {
@@ -1433,7 +1434,7 @@ namespace Selravo.Storage
             {
                 tagInfo.LastValue = tvq.Value;
                 tagInfo.LastQuality = tvq.Quality;
-                tagInfo.LastStringQuality = new Q(tvq.Quality).Status.ToString();
+                tagInfo.LastStringQuality = new Quality(tvq.Quality).Status.ToString();
                 tagInfo.LastTimestamp = tvq.Timestamp;
                 if (IsObject(tagInfo) && tvq.Value is not null)
                 {

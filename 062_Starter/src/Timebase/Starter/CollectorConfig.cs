@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Selravo.Core.UI.Annotations;
 using Selravo.Core.UI.Enums;
-using Selravo.Core.UI.Interfaces;
 
 namespace Selravo.Starter;
 

@@ -304,10 +304,10 @@ public sealed class LicenseAnchor
         properties["Reason"] = reason;
         return new InstanceLifecycleEvent(
             Component: component,
-            AgentId: serial ?? "",
+            Serial: serial ?? "",
             Version: System.Reflection.Assembly.GetExecutingAssembly()
                          .GetName().Version?.ToString(3) ?? "",
-            Phase: "Mismatch",
+            EventName: "Mismatch",
             Properties: properties);
     }
 }

@@ -199,7 +199,7 @@ public sealed class LicenseBreachMonitor : ILicenseBreachState, IDisposable
             return;
         }
 
-        if (result.Outcome == LicenseOutcome.GraceEnded)
+        if (result.Outcome == LicenseOutcome.Unlicensed)
         {
             // Once grace has ended, the per-metric breach is dropped and reporting moves to the
             // host-wide breach instead.
@@ -216,7 +216,7 @@ public sealed class LicenseBreachMonitor : ILicenseBreachState, IDisposable
         // longer stands, so clear any host-wide breach this monitor had raised.
         ClearHost();
 
-        if (result.Outcome == LicenseOutcome.Allowed)
+        if (result.Outcome == LicenseOutcome.Within)
         {
             if (_breaches.TryRemove(metric, out MetricBreach cleared))
             {
@@ -255,7 +255,7 @@ public sealed class LicenseBreachMonitor : ILicenseBreachState, IDisposable
         HostBreach breach;
         lock (_gate)
         {
-            // Raised only once while standing; later GraceEnded results neither change the reason
+            // Raised only once while standing; later Unlicensed results neither change the reason
             // nor re-notify.
             if (_host is not null)
             {

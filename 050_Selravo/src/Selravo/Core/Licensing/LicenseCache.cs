@@ -58,22 +58,22 @@ public sealed class LicenseCache : ILicenseCache
         if (string.IsNullOrEmpty(license.Id))
             throw new ArgumentException("License.Id required", nameof(license));
 
-        // Add and Update both overwrite by id, so replaying a notice is idempotent; removing an
+        // Created and Updated both overwrite by id, so replaying a notice is idempotent; removing an
         // unknown id does nothing.
         lock (_gate)
         {
             switch (changeType)
             {
-                case ChangeType.Add:
-                case ChangeType.Update:
+                case ChangeType.Created:
+                case ChangeType.Updated:
                     _entries[license.Id] = (license, jwt, issuedAtUnix);
                     break;
-                case ChangeType.Remove:
+                case ChangeType.Deleted:
                     _entries.TryRemove(license.Id, out _);
                     break;
             }
 
-            // Fires under the lock, even for a Remove that found nothing; handlers that call back
+            // Fires under the lock, even for a Deleted that found nothing; handlers that call back
             // into this cache re-enter the same lock on this thread.
             LicenseChanged?.Invoke();
         }

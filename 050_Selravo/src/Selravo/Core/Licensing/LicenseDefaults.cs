@@ -33,6 +33,9 @@ public sealed record LicenseDefaults(
 
     public bool HasMetrics => Metrics.Count > 0;
 
+    /// <summary>Whether there is a default tier at all: metrics to enforce, or a grace that ends.</summary>
+    public bool Exists => HasMetrics || GraceEndsAtUtc is not null;
+
     /// <summary>
     /// A null grace end counts as in grace indefinitely; otherwise the end instant itself is
     /// already outside grace.

@@ -12,7 +12,7 @@ public readonly record struct LicenseEvaluation(
     string Reason)
 {
     /// <summary>
-    /// Only these two outcomes permit use; every other outcome denies, including any added later.
+    /// Only this outcome permits use; every other outcome denies, including any added later.
     /// </summary>
-    public bool Allowed => Outcome is LicenseOutcome.Unlimited or LicenseOutcome.WithinLimit;
+    public bool Allowed => Outcome is LicenseOutcome.Within;
 }

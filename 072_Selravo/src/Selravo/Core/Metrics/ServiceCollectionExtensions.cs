@@ -55,8 +55,8 @@ public static class ServiceCollectionExtensions
 
         services.TryAddSingleton<IMetricSeriesRegistry, MetricSeriesRegistry>();
         services.TryAddSingleton<IHostRuntimeProbe>(sp => new HostRuntimeProbe(
-            usage: sp.GetRequiredService<IUsageTracker>(),
-            series: sp.GetRequiredService<IMetricSeriesRegistry>(),
+            tracker: sp.GetRequiredService<IUsageTracker>(),
+            registry: sp.GetRequiredService<IMetricSeriesRegistry>(),
             timeProvider: sp.GetService<TimeProvider>(),
             logger: sp.GetService<ILogger<HostRuntimeProbe>>()));
         // The factory reads the registered options rather than the local instance, so an options
@@ -65,8 +65,8 @@ public static class ServiceCollectionExtensions
         {
             var resolved = sp.GetRequiredService<MetricHistoryOptions>();
             return new MetricHistorySampler(
-                usage: sp.GetRequiredService<IUsageTracker>(),
-                series: sp.GetRequiredService<IMetricSeriesRegistry>(),
+                tracker: sp.GetRequiredService<IUsageTracker>(),
+                registry: sp.GetRequiredService<IMetricSeriesRegistry>(),
                 sink: sp.GetService<IMetricHistorySink>(),   // optional
                 options: resolved,
                 timeProvider: sp.GetService<TimeProvider>(),

@@ -110,7 +110,7 @@ public static class DelegationToolFactory
             {
                 // The sub-agent gets its own thread but the same event writer, so its stream shows
                 // up inside the parent's output.
-                var subAgent = await context.AgentFactory.CreateAgentAsync(manifest, context.Parameters, cancellationToken: ct);
+                var subAgent = await context.AgentFactory.CreateAgentAsync(manifest, context.Parameters, ct: ct);
                 subThread = context.ThreadStore.GetOrCreateThread(subThreadId);
                 subThread.AddMessage(new ChatMessage(ChatRole.User, task));
 
@@ -153,7 +153,7 @@ public static class DelegationToolFactory
                 // exception becomes result text so the parent's tool call never throws.
                 var classification = StreamFaultClassifier.Classify(ex, ct);
                 delegationError = ex;
-                if (classification.Outcome == StreamFaultOutcome.Cancelled)
+                if (classification.Outcome == StreamFaultClassifier.Outcome.ClientAbort)
                 {
                     endStatus = "cancelled";
                     resultText = $"[sub-agent '{agentName}' cancelled]";

@@ -341,7 +341,7 @@ internal static partial class AgentEndpoints
             tools: request.Tools,
             maxToolRounds: request.MaxToolRounds,
             displayOrder: request.DisplayOrder,
-            newName: request.NewName);
+            name: request.NewName);
         if (!edit.IsSuccess)
             return AgentProblemResults.BadRequestForField("frontmatter", edit.Error!);
 
@@ -368,8 +368,7 @@ internal static partial class AgentEndpoints
         [FromServices] IEnumerable<IToolProvider> providers,
         [FromServices] IAgentExecutionContext? executionContext = null)
     {
-        var response = providers
-            .FilterByRequiredRole(executionContext)
+        var response = ToolScopeResolver.FilterByRequiredRole(providers, executionContext)
             .Select(p => new ToolCatalogProviderResponse(
                 p.Name,
                 p.GetTools()
@@ -385,8 +384,8 @@ internal static partial class AgentEndpoints
     }
 
     private static AgentDetailResponse ToDetailResponse(AgentManifest manifest, string rawText, string? instructions = null) => new(
+        Id: manifest.Name,
         Name: manifest.Name,
-        DisplayName: manifest.Name,
         Description: manifest.Description,
         Icon: manifest.Icon,
         Color: manifest.Color,
@@ -502,7 +501,7 @@ internal static partial class AgentEndpoints
                 Timestamp: null,
                 ToolCalls: toolCalls.Count > 0 ? toolCalls : null,
                 ToolResults: toolResults.Count > 0 ? toolResults : null,
-                References: references.Count > 0 ? references : null,
+                Attachments: references.Count > 0 ? references : null,
                 UiContext: uiContext);
         }).ToList();
 

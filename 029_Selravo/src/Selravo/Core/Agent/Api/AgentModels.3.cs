@@ -1,5 +1,4 @@
 using Selravo.Core.Agent;
-using Selravo.Core.Logging;
 
 namespace Selravo.Core.Agent.Api;
 

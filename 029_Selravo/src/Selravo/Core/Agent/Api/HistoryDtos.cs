@@ -1,4 +1,3 @@
-using Selravo.Core.Agent.Instance;
 
 namespace Selravo.Core.Agent.Api;
 

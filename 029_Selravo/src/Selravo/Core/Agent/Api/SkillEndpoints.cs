@@ -228,8 +228,8 @@ internal static class SkillEndpoints
     }
 
     private static SkillInfoResponse ToInfoResponse(SkillManifest manifest) => new(
+        Id: manifest.Name,
         Name: manifest.Name,
-        Label: manifest.Name,
         Description: manifest.Description,
         UserInvocable: manifest.UserInvocable,
         ModelInvocable: manifest.ModelInvocable,
@@ -238,13 +238,13 @@ internal static class SkillEndpoints
         ReferenceFileCount: manifest.ReferenceFileCount);
 
     private static SkillDetailResponse ToDetailResponse(SkillManifest manifest, string rawText) => new(
+        Id: manifest.Name,
         Name: manifest.Name,
-        Label: manifest.Name,
         Description: manifest.Description,
         UserInvocable: manifest.UserInvocable,
         ModelInvocable: manifest.ModelInvocable,
         ForkContext: manifest.ForkContext,
-        Body: manifest.Body ?? string.Empty,
+        Instructions: manifest.Body ?? string.Empty,
         RawText: rawText,
         AllowedTools: manifest.AllowedTools,
         IsUserDefined: manifest.IsUserDefined,

@@ -37,12 +37,12 @@ public sealed class DefaultMcpServerConnector : IMcpServerConnector
 
         // The client performs the MCP initialize handshake before returning, so a dead process or
         // unreachable endpoint surfaces as an exception here rather than at tool call time.
-        var client = await McpClient.CreateAsync(transport, options: null, _loggerFactory, ct)
+        var client = await McpClient.CreateAsync(transport, clientOptions: null, _loggerFactory, ct)
             .ConfigureAwait(false);
 
         // The full tool list is fetched once per connection; tools a server adds later are not
         // picked up until a reconnect.
-        var tools = await client.ListToolsAsync(serializerOptions: null, ct).ConfigureAwait(false);
+        var tools = await client.ListToolsAsync(options: null, ct).ConfigureAwait(false);
 
         // McpClientTool : AIFunction. Wrap each to rename (prefix) + update
         // the description. AIFunction.WithName/.WithDescription are the

@@ -3,7 +3,6 @@ using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
 using Selravo.Core.Agent.Abstractions;
 using Selravo.Core.Agent.Models;
-using Selravo.Core.Logging;
 
 namespace Selravo.Core.Agent.Mcp;
 

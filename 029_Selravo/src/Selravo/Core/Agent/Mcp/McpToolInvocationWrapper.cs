@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Globalization;
 using Microsoft.Extensions.AI;
 using Microsoft.Extensions.Logging;
-using Selravo.Core.Logging;
 
 namespace Selravo.Core.Agent.Mcp;
 

@@ -96,7 +96,7 @@ public class MafAgentRuntime : IAgentRuntime
         _logger.LogDebug("Agent chat starting: agent={AgentId} model={ModelKey} thread={ThreadId} delegation={HasDelegation}",
             agentDefinition.AgentId, agentDefinition.ModelKey, threadId, hasDelegation);
 
-        List<AITool>? delegationTools = null;
+        IList<AITool>? delegationTools = null;
         
 
         // Single reader keeps the pipeline events in one ordered stream. A delegation
@@ -270,7 +270,7 @@ public class MafAgentRuntime : IAgentRuntime
         var classification = StreamFaultClassifier.Classify(ex, callerToken);
         // Client cancellation is not reported as an error; null tells both callers to write
         // nothing.
-        if (classification.Outcome == StreamFaultClassifier.FaultOutcome.ClientCancellation)
+        if (classification.Outcome == StreamFaultClassifier.Outcome.ClientAbort)
         {
             _logger.LogDebug("Agent stream cancelled by client for agent {AgentId}, thread {ThreadId}",
                 agentId, threadId);

@@ -132,9 +132,9 @@ public sealed class BashToolProvider : IToolProvider
             // interprets it itself.
             result = await _runner.RunAsync(
                 fileName: "bash",
-                arguments: ["-c", command],
+                args: ["-c", command],
                 workingDirectory: effectiveCwd,
-                stdinInput: null,
+                stdin: null,
                 timeout: timeout,
                 ct: ct);
         }

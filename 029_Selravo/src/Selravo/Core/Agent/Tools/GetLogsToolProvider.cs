@@ -7,8 +7,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Selravo.Core.Agent.Abstractions;
-using Selravo.Core.Logging.Settings;
-using Selravo.Core.Agent.AgentFramework.MAF.Serialization;
 using Selravo.Core.Logging.Sinks;
 using LogEvent = Serilog.Events.LogEvent;
 
@@ -46,11 +44,18 @@ public sealed partial class GetLogsToolProvider : IToolProvider
     /// Supplies the acting user (MB-AGENT-13-01) for the required-role check. Optional: when null
     /// (the legacy tool path) the check is skipped and the tool stays available.
     /// </param>
-    public GetLogsToolProvider(AgentOptions options, AgentResilienceOptions resilience, IAgentExecutionContext? context)
+    /// <param name="logsPath">
+    /// The folder of the host's daily log files; null when the host keeps none, and then only the
+    /// buffer answers.
+    /// </param>
+    public GetLogsToolProvider(AgentOptions options, AgentResilienceOptions resilience, IAgentExecutionContext? context, string? logsPath = null)
         : this(options, resilience,
             () => InMemoryPublishingSink.Instance.LogggedEvents.ToArray(),
             context,
-            CreateFileReader()) { }
+            CreateFileReader(logsPath)) { }
+
+    private static GetLogsFileReader? CreateFileReader(string? logsPath)
+        => string.IsNullOrWhiteSpace(logsPath) ? null : new GetLogsFileReader(logsPath);
 
     /// <summary>Internal so the truncation and filter logic can be tested without the singleton sink.</summary>
     internal GetLogsToolProvider(

@@ -1,4 +1,3 @@
-using Selravo.Core.Agent.Markdown;
 
 namespace Selravo.Core.Agent.Authoring;
 

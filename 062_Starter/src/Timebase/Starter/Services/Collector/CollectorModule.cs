@@ -18,6 +18,6 @@ public sealed class CollectorModule : IServiceModule
 
     /// <inheritdoc />
     public LaunchDescriptor Launch => new(
-        ReleaseRelativePath: @"..\Collector\Selravo.Collector.exe",
-        SiblingRelativePath: @"..\..\..\Selravo.Collector\src\Selravo.Collector\bin\Debug\" + BuildInfo.Tfm + @"\Selravo.Collector.exe");
+        Release: @"..\Collector\Selravo.Collector.exe",
+        Debug: @"..\..\..\Selravo.Collector\src\Selravo.Collector\bin\Debug\" + BuildInfo.Tfm + @"\Selravo.Collector.exe");
 }

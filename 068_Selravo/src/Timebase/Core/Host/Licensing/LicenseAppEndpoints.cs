@@ -15,13 +15,13 @@ public static class LicenseAppEndpoints
 {
     // Read-only license state, available to any UiAccess user. Each host passes its own
     // license component.
-    public static IEndpointRouteBuilder MapSelravoLicense(this IEndpointRouteBuilder app, string component, IConfiguration configuration)
-        => app.MapSelravoLicense(component, PulseConnection.IsAuthEnabled(configuration));
+    public static IEndpointRouteBuilder MapSelravoLicense(this IEndpointRouteBuilder app, string productLabel, IConfiguration configuration)
+        => app.MapSelravoLicense(productLabel, PulseConnection.IsAuthEnabled(configuration));
 
-    public static IEndpointRouteBuilder MapSelravoLicense(this IEndpointRouteBuilder app, string component, bool authEnabled)
+    public static IEndpointRouteBuilder MapSelravoLicense(this IEndpointRouteBuilder app, string productLabel, bool gateMutations)
     {
         // An empty or whitespace component throws at mapping time, before any request is served.
-        ArgumentException.ThrowIfNullOrWhiteSpace(component);
+        ArgumentException.ThrowIfNullOrWhiteSpace(productLabel);
         var route = app.MapGroup("/app").MapGet("/license", (
             [FromServices] ILicenseCache cache,
             [FromServices] IServiceProvider services) =>
@@ -38,11 +38,11 @@ public static class LicenseAppEndpoints
             // Optional license defaults registered by the host.
             var defaults = services.GetService<LicenseDefaults>();
             // A missing LicenseDefaults registration passes null defaults to the mapper.
-            return Results.Ok(LicenseStatusMapper.Map(cache, component, localUsage, defaults));
+            return Results.Ok(LicenseStatusMapper.Map(cache, productLabel, localUsage, defaults));
         }).ExcludeFromDescription();
 
         // The route is gated only when auth is enabled.
-        if (authEnabled) route.RequireAuthorization("UiAccess");
+        if (gateMutations) route.RequireAuthorization("UiAccess");
         return app;
     }
 }

@@ -19,13 +19,13 @@ public static class AppPluginEndpoints
     /// <summary>
     /// All routes share the /app/plugins prefix; typeName comes straight from the path segment.
     /// </summary>
-    public static IEndpointRouteBuilder MapSelravoPlugins(this IEndpointRouteBuilder app, bool authEnabled)
+    public static IEndpointRouteBuilder MapSelravoPlugins(this IEndpointRouteBuilder app, bool gateMutations)
     {
         var group = app.MapGroup("/app/plugins");
 
         // Every route here is left out of the API description and gated only when auth is enabled.
         Gate(group.MapGet("/", async ([FromServices] IAppPluginCatalog catalog, CancellationToken ct) =>
-            Results.Ok(await catalog.ListAsync(ct))).ExcludeFromDescription(), authEnabled, "UiAccess");
+            Results.Ok(await catalog.ListAsync(ct))).ExcludeFromDescription(), gateMutations, "UiAccess");
 
         Gate(group.MapGet("/{typeName}/schema", async (string typeName, [FromServices] IAppPluginCatalog catalog, CancellationToken ct) =>
         {
@@ -33,7 +33,7 @@ public static class AppPluginEndpoints
             // The schema text is passed through without re-serializing, so it reaches the client
             // exactly as the catalog stored it.
             return schema is null ? Results.NotFound() : Results.Text(schema, "application/json");
-        }).ExcludeFromDescription(), authEnabled, "UiAccess");
+        }).ExcludeFromDescription(), gateMutations, "UiAccess");
 
         Gate(group.MapGet("/{typeName}/defaults", async (string typeName, [FromServices] IAppPluginCatalog catalog, CancellationToken ct) =>
         {
@@ -42,19 +42,19 @@ public static class AppPluginEndpoints
             // RawJson keeps the catalog text as-is, so a client still gets the content when
             // ParseSettings returns null.
             return Results.Ok(new { Settings = ParseSettings(json), RawJson = json });
-        }).ExcludeFromDescription(), authEnabled, "UiAccess");
+        }).ExcludeFromDescription(), gateMutations, "UiAccess");
 
         Gate(group.MapGet("/{typeName}/examples/{exampleId}", async (string typeName, string exampleId, [FromServices] IAppPluginCatalog catalog, CancellationToken ct) =>
         {
             var json = await catalog.GetExampleAsync(typeName, exampleId, ct);
             if (json is null) return Results.NotFound();
             return Results.Ok(new { ExampleId = exampleId, Settings = ParseSettings(json), RawJson = json });
-        }).ExcludeFromDescription(), authEnabled, "UiAccess");
+        }).ExcludeFromDescription(), gateMutations, "UiAccess");
 
         // The test handler returns whatever result TestAsync produces; this route alone needs
         // administrator rights.
         Gate(group.MapPost("/{typeName}/test", (string typeName, AppPluginTestRequest body, [FromServices] IAppPluginCatalog catalog, CancellationToken ct) =>
-            catalog.TestAsync(typeName, body, ct)).ExcludeFromDescription(), authEnabled, "UiAdministratorAccess");
+            catalog.TestAsync(typeName, body, ct)).ExcludeFromDescription(), gateMutations, "UiAdministratorAccess");
 
         return app;
     }

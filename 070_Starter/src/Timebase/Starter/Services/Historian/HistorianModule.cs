@@ -14,6 +14,6 @@ public sealed class HistorianModule : IServiceModule
     /// Both paths are relative; debug walks up to the sibling project's net10.0 build output, which
     /// must track the target framework.
     /// </summary>
-    public LaunchDescriptor Launch => new(published: @"..\Historian\Selravo.Historian.exe",
-        debug: @"..\..\..\Selravo.Historian\src\Selravo.Historian\bin\Debug\net10.0\Selravo.Historian.exe");
+    public LaunchDescriptor Launch => new(Release: @"..\Historian\Selravo.Historian.exe",
+        Debug: @"..\..\..\Selravo.Historian\src\Selravo.Historian\bin\Debug\net10.0\Selravo.Historian.exe");
 }

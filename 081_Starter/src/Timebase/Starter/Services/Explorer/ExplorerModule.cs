@@ -12,12 +12,12 @@ public sealed class ExplorerModule : IServiceModule
     public Type ConfigType => typeof(ExplorerConfig);
 
     /// <summary>
-    /// ExeName is relative to the launcher's installed layout; DevPath points into a Debug build
+    /// Release is relative to the launcher's installed layout; Debug points into a Debug build
     /// output.
     /// </summary>
     public LaunchDescriptor Launch => new(
-        ExeName: @"..\Explorer\Selravo.Explorer.exe",
-        DevPath: @"..\..\..\Selravo.Explorer\src\Selravo.Explorer\bin\Debug\net10.0\Selravo.Explorer.exe");
+        Release: @"..\Explorer\Selravo.Explorer.exe",
+        Debug: @"..\..\..\Selravo.Explorer\src\Selravo.Explorer\bin\Debug\net10.0\Selravo.Explorer.exe");
 
     public ServiceConfigTransport ConfigTransport => ServiceConfigTransport.Structured;
 }

@@ -22,7 +22,7 @@ public static class PulseCertificateExtensions
 	/// <summary>
 	/// 'true' only when 'Cert:Enabled' is 'true' and the Kestrel 'Https' endpoint section exists.
 	/// </summary>
-	public static bool IsAutoManageEnabled(IConfiguration configuration)
+	public static bool IsAutoManageEnabled(this IConfiguration configuration)
 
 	{
 		if (!configuration.GetValue<bool>("Cert:Enabled", false))

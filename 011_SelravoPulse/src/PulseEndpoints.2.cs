@@ -70,7 +70,7 @@ public static partial class PulseEndpoints
         clients.MapPost("/{id}", async (string id, ClientDto clientDto, ISender sender, CancellationToken cancellationToken) =>
         {
             var result = await sender.Send(new UpdateClientCommand(id, clientDto), cancellationToken);
-            return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
+            return result.IsSuccess ? Results.Ok() : result.Error.ToHttpResult();
         })
         .RequireAuthorization(policyNames: ["ApiAdministratorAccess"])
         .WithSummary("Update a client")
@@ -96,12 +96,8 @@ public static partial class PulseEndpoints
 
     private static ClientDto WithoutSecret(ClientDto client)
     {
-        // ClientDto is assigned here without making a copy. If ClientDto is a class, this clears
-        // the secret on the caller's object too. If it is a struct, only the returned copy is
-        // changed.
-        ClientDto sanitized = client;
-        sanitized.ClientSecret = null;
-        return sanitized;
+        // ClientDto is a struct, so only the returned copy loses its secret.
+        return client with { ClientSecret = null };
     }
 
     /// <summary>

@@ -25,7 +25,7 @@ public static partial class PulseEndpoints
             return result.IsSuccess
                 ? Results.Ok(result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<List<Pulse.Shared.Gage.GageProviderDto>>();
+        }).Produces<List<Shared.Gage.GageProviderDto>>();
 
         providers.MapGet("/{id}", async (string id, ISender sender, CancellationToken ct) =>
         {
@@ -33,9 +33,9 @@ public static partial class PulseEndpoints
             return result.IsSuccess
                 ? Results.Ok(result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<Pulse.Shared.Gage.GageProviderDto>().ProducesProblem(404);
+        }).Produces<Shared.Gage.GageProviderDto>().ProducesProblem(404);
 
-        providers.MapPost("", async (Pulse.Shared.Gage.GageProviderRequest request, ISender sender, CancellationToken ct) =>
+        providers.MapPost("", async (Shared.Gage.GageProviderRequest request, ISender sender, CancellationToken ct) =>
         {
             var result = await sender.Send(new Selravo.Pulse.Application.Gage.AddGageProviderCommand(request), ct);
             // The Location header is built from the Id the handler returns, not from the request,
@@ -43,18 +43,18 @@ public static partial class PulseEndpoints
             return result.IsSuccess
                 ? Results.Created($"/api/gage/providers/{result.Value.Id}", result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<Pulse.Shared.Gage.GageProviderDto>(StatusCodes.Status201Created)
+        }).Produces<Shared.Gage.GageProviderDto>(StatusCodes.Status201Created)
           .ProducesProblem(400).ProducesProblem(409);
 
         // Unlike the policy routes, updating a provider does not create one, so a missing id gives
         // 404.
-        providers.MapPut("/{id}", async (string id, Pulse.Shared.Gage.GageProviderRequest request, ISender sender, CancellationToken ct) =>
+        providers.MapPut("/{id}", async (string id, Shared.Gage.GageProviderRequest request, ISender sender, CancellationToken ct) =>
         {
             var result = await sender.Send(new Selravo.Pulse.Application.Gage.UpdateGageProviderCommand(id, request), ct);
             return result.IsSuccess
                 ? Results.Ok(result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<Pulse.Shared.Gage.GageProviderDto>().ProducesProblem(400).ProducesProblem(404);
+        }).Produces<Shared.Gage.GageProviderDto>().ProducesProblem(400).ProducesProblem(404);
 
         providers.MapDelete("/{id}", async (string id, ISender sender, CancellationToken ct) =>
         {
@@ -75,7 +75,7 @@ public static partial class PulseEndpoints
             return result.IsSuccess
                 ? Results.Ok(result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<List<Pulse.Shared.Gage.GagePolicyDto>>();
+        }).Produces<List<Shared.Gage.GagePolicyDto>>();
 
         clientPolicies.MapGet("/{id}", async (string id, ISender sender, CancellationToken ct) =>
         {
@@ -83,18 +83,18 @@ public static partial class PulseEndpoints
             return result.IsSuccess
                 ? Results.Ok(result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<Pulse.Shared.Gage.GagePolicyDto>().ProducesProblem(404);
+        }).Produces<Shared.Gage.GagePolicyDto>().ProducesProblem(404);
 
         // PUT here is an upsert: an unknown id creates the policy instead of failing, which is why
         // only 400 and not 404 is declared. A created policy still answers 200 with the body, not
         // 201.
-        clientPolicies.MapPut("/{id}", async (string id, Pulse.Shared.Gage.GagePolicyRequest request, ISender sender, CancellationToken ct) =>
+        clientPolicies.MapPut("/{id}", async (string id, Shared.Gage.GagePolicyRequest request, ISender sender, CancellationToken ct) =>
         {
             var result = await sender.Send(new Selravo.Pulse.Application.Gage.UpsertGageClientPolicyCommand(id, request), ct);
             return result.IsSuccess
                 ? Results.Ok(result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<Pulse.Shared.Gage.GagePolicyDto>().ProducesProblem(400);
+        }).Produces<Shared.Gage.GagePolicyDto>().ProducesProblem(400);
 
         clientPolicies.MapDelete("/{id}", async (string id, ISender sender, CancellationToken ct) =>
         {
@@ -115,7 +115,7 @@ public static partial class PulseEndpoints
             return result.IsSuccess
                 ? Results.Ok(result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<List<Pulse.Shared.Gage.GagePolicyDto>>();
+        }).Produces<List<Shared.Gage.GagePolicyDto>>();
 
         userPolicies.MapGet("/{id}", async (string id, ISender sender, CancellationToken ct) =>
         {
@@ -123,17 +123,17 @@ public static partial class PulseEndpoints
             return result.IsSuccess
                 ? Results.Ok(result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<Pulse.Shared.Gage.GagePolicyDto>().ProducesProblem(404);
+        }).Produces<Shared.Gage.GagePolicyDto>().ProducesProblem(404);
 
         // Same upsert rule as client policies: an unknown id creates a user policy and answers
         // 200.
-        userPolicies.MapPut("/{id}", async (string id, Pulse.Shared.Gage.GagePolicyRequest request, ISender sender, CancellationToken ct) =>
+        userPolicies.MapPut("/{id}", async (string id, Shared.Gage.GagePolicyRequest request, ISender sender, CancellationToken ct) =>
         {
             var result = await sender.Send(new Selravo.Pulse.Application.Gage.UpsertGageUserPolicyCommand(id, request), ct);
             return result.IsSuccess
                 ? Results.Ok(result.Value)
                 : result.Error.ToHttpResult();
-        }).Produces<Pulse.Shared.Gage.GagePolicyDto>().ProducesProblem(400);
+        }).Produces<Shared.Gage.GagePolicyDto>().ProducesProblem(400);
 
         userPolicies.MapDelete("/{id}", async (string id, ISender sender, CancellationToken ct) =>
         {
@@ -165,10 +165,10 @@ public static partial class PulseEndpoints
                 .ToList();
             // The total is the filtered count before paging, so clients can work out the number of
             // pages. Changing it to page.Count would break that.
-            return Results.Ok(new Pulse.Shared.Gage.GageUsagePage(page, filtered.Count));
+            return Results.Ok(new Shared.Gage.GageUsagePage(page, filtered.Count));
         })
         .RequireAuthorization("ApiAdministratorAccess")
-        .Produces<Pulse.Shared.Gage.GageUsagePage>()
+        .Produces<Shared.Gage.GageUsagePage>()
         .WithTags("Gage Usage");
 
         // Uses the ApiAccess policy instead of ApiAdministratorAccess, because proxy callers need
@@ -181,7 +181,7 @@ public static partial class PulseEndpoints
                 : result.Error.ToHttpResult();
         })
         .RequireAuthorization("ApiAccess")
-        .Produces<Pulse.Shared.Gage.GageModelCatalogDto>()
+        .Produces<Shared.Gage.GageModelCatalogDto>()
         .WithTags("Gage Models");
 
         // Always answers 501 and is excluded from the OpenAPI description, yet still requires

@@ -220,14 +220,14 @@ public static partial class PulseEndpoints
                         clientSecret.ToString());
 
                     var command = new CreateTokenCommand(
-                        grantType: grantType.ToString(),
-                        iss: iss,
-                        clientId: credentials.ClientId,
-                        clientSecret: credentials.ClientSecret,
-                        code: code.ToString(),
-                        redirectUri: redirectUri.ToString(),
-                        codeVerifier: codeVerifier.ToString(),
-                        refreshToken: refreshToken.ToString());
+                        GrantType: grantType.ToString(),
+                        Issuer: iss,
+                        ClientId: credentials.ClientId,
+                        ClientSecret: credentials.ClientSecret,
+                        Code: code.ToString(),
+                        RedirectUri: redirectUri.ToString(),
+                        CodeVerifier: codeVerifier.ToString(),
+                        RefreshToken: refreshToken.ToString());
 
                     var result = await sender.Send(command, cancellationToken);
 

@@ -90,6 +90,22 @@ public static partial class PulseEndpoints
     }
 
     /// <summary>
+    /// Buffers each received message in turn, in the order given.
+    /// </summary>
+    internal static async Task ReceiveMessagesAsync(
+        IEnumerable<MessagePayloadDto> payloads,
+        IPulse pulse,
+        IHubContext<UIHub, IUIHubClient> uiHub,
+        ILogger logger,
+        MessageForwardSignal? forwardSignal = null)
+    {
+        foreach (var payload in payloads)
+        {
+            await BufferMessageAsync(pulse, payload, forwardSignal, uiHub, logger);
+        }
+    }
+
+    /// <summary>
     /// Fixed error codes, so callers should match on these strings rather than on message text.
     /// </summary>
     internal static class LinkErrors

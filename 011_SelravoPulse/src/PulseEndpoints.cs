@@ -20,6 +20,7 @@ using Microsoft.IdentityModel.Tokens;
 
 using Selravo.Pulse.App;
 using Selravo.Pulse.Auth;
+using Selravo.Pulse.Extensions;
 using Selravo.Pulse.Shared.Auth;
 using Selravo.Pulse.Shared.Users;
 
@@ -78,7 +79,7 @@ public static partial class PulseEndpoints
         app.MapAppCertificates(configuration);
         app.MapAppGage();
         app.MapHostSettingsEndpoints(configuration);
-        app.MapInstanceInfoEndpoints(configuration);
+        InstanceInfoAppEndpoints.MapInstanceInfoEndpoints(app, configuration);
 
         builder.MapSelravoLicense("Pulse", configuration.IsAuthEnabled());
 

@@ -91,7 +91,7 @@ public class PulseHub : Hub
 
 			if (instance is not null)
 
-				await Clients.Caller.SendAsync("InstanceChanged", instance.ToDto(), ChangeType.Changed);
+				await Clients.Caller.SendAsync("InstanceChanged", InstanceDtoMapper.ToDto(instance), ChangeType.Updated);
 
 
 
@@ -101,7 +101,7 @@ public class PulseHub : Hub
 
 			foreach (License license in bound)
 
-				await Clients.Caller.SendAsync("LicenseChanged", license.ToEnvelope(), ChangeType.Changed);
+				await Clients.Caller.SendAsync("LicenseChanged", LicenseDtoMapper.ToEnvelope(license), ChangeType.Updated);
 
 
 
@@ -155,7 +155,7 @@ public class PulseHub : Hub
 		try
 		{
 
-			List<Pulse.Domain.Gage.GageProvider> providers = await _pulse.GageProviders.GetAllAsync();
+			List<Domain.Gage.GageProvider> providers = await _pulse.GageProviders.GetAllAsync();
 			GageModelCatalogDto catalog = GageModelCatalogProjection.Project(providers, _license?.Current());
 			await Clients.Caller.SendAsync("GageCatalogChanged", catalog);
 		}

@@ -13,10 +13,10 @@ using OllamaSharp.Models;
 using OpenAI;
 using IAnthropicClient = Anthropic.IAnthropicClient;
 using IChatClient = Microsoft.Extensions.AI.IChatClient;
+using Model = Anthropic.Models.Messages.Model;
 using global::System.Net.Http;
 using Selravo.Core.Agent.Abstractions;
 using Selravo.Core.Agent.Mcp;
-using Selravo.Core.Agent.Providers.Gage;
 namespace Selravo.Core.Agent.Providers;
 
 /// <summary>
@@ -212,7 +212,7 @@ public static class AgentDependencyInjection
             sectionPath,
             sp.GetRequiredService<ILogger<GageModelRegistryInitializerHostedService>>(),
             propagation: propagation,
-            pushSubscription: propagation is GageCatalogPropagation.Push ? sp.GetRequiredService<GageCatalogPushSubscription>() : null,
+            push: propagation is GageCatalogPropagation.Push ? sp.GetRequiredService<GageCatalogPushSubscription>() : null,
             hostAuthenticated: hostAuthenticated));
 
         return services;
@@ -537,13 +537,13 @@ public static class AgentDependencyInjection
         <= 8_000  => Effort.Low,
         <= 24_000 => Effort.Medium,
         <= 48_000 => Effort.High,
-        _         => Effort.XHigh,
+        _         => Effort.Xhigh,
     };
 
     internal static IChatClient CreateOllamaClient(AgentModelConfig.ModelEntry entry)
     {
         // With no Endpoint set, the client uses the local Ollama default port.
-        var client = new OllamaChatClient(
+        IChatClient client = new OllamaApiClient(
             new Uri(string.IsNullOrEmpty(entry.Endpoint) ? "http://localhost:11434" : entry.Endpoint), entry.ModelId);
 
         // When no tuning is configured, the bare client is returned with no options pipeline

@@ -149,9 +149,8 @@ internal sealed class GageModelRegistryInitializerHostedService : BackgroundServ
                 try
                 {
                     await _registry.PinAsync();
-                    // The push subscription is started or stopped live only in Auto; Push mode
-                    // sets it once at startup.
-                    if (_propagation == GageCatalogPropagation.Auto)
+                    // The push subscription follows the flag live; in-process propagation has none.
+                    if (_propagation == GageCatalogPropagation.Push)
                     {
                         await ReconcilePushAsync();
                     }

@@ -155,6 +155,29 @@ public static partial class AtlasValueRows
         return FindByTrailingField(columns, QualityField);
     }
 
+    /// <summary>
+    /// Typed column for one field: the dotted "{propertyUri}.{field}" name wins, then any column
+    /// named <paramref name="field"/> or ending in ".{field}". A column of another type is passed over.
+    /// </summary>
+    private static T? FindColumn<T>(Column[] columns, string? propertyUri, string field) where T : Column
+    {
+        if (propertyUri is not null && Find(columns, propertyUri + "." + field) is T dotted)
+        {
+            return dotted;
+        }
+
+        foreach (var column in columns)
+        {
+            var name = ColumnName(column);
+            if (column is T typed && (name == field || name.EndsWith("." + field, StringComparison.Ordinal)))
+            {
+                return typed;
+            }
+        }
+
+        return null;
+    }
+
     private static Column? Find(Column[] columns, string name)
     {
         foreach (var column in columns)

@@ -150,7 +150,7 @@ public sealed class PulseServerTrust
         ArgumentNullException.ThrowIfNull(certificate);
 
         var rootPin = SelravoCertificateStore.LoadPin(_rootPinPath);
-        return rootPin is not null && ChainsToPinnedRoot(certificate, chain: null, rootPin);
+        return rootPin is not null && ChainsToPinnedRoot(certificate, presented: null, rootPin);
     }
 
     /// <summary>The hex SHA-256 of a certificate's DER-encoded SubjectPublicKeyInfo: the pin value.</summary>

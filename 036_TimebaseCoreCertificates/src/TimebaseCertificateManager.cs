@@ -163,7 +163,7 @@ public static class SelravoCertificateManager
                     $"Selravo {componentName} Self-Signed",
                     names.ToArray(),
                     validityDays: 825, // Max allowed by most browsers/clients for self-signed
-                    autoNames: autoNames);
+                    includeEnvironmentNames: autoNames);
 
                 var password = SelravoCertificateStore.ResolveOrCreatePassword(
                     SelravoCertificateStore.ResolvePasswordPath(certificatePath, configuration));
@@ -361,7 +361,7 @@ public static class SelravoCertificateManager
             $"Selravo {componentName} Pulse-Signed",
             names.Names.ToArray(),
             rsa,
-            autoNames: names.AutoNames);
+            includeEnvironmentNames: names.AutoNames);
         var csrDer = request.CreateSigningRequest();
 
         using var httpClient = new HttpClient(trust.CreateHandler())

@@ -229,7 +229,7 @@ public static class AppGageEndpoints
         var all = await pulse.GageUsageLog.ReadAllAsync();
         // Only the caller's rows are kept, so a user never sees another user's usage through this
         // route.
-        var mine = GageUsageQuery.Filter(all, userId: userId);
+        var mine = GageUsageQuery.Filter(all, clientId: null, userId: userId, model: null, from: null, to: null, status: null);
         return GageMeViewMapper.Map(userId, policy, mine, nowUtc);
     }
 

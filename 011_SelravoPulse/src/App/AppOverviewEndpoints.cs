@@ -29,14 +29,14 @@ public static class AppOverviewEndpoints
             // moment.
             var nowUtc = DateTime.UtcNow;
             var r = new OverviewReadings(
-                ReadClients: (await pulse.Clients.GetAllAsync())
+                Clients: (await pulse.Clients.GetAllAsync())
                     .Select(client => new ClientReading(client.Id, client.LastConnectedAt))
                     .ToList(),
-                WebUserCount: pulse.Users.Count,
+                UserCount: pulse.Users.Count,
                 Certificates: AppCertificatesEndpoints.ReadCertificates(certificateService, rootCaService, configuration),
                 Portal: new PortalReadings(
                     Connected: portalClient.IsConnected,
-                    LastAttemptAt: portalSyncStatus.LastSyncAt,
+                    LastSyncAt: portalSyncStatus.LastSyncAt,
                     InstanceCount: pulse.Instances.Count,
                     LicenseExpiries: (await pulse.Licenses.GetAllAsync())
                         .Select(l => l.ExpiryDate)
@@ -107,9 +107,9 @@ public static class AppOverviewEndpoints
         var recent = await pulse.GageUsageLog.ReadRangeAsync(nowUtc.AddDays(-1), nowUtc);
         var subjects = await GageThrottleReader.ReadSubjectsAsync(counters, pulse, nowUtc);
         return new GageReadings(
-            EnabledProviders: providers.Count(p => p.Enabled),
-            TotalProviders: providers.Count,
-            RecentEventCount: recent.Count,
-            ThrottledSubjectCount: GageThrottleReader.CountThrottled(subjects, nowUtc));
+            ProvidersEnabled: providers.Count(p => p.Enabled),
+            ProvidersTotal: providers.Count,
+            RequestsLast24h: recent.Count,
+            ThrottledCallers: GageThrottleReader.CountThrottled(subjects, nowUtc));
     }
 }

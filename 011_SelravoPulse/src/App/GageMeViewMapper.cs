@@ -46,18 +46,21 @@ public static class GageMeViewMapper
             .Select(GageUsageDtoMapper.ToDto)
             .ToList();
 
+        // The effective policy is resolved from the layers, not stored, so it has no timestamps.
         var configuration = new GagePolicyDto(
-            UserId: userId,
+            Id: userId,
             Metrics: policy.Metrics.ToDictionary(
                 kv => kv.Key,
                 kv => new MetricLimitDto(kv.Value.Limit, kv.Value.Window, kv.Value.Policy)),
-            AllowedModels: policy.AllowedModels);
+            AllowedModels: policy.AllowedModels,
+            CreatedAt: default,
+            UpdatedAt: default);
 
         return new GageMeView(
             UserId: userId,
-            Configuration: configuration,
+            Policy: configuration,
             Totals: totals,
-            Meters: meters,
+            Quotas: meters,
             Recent: recent);
     }
 

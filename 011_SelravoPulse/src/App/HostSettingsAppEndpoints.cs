@@ -18,7 +18,7 @@ public static class HostSettingsAppEndpoints
         // Group-level authorization is off so reads and writes can be gated separately below.
         HostSettingsEndpoints.MapHostSettingsEndpoints<HostSettings>(
             group,
-            settingsFileResolver: () => PulseEndpoints.ResolveSettingsFilePath(configuration),
+            resolveSettingsFilePath: () => PulseEndpoints.ResolveSettingsFilePath(configuration),
             options: new HostSettingsEndpointOptions
             {
                 ProductNoun = "pulse",

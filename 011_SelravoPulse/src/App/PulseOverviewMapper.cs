@@ -33,7 +33,7 @@ public static class PulseOverviewMapper
             ThrottledCallers: readings.Gage.ThrottledCallers);
 
         var instances = new InstancesPanel(
-            Instances: readings.Portal.InstanceCount,
+            Mirrored: readings.Portal.InstanceCount,
             Licenses: CountLicenses(readings.Portal.LicenseExpiries, nowUtc));
 
         var certificates = new CertificatesPanel(
@@ -66,8 +66,8 @@ public static class PulseOverviewMapper
                     .ThenBy(component => component.Serial, StringComparer.Ordinal)
                     .Select(component => new RefusedComponent(
                         Serial: component.Serial,
-                        Type: TypeOf(component),
-                        MirroredLabel:
+                        InstanceType: TypeOf(component),
+                        Label:
                             string.IsNullOrWhiteSpace(component.MirroredLabel)
                                 ? null
                                 : component.MirroredLabel.Trim(),
@@ -101,15 +101,15 @@ public static class PulseOverviewMapper
             .Select(client => new OnboardingClient(
                 ClientId: client.ClientId,
                 Seeded: PulseOnboardingTargets.IsSeeded(client.ClientId),
-                LastConnectedAt: client.LastConnectedAt,
-                Target: PulseOnboardingTargets.For(client.ClientId)))
+                ConnectedAt: client.LastConnectedAt,
+                ConfigTarget: PulseOnboardingTargets.For(client.ClientId)))
             .ToList();
 
-        // Counted after the loopback filter, so the instance's own client never adds to the seeded
-        // total.
-        var seeded = connected.Count(client => client.Seeded);
+        // Counted after the loopback filter, so the instance's own client never adds to the
+        // connected total.
+        var connectedCount = connected.Count(client => client.ConnectedAt is not null);
 
-        return new OnboardingPanel(OnboardableClients: connected, SeededClients: seeded);
+        return new OnboardingPanel(Clients: connected, Connected: connectedCount);
     }
 
     private static LicenseCounts CountLicenses(
@@ -143,12 +143,12 @@ public static class PulseOverviewMapper
         }
 
         // Total counts every entry, undated ones included, so Total can exceed Expired plus
-        // ExpiringSoon by more than the in-date licenses.
+        // Expiring by more than the in-date licenses.
         return new LicenseCounts(
             Total: expiries.Count,
             Expired: expired,
-            ExpiringSoon: soon,
-            Horizon: ExpiringWithinDays);
+            Expiring: soon,
+            ExpiringWithinDays: ExpiringWithinDays);
     }
 
     private static CertificateSummary? Summarize(
@@ -164,13 +164,13 @@ public static class PulseOverviewMapper
         // progress bar rather than a division by zero.
         var span = Math.Max(1d, (certificate.NotAfter - certificate.NotBefore).TotalDays);
 
-        // LifetimeDays is the floored span, so a certificate whose NotAfter equals NotBefore
+        // TotalValidityDays is the floored span, so a certificate whose NotAfter equals NotBefore
         // reports a lifetime of 1 day.
         return new CertificateSummary(
             Subject: certificate.Subject,
             Thumbprint: certificate.Thumbprint,
             DaysUntilExpiration: certificate.DaysUntilExpiration,
-            LifetimeDays: span,
-            Healthy: certificate.IsValid);
+            TotalValidityDays: span,
+            IsValid: certificate.IsValid);
     }
 }

@@ -127,7 +127,7 @@ public static class AuthExtensions
     /// True when the token carries the administrator role on the administrator
     /// audience - see <see cref="AdministratorAudience"/>.
     /// </summary>
-    public static bool IsApiAdministrator(ClaimsPrincipal user) =>
+    public static bool IsApiAdministrator(this ClaimsPrincipal user) =>
         user.IsInRole("pulse:administrator")
         && user.HasClaim("aud", AdministratorAudience);
 
@@ -137,7 +137,7 @@ public static class AuthExtensions
     /// for a signed-in person names that person instead, and so fails this check
     /// regardless of what roles it carries.
     /// </summary>
-    public static bool IsComponentClient(ClaimsPrincipal user)
+    public static bool IsComponentClient(this ClaimsPrincipal user)
     {
         // Without client_id the caller cannot be a component client, so this fails closed.
         var clientId = user.FindFirst("client_id")?.Value;
@@ -158,7 +158,7 @@ public static class AuthExtensions
     /// or as an <c>access_token</c> query value - so it is authenticated with the
     /// JwtBearer scheme rather than the cookie scheme.
     /// </summary>
-    public static bool CarriesBearerToken(HttpRequest request) =>
+    public static bool CarriesBearerToken(this HttpRequest request) =>
         request.Headers.Authorization.ToString().StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
         || request.Query.ContainsKey("access_token");
 
@@ -166,7 +166,7 @@ public static class AuthExtensions
     /// When the key is missing, authentication defaults to enabled. Only an explicit false turns it
     /// off.
     /// </summary>
-    public static bool IsAuthEnabled(IConfiguration configuration) =>
+    public static bool IsAuthEnabled(this IConfiguration configuration) =>
         configuration.GetValue("Auth:Enabled", true);
 
     /// <summary>

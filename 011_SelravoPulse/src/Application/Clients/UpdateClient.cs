@@ -38,10 +38,13 @@ internal sealed class UpdateClientCommandHandler : ICommandHandler<UpdateClientC
                 request.ClientId.ToString()));
 
         // An omitted secret or creation time keeps the stored value instead of clearing it.
-        request.Client.ClientSecret ??= existing.ClientSecret;
-        request.Client.CreatedAt ??= existing.CreatedAt;
+        var dto = request.Client with
+        {
+            ClientSecret = request.Client.ClientSecret ?? existing.ClientSecret,
+            CreatedAt = request.Client.CreatedAt ?? existing.CreatedAt
+        };
 
-        var client = ClientDtoMapper.FromDto(request.ClientId, request.Client);
+        var client = ClientDtoMapper.FromDto(request.ClientId, dto);
         // LastConnectedAt always comes from the stored client, never from the request.
         client.LastConnectedAt = existing.LastConnectedAt;
 

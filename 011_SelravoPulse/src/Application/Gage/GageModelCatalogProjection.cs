@@ -30,7 +30,7 @@ internal static class GageModelCatalogProjection
                 .Select(m => new GageModelDto(
                     Handle: GageDefaultModelRules.Handle(p, m),
                     DisplayName: m.DisplayName,
-                    Protocol: p.Wire)))
+                    Wire: p.Wire)))
             .OrderBy(m => m.Handle, StringComparer.Ordinal)
             .ToList();
 
@@ -43,7 +43,7 @@ internal static class GageModelCatalogProjection
         return new GageModelCatalogDto(
             models,
             Default: explicitDefault ?? models.FirstOrDefault()?.Handle,
-            License: license);
+            PulseLicense: license);
     }
 
     /// <summary>

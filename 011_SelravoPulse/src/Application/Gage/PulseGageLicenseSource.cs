@@ -39,23 +39,23 @@ public sealed class PulseGageLicenseSource(
     {
         ArgumentNullException.ThrowIfNull(cache);
 
-        // A bound license wins outright: the state is Active with no grace end, whatever the
+        // A bound license wins outright: the state is Licensed with no grace end, whatever the
         // defaults say.
         if (cache.Effective is { } license)
         {
             // A bound license is authoritative.
-            return new GagePulseLicenseDto(GagePulseLicenseState.Active, null, EntitlesGage(license.Metrics));
+            return new GagePulseLicenseDto(GagePulseLicenseState.Licensed, null, EntitlesGage(license.Metrics));
         }
 
         // Null defaults fall back to None, so a host with neither license nor defaults resolves to
-        // Expired.
+        // Lapsed.
         var locked = defaults ?? LicenseDefaults.None;
-        // Grace requires existing defaults, so non-existent defaults are Expired even if the clock
+        // Grace requires existing defaults, so non-existent defaults are Lapsed even if the clock
         // check would pass.
         var inGrace = locked.Exists && locked.IsInGrace(nowUtc);
 
         return new GagePulseLicenseDto(
-            inGrace ? GagePulseLicenseState.Grace : GagePulseLicenseState.Expired,
+            inGrace ? GagePulseLicenseState.InGrace : GagePulseLicenseState.Lapsed,
             locked.GraceEndsAtUtc,
             EntitlesGage(locked.Metrics));
     }

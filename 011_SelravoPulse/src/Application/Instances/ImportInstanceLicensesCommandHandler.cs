@@ -124,7 +124,7 @@ internal sealed class ImportInstanceLicensesCommandHandler : ICommandHandler<Imp
                     await this.pulse.Licenses.AddAsync(domain);
                 }
 
-                ChangeType changeType = replace ? ChangeType.Update : ChangeType.Create;
+                ChangeType changeType = replace ? ChangeType.Updated : ChangeType.Created;
 
                 if (ownLicense)
                 {
@@ -150,7 +150,7 @@ internal sealed class ImportInstanceLicensesCommandHandler : ICommandHandler<Imp
         this.logger?.LogInformation(
             "License import for instance {InstanceId} succeeded: {Count} license(s) ({LicenseIds}), {Created} added, {Updated} replaced",
             request.InstanceId, applied.Count, string.Join(", ", applied.Select(a => a.License.Id)),
-            applied.Count(a => a.ChangeType == ChangeType.Create), applied.Count(a => a.ChangeType == ChangeType.Update));
+            applied.Count(a => a.ChangeType == ChangeType.Created), applied.Count(a => a.ChangeType == ChangeType.Updated));
 
         return Result.Success(applied);
     }

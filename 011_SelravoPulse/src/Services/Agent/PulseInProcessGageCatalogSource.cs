@@ -41,9 +41,9 @@ public sealed class PulseInProcessGageCatalogSource : IGageCatalogSource
 
     internal static GageModelCatalog ToCatalog(GageModelCatalogDto dto)
     {
-        var models = dto.Models.Select(m => new GageCatalogModel(m.Handle, m.DisplayName, m.Wire)).ToList();
+        var models = dto.Models.Select(m => new GageCatalogModel(m.Handle, m.DisplayName, (Selravo.Core.Agent.Providers.GageWire)m.Wire)).ToList();
         // A missing license in the DTO maps to a null license rather than a default one.
-        var license = dto.PulseLicense is { } l ? new GagePulseLicense(l.State, l.GraceEndsAtUtc, l.GageEntitled) : null;
+        var license = dto.PulseLicense is { } l ? new GagePulseLicense((Selravo.Core.Agent.Providers.GagePulseLicenseState)l.State, l.GraceEndsAtUtc, l.GageEntitled) : null;
         return new GageModelCatalog(models, dto.Default, license);
     }
 }

@@ -66,7 +66,7 @@ public sealed class PulseSelfServiceToolProvider : IToolProvider
             // The whole usage log is read and then narrowed to this user; only the user filter is
             // applied, with no module, model, time range or top-N cut.
             var allRecords = await pulse.GageUsageLog.ReadAllAsync();
-            var scoped = GageUsageQuery.Filter(allRecords, module: null, userId, model: null, since: null, until: null, top: null);
+            var scoped = GageUsageQuery.Filter(allRecords, clientId: null, userId, model: null, from: null, to: null, status: null);
 
             // The current UTC time is passed in so each metric's rolling window is measured back
             // from this call.

@@ -345,11 +345,11 @@ public sealed class PulseCertificateService : IPulseCertificateService, IDisposa
             lock (_stateLock)
             {
                 // A newer write time alone does not raise an event; only a different thumbprint
-                // does. A first thumbprint counts as Generated and any later one as Replaced.
+                // does. A first thumbprint counts as Created and any later one as Replaced.
                 if (_currentThumbprint != certInfo.Thumbprint)
                 {
                     var changeType = _currentThumbprint == null
-                        ? CertificateChangeType.Generated
+                        ? CertificateChangeType.Created
                         : CertificateChangeType.Replaced;
 
                     _currentThumbprint = certInfo.Thumbprint;

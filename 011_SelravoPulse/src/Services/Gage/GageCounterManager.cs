@@ -78,9 +78,9 @@ public sealed class GageCounterManager
 
             // OverLimit on any metric marks the whole charge OverLimit, but it is still counted;
             // only Blocked stops counting.
-            var outcome = evaluations.Any(e => e.Outcome == EnforcementOutcome.OverLimit)
-                ? EnforcementOutcome.OverLimit
-                : EnforcementOutcome.Silent;
+            var outcome = evaluations.Any(e => e.Outcome == EnforcementOutcome.Throttled)
+                ? EnforcementOutcome.Throttled
+                : EnforcementOutcome.Allowed;
             return new GageChargeResult(outcome, charges, 0);
         }
     }

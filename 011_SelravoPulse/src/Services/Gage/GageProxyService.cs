@@ -145,7 +145,7 @@ public sealed partial class GageProxyService
 
         // Pin required defaults without overriding caller intent. max_tokens is mandatory
         // for the Anthropic Messages API; other wires need no default added here.
-        if (primary.Provider.Wire == GageWire.AnthropicMessages && node!["max_tokens"] is null)
+        if (primary.Provider.Wire == GageWire.Anthropic && node!["max_tokens"] is null)
             node["max_tokens"] = options.AnthropicDefaultMaxTokens;
 
         // Conversation-sized prompt estimate — provisional for the pre-call reservation and

@@ -31,7 +31,7 @@ internal static class GageThinkingShape
         JsonNode originalThinking = null,
         JsonNode originalOutputConfig = null)
     {
-        if (wire != GageWire.AnthropicMessages)
+        if (wire != GageWire.Anthropic)
         {
             return;
         }

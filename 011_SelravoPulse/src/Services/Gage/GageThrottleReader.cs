@@ -45,7 +45,7 @@ public static class GageThrottleReader
                 : WindowCounter.Empty;
 
             // Evaluated with 0 extra tokens: this reports the current state and charges nothing.
-            if (metric.Evaluate(counter, 0, now).Outcome == EnforcementOutcome.Throttle)
+            if (metric.Evaluate(counter, 0, now).Outcome == EnforcementOutcome.Throttled)
             {
                 return true;
             }
@@ -67,9 +67,9 @@ public static class GageThrottleReader
     {
         var subjects = new List<GageThrottleSubject>();
 
-        await AddScopeAsync(subjects, counters, UsageScope.GageClient, pulse.GageClientPolicies,
+        await AddScopeAsync(subjects, counters, UsageScope.Client, pulse.GageClientPolicies,
             static () => new GageClientPolicy { Id = "[default]" }, now);
-        await AddScopeAsync(subjects, counters, UsageScope.GageUser, pulse.GageUserPolicies,
+        await AddScopeAsync(subjects, counters, UsageScope.User, pulse.GageUserPolicies,
             static () => new GageUserPolicy { Id = "[default]" }, now);
 
         return subjects;

@@ -107,7 +107,7 @@ public sealed class GageUsageAccumulator
 
             // message_start nests usage in message; a top-level usage is applied afterwards and
             // overwrites any field both contain.
-            if (Wire == GageWire.AnthropicMessages
+            if (Wire == GageWire.Anthropic
                 && doc.RootElement.TryGetProperty("message", out var message)
                 && message.ValueKind == JsonValueKind.Object
                 && message.TryGetProperty("usage", out var messageUsage))
@@ -133,7 +133,7 @@ public sealed class GageUsageAccumulator
             return;
         }
 
-        if (Wire == GageWire.AnthropicMessages)
+        if (Wire == GageWire.Anthropic)
         {
             // Anthropic native: disjoint fields. input_tokens are the new prompt
             // side; output_tokens the completion; cache_read/cache_creation map

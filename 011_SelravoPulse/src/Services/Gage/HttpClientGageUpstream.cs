@@ -184,13 +184,13 @@ internal sealed class HttpClientGageUpstream : IGageUpstream
         {
             throw new GageUpstreamException(
                 $"Upstream {providerId} is unreachable: {ex.Message}",
-                isTransient: true);
+                fallbackEligible: true);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             throw new GageUpstreamException(
                 $"Upstream {providerId} timed out.",
-                isTransient: true);
+                fallbackEligible: true);
         }
     }
 
@@ -210,7 +210,7 @@ internal sealed class HttpClientGageUpstream : IGageUpstream
         throw new GageUpstreamException(
             $"Upstream {providerId} returned HTTP {statusCode}: " +
             $"{Truncate(responseBody)}",
-            isTransient: statusCode == 429 || statusCode >= 500,
+            fallbackEligible: statusCode == 429 || statusCode >= 500,
             statusCode: statusCode);
     }
 

@@ -175,7 +175,7 @@ public sealed class CacheSyncService : IHostedService
                                 OrganizationId = null,
                                 Label = existing.Label,
                                 InstanceType = existing.InstanceType,
-                                Status = InstanceStatus.AdminManaged,
+                                Status = LocalInstanceRecorder.ActiveStatus,
                                 CreatedAt = existing.CreatedAt,
                                 UpdatedAt = DateTime.UtcNow,
                             };

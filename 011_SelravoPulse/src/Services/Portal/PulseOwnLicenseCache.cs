@@ -77,7 +77,7 @@ public static class PulseOwnLicenseCache
             {
                 var envelope = Selravo.Pulse.Presentation.Mapping.Licenses.LicenseDtoMapper.ToEnvelope(entry);
                 // Each of this install's entries is applied as Added, in mirror order.
-                cache.Apply(envelope.License, envelope.Jwt, entry.IssuedAtUnix, Selravo.Portal.Shared.Notifications.ChangeType.Added);
+                cache.Apply(envelope.License, envelope.Jwt, entry.IssuedAtUnix, Selravo.Portal.Shared.Notifications.ChangeType.Created);
             }
 
             logger.LogInformation(

@@ -8,7 +8,7 @@ public static class GageProviderDtoMapper
 {
     /// <summary>
     /// Maps a domain provider to its API contract. The API key is deliberately not echoed — only a
-    /// non-empty <c>ApiKeyConfigured</c> flag leaves the server.
+    /// non-empty <c>HasApiKey</c> flag leaves the server.
     /// </summary>
     public static GageProviderDto ToDto(GageProvider domain) => new(
         Id: domain.Id,
@@ -17,7 +17,7 @@ public static class GageProviderDtoMapper
         Endpoint: domain.Endpoint,
         UpstreamPath: domain.UpstreamPath,
         Enabled: domain.Enabled,
-        ApiKeyConfigured: !string.IsNullOrEmpty(domain.ApiKey),
+        HasApiKey: !string.IsNullOrEmpty(domain.ApiKey),
         Models: domain.Models.Select(m => new LogicalModelDto(m.Id, m.DisplayName, m.RealModelId, m.FallbackEnabled, m.Enabled, m.IsDefault)).ToList(),
         CreatedAt: domain.CreatedAt,
         UpdatedAt: domain.UpdatedAt);

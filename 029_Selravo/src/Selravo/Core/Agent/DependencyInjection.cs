@@ -65,7 +65,7 @@ public static class DependencyInjection
         services.AddSingleton<IAgentExecutionContext>(sp => sp.GetRequiredService<AgentExecutionContext>());
         services.AddSingleton<IAgentExecutionContextSetter>(sp => sp.GetRequiredService<AgentExecutionContext>());
         services.AddSingleton<AgentWorkspaceGuardrails>();
-        services.AddOptions<AgentGuardrailsOptions>();
+        services.AddOptions<AgentGuardrailsOptions>().BindConfiguration(sections.Guardrails);
         // When the configure overload ran first, its AgentOptions is already registered and this
         // empty default is not added.
         services.TryAddSingleton(new AgentOptions());

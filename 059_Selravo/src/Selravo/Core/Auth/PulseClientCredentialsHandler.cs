@@ -16,7 +16,7 @@ using Microsoft.Extensions.Logging;
 /// <see cref="ConnectionAuthResult.Fault"/>, and a token request that fails, surface as a
 /// <see cref="ConnectionAuthException"/> whose message names the endpoint and what to fix.
 /// </remarks>
-public sealed class PulseClientCredentialsHandler : DelegatingHandler
+public class PulseClientCredentialsHandler : DelegatingHandler
 {
     /// <summary>A token is renewed this long before it expires.</summary>
     private static readonly TimeSpan RefreshMargin = TimeSpan.FromSeconds(60);

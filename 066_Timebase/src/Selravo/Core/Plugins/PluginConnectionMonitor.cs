@@ -11,7 +11,7 @@ using Selravo.Core.Plugins.Abstractions;
 /// Presence and reachability are deliberately separate. The presence monitor answers <i>is the process
 /// alive</i>; this one answers <i>may it talk</i>, which only the plugin can decide. These are <b>live
 /// checks</b> — nothing survives a host restart, and a plugin that cannot check reports
-/// <see cref="PluginConnectionState.NotSupported"/>.
+/// <see cref="PluginConnectionState.NotChecked"/>.
 /// </para>
 /// <para>
 /// At most one probe per instance runs at a time.
@@ -127,8 +127,8 @@ public sealed class PluginConnectionMonitor : IAsyncDisposable
             if (instance is not IConnectablePlugin connectable)
             {
                 // Not ours to check — and nothing will, so settle what the card shows now.
-                if (record.Connection != PluginConnectionState.NotSupported)
-                    _store.SetConnection(id, PluginConnectionState.NotSupported);
+                if (record.Connection != PluginConnectionState.NotChecked)
+                    _store.SetConnection(id, PluginConnectionState.NotChecked);
 
                 continue;
             }
@@ -187,7 +187,7 @@ public sealed class PluginConnectionMonitor : IAsyncDisposable
     {
         // Only definitive failures climb the ladder; a transient unreachable or a connected answer
         // resets it, and any other state leaves it as is.
-        if (result.State == PluginConnectionState.Unreachable && result.Definitive)
+        if (result.State == PluginConnectionState.Failed && result.Definitive)
         {
             DateTimeOffset due = _time.GetUtcNow() + ladder.Next(definitive: true);
             // Applies only if the schedule still belongs to this run and the backoff would push
@@ -202,7 +202,7 @@ public sealed class PluginConnectionMonitor : IAsyncDisposable
                 _schedule.TryUpdate(id, current with { Due = due }, current);
             }
         }
-        else if (result.State is PluginConnectionState.Connected or PluginConnectionState.Unreachable)
+        else if (result.State is PluginConnectionState.Connected or PluginConnectionState.Failed)
         {
             ladder.Reset();
         }
@@ -288,12 +288,12 @@ public sealed class PluginConnectionMonitor : IAsyncDisposable
 
         Pace(id, run, ladder, result);
 
-        // NoResult is compared by reference; it only moves a null or Stopped connection to Stopped
-        // and leaves any other recorded state alone.
+        // NoResult is compared by reference; it only moves a null or NotApplicable connection to
+        // NotApplicable and leaves any other recorded state alone.
         if (ReferenceEquals(result, PluginConnectionResult.NoResult))
         {
-            if (_store.Get(id)?.Connection is null or PluginConnectionState.Stopped)
-                _store.SetConnection(id, PluginConnectionState.Stopped);
+            if (_store.Get(id)?.Connection is null or PluginConnectionState.NotApplicable)
+                _store.SetConnection(id, PluginConnectionState.NotApplicable);
 
             return Task.CompletedTask;
         }
@@ -302,13 +302,13 @@ public sealed class PluginConnectionMonitor : IAsyncDisposable
         if (!_store.SetConnection(id, result.State, result.Reason, result.Definitive)) return Task.CompletedTask;
 
         // Switches on the state the store kept, not on the result, because the store may record an
-        // Unreachable result as Connecting; that case gets the retried message.
+        // failure within its grace as Retrying; that case gets the retried message.
         switch (_store.Get(id)?.Connection)
         {
-            case PluginConnectionState.Unreachable:
+            case PluginConnectionState.Failed:
                 _log?.LogWarning("Plugin instance '{Id}' is running but cannot connect: {Reason}", id, result.Reason);
                 break;
-            case PluginConnectionState.Connecting when result.State == PluginConnectionState.Unreachable:
+            case PluginConnectionState.Retrying when result.State == PluginConnectionState.Failed:
                 _log?.LogInformation(
                     "Plugin instance '{Id}' is running; its connection is down and being retried: {Reason}",
                     id, result.Reason);

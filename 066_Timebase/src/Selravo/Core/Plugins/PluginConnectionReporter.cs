@@ -35,7 +35,7 @@ public sealed class PluginConnectionReporter : IPluginConnectionReporter
         // follows what the plugin said.
         switch (result.State)
         {
-            case PluginConnectionState.Unreachable:
+            case PluginConnectionState.Failed:
                 _log?.LogWarning("Plugin instance '{Id}' is running but its connection failed: {Reason}", _instanceId, result.Reason);
                 break;
             case PluginConnectionState.Connecting:

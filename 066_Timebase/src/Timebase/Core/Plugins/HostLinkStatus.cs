@@ -33,7 +33,7 @@ public sealed class HostLinkStatus : IAsyncDisposable
         System.TimeProvider? time = null)
     {
         _log = log;
-        _store = new PluginRuntimeStore(connection: connection, time: time);
+        _store = new PluginRuntimeStore(connectionOptions: connection, time: time);
         _monitor = new PluginConnectionMonitor(
             _store,
             () => _links.Select(kv => new KeyValuePair<string, object>(kv.Key, kv.Value.Probe)),
@@ -76,7 +76,7 @@ public sealed class HostLinkStatus : IAsyncDisposable
             // transport's connection state, so a new transport never inherits its diagnosis.
             if (replaced)
                 _store.SetState(id, kind, PluginInstanceState.Configured, fingerprint);
-            _store.SetRunning(id, kind, fingerprint);
+            _store.SetRunning(id, kind, fingerprint, 0);
         }
     }
 

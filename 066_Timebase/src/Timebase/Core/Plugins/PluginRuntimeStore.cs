@@ -479,6 +479,7 @@ public sealed class PluginRuntimeStore
         {
             case PluginConnectionState.Connected:
             case PluginConnectionState.NotApplicable:
+            case PluginConnectionState.NotChecked:
                 return (state, null, null, false);
 
             case PluginConnectionState.Degraded:

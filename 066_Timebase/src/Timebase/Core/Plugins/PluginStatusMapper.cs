@@ -65,8 +65,8 @@ public static class PluginStatusMapper
     {
         PluginInstanceState.Running => connection switch
         {
-            null or PluginConnectionState.Reconnecting => nameof(PluginInstanceState.Connecting),
-            PluginConnectionState.MissedPings => nameof(PluginInstanceState.Failed),
+            null or PluginConnectionState.Retrying => nameof(PluginInstanceState.Connecting),
+            PluginConnectionState.Failed => nameof(PluginInstanceState.Failed),
             _ => nameof(PluginInstanceState.Running)
         },
         _ => state.ToString()

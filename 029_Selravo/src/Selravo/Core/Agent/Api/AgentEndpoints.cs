@@ -163,6 +163,96 @@ internal static partial class AgentEndpoints
     }
 
     /// <summary>
+    /// Runs one user turn and streams the agent's events as server-sent events (<c>data: {json}</c>),
+    /// with keep-alive comments while the run is silent. The message carries the pointer lines of its
+    /// @-references and the ambient UI block; what the user typed is kept as display metadata for
+    /// thread restore. A session is titled from its first successful turn.
+    /// </summary>
+    private static async Task<IResult> PostChat(
+        AgentChatRequest request,
+        HttpContext httpContext,
+        [FromServices] IAgentRuntime runtime,
+        [FromServices] IAgentRegistry registry,
+        [FromServices] ISessionFileStore fileStore,
+        [FromServices] ISessionStore sessionStore,
+        [FromServices] AgentResilienceOptions resilience,
+        CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(request.ThreadId))
+            return AgentProblemResults.BadRequestForField("threadId", "A thread id is required.");
+        if (string.IsNullOrWhiteSpace(request.Message))
+            return AgentProblemResults.BadRequestForField("message", "A message is required.");
+
+        // No agent named: the host's first agent in display order. A named agent that does not
+        // exist is reported by the runtime as a stream error event.
+        var agentId = string.IsNullOrWhiteSpace(request.AgentId)
+            ? AgentOrdering.InDisplayOrder(registry.GetAvailableAgents()).FirstOrDefault()?.Name
+            : request.AgentId;
+        if (agentId is null)
+            return AgentProblemResults.NotFound("No agent is available on this host.");
+
+        var userContent = new List<AIContent>();
+        var attachments = new List<AttachmentMetadataDto>();
+        var text = new System.Text.StringBuilder(request.Message);
+        foreach (var reference in request.References ?? [])
+        {
+            var resolved = await AppendReferenceAsync(request.SessionId, reference, fileStore, userContent, ct);
+            text.Append("\n\n").Append(resolved.PointerLine);
+            if (resolved.Attachment is not null)
+                attachments.Add(resolved.Attachment);
+        }
+
+        if (UiContextRenderer.Render(request.UiContext) is { } ambient)
+            text.Append("\n\n").Append(ambient);
+
+        userContent.Insert(0, new TextContent(text.ToString())
+        {
+            AdditionalProperties = new AdditionalPropertiesDictionary
+            {
+                [DisplayMetadataKey] = new MessageDisplayMetadata(
+                    request.Message, request.UiContext, attachments.Count > 0 ? attachments : null)
+            }
+        });
+
+        var parameters = new Dictionary<string, string>(request.Context ?? new Dictionary<string, string>());
+        if (!string.IsNullOrWhiteSpace(request.SessionId))
+            parameters["_sessionId"] = request.SessionId;
+        if (!string.IsNullOrWhiteSpace(request.InstanceId))
+            parameters["_instanceId"] = request.InstanceId;
+
+        var definition = new AgentDefinition { AgentId = agentId, Name = agentId };
+
+        var response = httpContext.Response;
+        response.ContentType = "text/event-stream";
+        response.Headers.CacheControl = "no-cache";
+        httpContext.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpResponseBodyFeature>()?.DisableBuffering();
+
+        var sawError = false;
+        await foreach (var evt in runtime
+                           .ProcessMessageAsync(definition, request.ThreadId, userContent, parameters, ct: ct)
+                           .WithHeartbeats(resilience.HeartbeatInterval, ct))
+        {
+            // Keep-alives are already SSE comment frames; every other chunk is one JSON event.
+            if (evt.StartsWith(':'))
+            {
+                await response.WriteAsync(evt, ct);
+            }
+            else
+            {
+                sawError |= IsErrorEvent(evt);
+                await response.WriteAsync($"data: {evt}\n\n", ct);
+            }
+
+            await response.Body.FlushAsync(ct);
+        }
+
+        if (!sawError && !string.IsNullOrWhiteSpace(request.SessionId))
+            await sessionStore.SetSessionTitleAsync(request.SessionId, DeriveSessionTitle(request.Message), onlyIfUnset: true, CancellationToken.None);
+
+        return Results.Empty;
+    }
+
+    /// <summary>
     /// Checks whether a serialized stream chunk is a typed error event: a JSON object whose
     /// "type" member is the string "error". Chunks that are not valid JSON are not errors.
     /// </summary>

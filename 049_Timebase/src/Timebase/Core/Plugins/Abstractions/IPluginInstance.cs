@@ -23,6 +23,24 @@ public enum PluginInstanceState
     /// release it stays with the operator rather than with an error path.
     /// </summary>
     Suspended,
+
+    /// <summary>Running, with its connection not yet made or being retried.</summary>
+    Connecting,
+
+    /// <summary>Running, with its connection failed.</summary>
+    Failed,
+
+    /// <summary>Faulted and waiting for its next retry.</summary>
+    CoolingDown,
+
+    /// <summary>Faulted with no retries left.</summary>
+    RetryExhausted,
+
+    /// <summary>Known to the host, with nothing to run.</summary>
+    Idle,
+
+    /// <summary>Set up, not yet running.</summary>
+    Configured,
 }
 
 /// <summary>Plugin-facing lifecycle surface.</summary>

@@ -22,4 +22,13 @@ public enum PluginConnectionState
 
     /// <summary>No connection and not trying for one.</summary>
     NotChecked,
+
+    /// <summary>Connected, but working with a stated limitation.</summary>
+    Degraded,
+
+    /// <summary>
+    /// Failing within the host's grace period: the plugin is still trying, and the host holds off
+    /// calling it failed.
+    /// </summary>
+    Retrying,
 }

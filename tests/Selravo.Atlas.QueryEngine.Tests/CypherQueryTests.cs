@@ -1,0 +1,71 @@
+using Selravo.Atlas.QueryEngine;
+using Selravo.Atlas.QueryEngine.Execution;
+using Selravo.Atlas.QueryEngine.Parsing;
+using Selravo.Atlas.Shared.Model;
+
+namespace Selravo.Atlas.QueryEngine.Tests;
+
+public sealed class CypherQueryTests
+{
+    private readonly QueryManager _queries;
+
+    public CypherQueryTests()
+    {
+        var registry = new ComponentRegistry();
+        registry.Define<string>("name");
+        registry.Define<int>("x");
+        var world = new World(registry, 16);
+        var pump = world.DefineArchetype("urn:test:Pump", ("name", typeof(string)), ("x", typeof(int)));
+        var tank = world.DefineArchetype("urn:test:Tank", ("name", typeof(string)));
+        int nameId = registry.GetId("name"), xId = registry.GetId("x");
+        var pumps = new List<int>();
+        foreach (var (name, x) in new[] { ("P4", 4), ("P1", 1), ("P3", 3), ("P2", 2) })
+        {
+            var entity = world.CreateEntity(pump);
+            var (archetype, row) = world.GetEntity(entity);
+            archetype.Set(row, nameId, name);
+            archetype.Set(row, xId, x);
+            pumps.Add(entity);
+        }
+        var t1 = world.CreateEntity(tank);
+        var (tanks, tankRow) = world.GetEntity(t1);
+        tanks.Set(tankRow, nameId, "T1");
+        var feeds = world.GetOrRegisterRelType("Feeds");
+        world.BuildTopology([pumps[0], pumps[1]], [t1, t1], [feeds, feeds]);
+        _queries = new QueryManager(world);
+    }
+
+    private List<string> Column(string cypher) =>
+        _queries.Execute(cypher).Data.Select(row => string.Join(",", row.Select(v => v?.ToString() ?? "null"))).ToList();
+
+    [Fact]
+    public void Match_with_where_order_and_limit_runs_over_the_world()
+    {
+        Assert.Equal(["P2", "P3", "P4"], Column("MATCH (n:Pump) WHERE n.x > 1 RETURN n.name ORDER BY n.name LIMIT 3"));
+        Assert.Equal(["P1", "P4"], Column("MATCH (p:Pump)-[:Feeds]->(t:Tank) RETURN p.name ORDER BY p.name"));
+        Assert.Equal(["4"], Column("MATCH (n:Pump) RETURN count(n)"));
+        Assert.Equal(["P2"], Column("MATCH (n:Pump) WHERE n.name =~ 'P[2]' RETURN n.name"));
+    }
+
+    [Fact]
+    public void A_syntax_error_is_reported_as_the_engines_error()
+    {
+        Assert.Throws<CypherSyntaxException>(() => _queries.Execute("MATCH (n:Pump) RETURN n.name LIMT 3"));
+    }
+
+    [Fact]
+    public void Multiplication_binds_tighter_than_addition_and_not_applies_after_comparison()
+    {
+        Assert.Equal(["7,True"], Column("RETURN 1 + 2 * 3, NOT 1 > 2"));
+    }
+
+    [Theory]
+    [InlineData("-1h", "2024-05-17T09:34:00")]
+    [InlineData("d+6h", "2024-05-17T06:00:00")]
+    [InlineData("M-1y", "2023-05-01T00:00:00")]
+    public void Relative_times_clamp_then_offset(string expression, string expected)
+    {
+        Assert.True(RelativeTimeParser.TryApply(new DateTime(2024, 5, 17, 10, 34, 0, DateTimeKind.Utc), expression, out var result));
+        Assert.Equal(DateTime.Parse(expected), result);
+    }
+}

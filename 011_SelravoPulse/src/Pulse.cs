@@ -117,7 +117,7 @@ public sealed class Pulse : IPulse, IDisposable
         var portal = Selravo.Portal.Client.CloudPortal.Resolve(_configuration, false);
         var portalHost = portal.Host;
         var portalPort = portal.Port;
-        var portalSecure = portal.Secure;
+        var portalSecure = portal.UseTls;
         _logger.LogInformation("{Component} '{Setting}' configured as {Scheme}://{Host}:{Port}", Component, "Portal",
             portalSecure ? "https" : "http", portalHost, (object)portalPort);
 

@@ -61,7 +61,6 @@ namespace Selravo.Pulse
 			return builder;
 		}
 
-#if PULSE_EARLIER_AUTH_ROUTES // A second TemporaryFluentButtonFix of an earlier generation; PulseEndpoints.7.cs holds the one its callers use.
 		/// <summary>
 		/// Returns the first value, in input order, that occurs exactly twice in the
 		/// comma-separated list. Values seen once or three times are skipped, and First throws
@@ -72,6 +71,5 @@ namespace Selravo.Pulse
 			var provs = provider.Split(',');
 			return provs.GroupBy(p => p).Where(g => g.Count() == 2).Select(g => g.Key).First();
 		}
-#endif
 	}
 }

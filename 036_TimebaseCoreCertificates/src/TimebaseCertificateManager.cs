@@ -342,7 +342,15 @@ public static class SelravoCertificateManager
         using (var tokens = new PulseClientCredentialsHandler(
                    credentials, logger, $"{componentName} certificate signing", exchangeClient))
         {
-            token = await tokens.GetTokenAsync();
+            try
+            {
+                token = await tokens.GetTokenAsync();
+            }
+            catch (ConnectionAuthException)
+            {
+                // The handler has logged why Pulse issued no token; the existing certificate is kept.
+                token = null;
+            }
         }
 
         // A null or empty token ends the request before any key is generated.

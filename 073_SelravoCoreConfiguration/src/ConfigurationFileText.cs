@@ -40,7 +40,7 @@ public static class ConfigurationFileText
 
         return node is JsonValue value && value.GetValueKind() is JsonValueKind.String
             ? value.GetValue<string>()
-            : node.ToJsonString();
+            : node?.ToJsonString();
     }
 
     /// <summary>

@@ -67,7 +67,7 @@ public static class SchemaGenerator
         {
             Id = property.Name,
             Label = display?.GetName() ?? property.GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? property.Name,
-            Order = display?.GetOrder() ?? 1000 + index,
+            Order = display?.GetOrder() ?? index,
             Help = display?.GetDescription() ?? property.GetCustomAttribute<DescriptionAttribute>()?.Description,
             Placeholder = display?.GetPrompt(),
             Group = group?.Name ?? display?.GetGroupName(),
@@ -128,18 +128,13 @@ public static class SchemaGenerator
     {
         if (property.GetCustomAttribute<PropertyFieldTypeAttribute>() is { } explicitType)
             return explicitType.Type;
-        if (property.GetCustomAttribute<CredentialFieldAttribute>() is { } credential)
-            return credential.FilePickerScope == FilePickerScopes.Any ? PropertyFieldType.Password : PropertyFieldType.FilePath;
         if (property.GetCustomAttribute<PasswordPropertyTextAttribute>()?.Password == true)
             return PropertyFieldType.Password;
-        if (property.GetCustomAttribute<DurationAttribute>() is not null)
-            return PropertyFieldType.Duration;
 
         switch (property.GetCustomAttribute<DataTypeAttribute>()?.DataType)
         {
             case DataType.Password: return PropertyFieldType.Password;
             case DataType.Url: return PropertyFieldType.Url;
-            case DataType.Duration: return PropertyFieldType.Duration;
         }
 
         if (property.GetCustomAttribute<OptionsSourceAttribute>() is not null || valueType.IsEnum)

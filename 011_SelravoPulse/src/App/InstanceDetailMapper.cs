@@ -84,7 +84,7 @@ public static class InstanceDetailMapper
 		{
 			LicenseValidityState.NotYetEffective => "notYetEffective",
 			LicenseValidityState.Active => "active",
-			LicenseValidityState.Grace => "grace",
+			LicenseValidityState.ExpiredGrace => "grace",
 			_ => "expired"
 		};
 	}

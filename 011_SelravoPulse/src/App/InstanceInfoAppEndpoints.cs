@@ -149,10 +149,10 @@ public static class InstanceInfoAppEndpoints
         IConfigurationRoot root, (string Key, string Label, string Group) row, bool starterChild)
     {
         // Metrics and the issuer are computed values with no single configuration source, so they
-        // report origin None and take Editable from that fixed origin instead of asking the
+        // report origin Derived and take Editable from that fixed origin instead of asking the
         // resolver.
         var origin = row.Key is "Metrics" or IssuerRowKey
-            ? new ConfigurationOrigin(ConfigurationOriginKind.None, "none")
+            ? new ConfigurationOrigin(ConfigurationOriginKind.Derived, "none")
             : ConfigurationOriginResolver.Resolve(root, row.Key, starterChild);
 
         var path = root[row.Key];

@@ -87,7 +87,7 @@ public static class InstanceLicenseRollup
 
             // Every state other than Grace, as returned by the shared evaluator, is reported as
             // expired.
-            return validity.State != LicenseValidityState.Grace
+            return validity.State != LicenseValidityState.ExpiredGrace
                 ? new Verdict("expired", validity.DaysUntilExpiry, DaysUntilGraceEnd: null, nonCancelled.Count)
                 : new Verdict("grace", validity.DaysUntilExpiry, validity.DaysUntilGraceEnd, nonCancelled.Count);
         }

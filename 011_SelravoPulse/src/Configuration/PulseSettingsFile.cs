@@ -127,7 +127,7 @@ public static class PulseSettingsFile
             new PulseSettings());
 
         // An unmoved document is not written back, so no backup is made and the file on disk stays
-        // authoritative. MigrationKind stays None.
+        // authoritative. MigrationKind stays Unchanged.
         if (!migrated.Moved)
         {
             return new PulseSettingsFileResult(
@@ -146,7 +146,7 @@ public static class PulseSettingsFile
         // Logging happens only when a logger was given. The warning is also carried in the result.
         if (unpersistedMigrated is not null) logger?.LogWarning("Pulse configuration: {Warning}", unpersistedMigrated);
 
-        // MigrationKind is passed only on this path. A DowngradeNormalized kind with a failed
+        // MigrationKind is passed only on this path. A Reshaped kind with a failed
         // write makes Superseded true, because the disk still holds the old values.
         return new PulseSettingsFileResult(
             path,

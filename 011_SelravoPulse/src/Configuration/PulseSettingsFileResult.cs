@@ -30,9 +30,9 @@ namespace Selravo.Pulse.Configuration;
 /// Surface it loudly.
 /// </param>
 /// <param name="MigrationKind">
-/// How the file was brought to the current version; <see cref="DocumentChangeKind.None"/> when it
-/// already was or was composed this boot. <see cref="DocumentChangeKind.StepMigration"/> marks a version
-/// advance; <see cref="DocumentChangeKind.DowngradeNormalized"/> marks values being rewritten.
+/// How the file was brought to the current version; <see cref="DocumentChangeKind.Unchanged"/> when it
+/// already was or was composed this boot. <see cref="DocumentChangeKind.HeaderOnly"/> marks a version
+/// advance alone; <see cref="DocumentChangeKind.Reshaped"/> marks values being rewritten.
 /// </param>
 /// <remarks>
 /// <para>
@@ -54,7 +54,7 @@ public sealed record PulseSettingsFileResult(
     SemVer VersionAfter,
     string? UnpersistedJson,
     string? Warning,
-    DocumentChangeKind MigrationKind = DocumentChangeKind.None)
+    DocumentChangeKind MigrationKind = DocumentChangeKind.Unchanged)
 {
     /// <summary>Gets whether the file was brought up to a newer schema version by this call.</summary>
     public bool Migrated => VersionAfter > VersionBefore;
@@ -72,5 +72,5 @@ public sealed record PulseSettingsFileResult(
     /// This is the case for an existing file whose normalised values could not be written: the file on
     /// disk still holds the old values, while <see cref="UnpersistedJson"/> holds the ones this run uses.
     /// </remarks>
-    public bool Superseded => !Composed && MigrationKind == DocumentChangeKind.DowngradeNormalized && UnpersistedJson is not null;
+    public bool Superseded => !Composed && MigrationKind == DocumentChangeKind.Reshaped && UnpersistedJson is not null;
 }

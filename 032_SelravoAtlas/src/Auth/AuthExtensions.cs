@@ -18,7 +18,7 @@ public static class AuthExtensions
 {
     private const string Product = "Atlas";
 
-    public static bool IsAuthEnabled(IConfiguration configuration)
+    public static bool IsAuthEnabled(this IConfiguration configuration)
         => PulseConnection.IsAuthEnabled(configuration);
 
     public static string ResolvePulseAuthority(IConfiguration configuration)

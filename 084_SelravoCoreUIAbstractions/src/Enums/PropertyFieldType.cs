@@ -13,7 +13,6 @@ public enum PropertyFieldType
     Host,
     Port,
     Color,
-    Duration,
     Folder,
     FilePath,
     ArrayText,

@@ -13,6 +13,7 @@ using Selravo.Pulse.Domain;
 using Selravo.Pulse.Domain.Gage;
 using Selravo.Pulse.Domain.Instances;
 using Selravo.Pulse.Domain.Licenses;
+using License = Selravo.Pulse.Domain.Licenses.License;
 using Selravo.Pulse.Shared.Clients;
 using Selravo.Pulse.Shared.Gage;
 using Selravo.Pulse.Shared.Users;

@@ -409,7 +409,7 @@ public sealed class PulseCertificateService : IPulseCertificateService, IDisposa
                 request.Country,
                 request.State,
                 request.Locality,
-                includeAutoMetadata: includeAuto);
+                includeEnvironmentNames: includeAuto);
             var csrBytes = certRequest.CreateSigningRequest();
             var signedCertBytes = _rootCAService.SignPulseServerCertificateRequest(csrBytes, request.ValidityDays);
             using var unsignedCert = new X509Certificate2(signedCertBytes);

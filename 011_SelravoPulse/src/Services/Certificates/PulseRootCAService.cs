@@ -129,10 +129,10 @@ public sealed class PulseRootCAService : IPulseRootCAService
             using var trustCert = X509CertificateLoader.LoadCertificate(ca.RawData);
             switch (InstallTrust(trustCert, _trustInstallMode))
             {
-                case OsTrustInstallOutcome.InstalledToStore:
+                case OsTrustInstallOutcome.Installed:
                     _logger.LogInformation("{Component} installed Root CA to OS trust store: {Subject}", Component, ca.Subject);
                     break;
-                case OsTrustInstallOutcome.ProcessOnly:
+                case OsTrustInstallOutcome.ProcessStoreOnly:
                     _logger.LogInformation(
                         "{Component} trusted Root CA in this process only; the system trust store needs root, so it was skipped. {Guidance}",
                         Component, SelravoCertificateStore.DescribeManualTrust("the Root CA (GET /api/ca, or the Certificates page)"));

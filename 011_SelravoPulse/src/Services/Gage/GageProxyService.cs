@@ -62,7 +62,7 @@ public sealed partial class GageProxyService
         if (usage is null || string.IsNullOrEmpty(handle)) return;
         string metric = PulseUsageMetrics.GageRequestsFor(handle);
         usage.Increment(metric, 1);
-        seriesRegistry?.Register(new MetricSeries(metric, MetricAggregation.Sum));
+        seriesRegistry?.Register(new MetricSeries(metric, MetricAggregation.Delta));
     }
 
     /// <summary>

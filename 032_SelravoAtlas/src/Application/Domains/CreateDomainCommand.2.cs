@@ -16,9 +16,9 @@ namespace Selravo.Atlas.Application.Domains;
 public sealed record CreateDomainCommand(
     string DomainName,
     string? Branch = null,
-    IReadOnlyList<string>? Libraries = null,
+    CommitIdentity? CreatedBy = null,
     string? Description = null,
-    CommitIdentity? CreatedBy = null) : ICommand<string>;
+    IReadOnlyList<string>? Libraries = null) : ICommand<string>;
 
 public sealed class CreateDomainCommandHandler : ICommandHandler<CreateDomainCommand, string>
 {

@@ -68,7 +68,7 @@ internal sealed class ImportModelCommandHandler : ICommandHandler<ImportModelCom
     foreach (var name in names) {
       if (!byName.TryGetValue(name, out var item)) {
         return Result.Failure<ModelImportInspection>(
-          request.Scope == ImportScope.Domains
+          request.Scope == ImportScope.Domain
             ? DomainErrors.DomainNotFound(name, request.Branch)
             : LibraryErrors.LibraryNotFound(name, request.Branch)
         );
@@ -88,7 +88,7 @@ internal sealed class ImportModelCommandHandler : ICommandHandler<ImportModelCom
         case ModelImportStatus.Blocked:
           return Result.Failure<ModelImportInspection>(
             new Error(
-              request.Scope == ImportScope.Domains
+              request.Scope == ImportScope.Domain
                 ? "Domain.ImportBlocked"
                 : "Library.ImportBlocked",
               item.Reason ?? $"'{name}' cannot be imported.",
@@ -156,7 +156,7 @@ internal sealed class ImportModelCommandHandler : ICommandHandler<ImportModelCom
   }
 
   private static string BuildCommitMessage(ImportScope scope, IReadOnlyList<string> names) {
-    var noun = scope == ImportScope.Domains
+    var noun = scope == ImportScope.Domain
       ? (names.Count == 1 ? "domain" : "domains")
       : (names.Count == 1 ? "library" : "libraries");
     return $"Import {names.Count} {noun} from archive: {string.Join(", ", names)}";

@@ -10,6 +10,6 @@ namespace Selravo.Atlas.Application.Libraries;
 /// that blocked it.
 /// </summary>
 public sealed record DeleteLibraryCommand(
-    string Branch,
     string Name,
+    string Branch,
     CommitIdentity? DeletedBy = null) : ICommand<DeleteOutcome>;

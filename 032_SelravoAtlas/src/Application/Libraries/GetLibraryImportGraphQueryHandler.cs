@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Selravo.Atlas.Application.Common;
 using Selravo.Atlas.Infrastructure;
 using Selravo.Atlas.Infrastructure.Git;
 using Selravo.Atlas.Infrastructure.Persistence;

@@ -1,4 +1,3 @@
-using Selravo.Atlas.Application.Common;
 using Selravo.Atlas.Infrastructure.Persistence;
 using Selravo.Core.Application.Abstractions.Queries;
 using Selravo.Core.Domain.Abstractions;

@@ -3,7 +3,6 @@ using Selravo.Atlas.Application.V2;
 using Selravo.Atlas.Application.Libraries;
 using Selravo.Atlas.Infrastructure.Persistence;
 using Selravo.Atlas.Infrastructure.Persistence.Models;
-using Selravo.Atlas.Shared.DTOs;
 using Selravo.Core.Domain.Abstractions;
 
 namespace Selravo.Atlas.Application.V2;

@@ -1,6 +1,7 @@
 namespace Selravo.Atlas.Infrastructure.Agent;
 
 using Microsoft.Extensions.DependencyInjection;
+using Selravo.Atlas.Infrastructure.McpTools;
 using Selravo.Core.Agent.Abstractions;
 
 public static class AgentDependencyInjection

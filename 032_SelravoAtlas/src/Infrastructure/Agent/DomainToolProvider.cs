@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using Microsoft.Extensions.AI;
+using Selravo.Atlas.Infrastructure.McpTools;
 using Selravo.Atlas.Infrastructure.Persistence;
 using Selravo.Core.Agent.Abstractions;
 

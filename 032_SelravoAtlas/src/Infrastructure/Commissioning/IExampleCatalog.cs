@@ -1,5 +1,4 @@
 using Selravo.Atlas.Application.Git;
-using Selravo.Atlas.Infrastructure.Persistence.Portability;
 
 namespace Selravo.Atlas.Infrastructure.Commissioning;
 

@@ -3,7 +3,6 @@ namespace Selravo.Atlas.Infrastructure.Compilation;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using Selravo.Core.Domain.Abstractions;
-using Selravo.Core.Domain.Abstractions.DomainOntology;
 
 /// <summary>
 /// Compiles deferred domains once every binding path they are waiting on has resolved.

@@ -19,5 +19,5 @@ public interface IWorldCache
     IReadOnlyList<string> InvalidateBranch(string branch);
 
     /// <summary>All live entries across branches, for admin introspection.</summary>
-    IReadOnlyList<(string Branch, string Domain, DateTime LastAccessedAt)> List();
+    IReadOnlyList<(string Branch, string Domain, DateTime CompiledAt)> List();
 }

@@ -2,12 +2,10 @@ using System.Collections;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using Serilog;
-using Selravo.Atlas.Infrastructure.Materialization;
 using Selravo.Atlas.Infrastructure.Persistence;
 using Selravo.Atlas.Infrastructure.Persistence.Models;
 using Selravo.Atlas.Infrastructure.Persistence.Patterns;
 using Selravo.Atlas.QueryEngine;
-using Selravo.Atlas.QueryEngine.Expressions;
 using Selravo.Atlas.Shared.Model;
 
 namespace Selravo.Atlas.Infrastructure.Compilation;

@@ -424,12 +424,6 @@ public static partial class WorldBuilder
     private static string Sanitise(string uri) =>
         System.Text.RegularExpressions.Regex.Replace(uri, @"[^a-zA-Z0-9]", "_");
 
-    private sealed partial record ArchetypePropertySet(
-        string ContainerUri,
-        IReadOnlyList<PropertyDefinition> OwnProps,
-        bool IsContainer,
-        IReadOnlyList<PropertyPin> Pins);
-
     private static Dictionary<string, CompoundTypeDescriptor> BuildCompoundTypeDescriptors(
         IOntologyStore ontology)
     {

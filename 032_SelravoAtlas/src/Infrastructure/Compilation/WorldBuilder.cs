@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
 using Selravo.Atlas.Infrastructure.Persistence;
-using Selravo.Atlas.Infrastructure.Persistence.Functions;
 using Selravo.Atlas.Infrastructure.Persistence.Models;
 using Selravo.Atlas.Infrastructure.Persistence.Patterns;
-using Selravo.Atlas.Infrastructure.Rdf;
 using Selravo.Atlas.QueryEngine;
 using Selravo.Atlas.Shared.Model;
 

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.SignalR;
-using Selravo.Atlas.Presentation.Connectors;
 using Selravo.Atlas.Presentation.Hubs;
 using Selravo.Atlas.Shared.Ingestion;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Selravo.Atlas.Presentation.Connectors;
 using Selravo.Atlas.Shared.Ingestion;
 
 namespace Selravo.Atlas.Infrastructure.Connectors;

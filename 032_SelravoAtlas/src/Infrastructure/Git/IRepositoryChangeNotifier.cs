@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using Selravo.Atlas.Shared.Cache;
-using Selravo.Atlas.Shared.Projections;
 
 namespace Selravo.Atlas.Infrastructure.Git;
 

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
 using Selravo.Atlas;
-using Selravo.Atlas.Infrastructure.Hosting;
 using Selravo.Core.Licensing;
 using Selravo.Core.Metrics;
 using Selravo.Portal.Shared.Licenses;

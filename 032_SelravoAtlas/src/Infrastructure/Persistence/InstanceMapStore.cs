@@ -1,8 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Selravo.Atlas.Domain.Services.Mapping;
-using Selravo.Atlas.Infrastructure.Persistence.Contracts;
-using Selravo.Atlas.Infrastructure.Persistence.Mapping;
 using Selravo.Atlas.Infrastructure.Persistence.Patterns;
 
 namespace Selravo.Atlas.Infrastructure.Persistence;
@@ -22,7 +20,7 @@ public class InstanceMapStore : IInstanceMapStore
     public string? CurrentDomainName { get; private set; }
     public string? LoadedInstancesDirectory { get; private set; }
     public string? LoadedInstancesPrefix { get; private set; }
-    public Contracts.IContentSource? LoadedFrom { get; private set; }
+    public IContentSource? LoadedFrom { get; private set; }
 
     // ── Persistence ───────────────────────────────────────────────────────────
 
@@ -52,7 +50,7 @@ public class InstanceMapStore : IInstanceMapStore
 
     /// <summary>Loads the domain's *.map.json files through the content source
     /// and remembers that source as the one the maps were loaded from.</summary>
-    public void LoadDomain(Contracts.IContentSource source, string domainRelativePath, string? domainName = null)
+    public void LoadDomain(IContentSource source, string domainRelativePath, string? domainName = null)
     {
         // A load replaces the store's contents and never merges into them.
         _files.Clear();

@@ -3,7 +3,6 @@ using System.Text;
 using Newtonsoft.Json.Linq;
 using VDS.RDF;
 using VDS.RDF.Ontology;
-using Selravo.Atlas.Application.Interfaces;
 
 namespace Selravo.Atlas.Infrastructure.Persistence;
 

@@ -1,6 +1,4 @@
 using System.Globalization;
-using Selravo.Atlas.Application.Ontology.DTOs;
-using Selravo.Atlas.Application.Ontology.Queries;
 using VDS.RDF;
 using VDS.RDF.Ontology;
 

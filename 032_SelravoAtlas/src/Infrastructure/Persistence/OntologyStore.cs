@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using VDS.RDF;
 using VDS.RDF.JsonLd;
-using Selravo.Atlas.Infrastructure.Persistence.Loaders;
 using Selravo.Atlas.Infrastructure.Persistence.Models;
 using VDS.RDF.Ontology;
 using VDS.RDF.Parsing;

@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using Selravo.Atlas.Presentation.API.Extensions;
 using Selravo.Core.Agent.Abstractions;
 
 namespace Selravo.Atlas.Infrastructure.Sessions;

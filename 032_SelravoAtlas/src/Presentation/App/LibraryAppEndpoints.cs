@@ -7,7 +7,6 @@ using Microsoft.Extensions.Configuration;
 using Selravo.Atlas.Application.Libraries;
 using Selravo.Atlas.Presentation.API.Extensions;
 using Selravo.Atlas.Presentation.API.V1;
-using Selravo.Atlas.Presentation.API.Services;
 using Selravo.Atlas.Auth;
 
 namespace Selravo.Atlas.Presentation.App;

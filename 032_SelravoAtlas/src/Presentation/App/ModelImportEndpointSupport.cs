@@ -2,8 +2,6 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Routing;
 using Selravo.Atlas.Application.Import;
-using Selravo.Atlas.Persistence.Import;
-using Selravo.Atlas.QueryEngine.AI;
 
 namespace Selravo.Atlas.Presentation.App;
 
@@ -22,7 +20,7 @@ internal static class ModelImportEndpointSupport
     {
         // A declared length over the limit is turned away before any body is read. A missing
         // length falls through to the check in the loop.
-        if (ctx.Request.ContentLength is { } length and > ModelPackageLimits.MaxArchiveSizeBytes)
+        if (ctx.Request.ContentLength is { } length and > ModelImportLimits.MaxArchiveBytes)
             return (null, TooLarge());
 
         using var buffer = new MemoryStream();
@@ -32,7 +30,7 @@ internal static class ModelImportEndpointSupport
         {
             // The declared length can be absent or wrong, so the running total is checked too. The
             // body is cut off before the buffer grows past the limit.
-            if (buffer.Length + read > ModelPackageLimits.MaxArchiveSizeBytes)
+            if (buffer.Length + read > ModelImportLimits.MaxArchiveBytes)
                 return (null, TooLarge());
             buffer.Write(chunk, 0, read);
         }
@@ -45,13 +43,13 @@ internal static class ModelImportEndpointSupport
 
     private static IResult TooLarge() =>
         Results.Problem(
-            $"The archive exceeds the {ModelPackageLimits.MaxArchiveSizeBytes / 1_048_576L} MB import limit.",
+            $"The archive exceeds the {ModelImportLimits.MaxArchiveBytes / 1_048_576L} MB import limit.",
             statusCode: StatusCodes.Status413PayloadTooLarge,
             title: "Payload Too Large");
 
     public static object ToDto(ModelImportInspection inspection) => new
     {
-        scope = inspection.Scope == ModelPackageScope.Domain ? "domain" : "library",
+        scope = inspection.Scope == ImportScope.Domain ? "domain" : "library",
         items = inspection.Items.Select(i => new
         {
             name = i.Name,

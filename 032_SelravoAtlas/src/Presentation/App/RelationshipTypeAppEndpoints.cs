@@ -9,11 +9,8 @@ using Selravo.Atlas.Application.V2.Domains.Relationships;
 using Selravo.Atlas.Application.V2.Libraries.Relationships;
 using Selravo.Atlas.Application.V2;
 using Selravo.Atlas.Auth;
-using Selravo.Atlas.Domain.Commit;
 using Selravo.Atlas.Infrastructure.Persistence.Models;
 using Selravo.Atlas.Presentation.API.Extensions;
-using Selravo.Atlas.Shared.Abstractions;
-using Selravo.Core.Domain.Configuration;
 using Selravo.Core.Domain.Abstractions;
 using Selravo.Core.Application.Features.Exceptions;
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.SignalR;
 using Selravo.Atlas.Infrastructure.Compilation;
 using Selravo.Atlas.QueryEngine;
 using Selravo.Atlas.Shared.Ingestion;
-using Selravo.Atlas.Shared.Locations;
 using Selravo.Atlas.Shared.Model;
 using Selravo.Atlas.Shared.Subscriptions;
 using Selravo.Starter.Services.Atlas;

@@ -3,14 +3,10 @@ using System.Runtime.CompilerServices;
 using System.Security.Claims;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Logging;
-using Selravo.Atlas.Metrics;
-using Selravo.Atlas.Presentation.Constants;
 using Selravo.Atlas.QueryEngine;
 using Selravo.Atlas.QueryEngine.Pushdown;
-using Selravo.Atlas.Shared.DTOs;
 using Selravo.Atlas.Shared.Ingestion;
 using Selravo.Atlas.Shared.Model;
-using Selravo.Atlas.Shared.Streaming;
 
 namespace Selravo.Atlas.Presentation.Hubs;
 

@@ -2,6 +2,7 @@ using System.Security.Claims;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Configuration;
 using Selravo.Atlas.Auth;
+using Selravo.Atlas.Presentation.API.Extensions;
 
 namespace Selravo.Atlas.Presentation.Hubs;
 

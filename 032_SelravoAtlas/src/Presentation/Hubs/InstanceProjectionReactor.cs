@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Selravo.Atlas.Infrastructure.Compilation;
 using Selravo.Atlas.QueryEngine;
-using Selravo.Atlas.Shared.DTOs;
 using Selravo.Atlas.Shared.Model;
 using Selravo.Atlas.Shared.Subscriptions;
 using Selravo.Atlas.Infrastructure.Connectors;

@@ -1,4 +1,3 @@
-using Selravo.Atlas.Shared.DTOs;
 using Selravo.Atlas.Shared.Ingestion;
 using Selravo.Atlas.Shared.Model;
 

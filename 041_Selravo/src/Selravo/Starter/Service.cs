@@ -285,7 +285,7 @@ namespace Selravo.Starter
         private IReadOnlyList<ProcessSummary> MapToSummaries(IReadOnlyList<SupervisedService> services) =>
             services.Select(c => new ProcessSummary(
                 Key: c.Key,
-                StackKey: c.Parent?.Key ?? c.Key,
+                StackId: c.Parent?.Key ?? c.Key,
                 Id: c.Key,
                 Name: c.Name,
                 Type: c.Type,
@@ -682,9 +682,9 @@ namespace Selravo.Starter
             foreach (var key in new[] { StarterUsageMetrics.ExitsOf(serviceId), StarterUsageMetrics.StartFailuresOf(serviceId) })
             {
                 if (_usage.Current(key) is null) _usage.Seed(key, 0);
-                _seriesRegistry?.Register(new MetricSeries(key, MetricAggregation.Sum));
+                _seriesRegistry?.Register(new MetricSeries(key, MetricAggregation.Delta));
             }
-            _seriesRegistry?.Register(new MetricSeries(StarterUsageMetrics.UptimeOf(serviceId), MetricAggregation.MaxLast));
+            _seriesRegistry?.Register(new MetricSeries(StarterUsageMetrics.UptimeOf(serviceId), MetricAggregation.Last));
         }
 
         // Drops a removed service's gauge dimension and its series so calculated series stop referencing
@@ -695,9 +695,9 @@ namespace Selravo.Starter
             var uptime = StarterUsageMetrics.UptimeOf(serviceId);
             var exits = StarterUsageMetrics.ExitsOf(serviceId);
             var fails = StarterUsageMetrics.StartFailuresOf(serviceId);
-            _seriesRegistry?.Deregister(new MetricSeries(uptime, MetricAggregation.MaxLast));
-            _seriesRegistry?.Deregister(new MetricSeries(exits, MetricAggregation.Sum));
-            _seriesRegistry?.Deregister(new MetricSeries(fails, MetricAggregation.Sum));
+            _seriesRegistry?.Deregister(new MetricSeries(uptime, MetricAggregation.Last));
+            _seriesRegistry?.Deregister(new MetricSeries(exits, MetricAggregation.Delta));
+            _seriesRegistry?.Deregister(new MetricSeries(fails, MetricAggregation.Delta));
             _usage.Remove(uptime);
             _usage.Remove(exits);
             _usage.Remove(fails);

@@ -167,9 +167,9 @@ public sealed class Historian : BackgroundService, IHistorian
         // Load the instance identity before anything reads it.
         try
         {
-            // Initialize may fill _pendingLifecycleEvents through the ref; those events are held
+            // Initialize fills _pendingLifecycleEvents through the out parameter; those events are held
             // until the first diagnostics pass and reported then.
-            _instanceInfo = InstanceInfo.Initialize(_logger, Component, _datapPath, ref _pendingLifecycleEvents);
+            _instanceInfo = InstanceInfo.Initialize(_logger, Component, _datapPath, out _pendingLifecycleEvents);
         }
         catch (Exception ex)
         {

@@ -12,7 +12,6 @@ using Selravo.Historian.Application.Tags;
 using Selravo.Historian.Auth;
 using Selravo.Historian.Shared;
 using Selravo.Historian.Domain.API;
-using Selravo.Historian.Domain.Attributes;
 using Selravo.Starter.Services.Historian;
 using Selravo.Historian.Sse;
 using JsonOptions = Microsoft.AspNetCore.Http.Json.JsonOptions;
@@ -1182,7 +1181,7 @@ public static class HistorianEndpoints
                                 Dataset = dataset,
                                 Tagname = tag.Name,
                                 TagInfo = tag,
-                                Type = NotificationType.TagsChanged,
+                                Type = NotificationType.Created,
                                 Timestamp = DateTime.UtcNow
                             };
 

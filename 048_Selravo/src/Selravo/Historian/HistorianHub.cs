@@ -212,7 +212,7 @@ namespace Selravo.Historian
                                 Dataset = dataset,
                                 Tagname = tag.Name,
                                 TagInfo = tag,
-                                Type = NotificationType.Added,
+                                Type = NotificationType.Created,
                                 Timestamp = DateTime.UtcNow
                             };
 

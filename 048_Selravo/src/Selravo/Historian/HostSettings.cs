@@ -1,6 +1,5 @@
 using Selravo.Historian;
 using System.ComponentModel.DataAnnotations;
-using Selravo.Core.Configuration.Attributes;
 using Selravo.Core.Configuration.Sections;
 using Selravo.Core.UI.Annotations;
 

@@ -1,6 +1,5 @@
 namespace Selravo.Historian;
 
-using Selravo.Historian.Views;
 using Selravo.Storage;
 
 /// <summary>

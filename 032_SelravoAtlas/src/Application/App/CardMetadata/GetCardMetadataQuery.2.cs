@@ -15,9 +15,9 @@ namespace Selravo.Atlas.Application.App.CardMetadata;
 /// per-card fan-out.
 /// </summary>
 public sealed record GetCardMetadataQuery(
+    string? Branch,
     string Scope,
-    IReadOnlyList<string>? Ids,
-    string? Branch) : IQuery<CardMetadataResponse>;
+    IReadOnlyList<string>? Ids) : IQuery<CardMetadataResponse>;
 
 public sealed record CardMetadataResponse(IReadOnlyList<CardMetadataItem> Cards);
 

@@ -1,4 +1,3 @@
-using Selravo.Core.Agent.Model.EndpointConstraint;
 
 namespace Selravo.Atlas.Infrastructure.Persistence.Models;
 

@@ -32,13 +32,3 @@ public record ExpandedInstance
     public string? TargetEndpoint { get; init; }
 }
 
-/// <summary>
-/// Represents an expanded strategy argument not tied to a specific instance.
-/// </summary>
-public record ExpandedStrategyArgument(
-    string Type,
-    string Parameter,
-    int Order,
-    object? Value = null,
-    string? PropertyUri = null,
-    string? InstanceUri = null);

@@ -1,4 +1,3 @@
-using Selravo.Core.Exceptions;
 
 namespace Selravo.Atlas.Infrastructure.Persistence.Validation;
 

@@ -1,7 +1,6 @@
 namespace Selravo.Atlas.Presentation.API.Endpoints;
 
 using System.ComponentModel.DataAnnotations;
-using Configuration;
 using MediatR;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.HttpResults;

@@ -16,8 +16,6 @@ using Selravo.Atlas.Auth;
 using Selravo.Atlas.Infrastructure.Licensing;
 using Selravo.Atlas.Infrastructure.Persistence.Models;
 using Selravo.Core.API.I3x;
-using Selravo.Core.API.I3x.Requests;
-using Selravo.Core.API.I3x.Responses;
 using Selravo.Core.API.I3x.Subscriptions;
 using Selravo.Core.Domain.Abstractions;
 

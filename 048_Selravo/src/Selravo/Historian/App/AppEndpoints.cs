@@ -27,12 +27,12 @@ public static class AppEndpoints
                     // still gets the version.
                     if (!authEnabled)
                     {
-                        return Results.Ok(MeMapper.Map(ctx.User, isAuthEnabled: false, version));
+                        return Results.Ok(MeMapper.Map(ctx.User, authEnabled: false, version));
                     }
 
                     return
                         (ctx.User.Identity?.IsAuthenticated ?? false)
-                            ? Results.Ok(MeMapper.Map(ctx.User, isAuthEnabled: true, version))
+                            ? Results.Ok(MeMapper.Map(ctx.User, authEnabled: true, version))
                             : Results.Unauthorized();
                 })
             .ExcludeFromDescription();

@@ -144,13 +144,11 @@ public static class DatasetAppEndpoints
 
         string[] tagNames = systemTags.Select(t => t.Name).ToArray();
         Result<TVQsResponse> result = await sender.Send(new GetTVQsQuery(
-            DatasetName: dataset,
-            TagNames: tagNames,
+            Dataset: dataset,
+            Tagnames: tagNames,
             Start: null,
             End: null,
-            Sampling: null,
-            MaxCount: null,
-            WindowSize: RecentSamplesWindow), cancellationToken);
+            RelativeStart: RecentSamplesWindow), cancellationToken);
 
         // A failed query or absent tag list yields null, the same as having no tags, so the
         // overview renders without recent values.
@@ -178,7 +176,7 @@ public static class DatasetCatalogMapper
             LateDataTolerance: dataset.LateDataTolerance,
             LateDataAge: dataset.LateDataAge,
             Size: dataset.Size,
-            Count: dataset.Count,
+            TagCount: dataset.Count,
             Age: dataset.Age);
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Selravo.Historian.Shared;
-using Selravo.Core.UI.Abstractions;
 using Selravo.Portal.Shared;
 
 namespace Selravo.Historian.App;
@@ -94,14 +93,14 @@ public static class DatasetOverviewMapper
     }
 
     /// <summary>
-    /// Maps the quality status (per <see cref="Selravo.Storage.Domain.QualityCode"/>) to the
+    /// Maps the quality status (per <see cref="Selravo.Storage.Domain.Quality"/>) to the
     /// simple colour-light classification this UI card needs -- anything that is not Good or
     /// Uncertain renders as Bad.
     /// </summary>
-    private static SystemTagQuality ClassifyQuality(byte quality) => new Selravo.Storage.Domain.QualityCode(quality).Status switch
+    private static SystemTagQuality ClassifyQuality(byte quality) => new Selravo.Storage.Domain.Quality(quality).Status switch
     {
-        Selravo.Storage.Domain.QualityCode.QualityFlag.Uncertain => SystemTagQuality.Uncertain,
-        Selravo.Storage.Domain.QualityCode.QualityFlag.Good => SystemTagQuality.Good,
+        Selravo.Storage.Domain.Quality.QualityFlag.Uncertain => SystemTagQuality.Uncertain,
+        Selravo.Storage.Domain.Quality.QualityFlag.Good => SystemTagQuality.Good,
         _ => SystemTagQuality.Bad
     };
 

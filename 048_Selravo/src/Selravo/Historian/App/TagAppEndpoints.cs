@@ -40,9 +40,8 @@ public static class TagAppEndpoints
                     if (!string.IsNullOrWhiteSpace(filter) && !queryFilter.TryValidate(filter!, out string? filterError))
                         return Results.BadRequest(filterError);
 
-                    // datasetName is passed as null; the dataset comes from the route name alone.
                     Result<Dictionary<string, List<Tag>>> result = await sender.Send(
-                        new GetTagsQuery(name, filter, datasetName: null),
+                        new GetTagsQuery(name, filter, Contains: null),
                         cancellationToken);
 
                     // Every failed query is reported as 404, whatever kind of error it was.

@@ -57,22 +57,22 @@ public static class TagCatalogMapper
             Description: tag.Description,
             LastValue: last?.Value,
             LastValueString: last?.ValueString,
-            Quality: last?.Quality,
-            QualityClassified: last is null ? null : ClassifyQuality(last.Value.Quality),
+            LastQuality: last?.Quality,
+            Quality: last is null ? null : ClassifyQuality(last.Value.Quality),
             LastTimestamp: last?.Timestamp,
-            UnitsOfMeasure: tag.UOM,
-            Metadata: tag.Fields,
+            UOM: tag.UOM,
+            Fields: tag.Fields,
             Format: tag.Format,
             DataType: tag.DataType,
-            TagType: type,
+            Type: type,
             State: TagState.Active);
     }
 
     // Good and Uncertain keep their class; every other status counts as Bad.
-    static TagQuality ClassifyQuality(byte quality) => new QualityCode(quality).Status switch
+    static TagQuality ClassifyQuality(byte quality) => new Quality(quality).Status switch
     {
-        QualityCode.QualityFlag.Good => TagQuality.Good,
-        QualityCode.QualityFlag.Uncertain => TagQuality.Uncertain,
+        Quality.QualityFlag.Good => TagQuality.Good,
+        Quality.QualityFlag.Uncertain => TagQuality.Uncertain,
         _ => TagQuality.Bad,
     };
 }

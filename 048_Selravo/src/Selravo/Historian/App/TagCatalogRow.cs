@@ -1,7 +1,6 @@
 using Selravo.Core.Application;
 using Selravo.Historian.Shared;
 using Selravo.Storage.Domain;
-using TagState = Selravo.Historian.Shared.TagState;
 namespace Selravo.Historian.App;
 /// <summary>
 /// Catalogue display row; nullable last-sample fields stay null when the tag has no recorded

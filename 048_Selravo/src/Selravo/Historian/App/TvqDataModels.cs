@@ -1,6 +1,6 @@
 using Selravo.Core.Query;
 using Selravo.Historian.Shared;
-using QualityCode = Selravo.Storage.Domain.QualityCode;
+using QualityCode = Selravo.Storage.Domain.Quality;
 
 
 namespace Selravo.Historian.App;

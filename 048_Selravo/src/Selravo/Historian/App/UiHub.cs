@@ -3,9 +3,7 @@ using System;
 using System.Threading.Tasks;
 using Selravo.Storage;
 using Selravo.Storage.Domain;
-using Selravo.Storage.Tags;
-using TagState = Selravo.Historian.Shared.TagState;
-using QualityCode = Selravo.Storage.Domain.QualityCode;
+using QualityCode = Selravo.Storage.Domain.Quality;
 
 namespace Selravo.Historian.App;
 

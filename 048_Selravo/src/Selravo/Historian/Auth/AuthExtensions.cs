@@ -30,7 +30,7 @@ public static class AuthExtensions
     {
         return builder.AddSelravoAuth(
             Product,
-            onConfigureAuthorization: options =>
+            extraPolicies: options =>
             {
                 // The hub accepts either the cookie or a bearer token, so both the browser UI and
                 // token clients can connect.
@@ -43,7 +43,7 @@ public static class AuthExtensions
                     policy.RequireAuthenticatedUser();
                 });
             },
-            onConfigureCookie: options =>
+            configureCookie: options =>
             {
                 // Software must NOT see a 302 - return 401 so the SPA/SDK can detect an
                 // expired session and re-authenticate rather than following a redirect.
@@ -73,7 +73,7 @@ public static class AuthExtensions
     /// <summary>
     /// True when authentication is enabled in the configuration.
     /// </summary>
-    public static bool IsAuthEnabled(IConfiguration configuration) => PulseConnection.IsAuthEnabled(configuration);
+    public static bool IsAuthEnabled(this IConfiguration configuration) => PulseConnection.IsAuthEnabled(configuration);
 
     /// <summary>
     /// Gates an API endpoint with the shared API authentication rules.

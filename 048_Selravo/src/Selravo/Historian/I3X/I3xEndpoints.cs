@@ -1,3 +1,5 @@
+using MediatR;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Options;
@@ -11,6 +13,7 @@ using Selravo.Historian.Application.Tags;
 using Selravo.Historian.I3X.DTOs;
 using Selravo.Historian.Shared;
 using Selravo.Core.API.I3x;
+using VQT = Selravo.Historian.I3X.DTOs.ValueQualityTimestamp;
 
 namespace Selravo.Historian.I3X;
 
@@ -953,7 +956,7 @@ public static class I3xEndpoints
 
             // Only the last hour is queried. A tag with no sample in that window is left out, and
             // callers then report GoodNoData for it.
-            var result = await sender.Send(new GetTVQsQuery(dataset, tagnames, null, null, Start: "-1h"), ct);
+            var result = await sender.Send(new GetTVQsQuery(dataset, tagnames, null, null, RelativeStart: "-1h"), ct);
             if (result.IsSuccess)
             {
                 foreach (var (id, parts) in group)

@@ -87,7 +87,7 @@ public static class I3xHelpers
     /// Returns null when the ID does not split into dataset and a non-empty tagname,
     /// so malformed IDs resolve as not found instead of querying with a garbage name.
     /// </summary>
-    public static (string dataset, string tagname)? ParseElementId(string elementId) => ParseQualified(elementId, TagIdPrefix);
+    public static (string Dataset, string Tagname)? ParseElementId(string elementId) => ParseQualified(elementId, TagIdPrefix);
 
     /// <summary>
     /// Parses folder element ID into dataset and folder path components.
@@ -197,7 +197,7 @@ public static class I3xHelpers
         if (parsed == null)
             return $"Element '{elementId}' does not exist";
 
-        var dataset = parsed.Value.dataset;
+        var dataset = parsed.Value.Item1;
         if (!datasetNames.Contains(dataset))
             return $"Dataset '{dataset}' does not exist";
 

@@ -100,7 +100,6 @@ public class SseConnectionManager : ISseConnectionManager
     }
 }
 
-public enum SseSubscriptionType { Data, Tag }
 
 public class SseConnection
 {

@@ -42,12 +42,12 @@ public static class GageHostExtensions
         services.AddSingleton(gage);
 
         // A missing proxy endpoint is passed as an empty string rather than null; the catalog is
-        // pinned once at startup.
+        // pinned at startup and Pulse pushes its changes.
         services.AddGageModelRegistry(
             configuration,
             sectionPath,
             gage.ProxyEndpoint ?? string.Empty,
-            GageCatalogPropagation.PinAtStartup,
+            GageCatalogPropagation.Push,
             gage.AuthEnabled);
 
         // With Pulse authentication off no token is ever acquired; otherwise the provider
@@ -151,8 +151,8 @@ public sealed class GageReadinessProbe : IAgentReadinessProbe
         // Pulse's own Gage licence position, if it reported one at all. A missing position
         // counts as no objection.
         var license = catalog.PulseLicense;
-        // Only Expired fails; InGrace and any other reported state pass.
-        var pulseLicensed = license is null || license.State != GagePulseLicenseState.Expired;
+        // Only Lapsed fails; InGrace and any other reported state pass.
+        var pulseLicensed = license is null || license.State != GagePulseLicenseState.Lapsed;
         // Example: a reported licence with GageEntitled false fails this even when its state is
         // valid.
         var gageEntitled = license is null or { GageEntitled: true };

@@ -49,9 +49,9 @@ public static class KestrelLimitsSchema
         // Full paths are built with a hard-coded prefix that must stay equal to Section plus a
         // colon.
         return new ConfigurationSchema(
-            expectations: limits.Select(limit => new ConfigurationExpectation(
+            Keys: limits.Select(limit => new ConfigurationExpectation(
                 "Kestrel:Limits:" + limit.Key, limit.Kind)).ToArray(),
-            sections: new[]
+            Sections: new[]
             {
                 new ConfigurationSectionExpectation(Section, limits.Select(limit => limit.Key).ToArray()),
             });

@@ -1,5 +1,4 @@
 using MediatR;
-using Selravo.Atlas.Application.V2.Common;
 using Selravo.Atlas.Infrastructure;
 using Selravo.Core.Application.Abstractions.Queries;
 

@@ -1,4 +1,3 @@
-using Selravo.Atlas.Application.DTOs;
 
 namespace Selravo.Atlas.Application.V2.Domains.Validation;
 

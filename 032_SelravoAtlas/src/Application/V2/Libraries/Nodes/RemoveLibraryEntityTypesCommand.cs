@@ -1,6 +1,5 @@
 #region
 
-using Selravo.Atlas.Application.V2.Ontology;
 using Selravo.Atlas.Infrastructure;
 using Selravo.Core.Application.Abstractions.Commands;
 using Selravo.Core.Domain.Abstractions;

@@ -2,7 +2,6 @@ using MediatR;
 using Selravo.Atlas.Infrastructure;
 using Selravo.Atlas.Infrastructure.Persistence;
 using Selravo.Atlas.Infrastructure.Persistence.Models;
-using Selravo.Atlas.Infrastructure.Persistence.Ontology;
 using Selravo.Core.Application.Abstractions.Commands;
 using Selravo.Core.Domain.Abstractions;
 

@@ -19,7 +19,7 @@ internal sealed class CreateStackCommandHandler(ConfigService configService) : I
             return Result.Failure(ConfigErrors.InvalidStackName(request.StackName));
         }
 
-        Result<Config.Migration.StackRecord> result = await configService.AddStackAsync(clean, cancellationToken);
+        Result<Selravo.Starter.Config.Migration.StackRecord> result = await configService.AddStackAsync(clean, cancellationToken);
         // The created record is dropped and only success or the error is passed back.
         return result.IsSuccess ? Result.Success() : Result.Failure(result.Error);
     }

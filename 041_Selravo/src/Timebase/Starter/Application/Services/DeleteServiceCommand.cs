@@ -24,7 +24,7 @@ internal sealed class DeleteServiceCommandHandler : IRequestHandler<DeleteServic
         var existing = _service.FindService(request.Id);
         // A service the supervisor does not know about is handed to config deletion, which decides
         // whether the id exists.
-        if (existing is not null && (existing.Active || existing.Status != ServiceStatus.Stopped))
+        if (existing is not null && (existing.Active || existing.Status != Enums.Status.Stopped))
             return Result.Failure(ConfigErrors.ServiceNotStopped(existing.Name));
         return await _configService.DeleteServiceAsync(request.Id, cancellationToken);
     }

@@ -1,13 +1,12 @@
 using MediatR;
 using Selravo.Core.Application.Abstractions.Commands;
 using Selravo.Core.Domain.Abstractions;
-using static Selravo.Core.Application.Abstractions.Loggers.Logger;
 
 namespace Selravo.Historian.Application.Collectors;
 
 /// <summary>
 /// Applies a <see cref="UpdateCollectorStatusCommand"/>: bumps the
-/// <see cref="Historian.Collectors.CollectorRegistry"/> row, then fans
+/// <see cref="Selravo.Historian.Collectors.CollectorRegistry"/> row, then fans
 /// changed state out on two channels (per ROADMAP §17.14 Workstream B,
 /// Step 4):
 ///
@@ -20,19 +19,19 @@ namespace Selravo.Historian.Application.Collectors;
 ///   bridge actually probed. Published ONLY for GOOD-or-plugin-feed
 ///   sources: a Bad bridge source does NOT repaint the eventual
 ///   live-data dataset an operator attaches to it, but a plugin feed
-///   ALIVE heartbeat (<see cref="Historian.Collectors.CollectorRegistry.AnyRunningPluginFeeds"/>)
+///   ALIVE heartbeat (<see cref="Selravo.Historian.Collectors.CollectorRegistry.AnyRunningPluginFeeds"/>)
 ///   DOES.
 /// </summary>
 internal sealed class UpdateCollectorStatusCommandHandler : ICommandHandler<UpdateCollectorStatusCommand>
 {
-    private readonly Historian.Collectors.CollectorRegistry _registry;
+    private readonly Selravo.Historian.Collectors.CollectorRegistry _registry;
     private readonly IMediator _mediator;
 
     /// <summary>
     /// Constructs the handler with its required collaborators.
     /// </summary>
     public UpdateCollectorStatusCommandHandler(
-        Historian.Collectors.CollectorRegistry registry,
+        Selravo.Historian.Collectors.CollectorRegistry registry,
         IMediator mediator)
     {
         _registry = registry;
@@ -67,7 +66,7 @@ internal sealed class UpdateCollectorStatusCommandHandler : ICommandHandler<Upda
         var status = request.Request;
         // A Bad status is forwarded only when the dataset still has a running plugin feed;
         // otherwise a Bad source leaves the dataset status untouched.
-        if (status.Quality != Domain.Telemetry.ValueObjects.Quality.Bad
+        if (new Selravo.Storage.Domain.Quality(status.Quality).Status != Selravo.Storage.Domain.Quality.QualityFlag.Bad
             || _registry.AnyRunningPluginFeeds(request.Dataset))
         {
             // TVQ is readonly struct; only Timestamp + Quality are

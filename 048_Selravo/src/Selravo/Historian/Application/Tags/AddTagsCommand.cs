@@ -50,7 +50,7 @@ internal sealed class AddTagsCommandHandler(
 
         await dataset.AddTagsAsync(
             [.. request.Tags.Select(TagInfoExtensions.From)],
-            overWrite: true
+            update: true
         );
 
         var added = dataset.Count - before;

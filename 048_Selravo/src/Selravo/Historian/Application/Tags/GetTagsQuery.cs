@@ -13,6 +13,6 @@ namespace Selravo.Historian.Application.Tags;
 /// </summary>
 public record GetTagsQuery(
     string Dataset,
-    string? Query,
-    string? Contains
+    string? Query = null,
+    string? Contains = null
 ) : IQuery<Dictionary<string, List<Tag>>>;

@@ -6,6 +6,7 @@ using Selravo.Core.Query.Execution;
 using Selravo.Historian.Domain.Datasets;
 using Selravo.Historian.Shared;
 using Selravo.Storage;
+using Dataset = Selravo.Storage.Dataset;
 
  namespace Selravo.Historian.Application.Tags;
 
@@ -32,7 +33,7 @@ internal sealed class GetTagsQueryHandler : IQueryHandler<GetTagsQuery, Dictiona
 
         // A non-null Query always wins over Contains; Contains is used only when Query is null.
         var query = request.Query ?? request.Contains;
-        var allTags = dataset.GetTags();
+        var allTags = dataset.GetTags(null);
 
         // Apply query filter
         var filteredTags = _queryFilter.Apply(allTags, query);
@@ -41,7 +42,7 @@ internal sealed class GetTagsQueryHandler : IQueryHandler<GetTagsQuery, Dictiona
         // Both keys are always present, even when their list is empty. Tags whose type is neither
         // User nor System appear in neither list.
         tags["User"] = filteredTags
-            .Where(t => t.Type == TagType.User)
+            .Where(t => t.Type == TagType.Instance)
             .Select(TagInfoExtensions.From)
             .ToList();
 

@@ -28,7 +28,7 @@ internal sealed class TagChangedSignalRHandler : INotificationHandler<TagChanged
             Dataset = notification.Dataset,
             Tagname = notification.Tagname,
             TagInfo = notification.TagInfo is null ? null : TagInfoExtensions.From(notification.TagInfo),
-            Type = notification.Type,
+            Type = (Selravo.Historian.Shared.NotificationType)notification.Type,
             Timestamp = notification.Timestamp
         };
 

@@ -30,7 +30,7 @@ internal sealed class TagChangedSseHandler : INotificationHandler<TagChangedNoti
             Dataset = notification.Dataset,
             Tagname = notification.Tagname,
             TagInfo = notification.TagInfo is null ? null : TagInfoExtensions.From(notification.TagInfo),
-            Type = notification.Type,
+            Type = (Selravo.Historian.Shared.NotificationType)notification.Type,
             Timestamp = notification.Timestamp
         };
 

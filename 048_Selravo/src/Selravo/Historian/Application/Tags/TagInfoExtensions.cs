@@ -35,7 +35,7 @@ internal static class TagInfoExtensions
     internal static TagInfo From(Tag tag) =>
         new TagInfo
         {
-            Type = TagType.User,
+            Type = TagType.Instance,
             Name = tag.Name,
             Description = tag.Description,
             Format = tag.Format,

@@ -1,6 +1,4 @@
 using System.Runtime.CompilerServices;
-using static Selravo.Core.Application.Abstractions.Analytics.Analytic;
-using static Selravo.Core.Application.Abstractions.Loggers.Logger;
 
 namespace Selravo.Historian.PGWire.Protocol;
 

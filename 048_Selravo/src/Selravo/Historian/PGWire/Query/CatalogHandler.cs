@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Selravo.Historian.PGWire.Protocol;
+using Oids = Selravo.Historian.PGWire.Protocol.PgOids;
 
 namespace Selravo.Historian.PGWire.Query;
 

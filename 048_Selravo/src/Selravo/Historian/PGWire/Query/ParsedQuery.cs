@@ -14,7 +14,7 @@ internal sealed class ParsedQuery
     // SELECT * (an empty item list), or UnsupportedSelect for anything else
     internal bool CountStar { get; set; }
     internal string? CountAlias { get; set; }
-    internal List<(string Name, string? Alias)> SelectItems { get; } = new();
+    internal List<(string Column, string? Alias)> SelectItems { get; } = new();
     internal string? UnsupportedSelect { get; set; }
     internal string? UnsupportedWhere { get; set; }
     internal string? UnsupportedStatement { get; set; }

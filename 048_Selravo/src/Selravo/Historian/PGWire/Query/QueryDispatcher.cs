@@ -4,6 +4,7 @@ using Selravo.Historian.Application.Data;
 using Selravo.Historian.Application.Datasets;
 using Selravo.Historian.Application.Tags;
 using Selravo.Historian.PGWire.Protocol;
+using PostgresOids = Selravo.Historian.PGWire.Protocol.PgOids;
 using Selravo.Historian.Shared;
 
 namespace Selravo.Historian.PGWire.Query;

@@ -1,7 +1,6 @@
 using MediatR;
 using Microsoft.Extensions.Logging;
 using Selravo.Core.Application.Abstractions.Commands;
-using Selravo.Core.Application.Abstractions.Events;
 using Selravo.Core.Domain.Abstractions;
 using Selravo.Historian.Domain.Datasets;
 using Selravo.Historian.Shared;

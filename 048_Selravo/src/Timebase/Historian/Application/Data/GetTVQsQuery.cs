@@ -9,10 +9,10 @@ namespace Selravo.Historian.Application.Data;
 public record GetTVQsQuery(
     string Dataset,
     string[]? Tagnames,
-    DateTime? Start,
-    DateTime? End,
-    double? UnixStart,
-    double? UnixEnd,
-    string? RelativeStart,
-    string? RelativeEnd
+    DateTime? Start = null,
+    DateTime? End = null,
+    double? UnixStart = null,
+    double? UnixEnd = null,
+    string? RelativeStart = null,
+    string? RelativeEnd = null
 ) : IQuery<TVQsResponse>;

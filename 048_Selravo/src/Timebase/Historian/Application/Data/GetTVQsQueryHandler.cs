@@ -7,6 +7,7 @@ using Selravo.Historian.Domain.Datasets;
 using Selravo.Historian.Shared;
 using Selravo.Storage;
 using Selravo.Storage.Domain;
+using Dataset = Selravo.Storage.Dataset;
 
 namespace Selravo.Historian.Application.Data;
 

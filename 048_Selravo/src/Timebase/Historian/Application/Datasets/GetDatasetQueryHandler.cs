@@ -3,6 +3,7 @@ using Selravo.Core.Domain.Abstractions;
 using Selravo.Historian.Domain.Datasets;
 using Selravo.Historian.Shared;
 using Selravo.Storage;
+using Dataset = Selravo.Historian.Shared.Dataset;
 
 namespace Selravo.Historian.Application.Datasets;
 

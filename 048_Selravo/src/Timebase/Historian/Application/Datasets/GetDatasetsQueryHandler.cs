@@ -2,6 +2,7 @@ using Selravo.Core.Application.Abstractions.Queries;
 using Selravo.Core.Domain.Abstractions;
 using Selravo.Historian.Shared;
 using Selravo.Storage;
+using Dataset = Selravo.Historian.Shared.Dataset;
 
 namespace Selravo.Historian.Application.Datasets;
 

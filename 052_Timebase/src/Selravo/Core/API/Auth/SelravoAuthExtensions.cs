@@ -17,7 +17,6 @@ using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using Microsoft.IdentityModel.Tokens;
 using Selravo.Core.API.PulseSetup;
 using Selravo.Core.Configuration;
-using Selravo.Core.UI.Abstractions;
 
 namespace Selravo.Core.API.Auth
 {

@@ -119,7 +119,7 @@ public readonly record struct SecretUpdate
     /// Refuses to carry the STORED secret to a DIFFERENT identity provider. A secret is only a credential for
     /// a specific identity provider, so keeping it after <c>Host/Port/UseTls</c> changed would leave the
     /// connection holding credentials the new provider will not accept. Scoped deliberately: ONLY the
-    /// keep-the-stored-secret path (<see cref="Keep"/>), ONLY in device sign-in mode, ONLY a secret that
+    /// keep-the-stored-secret path (<see cref="Keep"/>), ONLY in Custom client mode, ONLY a secret that
     /// actually exists (<paramref name="storedSecret"/> non-blank), ONLY relative to the stored
     /// <paramref name="stored"/> address. Entering a NEW secret or clearing it is never refused. Returns the
     /// message rather than an <c>IResult</c> so a non-ASP.NET caller can translate the refusal.
@@ -132,7 +132,7 @@ public readonly record struct SecretUpdate
         // All four conditions must hold; Set and Clear never refuse, whatever the address.
         bool refuse =
             Change == SecretChange.Keep
-            && mode == ConnectionAuthMode.OidcDevice
+            && mode == ConnectionAuthMode.Custom
             && !string.IsNullOrWhiteSpace(storedSecret)
             && !stored.SameAs(next);
         return refuse ? MovedIdentityProviderMessage : null;

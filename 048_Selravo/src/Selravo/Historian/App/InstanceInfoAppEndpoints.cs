@@ -1,0 +1,165 @@
+using System;
+using System.Linq;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Routing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Selravo.Core.Configuration;
+using Selravo.Core.Host;
+using Selravo.Core.Licensing;
+
+namespace Selravo.Historian.App;
+
+/// <summary>
+/// Identity and configuration introspection for the Historian: read and edit the instance's
+/// name and description (held by <see cref="IHistorian"/>), and view its effective
+/// configuration with the source of each value.
+/// </summary>
+public static class InstanceInfoAppEndpoints
+{
+    private const string Component = "Historian";
+
+    // Configuration rows surfaced on the Config page. Rows in the "Paths" group
+    // are resolved to literals when unset.
+    private static readonly (string Key, string Label, string Group)[] Rows =
+    [
+        ("Kestrel:Endpoints:Https:Url", "HTTPS", "Listeners"),
+        ("Kestrel:Endpoints:Http:Url", "HTTP", "Listeners"),
+        ("Pulse:Host", "Host", "Pulse"),
+        ("Pulse:Port", "Port", "Pulse"),
+        ("Pulse:UseTls", "Use TLS", "Pulse"),
+        ("Pulse:Auth:Enabled", "Authentication", "Pulse"),
+        ("Pulse:Auth:ClientId", "Auth client ID", "Pulse"),
+        ("Pulse:Gage:Enabled", "Gage", "Pulse"),
+        ("Pulse:Cert:Enabled", "Certificate sync", "Pulse"),
+        ("Pulse:Cert:Install", "Install root CA", "Pulse"),
+        ("Pulse:Cert:AutoNames", "Derive names", "Pulse"),
+        ("Settings", "Settings", "Paths"),
+        ("Config", "Config", "Paths"),
+        ("Data", "Data", "Paths"),
+        ("Logs", "Logs", "Paths"),
+        ("Certificates", "Certificates", "Paths"),
+        ("Metrics", "Metrics", "Paths"),
+    ];
+
+    public static RouteGroupBuilder MapInstanceInfoEndpoints(RouteGroupBuilder group, bool authEnabled)
+    {
+        // 503 rather than 404 when the historian is not registered: the instance exists but
+        // cannot be described yet.
+        var getInstance = group.MapGet("/instance", ([FromServices] IServiceProvider services) =>
+        {
+            var instance = services.GetService<IHistorian>();
+            return instance is null ? Results.StatusCode(StatusCodes.Status503ServiceUnavailable) : Results.Ok(Project(instance));
+        }).ExcludeFromDescription();
+
+        var putInstance = group.MapPut("/instance", ([FromBody] InstanceDetailsEditDto edit,
+                [FromServices] IServiceProvider services,
+                HttpContext http) =>
+        {
+            // The admin check runs before the service lookup so a non-admin caller gets 401/403
+            // even when the identity is unavailable.
+            var gate = RequireAdmin(http, authEnabled);
+            if (gate is not null)
+                return gate;
+
+            var instance = services.GetService<IHistorian>();
+            if (instance is null)
+                return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
+
+            // The response is built from the instance after saving, so it reflects what was stored.
+            instance.SaveInstanceDetails(edit.Name, edit.Description);
+            return Results.Ok(Project(instance));
+        }).ExcludeFromDescription();
+
+        var getConfiguration = group.MapGet("/instance/configuration", ([FromServices] IConfiguration config) =>
+        {
+            // Origin resolution needs the provider list on IConfigurationRoot; any other
+            // IConfiguration yields 503.
+            if (config is not IConfigurationRoot root)
+                return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
+
+            var starterChild = StarterContract.IsStarterChild();
+            var dto = new InstanceConfigurationDto
+            {
+                StarterManaged = starterChild,
+                Rows = Rows.Select(row => ProjectRow(root, row, starterChild)).ToList(),
+            };
+            return Results.Ok(dto);
+        }).ExcludeFromDescription();
+
+        // PUT only requires UiAccess at the policy level; the admin role is enforced inside the handler.
+        if (authEnabled)
+        {
+            getInstance.RequireAuthorization("UiAccess");
+            putInstance.RequireAuthorization("UiAccess");
+            getConfiguration.RequireAuthorization("UiAccess");
+        }
+
+        return group;
+    }
+
+    private static InstanceDetailsDto Project(IHistorian instance) =>
+        new()
+        {
+            Name = instance.Name,
+            Description = instance.Description,
+            Component = Component,
+            Serial = instance.Serial,
+            Version = HistorianVersion.AssemblyBuild,
+        };
+
+    /// <summary>One configuration row: the effective value (paths resolved to
+    /// literals when unset), origin classification, and editability.</summary>
+    private static InstanceConfigurationRowDto ProjectRow(
+        IConfigurationRoot root,
+        (string Key, string Label, string Group) row,
+        bool starterChild)
+    {
+        // Metrics has no configuration key of its own, so its origin is fixed instead of resolved.
+        var origin = row.Key == "Metrics"
+            ? new ConfigurationOrigin(ConfigurationOriginKind.NotUsed, "none")
+            : ConfigurationOriginResolver.Resolve(root, row.Key, starterChild);
+        var value = root[row.Key];
+
+        string? shown;
+        if (row.Key == "Metrics")
+        {
+            // Metrics is a child of the effective Logs root.
+            var logs = SelravoPathResolver.Resolve(root["Logs"], Component, "Logs");
+            shown = SelravoPathResolver.ResolveMetrics(logs);
+        }
+        else
+        {
+            shown = string.IsNullOrWhiteSpace(value) && row.Group == "Paths"
+                ? SelravoPathResolver.Resolve(value, Component, row.Key)
+                : value;
+        }
+
+        return new InstanceConfigurationRowDto
+        {
+            Key = row.Key,
+            Label = row.Label,
+            Group = row.Group,
+            Value = string.IsNullOrWhiteSpace(shown) ? null : shown,
+            Origin = origin.Kind.ToString(),
+            Editable = origin.Editable,
+        };
+    }
+
+    /// <summary>
+    /// Same write gate as the host settings: null allows, 401 for unauthenticated, 403 for
+    /// non-administrators.
+    /// </summary>
+    private static IResult? RequireAdmin(HttpContext ctx, bool authEnabled)
+    {
+        if (!authEnabled)
+            return null;
+        if (ctx.User.Identity?.IsAuthenticated != true)
+            return Results.Unauthorized();
+        if (!ctx.User.IsInRole("pulse:administrator"))
+            return Results.StatusCode(StatusCodes.Status403Forbidden);
+        return null;
+    }
+}

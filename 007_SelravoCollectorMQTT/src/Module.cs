@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Client;
 using Selravo.Collector.Abstractions;
 using Selravo.Core.Plugins.Abstractions;
 
@@ -49,9 +48,9 @@ public sealed class Module : ICollectorPluginModule, ITestablePlugin<ICollectorP
             return PluginTestResult.Failed(
                 "No broker host configured.",
                 sw.Elapsed,
-                stepName: "Broker reachable",
-                stepDetails: "No broker host configured.",
-                stepField: "Host");
+                criterion: "Broker reachable",
+                detail: "No broker host configured.",
+                field: "Host");
         }
 
         // The probe client identifies itself distinctly from the running collector, so testing
@@ -61,7 +60,7 @@ public sealed class Module : ICollectorPluginModule, ITestablePlugin<ICollectorP
 
         // Each probe uses its own factory and client, so it shares no connection state with a
         // running Plugin.
-        var factory = new MqttFactory();
+        var factory = new MqttClientFactory();
         using var client = factory.CreateMqttClient();
         try
         {
@@ -89,14 +88,14 @@ public sealed class Module : ICollectorPluginModule, ITestablePlugin<ICollectorP
                 ? PluginTestResult.Failed(
                     $"Broker refused the connection to {settings.Host}:{settings.Port.GetValueOrDefault(1883)}.",
                     sw.Elapsed,
-                    stepName: "Authentication",
-                    stepDetails: $"Broker rejected the connection: {result.ResultCode}.")
+                    criterion: "Authentication",
+                    detail: $"Broker rejected the connection: {result.ResultCode}.")
                 : PluginTestResult.Failed(
                     $"Broker refused the connection to {settings.Host}:{settings.Port.GetValueOrDefault(1883)}.",
                     sw.Elapsed,
-                    stepName: "Broker reachable",
-                    stepDetails: $"Broker refused the connection: {result.ResultCode}.",
-                    stepField: "Host");
+                    criterion: "Broker reachable",
+                    detail: $"Broker refused the connection: {result.ResultCode}.",
+                    field: "Host");
         }
         catch (Exception ex)
         {
@@ -113,14 +112,14 @@ public sealed class Module : ICollectorPluginModule, ITestablePlugin<ICollectorP
                 ? PluginTestResult.Failed(
                     $"Could not reach {settings.Host}:{settings.Port.GetValueOrDefault(1883)}.",
                     sw.Elapsed,
-                    stepName: "TLS handshake",
-                    stepDetails: ex.Message)
+                    criterion: "TLS handshake",
+                    detail: ex.Message)
                 : PluginTestResult.Failed(
                     $"Could not reach {settings.Host}:{settings.Port.GetValueOrDefault(1883)}.",
                     sw.Elapsed,
-                    stepName: "Broker reachable",
-                    stepDetails: ex.Message,
-                    stepField: "Host");
+                    criterion: "Broker reachable",
+                    detail: ex.Message,
+                    field: "Host");
         }
         finally
         {

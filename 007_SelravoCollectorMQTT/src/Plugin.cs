@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 
 using Microsoft.Extensions.Logging;
 using MQTTnet;
-using MQTTnet.Client;
 
 using Selravo.Collector.Abstractions;
 using Selravo.Core.Plugins.Abstractions;
@@ -272,7 +271,7 @@ public sealed partial class Plugin : CollectorPlugin, IConnectablePlugin
 
     private async Task ConnectLoopAsync(CancellationToken cancellationToken)
     {
-        IMqttClient client = _clientFactory?.Invoke() ?? new MqttFactory().CreateMqttClient();
+        IMqttClient client = _clientFactory?.Invoke() ?? new MqttClientFactory().CreateMqttClient();
 
         // The new client is published before the old one is disposed, so the old client's
         // disconnect handler sees it is no longer current and does not reconnect.
@@ -356,7 +355,7 @@ public sealed partial class Plugin : CollectorPlugin, IConnectablePlugin
     /// the credentials are not accepted, or the settings contradict what the broker allows.
     /// </summary>
     private PluginConnectionResult ClassifyRefusal(MqttClientConnectResultCode code) =>
-        IsAuthenticationResultCode(code)
+        Module.IsAuthenticationResultCode(code)
             ? PluginConnectionResult.Refused($"MQTT broker {Broker} refused the connection: {code}.")
             : PluginConnectionResult.Unreachable($"MQTT broker {Broker} did not accept the connection: {code}.");
 
@@ -446,7 +445,7 @@ public sealed partial class Plugin : CollectorPlugin, IConnectablePlugin
 
         if (settings.UseTls == true)
         {
-            var tlsOptions = new MqttClientOptionsBuilderTlsParameters
+            var tlsOptions = new MqttClientTlsOptions
             {
                 UseTls = true,
                 CertificateValidationHandler = settings.DisableHostnameVerification
@@ -462,7 +461,7 @@ public sealed partial class Plugin : CollectorPlugin, IConnectablePlugin
                 && File.Exists(settings.Certificate.Path))
             {
                 var localCert = new X509Certificate2(settings.Certificate.Path, settings.Certificate.Password);
-                tlsOptions.Certificates = new List<X509Certificate> { localCert };
+                tlsOptions.ClientCertificatesProvider = new DefaultMqttCertificatesProvider(new List<X509Certificate> { localCert });
                 tlsOptions.AllowUntrustedCertificates = settings.Certificate.AllowInvalid;
                 tlsOptions.IgnoreCertificateChainErrors = settings.Certificate.AllowInvalid;
             }
@@ -495,12 +494,12 @@ public sealed partial class Plugin : CollectorPlugin, IConnectablePlugin
                         $"Certificate not found in store ({CertificateStoreLookup.Describe(settings.Certificate.Thumbprint, settings.Certificate.Subject)})");
                 }
 
-                tlsOptions.Certificates = matches.Cast<X509Certificate>().ToList();
+                tlsOptions.ClientCertificatesProvider = new DefaultMqttCertificatesProvider(matches.Cast<X509Certificate>().ToList());
                 tlsOptions.AllowUntrustedCertificates = settings.Certificate.AllowInvalid;
                 tlsOptions.IgnoreCertificateChainErrors = settings.Certificate.AllowInvalid;
             }
 
-            builder.WithTls(tlsOptions);
+            builder.WithTlsOptions(tlsOptions);
         }
 
         return builder.Build();
@@ -731,7 +730,7 @@ public sealed partial class Plugin : CollectorPlugin, IConnectablePlugin
             }
 
             var timestamp = DateTime.UtcNow;
-            var messagePayload = Encoding.UTF8.GetString(message.PayloadSegment);
+            var messagePayload = Encoding.UTF8.GetString(message.Payload);
 
             object? dataValue;
             // 192 is the quality for a good value; NaN and infinity are stored as null with
@@ -860,7 +859,7 @@ public sealed partial class Plugin : CollectorPlugin, IConnectablePlugin
     {
         try
         {
-            return JsonDocument.Parse(Encoding.UTF8.GetString(message.PayloadSegment));
+            return JsonDocument.Parse(Encoding.UTF8.GetString(message.Payload));
         }
         catch (JsonException jsonException)
         {

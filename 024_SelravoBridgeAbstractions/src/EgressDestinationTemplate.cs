@@ -343,7 +343,7 @@ public static class EgressDestinationTemplate
 
     /// <summary>Does this mode emit declarations and instances from one fetch, so each needs its own destination?</summary>
     public static bool EmitsMultipleInstances(SubscriptionMode? mode)
-        => mode is SubscriptionMode.InstanceWithTypeDescriptions or SubscriptionMode.PropertyWithTypeDescriptions;
+        => mode is SubscriptionMode.Type or SubscriptionMode.TypeProperty;
 
     /// <summary>
     /// Why an instance token cannot resolve under this mode, or <c>null</c>. A type-description subscription has no

@@ -35,11 +35,11 @@ public static class EgressEnumValueSubstitution
         out IReadOnlyList<string> unavailableEnumTypes,
         Action<string, string>? onUnknownKey = null)
     {
-        // Type-description subscriptions and the None mode leave the batch as it is and report
+        // Type-description subscriptions and the Key mode leave the batch as it is and report
         // nothing.
         var subscription = batch.Subscription;
         IReadOnlyList<string> localUnavailable;
-        if (subscription.EnumValues == EgressEnumValues.None || subscription.Mode == SubscriptionMode.TypeDescription)
+        if (subscription.EnumValues == EgressEnumValues.Key || subscription.Mode == SubscriptionMode.TypeDescription)
         {
             localUnavailable = Array.Empty<string>();
             unavailableEnumTypes = localUnavailable;
@@ -48,8 +48,8 @@ public static class EgressEnumValueSubstitution
         var metadata = batch.Metadata;
         // type-based modes carry their type URI; otherwise the instance's type is resolved
         // from the metadata.
-        var typeUri = subscription.Mode is SubscriptionMode.TypeDescription
-            or SubscriptionMode.MultiTypeDescription
+        var typeUri = subscription.Mode is SubscriptionMode.Type
+            or SubscriptionMode.TypeProperty
             ? subscription.TypeUri
             : subscription.InstanceUri is { } instance && metadata is not null
                 ? metadata.InstanceTypeUri(instance)
@@ -82,7 +82,7 @@ public static class EgressEnumValueSubstitution
         // The out list is set before any early return, so callers always get a non-null list; it
         // stays empty when nothing is substituted.
         unavailableEnumTypes = Array.Empty<string>();
-        if (batch.Subscription.EnumValues == EgressEnumValues.None || declaration is null)
+        if (batch.Subscription.EnumValues == EgressEnumValues.Key || declaration is null)
         {
             return batch;
         }
@@ -187,7 +187,7 @@ public static class EgressEnumValueSubstitution
                 var key = CanonicalKey(cell.Value);
                 var lookup = metadata!.EnumMember(enumTypeUri, key);
                 string value;
-                if (lookup.Status == MetadataLookupStatus.Available)
+                if (lookup.Status == MetadataLookupStatus.Resolved)
                 {
                     // An empty label counts as no label. For example, with Label mode and a member
                     // that has name "Running" and no label, the value is "Running"; with no name

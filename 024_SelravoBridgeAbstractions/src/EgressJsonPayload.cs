@@ -327,8 +327,8 @@ public static class EgressRowSetDecoder
         {
             columns[c] = new EgressColumn(ColumnName(wireColumns[c]), ColumnType(wireColumns[c]));
         }
-        var perRowInstances = subscription.Mode is SubscriptionMode.TypeDescription
-            or SubscriptionMode.MultiTypeDescription;
+        var perRowInstances = subscription.Mode is SubscriptionMode.Type
+            or SubscriptionMode.TypeProperty;
         var present = dto.Present;
         var rows = new EgressRow[rowCount];
         for (var r = 0; r < rowCount; r++)

@@ -91,6 +91,7 @@ builder.Services.AddSignalR();
 builder.Services.AddMediatR(cfg => cfg.RegisterServicesFromAssemblies(
     typeof(Program).Assembly, typeof(GetSelravoLogsQuery).Assembly, typeof(IActivityRecorder).Assembly));
 builder.Services.AddSelravoActivity();
+builder.Services.AddSingleton<IActivityBroadcaster, Selravo.Starter.Activity.StarterActivityBroadcaster>();
 builder.Services.AddSelravoMetricHistory();
 builder.Services.AddSelravoLogStreaming(keys => keys
     .Key(ServiceLogProperties.ServiceId).Key(ServiceLogProperties.ServiceName)
@@ -116,6 +117,8 @@ app.MapSelravoActivity();
 
 // The supervisor loop waits for this: children start once the Starter itself is up.
 app.Lifetime.ApplicationStarted.Register(() => app.Services.GetRequiredService<IService>().MarkAsInitialized());
+// Children are stopped while the host's services are still alive (their stops are recorded as activity).
+app.Lifetime.ApplicationStopping.Register(() => app.Services.GetRequiredService<Service>().Dispose());
 
 app.Run();
 

@@ -131,7 +131,7 @@ public sealed class SqlEgressWriter : IEgressTarget
         // rather than replacing it; capacity is the mapped columns plus these four.
         var parameters = new List<SqlParam>(entry.SourceColumns.Count + 4)
         {
-            new("@InstanceUri", (object?)row.InstanceUri ?? batch.Subscription.InstanceUri ?? DBNull.Value),
+            new("@InstanceUri", (object?)row.InstanceUri ?? (object?)batch.Subscription.InstanceUri ?? DBNull.Value),
             new("@Watermark", row.Watermark.HasValue ? row.Watermark.Value : DBNull.Value),
             new("@Anchor", row.Anchor.HasValue ? row.Anchor.Value : DBNull.Value),
             new("@EmitTime", batch.EmitTime),

@@ -190,8 +190,8 @@ internal sealed class HttpDatasource : IDatasource, IAsyncDisposable
                         sub.LastWatermarkT = asOfT;
                     }
                 }
-                sink.OnStatus(sub.Id, SubscriptionStatus.Live, null);
-                // SnapshotDone is set only after Live is reported. The poll loop skips
+                sink.OnStatus(sub.Id, SubscriptionStatus.SnapshotComplete, null);
+                // SnapshotDone is set only after SnapshotComplete is reported. The poll loop skips
                 // subscriptions until then, so appends never precede the snapshot.
                 sub.SnapshotDone = true;
                 if (sub.UseSse)
@@ -268,7 +268,7 @@ internal sealed class HttpDatasource : IDatasource, IAsyncDisposable
                 ? (now - sub.PollInterval - sub.AllowedLatency).Ticks
                 : sub.LastEmittedTicks - sub.AllowedLatency.Ticks;
             var lagPred = new ComparePredicate(
-                PushdownCompareOp.GreaterThan,
+                PushdownCompareOp.Gt,
                 new FieldRefExpr(["Timestamp"]),
                 new DateTimeLiteralExpr(cutoffT));
             var pullReq = new PushdownRequest(lagPred, [], null, null);
@@ -280,7 +280,7 @@ internal sealed class HttpDatasource : IDatasource, IAsyncDisposable
 
             if (trimmed.RowCount > 0)
             {
-                sink.OnRows(sub.Id, trimmed, EmitKind.Appended, asOfT);
+                sink.OnRows(sub.Id, trimmed, EmitKind.Update, asOfT);
                 sub.LastEmittedTicks = Math.Max(sub.LastEmittedTicks, newMax);
             }
             // The watermark only moves forward. An explicit watermark is sent only when no rows
@@ -366,7 +366,7 @@ internal sealed class HttpDatasource : IDatasource, IAsyncDisposable
             var full = new CompoundRowSet(ts.Length, BuildFullColumns(ts, valueCols));
             var maxT = ts.Max();
             // SSE rows use the newest event timestamp as their watermark, not now minus latency.
-            sink.OnRows(sub.Id, full, EmitKind.Appended, maxT);
+            sink.OnRows(sub.Id, full, EmitKind.Update, maxT);
             sub.LastEmittedTicks = Math.Max(sub.LastEmittedTicks, maxT);
         }
         catch (JsonException ex)

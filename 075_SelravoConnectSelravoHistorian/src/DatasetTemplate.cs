@@ -37,7 +37,7 @@ internal sealed class DatasetTemplate
             .Append('/')
             .Append(Regex.Escape(dataset))
             .Append('/')
-            .Append("(?<Tag>").Append(TemplateParameterTypes.MatchPattern(TemplateParameterType.path)).Append(')')
+            .Append("(?<Tag>").Append(TemplateParameterTypes.MatchPattern(TemplateParameterType.Path)).Append(')')
             .Append('$')
             .ToString();
         var matcher = new Regex(pattern, RegexOptions.Compiled);

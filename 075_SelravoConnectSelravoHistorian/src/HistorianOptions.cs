@@ -119,14 +119,14 @@ public sealed class HistorianAuthOptions
     /// <summary>Pulse OAuth client_id.</summary>
     [Display(GroupName = "Credentials", Name = "Client ID", Order = 2,
         Description = "Pulse OAuth client_id.")]
-    [DisplayWhen(nameof(Mode), Condition.Equal, "Custom")]
+    [DisplayWhen(nameof(Mode), Condition.EqualTo, "Custom")]
     [Group("Credentials", Label = "Credentials", Order = 1)]
     public string? ClientId { get; set; }
 
     /// <summary>Pulse OAuth client_secret. Leave blank to keep the stored secret.</summary>
     [Display(GroupName = "Credentials", Name = "Client Secret", Order = 3,
         Description = "Pulse OAuth client_secret. Leave blank to keep the stored secret.")]
-    [DisplayWhen(nameof(Mode), Condition.Equal, "Custom")]
+    [DisplayWhen(nameof(Mode), Condition.EqualTo, "Custom")]
     [Group("Credentials", Label = "Credentials", Order = 1)]
     [DataType(DataType.Password)]
     public string? ClientSecret { get; set; }
@@ -134,7 +134,7 @@ public sealed class HistorianAuthOptions
     /// <summary>The Pulse that issues tokens for the client above.</summary>
     [Display(Name = "Identity Provider", Order = 4,
         Description = "The Pulse that issues tokens for the client above.")]
-    [DisplayWhen(nameof(Mode), Condition.Equal, "Custom")]
+    [DisplayWhen(nameof(Mode), Condition.EqualTo, "Custom")]
     public HistorianIdPOptions IdP { get; set; } = new();
 }
 

@@ -16,7 +16,7 @@ public sealed record AtlasSettingsFileResult(
     SemVer VersionAfter,
     string? UnpersistedJson,
     string? Warning,
-    DocumentChangeKind MigrationKind = DocumentChangeKind.VersionBump)
+    DocumentChangeKind MigrationKind = DocumentChangeKind.HeaderOnly)
 {
     /// <summary>Whether the file's own <c>version</c> stamp was advanced on this boot.</summary>
     public bool Migrated => VersionAfter > VersionBefore;
@@ -27,7 +27,7 @@ public sealed record AtlasSettingsFileResult(
 
     /// <summary>Whether a migration replaced the existing document but could not be written to disk.</summary>
     public bool Superseded =>
-        !Composed && MigrationKind == DocumentChangeKind.Superseded && UnpersistedJson is not null;
+        !Composed && MigrationKind == DocumentChangeKind.Reshaped && UnpersistedJson is not null;
 }
 
 /// <summary>

@@ -341,7 +341,7 @@ internal sealed class StepRunner : IAsyncDisposable
         var ctx = new TemplateContext
         {
             Steps = Context.Snapshot(),
-            Vars = new()
+            Vars = new Dictionary<string, string>()
         };
 
         Exception? lastException = null;

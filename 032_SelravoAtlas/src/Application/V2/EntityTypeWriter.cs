@@ -64,11 +64,10 @@ internal static class EntityTypeWriter
             Uri: uri,
             Label: request.Label,
             Comment: request.Comment,
-            BaseType: parentUri,
+            ParentType: parentUri,
             Properties: [],
-            LibraryId: null,
+            SourceLibrary: null,
             Kind: NodeKind.Entity,
-            PairId: null,
             IsAbstract: request.IsAbstract);
 
         // The type must be stored before properties attach and pins are written, because both read

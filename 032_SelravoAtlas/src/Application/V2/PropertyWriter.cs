@@ -115,7 +115,7 @@ internal static class PropertyWriter
             Uri: uri,
             Label: request.Label,
             Comment: request.Comment,
-            Domain: attachToTypes,
+            AttachedTypes: attachToTypes,
             Range: range,
             IsObjectProperty: request.IsObjectProperty,
             DefaultConfig: defaultConfig,

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Selravo.Atlas.Domain.Services.Mapping;
 using Selravo.Atlas.Infrastructure.Persistence.Patterns;
 
 namespace Selravo.Atlas.Infrastructure.Persistence;

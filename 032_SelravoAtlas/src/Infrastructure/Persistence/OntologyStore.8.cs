@@ -45,7 +45,7 @@ namespace Selravo.Atlas.Infrastructure.Persistence
             // pins are parsed only for Entity nodes
             var pins = nodeKind == NodeKind.Entity ? ReadEffectivePinsRaw(subjectUri) : new List<PropertyPin>();
 
-            return new NodeDefinition(subjectUri, label, comment, extendsUri, propertyDefinitions, sourceLibrary: sourceLibrary, kind: nodeKind, timeAxisProperty: timeAxisProperty, isAbstract: isAbstract, pins: pins);
+            return new NodeDefinition(subjectUri, label, comment, extendsUri, propertyDefinitions, SourceLibrary: sourceLibrary, Kind: nodeKind, TimeAxisProperty: timeAxisProperty, IsAbstract: isAbstract, PropertyPins: pins);
         }
 
         /// <summary>
@@ -103,11 +103,10 @@ namespace Selravo.Atlas.Infrastructure.Persistence
                 {
                     var prop = propLookup?.GetValueOrDefault(uri)
                               ?? BuildPropertyDefinition(_graph.CreateOntologyProperty(new Uri(uri)), false);
-                    // Enumeration subclasses keep their properties but have range, pinnability and
-                    // open binding removed.
+                    // Enumeration subclasses keep their properties but have range, range union and
+                    // open leaves removed.
                     if (isEnum)
-                        prop = prop with { Range = null, RangeUris = null, IsPinnable = false,
-                                           OpenBinding = OpenBinding.None, OpenLeaves = null };
+                        prop = prop with { Range = null, UnionMembers = null, OpenLeaves = null };
                     yield return prop;
                 }
             }
@@ -151,7 +150,7 @@ namespace Selravo.Atlas.Infrastructure.Persistence
 
             var configuration = BuildPropertyConfiguration(uri);
 
-            return new PropertyDefinition(uri, label, comment, attachesTo, rangeUri, isObjectProperty, configuration, compoundRange, superProperty, rangeUris: rangeUris.Count > 0 ? rangeUris : null, sourceLibrary: sourceLibrary, enumTypeUri: enumTypeUri);
+            return new PropertyDefinition(uri, label, comment, attachesTo, rangeUri, isObjectProperty, configuration, compoundRange, superProperty, UnionMembers: rangeUris.Count > 0 ? rangeUris : null, SourceLibrary: sourceLibrary, EnumType: enumTypeUri);
         }
 
         private FunctionDefinition BuildFunctionDefinition(string subjectUri)

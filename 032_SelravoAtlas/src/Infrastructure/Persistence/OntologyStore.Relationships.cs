@@ -80,7 +80,7 @@ public partial class OntologyStore
             Uri: uri,
             Label: update.Label ?? existing.Label,
             Comment: update.Comment ?? existing.Comment,
-            Domains: update.Domains ?? existing.AttachedTypes,
+            AttachedTypes: update.Domains ?? existing.AttachedTypes,
             Range: range,
             IsObjectProperty: update.IsObjectProperty ?? existing.IsObjectProperty,
             DefaultConfig: resolvedDefaultConfig,

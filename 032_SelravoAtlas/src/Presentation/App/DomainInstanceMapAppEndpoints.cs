@@ -11,7 +11,6 @@ using Selravo.Atlas.Infrastructure.Persistence.Models;
 using Selravo.Atlas.Infrastructure.Persistence.Patterns;
 using Selravo.Atlas.Presentation.API.Endpoints;
 using Selravo.Atlas.Presentation.API.Extensions;
-using Selravo.Atlas.Shared.DTOs.Responses;
 using Selravo.Core.Domain.Abstractions;
 
 namespace Selravo.Atlas.Presentation.App;

@@ -12,7 +12,6 @@ using Selravo.Atlas.Auth;
 using Selravo.Atlas.Infrastructure.Persistence.Models;
 using Selravo.Atlas.Presentation.API.Extensions;
 using Selravo.Core.Domain.Abstractions;
-using Selravo.Core.Application.Features.Exceptions;
 
 namespace Selravo.Atlas.Presentation.App;
 

@@ -256,6 +256,9 @@ namespace Selravo.Starter
             // rather than queued. Overlapping calls from exits, config changes and the periodic
             // loop collapse into the pass in flight. A forcePush that loses the race is therefore
             // not pushed by this call.
+            // Once shutdown has begun, no pass may start (or restart) a child.
+            if (_shuttingDown)
+                return;
             var gotLock = await _reconciliationLock.WaitAsync(0);
             if (!gotLock)
                 return;

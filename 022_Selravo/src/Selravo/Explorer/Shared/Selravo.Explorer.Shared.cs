@@ -102,7 +102,7 @@ namespace Selravo.Explorer.Shared
         /// <param name="ItemReferences">The initial value for the ItemReferences property.</param>
         /// <param name="Start">The initial value for the Start property.</param>
         /// <param name="End">The initial value for the End property.</param>
-        public GetTableQueryRequest(global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.ItemReference> ItemReferences, global::System.DateTime Start, global::System.DateTime End)
+        public GetTableQueryRequest(global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.ItemReference> ItemReferences, global::System.DateTime Start, global::System.DateTime End)
         {
             this.ItemReferences = ItemReferences;
             this.Start = Start;
@@ -114,7 +114,7 @@ namespace Selravo.Explorer.Shared
         /// with-expression shares the same list object with the original.
         /// </summary>
         [global::System.Text.Json.Serialization.JsonPropertyName("r")]
-        public global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.ItemReference> ItemReferences { get; init; }
+        public global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.ItemReference> ItemReferences { get; init; }
 
         /// <summary>
         /// DateTime equality compares ticks only and ignores Kind, so a UTC and a local value with
@@ -162,7 +162,7 @@ namespace Selravo.Explorer.Shared
             // The list's hash comes from the list object itself, not from its elements. Two
             // requests with lists of equal contents usually hash differently, so they make poor
             // dictionary keys.
-            return ((global::System.Collections.Generic.EqualityComparer<global::System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.ItemReference>>.Default.GetHashCode(ItemReferences!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.DateTime>.Default.GetHashCode(Start)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.DateTime>.Default.GetHashCode(End);
+            return ((global::System.Collections.Generic.EqualityComparer<global::System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.ItemReference>>.Default.GetHashCode(ItemReferences!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.DateTime>.Default.GetHashCode(Start)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.DateTime>.Default.GetHashCode(End);
         }
         /// <inheritdoc />
         public virtual bool Equals(GetTableQueryRequest? other)
@@ -170,7 +170,7 @@ namespace Selravo.Explorer.Shared
             // For IList members the default comparer falls back to the list's own Equals, which
             // for ordinary lists and arrays is reference identity. Two requests built from
             // separate but identical lists are therefore not equal.
-            return (object)this == other || ((object?)other != null && EqualityContract == other.EqualityContract && global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.ItemReference>>.Default.Equals(ItemReferences, other.ItemReferences) && global::System.Collections.Generic.EqualityComparer<global::System.DateTime>.Default.Equals(Start, other.Start) && global::System.Collections.Generic.EqualityComparer<global::System.DateTime>.Default.Equals(End, other.End));
+            return (object)this == other || ((object?)other != null && EqualityContract == other.EqualityContract && global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.ItemReference>>.Default.Equals(ItemReferences, other.ItemReferences) && global::System.Collections.Generic.EqualityComparer<global::System.DateTime>.Default.Equals(Start, other.Start) && global::System.Collections.Generic.EqualityComparer<global::System.DateTime>.Default.Equals(End, other.End));
         }
         /// <summary>Initializes a new instance of the <see cref="GetTableQueryRequest" /> record.</summary>
         /// <param name="original">The instance to copy.</param>
@@ -185,7 +185,7 @@ namespace Selravo.Explorer.Shared
         /// <param name="ItemReferences">The value of the ItemReferences property.</param>
         /// <param name="Start">The value of the Start property.</param>
         /// <param name="End">The value of the End property.</param>
-        public void Deconstruct(out global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.ItemReference> ItemReferences, out global::System.DateTime Start, out global::System.DateTime End)
+        public void Deconstruct(out global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.ItemReference> ItemReferences, out global::System.DateTime Start, out global::System.DateTime End)
         {
             ItemReferences = this.ItemReferences;
             Start = this.Start;
@@ -203,21 +203,21 @@ namespace Selravo.Explorer.Shared
         /// <summary>Initializes a new instance of the <see cref="ItemReferenceTableTVQList" /> record.</summary>
         /// <param name="Reference">The initial value for the Reference property.</param>
         /// <param name="Values">The initial value for the Values property.</param>
-        public ItemReferenceTableTVQList(global::Selravo.Core.Contracts.ItemReference Reference, global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.Query.TVQBase> Values)
+        public ItemReferenceTableTVQList(global::Selravo.Explorer.Shared.ItemReference Reference, global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.TVQBase> Values)
         {
             this.Reference = Reference;
             this.Values = Values;
         }
 
         [global::System.Text.Json.Serialization.JsonPropertyName("r")]
-        public global::Selravo.Core.Contracts.ItemReference Reference { get; init; }
+        public global::Selravo.Explorer.Shared.ItemReference Reference { get; init; }
 
         /// <summary>
         /// Values is typed as the base class TVQBase. Derived members reach JSON only if the
         /// serializer is configured for that hierarchy.
         /// </summary>
         [global::System.Text.Json.Serialization.JsonPropertyName("v")]
-        public global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.Query.TVQBase> Values { get; init; }
+        public global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.TVQBase> Values { get; init; }
 
         /// <inheritdoc />
         public override string ToString()
@@ -248,12 +248,12 @@ namespace Selravo.Explorer.Shared
         {
             // As with the other records, the Values list hashes by identity, so equal contents do
             // not imply an equal hash.
-            return (global::System.Collections.Generic.EqualityComparer<global::System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::Selravo.Core.Contracts.ItemReference>.Default.GetHashCode(Reference!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.Query.TVQBase>>.Default.GetHashCode(Values!);
+            return (global::System.Collections.Generic.EqualityComparer<global::System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::Selravo.Explorer.Shared.ItemReference>.Default.GetHashCode(Reference!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.TVQBase>>.Default.GetHashCode(Values!);
         }
         /// <inheritdoc />
         public virtual bool Equals(ItemReferenceTableTVQList? other)
         {
-            return (object)this == other || ((object?)other != null && EqualityContract == other.EqualityContract && global::System.Collections.Generic.EqualityComparer<global::Selravo.Core.Contracts.ItemReference>.Default.Equals(Reference, other.Reference) && global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.Query.TVQBase>>.Default.Equals(Values, other.Values));
+            return (object)this == other || ((object?)other != null && EqualityContract == other.EqualityContract && global::System.Collections.Generic.EqualityComparer<global::Selravo.Explorer.Shared.ItemReference>.Default.Equals(Reference, other.Reference) && global::System.Collections.Generic.EqualityComparer<global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.TVQBase>>.Default.Equals(Values, other.Values));
         }
         /// <summary>Initializes a new instance of the <see cref="ItemReferenceTableTVQList" /> record.</summary>
         /// <param name="original">The instance to copy.</param>
@@ -266,7 +266,7 @@ namespace Selravo.Explorer.Shared
         /// <summary>Deconstructs the record into its constituent properties.</summary>
         /// <param name="Reference">The value of the Reference property.</param>
         /// <param name="Values">The value of the Values property.</param>
-        public void Deconstruct(out global::Selravo.Core.Contracts.ItemReference Reference, out global::System.Collections.Generic.IList<global::Selravo.Core.Contracts.Query.TVQBase> Values)
+        public void Deconstruct(out global::Selravo.Explorer.Shared.ItemReference Reference, out global::System.Collections.Generic.IList<global::Selravo.Explorer.Shared.TVQBase> Values)
         {
             Reference = this.Reference;
             Values = this.Values;
@@ -537,7 +537,7 @@ namespace Selravo.Explorer.Shared
         /// <param name="Id">The initial value for the Id property.</param>
         /// <param name="Title">The initial value for the Title property.</param>
         /// <param name="Item">The initial value for the Item property.</param>
-        public GetExportQueryHeader(string Id, string Title, global::Selravo.Core.Contracts.ItemReference Item)
+        public GetExportQueryHeader(string Id, string Title, global::Selravo.Explorer.Shared.ItemReference Item)
         {
             this.Id = Id;
             this.Title = Title;
@@ -551,7 +551,7 @@ namespace Selravo.Explorer.Shared
         public string Title { get; init; }
 
         [global::System.Text.Json.Serialization.JsonPropertyName("r")]
-        public global::Selravo.Core.Contracts.ItemReference Item { get; init; }
+        public global::Selravo.Explorer.Shared.ItemReference Item { get; init; }
 
         /// <inheritdoc />
         public override string ToString()
@@ -582,12 +582,12 @@ namespace Selravo.Explorer.Shared
         /// <inheritdoc />
         public override int GetHashCode()
         {
-            return ((global::System.Collections.Generic.EqualityComparer<global::System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + global::System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(Id!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(Title!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::Selravo.Core.Contracts.ItemReference>.Default.GetHashCode(Item!);
+            return ((global::System.Collections.Generic.EqualityComparer<global::System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + global::System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(Id!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<string>.Default.GetHashCode(Title!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::Selravo.Explorer.Shared.ItemReference>.Default.GetHashCode(Item!);
         }
         /// <inheritdoc />
         public virtual bool Equals(GetExportQueryHeader? other)
         {
-            return (object)this == other || ((object?)other != null && EqualityContract == other.EqualityContract && global::System.Collections.Generic.EqualityComparer<string>.Default.Equals(Id, other.Id) && global::System.Collections.Generic.EqualityComparer<string>.Default.Equals(Title, other.Title) && global::System.Collections.Generic.EqualityComparer<global::Selravo.Core.Contracts.ItemReference>.Default.Equals(Item, other.Item));
+            return (object)this == other || ((object?)other != null && EqualityContract == other.EqualityContract && global::System.Collections.Generic.EqualityComparer<string>.Default.Equals(Id, other.Id) && global::System.Collections.Generic.EqualityComparer<string>.Default.Equals(Title, other.Title) && global::System.Collections.Generic.EqualityComparer<global::Selravo.Explorer.Shared.ItemReference>.Default.Equals(Item, other.Item));
         }
         /// <summary>Initializes a new instance of the <see cref="GetExportQueryHeader" /> record.</summary>
         /// <param name="original">The instance to copy.</param>
@@ -602,7 +602,7 @@ namespace Selravo.Explorer.Shared
         /// <param name="Id">The value of the Id property.</param>
         /// <param name="Title">The value of the Title property.</param>
         /// <param name="Item">The value of the Item property.</param>
-        public void Deconstruct(out string Id, out string Title, out global::Selravo.Core.Contracts.ItemReference Item)
+        public void Deconstruct(out string Id, out string Title, out global::Selravo.Explorer.Shared.ItemReference Item)
         {
             Id = this.Id;
             Title = this.Title;
@@ -622,7 +622,7 @@ namespace Selravo.Explorer.Shared
         /// <summary>Initializes a new instance of the <see cref="TableRowBatch" /> record.</summary>
         /// <param name="T">The initial value for the T property.</param>
         /// <param name="Vs">The initial value for the Vs property.</param>
-        public TableRowBatch(long[] T, global::Selravo.Core.Contracts.Query.Cell[][] Vs)
+        public TableRowBatch(long[] T, global::Selravo.Explorer.Shared.Cell[][] Vs)
         {
             this.T = T;
             this.Vs = Vs;
@@ -642,7 +642,7 @@ namespace Selravo.Explorer.Shared
         /// </summary>
         [global::MessagePack.Key("vs")]
         [global::System.Text.Json.Serialization.JsonPropertyName("vs")]
-        public global::Selravo.Core.Contracts.Query.Cell[][] Vs { get; init; }
+        public global::Selravo.Explorer.Shared.Cell[][] Vs { get; init; }
 
         /// <inheritdoc />
         public override string ToString()
@@ -675,12 +675,12 @@ namespace Selravo.Explorer.Shared
         {
             // Arrays hash and compare by reference, so two batches with identical contents are
             // equal only if they hold the same array instances.
-            return (global::System.Collections.Generic.EqualityComparer<global::System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + global::System.Collections.Generic.EqualityComparer<long[]>.Default.GetHashCode(T!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::Selravo.Core.Contracts.Query.Cell[][]>.Default.GetHashCode(Vs!);
+            return (global::System.Collections.Generic.EqualityComparer<global::System.Type>.Default.GetHashCode(EqualityContract) * -1521134295 + global::System.Collections.Generic.EqualityComparer<long[]>.Default.GetHashCode(T!)) * -1521134295 + global::System.Collections.Generic.EqualityComparer<global::Selravo.Explorer.Shared.Cell[][]>.Default.GetHashCode(Vs!);
         }
         /// <inheritdoc />
         public bool Equals(TableRowBatch? other)
         {
-            return (object)this == other || ((object?)other != null && EqualityContract == other.EqualityContract && global::System.Collections.Generic.EqualityComparer<long[]>.Default.Equals(T, other.T) && global::System.Collections.Generic.EqualityComparer<global::Selravo.Core.Contracts.Query.Cell[][]>.Default.Equals(Vs, other.Vs));
+            return (object)this == other || ((object?)other != null && EqualityContract == other.EqualityContract && global::System.Collections.Generic.EqualityComparer<long[]>.Default.Equals(T, other.T) && global::System.Collections.Generic.EqualityComparer<global::Selravo.Explorer.Shared.Cell[][]>.Default.Equals(Vs, other.Vs));
         }
         /// <summary>
         /// The copy keeps the same arrays. Writing into T or Vs of a copy made with a
@@ -695,7 +695,7 @@ namespace Selravo.Explorer.Shared
         /// <summary>Deconstructs the record into its constituent properties.</summary>
         /// <param name="T">The value of the T property.</param>
         /// <param name="Vs">The value of the Vs property.</param>
-        public void Deconstruct(out long[] T, out global::Selravo.Core.Contracts.Query.Cell[][] Vs)
+        public void Deconstruct(out long[] T, out global::Selravo.Explorer.Shared.Cell[][] Vs)
         {
             T = this.T;
             Vs = this.Vs;

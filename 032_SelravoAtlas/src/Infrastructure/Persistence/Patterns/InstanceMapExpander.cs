@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Selravo.Atlas.Infrastructure.DataStore;
-using Selravo.Atlas.Infrastructure.Ingestion.Sources;
 using Selravo.Atlas.Shared.Ingestion;
 
 namespace Selravo.Atlas.Infrastructure.Persistence.Patterns;

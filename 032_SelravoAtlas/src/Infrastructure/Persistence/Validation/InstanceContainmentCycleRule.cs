@@ -129,7 +129,7 @@ public sealed class InstanceContainmentCycleRule : IValidationRule
                         Severity: ValidationSeverity.Error,
                         FilePath: "instances/",
                         JsonPointer: "/",
-                        DefinitionId: cycle[0],
+                        InstanceId: cycle[0],
                         Message: $"Detected a containment cycle: {pathStr}. " +
                                  $"atlas:contains-based relationships must form an acyclic graph."));
                 // Stop after first cycle to avoid reporting multiple cycles for one structural issue

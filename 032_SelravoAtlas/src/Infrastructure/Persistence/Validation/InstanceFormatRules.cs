@@ -130,12 +130,12 @@ public sealed class InstanceFormatRules : IValidationRule
                         if (propUri == null || !propUri.StartsWith(OntologyUriPrefix, StringComparison.Ordinal))
                         {
                             violations.Add(new ValidationViolation(
-                                code: "I-A4",
-                                severity: ValidationSeverity.Error,
-                                filePath: filePath,
-                                jsonPointer: $"/{instanceIdx}/properties/{propUri}",
-                                instanceId: def.Id,
-                                message: $"Property key '{propUri}' is not a full URI. " +
+                                RuleId: "I-A4",
+                                Severity: ValidationSeverity.Error,
+                                FilePath: filePath,
+                                JsonPointer: $"/{instanceIdx}/properties/{propUri}",
+                                InstanceId: def.Id,
+                                Message: $"Property key '{propUri}' is not a full URI. " +
                                          $"Property keys must start with '{OntologyUriPrefix}' " +
                                          $"(short names are silently dropped at compile)."));
                         }
@@ -179,12 +179,12 @@ public sealed class InstanceFormatRules : IValidationRule
         if (type == null || !AllowedStrategyTypes.Contains(type))
         {
             violations.Add(new ValidationViolation(
-                code: "I-A5",
-                severity: ValidationSeverity.Error,
-                filePath: filePath,
-                jsonPointer: basePtr + "/type",
-                instanceId: instanceId,
-                message: $"Strategy type '{type}' is not recognised. " +
+                RuleId: "I-A5",
+                Severity: ValidationSeverity.Error,
+                FilePath: filePath,
+                JsonPointer: basePtr + "/type",
+                InstanceId: instanceId,
+                Message: $"Strategy type '{type}' is not recognised. " +
                          $"Allowed values: {string.Join(", ", AllowedStrategyTypes)}."));
             return;
         }
@@ -256,12 +256,12 @@ public sealed class InstanceFormatRules : IValidationRule
 
     private static ValidationViolation MakeIA6(string jsonPointer, string? filePath, string? instanceId, string strategyType, string field)
         => new(
-            code: "I-A6",
-            severity: ValidationSeverity.Error,
-            filePath: filePath,
-            jsonPointer: jsonPointer,
-            instanceId: instanceId,
-            message: $"{strategyType} requires field '{field}'.");
+            RuleId: "I-A6",
+            Severity: ValidationSeverity.Error,
+            FilePath: filePath,
+            JsonPointer: jsonPointer,
+            InstanceId: instanceId,
+            Message: $"{strategyType} requires field '{field}'.");
 
     /// <summary>
     /// I-A7 — each map[] row carries a non-empty name plus a data field that
@@ -280,12 +280,12 @@ public sealed class InstanceFormatRules : IValidationRule
         if (string.IsNullOrEmpty(entry.Name))
         {
             violations.Add(new ValidationViolation(
-                code: "I-A7",
-                severity: ValidationSeverity.Error,
-                filePath: filePath,
-                jsonPointer: ptr + "/name",
-                instanceId: instanceId,
-                message: "Map entry is missing required field 'name'."));
+                RuleId: "I-A7",
+                Severity: ValidationSeverity.Error,
+                FilePath: filePath,
+                JsonPointer: ptr + "/name",
+                InstanceId: instanceId,
+                Message: "Map entry is missing required field 'name'."));
         }
 
         // A null data field ends the row check after reporting it, so the format check below never
@@ -293,24 +293,24 @@ public sealed class InstanceFormatRules : IValidationRule
         if (entry.Data == null)
         {
             violations.Add(new ValidationViolation(
-                code: "I-A7",
-                severity: ValidationSeverity.Error,
-                filePath: filePath,
-                jsonPointer: ptr + "/data",
-                instanceId: instanceId,
-                message: "Map entry is missing required field 'data'."));
+                RuleId: "I-A7",
+                Severity: ValidationSeverity.Error,
+                FilePath: filePath,
+                JsonPointer: ptr + "/data",
+                InstanceId: instanceId,
+                Message: "Map entry is missing required field 'data'."));
             return;
         }
 
         if (!IsValidCountEncodedData(entry.Data))
         {
             violations.Add(new ValidationViolation(
-                code: "I-A7",
-                severity: ValidationSeverity.Error,
-                filePath: filePath,
-                jsonPointer: ptr + "/data",
-                instanceId: instanceId,
-                message: $"Map entry 'data' value '{entry.Data}' does not parse as a count-encoded value. " +
+                RuleId: "I-A7",
+                Severity: ValidationSeverity.Error,
+                FilePath: filePath,
+                JsonPointer: ptr + "/data",
+                InstanceId: instanceId,
+                Message: $"Map entry 'data' value '{entry.Data}' does not parse as a count-encoded value. " +
                          $"Expected one of: single value, CSV list, range (e.g. '1-10' or '1-10/2'), " +
                          $"or multiplier (e.g. 'A*5, B*3')."));
         }
@@ -383,19 +383,19 @@ public sealed class InstanceFormatRules : IValidationRule
         foreach (var v in instanceIdVars)
             if (!declaredSet.Contains(v))
                 violations.Add(new ValidationViolation(
-                    code: "I-A8", severity: ValidationSeverity.Error,
-                    filePath: filePath, jsonPointer: $"/{index}/instanceId",
-                    instanceId: def.Id,
-                    message: $"instanceId template references '[{v}]' but no map[] entry " +
+                    RuleId: "I-A8", Severity: ValidationSeverity.Error,
+                    FilePath: filePath, JsonPointer: $"/{index}/instanceId",
+                    InstanceId: def.Id,
+                    Message: $"instanceId template references '[{v}]' but no map[] entry " +
                              $"declares name '{v}'."));
 
         foreach (var v in labelVars)
             if (!declaredSet.Contains(v))
                 violations.Add(new ValidationViolation(
-                    code: "I-A8", severity: ValidationSeverity.Error,
-                    filePath: filePath, jsonPointer: $"/{index}/label",
-                    instanceId: def.Id,
-                    message: $"label template references '[{v}]' but no map[] entry " +
+                    RuleId: "I-A8", Severity: ValidationSeverity.Error,
+                    FilePath: filePath, JsonPointer: $"/{index}/label",
+                    InstanceId: def.Id,
+                    Message: $"label template references '[{v}]' but no map[] entry " +
                              $"declares name '{v}'."));
 
         // Source and target placeholders are checked against declared rows the same way as
@@ -409,10 +409,10 @@ public sealed class InstanceFormatRules : IValidationRule
             foreach (var v in ExtractInstanceIdVariables(strategyStr))
                 if (!declaredSet.Contains(v))
                     violations.Add(new ValidationViolation(
-                        code: "I-A8", severity: ValidationSeverity.Error,
-                        filePath: filePath, jsonPointer: $"/{index}/{ptr}",
-                        instanceId: def.Id,
-                        message: $"{ptr} template references '[{v}]' but no " +
+                        RuleId: "I-A8", Severity: ValidationSeverity.Error,
+                        FilePath: filePath, JsonPointer: $"/{index}/{ptr}",
+                        InstanceId: def.Id,
+                        Message: $"{ptr} template references '[{v}]' but no " +
                                  $"map[] entry declares name '{v}'."));
         }
 
@@ -427,10 +427,10 @@ public sealed class InstanceFormatRules : IValidationRule
         {
             if (!referencedVars.Contains(name))
                 violations.Add(new ValidationViolation(
-                    code: "I-A8", severity: ValidationSeverity.Error,
-                    filePath: filePath, jsonPointer: $"/{index}/map/{rowIndex}/name",
-                    instanceId: def.Id,
-                    message: $"map[] entry name '{name}' is an orphan — no instanceId, " +
+                    RuleId: "I-A8", Severity: ValidationSeverity.Error,
+                    FilePath: filePath, JsonPointer: $"/{index}/map/{rowIndex}/name",
+                    InstanceId: def.Id,
+                    Message: $"map[] entry name '{name}' is an orphan — no instanceId, " +
                              $"label, property strategy, or relationship template references it."));
         }
     }
@@ -620,12 +620,12 @@ public sealed class InstanceFormatRules : IValidationRule
                 {
                     failedFiles.Add(stem);
                     violations.Add(new ValidationViolation(
-                        code: "I-A1",
-                        severity: ValidationSeverity.Error,
-                        filePath: displayPath,
-                        jsonPointer: null,
-                        instanceId: null,
-                        message: $"Instance map file root must be a JSON array; " +
+                        RuleId: "I-A1",
+                        Severity: ValidationSeverity.Error,
+                        FilePath: displayPath,
+                        JsonPointer: null,
+                        InstanceId: null,
+                        Message: $"Instance map file root must be a JSON array; " +
                                  $"got {doc.RootElement.ValueKind}."));
                 }
             }
@@ -639,12 +639,12 @@ public sealed class InstanceFormatRules : IValidationRule
                     ? $" at line {ex.LineNumber.Value + 1}, column {ex.BytePositionInLine.Value + 1}"
                     : string.Empty;
                 violations.Add(new ValidationViolation(
-                    code: "I-A1",
-                    severity: ValidationSeverity.Error,
-                    filePath: displayPath,
-                    jsonPointer: null,
-                    instanceId: null,
-                    message: $"Instance map file is not parseable JSON{lineCol}: {ex.Message}"));
+                    RuleId: "I-A1",
+                    Severity: ValidationSeverity.Error,
+                    FilePath: displayPath,
+                    JsonPointer: null,
+                    InstanceId: null,
+                    Message: $"Instance map file is not parseable JSON{lineCol}: {ex.Message}"));
             }
         }
 
@@ -668,12 +668,12 @@ public sealed class InstanceFormatRules : IValidationRule
 
         var missing = hasSource ? "target" : "source";
         violations.Add(new ValidationViolation(
-            code: "I-A9",
-            severity: ValidationSeverity.Error,
-            filePath: filePath,
-            jsonPointer: $"/{instanceIndex}/{missing}",
-            instanceId: def.Id,
-            message: $"A relationship instance map must declare both 'source' and 'target'; " +
+            RuleId: "I-A9",
+            Severity: ValidationSeverity.Error,
+            FilePath: filePath,
+            JsonPointer: $"/{instanceIndex}/{missing}",
+            InstanceId: def.Id,
+            Message: $"A relationship instance map must declare both 'source' and 'target'; " +
                      $"'{missing}' is missing."));
     }
 
@@ -723,12 +723,12 @@ public sealed class InstanceFormatRules : IValidationRule
             }
 
             violations.Add(new ValidationViolation(
-                code: "I-A3",
-                severity: ValidationSeverity.Error,
-                filePath: distinctFiles[0],
-                jsonPointer: null,
-                instanceId: id,
-                message: $"Instance id '{id}' is not globally unique across the domain; " +
+                RuleId: "I-A3",
+                Severity: ValidationSeverity.Error,
+                FilePath: distinctFiles[0],
+                JsonPointer: null,
+                InstanceId: id,
+                Message: $"Instance id '{id}' is not globally unique across the domain; " +
                          $"it appears in {fileList}. Every instance map entry must have a " +
                          $"unique id across all *.map.json files."));
         }
@@ -754,10 +754,10 @@ public sealed class InstanceFormatRules : IValidationRule
 
     private static ValidationViolation MakeIA2(int index, string field, string filePath, string? instanceId)
         => new(
-            code: "I-A2",
-            severity: ValidationSeverity.Error,
-            filePath: filePath,
-            jsonPointer: $"/{index}/{field}",
-            instanceId: string.IsNullOrEmpty(instanceId) ? null : instanceId,
-            message: $"Instance map entry is missing required field '{field}'.");
+            RuleId: "I-A2",
+            Severity: ValidationSeverity.Error,
+            FilePath: filePath,
+            JsonPointer: $"/{index}/{field}",
+            InstanceId: string.IsNullOrEmpty(instanceId) ? null : instanceId,
+            Message: $"Instance map entry is missing required field '{field}'.");
 }

@@ -113,15 +113,15 @@ public sealed class InstanceRelationshipRules : IValidationRule
                     }
 
                     context.Report(Scope.ForFile(relPath).Append($"def:{defIndex}"), new ValidationViolation(
-                        Id: "I-B5",
+                        RuleId: "I-B5",
                         Severity: ValidationSeverity.Error,
                         FilePath: relPath,
                         JsonPointer: $"/{defIndex}/type",
-                        AffectedInstance: def.Id,
+                        InstanceId: def.Id,
                         Message: $"Instance map '{def.Id}' declares a source/target endpoint but its type " +
                                  $"'{def.Type}' is not a relationship archetype (a class subClassOf " +
                                  "RelationshipBase or ContainsBase).",
-                        SuggestedFix: suggested));
+                        Suggestion: suggested));
                 }
             }
         }
@@ -158,13 +158,13 @@ public sealed class InstanceRelationshipRules : IValidationRule
             }
 
             context.Report(scope, new ValidationViolation(
-                Id: ruleId,
+                RuleId: ruleId,
                 Severity: ValidationSeverity.Error,
                 FilePath: file,
                 JsonPointer: pointer,
-                AffectedInstance: error.EdgeUrn,
+                InstanceId: error.EdgeUrn,
                 Message: error.Message,
-                SuggestedFix: null));
+                Suggestion: null));
         }
 
         // Endpoint failures beyond the reported examples are aggregated into one violation per owning map
@@ -191,30 +191,30 @@ public sealed class InstanceRelationshipRules : IValidationRule
                     ?? owningFile;
 
                 context.Report(Scope.ForFile(owningFile).Append($"def:{owningDef}").Append($"endpoint:{suppressedFailures.Endpoint}"), new ValidationViolation(
-                    Id: ruleId,
+                    RuleId: ruleId,
                     Severity: ValidationSeverity.Error,
                     FilePath: owningFile,
                     JsonPointer: $"/{owningDef}/{suppressedFailures.Endpoint}",
-                    AffectedInstance: owningMapId,
+                    InstanceId: owningMapId,
                     Message: $"Further rows of instance map '{owningMapId}' fail their {suppressedFailures.Endpoint} " +
                              $"reference the same way as the examples above; this violation stands for all of them.",
-                    SuggestedFix: null,
-                    OccurrenceCount: suppressedFailures.SuppressedCount));
+                    Suggestion: null,
+                    Occurrences: suppressedFailures.SuppressedCount));
 
                 continue;
             }
 
             context.Report(Scope.Pass, new ValidationViolation(
-                Id: ruleId,
+                RuleId: ruleId,
                 Severity: ValidationSeverity.Error,
                 FilePath: "instances/",
                 JsonPointer: "/",
-                AffectedInstance: suppressedFailures.TypeUri,
+                InstanceId: suppressedFailures.TypeUri,
                 Message: $"Further expanded relationship instances of type '{suppressedFailures.TypeUri}' " +
                          $"fail their {suppressedFailures.Endpoint} reference the same way as the examples " +
                          "above; this violation stands for all of them.",
-                SuggestedFix: null,
-                OccurrenceCount: suppressedFailures.SuppressedCount));
+                Suggestion: null,
+                Occurrences: suppressedFailures.SuppressedCount));
         }
 
         // I-B6 empty-candidate-set: a relationship type with a declared constraint for an endpoint but ZERO
@@ -234,18 +234,18 @@ public sealed class InstanceRelationshipRules : IValidationRule
             if (declaringDefs.Count == 0)
             {
                 context.Report(Scope.Pass, new ValidationViolation(
-                    Id: "I-B6",
+                    RuleId: "I-B6",
                     Severity: ValidationSeverity.Error,
                     FilePath: "instances/",
                     JsonPointer: "/",
-                    AffectedInstance: finding.TypeUri,
+                    InstanceId: finding.TypeUri,
                     Message: $"Expanded relationship instances of type '{finding.TypeUri}' fail their {finding.Endpoint} " +
                              $"endpoint constraint ('{finding.ConstraintDescription}') — no expanded instance in the " +
                              $"domain satisfies it, typically because the instance map that should produce those " +
                              $"instances expanded to no rows. Every {finding.Endpoint} reference fails; this violation " +
                              "stands for all of them. The originating instance map could not be traced.",
-                    SuggestedFix: $"Check that the instance map(s) producing '{finding.ConstraintDescription}' instances expand to at least one row.",
-                    OccurrenceCount: finding.InstanceCount));
+                    Suggestion: $"Check that the instance map(s) producing '{finding.ConstraintDescription}' instances expand to at least one row.",
+                    Occurrences: finding.InstanceCount));
                 continue;
             }
 
@@ -262,19 +262,19 @@ public sealed class InstanceRelationshipRules : IValidationRule
                     // The occurrence count is this map's row count, so each declaring map reports
                     // only its own rows.
                     context.Report(scope, new ValidationViolation(
-                        Id: "I-B6",
+                        RuleId: "I-B6",
                         Severity: ValidationSeverity.Error,
                         FilePath: file,
                         JsonPointer: $"/{defIndex}/{finding.Endpoint}",
-                        AffectedInstance: id,
+                        InstanceId: id,
                         Message: $"Instance map '{id}' expanded relationship instances, but no " +
                                  $"expanded instance in the domain satisfies its {finding.Endpoint} " +
                                  $"endpoint constraint ('{finding.ConstraintDescription}') — typically " +
                                  $"because the instance map that should produce those instances expanded " +
                                  $"to no rows. Every {finding.Endpoint} reference fails; this violation " +
                                  $"stands for all of that map's rows.",
-                        SuggestedFix: $"Check that the instance map(s) producing '{finding.ConstraintDescription}' instances expand to at least one row.",
-                        OccurrenceCount: rowCountSoFar));
+                        Suggestion: $"Check that the instance map(s) producing '{finding.ConstraintDescription}' instances expand to at least one row.",
+                        Occurrences: rowCountSoFar));
                 }
             }
         }

@@ -83,7 +83,7 @@ public sealed class InstanceTransformsFormatRules : IValidationRule
                         RuleId: "I-A10", Severity: ValidationSeverity.Error,
                         FilePath: filePath,
                         JsonPointer: $"/{di}/sources/{cap}/transforms/{tName}/regex",
-                        DefinitionId: def.Id,
+                        InstanceId: def.Id,
                         Message: $"transforms.{cap}.{tName} regex syntax error: {ex.Message}"));
                 }
             }
@@ -115,7 +115,7 @@ public sealed class InstanceTransformsFormatRules : IValidationRule
                     RuleId: "I-A11", Severity: ValidationSeverity.Error,
                     FilePath: filePath,
                     JsonPointer: pointer,
-                    DefinitionId: def.Id,
+                    InstanceId: def.Id,
                     Message: $"map[{mi}].data must reference a source column via " +
                              "[source.column] syntax in RowsetTemplate mode (was empty)."));
                 // Each failure mode reports once per entry; continuing stops the same entry from
@@ -131,7 +131,7 @@ public sealed class InstanceTransformsFormatRules : IValidationRule
                     RuleId: "I-A11", Severity: ValidationSeverity.Error,
                     FilePath: filePath,
                     JsonPointer: pointer,
-                    DefinitionId: def.Id,
+                    InstanceId: def.Id,
                     Message: $"map[{mi}].data must reference a source column via " +
                              $"[source.column] syntax in RowsetTemplate mode (was: '{entry.Data}')."));
                 continue;
@@ -150,7 +150,7 @@ public sealed class InstanceTransformsFormatRules : IValidationRule
                     RuleId: "I-A11", Severity: ValidationSeverity.Error,
                     FilePath: filePath,
                     JsonPointer: pointer,
-                    DefinitionId: def.Id,
+                    InstanceId: def.Id,
                     Message: $"map[{mi}].data parse error: {ex.Message}"));
             }
         }

@@ -114,10 +114,10 @@ public sealed class InstanceTransformsSemanticRules : IValidationRule
                             RuleId: "I-B10", Severity: ValidationSeverity.Error,
                             FilePath: filePath,
                             JsonPointer: $"/{di}/sources/{cap}/bindingPath",
-                            DefinitionId: def.Id,
+                            InstanceId: def.Id,
                             Message: $"sources.{cap}.bindingPath '{src.BindingPath}' " +
                                      "is not advertised by any connector.",
-                            Hint: "Check that the connector is enabled and its descriptor advertises " +
+                            Suggestion: "Check that the connector is enabled and its descriptor advertises " +
                                  "this binding path or matches a template."));
                         // An unresolved source is left out of bindingByCap; I-B14 relies on the
                         // HasFiredAtPrefix check to avoid reporting its references a second time.
@@ -150,7 +150,7 @@ public sealed class InstanceTransformsSemanticRules : IValidationRule
                                     RuleId: "I-B11", Severity: ValidationSeverity.Error,
                                     FilePath: filePath,
                                     JsonPointer: $"/{di}/sources/{cap}/transforms/{tName}",
-                                    DefinitionId: def.Id,
+                                    InstanceId: def.Id,
                                     Message: $"transforms.{cap}.{tName}: column '{tName}' " +
                                              $"not present in rowset emitted by '{src.BindingPath}'. " +
                                              $"Available columns: {available}."));
@@ -180,7 +180,7 @@ public sealed class InstanceTransformsSemanticRules : IValidationRule
                                         RuleId: "I-B12", Severity: ValidationSeverity.Error,
                                         FilePath: filePath,
                                         JsonPointer: $"/{di}/sources/{cap}/transforms/{tName}/regex",
-                                        DefinitionId: def.Id,
+                                        InstanceId: def.Id,
                                         Message: $"transforms.{cap}.{tName} capture group " +
                                                  $"'{gname}' collides with column '{gname}' " +
                                                  $"emitted by connector at binding path " +
@@ -204,7 +204,7 @@ public sealed class InstanceTransformsSemanticRules : IValidationRule
                                         FilePath: filePath,
                                         JsonPointer: $"/{di}/sources/{cap}/transforms/" +
                                                      $"{tName}/regex",
-                                        DefinitionId: def.Id,
+                                        InstanceId: def.Id,
                                         Message: $"transforms.{cap}.{firstProducer} and " +
                                                  $"transforms.{cap}.{tName} both produce a " +
                                                  $"capture group named '{gname}'. Rename one of them."));
@@ -250,7 +250,7 @@ public sealed class InstanceTransformsSemanticRules : IValidationRule
                                     RuleId: "I-B14", Severity: ValidationSeverity.Error,
                                     FilePath: filePath,
                                     JsonPointer: $"/{di}/map/{mi}/data",
-                                    DefinitionId: def.Id,
+                                    InstanceId: def.Id,
                                     Message: $"map[{mi}].data references undeclared source " +
                                              $"'[{cap}.{col}]'. Available sources: {ctx}."));
                                 continue;
@@ -263,7 +263,7 @@ public sealed class InstanceTransformsSemanticRules : IValidationRule
                                     RuleId: "I-B14", Severity: ValidationSeverity.Error,
                                     FilePath: filePath,
                                     JsonPointer: $"/{di}/map/{mi}/data",
-                                    DefinitionId: def.Id,
+                                    InstanceId: def.Id,
                                     Message: $"map[{mi}].data references column '[{cap}.{col}]' " +
                                              $"but '{col}' is not a connector-emitted column or a " +
                                              $"declared capture on source '{cap}'. Available: {ctx}."));

@@ -78,13 +78,13 @@ public sealed class InstanceTypeRules : IValidationRule
                     Scope scope = Scope.ForFile(relPath).Append($"def:{defIndex}");
 
                     context.Report(scope, new ValidationViolation(
-                        Id: "I-B1",
+                        RuleId: "I-B1",
                         Severity: ValidationSeverity.Error,
                         FilePath: relPath,
                         JsonPointer: $"/{defIndex}/type",
-                        AffectedInstance: def.Id,
+                        InstanceId: def.Id,
                         Message: $"Instance type '{def.Type}' is not registered in the ontology as an owl:Class subClassOf atlas:NodeBase.",
-                        SuggestedFix: suggested));
+                        Suggestion: suggested));
 
                     // An unknown type gets no abstract check, so one def yields at most one of
                     // I-B1 or I-B23.
@@ -102,14 +102,14 @@ public sealed class InstanceTypeRules : IValidationRule
                     Scope scope = Scope.ForFile(relPath).Append($"def:{defIndex}");
 
                     context.Report(scope, new ValidationViolation(
-                        Id: "I-B23",
+                        RuleId: "I-B23",
                         Severity: ValidationSeverity.Warning,
                         FilePath: relPath,
                         JsonPointer: $"/{defIndex}/type",
-                        AffectedInstance: def.Id,
+                        InstanceId: def.Id,
                         Message: $"Instance type '{def.Type}' is marked abstract (derivation-only) and should not be instantiated directly. " +
                                  "Re-type this instance to a concrete subtype, or unmark the type as abstract.",
-                        SuggestedFix: null));
+                        Suggestion: null));
                 }
             }
         }

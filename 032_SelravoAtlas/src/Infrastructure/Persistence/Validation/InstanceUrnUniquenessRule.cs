@@ -59,13 +59,13 @@ public sealed class InstanceUrnUniquenessRule : IValidationRule
             // Scoping each violation by URN gives every colliding URN its own violation, with no
             // file attribution.
             context.Report(Scope.Pass.Append($"urn:{collision.Urn}"), new ValidationViolation(
-                Id: "I-B17",
+                RuleId: "I-B17",
                 Severity: ValidationSeverity.Error,
                 FilePath: string.Empty,
                 JsonPointer: null,
-                AffectedInstance: collision.Urn,
+                InstanceId: collision.Urn,
                 Message: RenderCollisionMessage(collision),
-                SuggestedFix: null));
+                Suggestion: null));
         }
     }
 

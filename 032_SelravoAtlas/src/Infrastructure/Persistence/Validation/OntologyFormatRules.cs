@@ -155,9 +155,9 @@ public sealed class OntologyFormatRules : IValidationRule
             violations.Add(new ValidationViolation(
                 "O-A1",
                 ValidationSeverity.Error,
-                File: nativePath,
-                Pointer: null,
-                Message: $"Ontology file is not parseable JSON{lineInfo}: {ex.Message}"));
+                FilePath: nativePath,
+                JsonPointer: null,
+                Message: $"Ontology file is not parseable JSON{lineInfo}: {ex.Message}", InstanceId: null));
             // Once the JSON does not parse, no structural check can run, so O-A1 is the only
             // violation returned.
             return violations;
@@ -270,12 +270,12 @@ public sealed class OntologyFormatRules : IValidationRule
                         violations.Add(new ValidationViolation(
                             "O-A4",
                             ValidationSeverity.Error,
-                            File: filePath,
-                            Pointer: $"/@graph/{index}/@id",
+                            FilePath: filePath,
+                            JsonPointer: $"/@graph/{index}/@id",
                             Message:
                             $"URI '{id}' does not follow the Atlas convention. " +
                             $"Expected 'urn:atlas:ontology:{{domain}}:{{LocalName}}' " +
-                            $"or a CURIE whose prefix is declared in '@context'."));
+                            $"or a CURIE whose prefix is declared in '@context'.", InstanceId: null));
                     }
                 }
             }
@@ -350,9 +350,9 @@ public sealed class OntologyFormatRules : IValidationRule
                         violations.Add(new ValidationViolation(
                             "O-A5",
                             ValidationSeverity.Error,
-                            File: filePath,
-                            Pointer: $"/@graph/{index}/@id",
-                            Message: $"Duplicate '@id' '{id}' — first defined at /@graph/{firstIndex}/@id."));
+                            FilePath: filePath,
+                            JsonPointer: $"/@graph/{index}/@id",
+                            Message: $"Duplicate '@id' '{id}' — first defined at /@graph/{firstIndex}/@id.", InstanceId: null));
                     }
                     else
                     {
@@ -416,9 +416,9 @@ public sealed class OntologyFormatRules : IValidationRule
                 violations.Add(new ValidationViolation(
                     "O-A6",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: basePointer + "/rdfs:range",
-                    Message: $"Property '{idLabel}' is missing 'rdfs:range'. owl:DatatypeProperty ranges should be an XSD type (or rdfs:Datatype with owl:unionOf); owl:ObjectProperty ranges should be a class URI."));
+                    FilePath: filePath,
+                    JsonPointer: basePointer + "/rdfs:range",
+                    Message: $"Property '{idLabel}' is missing 'rdfs:range'. owl:DatatypeProperty ranges should be an XSD type (or rdfs:Datatype with owl:unionOf); owl:ObjectProperty ranges should be a class URI.", InstanceId: null));
             }
 
             index++;
@@ -484,13 +484,13 @@ public sealed class OntologyFormatRules : IValidationRule
             violations.Add(new ValidationViolation(
                 "O-A12",
                 ValidationSeverity.Error,
-                File: filePath,
-                Pointer: $"/@graph/{index}/rdfs:domain",
+                FilePath: filePath,
+                JsonPointer: $"/@graph/{index}/rdfs:domain",
                 Message:
                 $"Property '{id ?? "(no @id)"}' declares 'rdfs:domain' — the retired property-owns-attachment shape. " +
                 $"Property↔type attachment now lives on the entity TYPE as an owl:Restriction (attach the " +
                 $"property from the type); rdfs:domain on a property definition is no longer read. Remove it and " +
-                $"attach the property to the entity type(s) that use it."));
+                $"attach the property to the entity type(s) that use it.", InstanceId: null));
 
             index++;
         }
@@ -563,9 +563,9 @@ public sealed class OntologyFormatRules : IValidationRule
                 violations.Add(new ValidationViolation(
                     "O-A7",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: $"/@graph/{index}/rdfs:subClassOf",
-                    Message: $"Class '{idLabel}' is missing 'rdfs:subClassOf'. Every owl:Class must declare a parent (use 'atlas:NodeBase' for top-level domain classes)."));
+                    FilePath: filePath,
+                    JsonPointer: $"/@graph/{index}/rdfs:subClassOf",
+                    Message: $"Class '{idLabel}' is missing 'rdfs:subClassOf'. Every owl:Class must declare a parent (use 'atlas:NodeBase' for top-level domain classes).", InstanceId: null));
             }
 
             index++;
@@ -674,36 +674,36 @@ public sealed class OntologyFormatRules : IValidationRule
                 violations.Add(new ValidationViolation(
                     "O-A8",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: basePointer,
-                    Message: $"Relationship class '{idLabel}' is missing the 'atlas:Source' owl:Restriction block (with owl:onProperty=atlas:Source and owl:allValuesFrom)."));
+                    FilePath: filePath,
+                    JsonPointer: basePointer,
+                    Message: $"Relationship class '{idLabel}' is missing the 'atlas:Source' owl:Restriction block (with owl:onProperty=atlas:Source and owl:allValuesFrom).", InstanceId: null));
             }
             if (!targetRestrictionPresent)
             {
                 violations.Add(new ValidationViolation(
                     "O-A8",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: basePointer,
-                    Message: $"Relationship class '{idLabel}' is missing the 'atlas:Target' owl:Restriction block (with owl:onProperty=atlas:Target and owl:allValuesFrom)."));
+                    FilePath: filePath,
+                    JsonPointer: basePointer,
+                    Message: $"Relationship class '{idLabel}' is missing the 'atlas:Target' owl:Restriction block (with owl:onProperty=atlas:Target and owl:allValuesFrom).", InstanceId: null));
             }
             if (missingOnSourceAllValuesFrom != null)
             {
                 violations.Add(new ValidationViolation(
                     "O-A8",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: basePointer,
-                    Message: $"Relationship class '{idLabel}' restriction for 'atlas:Source' is missing 'owl:allValuesFrom'."));
+                    FilePath: filePath,
+                    JsonPointer: basePointer,
+                    Message: $"Relationship class '{idLabel}' restriction for 'atlas:Source' is missing 'owl:allValuesFrom'.", InstanceId: null));
             }
             if (missingOnTargetAllValuesFrom != null)
             {
                 violations.Add(new ValidationViolation(
                     "O-A8",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: basePointer,
-                    Message: $"Relationship class '{idLabel}' restriction for 'atlas:Target' is missing 'owl:allValuesFrom'."));
+                    FilePath: filePath,
+                    JsonPointer: basePointer,
+                    Message: $"Relationship class '{idLabel}' restriction for 'atlas:Target' is missing 'owl:allValuesFrom'.", InstanceId: null));
             }
 
             index++;
@@ -766,9 +766,9 @@ public sealed class OntologyFormatRules : IValidationRule
                     violations.Add(new ValidationViolation(
                         "O-A9",
                         ValidationSeverity.Error,
-                        File: filePath,
-                        Pointer: $"/@graph/{index}/rdfs:range",
-                        Message: $"Property '{idLabel}' is an owl:DatatypeProperty whose rdfs:range must be an XSD type (e.g. xsd:string, xsd:double) or an rdfs:Datatype with owl:unionOf of XSD types. Got '{DescribeRange(range)}'."));
+                        FilePath: filePath,
+                        JsonPointer: $"/@graph/{index}/rdfs:range",
+                        Message: $"Property '{idLabel}' is an owl:DatatypeProperty whose rdfs:range must be an XSD type (e.g. xsd:string, xsd:double) or an rdfs:Datatype with owl:unionOf of XSD types. Got '{DescribeRange(range)}'.", InstanceId: null));
                 }
             }
             else // owl:ObjectProperty
@@ -782,9 +782,9 @@ public sealed class OntologyFormatRules : IValidationRule
                     violations.Add(new ValidationViolation(
                         "O-A9",
                         ValidationSeverity.Error,
-                        File: filePath,
-                        Pointer: $"/@graph/{index}/rdfs:range",
-                        Message: $"Property '{idLabel}' is an owl:ObjectProperty whose rdfs:range must be a class URI or an inline owl:Class with owl:intersectionOf. Got '{DescribeRange(range)}'."));
+                        FilePath: filePath,
+                        JsonPointer: $"/@graph/{index}/rdfs:range",
+                        Message: $"Property '{idLabel}' is an owl:ObjectProperty whose rdfs:range must be a class URI or an inline owl:Class with owl:intersectionOf. Got '{DescribeRange(range)}'.", InstanceId: null));
                 }
             }
 
@@ -849,11 +849,11 @@ public sealed class OntologyFormatRules : IValidationRule
                 violations.Add(new ValidationViolation(
                     "O-A11",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: $"/@graph/{index}/rdfs:range",
+                    FilePath: filePath,
+                    JsonPointer: $"/@graph/{index}/rdfs:range",
                     Message:
                         $"Property '{idLabel}' declares an owl:unionOf value-type union with fewer than two distinct XSD members. "
-                        + "A union must offer a genuine choice (>=2 distinct xsd: types); a single-member union should be a plain single-URI rdfs:range instead."));
+                        + "A union must offer a genuine choice (>=2 distinct xsd: types); a single-member union should be a plain single-URI rdfs:range instead.", InstanceId: null));
             }
 
             index++;
@@ -1153,10 +1153,10 @@ public sealed class OntologyFormatRules : IValidationRule
                     violations.Add(new ValidationViolation(
                         "O-A10",
                         ValidationSeverity.Error,
-                        File: filePath,
-                        Pointer: pointer,
+                        FilePath: filePath,
+                        JsonPointer: pointer,
                         Message: $"@context library reference '{refStr}' does not resolve " +
-                                 $"to a file on disk (looked at '{candidate}')."));
+                                 $"to a file on disk (looked at '{candidate}').", InstanceId: null));
                 }
                 // Objects, numbers and nested non-array values fall through without a diagnostic,
                 // so an inline context object is never treated as a library reference.
@@ -1328,11 +1328,11 @@ public sealed class OntologyFormatRules : IValidationRule
                 violations.Add(new ValidationViolation(
                     "O-A18",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: pointer,
+                    FilePath: filePath,
+                    JsonPointer: pointer,
                     Message:
                         $"'{idLabel}' declares an empty '{form}'. atlas:inverseName is used verbatim as the local name of " +
-                        $"the emitted inverse owl:ObjectProperty's IRI and must be a non-empty value."));
+                        $"the emitted inverse owl:ObjectProperty's IRI and must be a non-empty value.", InstanceId: null));
                 index++;
                 continue;
             }
@@ -1345,48 +1345,48 @@ public sealed class OntologyFormatRules : IValidationRule
                 violations.Add(new ValidationViolation(
                     "O-A18",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: pointer,
+                    FilePath: filePath,
+                    JsonPointer: pointer,
                     Message:
                         $"'{idLabel}' declares '{form}' = '{value}', which contains whitespace. atlas:inverseName becomes " +
                         $"the local name of an IRI (AtlasVocabulary.InversePropertyUri) and whitespace is not a legal, " +
-                        $"unescaped URI local-name character."));
+                        $"unescaped URI local-name character.", InstanceId: null));
             }
             else if (value.Contains(':'))
             {
                 violations.Add(new ValidationViolation(
                     "O-A18",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: pointer,
+                    FilePath: filePath,
+                    JsonPointer: pointer,
                     Message:
                         $"'{idLabel}' declares '{form}' = '{value}', which contains ':'. UrnHelper.ExtractLocalName splits " +
                         $"a URN on its LAST colon, so a colon inside atlas:inverseName would shift what every reader " +
-                        $"considers the local name of the minted inverse-property IRI."));
+                        $"considers the local name of the minted inverse-property IRI.", InstanceId: null));
             }
             else if (value.Contains('/'))
             {
                 violations.Add(new ValidationViolation(
                     "O-A18",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: pointer,
+                    FilePath: filePath,
+                    JsonPointer: pointer,
                     Message:
                         $"'{idLabel}' declares '{form}' = '{value}', which contains '/'. Atlas reserves a '/' + local-name " +
                         $"segment for the traversal property (ADR 028 decisions 3 and 9); a slash inside atlas:inverseName " +
-                        $"could mint an IRI colliding with that scheme or smuggle in extra path segments."));
+                        $"could mint an IRI colliding with that scheme or smuggle in extra path segments.", InstanceId: null));
             }
             else if (!LocalNameRule.IsAllowed(value))
             {
                 violations.Add(new ValidationViolation(
                     "O-A18",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: pointer,
+                    FilePath: filePath,
+                    JsonPointer: pointer,
                     Message:
                         $"'{idLabel}' declares '{form}' = '{value}', which contains a character outside the allowed set " +
                         $"(letters, digits, '_', '-'). atlas:inverseName is used verbatim as an IRI local name " +
-                        $"(UrnHelper.BuildUri performs no sanitisation), so it follows the same rule as every element name."));
+                        $"(UrnHelper.BuildUri performs no sanitisation), so it follows the same rule as every element name.", InstanceId: null));
             }
 
             index++;
@@ -1490,9 +1490,9 @@ public sealed class OntologyFormatRules : IValidationRule
                 violations.Add(new ValidationViolation(
                     "O-A3",
                     ValidationSeverity.Error,
-                    File: filePath,
-                    Pointer: indexStr + "/@id",
-                    Message: "Graph entry is missing required '@id'."));
+                    FilePath: filePath,
+                    JsonPointer: indexStr + "/@id",
+                    Message: "Graph entry is missing required '@id'.", InstanceId: null));
             }
 
             // When the store has no current domain name, no entry is treated as the
@@ -1506,20 +1506,20 @@ public sealed class OntologyFormatRules : IValidationRule
                     violations.Add(new ValidationViolation(
                         "O-A3",
                         ValidationSeverity.Error,
-                        File: filePath,
-                        Pointer: indexStr + "/@type",
-                        Message: $"Domain self-description entry '{id}' must declare '@type': 'owl:Ontology'."));
+                        FilePath: filePath,
+                        JsonPointer: indexStr + "/@type",
+                        Message: $"Domain self-description entry '{id}' must declare '@type': 'owl:Ontology'.", InstanceId: null));
                 }
                 else
                 {
                     violations.Add(new ValidationViolation(
                         "O-A3",
                         ValidationSeverity.Error,
-                        File: filePath,
-                        Pointer: indexStr + "/@type",
+                        FilePath: filePath,
+                        JsonPointer: indexStr + "/@type",
                         Message: id is null
                             ? "Graph entry is missing required '@type'."
-                            : $"Graph entry '{id}' is missing required '@type'."));
+                            : $"Graph entry '{id}' is missing required '@type'.", InstanceId: null));
                 }
             }
 
@@ -1546,9 +1546,9 @@ public sealed class OntologyFormatRules : IValidationRule
             violations.Add(new ValidationViolation(
                 "O-A2",
                 ValidationSeverity.Error,
-                File: filePath,
-                Pointer: null,
-                Message: $"Ontology root must be a JSON object containing '@context' and '@graph'; got {root.ValueKind}."));
+                FilePath: filePath,
+                JsonPointer: null,
+                Message: $"Ontology root must be a JSON object containing '@context' and '@graph'; got {root.ValueKind}.", InstanceId: null));
             // A non-object root stops here because the other checks need root properties. The
             // later rules also return early on a non-object root, so only this violation is
             // reported.
@@ -1560,9 +1560,9 @@ public sealed class OntologyFormatRules : IValidationRule
             violations.Add(new ValidationViolation(
                 "O-A2",
                 ValidationSeverity.Error,
-                File: filePath,
-                Pointer: "/@context",
-                Message: "Ontology is missing required '@context' at root."));
+                FilePath: filePath,
+                JsonPointer: "/@context",
+                Message: "Ontology is missing required '@context' at root.", InstanceId: null));
         }
         // Both envelope members are checked independently, so a root missing both yields two O-A2
         // violations. Presence is all that is tested; an @graph that is not an array is accepted
@@ -1572,9 +1572,9 @@ public sealed class OntologyFormatRules : IValidationRule
             violations.Add(new ValidationViolation(
                 "O-A2",
                 ValidationSeverity.Error,
-                File: filePath,
-                Pointer: "/@graph",
-                Message: "Ontology is missing required '@graph' at root."));
+                FilePath: filePath,
+                JsonPointer: "/@graph",
+                Message: "Ontology is missing required '@graph' at root.", InstanceId: null));
         }
     }
 }

@@ -136,7 +136,7 @@ public sealed class OntologySemanticRules : IValidationRule
                     Message: $"Class '{classUri}' references unresolved URI '{sup}' " +
                              "via rdfs:subClassOf — the URI is not declared as an owl:Class " +
                              "in this ontology, its libraries, or atlas-core.",
-                    Suggestion: SuggestClass(sup, knownClassUris)));
+                    Suggestion: SuggestClass(sup, knownClassUris), InstanceId: null));
             }
         }
 
@@ -162,7 +162,7 @@ public sealed class OntologySemanticRules : IValidationRule
                     Message: $"Relationship '{rel.Uri}' edge-property restriction references " +
                              $"unresolved property URI '{propertyUri}' via owl:onProperty — " +
                              "the URI is not declared as a Property in this ontology, its " +
-                             "libraries, or atlas-core."));
+                             "libraries, or atlas-core.", InstanceId: null));
             }
         }
 
@@ -189,7 +189,7 @@ public sealed class OntologySemanticRules : IValidationRule
                         Message: $"Entity class '{entityClass.Uri}' has an attachment restriction whose " +
                                  $"owl:onProperty is the reserved relationship-endpoint term '{attachmentUri}'. " +
                                  "atlas:Source / atlas:Target declare relationship endpoints and are not valid attachment " +
-                                 "targets on an entity class — attach a declared Property instead."));
+                                 "targets on an entity class — attach a declared Property instead.", InstanceId: null));
                     // An attachment reported as O-B3 is not also reported as O-B1.
                     continue;
                 }
@@ -204,7 +204,7 @@ public sealed class OntologySemanticRules : IValidationRule
                         Message: $"Entity class '{entityClass.Uri}' attachment restriction references " +
                                  $"unresolved property URI '{attachmentUri}' via owl:onProperty — the URI is " +
                                  "not declared as a Property in this ontology, its libraries, or atlas-core.",
-                        Suggestion: SuggestProperty(attachmentUri, knownPropertyUris)));
+                        Suggestion: SuggestProperty(attachmentUri, knownPropertyUris), InstanceId: null));
             }
         }
 
@@ -246,7 +246,7 @@ public sealed class OntologySemanticRules : IValidationRule
                     Message: $"Property '{prop.Uri}' has an inline owl:intersectionOf range whose base " +
                              "member does not resolve to a known compound type (atlas:CompoundPropertyType " +
                              "subclass). The intersection must list exactly one class URI that is a " +
-                             "known compound type."));
+                             "known compound type.", InstanceId: null));
                 continue;
             }
 
@@ -270,7 +270,7 @@ public sealed class OntologySemanticRules : IValidationRule
                         Message: $"Property '{prop.Uri}' specializes field '{fieldName}', which does " +
                                  $"not resolve to a field of base compound '{spec.BaseCompoundUri}'. Each " +
                                  "owl:onProperty must reference a declared field of the base (intermediate " +
-                                 "segments of a nested path must be compound-typed fields)."));
+                                 "segments of a nested path must be compound-typed fields).", InstanceId: null));
                     continue;
                 }
                 var (definingCompoundUri, leafFieldName) = resolved.Value;
@@ -291,7 +291,7 @@ public sealed class OntologySemanticRules : IValidationRule
                         $"/{prop.Uri}/rdfs:range/owl:Restriction[{fieldName}]/owl:allValuesFrom",
                         Message: $"Property '{prop.Uri}' restricts field '{fieldName}' to " +
                                  $"'{overrideTypeUri}', which is not a member of the field's declared " +
-                                 $"range '{string.Join(", ", declaredRangeTypes)}' on compound '{definingCompoundUri}'."));
+                                 $"range '{string.Join(", ", declaredRangeTypes)}' on compound '{definingCompoundUri}'.", InstanceId: null));
                 }
             }
         }
@@ -319,7 +319,7 @@ public sealed class OntologySemanticRules : IValidationRule
                 $"/{compoundUri}/rdfs:subClassOf",
                 Message: $"Compound specialization '{compoundUri}' has {compoundSuperClasses.Count} " +
                          $"compound superclasses ({string.Join(", ", compoundSuperClasses)}); a named " +
-                         "compound specialization must have exactly one compound superclass."));
+                         "compound specialization must have exactly one compound superclass.", InstanceId: null));
         }
 
         // O-B10: a child relationship type may only narrow Source/Target to subtypes of
@@ -373,7 +373,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              "every relationship type must also expose a plain owl:ObjectProperty at '" +
                              $"{AtlasVocabulary.TraversalPropertyUri(rel.Uri)}' carrying its endpoints as " +
                              "rdfs:domain / rdfs:range, linked back by atlas:traversalProperty " +
-                             "(ADR 028 decision 3). Re-save the relationship to emit it."));
+                             "(ADR 028 decision 3). Re-save the relationship to emit it.", InstanceId: null));
                 continue;
             }
 
@@ -389,7 +389,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              $"'{projection.PropertyUri}', which is not declared an " +
                              "owl:ObjectProperty. The projection exists so a reasoner or plain SPARQL " +
                              "query can walk the edge — an undeclared term is not a property at all and " +
-                             "is untraversable (ADR 028 decision 3)."));
+                             "is untraversable (ADR 028 decision 3).", InstanceId: null));
             }
 
             // Multi-member endpoints use a union.
@@ -433,7 +433,7 @@ public sealed class OntologySemanticRules : IValidationRule
                     Message: $"Relationship '{rel.Uri}' declares atlas:inverseName " +
                              $"'{rel.InverseName}', which equals its own local name — the " +
                              $"derived inverse IRI '{derivedIri}' collides with the " +
-                             "relationship class itself. Choose an inverseName different from the relationship's own name."));
+                             "relationship class itself. Choose an inverseName different from the relationship's own name.", InstanceId: null));
                 continue;
             }
 
@@ -463,7 +463,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              $"collides with the inverse projection already emitted for " +
                              $"relationship '{owner}' (same inverseName, same namespace). Two " +
                              "relationships in one namespace cannot both name the same " +
-                             "inverse direction; choose a different inverseName for one of them."));
+                             "inverse direction; choose a different inverseName for one of them.", InstanceId: null));
                 continue;
             }
 
@@ -483,7 +483,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              "atlas:inverseName is used verbatim as this IRI's local name " +
                              "(AtlasVocabulary.InversePropertyUri) — the store defends against " +
                              "this by skipping emission rather than corrupting the colliding element; " +
-                             "choose a different inverseName or rename the colliding element."));
+                             "choose a different inverseName or rename the colliding element.", InstanceId: null));
             }
         }
 
@@ -536,7 +536,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              "inherited, so this is not an error — the two projections land at " +
                              "different IRIs in different namespaces — but the same inverse " +
                              "name meaning two different things within one relationship hierarchy is confusing in the catalog. " +
-                             "Consider a distinct inverseName."));
+                             "Consider a distinct inverseName.", InstanceId: null));
             }
         }
 
@@ -570,7 +570,7 @@ public sealed class OntologySemanticRules : IValidationRule
                                  $"carries an atlas:inverseProperty back-pointer to '{existingInverse.PropertyUri}'. " +
                                  "Absence of atlas:inverseName means symmetric or directionless — no inverse " +
                                  "projection should exist; this back-pointer is a stale projection left behind by a " +
-                                 "cleared or never-completed inverseName. Re-save the relationship to retract it."));
+                                 "cleared or never-completed inverseName. Re-save the relationship to retract it.", InstanceId: null));
                 }
                 continue;
             }
@@ -595,7 +595,7 @@ public sealed class OntologySemanticRules : IValidationRule
                                  "back-pointer. Every relationship naming an inverse direction must " +
                                  $"also expose the inverse owl:ObjectProperty at '{derivedInverseIri}', " +
                                  "linked back by atlas:inverseProperty (issue #812 phase 1). " +
-                                 "Re-save the relationship to emit it."));
+                                 "Re-save the relationship to emit it.", InstanceId: null));
                 }
                 continue;
             }
@@ -611,7 +611,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              "owl:ObjectProperty. The projection exists so a reasoner or plain SPARQL " +
                              "query can walk the inverse direction — an undeclared term is not a " +
                              "property at all (the same principle ADR 028 applies to the traversal " +
-                             "projection in O-B11)."));
+                             "projection in O-B11).", InstanceId: null));
             }
 
             // Falls back to the conventional traversal IRI when no projection exists, so a missing
@@ -631,7 +631,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              $"'{existingInverse.InverseOf ?? "(absent)"}', but the class's own " +
                              $"traversal property is '{ownTraversalIri}'. The inverse " +
                              "projection's owl:inverseOf does not point at the class's traversal property — re-save " +
-                             "the relationship to re-derive it."));
+                             "the relationship to re-derive it.", InstanceId: null));
             }
         }
 
@@ -680,7 +680,7 @@ public sealed class OntologySemanticRules : IValidationRule
                       $"{DescribeEndpointMembers(members)}."
                     : $"Relationship '{rel.Uri}' {endpointVocabTerm} restriction references " +
                       $"unresolved URI '{member}' via owl:allValuesFrom.",
-                Suggestion: SuggestClass(member, knownClassUris)));
+                Suggestion: SuggestClass(member, knownClassUris), InstanceId: null));
         }
     }
 
@@ -719,7 +719,7 @@ public sealed class OntologySemanticRules : IValidationRule
                       $"a subclass of atlas:NodeBase. Source/Target restriction targets must be node types."
                     : $"Relationship '{rel.Uri}' {endpointVocabTerm} restriction targets " +
                       $"'{member}', which is not (transitively) a subclass " +
-                      $"of atlas:NodeBase. Source/Target restriction targets must be node types."));
+                      $"of atlas:NodeBase. Source/Target restriction targets must be node types.", InstanceId: null));
         }
     }
 
@@ -766,7 +766,7 @@ public sealed class OntologySemanticRules : IValidationRule
                 Message: $"Relationship '{rel.Uri}' narrows its {endpointLabel} from " +
                          $"'{DescribeEndpointMembers(parentMembers)}' to '{childMember}', which is not " +
                          $"a subtype of any member of the parent's {endpointLabel}. A child relationship " +
-                         $"type may only narrow Source/Target to subtypes of the parent's declared types (ADR 018)."));
+                         $"type may only narrow Source/Target to subtypes of the parent's declared types (ADR 018).", InstanceId: null));
         }
     }
 
@@ -800,7 +800,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              $"declares {rdfsTerm} {DescribeEndpointMembers(projUnion)}, but the " +
                              $"relationship's {endpointVocabTerm} filler resolves to the single class " +
                              $"'{single ?? "(absent)"}'. The projection's shape does not match the " +
-                             "class it projects (ADR 028 decision 3); re-save the relationship to re-derive it."));
+                             "class it projects (ADR 028 decision 3); re-save the relationship to re-derive it.", InstanceId: null));
                 // A shape mismatch is reported once. The single-value comparison would only repeat
                 // it.
                 return;
@@ -814,7 +814,7 @@ public sealed class OntologySemanticRules : IValidationRule
                     Message: $"Relationship '{rel.Uri}' traversal property '{projection.PropertyUri}' " +
                              $"declares {rdfsTerm} '{projSingle ?? "(absent)"}' but the relationship's {endpointVocabTerm} " +
                              $"filler resolves to '{single}'. The projection has drifted " +
-                             "from the class it projects (ADR 028 decision 3); re-save the relationship to re-derive it."));
+                             "from the class it projects (ADR 028 decision 3); re-save the relationship to re-derive it.", InstanceId: null));
             }
             return;
         }
@@ -828,7 +828,7 @@ public sealed class OntologySemanticRules : IValidationRule
                          $"declares {rdfsTerm} '{projSingle ?? "(absent)"}', but the relationship's {endpointVocabTerm} " +
                          $"filler is a union {DescribeEndpointMembers(relMembers)}. " +
                          "The projection's shape does not match the class it projects (ADR 028 decision 3); " +
-                         "re-save the relationship to re-derive it."));
+                         "re-save the relationship to re-derive it.", InstanceId: null));
             return;
         }
         // Order-sensitive: a union holding the same members in a different order is reported as
@@ -843,7 +843,7 @@ public sealed class OntologySemanticRules : IValidationRule
                          $"declares {rdfsTerm} {DescribeEndpointMembers(projUnion)} but the " +
                          $"relationship's {endpointVocabTerm} filler resolves to {DescribeEndpointMembers(relMembers)}. " +
                          "The projection has drifted from the class it projects (ADR 028 decision 3); " +
-                         "re-save the relationship to re-derive it."));
+                         "re-save the relationship to re-derive it.", InstanceId: null));
         }
     }
 
@@ -971,7 +971,7 @@ public sealed class OntologySemanticRules : IValidationRule
                       "(ADR 030 decision 1); an ordinary entity class or a compound Data Type cannot type a value by a code list."
                     : $"{subject} references unresolved URI '{enumUri}' via atlas:enumType — the URI is " +
                       "not declared as an owl:Class in this ontology, its libraries, or atlas-core.",
-                Suggestion: SuggestClass(enumUri, enumUris)));
+                Suggestion: SuggestClass(enumUri, enumUris), InstanceId: null));
             return;
         }
 
@@ -991,14 +991,14 @@ public sealed class OntologySemanticRules : IValidationRule
                      $"'{(string.IsNullOrEmpty(actualUri) ? "(none)" : actualUri)}'. An enum annotates the type it is " +
                      "bound to — it never replaces it — so the two must agree, or the property's values cannot be members of its own code list (ADR 030 decision 9).",
             Suggestion: $"Set the {typeRole} to '{enumType.KeyType}', or bind an Enumeration Type " +
-                        $"whose key type is '{(string.IsNullOrEmpty(actualUri) ? "the property's own range" : actualUri)}'."));
+                        $"whose key type is '{(string.IsNullOrEmpty(actualUri) ? "the property's own range" : actualUri)}'.", InstanceId: null));
     }
 
     private static ValidationViolation EnumViolation(string ruleId, string enumUri, string pointerSuffix, string message) => new(
         ruleId, ValidationSeverity.Error,
         "ontology.jsonld",
         $"/{enumUri}/{pointerSuffix}",
-        Message: message);
+        Message: message, InstanceId: null);
 
     // A member's key must be a literal of the enum's declared key type; any other key type
     // (xsd:string) admits every key.
@@ -1129,7 +1129,7 @@ public sealed class OntologySemanticRules : IValidationRule
                 Message: $"Property '{prop.Uri}' declares a class-level CalculatedStrategy " +
                          $"DefaultConfig referencing function URI '{calculated.FunctionUri}', " +
                          "which is not registered in this ontology, its libraries, or atlas-core.",
-                Suggestion: SuggestProperty(calculated.FunctionUri, knownFunctionUris)));
+                Suggestion: SuggestProperty(calculated.FunctionUri, knownFunctionUris), InstanceId: null));
         }
         else
         {
@@ -1152,7 +1152,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              $"'{arguments[i].ParameterName}' has a propertyRef targeting property " +
                              $"URI '{propertyReference.PropertyUri}', which is not registered in this " +
                              "ontology, its libraries, or atlas-core.",
-                    Suggestion: SuggestProperty(propertyReference.PropertyUri, knownPropertyUris)));
+                    Suggestion: SuggestProperty(propertyReference.PropertyUri, knownPropertyUris), InstanceId: null));
             }
         }
     }
@@ -1210,7 +1210,7 @@ public sealed class OntologySemanticRules : IValidationRule
                              $"argument parameter '{bound}', which is ambiguous — function " +
                              $"'{calculated.FunctionUri}' declares more than one parameter with " +
                              $"that name. Use the full parameter predicate URI. Declared " +
-                             $"parameters: {declared}."));
+                             $"parameters: {declared}.", InstanceId: null));
                 continue;
             }
             if (parameterByName.TryGetValue(bound, out var resolvedPredicate))
@@ -1227,7 +1227,7 @@ public sealed class OntologySemanticRules : IValidationRule
                          $"parameter of function '{calculated.FunctionUri}'. Accepted forms: the " +
                          $"bare parameter name or its full predicate URI. Declared parameters: " +
                          $"{declared}.",
-                Suggestion: SuggestProperty(bound, parameterPredicates)));
+                Suggestion: SuggestProperty(bound, parameterPredicates), InstanceId: null));
         }
 
         // Unbound parameters are only a warning: the function still runs, using a runtime default.
@@ -1243,7 +1243,7 @@ public sealed class OntologySemanticRules : IValidationRule
                 $"{basePointer}/arguments",
                 Message: $"Property '{prop.Uri}' DefaultConfig CalculatedStrategy leaves function " +
                          $"parameter '{parameter.PredicateUri}' (name '{parameter.Name}') unbound; it defaults to " +
-                         "null/0 at runtime, which commonly makes the calculated value 0."));
+                         "null/0 at runtime, which commonly makes the calculated value 0.", InstanceId: null));
         }
     }
 
@@ -1266,7 +1266,7 @@ public sealed class OntologySemanticRules : IValidationRule
             "O-B21", ValidationSeverity.Error,
             "ontology.jsonld",
             $"/{prop.Uri}/atlas:hasPropertyConfig/strategy/value",
-            Message: $"Property '{prop.Uri}' declares a class-level StaticStrategy DefaultConfig: {error}"));
+            Message: $"Property '{prop.Uri}' declares a class-level StaticStrategy DefaultConfig: {error}", InstanceId: null));
     }
 
     private void AddEntityRangedPropertyViolations(
@@ -1309,7 +1309,7 @@ public sealed class OntologySemanticRules : IValidationRule
                          $"value type. An entity is never a property's value: make " +
                          $"'{range}' a data type (its attached properties become " +
                          $"fields) or give '{property.Uri}' a primitive or data-type " +
-                         $"value type."));
+                         $"value type.", InstanceId: null));
         }
     }
 
@@ -1419,7 +1419,7 @@ public sealed class OntologySemanticRules : IValidationRule
             "O-B23", ValidationSeverity.Error,
             "ontology.jsonld",
             $"/{classUri}/rdfs:subClassOf/owl:Restriction[{prop.Uri}]",
-            Message: message));
+            Message: message, InstanceId: null));
     }
 
     private void AddPinViolations(
@@ -1470,7 +1470,7 @@ public sealed class OntologySemanticRules : IValidationRule
                     violations.Add(new(
                         "O-B24", ValidationSeverity.Error,
                         "ontology.jsonld", pointer,
-                        Message: message));
+                        Message: message, InstanceId: null));
                 }
 
                 // A pin on a property the class neither declares nor uses is reported, and its
@@ -1638,7 +1638,7 @@ public sealed class OntologySemanticRules : IValidationRule
                 "O-B2", ValidationSeverity.Error,
                 "ontology.jsonld",
                 $"/{cycle[0]}/rdfs:subClassOf",
-                Message: $"rdfs:subClassOf cycle detected: {rendered}."));
+                Message: $"rdfs:subClassOf cycle detected: {rendered}.", InstanceId: null));
             return;
         }
 
@@ -1729,5 +1729,5 @@ public sealed class OntologySemanticRules : IValidationRule
         Message: $"Property '{propertyUri}' references unresolved URI '{badUri}' via {role} — " +
                  "the URI is not declared as an owl:Class, owl:DatatypeProperty, or owl:ObjectProperty " +
                  "in this ontology, its libraries, or atlas-core.",
-        Suggestion: SuggestClass(badUri, candidateSet));
+        Suggestion: SuggestClass(badUri, candidateSet), InstanceId: null);
 }

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Selravo.Atlas.Domain.Conventions;
 
 namespace Selravo.Atlas.Infrastructure.Persistence.Validation;
 

@@ -1,4 +1,3 @@
-using Selravo.Atlas.Domain.Conventions;
 
 namespace Selravo.Atlas.Infrastructure.Persistence.Validation;
 

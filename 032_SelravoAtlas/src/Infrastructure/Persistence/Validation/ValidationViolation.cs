@@ -28,7 +28,7 @@ public record ValidationViolation(
     string JsonPointer,
     string InstanceId,
     string Message,
-    string Suggestion,
+    string? Suggestion = null,
     int Occurrences = 1)
 {
     /// <summary>

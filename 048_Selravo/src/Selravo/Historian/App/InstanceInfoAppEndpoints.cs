@@ -119,7 +119,7 @@ public static class InstanceInfoAppEndpoints
     {
         // Metrics has no configuration key of its own, so its origin is fixed instead of resolved.
         var origin = row.Key == "Metrics"
-            ? new ConfigurationOrigin(ConfigurationOriginKind.NotUsed, "none")
+            ? new ConfigurationOrigin(ConfigurationOriginKind.Derived, "none")
             : ConfigurationOriginResolver.Resolve(root, row.Key, starterChild);
         var value = root[row.Key];
 

@@ -249,8 +249,8 @@ public sealed record HistorianSettingsFileResult(
     public bool Persisted => UnpersistedJson is null;
 
     /// <summary>
-    /// True only for an existing file whose data-contract migration could not be written back.
+    /// True only for an existing file whose reshaping migration could not be written back.
     /// </summary>
     public bool Superseded =>
-        !Composed && MigrationKind == DocumentChangeKind.DataContractMigration && UnpersistedJson is not null;
+        !Composed && MigrationKind == DocumentChangeKind.Reshaped && UnpersistedJson is not null;
 };

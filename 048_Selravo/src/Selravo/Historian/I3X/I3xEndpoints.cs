@@ -1,5 +1,6 @@
 using MediatR;
 using Microsoft.AspNetCore.Mvc;
+using JsonOptions = Microsoft.AspNetCore.Http.Json.JsonOptions;
 using Microsoft.AspNetCore.Http.Json;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.Options;
@@ -704,13 +705,13 @@ public static class I3xEndpoints
                     RegisteredAs = elementId,
                     MaxDepth = request.MaxDepth
                 });
-                results.Add(I3xResponse.Ok(elementId, null));
+                results.Add(I3xResponse.Ok<object>(elementId, null));
             }
             else if (catalogue.ContainsKey(elementId))
             {
                 // Containers are accepted with success, but no monitored item is stored for them,
                 // so they produce no updates.
-                results.Add(I3xResponse.Ok(elementId, null));
+                results.Add(I3xResponse.Ok<object>(elementId, null));
             }
             else
             {
@@ -748,16 +749,16 @@ public static class I3xEndpoints
             if (knownTagIds.Contains(elementId))
             {
                 sub.Items.TryRemove(elementId, out _);
-                results.Add(I3xResponse.Ok(elementId, null));
+                results.Add(I3xResponse.Ok<object>(elementId, null));
             }
             else if (catalogue.ContainsKey(elementId))
             {
-                results.Add(I3xResponse.Ok(elementId, null));
+                results.Add(I3xResponse.Ok<object>(elementId, null));
             }
             else if (sub.Items.TryRemove(elementId, out _))
             {
                 // Item still registered under an element Id no longer in the catalogue
-                results.Add(I3xResponse.Ok(elementId, null));
+                results.Add(I3xResponse.Ok<object>(elementId, null));
             }
             else
             {

@@ -247,7 +247,7 @@ internal sealed class PgConnection
 
     private void Parse(Memory<byte> payload)
     {
-        var span = payload.Span;
+        ReadOnlySpan<byte> span = payload.Span;
         var name = ReadCString(span, out var used);
         span = span[used..];
         var sql = ReadCString(span, out used);
@@ -267,7 +267,7 @@ internal sealed class PgConnection
 
     private void Bind(Memory<byte> payload)
     {
-        var span = payload.Span;
+        ReadOnlySpan<byte> span = payload.Span;
         var portalName = ReadCString(span, out var used);
         span = span[used..];
         var statementName = ReadCString(span, out used);

@@ -10,7 +10,7 @@ namespace Selravo.Core.Licensing;
 public static class LicenseBundleReader
 {
     /// <summary>The envelope's file name, on disk and inside an archive.</summary>
-    public const string BundleFileName = "selravo-licenses.json";
+    public const string BundleFileName = "timebase-licenses.json";
 
     /// <summary>
     /// Decodes the envelope's shape, without verifying any signature (§12.10.1 step 2).

@@ -74,7 +74,7 @@ public sealed class LicenseEvaluator : ILicenseEvaluator
         var stateLocal = _stateStore.Current;
         // Only a backward step larger than 24 hours below the stored watermark is refused. A step
         // of up to 24 hours is allowed, but the watermark stays where it was.
-        if (now < stateLocal.LastSeenUtc - TimeSpan.FromHours(24))
+        if (now + TimeSpan.FromHours(24) < stateLocal.LastSeenUtc)
         {
             // The 24-hour tolerance exists for NTP slew and DST: a small negative step must not be
             // mistaken for tampering. A step beyond it cannot be explained by either - and the

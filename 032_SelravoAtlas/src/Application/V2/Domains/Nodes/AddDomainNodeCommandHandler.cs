@@ -57,7 +57,7 @@ internal sealed class AddDomainNodeCommandHandler(IAtlasWriteOrchestrator orches
                     Comment: request.Node.Comment,
                     ParentType: resolvedParentUri,
                     Properties: [],
-                    Source: null,
+                    SourceLibrary: null,
                     Kind: NodeKind.Entity);
 
                 persistence.Ontology.AddNodeType(node);

@@ -53,73 +53,73 @@ internal static class HistorianUiMap
         options.Elements.AddRange(
         [
             // ── Navigation tabs (TabPage.razor) ──
-            new UiElement("historian.nav.datasets", Product, Everywhere, UiElementKind.NavButton, "button", "Datasets",
+            new UiElement("historian.nav.datasets", Product, Everywhere, "NavButton", "button", "Datasets",
                 "Opens (or refocuses) the Datasets tab - the default working surface, listing every dataset with its live write/read rates and an "
                 + "inline expandable overview per row."),
-            new UiElement("historian.nav.collectors", Product, Everywhere, UiElementKind.NavButton, "button", "Collectors",
+            new UiElement("historian.nav.collectors", Product, Everywhere, "NavButton", "button", "Collectors",
                 "Opens the Collectors tab - the external agents pushing data into this Historian, one panel per collector with a row per plugin and "
                 + "the dataset it writes to."),
-            new UiElement("historian.nav.logs", Product, Everywhere, UiElementKind.NavButton, "button", "Logs",
+            new UiElement("historian.nav.logs", Product, Everywhere, "NavButton", "button", "Logs",
                 "Opens the Logs tab - a live tail of the Historian's OWN log output, auto- scrolling to follow new entries. Separate from anything "
                 + "a Collector logs."),
-            new UiElement("historian.nav.api", Product, Everywhere, UiElementKind.NavItem, "link", "API",
+            new UiElement("historian.nav.api", Product, Everywhere, "NavItem", "link", "API",
                 "Opens Historian's REST API reference (Swagger UI) in a NEW BROWSER TAB. This navigates away from Historian rather than opening a "
                 + "tab inside it."),
-            new UiElement("historian.nav.i3x", Product, Everywhere, UiElementKind.NavItem, "link", "i3X",
+            new UiElement("historian.nav.i3x", Product, Everywhere, "NavItem", "link", "i3X",
                 "Opens the i3X API definition within the same Swagger UI, deep-linked to the i3X document, in a NEW BROWSER TAB. Same reference "
                 + "viewer as API, different document preselected."),
 
             // ── Datasets tab (DatasetsPage.razor) ──
-            new UiElement("historian.datasets.filter", Product, "datasets", UiElementKind.SearchInput, "searchbox", "Filter datasets…",
+            new UiElement("historian.datasets.filter", Product, "datasets", "SearchInput", "searchbox", "Filter datasets…",
                 "Narrows the Datasets catalog to datasets whose name matches what is typed. A name filter only - it does not search inside a "
-                + "dataset's tags.", Prerequisites: "the Datasets tab is open"),
-            new UiElement("historian.datasets.add", Product, "datasets", UiElementKind.Button, "button", "Add dataset",
+                + "dataset's tags.", Requires: "the Datasets tab is open"),
+            new UiElement("historian.datasets.add", Product, "datasets", "Button", "button", "Add dataset",
                 "Opens the dataset editor drawer in create mode, for naming a new dataset and setting its Purge Age, Purge Size, Late Data "
-                + "Tolerance and Late Data Age.", Prerequisites: "the Datasets tab is open", RequiredRoles: "pulse:administrator"),
-            new UiElement("historian.datasets.delete", Product, "dataset-editor", UiElementKind.Button, "button", "Delete dataset",
+                + "Tolerance and Late Data Age.", Requires: "the Datasets tab is open", RequiredRole: "pulse:administrator"),
+            new UiElement("historian.datasets.delete", Product, "dataset-editor", "Button", "button", "Delete dataset",
                 "Opens a destructive confirm dialog; on confirm it permanently deletes the dataset and all of its data. Only available once the "
                 + "dataset already exists (not in the create-mode drawer opened from Add dataset).",
-                Prerequisites:
+                Requires:
                     "the dataset editor drawer is open in edit mode - click the edit pencil that appears on hovering a dataset row in the Datasets "
                     + "catalog",
-                RequiredRoles: "pulse:administrator"),
+                RequiredRole: "pulse:administrator"),
 
             // ── Tags tab (TagsGrid.razor) ──
-            new UiElement("historian.tags.filter", Product, "tags-catalog", UiElementKind.SearchInput, "searchbox",
+            new UiElement("historian.tags.filter", Product, "tags-catalog", "SearchInput", "searchbox",
                 "Filter tags, e.g. name:Pump* is:good value>100",
                 "Filters this dataset's tags with a structured expression - by name, quality or value, not just a plain substring match. The info "
-                + "icon beside it shows the full field/alias/syntax reference.", Prerequisites: "a dataset's Tags tab is open (click a dataset row in Datasets)"),
-            new UiElement("historian.tags.batch-edit", Product, "tags-catalog", UiElementKind.Button, "button", "Edit",
+                + "icon beside it shows the full field/alias/syntax reference.", Requires: "a dataset's Tags tab is open (click a dataset row in Datasets)"),
+            new UiElement("historian.tags.batch-edit", Product, "tags-catalog", "Button", "button", "Edit",
                 "Opens the tag editor drawer over every currently selected (checked) tag. A field left the same across all selected tags edits all "
                 + "of them at once; a field that already differs shows \"Multiple values\" and is only changed if touched.",
-                Prerequisites: "a dataset's Tags tab is open with at least one tag's checkbox selected",
-                RequiredRoles: "pulse:administrator"),
-            new UiElement("historian.tags.batch-delete", Product, "tags-catalog", UiElementKind.Button, "button", "Delete",
+                Requires: "a dataset's Tags tab is open with at least one tag's checkbox selected",
+                RequiredRole: "pulse:administrator"),
+            new UiElement("historian.tags.batch-delete", Product, "tags-catalog", "Button", "button", "Delete",
                 "Opens a destructive confirm dialog; on confirm it permanently deletes every selected tag and its history. Covers a single tag too - "
                 + "selecting just one and deleting is the one-element case of the same action.",
-                Prerequisites: "a dataset's Tags tab is open with at least one tag's checkbox selected",
-                RequiredRoles: "pulse:administrator"),
+                Requires: "a dataset's Tags tab is open with at least one tag's checkbox selected",
+                RequiredRole: "pulse:administrator"),
 
             // ── Tag TVQ detail tab (TvqPage.razor) ──
-            new UiElement("historian.tvq.mode-toggle", Product, "tvq-detail", UiElementKind.SelectGroup, "radiogroup", "Time window mode",
+            new UiElement("historian.tvq.mode-toggle", Product, "tvq-detail", "SelectGroup", "radiogroup", "Time window mode",
                 "Switches the TVQ view's time window between RELATIVE (a window that moves with the clock, e.g. the last 5 minutes) and FIXED (a "
                 + "pinned start and end that does not follow the clock). Switching mode always exits Live.",
-                Options: ["Relative", "Fixed"], Prerequisites: "a tag's TVQ tab is open"),
-            new UiElement("historian.tvq.relative-start", Product, "tvq-detail", UiElementKind.TextInput, "textbox", "Start (e.g. -5m)",
+                Values: ["Relative", "Fixed"], Requires: "a tag's TVQ tab is open"),
+            new UiElement("historian.tvq.relative-start", Product, "tvq-detail", "TextInput", "textbox", "Start (e.g. -5m)",
                 "Sets the start of the RELATIVE time window, as an offset expression like -5m or -1h. Empty means \"now\". Changing it exits Live.",
-                Prerequisites: "a tag's TVQ tab is open with the time window in Relative mode"),
-            new UiElement("historian.tvq.relative-end", Product, "tvq-detail", UiElementKind.TextInput, "textbox", "End (now)",
+                Requires: "a tag's TVQ tab is open with the time window in Relative mode"),
+            new UiElement("historian.tvq.relative-end", Product, "tvq-detail", "TextInput", "textbox", "End (now)",
                 "Sets the end of the RELATIVE time window, as an offset expression. Empty means \"now\". Changing it exits Live.",
-                Prerequisites: "a tag's TVQ tab is open with the time window in Relative mode"),
-            new UiElement("historian.tvq.live", Product, "tvq-detail", UiElementKind.ToggleButton, "button", "Live",
+                Requires: "a tag's TVQ tab is open with the time window in Relative mode"),
+            new UiElement("historian.tvq.live", Product, "tvq-detail", "ToggleButton", "button", "Live",
                 "Streams new samples for this tag as they are recorded, appending to the grid and the trend above it. Only available in Relative "
-                + "mode - disabled in Fixed. Turning it off (Pause) freezes the view rather than clearing it.", Prerequisites: "a tag's TVQ tab is open with the time window in Relative mode"),
-            new UiElement("historian.tvq.refresh", Product, "tvq-detail", UiElementKind.IconButton, "button", "Refresh",
+                + "mode - disabled in Fixed. Turning it off (Pause) freezes the view rather than clearing it.", Requires: "a tag's TVQ tab is open with the time window in Relative mode"),
+            new UiElement("historian.tvq.refresh", Product, "tvq-detail", "IconButton", "button", "Refresh",
                 "Re-issues the sample query for the current time window. Disabled while Live is on, since Live is already keeping the view current.",
-                Prerequisites: "a tag's TVQ tab is open and Live is off"),
-            new UiElement("historian.tvq.copy", Product, "tvq-detail", UiElementKind.IconButton, "button", "Copy to clipboard",
+                Requires: "a tag's TVQ tab is open and Live is off"),
+            new UiElement("historian.tvq.copy", Product, "tvq-detail", "IconButton", "button", "Copy to clipboard",
                 "Copies the currently visible samples (Timestamp, Delta, Formatted value, Delta value, Raw, Quality) as tab-separated text, ready "
-                + "to paste into a spreadsheet. Disabled while Live is on.", Prerequisites: "a tag's TVQ tab is open and Live is off"),
+                + "to paste into a spreadsheet. Disabled while Live is on.", Requires: "a tag's TVQ tab is open and Live is off"),
         ]);
 
         // Concepts carry no selector, kind or role, only an id, product, title and a body split

@@ -44,7 +44,7 @@ public sealed class HistorianDatasetMeter
         foreach (var series in SeriesFor(dataset))
         {
             _seriesRegistry?.Deregister(series);
-            // Removes the stored value of every series, including the Snapshot ones that are never
+            // Removes the stored value of every series, including the Last ones that are never
             // seeded here.
             _usage.Remove(series.Metric);
         }
@@ -54,10 +54,10 @@ public sealed class HistorianDatasetMeter
     {
         // Tags, size and age report the latest value; reads and writes report the change since the
         // last report.
-        yield return new MetricSeries(HistorianUsageMetrics.TagsIn(dataset), MetricAggregation.Snapshot);
-        yield return new MetricSeries(HistorianUsageMetrics.ReadsIn(dataset), MetricAggregation.DeltaSince);
-        yield return new MetricSeries(HistorianUsageMetrics.WritesIn(dataset), MetricAggregation.DeltaSince);
-        yield return new MetricSeries(HistorianUsageMetrics.SizeOf(dataset), MetricAggregation.Snapshot);
-        yield return new MetricSeries(HistorianUsageMetrics.AgeOf(dataset), MetricAggregation.Snapshot);
+        yield return new MetricSeries(HistorianUsageMetrics.TagsIn(dataset), MetricAggregation.Last);
+        yield return new MetricSeries(HistorianUsageMetrics.ReadsIn(dataset), MetricAggregation.Delta);
+        yield return new MetricSeries(HistorianUsageMetrics.WritesIn(dataset), MetricAggregation.Delta);
+        yield return new MetricSeries(HistorianUsageMetrics.SizeOf(dataset), MetricAggregation.Last);
+        yield return new MetricSeries(HistorianUsageMetrics.AgeOf(dataset), MetricAggregation.Last);
     }
 }

@@ -1,0 +1,204 @@
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.IdentityModel.Tokens;
+using Selravo.Core.Configuration;
+using Selravo.Core.Host;
+using Selravo.Core.Licensing;
+using Selravo.Core.Logging.Streaming;
+using Selravo.Core.Metrics;
+using Selravo.Portal.Client;
+using Selravo.Pulse;
+using Selravo.Pulse.App;
+using Selravo.Pulse.Application.Auth;
+using Selravo.Pulse.Application.Gage;
+using Selravo.Pulse.Application.Users;
+using Selravo.Pulse.Auth;
+using Selravo.Pulse.Configuration;
+using Selravo.Pulse.Domain.Users;
+using Selravo.Pulse.Services.Certificates;
+using Selravo.Pulse.Services.Gage;
+using Selravo.Pulse.Services.Messages;
+using Selravo.Pulse.Services.Metrics;
+using Selravo.Pulse.Services.Portal;
+
+const string Component = "Pulse";
+const string DynamicScheme = "PulseDynamic";
+
+var builder = WebApplication.CreateBuilder(args);
+
+// settings.config: composed from the embedded templates on a first start, migrated afterwards. It
+// sits below the environment and the command line, which a Starter uses to hand settings down.
+var settingsDirectory = SelravoPathResolver.Resolve(builder.Configuration["Settings"], Component, "Settings");
+var settingsFile = PulseSettingsFile.EnsureFromEmbeddedTemplates(settingsDirectory, builder.Environment.EnvironmentName);
+if (settingsFile.UnpersistedJson is { } unpersisted)
+    builder.Configuration.AddJsonStream(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(unpersisted)));
+else
+    builder.Configuration.AddJsonFile(settingsFile.Path, optional: false, reloadOnChange: true);
+builder.Configuration.AddEnvironmentVariables();
+builder.Configuration.AddCommandLine(args);
+
+var configuration = builder.Configuration;
+var certificatesPath = SelravoPathResolver.Resolve(configuration["Certificates"], Component, "Certificates");
+var authEnabled = configuration.IsAuthEnabled();
+
+builder.AddSelravoKestrelLimits();
+builder.AddPulseCertificateManagement(certificatesPath);
+
+var services = builder.Services;
+
+// The host state and its stores, the mediator and the signing keys.
+services.AddMediatR(cfg => cfg.RegisterServicesFromAssembly(typeof(Pulse).Assembly));
+services.AddSingleton<IPulse, Pulse>();
+services.AddSingleton<IKeyProvider, KeyProvider>();
+services.AddMemoryCache();
+services.AddHttpContextAccessor();
+
+// Pulse's own certificate and the root CA that signs the components' certificates.
+if (configuration.IsAutoManageEnabled())
+{
+    services.AddSingleton<IPulseRootCAService, PulseRootCAService>();
+    services.AddSingleton<IPulseCertificateService, PulseCertificateService>();
+}
+else
+{
+    services.AddSingleton<IPulseRootCAService, DisabledPulseRootCAService>();
+    services.AddSingleton<IPulseCertificateService, DisabledPulseCertificateService>();
+}
+
+// Identity: local accounts over Pulse's user store; the browser signs in with the Identity cookie and
+// machine clients call with Pulse's own bearer tokens. PulseDynamic picks one per request.
+services.AddIdentityCore<User>()
+    .AddUserStore<IdentityUserStore>()
+    .AddSignInManager();
+
+var authentication = services.AddAuthentication(options =>
+    {
+        options.DefaultScheme = DynamicScheme;
+        options.DefaultChallengeScheme = DynamicScheme;
+    })
+    .AddPolicyScheme(DynamicScheme, "Bearer or cookie", options =>
+        options.ForwardDefaultSelector = context => context.Request.CarriesBearerToken()
+            ? JwtBearerDefaults.AuthenticationScheme
+            : IdentityConstants.ApplicationScheme)
+    .AddJwtBearer(options =>
+    {
+        options.MapInboundClaims = false;
+        options.Events = new JwtBearerEvents
+        {
+            // Hub connections carry their token in the query string.
+            OnMessageReceived = context =>
+            {
+                if (string.IsNullOrEmpty(context.Token) && context.Request.Query.TryGetValue("access_token", out var token))
+                    context.Token = token;
+                return Task.CompletedTask;
+            }
+        };
+    });
+authentication.AddIdentityCookies();
+
+services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme)
+    .Configure<IKeyProvider>((options, keys) =>
+    {
+        options.TokenValidationParameters = new TokenValidationParameters
+        {
+            ValidateIssuer = true,
+            IssuerValidator = (issuer, _, _) => string.Equals(issuer, PulseIssuer.Resolve(configuration).Issuer, StringComparison.Ordinal)
+                ? issuer
+                : throw new SecurityTokenInvalidIssuerException($"Issuer {issuer} is not this Pulse's issuer."),
+            ValidateAudience = true,
+            ValidAudiences = [Component, AuthExtensions.AdministratorAudience],
+            ValidateLifetime = true,
+            ValidateIssuerSigningKey = true,
+            IssuerSigningKeyResolver = (_, _, _, _) => keys.GetValidationKeysAsync().GetAwaiter().GetResult(),
+            RoleClaimType = System.Security.Claims.ClaimTypes.Role,
+        };
+    });
+
+// External identity providers from the IdentityProviders section, held to the licence at start.
+using (var bootLoggerFactory = LoggerFactory.Create(logging => logging.AddConsole()))
+{
+    var schemes = authentication.AddIdentityProviderPlugins(configuration, bootLoggerFactory.CreateLogger(typeof(IdentityProviderPlugins)));
+    services.AddSingleton(new IdentityProviderSchemes(schemes));
+}
+services.AddHostedService<IdentityProviderLicenseGate>();
+
+services.AddAuthorization(options => options.AddPulseAuthorizationPolicies());
+if (!authEnabled)
+    services.AddSingleton<IAuthorizationPolicyProvider, DisabledAuthProvider>();
+
+// Licensing and the Portal link. Pulse is the Mediator: its own licence is read from the mirror, and
+// it signs its own identity for the Portal.
+services.AddSelravoMetrics();
+services.AddSelravoMetricHistory();
+services.AddSelravoLicensing(configuration, options =>
+{
+    options.Component = Component;
+    options.InstanceIdProvider = sp => sp.GetRequiredService<IPulse>().Serial;
+    options.Version = PulseVersion.AssemblyBuild;
+});
+services.AddPulseOwnLicenseCache();
+services.AddPulsePortalIdentity();
+services.AddSingleton<PortalSyncStatus>();
+services.AddSingleton<IPortalSyncStatus>(sp => sp.GetRequiredService<PortalSyncStatus>());
+
+// Gage, the LLM proxy.
+services.AddPulseGage();
+services.AddSingleton<PulseGageLicenseSource>();
+
+// Component messages: buffered, then forwarded to the Portal.
+services.AddSingleton<MessageForwardSignal>();
+services.AddSingleton<MessageForwarder>();
+services.AddSingleton<IMessageForwarderStatus>(sp => sp.GetRequiredService<MessageForwarder>());
+services.AddHostedService(sp => sp.GetRequiredService<MessageForwarder>());
+services.AddSingleton<IComponentDeclarationStatus, ComponentDeclarationStatus>();
+
+services.AddSelravoLogStreaming();
+services.AddSignalR();
+services.AddEndpointsApiExplorer();
+services.AddSwaggerGen();
+
+services.AddHostedService<CacheSyncService>();
+services.AddHostedService<PulseDiagnostics>();
+services.AddHostedService<PulseUsageSampler>();
+services.AddHostedService<GageUsageRetentionService>();
+services.AddHostedService<GageCounterService>();
+
+var app = builder.Build();
+
+// The stores open (and a first run seeds its clients, Administrator and Gage defaults) before the
+// first request.
+app.Services.GetRequiredService<IPulse>();
+
+app.UseSwagger();
+app.UseAuthentication();
+app.UseAuthorization();
+
+app.MapApp(configuration);
+app.MapPulseEndpoints();
+app.MapIdentityRevocationEndpoint();
+app.MapGroup(PulseIssuer.AuthPath).MapAuthEndpoints();
+app.MapClients();
+app.MapUsers();
+app.MapCA(configuration);
+app.MapGage();
+app.MapInstances(configuration);
+app.MapMessages();
+app.MapAuthSelfEndpoint();
+app.MapAuthProbeEndpoint();
+app.MapSignInEndpoint();
+app.MapLinkableProvidersEndpoint();
+app.MapExternalLoginEndpoint();
+app.MapExternalCallbackEndpoint();
+app.MapExternalInfoEndpoint();
+app.MapExternalRegisterEndpoint();
+app.ExternalLinkEndpoint();
+app.MapUiHub();
+app.MapHub<PulseHub>("/api/subscribe");
+app.MapPulseLogStream();
+app.MapSwagger();
+
+app.Run();
+
+/// <summary>The program's entry point, visible to the in-process test host.</summary>
+public partial class Program;

@@ -109,13 +109,13 @@ public sealed class PostgreSqlEgressDialect : ISqlEgressDialect
         }
         switch (kind)
         {
-            case SqlEgressValueKind.Text:
-            case SqlEgressValueKind.Json:
+            case SqlEgressValueKind.InstanceUri:
+            case SqlEgressValueKind.String:
                 // A non-string value is written as its ToString text.
                 await writer.WriteAsync(value as string ?? value.ToString() ?? string.Empty,
                     NpgsqlDbType.Text, ct).ConfigureAwait(false);
                 break;
-            case SqlEgressValueKind.TimeUtc:
+            case SqlEgressValueKind.Timestamp:
                 // timestamptz expects a Utc-kind DateTime.
                 DateTime epoch = value switch
                 {
@@ -125,10 +125,10 @@ public sealed class PostgreSqlEgressDialect : ISqlEgressDialect
                 };
                 await writer.WriteAsync(epoch, NpgsqlDbType.TimestampTz, ct).ConfigureAwait(false);
                 break;
-            case SqlEgressValueKind.Float:
+            case SqlEgressValueKind.Double:
                 await writer.WriteAsync(Convert.ToDouble(value), NpgsqlDbType.Double, ct).ConfigureAwait(false);
                 break;
-            case SqlEgressValueKind.Int:
+            case SqlEgressValueKind.Long:
                 await writer.WriteAsync(Convert.ToInt64(value), NpgsqlDbType.Bigint, ct).ConfigureAwait(false);
                 break;
             case SqlEgressValueKind.Bool:
@@ -144,12 +144,12 @@ public sealed class PostgreSqlEgressDialect : ISqlEgressDialect
 
     private static string ColumnType(SqlEgressValueKind kind) => kind switch
     {
-        SqlEgressValueKind.Text => "varchar(450)",
-        SqlEgressValueKind.TimeUtc => "timestamptz",
-        SqlEgressValueKind.Float => "double precision",
-        SqlEgressValueKind.Int => "bigint",
+        SqlEgressValueKind.InstanceUri => "varchar(450)",
+        SqlEgressValueKind.Timestamp => "timestamptz",
+        SqlEgressValueKind.Double => "double precision",
+        SqlEgressValueKind.Long => "bigint",
         SqlEgressValueKind.Bool => "boolean",
-        SqlEgressValueKind.Json => "text",
+        SqlEgressValueKind.String => "text",
         _ => "text",
     };
 

@@ -145,12 +145,12 @@ public sealed class SqlServerEgressDialect : ISqlEgressDialect
     // null-or-DBNull handling.
     private static void AddTypedParameter(SqlCommand cmd, string name, SqlEgressColumn col, object? value)
     {
-        // Text uses nvarchar(450) and other NVarChar kinds use -1, meaning nvarchar(max), matching
+        // InstanceUri uses nvarchar(450) and other NVarChar kinds use -1, meaning nvarchar(max), matching
         // ColumnType so values are not truncated differently from the declared table.
         var parameter = cmd.Parameters.Add(name, SqlType(col.Kind));
         if (parameter.SqlDbType == SqlDbType.NVarChar)
         {
-            parameter.Size = col.Kind == SqlEgressValueKind.Text ? 450 : -1;
+            parameter.Size = col.Kind == SqlEgressValueKind.InstanceUri ? 450 : -1;
         }
 
         if (value is null || value is DBNull)
@@ -260,29 +260,29 @@ public sealed class SqlServerEgressDialect : ISqlEgressDialect
     /// three mappings must stay in step.
     /// </summary>
     private static string ColumnType(SqlEgressValueKind kind) => kind switch {
-        SqlEgressValueKind.Text => "nvarchar(450)",
+        SqlEgressValueKind.InstanceUri => "nvarchar(450)",
         SqlEgressValueKind.Timestamp => "datetime2",
-        SqlEgressValueKind.Number => "float",
-        SqlEgressValueKind.Integer => "bigint",
-        SqlEgressValueKind.Boolean => "bit",
+        SqlEgressValueKind.Double => "float",
+        SqlEgressValueKind.Long => "bigint",
+        SqlEgressValueKind.Bool => "bit",
         _ => "nvarchar(max)"
     };
 
     private static SqlDbType SqlType(SqlEgressValueKind kind) => kind switch {
-        SqlEgressValueKind.Text => SqlDbType.NVarChar,
+        SqlEgressValueKind.InstanceUri => SqlDbType.NVarChar,
         SqlEgressValueKind.Timestamp => SqlDbType.DateTime2,
-        SqlEgressValueKind.Number => SqlDbType.Float,
-        SqlEgressValueKind.Integer => SqlDbType.BigInt,
-        SqlEgressValueKind.Boolean => SqlDbType.Bit,
+        SqlEgressValueKind.Double => SqlDbType.Float,
+        SqlEgressValueKind.Long => SqlDbType.BigInt,
+        SqlEgressValueKind.Bool => SqlDbType.Bit,
         _ => SqlDbType.NVarChar
     };
 
     private static Type ClrType(SqlEgressValueKind kind) => kind switch {
-        SqlEgressValueKind.Text => typeof(string),
+        SqlEgressValueKind.InstanceUri => typeof(string),
         SqlEgressValueKind.Timestamp => typeof(DateTime),
-        SqlEgressValueKind.Number => typeof(double),
-        SqlEgressValueKind.Integer => typeof(long),
-        SqlEgressValueKind.Boolean => typeof(bool),
+        SqlEgressValueKind.Double => typeof(double),
+        SqlEgressValueKind.Long => typeof(long),
+        SqlEgressValueKind.Bool => typeof(bool),
         _ => typeof(string)
     };
 

@@ -40,7 +40,7 @@ public sealed class Module : ICollectorPluginModule, ITestablePlugin<ICollectorP
     {
         var sw = Stopwatch.StartNew();
 
-        // A blank or whitespace host fails here, before any client is created. Its stepField
+        // A blank or whitespace host fails here, before any client is created. Its field
         // points the installer at the Host field.
         if (string.IsNullOrWhiteSpace(settings.Host))
         {
@@ -81,7 +81,7 @@ public sealed class Module : ICollectorPluginModule, ITestablePlugin<ICollectorP
                     sw.Elapsed);
             }
 
-            // Authentication failures carry no stepField, because the fault lies in the
+            // Authentication failures carry no field, because the fault lies in the
             // credentials or client identity rather than the Host field. Every other refusal is
             // pinned to Host.
             return IsAuthenticationResultCode(result.ResultCode)

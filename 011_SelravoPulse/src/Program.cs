@@ -1,10 +1,17 @@
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.IdentityModel.Tokens;
+using Serilog;
+using Selravo.Core.Agent;
+using Selravo.Core.Agent.Abstractions;
+using Selravo.Core.Agent.Api;
+using Selravo.Core.Agent.Providers;
 using Selravo.Core.Configuration;
 using Selravo.Core.Host;
 using Selravo.Core.Licensing;
+using Selravo.Core.Logging.Sinks;
 using Selravo.Core.Logging.Streaming;
 using Selravo.Core.Metrics;
 using Selravo.Portal.Client;
@@ -16,6 +23,7 @@ using Selravo.Pulse.Application.Users;
 using Selravo.Pulse.Auth;
 using Selravo.Pulse.Configuration;
 using Selravo.Pulse.Domain.Users;
+using Selravo.Pulse.Services.Agent;
 using Selravo.Pulse.Services.Certificates;
 using Selravo.Pulse.Services.Gage;
 using Selravo.Pulse.Services.Messages;
@@ -43,12 +51,21 @@ var certificatesPath = SelravoPathResolver.Resolve(configuration["Certificates"]
 var authEnabled = configuration.IsAuthEnabled();
 
 builder.AddSelravoKestrelLimits();
+builder.AddSelravoDataProtection(certificatesPath, Component);
 builder.AddPulseCertificateManagement(certificatesPath);
 
 var services = builder.Services;
 
+// Serilog: the console, a daily file under Logs, and the in-memory sink the log stream publishes from.
+var logsPath = SelravoPathResolver.Resolve(configuration["Logs"], Component, "Logs");
+services.AddSerilog((_, logger) => logger
+    .ReadFrom.Configuration(configuration)
+    .WriteTo.Console()
+    .WriteTo.File(Path.Combine(logsPath, "pulse-.log"), rollingInterval: RollingInterval.Day)
+    .WriteTo.Sink(InMemoryPublishingSink.Instance));
+
 // The host state and its stores, the mediator and the signing keys.
-services.AddMediatR(cfg => cfg.RegisterServicesFromAssembly(typeof(Pulse).Assembly));
+services.AddMediatR(cfg => cfg.RegisterServicesFromAssemblies(typeof(Pulse).Assembly, typeof(SelravoLogHub).Assembly));
 services.AddSingleton<IPulse, Pulse>();
 services.AddSingleton<IKeyProvider, KeyProvider>();
 services.AddMemoryCache();
@@ -58,7 +75,9 @@ services.AddHttpContextAccessor();
 if (configuration.IsAutoManageEnabled())
 {
     services.AddSingleton<IPulseRootCAService, PulseRootCAService>();
-    services.AddSingleton<IPulseCertificateService, PulseCertificateService>();
+    services.AddSingleton<PulseCertificateService>();
+    services.AddSingleton<IPulseCertificateService>(sp => sp.GetRequiredService<PulseCertificateService>());
+    services.AddHostedService(sp => sp.GetRequiredService<PulseCertificateService>());
 }
 else
 {
@@ -77,7 +96,7 @@ var authentication = services.AddAuthentication(options =>
         options.DefaultScheme = DynamicScheme;
         options.DefaultChallengeScheme = DynamicScheme;
     })
-    .AddPolicyScheme(DynamicScheme, "Bearer or cookie", options =>
+    .AddPolicyScheme(DynamicScheme, displayName: null, options =>
         options.ForwardDefaultSelector = context => context.Request.CarriesBearerToken()
             ? JwtBearerDefaults.AuthenticationScheme
             : IdentityConstants.ApplicationScheme)
@@ -96,6 +115,8 @@ var authentication = services.AddAuthentication(options =>
         };
     });
 authentication.AddIdentityCookies();
+// The OAuth server's own browser session (/auth/login, then /auth/authorize).
+authentication.AddCookie(CookieAuthenticationDefaults.AuthenticationScheme, options => options.LoginPath = "/login");
 
 services.AddOptions<JwtBearerOptions>(JwtBearerDefaults.AuthenticationScheme)
     .Configure<IKeyProvider>((options, keys) =>
@@ -123,7 +144,14 @@ using (var bootLoggerFactory = LoggerFactory.Create(logging => logging.AddConsol
 }
 services.AddHostedService<IdentityProviderLicenseGate>();
 
-services.AddAuthorization(options => options.AddPulseAuthorizationPolicies());
+services.AddAuthorization(options =>
+{
+    // A bare RequireAuthorization accepts either the bearer/Identity pick or the OAuth session.
+    options.DefaultPolicy = new AuthorizationPolicyBuilder(DynamicScheme, CookieAuthenticationDefaults.AuthenticationScheme)
+        .RequireAuthenticatedUser()
+        .Build();
+    options.AddPulseAuthorizationPolicies();
+});
 if (!authEnabled)
     services.AddSingleton<IAuthorizationPolicyProvider, DisabledAuthProvider>();
 
@@ -146,6 +174,21 @@ services.AddSingleton<IPortalSyncStatus>(sp => sp.GetRequiredService<PortalSyncS
 services.AddPulseGage();
 services.AddSingleton<PulseGageLicenseSource>();
 
+// The agent runs on Gage models that Pulse resolves from its own catalogue, in process; it calls the
+// Gage proxy as Pulse's own client.
+var agentGage = PulseAgentGageOptions.FromConfiguration(configuration);
+services.AddSingleton(agentGage);
+services.AddSingleton<IGageCatalogSource, PulseInProcessGageCatalogSource>();
+services.AddGageTokenProvider(agentGage.TokenEndpoint, agentGage.ClientId,
+    sp => sp.GetRequiredService<IPulse>().Clients.GetAsync(agentGage.ClientId).GetAwaiter().GetResult()?.ClientSecret ?? "");
+services.AddGageModelRegistry(configuration, GageSectionPaths.PulseRoot.Root, agentGage.ProxyEndpoint,
+    GageCatalogPropagation.InProcess, authEnabled);
+services.AddSelravoAgent(GageSectionPaths.PulseRoot);
+services.AddPulseAgentTools();
+services.AddPulseAgentInterpreter();
+services.AddSingleton<IAgentReadinessProbe, PulseAgentReadinessProbe>();
+services.AddSelravoAgentApi();
+
 // Component messages: buffered, then forwarded to the Portal.
 services.AddSingleton<MessageForwardSignal>();
 services.AddSingleton<MessageForwarder>();
@@ -156,7 +199,7 @@ services.AddSingleton<IComponentDeclarationStatus, ComponentDeclarationStatus>()
 services.AddSelravoLogStreaming();
 services.AddSignalR();
 services.AddEndpointsApiExplorer();
-services.AddSwaggerGen();
+services.AddSwaggerGen(options => options.ConfigurePulseOpenApi());
 
 services.AddHostedService<CacheSyncService>();
 services.AddHostedService<PulseDiagnostics>();
@@ -195,8 +238,8 @@ app.MapExternalRegisterEndpoint();
 app.ExternalLinkEndpoint();
 app.MapUiHub();
 app.MapHub<PulseHub>("/api/subscribe");
+app.MapAgent();
 app.MapPulseLogStream();
-app.MapSwagger();
 
 app.Run();
 

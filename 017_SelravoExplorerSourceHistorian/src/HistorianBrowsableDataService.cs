@@ -7,7 +7,6 @@ using Selravo.Core.Domain.Abstractions;
 using Selravo.Core.Plugins.Abstractions;
 using Selravo.Explorer.Shared;
 using Selravo.Explorer.Source.Abstractions.Interfaces;
-using Selravo.Explorer.Source.Common;
 using Selravo.Historian.Shared;
 
 namespace Selravo.Explorer.Source.Historian;
@@ -235,7 +234,7 @@ internal sealed class HistorianBrowsableDataService : ICanBrowse
     {
         Id = HistorianNodeId.Make(dataset),
         Text = dataset,
-        Kind = SourceNodeKind.Dataset,
+        Kind = SourceNodeKind.Folder,
         Icon = NodeIcon.Folder,
         ParentId = null,
         Children = true,
@@ -250,7 +249,7 @@ internal sealed class HistorianBrowsableDataService : ICanBrowse
         {
             Id = HistorianNodeId.Make(dataset, tag.Name),
             Text = tag.Name,
-            Kind = SourceNodeKind.Tag,
+            Kind = SourceNodeKind.Item,
             Icon = IconForDataType(tag.DataType),
             ParentId = HistorianNodeId.Make(dataset),
             Children = false,
@@ -359,9 +358,9 @@ internal sealed class HistorianBrowsableDataService : ICanBrowse
         => dataType switch
         {
             "System.Boolean" or "Boolean" or "bool" => NodeIcon.Boolean,
-            "System.String" or "String" or "string" => NodeIcon.String,
+            "System.String" or "String" or "string" => NodeIcon.Text,
             null => NodeIcon.Tag,
-            _ => NodeIcon.Number,
+            _ => NodeIcon.Numeric,
         };
 
     private static bool MatchesQuery(Tag tag, string? query)

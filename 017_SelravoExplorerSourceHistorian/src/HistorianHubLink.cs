@@ -1,5 +1,5 @@
 using Microsoft.AspNetCore.SignalR.Client;
-using Selravo.Explorer.Source.Abstractions.Connection;
+using Selravo.Explorer.Source.Abstractions.Interfaces;
 using Selravo.Historian.Client;
 
 namespace Selravo.Explorer.Source.Historian;
@@ -23,14 +23,14 @@ internal sealed class HistorianHubLink : ILiveLink
     }
 
     /// <summary>
-    /// Both connecting and reconnecting map to one Connecting state; any other hub state counts as
-    /// disconnected.
+    /// Both connecting and reconnecting map to one Reconnecting state; any other hub state counts as
+    /// closed.
     /// </summary>
     public LiveLinkState State => _client.HubState switch
     {
         HubConnectionState.Connected => LiveLinkState.Connected,
-        HubConnectionState.Connecting or HubConnectionState.Reconnecting => LiveLinkState.Connecting,
-        _ => LiveLinkState.Disconnected,
+        HubConnectionState.Connecting or HubConnectionState.Reconnecting => LiveLinkState.Reconnecting,
+        _ => LiveLinkState.Closed,
     };
 
     /// <summary>

@@ -8,7 +8,7 @@ using Selravo.Explorer.Source.Abstractions.Interfaces;
 
 namespace Selravo.Explorer.Source.Historian;
 
-public sealed class HistorianModule : ISourcePluginModule, ILegacyConfigKeys
+public sealed class HistorianModule : ISourcePluginModule, ILegacyConfigKeys, ITestablePlugin<ISourcePluginContext>
 {
     public string TypeName => typeof(HistorianModule).Assembly.GetName().Name!;
 

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Selravo.Explorer.Shared;
 using Selravo.Explorer.Source.Abstractions.Interfaces;
 using Selravo.Historian.Shared;
+using TVQ = Selravo.Historian.Shared.TVQ;
 
 namespace Selravo.Explorer.Source.Historian;
 
@@ -89,12 +90,12 @@ internal sealed class HistorianRawDataService : ICanReadRaw
             // Boundary probe first: a preceding point lets a step chart begin with a visible
             // left edge at the query start.
             var boundary = await client
-                .GetDataAsync(dataset, items, start - BoundaryProbe, start, ct: ct)
+                .GetDataAsync(dataset, items, start - BoundaryProbe, start, cancellationToken: ct)
                 .ConfigureAwait(false);
 
             // [start, end] closed range.
             var inRange = await client
-                .GetDataAsync(dataset, items, start, end, ct: ct)
+                .GetDataAsync(dataset, items, start, end, cancellationToken: ct)
                 .ConfigureAwait(false);
 
             // Both responses hold data for every item in the dataset. Each stream filters out its
@@ -183,8 +184,8 @@ internal sealed class HistorianRawDataService : ICanReadRaw
     private static TVQBase ToBase(TVQ tvq, bool boundary = false) => new(
         tvq.Timestamp,
         Value: tvq.Value is double d ? d : null,
-        Str: tvq.Value is string s ? s : null,
-        Q: tvq.Quality,
+        StringValue: tvq.Value is string s ? s : null,
+        Quality: tvq.Quality,
         Boundary: boundary);
 
     /// <summary>
@@ -194,8 +195,8 @@ internal sealed class HistorianRawDataService : ICanReadRaw
     private static TVQBase ToBaseAt(TVQ tvq, DateTime timestamp, bool boundary) => new(
         timestamp,
         Value: tvq.Value is double d ? d : null,
-        Str: tvq.Value is string s ? s : null,
-        Q: tvq.Quality,
+        StringValue: tvq.Value is string s ? s : null,
+        Quality: tvq.Quality,
         Boundary: boundary);
 
     private readonly HistorianSourceProvider _sourceProvider;

@@ -6,6 +6,7 @@ using Selravo.Explorer.Source.Abstractions.Connection;
 using Selravo.Explorer.Source.Abstractions.Interfaces;
 using Selravo.Historian.Client;
 using Selravo.Historian.Shared;
+using TVQ = Selravo.Explorer.Shared.TVQ;
 
 namespace Selravo.Explorer.Source.Historian;
 

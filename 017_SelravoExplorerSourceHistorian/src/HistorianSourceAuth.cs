@@ -15,7 +15,7 @@ public static class HistorianSourceAuth
         if (own is null)
         {
             // No configured auth means connecting without authentication.
-            return new AuthConfig { Mode = ConnectionAuthMode.None };
+            return new AuthConfig { Mode = ConnectionAuthMode.Off };
         }
 
         return new AuthConfig

@@ -22,7 +22,7 @@ public record HistorianSourceDetails : SourceDetails
     /// </summary>
     [Display(GroupName = "General", Name = "Port", Order = 2)]
     [Range(1, 65535)]
-    [PropertyFieldTypeAttribute(PropertyFieldType.NumericInput)]
+    [PropertyFieldTypeAttribute(PropertyFieldType.Number)]
     [DefaultValue(5000)]
     public int Port { get; init; } = 5000;
     

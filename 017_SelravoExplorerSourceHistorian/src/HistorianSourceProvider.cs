@@ -43,7 +43,7 @@ public sealed class HistorianSourceProvider : IAsyncDisposable
             connection ?? NullPluginConnectionReporter.Instance,
             ConnectionResultOf,
             ProbeIdleAsync,
-            logger: logger);
+            log: logger);
     }
 
     public LiveConnectionTracker Connection { get; }

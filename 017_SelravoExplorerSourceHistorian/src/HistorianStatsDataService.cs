@@ -49,7 +49,7 @@ internal sealed class HistorianStatsDataService : ICanReadStats
                     return (
                         dataset,
                         vqs: await client.GetDataAsync(dataset, items.Select(i => HistorianBindings.From(i).Item).ToList(),
-                            start, end, ct: ct));
+                            start, end, cancellationToken: ct));
                 }
                 catch (Exception ex)
                 {

@@ -198,7 +198,7 @@ internal sealed class KafkaEgressWriter : IEgressTarget
         // to Kafka's topic-name limits.
         if (!string.IsNullOrWhiteSpace(entry.MessageKey) &&
             !EgressDestinationTemplate.TryResolve(entry.MessageKey, instanceUri, subscription,
-                metadata, EgressSegmentRules.Default, out key, out bad))
+                metadata, EgressSegmentRules.None, out key, out bad, out _))
         {
             key = null;
             _destinationLog.DebugKey(_log, subscription, instanceUri, entry.MessageKey, bad, "record key", "record");

@@ -139,8 +139,8 @@ internal static class PushdownTranslator
             // other operators on null are left for local processing.
             var isNull = cmp.Op switch
             {
-                PushdownCompareOp.Equals => col + " IS NULL",
-                PushdownCompareOp.NotEquals => col + " IS NOT NULL",
+                PushdownCompareOp.Eq => col + " IS NULL",
+                PushdownCompareOp.Neq => col + " IS NOT NULL",
                 _ => null,
             };
             return (isNull, isNull is null ? cmp : null);
@@ -148,12 +148,12 @@ internal static class PushdownTranslator
 
         string? op = cmp.Op switch
         {
-            PushdownCompareOp.Equals => "=",
-            PushdownCompareOp.NotEquals => "<>",
-            PushdownCompareOp.LessThan => "<",
-            PushdownCompareOp.LessThanOrEqual => "<=",
-            PushdownCompareOp.GreaterThan => ">",
-            PushdownCompareOp.GreaterThanOrEqual => ">=",
+            PushdownCompareOp.Eq => "=",
+            PushdownCompareOp.Neq => "<>",
+            PushdownCompareOp.Lt => "<",
+            PushdownCompareOp.Lte => "<=",
+            PushdownCompareOp.Gt => ">",
+            PushdownCompareOp.Gte => ">=",
             _ => null,
         };
         if (op is null)
@@ -183,7 +183,7 @@ internal static class PushdownTranslator
                 return false;
             if (!dialect.TryEscapeIdentifier(key.Field.Path[0], out var col))
                 return false;
-            parts.Add(col + (key.Direction == SortDirection.Descending ? " DESC" : " ASC"));
+            parts.Add(col + (key.Direction == SortDirection.Desc ? " DESC" : " ASC"));
         }
 
         orderBy = string.Join(", ", parts);

@@ -11,4 +11,10 @@ internal sealed class SqlConnectionFailedException : Exception
     /// The classification of the failure, either unreachable or refused.
     /// </summary>
     public PluginConnectionResult Result { get; }
+
+    public SqlConnectionFailedException(PluginConnectionResult result, Exception inner)
+        : base(result.Reason ?? inner.Message, inner)
+    {
+        Result = result;
+    }
 }

@@ -7,7 +7,7 @@ namespace Selravo.Connect.Sql.Core;
 /// Abstract DLL entry point for every SQL connector plugin. Each per-vendor DLL implements this
 /// with a concrete <see cref="ISqlDialect"/>.
 /// </summary>
-public abstract class SqlConnectorPluginModule : IConnectorPluginModule
+public abstract class SqlConnectorPluginModule : IConnectorPluginModule, ITestablePlugin<IConnectorPluginContext>
 {
     /// <summary>
     /// Runs the probe against a freshly built instance, so a test uses the same binding and dialect

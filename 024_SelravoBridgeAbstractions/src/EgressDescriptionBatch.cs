@@ -12,6 +12,9 @@ public sealed record EgressDescriptionBatch(
     TypeDescriptionDto Raw,
     IReadOnlyList<EgressSchemaLeaf> Leaves) : IDisposable
 {
+    /// <summary>The catalog metadata view of the subscription's world, when the host has one.</summary>
+    public IEgressMetadata? Metadata { get; init; }
+
     /// <summary>When the bridge emitted this batch (UTC).</summary>
     public DateTime EmitTime { get; init; } = DateTime.UtcNow;
 

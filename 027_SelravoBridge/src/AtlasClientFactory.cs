@@ -16,7 +16,7 @@ namespace Selravo.Bridge;
 /// Creates <see cref="AtlasClient"/> instances for the given base URL and branch/domain,
 /// authenticated with bearer tokens from a credentials handler resolved from settings.
 /// </summary>
-public sealed class AtlasClientFactory : Selravo.Core.Agent.IAtlasClientFactory, IDisposable
+public sealed class AtlasClientFactory : IAtlasClientFactory, IDisposable
 {
     internal const string Product = "Bridge";
     internal const string Connection = "Atlas connection";

@@ -9,12 +9,12 @@ namespace Selravo.Bridge;
 public sealed class AtlasEndpointSettings
 {
     /// <summary>Host.</summary>
-    [PropertyFieldType(PropertyFieldType.GeneralText)]
+    [PropertyFieldType(PropertyFieldType.Text)]
     [Display(Name = "Host", Prompt = "localhost")]
     public string? Host { get; set; }
 
     /// <summary>Port.</summary>
-    [PropertyFieldType(PropertyFieldType.IntegerNumbers)]
+    [PropertyFieldType(PropertyFieldType.Integer)]
     [Display(Name = "Port", Prompt = "4551", Description = "4551 plaintext, 4552 TLS.")]
     public int? Port { get; set; }
 

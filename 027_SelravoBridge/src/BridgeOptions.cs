@@ -10,7 +10,7 @@ namespace Selravo.Bridge;
 public sealed class BridgeOptions
 {
     /// <summary>The default Atlas location: the local Atlas instance (port <c>4552</c>, TLS).</summary>
-    public static ComponentAddress DefaultAtlasAddress { get; } = new("localhost", 4552, useTls: true);
+    public static ComponentAddress DefaultAtlasAddress { get; } = new("localhost", 4552, UseTls: true);
 
     /// <summary>
     /// The Atlas endpoint the Bridge connects to.

@@ -453,11 +453,11 @@ public sealed class BridgeWorker : BackgroundService
                 consumer.World.Client.SubscribeToInstanceAsync(
                     sub.InstanceUri!, sub.EmitFullRow, sub.IncludeWatermarks, ct),
 
-            SubscriptionMode.TypeInstanceProperty =>
+            SubscriptionMode.TypeProperty =>
                 consumer.World.Client.SubscribeToInstancePropertyOfTypeAsync(
                     sub.TypeUri!, sub.PropertyUri!, sub.IncludeWatermarks, ct),
 
-            SubscriptionMode.TypeInstance =>
+            SubscriptionMode.Type =>
                 consumer.World.Client.SubscribeToInstanceOfTypeAsync(
                     sub.TypeUri!, sub.EmitFullRow, sub.IncludeWatermarks, ct),
 
@@ -718,7 +718,7 @@ public sealed class BridgeWorker : BackgroundService
     {
         // With EnumValues set to None the batch is returned unchanged, and no lookup or warning
         // happens.
-        if (batch.Subscription.EnumValues == EgressEnumValues.None)
+        if (batch.Subscription.EnumValues == EgressEnumValues.Key)
             return batch;
 
         var result = EgressEnumValueSubstitution.Apply(batch, out var uncachedEnumTypes,

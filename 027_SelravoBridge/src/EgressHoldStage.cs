@@ -162,7 +162,7 @@ internal sealed class EgressHoldStage
         // Enumeration values need the model too, but only where rows are delivered: a hold
         // keyed to a description batch would wait on a different trigger and release early.
         var enumValues = sub.EnumValues != EgressEnumValues.Key
-                         && sub.Mode != SubscriptionMode.Description;
+                         && sub.Mode != SubscriptionMode.TypeDescription;
 
         // Null means callers deliver directly with no per-row resolution cost.
         return templates.Length == 0 && !enumValues
@@ -415,7 +415,7 @@ internal sealed class EgressHoldStage
            && FirstUnresolvedEnum(batch, row) is null;
 
     /// <summary>
-    /// For a <see cref="EgressEnumValues.Resolve"/> subscription, the type URI of a
+    /// For a <see cref="EgressEnumValues.Name"/> subscription, the type URI of a
     /// non-empty enumeration-valued cell whose member does not resolve yet, so the
     /// row follows the same hold-then-release contract as an unresolved placeholder. Null
     /// when no cell is waiting, or when the values are already the raw keys, which are
@@ -431,9 +431,9 @@ internal sealed class EgressHoldStage
 
         var instanceUri = row.InstanceUri ?? _sub.InstanceUri;
 
-        // In Ambient and Schema modes the type comes from the subscription; otherwise it is looked
+        // In Type and TypeProperty modes the type comes from the subscription; otherwise it is looked
         // up per instance and may be unknown.
-        var typeUri = _sub.Mode is SubscriptionMode.Ambient or SubscriptionMode.Schema
+        var typeUri = _sub.Mode is SubscriptionMode.Type or SubscriptionMode.TypeProperty
             ? _sub.TypeUri
             : instanceUri is null
                 ? null
@@ -470,10 +470,10 @@ internal sealed class EgressHoldStage
 
                 var key = EgressEnumValueSubstitution.CanonicalKey(cell.Value);
 
-                // Only a Pending lookup holds; a member known to be missing releases the row
+                // Only an Unavailable lookup holds; a member known to be missing releases the row
                 // rather than waiting forever.
                 if (_metadata.EnumMember(leaf.EnumTypeUri, key).Status
-                    != MetadataLookupStatus.Pending)
+                    != MetadataLookupStatus.Unavailable)
                 {
                     continue;
                 }

@@ -69,9 +69,9 @@ public sealed class EgressMetadataCache : IAsyncDisposable
 
         // Type-mode subscriptions watch the declaration, not values, so their rows carry no keys
         // to resolve against a roster.
-        if (sub.EnumValues != EgressEnumValues.None && sub.Mode != SubscriptionMode.Type)
+        if (sub.EnumValues != EgressEnumValues.Key && sub.Mode != SubscriptionMode.TypeDescription)
         {
-            needs |= EgressMetadataNeeds.EnumMembers;
+            needs |= EgressMetadataNeeds.EnumRosters;
         }
 
         return needs;
@@ -112,7 +112,7 @@ public sealed class EgressMetadataCache : IAsyncDisposable
     {
         EgressMetadataNeeds needs = NeedsOf(sub);
         bool needsMetadata = needs != EgressMetadataNeeds.None;
-        bool needsValues = needs.HasFlag(EgressMetadataNeeds.PinnedValues);
+        bool needsValues = needs.HasFlag(EgressMetadataNeeds.InstanceProperties);
 
         WorldMetadata world;
         lock (_gate)
@@ -136,7 +136,7 @@ public sealed class EgressMetadataCache : IAsyncDisposable
 
             switch (sub.Mode)
             {
-                case SubscriptionMode.Type:
+                case SubscriptionMode.TypeDescription:
                     // The subscription watches the declaration itself, so the shape is
                     // all it needs.
                     if (!string.IsNullOrWhiteSpace(sub.TypeUri))
@@ -144,8 +144,8 @@ public sealed class EgressMetadataCache : IAsyncDisposable
                         EnsureTypeLocked(world, sub.TypeUri, withValues: false);
                     }
                     break;
-                case SubscriptionMode.TypeInstances:
-                case SubscriptionMode.CategoryInstances:
+                case SubscriptionMode.Type:
+                case SubscriptionMode.TypeProperty:
                     // The shape comes from the declaration; values are followed only when
                     // a template reads them.
                     if (!string.IsNullOrWhiteSpace(sub.TypeUri))
@@ -153,7 +153,7 @@ public sealed class EgressMetadataCache : IAsyncDisposable
                         EnsureTypeLocked(world, sub.TypeUri, needsValues);
                     }
                     break;
-                case SubscriptionMode.Property:
+                case SubscriptionMode.InstanceProperty:
                 case SubscriptionMode.Instance:
                     // The instance's type is learned by a lookup; its values are followed
                     // only when a template reads them.
@@ -168,7 +168,7 @@ public sealed class EgressMetadataCache : IAsyncDisposable
                     break;
             }
 
-            if (needs.HasFlag(EgressMetadataNeeds.PropertyLabels))
+            if (needs.HasFlag(EgressMetadataNeeds.PropertyLabel))
             {
                 EnsurePropertyLabelsLocked(world);
             }
@@ -235,8 +235,8 @@ public sealed class EgressMetadataCache : IAsyncDisposable
     /// </summary>
     public void NoteInstances(string branch, string domain, EgressBatch batch)
     {
-        if (batch.Subscription.Mode != SubscriptionMode.TypeInstances
-            && batch.Subscription.Mode != SubscriptionMode.CategoryInstances)
+        if (batch.Subscription.Mode != SubscriptionMode.Type
+            && batch.Subscription.Mode != SubscriptionMode.TypeProperty)
         {
             return;
         }
@@ -386,9 +386,9 @@ public sealed class EgressMetadataCache : IAsyncDisposable
             IAtlasHubConnectionLease lease = LeaseLocked(world);
 
             // Rows are decoded as the instances of the type they were watched under.
-            EgressSubscription decodeAs = new(world.Branch, world.Domain, SubscriptionMode.TypeInstances, typeUri, null, null, false, false);
+            EgressSubscription decodeAs = new(world.Branch, world.Domain, SubscriptionMode.Type, typeUri, null, null, false, false);
             RunInBackground(world, () => RunValueLoopAsync(world, lease, decodeAs, null, $"the instances of type {typeUri}",
-                (client, ct) => client.SubscribeToInstanceOfTypeAsync(typeUri, throttle: false, includeDescendantTypes: false, ct), world.Cts.Token));
+                (client, ct) => client.SubscribeToInstanceOfTypeAsync(typeUri, emitFullRow: true, includeWatermarks: false, ct), world.Cts.Token));
         }
     }
 
@@ -512,7 +512,7 @@ public sealed class EgressMetadataCache : IAsyncDisposable
         }
 
         // Only when a subscription on the type needs enumeration members.
-        if (!SubscriptionsOnType(world, typeUri).Any(s => NeedsOf(s).HasFlag(EgressMetadataNeeds.EnumMembers)))
+        if (!SubscriptionsOnType(world, typeUri).Any(s => NeedsOf(s).HasFlag(EgressMetadataNeeds.EnumRosters)))
         {
             return;
         }
@@ -547,7 +547,7 @@ public sealed class EgressMetadataCache : IAsyncDisposable
             EgressSubscription sub = tracked.Sub;
             // Pinned subscriptions are matched by the type their instance resolved to; until the
             // lookup finishes they match nothing. Other modes match on their own TypeUri.
-            bool matches = sub.Mode is SubscriptionMode.Property or SubscriptionMode.Instance
+            bool matches = sub.Mode is SubscriptionMode.InstanceProperty or SubscriptionMode.Instance
                 ? sub.InstanceUri is not null
                     && world.Instances.TryGetValue(sub.InstanceUri, out InstanceMetadata? instance)
                     && string.Equals(instance.TypeUri, typeUri, StringComparison.Ordinal)
@@ -585,7 +585,7 @@ public sealed class EgressMetadataCache : IAsyncDisposable
     /// </summary>
     private void WarnIfBindingFlipped(EgressSubscription sub, EgressTypeDeclaration before, EgressTypeDeclaration after)
     {
-        if (!NeedsOf(sub).HasFlag(EgressMetadataNeeds.InstanceBindings))
+        if (!NeedsOf(sub).HasFlag(EgressMetadataNeeds.InstanceDeclaration))
         {
             return;
         }
@@ -652,7 +652,7 @@ public sealed class EgressMetadataCache : IAsyncDisposable
         // pinnedInstanceUri.
         EgressSubscription decodeAs = new(world.Branch, world.Domain, SubscriptionMode.Instance, null, instanceUri, null, false, false);
         RunInBackground(world, () => RunValueLoopAsync(world, pinnedLease, decodeAs, instanceUri, "instance " + instanceUri,
-            (client, ct) => client.SubscribeToInstanceAsync(instanceUri, throttle: false, includeRelationships: false, ct), world.Cts.Token));
+            (client, ct) => client.SubscribeToInstanceAsync(instanceUri, emitFullRow: true, includeWatermarks: false, ct), world.Cts.Token));
     }
 
     /// <summary>
@@ -660,9 +660,9 @@ public sealed class EgressMetadataCache : IAsyncDisposable
     /// </summary>
     private static bool PinnedSubscriptionReadsValues(WorldMetadata world, string instanceUri) =>
         world.Subs.Values.Any(tracked =>
-            tracked.Sub.Mode is SubscriptionMode.Property or SubscriptionMode.Instance
+            tracked.Sub.Mode is SubscriptionMode.InstanceProperty or SubscriptionMode.Instance
             && tracked.Sub.InstanceUri == instanceUri
-            && tracked.Needs.HasFlag(EgressMetadataNeeds.PinnedValues));
+            && tracked.Needs.HasFlag(EgressMetadataNeeds.InstanceProperties));
 
     private async Task RunValueLoopAsync(
         WorldMetadata world,
@@ -1047,7 +1047,7 @@ public sealed class EgressMetadataCache : IAsyncDisposable
         /// Needs other than enumeration members; only those require per-instance lookups for
         /// instance rows.
         /// </summary>
-        public bool NeedsInstances => (Needs & ~EgressMetadataNeeds.EnumMembers) != EgressMetadataNeeds.None;
+        public bool NeedsInstances => (Needs & ~EgressMetadataNeeds.EnumRosters) != EgressMetadataNeeds.None;
     }
 
     private sealed class InstanceMetadata

@@ -129,7 +129,7 @@ internal sealed class HttpEgressHttpSender : IHttpEgressSender, IAsyncDisposable
                     $"HTTP egress {request.Method} {request.Url} failed with {(int)response.StatusCode} " +
                     $"after {attempt} attempt(s){(retryable ? "" : " (not retryable)")}: {body}",
                     response.StatusCode,
-                    endpointRejectedConnection: false);
+                    tokenRequest: false);
             }
 
             // Honour Retry-After when the endpoint gives one; otherwise back off.
@@ -297,7 +297,7 @@ internal sealed class HttpEgressHttpSender : IHttpEgressSender, IAsyncDisposable
             throw new HttpEgressStatusException(
                 $"OAuth2 token request to {conn.TokenUrl} failed with {(int)response.StatusCode}: {Truncate(body)}",
                 response.StatusCode,
-                endpointRejectedConnection: true);
+                tokenRequest: true);
         }
 
         using JsonDocument document = JsonDocument.Parse(body);

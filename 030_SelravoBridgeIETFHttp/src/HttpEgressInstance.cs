@@ -113,7 +113,7 @@ internal sealed class HttpEgressInstance : IBridgePlugin, IPluginInstance, IAsyn
         // A rejection of the credentials is observed again without the operator
         // having to do anything, so it settles the open question before the
         // settings are looked at.
-        if (last is not null && last.State == PluginConnectionState.Unauthorized)
+        if (last is { State: PluginConnectionState.Failed, Definitive: true })
         {
             // Returned as-is, without looking at the settings.
             return Task.FromResult(last);

@@ -68,10 +68,10 @@ public sealed class HttpEgressPluginModule : IBridgePluginModule, ITestablePlugi
                 : "Client configuration";
 
             return PluginTestResult.Failed(
-                impact:     "Could not build the HTTP client for this configuration. The configured endpoint was not contacted.",
-                duration:   sw.Elapsed,
-                failingStep: failingStep,
-                message:    ex.Message);
+                summary:     "Could not build the HTTP client for this configuration. The configured endpoint was not contacted.",
+                elapsed:   sw.Elapsed,
+                criterion: failingStep,
+                detail:    ex.Message);
         }
 
         // The handler is disposed by its own using statement as well as belonging to the client,
@@ -105,18 +105,18 @@ public sealed class HttpEgressPluginModule : IBridgePluginModule, ITestablePlugi
             catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
             {
                 return PluginTestResult.Failed(
-                    impact:   "The OAuth2 token request timed out. The configured endpoint was not contacted.",
-                    duration: sw.Elapsed,
-                    failingStep: "OAuth token",
-                    message:  "No response from the token endpoint within the request timeout.");
+                    summary:   "The OAuth2 token request timed out. The configured endpoint was not contacted.",
+                    elapsed: sw.Elapsed,
+                    criterion: "OAuth token",
+                    detail:  "No response from the token endpoint within the request timeout.");
             }
             catch (Exception ex)
             {
                 return PluginTestResult.Failed(
-                    impact:      "Could not obtain an OAuth2 access token. The configured endpoint was not contacted.",
-                    duration:    sw.Elapsed,
-                    failingStep: "OAuth token",
-                    message:     ex.Message);
+                    summary:      "Could not obtain an OAuth2 access token. The configured endpoint was not contacted.",
+                    elapsed:    sw.Elapsed,
+                    criterion: "OAuth token",
+                    detail:     ex.Message);
             }
         }
     }

@@ -7,15 +7,15 @@ using Selravo.Atlas.Shared.Ingestion; using Selravo.Atlas.Shared.Model; namespac
             // tree, rather than one scalar node per leaf.
             if(world.TryGetCompoundPropertyBinding(archetype,cid,out var pbind)&&pbind is not null){nodes.Add(CompoundNode(world,archetype,LocalName(uri),uri,pbind));continue;}
             // Relation endpoints emit as reserved-URI string fields.
-            if(uri==Terms.Source||uri==Terms.Target){if(uri==Terms.Source)hasSource=true;nodes.Add(new SchemaNodeDto(uri==Terms.Source?"Source":"Target",uri,uri,DataTypes.String,SchemaNodeKind.Tag,false,null,null));continue;}
+            if(uri==AtlasVocabulary.Source||uri==AtlasVocabulary.Target){if(uri==AtlasVocabulary.Source)hasSource=true;nodes.Add(new SchemaNodeDto(uri==AtlasVocabulary.Source?"Source":"Target",uri,uri,XsdTypes.String,SchemaNodeKind.Endpoint,false,null,null));continue;}
             // A declared range wins; otherwise the column's CLR element type picks the XSD type,
             // and a component with no column is left out of the schema.
             var col=archetype.GetColumnUntyped(cid);if(col is null)continue;nodes.Add(new SchemaNodeDto(LocalName(uri),uri,uri,world.TryGetScalarPropertyRange(archetype,cid)??XsdFromClrType(col.ElementType),SchemaNodeKind.Scalar,false,null,world.TryGetComponentEnumType(archetype,cid)));}
         string? label=null;string? parent=null;EndpointsDto? endpoints=null;TypeKind kind;
         // Without type info the kind falls back to whether a Source endpoint was seen, and a
         // relationship then gets empty endpoint lists instead of null.
-        if(world.TryGetArchetypeTypeInfo(archetype.Name,out var info)&&info is not null){kind=info.IsRelationship?TypeKind.Relationship:TypeKind.Node;label=info.Label;parent=info.ParentUri;if(info.IsRelationship)endpoints=new EndpointsDto(info.SourceTypes.ToArray(),info.TargetTypes.ToArray());}
-        else{kind=hasSource?TypeKind.Relationship:TypeKind.Node;if(kind==TypeKind.Relationship)endpoints=new EndpointsDto(Array.Empty<string>(),Array.Empty<string>());}
+        if(world.TryGetArchetypeTypeInfo(archetype.Name,out var info)&&info is not null){kind=info.IsRelationship?TypeKind.Relationship:TypeKind.Entity;label=info.Label;parent=info.ParentUri;if(info.IsRelationship)endpoints=new EndpointsDto(info.SourceTypes.ToArray(),info.TargetTypes.ToArray());}
+        else{kind=hasSource?TypeKind.Relationship:TypeKind.Entity;if(kind==TypeKind.Relationship)endpoints=new EndpointsDto(Array.Empty<string>(),Array.Empty<string>());}
         // Schema order follows archetype.ComponentIds, which matters because SameShape compares
         // nodes by position.
         return new TypeDescriptionDto(archetype.Name,label,kind,parent,endpoints,nodes.ToArray(),world.Generation,t,false,null);}

@@ -146,7 +146,7 @@ internal static class EventHubsConnectionCheck
 
         // Precedence: a definitive refusal first, then the first other non-connected result in hub
         // enumeration order, else Connected.
-        return results.FirstOrDefault(r => r is not null && r.State == PluginConnectionState.Refused
+        return results.FirstOrDefault(r => r is not null && r.State == PluginConnectionState.Failed
                                                          && r.Definitive)
                ?? results.FirstOrDefault(r => r.State != PluginConnectionState.Connected)
                ?? PluginConnectionResult.Connected;

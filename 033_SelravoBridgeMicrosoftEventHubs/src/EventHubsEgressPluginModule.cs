@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Selravo.Bridge.Abstractions;
 using Selravo.Core.Plugins.Abstractions;
-using Selravo.Core.UI.Abstractions;
 
 namespace Selravo.Bridge.Microsoft.EventHubs;
 
@@ -50,7 +49,7 @@ public sealed class EventHubsEgressPluginModule :
 
         // Templated hub names are left out here, since only a row can resolve them, so an empty
         // list does not always mean a bad configuration.
-        var hubs = EventHubsConnectionCheck.HubsInUse(opts);
+        var hubs = EventHubsConnectionCheck.HubsInUse(opts, []);
         if (hubs.Count == 0)
         {
             // A templated hub passes because nothing can be checked before a row resolves it; with
@@ -62,9 +61,9 @@ public sealed class EventHubsEgressPluginModule :
                 : PluginTestResult.Failed(
                     "No event hub to check.",
                     sw.Elapsed,
-                    tested: "Event hub",
+                    criterion: "Event hub",
                     detail: "No subscription names an event hub and there is no default event hub.",
-                    fields: "DefaultEventHubName");
+                    field: "DefaultEventHubName");
         }
 
         // All hubs are probed at once, and one hub's failure never stops the others, because

@@ -174,14 +174,14 @@ public sealed class MySqlEgressDialect : ISqlEgressDialect
     /// <summary>Normalises the hub value to the CLR type of its staging column.</summary>
     private static object Coerce(SqlEgressValueKind kind, object value) => kind switch
     {
-        SqlEgressValueKind.Text => value as string ?? value.ToString() ?? string.Empty,
+        SqlEgressValueKind.InstanceUri => value as string ?? value.ToString() ?? string.Empty,
         // DATETIME keeps no zone: UTC, normalised here.
         SqlEgressValueKind.Timestamp => (value is DateTime dt
                 ? dt.Kind == DateTimeKind.Local ? dt.ToUniversalTime() : dt
                 : value is DateTimeOffset dto ? dto.UtcDateTime : Convert.ToDateTime(value)),
         SqlEgressValueKind.Double => Convert.ToDouble(value),
-        SqlEgressValueKind.Int64 => Convert.ToInt64(value),
-        SqlEgressValueKind.Boolean => Convert.ToBoolean(value),
+        SqlEgressValueKind.Long => Convert.ToInt64(value),
+        SqlEgressValueKind.Bool => Convert.ToBoolean(value),
         _ => value.ToString() ?? string.Empty,
     };
 
@@ -193,19 +193,19 @@ public sealed class MySqlEgressDialect : ISqlEgressDialect
     {
         SqlEgressValueKind.Timestamp => typeof(DateTime),
         SqlEgressValueKind.Double => typeof(double),
-        SqlEgressValueKind.Int64 => typeof(long),
-        SqlEgressValueKind.Boolean => typeof(bool),
+        SqlEgressValueKind.Long => typeof(long),
+        SqlEgressValueKind.Bool => typeof(bool),
         _ => typeof(string),
     };
 
     /// <summary>MySQL type per surface.</summary>
     private static string ColumnType(SqlEgressValueKind kind) => kind switch
     {
-        SqlEgressValueKind.Text => "varchar(450)",
+        SqlEgressValueKind.InstanceUri => "varchar(450)",
         SqlEgressValueKind.Timestamp => "datetime(6)",
         SqlEgressValueKind.Double => "double",
-        SqlEgressValueKind.Int64 => "bigint",
-        SqlEgressValueKind.Boolean => "tinyint(1)",
+        SqlEgressValueKind.Long => "bigint",
+        SqlEgressValueKind.Bool => "tinyint(1)",
         _ => "longtext",
     };
 

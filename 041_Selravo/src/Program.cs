@@ -120,6 +120,14 @@ app.Lifetime.ApplicationStarted.Register(() => app.Services.GetRequiredService<I
 // Children are stopped while the host's services are still alive (their stops are recorded as activity).
 app.Lifetime.ApplicationStopping.Register(() => app.Services.GetRequiredService<Service>().Dispose());
 
+// The Bootstrap asks the Starter to stop with a line on stdin; end of input is no such request.
+if (Console.IsInputRedirected)
+    _ = Task.Run(async () =>
+    {
+        if (await Console.In.ReadLineAsync() is not null)
+            app.Lifetime.StopApplication();
+    });
+
 app.Run();
 
 /// <summary>The Starter's entry point (public for in-process tests).</summary>

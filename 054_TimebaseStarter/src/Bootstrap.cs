@@ -8,17 +8,15 @@ using System.ServiceProcess;
 namespace Selravo.Starter
 {
     /// <summary>
-    /// Windows service that hosts Selravo.Starter.dll in a child "dotnet" process and relays its
-    /// stdout and stderr to this process's console.
+    /// Windows service that hosts Selravo.Starter.dll in a child "dotnet" process (through
+    /// <see cref="StarterHost"/>) and relays its stdout and stderr to this process's console.
     /// </summary>
     internal class Bootstrap : System.ServiceProcess.ServiceBase
     {
         private const int SERVICE_ACCEPT_PRESHUTDOWN = 0x100;
         private const int SERVICE_CONTROL_PRESHUTDOWN = 0xF;
 
-        private Process _bootstrapProcess;
-
-        private bool _stopped = false;
+        private readonly StarterHost _starter = new();
 
         private System.ComponentModel.IContainer components;
 
@@ -29,33 +27,7 @@ namespace Selravo.Starter
 
         protected override void OnStart(string[] args)
         {
-            // Services start with the system directory as the working directory, so the relative
-            // DLL path below only resolves after switching to the executable's folder.
-            System.IO.Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location));
-
-            // Arguments are joined with spaces unquoted, so an argument containing a space reaches
-            // the child split in two.
-            var startInfo = new ProcessStartInfo("dotnet", string.Join(" ", new[]{"\"Selravo.Starter.dll\"" }.Concat(args)))
-            {
-                CreateNoWindow = true,
-                ErrorDialog = false,
-                RedirectStandardError = true,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-                WindowStyle = ProcessWindowStyle.Hidden
-            };
-
-            _bootstrapProcess = new Process();
-            _bootstrapProcess.OutputDataReceived += (sender, e) => { Console.WriteLine(e.Data); };
-            _bootstrapProcess.ErrorDataReceived += (sender, e) => { Console.WriteLine(e.Data); };
-
-            _bootstrapProcess.StartInfo = startInfo;
-            _bootstrapProcess.Start();
-            // Asynchronous reads keep both redirected pipes drained; a full pipe would block the
-            // child's writes.
-            _bootstrapProcess.BeginErrorReadLine();
-            _bootstrapProcess.BeginOutputReadLine();
+            _starter.Start(args);
 
             // Must run before the service reports started, since accepted commands are read from
             // ServiceBase's private field when status is sent.
@@ -66,36 +38,8 @@ namespace Selravo.Starter
 
         protected override void OnStop()
         {
-            // Both stop and pre-shutdown reach here, so the flag makes a second call return before
-            // touching a disposed process.
-            if (_stopped)
-            {
-                return;
-            }
-            _stopped = true;
-
-            try
-            {
-                // Attempt graceful shutdown
-                _bootstrapProcess.StandardInput.WriteLine();
-                // An empty line on stdin is the child's request to exit; waits up to 40000 ms,
-                // i.e. forty seconds.
-                _bootstrapProcess.WaitForExit(40000);
-            }
-            catch (Exception)
-            {
-                // ignored
-            }
-
-            //
-            // Otherwise ... kill :-)
-            //
-            if (!_bootstrapProcess.HasExited)
-            {
-                _bootstrapProcess.Kill();
-            }
-
-            _bootstrapProcess.Dispose();
+            // Both stop and pre-shutdown reach here; the host makes a second stop a no-op.
+            _starter.Stop();
             base.OnStop();
         }
 

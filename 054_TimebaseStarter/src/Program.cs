@@ -7,20 +7,20 @@ namespace Selravo.Starter
     {
         private static void Main(string[] args)
         {
-            var manager = new Bootstrap();
-
             // Run from a console, the first key stops the child and a second key closes the
-            // window, so the final output stays readable.
+            // window, so the final output stays readable. The Windows service wrapper is not
+            // needed (nor available off Windows) there: the Starter is hosted directly.
             if (Environment.UserInteractive)
             {
+                var starter = new StarterHost();
                 Console.WriteLine("Bootstrap service starting");
-                manager.StartService(args);
+                starter.Start(args);
                 Console.WriteLine("Bootstrap service started");
 
                 Console.ReadKey();
 
                 Console.WriteLine("Bootstrap service stopping");
-                manager.StopService();
+                starter.Stop();
                 Console.WriteLine("Bootstrap service stopped");
 
                 Console.ReadKey();
@@ -29,7 +29,7 @@ namespace Selravo.Starter
             }
 
             // Blocks until the service control manager stops the service.
-            ServiceBase.Run(manager);
+            ServiceBase.Run(new Bootstrap());
         }
     }
 }

@@ -1,4 +1,3 @@
-using Selravo.Core.API;
 
 namespace Selravo.Connect;
 
@@ -33,7 +32,7 @@ public sealed record AddConnectorResult(ConnectorInstanceConfig? Instance, strin
     /// </summary>
     /// <param name="refusal">The refusal the host returned.</param>
     /// <returns>A refused <see cref="AddConnectorResult"/> with <see cref="ModeRefusal"/> set.</returns>
-    public static AddConnectorResult Invalid(HostSettings.ConnectionAuthModeRefusal refusal) =>
+    public static AddConnectorResult Invalid(global::Selravo.Core.API.HostSettings.ConnectionAuthModeRefusal refusal) =>
         new(null, refusal.Message) { ModeRefusal = refusal };
 
     /// <summary>
@@ -48,7 +47,7 @@ public sealed record AddConnectorResult(ConnectorInstanceConfig? Instance, strin
     /// The refused authentication mode, when the Add was refused for that and not for another reason.
     /// </summary>
     /// <example><c>new AddConnectorResult(null, message) { ModeRefusal = refusal }</c></example>
-    public HostSettings.ConnectionAuthModeRefusal? ModeRefusal { get; init; }
+    public global::Selravo.Core.API.HostSettings.ConnectionAuthModeRefusal? ModeRefusal { get; init; }
 
     /// <summary>
     /// Whether the request named no plugin type, where <see cref="ModeRefusal"/> says the same of the mode.

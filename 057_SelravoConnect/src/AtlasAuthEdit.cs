@@ -1,4 +1,3 @@
-using Selravo.Core.API;
 using Selravo.Core.Auth;
 
 namespace Selravo.Connect;
@@ -18,7 +17,7 @@ namespace Selravo.Connect;
 public sealed record AtlasAuthEdit(
     ConnectionAuthMode? Mode,
     string? ClientId,
-    HostSettings.SecretUpdate ClientSecret,
+    global::Selravo.Core.API.HostSettings.SecretUpdate ClientSecret,
     string? IdPHost,
     int? IdPPort,
     bool? IdPUseTls);

@@ -24,7 +24,7 @@ public sealed class AtlasConfig
     [Display(Name = "Description", Description = "What this target is for. Free text - nothing reads it.", Order = 3)]
     public string? Description { get; set; }
 
-    [PropertyFieldType(PropertyFieldType.HostName)]
+    [PropertyFieldType(PropertyFieldType.Host)]
     [Display(Name = "Host", Description = "Hostname or IP address of the Atlas.", Prompt = "e.g. localhost", Order = 3)]
     public string? Host { get; set; }
 

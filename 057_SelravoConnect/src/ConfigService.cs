@@ -316,7 +316,7 @@ public sealed class ConfigService : IDisposable
 				Id = SurrogateId.MintUnique("atl_", atlases.Select(existing => existing.Id).ToHashSet(StringComparer.Ordinal)),
 				Name = safeName,
 				Alias = string.IsNullOrWhiteSpace(alias) ? ConnectorAlias.Derive(safeName, AtlasAliasesInUse()) : alias.Trim(),
-				Auth = new ConnectionAuthSettings { Mode = ConnectionAuthMode.Auto }
+				Auth = new ConnectionAuthSettings { Mode = ConnectionAuthMode.Host }
 			};
 			atlases.Add(a);
 			_logger.LogInformation("{Component} added atlas '{Id}' (name '{Name}', alias '{Alias}')", Component, a.Id, a.Name, a.Alias ?? "(none)");

@@ -113,7 +113,7 @@ public sealed class ConnectorAtlasLinks : IAsyncDisposable
             target.Host, target.Port, target.UseTls,
             auth?.Mode, auth?.ClientId, auth?.ClientSecret,
             auth?.IdP?.Host, auth?.IdP?.Port, auth?.IdP?.UseTls,
-            ConnectionAuthFingerprint.HostPart(auth?.Mode ?? ConnectionAuthMode.Adaptive, host));
+            ConnectionAuthFingerprint.HostPart(auth?.Mode ?? ConnectionAuthMode.Off, host));
         // Only the SHA-256 hex digest leaves this method, so the client secret never appears in
         // the fingerprint string that is compared.
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(fp)));

@@ -6,6 +6,7 @@ using Selravo.Core.Configuration;
 using Selravo.Core.Host.Licensing;
 using Selravo.Core.Host.Plugins;
 using Selravo.Core.Plugins;
+using Selravo.Core.UI.Contracts;
 
 namespace Selravo.Connect;
 
@@ -27,7 +28,7 @@ public static class ConnectorEndpoints
         builder.MapGroup("/app").MapHostSettingsEndpoints(configuration, authEnabled: authEnabled);
         builder.MapGroup("/app").MapAtlasEndpoints(authEnabled);
         builder.MapGroup("/app").MapConnectorEndpoints(authEnabled);
-        builder.MapSelravoPlugins(authEnabled: authEnabled);
+        builder.MapSelravoPlugins(gateMutations: authEnabled);
         builder.MapGroup("/app").MapActivityEndpoints(authEnabled: authEnabled);
         builder.MapGroup("/app").MapIssuesEndpoints(authEnabled, configuration);
         builder.MapConnectorLogStream(configuration);

@@ -271,7 +271,7 @@ public class ConnectorWorker : BackgroundService, IConnectablePlugin
         var fingerprint = TargetFingerprint(target);
         // Only automatic sign-in depends on the connector host's identity, so only then does a
         // change to that identity count as a reason to reconnect.
-        if ((target.Config.Auth ?? new AtlasAuthOptions()).Mode != ConnectionAuthMode.Automatic)
+        if ((target.Config.Auth ?? new AtlasAuthOptions()).Mode != ConnectionAuthMode.Host)
             return fingerprint;
 
         var identity = PulseConnection.HostIdentity(_configuration, "Connect");
@@ -436,11 +436,11 @@ public class ConnectorWorker : BackgroundService, IConnectablePlugin
         connection.On<IReadOnlyList<SubscriptionRequest>, IReadOnlyList<SubscriptionAck>>("Subscribe", requests =>
         {
             var acks = _manager.Subscribe(requests);
-            // Track every accepted subscription (Ok or AlreadyExists) so a
+            // Track every accepted subscription (Active) so a
             // later session change can prune exactly what we registered
             // against the live subscription set on the connector side.
             foreach (var ack in acks)
-                if (ack.Status is SubscriptionStatus.Ok or SubscriptionStatus.AlreadyExists)
+                if (ack.Status is SubscriptionStatus.Active)
                     _activeSubscriptionIds.TryAdd(ack.SubscriptionId, 0);
             return acks;
         });

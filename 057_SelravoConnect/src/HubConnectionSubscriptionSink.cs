@@ -54,9 +54,9 @@ public sealed class HubConnectionSubscriptionSink : ISubscriptionSink
                 subscriptionId, conn?.State.ToString() ?? "<null>");
             return;
         }
-        // Only Error statuses are counted in route activity; every status is still forwarded to
+        // Only Faulted statuses are counted in route activity; every status is still forwarded to
         // Atlas.
-        if (status == SubscriptionStatus.Error)
+        if (status == SubscriptionStatus.Faulted)
         {
             _routeActivity.RecordError(subscriptionId);
         }

@@ -35,11 +35,11 @@ public static class CollectorEndpoints
 
         // Each call opens its own "/app" group, so one set of endpoints adds no group-level
         // filters to another.
-        builder.MapGroup("/app").MapHistorianEndpoints(gateMutations: authEnabled);
-        builder.MapGroup("/app").MapCollectorsAppEndpoints(gateMutations: authEnabled);
-        builder.MapGroup("/app").MapActivityEndpoints(gateMutations: authEnabled);
+        HistorianAppEndpoints.MapHistorianEndpoints(builder.MapGroup("/app"), authEnabled);
+        builder.MapGroup("/app").MapCollectorsAppEndpoints(authEnabled);
+        ActivityAppEndpoints.MapActivityEndpoints(builder.MapGroup("/app"), authEnabled);
         builder.MapSelravoPlugins(gateMutations: authEnabled);
-        builder.MapGroup("/app").MapHostSettingsEndpoints(configuration, gateMutations: authEnabled);
+        builder.MapGroup("/app").MapHostSettingsEndpoints(configuration, authEnabled);
 
         builder.MapCollectorLogStream(configuration);
 

@@ -60,7 +60,7 @@ namespace Selravo.Collector
         /// <summary>
         /// Holds at most 120 samples of 5 seconds each, so the history spans about ten minutes.
         /// </summary>
-        private readonly ConcurrentQueue<(DateTime timestamp, double tvqsPerSec)> _throughputHistory = new();
+        private readonly ConcurrentQueue<(DateTime Timestamp, double TagsPerSecond)> _throughputHistory = new();
         private readonly TimeSpan _heartbeatPeriod = TimeSpan.FromSeconds(ThroughputBucketSecs);
 
         private readonly Selravo.Core.Plugins.Abstractions.IPluginHealthReporter _health;
@@ -78,7 +78,7 @@ namespace Selravo.Collector
         /// <summary>
         /// Copied to a list so callers never enumerate the live queue while the heartbeat trims it.
         /// </summary>
-        public IReadOnlyList<(DateTime timestamp, double tvqsPerSec)> ThroughputHistory => _throughputHistory.ToList().AsReadOnly();
+        public IReadOnlyList<(DateTime Timestamp, double TagsPerSecond)> ThroughputHistory => _throughputHistory.ToList().AsReadOnly();
         internal ICollectorPlugin? Plugin => _plugin;
 
         /// <summary>
@@ -309,7 +309,7 @@ namespace Selravo.Collector
                     {
                         await client.StatusAsync(
                             dataset,
-                            Selravo.Historian.Client.Client.StatusTypes.CollectorStopped,
+                            Selravo.Historian.Client.Client.StatusTypes.Stopped,
                             StatusIdentity.id,
                             StatusIdentity.type,
                             CancellationToken.None,
@@ -369,7 +369,7 @@ namespace Selravo.Collector
                     {
                         await client.StatusAsync(
                             dataset,
-                            Selravo.Historian.Client.Client.StatusTypes.Heartbeat,
+                            Selravo.Historian.Client.Client.StatusTypes.Running,
                             StatusIdentity.id,
                             StatusIdentity.type,
                             cancellationToken,
@@ -556,7 +556,7 @@ namespace Selravo.Collector
                 {
                     await client.StatusAsync(
                         dataset,
-                        Selravo.Historian.Client.Client.StatusTypes.CollectorDisconnected,
+                        Selravo.Historian.Client.Client.StatusTypes.Failure,
                         StatusIdentity.id,
                         StatusIdentity.type,
                         ct,

@@ -11,7 +11,7 @@ namespace Selravo.Collector;
 /// proposed settings block. It never starts the plugin and uses a temporary data folder
 /// that is removed on dispose.
 /// </summary>
-internal sealed class CollectorProbeContext : ICollectorPluginContext
+internal sealed class CollectorProbeContext : ICollectorPluginContext, IDisposable
 {
     private bool _disposed;
 

@@ -98,10 +98,10 @@ public sealed class CollectorSupervisor : IAsyncDisposable
         // isModuleInUse lets the plugin host ask whether any registered instance still depends on
         // a module before it acts on that module.
         _pluginManager.SetReconcileHooks(
-            onModuleChanged: async (_, __) => await ReconcileAsync(),
+            onModulesReconciled: async (_, __) => await ReconcileAsync(),
             isModuleInUse: module => _registry.IsModuleInUse(module));
 
-        // Import and delete stop the instance with dispose: true before the config row changes, so
+        // Import and delete stop the instance with waitForTeardown: true before the config row changes, so
         // the following reconcile finds no deployed instance for that id.
         _configService.OnBeforeInstanceMutation = (id, _) => StopAndDisposeAsync(id);
 
@@ -174,7 +174,7 @@ public sealed class CollectorSupervisor : IAsyncDisposable
     public Task StopAndDisposeAsync(string id)
     {
         _logger.LogInformation("{Component} stopping instance '{Id}' (pre-mutation)", Component, id);
-        return _deployer.UndeployAsync(id, dispose: true);
+        return _deployer.UndeployAsync(id, waitForTeardown: true);
     }
 
     // Public read-surface — controllers get _supervisor.Instances
@@ -254,9 +254,9 @@ public sealed class CollectorSupervisor : IAsyncDisposable
         {
             _logger.LogInformation("{Component} removing instance '{Id}'", Component, instance.Id);
             await RecordFromInstanceAsync(instance, ActivityReason.InstanceRemoved, "Stopped");
-            // Removal undeploys with dispose: false, unlike the pre-mutation and shutdown paths,
-            // which pass dispose: true.
-            await _deployer.UndeployAsync(instance.Id, dispose: false);
+            // Removal undeploys with waitForTeardown: false, unlike the pre-mutation and shutdown paths,
+            // which pass waitForTeardown: true.
+            await _deployer.UndeployAsync(instance.Id, waitForTeardown: false);
             // The runtime row is removed after the undeploy, so any status pushes raised during
             // the undeploy can still resolve the row.
             _runtime.Remove(instance.Id);
@@ -280,35 +280,35 @@ public sealed class CollectorSupervisor : IAsyncDisposable
                 {
                     _logger.LogInformation("{Component} stopping instance '{Id}'", Component, config.Id);
                     // Stopping is published before the disable so dashboards see the transition.
-                    // Stopped below is set whether or not an instance existed, so a disabled row
-                    // never keeps a Failed or Watching state.
+                    // Disabled below is set whether or not an instance existed, so a disabled row
+                    // never keeps a Failed or RetryExhausted state.
                     _runtime.SetState(config.Id, config.Type ?? "", PluginInstanceState.Stopping);
                     await _deployer.DisableAsync(config.Id);
                     await RecordAsync(config, ActivityReason.AdminStopped, "Stopped");
                 }
                 else
                     _logger.LogWarning("{Component} instance '{Id}' is configured but disabled ('enabled': false), so it is not running", Component, config.Id);
-                _runtime.SetState(config.Id, config.Type ?? "", PluginInstanceState.Stopped);
+                _runtime.SetState(config.Id, config.Type ?? "", PluginInstanceState.Disabled);
                 continue;
             }
 
             // A binding version of 0 means no binding exists for the type, and it never forces a
             // rebuild. There are two rebind cases. One is a running or faulted row whose recorded
-            // non-zero version differs from the current one. The other is a Failed or Watching row
+            // non-zero version differs from the current one. The other is a Failed or RetryExhausted row
             // with nothing deployed that was recorded with version 0 and now has a binding.
             var bindingVersion = _bindingVersionOf(config.Type ?? "");
             // Plugin binding was replaced by a host redeploy while this instance was running. Do NOT wait for the admin to touch the config file —
             // force a full rebuild on the new binding.
-            // A Failed or Watching row that never had a binding gets another ladder the moment the binding
+            // A Failed or RetryExhausted row that never had a binding gets another ladder the moment the binding
             // materialises, even when its hash is unchanged.
             var needsRebindRestart = bindingVersion != 0
                 && cur is not null
                 && (cur.BindingVersion > 0 && cur.BindingVersion != bindingVersion
-                    || inst is null && cur is { BindingVersion: 0, State: PluginInstanceState.Failed or PluginInstanceState.Watching });
+                    || inst is null && cur is { BindingVersion: 0, State: PluginInstanceState.Failed or PluginInstanceState.RetryExhausted });
 
-            // A Watching row with no deployed instance stays untouched until a binding appears.
+            // A RetryExhausted row with no deployed instance stays untouched until a binding appears.
             // The rebind check above is the only way out of this state.
-            if (inst is null && needsRebindRestart is false && cur?.State is PluginInstanceState.Watching)
+            if (inst is null && needsRebindRestart is false && cur?.State is PluginInstanceState.RetryExhausted)
             {
                 continue;                                             // still waiting for its plugin binding to appear
             }
@@ -324,7 +324,7 @@ public sealed class CollectorSupervisor : IAsyncDisposable
             // Clearing the retry count here means a binding that arrives after the fault starts
             // the backoff from the first attempt, not from the exhausted ladder.
             if (inst is null && needsRebindRestart
-                && cur is { State: PluginInstanceState.Failed or PluginInstanceState.Watching })
+                && cur is { State: PluginInstanceState.Failed or PluginInstanceState.RetryExhausted })
             {
                 _logger.LogInformation("{Component} instance '{Id}' was {State} and its plugin binding was reloaded; retrying it now with a fresh retry ladder",
                     Component, config.Id, cur.State);
@@ -450,10 +450,10 @@ public sealed class CollectorSupervisor : IAsyncDisposable
 
         var runningInstances = _registry.All();
         _logger.LogInformation("{Component} stopping {Count} instance(s)", Component, runningInstances.Count);
-        // Shutdown undeploys with dispose: true for every instance the registry still holds,
+        // Shutdown undeploys with waitForTeardown: true for every instance the registry still holds,
         // whether running or faulted.
         foreach (var inst in runningInstances)
-            await _deployer.UndeployAsync(inst.Id, dispose: true);
+            await _deployer.UndeployAsync(inst.Id, waitForTeardown: true);
 
         _lifetime.Dispose();
     }

@@ -132,12 +132,12 @@ internal sealed class HistorianInstance :
         return new[]
         {
             new DatasourceDescriptor(
-                Id: $"historian:{Id}",
+                DatasourceId: $"historian:{Id}",
                 Parameters: Array.Empty<ParameterDescriptor>(),
                 BindingPaths: bindingSnapshot.ToArray(),
-                WireFormTemplates: wireFormSnapshot.ToArray(),
-                PollInterval: null,
-                PreferredCadence: null,
+                Templates: wireFormSnapshot.ToArray(),
+                AllowedLatency: null,
+                HeartbeatInterval: null,
                 Alias: _context.Alias),
         };
     }
@@ -224,9 +224,9 @@ internal sealed class HistorianInstance :
                 // claim an accept we could never fulfil.
                 acks[i] = new SubscriptionAck(
                     request.SubscriptionId,
-                    SubscriptionStatus.Rejected,
+                    SubscriptionStatus.NotSupported,
                     PushdownResidual.Empty,
-                    Reason: "Historian datasource: subscription sink has not been attached to this plugin instance.");
+                    Error: "Historian datasource: subscription sink has not been attached to this plugin instance.");
                 continue;
             }
             // Catalog paths are checked before the template match, so a topic path is rejected
@@ -237,18 +237,18 @@ internal sealed class HistorianInstance :
                 // so reject rather than pretend nothing changes.
                 acks[i] = new SubscriptionAck(
                     request.SubscriptionId,
-                    SubscriptionStatus.Rejected,
+                    SubscriptionStatus.NotSupported,
                     PushdownResidual.Empty,
-                    Reason: "Historian datasource: catalog/topic paths do not support live subscriptions in v1.");
+                    Error: "Historian datasource: catalog/topic paths do not support live subscriptions in v1.");
                 continue;
             }
             if (!TryMatchTemplate(templates, request.BindingPath, out string dataset, out string tag))
             {
                 acks[i] = new SubscriptionAck(
                     request.SubscriptionId,
-                    SubscriptionStatus.Rejected,
+                    SubscriptionStatus.NotSupported,
                     PushdownResidual.Empty,
-                    Reason: "Historian datasource: only per-tag template paths ({Id}/{Dataset}/{Tag}) support live subscriptions.");
+                    Error: "Historian datasource: only per-tag template paths ({Id}/{Dataset}/{Tag}) support live subscriptions.");
                 continue;
             }
 
@@ -262,7 +262,7 @@ internal sealed class HistorianInstance :
                 {
                     // Idempotent: a re-subscribe by a known id is a no-op accept. Don't bump the
                     // registry count again.
-                    acks[i] = new SubscriptionAck(request.SubscriptionId, SubscriptionStatus.Accepted, PushdownResidual.Empty);
+                    acks[i] = new SubscriptionAck(request.SubscriptionId, SubscriptionStatus.Active, PushdownResidual.Empty, null);
                     continue;
                 }
                 // Both maps change under _subLock, so _subToTag and _tagToSubs always agree on
@@ -282,7 +282,7 @@ internal sealed class HistorianInstance :
                 }
             }
 
-            acks[i] = new SubscriptionAck(request.SubscriptionId, SubscriptionStatus.Accepted, PushdownResidual.Empty);
+            acks[i] = new SubscriptionAck(request.SubscriptionId, SubscriptionStatus.Active, PushdownResidual.Empty, null);
             toOpen.Add((request, key, firstSubscriber));
         }
 
@@ -880,7 +880,7 @@ internal sealed class HistorianInstance :
         {
             new DateTimeColumn("Timestamp", null, new long[] { tvq.Timestamp.ToUniversalTime().Ticks }),
             valueColumn,
-            new IntColumn("Quality", null, new[] { tvq.Quality }),
+            new IntColumn("Quality", null, new[] { (int)tvq.Quality }),
         });
     }
 
@@ -1060,7 +1060,7 @@ internal sealed class HistorianInstance :
             return FullResidual(new CompoundRowSet(0, Array.Empty<Column>()));
         }
 
-        TVQsResponse response;
+        TVQsResponse? response;
         try
         {
             // Refresh the token once if the Historian rejects it.
@@ -1082,7 +1082,7 @@ internal sealed class HistorianInstance :
             return FullResidual(new CompoundRowSet(0, Array.Empty<Column>()));
         }
 
-        TagDataEnvelope? envelope = response.Tags?.FirstOrDefault(e => e.TagInfo.Name == tagname);
+        TagDataEnvelope? envelope = response?.Tags?.FirstOrDefault(e => e.TagInfo.Name == tagname);
         // A missing envelope or an empty data list gives zero rows instead of an error.
         if (envelope is null || envelope.Value.Data is null || envelope.Value.Data.Count == 0)
         {
@@ -1217,13 +1217,13 @@ internal sealed class HistorianInstance :
         {
             sw.Stop();
             return PluginTestResult.Failed(
-                Reason: "No datasets configured - add at least one entry to enable Test.",
-                Duration: sw.Elapsed,
-                Errors: new[]
+                summary: "No datasets configured - add at least one entry to enable Test.",
+                elapsed: sw.Elapsed,
+                errors: new[]
                 {
-                    new PluginTestError(Code: "Datasets configured", Message: "No datasets configured - add at least one entry to enable Test.", Field: "Datasets"),
+                    new PluginTestError(Criterion: "Datasets configured", Detail: "No datasets configured - add at least one entry to enable Test.", Field: "Datasets"),
                 },
-                Detail: new Dictionary<string, string>(StringComparer.Ordinal)
+                diagnostics: new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["host"] = opts.Host,
                     ["port"] = opts.Port.ToString(),
@@ -1250,9 +1250,9 @@ internal sealed class HistorianInstance :
             }
 
             return PluginTestResult.Passed(
-                Reason: $"Historian reachable at {opts.Host}:{opts.Port}; dataset '{probeDataset}' returned {totalTags} tag(s).",
-                Duration: sw.Elapsed,
-                Detail: new Dictionary<string, string>(StringComparer.Ordinal)
+                summary: $"Historian reachable at {opts.Host}:{opts.Port}; dataset '{probeDataset}' returned {totalTags} tag(s).",
+                elapsed: sw.Elapsed,
+                diagnostics: new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["host"] = opts.Host,
                     ["port"] = opts.Port.ToString(),
@@ -1270,13 +1270,13 @@ internal sealed class HistorianInstance :
         {
             sw.Stop();
             return PluginTestResult.Failed(
-                Reason: "Historian probe failed: " + ex.Message,
-                Duration: sw.Elapsed,
-                Errors: new[]
+                summary: "Historian probe failed: " + ex.Message,
+                elapsed: sw.Elapsed,
+                errors: new[]
                 {
-                    new PluginTestError(Code: "Connectivity", Message: ex.GetType().Name + ": " + ex.Message, Field: null),
+                    new PluginTestError(Criterion: "Connectivity", Detail: ex.GetType().Name + ": " + ex.Message, Field: null),
                 },
-                Detail: new Dictionary<string, string>(StringComparer.Ordinal)
+                diagnostics: new Dictionary<string, string>(StringComparer.Ordinal)
                 {
                     ["host"] = opts.Host,
                     ["port"] = opts.Port.ToString(),
@@ -1357,7 +1357,7 @@ internal sealed class HistorianInstance :
             "the Historian",
             label,
             SourcesPage,
-            sendsToken: auth?.SendsToken,
+            tokenSent: auth?.SendsToken,
             hostSignInOff: auth?.HostSignInOff ?? false).ToResult();
     }
 
@@ -1606,13 +1606,13 @@ internal sealed class HistorianInstance :
         // Every instance shares this directory under the temp path.
         var clientConfigDir = Path.Combine(Path.GetTempPath(), "selravo-connector-historian");
         return new Client(
-            config: serverConfig,
+            clientConfig: serverConfig,
             clientName: opts.ClientName,
-            clientConfigDir: clientConfigDir,
+            storeForwardPath: clientConfigDir,
             logger: loggerFactory.CreateLogger("Selravo.Historian.Client"),
             hostIdentity: () => ToCoreIdentity(context.HostIdentity),
             // The client names its connection after the source the tile shows.
-            connectionName: new ClientConnectionName(SourceLabel(context), SourcesPage));
+            connection: new ClientConnectionName(SourceLabel(context), SourcesPage));
     }
 
     /// <summary>
@@ -1630,12 +1630,12 @@ internal sealed class HistorianInstance :
         host is null
             ? null
             : new PulseHostIdentity(
-                Enabled: host.Enabled,
+                AuthEnabled: host.Enabled,
                 ClientId: host.ClientId,
                 ClientSecret: host.ClientSecret,
-                IdPHost: host.IdPHost,
-                IdPPort: host.IdPPort,
-                IdPUseTls: host.IdPUseTls);
+                Host: host.IdPHost,
+                Port: host.IdPPort,
+                UseTls: host.IdPUseTls);
 
     private static ConnectorRangeResponse WholeRequestResidualEmpty(ConnectorRangeRequest request)
     {

@@ -13,7 +13,7 @@ namespace Selravo.Connect.Selravo.Historian;
 /// (<c>Auth:Mode</c>) and its credential subfields, which are bound at instance creation
 /// (see <see cref="BindOptions"/>).
 /// </summary>
-public sealed class HistorianPluginModule : IConnectorPluginModule
+public sealed class HistorianPluginModule : IConnectorPluginModule, ITestablePlugin<IConnectorPluginContext>
 {
     // Auth sub-record key. The discriminator is hand-read via the shared ConfigurationText.Of;
     // the remaining fields bind through PluginSettings.BindSettings<HistorianOptions>().

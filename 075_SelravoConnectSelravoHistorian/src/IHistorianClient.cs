@@ -48,8 +48,8 @@ internal sealed class HistorianClientAdapter(Hub inner) : IHistorianClient
     public Task<Dictionary<string, List<Tag>>> GetTagsAsync(string dataset, string? contains, CancellationToken cancellationToken)
         => inner.GetTagsAsync(dataset, contains, cancellationToken);
 
-    public Task<TVQsResponse?> GetDataAsync(string dataset, List<string> tagnames, DateTime start, DateTime end, CancellationToken cancellationToken)
-        => inner.GetDataAsync(dataset, tagnames, start, end, null, null, null, null, cancellationToken);
+    public async Task<TVQsResponse?> GetDataAsync(string dataset, List<string> tagnames, DateTime start, DateTime end, CancellationToken cancellationToken)
+        => await inner.GetDataAsync(dataset, tagnames, start, end, null, null, null, null, cancellationToken);
 
     public Task EnsureAuthenticatedAsync(CancellationToken cancellationToken) => inner.EnsureAuthenticatedAsync(cancellationToken);
 

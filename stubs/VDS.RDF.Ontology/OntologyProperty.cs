@@ -23,5 +23,8 @@ public class OntologyProperty : OntologyResource
 
     public bool AddRange(Uri range) => Assert(OntologyHelper.PropertyRange, _graph.CreateUriNode(range));
 
+    public bool AddSuperProperty(Uri superProperty) =>
+        Assert(OntologyHelper.PropertySubPropertyOf, _graph.CreateUriNode(superProperty));
+
     public bool AddDomain(OntologyClass domain) => Assert(OntologyHelper.PropertyDomain, domain.Resource);
 }

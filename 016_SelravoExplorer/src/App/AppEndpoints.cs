@@ -10,10 +10,6 @@ using Selravo.Explorer.Auth;
 using Selravo.Core.Activity;
 using Selravo.Core.API.Auth;
 using Selravo.Core.Licensing;
-using Selravo.Core.Time;
-using Selravo.Explorer.Infrastructure.Activity;
-using Selravo.Explorer.Infrastructure.Licensing;
-using Selravo.Explorer.Infrastructure.Session;
 using Selravo.Core.API.HostSettings;
 using Selravo.Explorer.Endpoints;
 using Selravo.Core.Configuration;
@@ -47,12 +43,12 @@ public static class AppEndpoints
         {
             if (!authEnabled)
             {
-                return Results.Ok(MeMapper.Map(ctx.User, authenticated: false, serverVersion: version));
+                return Results.Ok(MeMapper.Map(ctx.User, authEnabled: false, version: version));
             }
 
             if (ctx.User.Identity?.IsAuthenticated == true)
             {
-                return Results.Ok(MeMapper.Map(ctx.User, authenticated: true, serverVersion: version));
+                return Results.Ok(MeMapper.Map(ctx.User, authEnabled: true, version: version));
             }
 
             // Enabled auth with no signed-in user yields a bare 401 rather than a challenge

@@ -10,7 +10,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Selravo.Core.Configuration;
 using Selravo.Core.Host;
 using Selravo.Core.Licensing;
-using Selravo.Explorer.Infrastructure.Licensing;
 using Selravo.Explorer.Services;
 
 /// <summary>

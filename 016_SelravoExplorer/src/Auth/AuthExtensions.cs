@@ -29,7 +29,7 @@ public static class AuthExtensions
     /// <summary>
     /// True when authentication is configured.
     /// </summary>
-    public static bool IsAuthEnabled(Microsoft.Extensions.Configuration.IConfiguration configuration)
+    public static bool IsAuthEnabled(this Microsoft.Extensions.Configuration.IConfiguration configuration)
         => PulseConnection.IsAuthEnabled(configuration);
 
     /// <summary>Authorization policy names exposed by ASP.NET Core for endpoint hardening.</summary>

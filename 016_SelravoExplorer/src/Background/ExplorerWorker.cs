@@ -172,8 +172,8 @@ internal sealed class ExplorerWorker : BackgroundService
     }
 
     /// <summary>
-    /// An empty or null config hashes to an empty string. Only SSO mode mixes the host identity in,
-    /// so moving an SSO source to another host changes its hash and forces a redeploy.
+    /// An empty or null config hashes to an empty string. Only Host mode mixes the host identity in,
+    /// so moving a Host-mode source to another host changes its hash and forces a redeploy.
     /// </summary>
     internal static string ConfigHash(JsonNode? config, Func<PulseHostIdentity?> hostIdentity)
     {
@@ -181,10 +181,10 @@ internal sealed class ExplorerWorker : BackgroundService
         if (string.IsNullOrEmpty(json)) return string.Empty;
 
         var mode = AuthMode(config);
-        var host = mode == ConnectionAuthMode.Sso
+        var host = mode == ConnectionAuthMode.Host
             ? ConnectionAuthFingerprint.HostPart(mode, hostIdentity())
             : string.Empty;
-        // The host part is joined with a newline only when it is non-empty, so non-SSO hashes
+        // The host part is joined with a newline only when it is non-empty, so other modes' hashes
         // depend on the JSON alone.
         var fingerprint = host.Length == 0 ? json : json + "\n" + host;
         var hash = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(fingerprint));
@@ -195,10 +195,10 @@ internal sealed class ExplorerWorker : BackgroundService
     {
         var auth = Property(config, "Auth");
         var rawMode = Property(auth, "Mode");
-        // A missing Mode means None. A Mode that is present but not a string maps to -1, a value
+        // A missing Mode means Off. A Mode that is present but not a string maps to -1, a value
         // outside the named modes.
         if (rawMode is not JsonValue modeValue || !modeValue.TryGetValue<string>(out var value))
-            return rawMode is null ? ConnectionAuthMode.None : (ConnectionAuthMode)(-1);
+            return rawMode is null ? ConnectionAuthMode.Off : (ConnectionAuthMode)(-1);
 
         return StoredConnectionAuthMode.Parse(value);
     }

@@ -314,7 +314,7 @@ internal sealed class SourceSupervisor(
     {
         PluginInstanceState? current = states.Get(rec.Id)?.State;
 
-        if (current is PluginInstanceState.Deploying or PluginInstanceState.Running or PluginInstanceState.Undeploying)
+        if (current is PluginInstanceState.Starting or PluginInstanceState.Running or PluginInstanceState.Stopping)
         {
             return SettledAsync(rec.Id);
         }
@@ -388,7 +388,7 @@ internal sealed class SourceSupervisor(
     // True when the source holds something deployed or in-flight -- the things an
     // undeploy must tear down. Faulted and Suspended count as attempted.
     private static bool WasUpOrAttempted(PluginInstanceState? state) => state
-        is PluginInstanceState.Running or PluginInstanceState.Deploying or PluginInstanceState.Undeploying
+        is PluginInstanceState.Running or PluginInstanceState.Starting or PluginInstanceState.Stopping
         or PluginInstanceState.Faulted or PluginInstanceState.Suspended;
 
     private async Task DeployAndRecord(SourceRecord rec, ActivityReason reason, CancellationToken ct)
@@ -431,7 +431,7 @@ internal sealed class SourceSupervisor(
         // Disabled.
         string state = states.Get(rec.Id)?.State.ToString() ?? PluginInstanceState.Disabled.ToString();
         EntityRef entity = new(rec.Id, rec.Name, rec.Type);
-        return recorder.RecordAsync(entity, reason, state, detail, ct: ct);
+        return recorder.RecordAsync(entity, reason, state, detail, cancellationToken: ct);
     }
 
     // --- Deploy / undeploy ------------------------------------------------
@@ -443,7 +443,7 @@ internal sealed class SourceSupervisor(
 
     private async Task<DeployAttempt> DeployAsync(SourceRecord rec, CancellationToken ct)
     {
-        SetState(rec, PluginInstanceState.Deploying);
+        SetState(rec, PluginInstanceState.Starting);
 
         try
         {
@@ -513,7 +513,7 @@ internal sealed class SourceSupervisor(
 
     private async Task UndeployAsync(SourceRecord rec, bool removeState, CancellationToken ct)
     {
-        SetState(rec, PluginInstanceState.Undeploying);
+        SetState(rec, PluginInstanceState.Stopping);
 
         try
         {

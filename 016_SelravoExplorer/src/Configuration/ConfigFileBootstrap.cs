@@ -42,7 +42,7 @@ namespace Selravo.Explorer.Configuration;
 /// the document was written, or when there was nothing to write.
 /// </param>
 /// <param name="MigrationKind">
-/// What kind of upgrade the migration pipeline applied. <see cref="DocumentChangeKind.Auto"/> on a
+/// What kind of upgrade the migration pipeline applied. <see cref="DocumentChangeKind.Unchanged"/> on a
 /// fresh file and on a file already current.
 /// </param>
 internal sealed record ConfigFileBootstrap(
@@ -60,7 +60,7 @@ internal sealed record ConfigFileBootstrap(
     DocumentChangeKind MigrationKind)
 {
     /// <summary>Whether a migration step changed the document.</summary>
-    public bool Migrated => MigrationKind != DocumentChangeKind.Auto;
+    public bool Migrated => MigrationKind != DocumentChangeKind.Unchanged;
 
     /// <summary>
     /// The prepared document is on disk, or there was nothing to write.
@@ -68,11 +68,11 @@ internal sealed record ConfigFileBootstrap(
     public bool Persisted => UnpersistedJson is null;
 
     /// <summary>
-    /// An existing file received a <see cref="DocumentChangeKind.Destructive"/> migration that could
+    /// An existing file received a <see cref="DocumentChangeKind.Reshaped"/> migration that could
     /// not be written back.
     /// </summary>
     public bool Superseded =>
-        !Composed && MigrationKind == DocumentChangeKind.Destructive && UnpersistedJson is not null;
+        !Composed && MigrationKind == DocumentChangeKind.Reshaped && UnpersistedJson is not null;
 
     /// <summary>Whether this call changed the file on disk.</summary>
     public bool Wrote => Persisted && (Composed || Migrated || ToppedUpKeys.Count > 0);

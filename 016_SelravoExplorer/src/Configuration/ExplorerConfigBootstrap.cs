@@ -98,10 +98,10 @@ internal static class ExplorerConfigBootstrap
                 shippedVersion: shipped);
         }
 
-        // With no runner the document stays at its own version with kind Auto, so Moved is false
+        // With no runner the document stays at its own version with kind Unchanged, so Moved is false
         // and only composition or a top-up can cause a write.
         var migration = runner is null
-            ? new MigratedDocument(document, onDiskVersion, onDiskVersion, DocumentChangeKind.Auto)
+            ? new MigratedDocument(document, onDiskVersion, onDiskVersion, DocumentChangeKind.Unchanged)
             : Migrate(document, runner, fileName);
 
         document = migration.Json;
@@ -177,7 +177,7 @@ internal static class ExplorerConfigBootstrap
         SemVer versionAfterMigration = default,
         SemVer shippedVersion = default,
         bool topUpDeferred = false,
-        DocumentChangeKind migrationKind = DocumentChangeKind.Auto)
+        DocumentChangeKind migrationKind = DocumentChangeKind.Unchanged)
     {
         if (logger is not null)
         {

@@ -20,14 +20,11 @@ using Selravo.Core.Host.Licensing;
 using Selravo.Core.Host.Plugins;
 using Selravo.Explorer.App;
 using Selravo.Explorer.Auth;
-using Selravo.Explorer.Hosting.Sources;
 using Selravo.Explorer.Providers.Orchestrators;
 using Selravo.Explorer.Services;
 using Selravo.Explorer.Source.Abstractions.Interfaces;
 using Selravo.Explorer.Shared;
 using Selravo.Explorer.Validators;
-using Selravo.Explorer.Validators.Data;
-using Selravo.Explorer.Validators.Ordering;
 
 namespace Selravo.Explorer.Endpoints;
 
@@ -174,7 +171,7 @@ public static class ExplorerEndpoints
         {
             // A null override means "start at the source root". The children endpoint passes the
             // decoded node id in its place.
-            var result = await orchestrator.GetChildrenAsync(sourceId, nodeIdOverride: null, ct);
+            var result = await orchestrator.GetChildrenAsync(sourceId, parentId: null!, ct);
             return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
         })
             .WithName("GetRootNodesApp")
@@ -365,7 +362,7 @@ public static class ExplorerEndpoints
         })
             .WithName("GetSourcesApp")
             .WithSummary("Get all registered sources.")
-            .Produces<Source[]>(StatusCodes.Status200OK);
+            .Produces<Shared.Source[]>(StatusCodes.Status200OK);
         if (authEnabled)
             list.RequireAuthorization("UiAccess");
 
@@ -387,7 +384,7 @@ public static class ExplorerEndpoints
         })
             .WithName("GetSourceApp")
             .WithSummary("Get the full source projection (id, name, type, details).")
-            .Produces<Source>(StatusCodes.Status200OK);
+            .Produces<Shared.Source>(StatusCodes.Status200OK);
         if (authEnabled)
             get.RequireAuthorization("UiAccess");
 
@@ -410,7 +407,7 @@ public static class ExplorerEndpoints
         })
             .WithName("AddSourceApp")
             .WithSummary("Create a source (admin-only). The plugin is named by type, which is required and cannot be changed later; any details.$type is ignored.")
-            .Produces<Source>(StatusCodes.Status201Created)
+            .Produces<Shared.Source>(StatusCodes.Status201Created)
             .RefuseMissingOrChangedType()
             .RefuseUnknownAuthMode()
             .ValidateBody<AddSourceRequest>();

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using MediatR;
 using Selravo.Core.Domain.Abstractions;
-using Selravo.Explorer.Data;
 
 namespace Selravo.Explorer.Endpoints;
 

@@ -87,7 +87,7 @@ public static class ExplorerServiceExtensions
 
         // Blocks registration until the first plugin scan finishes, because the discovered modules
         // and their migrations are registered as singletons right below.
-        sourceHost.InitializeAsync().GetAwaiter().GetResult();
+        sourceHost.InitializeAsync(CancellationToken.None).GetAwaiter().GetResult();
         services.AddSingleton(sourceHost);
 
         // Modules from one assembly share it, so Distinct keeps library migrations from being
@@ -140,7 +140,7 @@ public static class ExplorerServiceExtensions
             return new PluginConnectionMonitor(
                 sp.GetRequiredService<PluginRuntimeStore>(),
                 () => instances.Snapshot().Select(si => new KeyValuePair<string, object?>(si.Id, si.Instance)),
-                logger: sp.GetRequiredService<ILoggerFactory>().CreateLogger<PluginConnectionMonitor>());
+                log: sp.GetRequiredService<ILoggerFactory>().CreateLogger<PluginConnectionMonitor>());
         });
         services.AddSingleton<Selravo.Core.Activity.IActivityBroadcaster, Selravo.Explorer.Services.ExplorerActivityBroadcaster>();
         services.AddSingleton<ISourceDeployer>(sp => new SourceDeployer(

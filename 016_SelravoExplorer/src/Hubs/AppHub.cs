@@ -67,7 +67,7 @@ internal sealed class AppHub : Hub<IAppHubClient>, IAppHubInvoke {
       throw new HubException(gather.Error.ToString());
     }
 
-    await foreach (var batch in Services.TableBatchProjector.Project(refs, gather.Value, batchRows: 64, staleThreshold: windowStart, ct: ct).ConfigureAwait(false)) {
+    await foreach (var batch in Services.TableBatchProjector.Project(refs, gather.Value, batchRows: 64, periodStart: windowStart, ct: ct).ConfigureAwait(false)) {
       yield return batch;
     }
   }

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Hosting;
 using Selravo.Core.Configuration;
 using Selravo.Core.Licensing;
 using Selravo.Core.Metrics;
-using Selravo.Explorer.Infrastructure.Licensing;
 using Selravo.Portal.Client;
 using Selravo.Portal.Shared.Licenses;
 using Selravo.Portal.Shared.Messages;

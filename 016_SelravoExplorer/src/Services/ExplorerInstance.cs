@@ -1,5 +1,4 @@
 using Selravo.Core.Licensing;
-using Selravo.Explorer.Infrastructure.Licensing;
 
 namespace Selravo.Explorer.Services;
 

@@ -10,6 +10,7 @@ using Selravo.Core.Logging;
 using Selravo.Core.Plugins;
 using Selravo.Core.Plugins.Abstractions;
 using SourceContracts = Selravo.Explorer.Source.Abstractions.Interfaces;
+using Selravo.Explorer.Migration.Sources;
 using Selravo.Explorer.Validators;
 
 namespace Selravo.Explorer.Services;
@@ -60,7 +61,7 @@ internal sealed class SourcePluginContextFactory
     public SourceContracts.ISourcePluginContext Create(SourceContracts.ISourcePluginModule module, string id)
     {
         // Fails fast: a source id without a record cannot get a context.
-        SourceConfigRecord? record = _configService.GetSourceRecord(id)
+        SourceRecordView? record = _configService.GetSourceRecord(id)
             ?? throw new InvalidOperationException($"No source record found for id '{id}'.");
 
         // The log identity the per-source logger factory is bound to.

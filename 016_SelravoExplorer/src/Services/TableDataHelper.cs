@@ -36,7 +36,7 @@ internal static class TableDataHelper
             // column positions stable.
             var points = result?.Values ?? [];
 
-            IList<IDataPoint> typedPoints = points.Select(tvq => CreateDataPoint(tvq)).Cast<IDataPoint>().ToList();
+            List<IDataPoint> typedPoints = points.Select(tvq => CreateDataPoint(tvq)).Cast<IDataPoint>().ToList();
 
             serverTranslations.AddRetrievedPointList(typedPoints);
         }

@@ -534,7 +534,7 @@ internal sealed class VisualConfigurationProvider : IHostedService
 
     private void WriteFileAtomic(string path, string content)
     {
-        ConfigFileWriter.WriteAtomic(path, content, onAttemptFailed: ex =>
+        ConfigFileWriter.WriteAtomic(path, content, onContention: ex =>
             {
                 _logger.LogWarning(ex, "{File} write contended; retrying.", Path.GetFileName(path));
             });
@@ -717,7 +717,7 @@ internal sealed class VisualConfigurationProvider : IHostedService
                 var (id, v) = kv;
                 var vType = v.VisualType;
                 var name = v.Name ?? $"Visual {id}";
-                children.Add(new InformationNode(id, name, vType, $"/visuals/{id}"));
+                children.Add(new InformationNode(id, name, vType, $"/visuals/{id}", []));
             }
             nodes.Add(new InformationNode(folder.Id, folder.Name, "Folder", null, children));
         }
@@ -729,7 +729,7 @@ internal sealed class VisualConfigurationProvider : IHostedService
                 var (id, v) = kv;
                 var vType = v.VisualType;
                 var name = v.Name ?? $"Visual {id}";
-                nodes.Add(new InformationNode(id, name, vType, $"/visuals/{id}"));
+                nodes.Add(new InformationNode(id, name, vType, $"/visuals/{id}", []));
             }
         }
 

@@ -26,7 +26,7 @@ internal sealed class UpdateSourceRequestValidator : AbstractValidator<UpdateSou
             {
                 // A missing source or an unknown plugin type adds no failure here; those cases are
                 // left to the handler.
-                Result<Source> sourceResult = await orchestrator.GetAsync (req.SourceId, ct);
+                Result<Shared.Source> sourceResult = await orchestrator.GetAsync (req.SourceId, ct);
 
                 if (!sourceResult.IsSuccess)
                 {

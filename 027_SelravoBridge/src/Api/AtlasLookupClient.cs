@@ -5,7 +5,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Selravo.Atlas.Client;
-using Selravo.Atlas.Client.Models;
 using Selravo.Core.Auth;
 using Selravo.Core.Plugins.Abstractions;
 
@@ -480,6 +479,12 @@ public sealed partial class AtlasLookupClient : IAtlasLookupClient, IAsyncDispos
         int cut = Math.Max(uri.LastIndexOf(':'), uri.LastIndexOf('/'));
         return cut >= 0 && cut < uri.Length - 1 ? uri[(cut + 1)..] : uri;
     }
+
+    /// <summary>
+    /// A property a subscription can stream: a value property. An object property is a link to
+    /// another instance and carries no value of its own.
+    /// </summary>
+    private static bool IsSubscribable(PropertyDto property) => !property.IsObjectProperty;
 
     const string EntityKind = "entity";
     const string RelationshipKind = "relationship";

@@ -306,7 +306,7 @@ public sealed class BridgeConfigWriter
             // The config node is reached only when a connection-string change or a timeout is
             // patched, so a name or description patch never adds an empty config object to a
             // record that has none.
-            if (patch.ConnectionString.Change != HostSettings.SecretChange.Keep
+            if (patch.ConnectionString.Change != Core.API.HostSettings.SecretChange.Keep
                 || patch.CommandTimeout is not null)
             {
                 var cfg = PluginConfigOf(rec);
@@ -387,7 +387,7 @@ public sealed class BridgeConfigWriter
             {
                 // Redaction acts on the projected copy, never on the parsed file, and nothing is
                 // written back.
-                HostSettings.SecretFields.Redact(settings, redactSecretKeys);
+                Core.API.HostSettings.SecretFields.Redact(settings, redactSecretKeys);
             }
 
             var envelope = new JsonObject { ["Settings"] = settings };
@@ -486,7 +486,7 @@ public sealed class BridgeConfigWriter
             if (secretKeys is not null)
             {
                 // Carry over stored secrets the payload left blank.
-                HostSettings.SecretFields.CarryStored(
+                Core.API.HostSettings.SecretFields.CarryStored(
                     settingsNode, existing["config"] as JsonObject, secretKeys);
             }
 
@@ -629,7 +629,7 @@ public sealed class BridgeConfigWriter
             // stored config node; a record without a config node passes null as the stored side.
             if (secretKeys is not null)
             {
-                HostSettings.SecretFields.CarryStored(
+                Core.API.HostSettings.SecretFields.CarryStored(
                     settingsNode, existing["config"] as JsonObject, secretKeys);
             }
 
@@ -848,7 +848,7 @@ public sealed class InstancePatch
     public string? Description { get; init; }
 
     /// <summary>Connection-string disposition.</summary>
-    public HostSettings.SecretUpdate ConnectionString { get; init; }
+    public Core.API.HostSettings.SecretUpdate ConnectionString { get; init; }
 
     /// <summary>New command-timeout TimeSpan string, or <c>null</c> to leave untouched.</summary>
     public string? CommandTimeout { get; init; }

@@ -2,6 +2,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using Selravo.Bridge.Abstractions;
 using Selravo.Bridge.Plugins;
 using Selravo.Core.API.HostSettings;
 using Selravo.Core.Configuration;

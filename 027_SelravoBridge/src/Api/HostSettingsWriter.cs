@@ -64,7 +64,7 @@ public sealed class HostSettingsWriter
             ConfigFileWriter.WriteAtomic(
                 path,
                 root.ToJsonString(ConfigurationJson.WriteOptions),
-                onTimeout: ex => _log.LogWarning(ex, "settings.config write contended; retrying."));
+                onContention: ex => _log.LogWarning(ex, "settings.config write contended; retrying."));
             // Logged only after WriteAtomic returns, so the message never claims a write that
             // threw.
             _log.LogInformation("settings.config updated; a host restart is required to apply the changes.");

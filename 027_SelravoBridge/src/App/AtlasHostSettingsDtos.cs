@@ -48,7 +48,7 @@ public sealed record AtlasConnectionAuthEditDto
     /// Non-nullable, unlike its sibling fields; the secret's keep, replace or clear intent is
     /// carried inside the SecretUpdate value.
     /// </summary>
-    public HostSettings.SecretUpdate ClientSecret { get; init; }
+    public Core.API.HostSettings.SecretUpdate ClientSecret { get; init; }
     public AtlasConnectionIdPEditDto? IdP { get; init; }
 }
 

@@ -59,7 +59,7 @@ public sealed class BridgeAppPluginCatalog : IAppPluginCatalog
                 AssemblyVersion: m.AssemblyVersion,
                 HasSchema:       _plugins.HasSchema(m.TypeName),
                 SupportsTest:    _plugins.SupportsTest(m.TypeName),
-                InUseCount:      counts.TryGetValue(m.TypeName, out var c) ? c : 0))
+                InstanceCount:   counts.TryGetValue(m.TypeName, out var c) ? c : 0))
             .ToArray();
 
         return Task.FromResult<IReadOnlyList<AppPluginInfo>>(items);
@@ -94,9 +94,9 @@ public sealed class BridgeAppPluginCatalog : IAppPluginCatalog
         BridgeTestProbe.RunAsync(
             typeName:        typeName,
             instanceId:      body?.InstanceId,
-            settingsJson:    body?.Settings?.GetRawText(),
+            candidateSettingsJson: body?.Settings?.GetRawText(),
             writer:          _writer,
             manager:         _manager,
             loggerFactory:   _loggerFactory,
-            ct:              ct);
+            requestAborted:  ct);
 }

@@ -257,7 +257,7 @@ public static class InstanceAppEndpoints
         await lease.WaitConnectedAsync(ct).ConfigureAwait(false);
         // The view stays null when no enum values are wanted, or when no metadata cache was
         // resolved from the container.
-        IEgressMetadata? view = sub.EnumValues == EgressEnumValues.None ? null : metadata?.View(sub.Branch, sub.Domain);
+        IEgressMetadata? view = sub.EnumValues == EgressEnumValues.Key ? null : metadata?.View(sub.Branch, sub.Domain);
         await BackfillJob.RunAsync(id, instanceId, sub, from, to, lease.Client, dispatcher, jobs, ct, view, log)
             .ConfigureAwait(false);
     }

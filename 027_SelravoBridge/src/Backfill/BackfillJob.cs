@@ -1,7 +1,5 @@
 using Microsoft.Extensions.Logging;
 using Selravo.Atlas.Client;
-using Selravo.Atlas.Client.Streaming;
-using Selravo.Atlas.Shared.Enums;
 using Selravo.Atlas.Shared.Ingestion;
 using Selravo.Bridge.Abstractions;
 
@@ -65,7 +63,7 @@ public static class BackfillJob
             var batch = new EgressBatch(sub, rows, row);
             // AsStored needs no metadata, so substitution and its cold-cache warnings are skipped
             // entirely.
-            if (sub.EnumValues != EgressEnumValues.AsStored)
+            if (sub.EnumValues != EgressEnumValues.Key)
                 batch = SubstituteEnumValues(batch, metadata, warned, log);
 
             // Progress advances only after the enqueue returns, so RowsEnqueued never counts a
@@ -132,7 +130,7 @@ public static class BackfillJob
             var found = inner.EnumMember(enumTypeUri, key);
             // Only a cold cache is rewritten; a found or genuinely undeclared member passes
             // through unchanged.
-            if (found.Status != MetadataLookupStatus.ColdCache) return found;
+            if (found.Status != MetadataLookupStatus.Unavailable) return found;
 
             if (!_uncached.Contains(enumTypeUri)) _uncached.Add(enumTypeUri);
             // Reporting the member as not declared leaves the key written as stored rather than

@@ -86,7 +86,7 @@ public static class BridgeConfigurationBootstrap
         (SemVer From, SemVer To)? migrated = null;
         var migratedDiffers = false;
         // Migration runs only on an object root; a non-object document passes through unchanged.
-        if (migrate is not null && JsonNode.Parse(json, options: ConfigurationJson.ReadOptions) is JsonObject source)
+        if (migrate is not null && JsonNode.Parse(json, documentOptions: ConfigurationJson.ReadOptions) is JsonObject source)
         {
             // The untouched copy lets Render keep the original text where migration changed
             // nothing.
@@ -97,7 +97,7 @@ public static class BridgeConfigurationBootstrap
                 migrated = (result.From, result.To);
                 var rendered = DocumentMigrator.Render(json, preMigration, result.Document);
                 json = rendered.Json;
-                migratedDiffers = rendered.Kind == DocumentChangeKind.Migrated;
+                migratedDiffers = rendered.Kind == DocumentChangeKind.Reshaped;
             }
         }
 
@@ -170,7 +170,7 @@ public static class BridgeConfigurationBootstrap
     {
         if (exclusions is null || exclusions.Count == 0)
             return baseJson;
-        if (JsonNode.Parse(baseJson, options: ConfigurationJson.ReadOptions) is not JsonObject root)
+        if (JsonNode.Parse(baseJson, documentOptions: ConfigurationJson.ReadOptions) is not JsonObject root)
             return baseJson;
         foreach (var excluded in exclusions)
         {
@@ -189,7 +189,7 @@ public static class BridgeConfigurationBootstrap
     {
         try
         {
-            return JsonNode.Parse(json, options: ConfigurationJson.ReadOptions) is JsonObject;
+            return JsonNode.Parse(json, documentOptions: ConfigurationJson.ReadOptions) is JsonObject;
         }
         catch (System.Text.Json.JsonException)
         {

@@ -20,5 +20,5 @@ public readonly record struct EgressGateDecision(
     string? Reason)
 {
     /// <summary>True when the plugin should proceed.</summary>
-    public bool Proceed => Outcome is EgressGateOutcome.Allow or EgressGateOutcome.RecordOnly;
+    public bool Proceed => Outcome is EgressGateOutcome.Send or EgressGateOutcome.SendWithWarning;
 }

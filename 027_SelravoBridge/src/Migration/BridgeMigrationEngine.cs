@@ -118,9 +118,9 @@ internal static class BridgeMigrationPasses
         [
             new LegacyAuthModePass(configFile,
                 LegacyAuthModePass.BlockAt("Atlas", "Auth"),
-                emitWhenAbsent: true,
+                pascalKeys: true,
                 // An explicit host client id pins the split and Bridge follows it.
-                isSharedAuth: root => SameAsHostAuth.HostClientIdIn(root, "Bridge")),
+                hostClientId: root => SameAsHostAuth.HostClientIdIn(root, "Bridge")),
         ];
 }
 

@@ -23,9 +23,9 @@ public static class AuthEndpoints
             // The page reports 403 in its content while the HTTP response itself is sent with a
             // 200 success code.
             return SelravoErrorPageResults.Page(
-                statusCode: StatusCodes.Status403Forbidden,
+                status: StatusCodes.Status403Forbidden,
                 detail: "You are signed in, but your account is not permitted to open this page.",
-                successCode: StatusCodes.Status200OK);
+                statusCode: StatusCodes.Status200OK);
         })
         .AllowAnonymous();
 
@@ -35,9 +35,9 @@ public static class AuthEndpoints
             // A missing message query value falls back to a generic sign-in error text; the
             // response is sent as 200 while the page reports 401.
             return SelravoErrorPageResults.Page(
-                statusCode: StatusCodes.Status401Unauthorized,
+                status: StatusCodes.Status401Unauthorized,
                 detail: message ?? "An unknown error occurred while signing in.",
-                successCode: StatusCodes.Status200OK);
+                statusCode: StatusCodes.Status200OK);
         })
         .AllowAnonymous();
 

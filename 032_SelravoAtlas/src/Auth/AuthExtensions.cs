@@ -70,7 +70,7 @@ public static class AuthExtensions
     public static WebApplicationBuilder AddAtlasAuth(this WebApplicationBuilder builder)
         => builder.AddSelravoAuth(
             product: Product,
-            configurePolicies: options =>
+            extraPolicies: options =>
             {
                 // Hub access policy - supports cookie auth or Atlas API bearer token
                 options.AddPolicy("HubAccess", policy =>
@@ -121,7 +121,7 @@ public static class AuthExtensions
                     context.HandleResponse();
                 };
             },
-            configureCookies: options =>
+            configureCookie: options =>
             {
                 // The Hub and Studio V2 call the Atlas API from XHR/fetch. A cookie challenge
                 // would redirect those calls to Pulse and trigger CORS/preflight failures;

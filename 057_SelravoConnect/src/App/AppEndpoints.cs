@@ -10,7 +10,7 @@ namespace Selravo.Connect.App;
 /// </summary>
 public static class ActivityAppEndpoints
 {
-    public static RouteGroupBuilder MapActivityEndpoints(RouteGroupBuilder group, bool authEnabled)
+    public static RouteGroupBuilder MapActivityEndpoints(this RouteGroupBuilder group, bool authEnabled)
     {
         var activity = group.MapSelravoActivity("/activity").ExcludeFromDescription();
         // With auth disabled the activity history is served with no authorization requirement.

@@ -19,7 +19,7 @@ namespace Selravo.Connect.App;
 /// connector simply reports <c>stopped</c> rather than failing.</summary>
 public static class ConnectorsAppEndpoints
 {
-    public static RouteGroupBuilder MapConnectorEndpoints(RouteGroupBuilder group, bool authEnabled)
+    public static RouteGroupBuilder MapConnectorEndpoints(this RouteGroupBuilder group, bool authEnabled)
     {
         var list = group.MapGet(
                 "/connectors",

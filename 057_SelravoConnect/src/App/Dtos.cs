@@ -1,18 +1,13 @@
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.Http;
-using Selravo.Atlas.Shared.DTOs;
 using Selravo.Connect;
 using Selravo.Connect.Abstractions;
-using Selravo.Connect.Abstractions.Events;
 using Selravo.Connect.Hubs;
 using Selravo.Connect.Plugins;
 using Selravo.Core.Host.Plugins;
 using System.Text.Json.Nodes;
 using Selravo.Core.Agent;
-using Selravo.Core.Host.Api;
-using Selravo.Core.Logging.Sinks.Sqlite;
 using Selravo.Core.Logging;
-using Selravo.Core.AI.Mcp;
 using Selravo.Starter.Services.Connect;
 
 namespace Selravo.Connect.App;

@@ -11,7 +11,7 @@ namespace Selravo.Connect.App;
 
 public static class IssuesAppEndpoints
 {
-    public static RouteGroupBuilder MapIssuesEndpoints(RouteGroupBuilder group, bool authEnabled, IConfiguration configuration)
+    public static RouteGroupBuilder MapIssuesEndpoints(this RouteGroupBuilder group, bool authEnabled, IConfiguration configuration)
     {
         // Collects issues from plugin status, connector configuration, atlas links, auth settings
         // and plugin unloads into a single list, in that order.

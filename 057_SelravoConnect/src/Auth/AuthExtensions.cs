@@ -42,6 +42,6 @@ public static class AuthExtensions
     public static WebApplicationBuilder AddConnectorAuth(this WebApplicationBuilder builder) =>
         builder.AddSelravoAuth(Product);
 
-    public static bool IsAuthEnabled(IConfiguration configuration) =>
+    public static bool IsAuthEnabled(this IConfiguration configuration) =>
         PulseConnection.IsAuthEnabled(configuration);
 }

@@ -107,7 +107,7 @@ internal static class ConnectorConfigBootstrap
             // Nothing was written, so the result reports neither composition nor added keys, only
             // the version pair and migration kind.
             return new ConfigFileBootstrap(path, fileName, false, false, Array.Empty<string>(),
-                migratedFrom, migratedTo, MigrationKind: migratedDocument.Kind);
+                migratedFrom, migratedTo, null, null, MigrationKind: migratedDocument.Kind);
         }
 
         try
@@ -128,7 +128,7 @@ internal static class ConnectorConfigBootstrap
             }
 
             return new ConfigFileBootstrap(path, fileName, composed is not null,
-                composed?.OverlayApplied ?? false, toppedUp.AddedKeys, migratedFrom, migratedTo,
+                composed?.OverlayApplied ?? false, toppedUp.AddedKeys, migratedFrom, migratedTo, null, null,
                 MigrationKind: migratedDocument.Kind);
         }
         catch (Exception ex)

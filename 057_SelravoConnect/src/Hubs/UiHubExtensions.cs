@@ -16,7 +16,7 @@ public static class UiHubExtensions
     // With auth off the hub is open to anyone, so it must not push anything that is only for
     // authorised users.
     if (configuration.IsAuthEnabled())
-      hubBuilder.RequireAuthorization(nameof(SelravoRoles.UiAccess));
+      hubBuilder.RequireAuthorization(nameof(AuthExtensions.AuthPolicies.UiAccess));
     else
       hubBuilder.AllowAnonymous();
 

@@ -2,7 +2,6 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Selravo.Connect.Abstractions;
-using Selravo.Core.API;
 using Selravo.Core.Configuration;
 using Selravo.Core.Plugins.Abstractions;
 
@@ -46,7 +45,7 @@ internal static class ConnectorProbeSupport
             // Without secret keys the candidate passes through unchanged. A blank secret field in
             // the form then reaches the plugin as blank, not as the stored value.
             if (secretKeys is not null)
-                HostSettings.SecretFields.CarryStored(merged, currentSettings, secretKeys); // §6.4
+                global::Selravo.Core.API.HostSettings.SecretFields.CarryStored(merged, currentSettings, secretKeys); // §6.4
 
             return merged.ToJsonString(ConfigurationJson.WriteOptions);
         }
@@ -58,7 +57,7 @@ internal static class ConnectorProbeSupport
 
     // Checks whether the candidate settings would move the instance's identity provider, before the
     // candidate reaches the plugin. null when there is no candidate to judge.
-    private static async Task<HostSettings.MovedIdentityProviderRefusal?> MovedIdentityProviderAsync(
+    private static async Task<global::Selravo.Core.API.HostSettings.MovedIdentityProviderRefusal?> MovedIdentityProviderAsync(
         ConfigService config, string id, JsonObject? candidateSettings, IConnectorPluginModule module,
         CancellationToken ct)
     {

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using Selravo.Connect.Abstractions;
 using Selravo.Connect.Activity;
 using Selravo.Core.Activity;
-using Selravo.Atlas.Shared.DTOs;
 using Selravo.Atlas.Shared.Ingestion;
 using Selravo.Atlas.Shared.Pushdown;
 using Selravo.Atlas.Shared.Templates;
@@ -367,7 +366,7 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
             {
                 acksByPosition[i] = new SubscriptionAck(
                     req.SubscriptionId,
-                    SubscriptionStatus.Rejected,
+                    SubscriptionStatus.NotSupported,
                     PushdownResidual.Empty,
                     $"No plugin advertises binding path '{req.BindingPath}'.",
                     null);
@@ -742,10 +741,9 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
     private Dictionary<string, ModuleBinding<IConnectorPluginModule>> SnapshotModulesByType()
     {
         Dictionary<string, ModuleBinding<IConnectorPluginModule>> byType = new(StringComparer.Ordinal);
-        ModuleBinding<IConnectorPluginModule> binding = default!;
         foreach (string type in _host.GetModules().Keys)
         {
-            if (_host.TryGetBinding(type, ref binding!))
+            if (_host.TryGetBinding(type, out ModuleBinding<IConnectorPluginModule>? binding) && binding is not null)
             {
                 byType[type] = binding;
             }
@@ -804,8 +802,8 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
                     entry.Id,
                     entry.Type,
                     $"No plugin module loaded for type '{entry.Type}'.",
-                    assemblyPath: "",
-                    loadContextVersion: 0);
+                    configHash: "",
+                    bindingVersion: 0);
                 continue;
             }
 
@@ -950,8 +948,8 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
             _runtime.SetRunning(
                 entry.Id,
                 binding.TypeName,
-                assemblyPath: "",
-                loadContextVersion: binding.Version);
+                configHash: "",
+                bindingVersion: binding.Version);
             _log.LogInformation(
                 "Plugin instance '{Id}' ('{Name}', Type '{Type}', binding v{Version}) created.",
                 entry.Id, entry.DisplayName, binding.TypeName, binding.Version);
@@ -963,8 +961,8 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
                 entry.Id,
                 binding.TypeName,
                 outcome.FailureReason ?? "",
-                assemblyPath: "",
-                loadContextVersion: 0);
+                configHash: "",
+                bindingVersion: 0);
 
             // Read back the runtime entry to learn attempt count + next-attempt
             // time. failureReason is the exception's message; the structured
@@ -1137,11 +1135,11 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
         await _host.RunExclusiveAsync(async ct =>
         {
             ModuleBinding<IConnectorPluginModule> binding = new(
-                directoryName: directoryName,
-                assemblyPath: string.Empty,
-                context: null,
-                module: module,
-                version: version);
+                DirectoryName: directoryName,
+                MainAssemblyPath: string.Empty,
+                LoadContext: null!,
+                Module: module,
+                Version: version);
             _inProcessModulesByType[module.TypeName] = binding;
 
             // Inline reconcile under the lock — calling ReconcileAsync here
@@ -1209,7 +1207,7 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
                 Id: rawKey,
                 Type: type,
                 Alias: child["alias"],
-                DisplayName: child["name"]));
+                Name: child["name"]));
         }
 
         return entries;

@@ -11,15 +11,12 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 using Selravo.Connect.Abstractions;
-using Selravo.Core.API.Extensions;
 using Selravo.Core.Configuration;
 using Selravo.Core.Configuration.Abstractions;
 using Selravo.Core.Host;
 using Selravo.Core.Logging.Streaming;
 using Selravo.Core.Plugins.Abstractions;
-using Selravo.Core.Plugins.Extensions;
 using Microsoft.AspNetCore.StaticFiles;
-using Selravo.Core.UI.Abstractions;
 
 namespace Selravo.Connect.Plugins;
 
@@ -110,7 +107,7 @@ internal sealed class HealthReportingSubscriptionSink : ISubscriptionSink
                 break;
             // Retiring drops the fault entry without reporting healthy; recovery is left to the
             // next ClearFor on a live subscription.
-            case Selravo.Atlas.Shared.Ingestion.SubscriptionStatus.Retired:
+            case Selravo.Atlas.Shared.Ingestion.SubscriptionStatus.Removed:
                 // Every path that retires a sink (Drop.Remove, Replace
                 // teardown, Closure) coincides with the plugin deselecting it —
                 // the plugin is by definition no longer faulted because of it.

@@ -1,4 +1,3 @@
-using Selravo.Config.Plugin;
 using Selravo.Core.Host.Plugins;
 
 namespace Selravo.Collector.App;
@@ -57,7 +56,7 @@ public sealed class CollectorAppPluginCatalog : IAppPluginCatalog
                     SupportsTest: plugins.SupportsTest(typeName),
                     InstanceCount: instanceCounts.TryGetValue(typeName, out var n) ? n : 0,
                     SupportsReset: plugins.SupportsReset(typeName),
-                    DefaultSettings: plugins.Settings.TryGetValue(typeName, out var settings) ? settings : null,
+                    ExampleSettingsJson: plugins.Settings.TryGetValue(typeName, out var settings) ? settings : null,
                     Examples: (plugins.Examples.TryGetValue(typeName, out var rawExamples) ? rawExamples : [])
                         .Select(x => new AppPluginExample(x.Id, x.Name, x.Description))
                         .ToArray());

@@ -53,11 +53,11 @@ public static class HistorianAppEndpoints
             if (error is not null) return Results.BadRequest(new { error });
             var existing = config.Historians.FirstOrDefault(h => h.Id == id);
             // A missing auth block passes null, so the update does not replace the stored auth.
-            // The mode falls back from the body to the stored mode to Anonymous, which applies
+            // The mode falls back from the body to the stored mode to Off, which applies
             // when the id matches no historian.
             AuthConfig? updatedAuth = body.Auth is null ? null : new AuthConfig
             {
-                Mode = body.Auth.Mode ?? existing?.Auth.Mode ?? ConnectionAuthMode.Anonymous,
+                Mode = body.Auth.Mode ?? existing?.Auth.Mode ?? ConnectionAuthMode.Off,
                 IdP = new IdPConfig
                 {
                     Host = body.Auth.IdP?.Host,

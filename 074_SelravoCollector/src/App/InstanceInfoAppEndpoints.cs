@@ -122,10 +122,10 @@ public static class InstanceInfoAppEndpoints
         (string Key, string Label, string Group) row,
         bool starterChild)
     {
-        // Metrics has no configuration key of its own, so its origin is fixed as NotUsed instead
+        // Metrics has no configuration key of its own, so its origin is fixed as Derived instead
         // of being resolved.
         var origin = row.Key == "Metrics"
-            ? new ConfigurationOrigin(ConfigurationOriginKind.NotUsed, "none")
+            ? new ConfigurationOrigin(ConfigurationOriginKind.Derived, "none")
             : ConfigurationOriginResolver.Resolve(root, row.Key, starterChild);
         var value = root[row.Key];
 

@@ -31,7 +31,7 @@ public static class AuthExtensions
     /// server, so there is no window where the API accepts bearers but is not being served, and
     /// no bearer-only deployment (the pairing surface is the sole way to mint one).
     /// </summary>
-    public static bool IsAuthEnabled(IConfiguration configuration) =>
+    public static bool IsAuthEnabled(this IConfiguration configuration) =>
         PulseConnection.IsAuthEnabled(configuration);
 
     /// <summary>

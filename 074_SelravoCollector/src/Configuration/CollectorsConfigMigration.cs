@@ -52,7 +52,7 @@ internal static class CollectorsConfigMigration
                     // Folds the legacy auth blocks carried on each historian record.
                     new LegacyAuthModePass(
                         HistoriansConfigFileName,
-                        LegacyAuthModePass.RecordAuthBlocks("historians"))
+                        LegacyAuthModePass.RecordAuthBlocks("historians"), false)
                 ]
             : [];
 

@@ -11,16 +11,16 @@ namespace Selravo.Explorer.Application.Sources;
 /// <summary>
 /// Details stays raw JSON here; the orchestrator interprets it according to Type.
 /// </summary>
-public record AddSourceCommand(string Type, string Name, JsonElement Details) : ICommand<Source>;
+public record AddSourceCommand(string Type, string Name, JsonElement Details) : ICommand<Shared.Source>;
 
 internal sealed class AddSourceHandler(SourceOrchestrator orchestrator)
-    : ICommandHandler<AddSourceCommand, Source>
+    : ICommandHandler<AddSourceCommand, Shared.Source>
 {
     /// <summary>
     /// The orchestrator's task is returned without awaiting, so its result and failures pass
     /// through directly.
     /// </summary>
-    public Task<Result<Source>> Handle(AddSourceCommand command, CancellationToken ct)
+    public Task<Result<Shared.Source>> Handle(AddSourceCommand command, CancellationToken ct)
     {
         return orchestrator.AddAsync(command.Type, command.Name, command.Details, ct);
     }

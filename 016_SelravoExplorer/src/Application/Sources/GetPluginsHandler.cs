@@ -46,7 +46,7 @@ internal sealed class GetPluginsHandler(
             }
 
             return new PluginResponse(
-                Name: m.TypeName,
+                TypeName: m.TypeName,
                 DisplayName: string.IsNullOrWhiteSpace(m.DisplayName) ? m.TypeName : m.DisplayName,
                 Description: m.Description,
                 Category: m.Category,
@@ -55,7 +55,7 @@ internal sealed class GetPluginsHandler(
                 AssemblyVersion: asm.Version?.ToString() ?? "0.0.0.0",
                 HasSchema: hasSchema,
                 InstanceCount: counts.TryGetValue(m.TypeName, out var c) ? c : 0,
-                IsTestable: m is ITestablePlugin);
+                SupportsTest: m is ITestablePlugin);
         }).ToList();
 
         return Task.FromResult(Result.Success<IList<PluginResponse>>(items));

@@ -2,7 +2,6 @@ using MediatR;
 using Selravo.Core.Application.Abstractions.Queries;
 using Selravo.Core.Domain.Abstractions;
 using Selravo.Explorer.Providers.Orchestrators;
-using Selravo.Explorer.Source.Abstractions.Enums;
 using Selravo.Explorer.Source.Abstractions.Interfaces;
 using Selravo.Explorer.Shared;
 

@@ -21,7 +21,7 @@ internal sealed class GetSourceMetricsHandler(
     {
         var record = config.GetSourceRecord(request.Id);
         return Task.FromResult(record is null
-            ? Result.Failure<SourceMetrics>(Error.EntityNotFound(nameof(Core.Agent.Models.Source), request.Id))
+            ? Result.Failure<SourceMetrics>(Error.EntityNotFound(nameof(Shared.Source), request.Id))
             : Result.Success(metrics.Get(record.Id)));
     }
 }

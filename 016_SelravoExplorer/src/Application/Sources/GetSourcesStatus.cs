@@ -3,7 +3,6 @@ using Selravo.Core.Application.Abstractions.Queries;
 using Selravo.Core.Domain.Abstractions;
 using Selravo.Core.Plugins;
 using Selravo.Explorer.Services;
-using Selravo.Explorer.Source.Abstractions.Enums;
 using Selravo.Explorer.Shared;
 
 namespace Selravo.Explorer.Application.Sources;

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Text.Json;
 using Selravo.Core.Agent.Abstractions;
 using Selravo.Core.Plugins;
-using Selravo.Explorer.Application.Forms;
 using Selravo.Explorer.Application.Sources;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.AI;
@@ -81,7 +80,7 @@ internal sealed class ExplorerWriteToolProvider(IServiceScopeFactory scopeFactor
         var request = new AddSourceRequest(type, name, details);
         return await _dispatcher.ValidateAndDispatchAsync(request,
             r => new AddSourceCommand(r.Type, r.Name, r.Details),
-            (Source source) => $"Source '{source.Name}' created with id '{source.Id}'.");
+            (Shared.Source source) => $"Source '{source.Name}' created with id '{source.Id}'.");
     }
 
     private async Task<string> UpdateSourceSettings([Description("The source id to update (e.g. src_xxxxxx).")] string id, [Description("The new display name for the source.")] string name, [Description("The new settings as a JSON object (shape per the source type). Auth.Mode is Off, Host or Custom; left out, the stored mode is kept.")] string detailsJson)
@@ -95,7 +94,7 @@ internal sealed class ExplorerWriteToolProvider(IServiceScopeFactory scopeFactor
             if (await SourceAuthModeFilter.ForUpdateAsync(scope.ServiceProvider, id, details, CancellationToken.None) is { } refused)
                 return RenderRefusal(refused);
 
-        var request = new UpdateSourceRequest(Id: id, Name: name, Details: details);
+        var request = new UpdateSourceRequest(SourceId: id, Name: name, Details: details);
         return await _dispatcher.ValidateAndDispatchAsync(request,
             r => r,
             () => $"Source '{id}' updated.");

@@ -124,9 +124,9 @@ internal sealed class SourcesStep : IDocumentMigration
 
         LegacyConnectionAuth.Lift(
             auth,
-            isAuth: true,
+            pascal: true,
             TargetConfigFile,
-            strandPath: $"sources:{id}:config:{key}",
+            path: $"sources:{id}:config:{key}",
             hostClientId);
 
         return cloned;

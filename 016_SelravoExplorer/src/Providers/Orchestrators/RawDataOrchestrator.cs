@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using Selravo.Core.Domain.Abstractions;
-using Selravo.Core.Domain.Errors;
 using Selravo.Core.Logging;
 using Selravo.Core.Plugins;
 using Selravo.Explorer.Services;

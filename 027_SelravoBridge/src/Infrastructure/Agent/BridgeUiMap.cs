@@ -47,73 +47,73 @@ internal static class BridgeUiMap {
             new UiElement("bridge.instances.filter", Product, "instances", "search-input", "searchbox",
                 "Filter by type or target…",
                 "Narrows the Targets page to the plugin-type groups and target instances whose type or id matches what is typed.",
-                preconditions: "the Targets tab is open"),
+                Requires: "the Targets tab is open"),
             new UiElement("bridge.instances.expand-all", Product, "instances", "icon-button", "button", "Expand all groups",
                 "Opens every plugin-type group panel so all targets are visible at once.",
-                preconditions: "the Targets tab is open and at least one target exists"),
+                Requires: "the Targets tab is open and at least one target exists"),
             new UiElement("bridge.instances.collapse-all", Product, "instances", "icon-button", "button", "Collapse all groups",
                 "Closes every plugin-type group panel, hiding their targets.",
-                preconditions: "the Targets tab is open and at least one target exists"),
+                Requires: "the Targets tab is open and at least one target exists"),
             new UiElement("bridge.instances.add", Product, "instances", "button", "button", "Add Target",
                 "Opens a menu of discovered plugin types. Picking one opens the add-target drawer with that plugin already fixed, asking only for the target's display name.",
-                preconditions: "the Targets tab is open", audienceRole: "pulse:administrator"),
+                Requires: "the Targets tab is open", RequiredRole: "pulse:administrator"),
 
             // -- A target's detail page ---------------------------------------------------
             new UiElement("bridge.instance.toggle-enabled", Product, "instance", "button", "button", "Start",
                 "Enables or disables this target. Enabling materializes the plugin and opens its subscriptions; disabling stops it. The button's label names the ACTION, so it reads \"Stop\" once the target is running.",
-                states: new[] { "Start", "Stop" }, preconditions: "a target's detail page is open"),
+                Values: new[] { "Start", "Stop" }, Requires: "a target's detail page is open"),
             new UiElement("bridge.instance.logs", Product, "instance", "button", "button", "Logs",
                 "Opens a live log tail scoped to this target — log lines that mention its id.",
-                preconditions: "a target's detail page is open"),
+                Requires: "a target's detail page is open"),
             new UiElement("bridge.instance.edit", Product, "instance", "button", "button", "Edit",
                 "Opens the Configuration drawer for this target — its display name, plugin type, enabled flag, and the plugin's own settings (connection details, subscriptions).",
-                preconditions: "a target's detail page is open", audienceRole: "pulse:administrator"),
+                Requires: "a target's detail page is open", RequiredRole: "pulse:administrator"),
             new UiElement("bridge.instance.add-subscription", Product, "instance", "button", "button", "Add subscription",
                 "Opens the scoped subscription editor to add a new subscription to this target — what Atlas branch/domain slice it reads and where the plugin sends it. Only shown when the plugin exposes a subscriptions schema; otherwise subscriptions are edited through the Edit button's raw settings instead.",
-                preconditions: "a target's detail page is open and its plugin has a subscriptions schema", audienceRole: "pulse:administrator"),
+                Requires: "a target's detail page is open and its plugin has a subscriptions schema", RequiredRole: "pulse:administrator"),
 
             // A row in the Subscriptions table; per-row actions below.
             new UiElement("bridge.subscription.backfill", Product, "subscription", "button", "button", "Backfill",
                 "Opens the backfill drawer to replay this subscription's historical values over a chosen time window onto the target's live pump.",
-                preconditions: "a subscription's detail page is open and its target is running"),
+                Requires: "a subscription's detail page is open and its target is running"),
             new UiElement("bridge.subscription.logs", Product, "subscription", "button", "button", "Logs",
                 "Opens a live log tail scoped to this subscription's target.",
-                preconditions: "a subscription's detail page is open"),
+                Requires: "a subscription's detail page is open"),
             new UiElement("bridge.subscription.edit", Product, "subscription", "button", "button", "Edit",
                 "Opens the scoped editor for this one subscription — its Atlas slice, emit options, and the plugin's own destination fields. Renaming it here moves it to a new key; this page follows the rename and stays open on the same entry.",
-                preconditions: "a subscription's detail page is open and its plugin has a subscriptions schema", audienceRole: "pulse:administrator"),
+                Requires: "a subscription's detail page is open and its plugin has a subscriptions schema", RequiredRole: "pulse:administrator"),
 
             // -- Atlas page ---------------------------------------------------------------
             new UiElement("bridge.atlas.edit", Product, "atlas", "icon-button", "button", "Edit Atlas connection",
                 "Opens the editor for Bridge's Atlas connection — host, port and TLS. It is the page's only control: the Connection details below it are read-only, and Bridge has exactly one Atlas, so there is nothing to add or delete. A saved change to host, port or TLS requires a Bridge restart to take effect.",
-                preconditions: "the Atlas tab is open", audienceRole: "pulse:administrator"),
+                Requires: "the Atlas tab is open", RequiredRole: "pulse:administrator"),
 
             // -- Plugins page -------------------------------------------------------------
             new UiElement("bridge.plugins.filter", Product, "plugins", "search-input", "searchbox",
                 "Filter by name, type, description…",
                 "Narrows the plugin catalog to rows whose display name, type name or description matches what is typed.",
-                preconditions: "the Plugins tab is open"),
+                Requires: "the Plugins tab is open"),
             new UiElement("bridge.plugins.refresh", Product, "plugins", "button", "button", "Refresh",
                 "Re-scans the host's Plugins folder and reloads the catalog. Use this after dropping in a new plugin DLL.",
-                preconditions: "the Plugins tab is open"),
+                Requires: "the Plugins tab is open"),
 
             // -- The instance editor drawer -----------------------------------------------
             new UiElement("bridge.instance-editor.delete", Product, "instance-editor", "button", "button", "Delete",
                 "Removes this target from bridge.config and disposes the running plugin instance, behind a confirm dialog. The plugin's external system (e.g. the SQL Server it wrote to) is not touched.",
-                preconditions: "the Configuration drawer is open", audienceRole: "pulse:administrator"),
+                Requires: "the Configuration drawer is open", RequiredRole: "pulse:administrator"),
 
             // -- The subscription editor -----------------------------------------------
             new UiElement("bridge.subscription-editor.delete", Product, "subscription-editor", "button", "button", "Delete",
                 "Removes this one subscription from its target's settings, behind a confirm dialog. Only offered when editing an EXISTING subscription, not while adding a new one.",
-                preconditions: "the subscription editor is open on an existing subscription", audienceRole: "pulse:administrator"),
+                Requires: "the subscription editor is open on an existing subscription", RequiredRole: "pulse:administrator"),
 
             // -- The backfill drawer ----------------------------------------------------
             new UiElement("bridge.backfill.start", Product, "subscription-backfill", "button", "button", "Start backfill",
                 "Starts replaying this subscription's historical values, from the From/To window set above it, onto the target's live pump. Switches the drawer to a live progress view once started.",
-                preconditions: "the backfill drawer is open with a valid From time set", audienceRole: "pulse:administrator"),
+                Requires: "the backfill drawer is open with a valid From time set", RequiredRole: "pulse:administrator"),
             new UiElement("bridge.backfill.cancel", Product, "subscription-backfill", "button", "button", "Cancel backfill",
                 "Cancels the running backfill job. Rows already enqueued before the cancel are not rolled back.",
-                preconditions: "a backfill job is running", audienceRole: "pulse:administrator"),
+                Requires: "a backfill job is running", RequiredRole: "pulse:administrator"),
         });
 
         // -- Concepts: high-level, no audience gating. --

@@ -69,7 +69,7 @@ internal sealed class AtlasLicenseGate : IAtlasLicenseGate
         if (action is LicenseGateAction.Allow) return Result.Success();
 
         var detail = LicenseGate.Describe(metric, proposedTotal, evaluation);
-        if (action is LicenseGateAction.WarnAndAllow)
+        if (action is LicenseGateAction.AllowWithWarning)
         {
             // TryAdd succeeds only for the first caller per metric and outcome, so concurrent
             // checks still log a single warning.

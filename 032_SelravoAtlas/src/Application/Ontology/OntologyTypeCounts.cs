@@ -54,12 +54,11 @@ public static class AuthoredOntologyCounts
     }
 
     /// <summary>
-    /// A node a graph can hold instances of. A <see cref="NodeKind.Property"/>
-    /// node is a named attribute and a <see cref="NodeKind.Function"/> node is
-    /// a function definition; neither is an entity type.
+    /// A node a graph can hold instances of: an <see cref="NodeKind.Entity"/> node. Data types
+    /// and enum types are not entity types.
     /// </summary>
     public static bool IsEntityType(NodeDefinition node)
-        => node.Kind is not (NodeKind.Property or NodeKind.Function);
+        => node.Kind == NodeKind.Entity;
 
     /// <summary>
     /// A property definition that is an authored attribute rather than

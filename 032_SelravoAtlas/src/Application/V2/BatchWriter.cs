@@ -65,4 +65,4 @@ public static class BatchWriter
 /// diagnostic back to the right input.
 /// </summary>
 public sealed record BatchItemError(int Index, Error Inner)
-    : Error("Batch.ItemFailed", $"Item {Index}: {Inner.Message}", Inner.Type);
+    : Error("Batch.ItemFailed", $"Item {Index}: {Inner.Message}", Inner.ErrorCode);

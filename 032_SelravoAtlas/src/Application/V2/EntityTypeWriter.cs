@@ -33,7 +33,7 @@ internal static class EntityTypeWriter
         // A key already held by a different kind of definition fails here with its own status,
         // ahead of the same-kind 409 below.
         var crossKind = KeyCollisionGuard.CrossKind(ontology, uri,
-            userNoun: "Type", engineeringNoun: "Node", verb: "create");
+            creatingKind: "Type", errorPrefix: "Node", verb: "create");
         if (crossKind is not null)
             return Result.Failure<NodeDefinition>(crossKind);
 
@@ -101,7 +101,7 @@ internal static class EntityTypeWriter
     {
         var uri = UrnHelper.BuildUri(scope, name);
         var crossKind = KeyCollisionGuard.CrossKind(ontology, uri,
-            userNoun: "Type", engineeringNoun: "Node", verb: "update");
+            creatingKind: "Type", errorPrefix: "Node", verb: "update");
         if (crossKind is not null)
             return Result.Failure<NodeDefinition>(crossKind);
 
@@ -122,7 +122,7 @@ internal static class EntityTypeWriter
         var updateRequest = new UpdateNodeRequest(
             Label: update.Label,
             Comment: update.Comment,
-            BaseType: parentUri,
+            ParentType: parentUri,
             IsAbstract: update.IsAbstract);
 
         // Not-found is detected only after the guards above, so a cross-kind collision still wins
@@ -159,7 +159,7 @@ internal static class EntityTypeWriter
     {
         var target = UrnHelper.BuildUri(scope, name);
         var crossKind = KeyCollisionGuard.CrossKind(ontology, target,
-            userNoun: "Type", engineeringNoun: "Node", verb: "delete");
+            creatingKind: "Type", errorPrefix: "Node", verb: "delete");
         if (crossKind is not null)
             return Result.Failure(crossKind);
 

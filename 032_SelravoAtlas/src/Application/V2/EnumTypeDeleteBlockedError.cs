@@ -16,6 +16,7 @@ namespace Selravo.Atlas.Application.V2;
 /// <param name="Dependents">Every dependent surface reference found at the time of the check.</param>
 public sealed record EnumTypeDeleteBlockedError(string Name, IReadOnlyList<DependentRef> Dependents)
     : Error(
+        "EnumType.DeleteBlocked",
         $"Enum type '{Name}' cannot be deleted while it is referenced. Dependents: {string.Join(", ", Dependents.Select(static d => d.Name))}. " +
         "Remove or retarget those first, or pass cascade=true to delete them too.",
-        HttpStatusCode.Conflict);
+        ErrorType.Conflict);

@@ -27,7 +27,7 @@ internal static class EnumTypeWriter
 
         var uri = UrnHelper.BuildUri(scope, request.Name);
         var crossKind = KeyCollisionGuard.CrossKind(ontology, uri,
-            userNoun: "Enumeration Type", engineeringNoun: "EnumType", verb: "create");
+            creatingKind: "Enumeration Type", errorPrefix: "EnumType", verb: "create");
         if (crossKind is not null)
             return Result.Failure<EnumerationType>(crossKind);
 

@@ -12,5 +12,6 @@ namespace Selravo.Atlas.Application.V2;
 /// <param name="Dependents">Every dependent surface reference found at the time of the check.</param>
 public sealed record FunctionDeleteBlockedError(string Name, IReadOnlyList<DependentRef> Dependents)
     : Error(
+        "Function.DeleteBlocked",
         $"Function '{Name}' cannot be deleted while it is referenced. Dependents: {string.Join(", ", Dependents.Select(static d => d.Name))}.",
-        HttpStatusCode.Conflict);
+        ErrorType.Conflict);

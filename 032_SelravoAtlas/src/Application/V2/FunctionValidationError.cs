@@ -8,4 +8,7 @@ namespace Selravo.Atlas.Application.V2;
 /// A bad function save, carrying every violation: bad reference, contract, or pack.
 /// </summary>
 public sealed record FunctionValidationError(ValidationResult Result)
-    : Error(string.Join(" ", Result.Errors.Select(static v => v.Message)), HttpStatusCode.BadRequest);
+    : Error(
+        "Function.Invalid",
+        string.Join(" ", Result.Violations.Where(static v => v.Severity == ValidationSeverity.Error).Select(static v => v.Message)),
+        ErrorType.Validation);

@@ -3,6 +3,7 @@ using Selravo.Atlas.Infrastructure.Persistence;
 using Selravo.Atlas.Infrastructure.Persistence.Models;
 using Selravo.Atlas.Infrastructure.Persistence.Validation;
 using Selravo.Atlas.Presentation.API.DTOs;
+using Selravo.Atlas.Presentation.API.V2.Domains.Functions;
 using Selravo.Core.Domain.Abstractions;
 
 namespace Selravo.Atlas.Application.V2;

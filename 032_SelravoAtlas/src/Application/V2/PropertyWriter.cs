@@ -241,7 +241,7 @@ internal static class PropertyWriter
         var request = new UpdatePropertyRequest(
             Label: update.Label,
             Comment: update.Comment,
-            Domain: attachToTypes,
+            Domains: attachToTypes,
             Range: range,
             IsObjectProperty: update.IsObjectProperty,
             CompoundRange: compoundRange,

@@ -3,6 +3,7 @@ namespace Selravo.Atlas.Infrastructure.Agent;
 using System.Text.Json;
 using MediatR;
 using Microsoft.Extensions.DependencyInjection;
+using Selravo.Atlas.Infrastructure.McpTools;
 using Selravo.Atlas.Infrastructure.Persistence.Validation;
 using Selravo.Atlas.Infrastructure.Sessions;
 using Selravo.Core.Domain.Abstractions;

@@ -690,7 +690,7 @@ item by its ARRAY INDEX. Fix that element and resend the whole array.")]
             Name: n.Name,
             Label: n.Label ?? n.Name,
             Comment: n.Comment,
-            ParentName: n.ParentName,
+            ParentType: n.ParentName,
             Properties: n.Properties,
             IsAbstract: n.IsAbstract,
             PropertyPins: PropertyPinsWire.Read(n.PropertyPins))).ToList();
@@ -1046,13 +1046,13 @@ failing item by its ARRAY INDEX. Fix that element and resend the whole array.")]
                 Name: r.Name,
                 BaseType: r.BaseType ?? "relates",
                 Label: r.Label ?? r.Name,
-                SourceNodeName: source,
-                TargetNodeName: target,
+                SourceNodeType: source,
+                TargetNodeType: target,
                 Properties: r.Properties,
                 Comment: r.Comment,
                 InverseName: r.InverseName,
-                SourceUnionMembers: sourceUnion,
-                TargetUnionMembers: targetUnion,
+                SourceUnion: sourceUnion,
+                TargetUnion: targetUnion,
                 IsAbstract: r.IsAbstract,
                 PropertyPins: PropertyPinsWire.Read(r.PropertyPins));
         }).ToList();
@@ -1111,13 +1111,13 @@ is committed and the error names the failing item by its ARRAY INDEX.")]
                 r.Name,
                 new IsaModels.UpdateRelationshipApiRequest(
                     Label: r.Label,
-                    SourceNodeName: source,
-                    TargetNodeName: target,
+                    SourceNodeType: source,
+                    TargetNodeType: target,
                     Properties: r.Properties,
                     Comment: r.Comment,
                     InverseName: r.InverseName,
-                    SourceUnionMembers: sourceUnion,
-                    TargetUnionMembers: targetUnion,
+                    SourceUnion: sourceUnion,
+                    TargetUnion: targetUnion,
                     IsAbstract: r.IsAbstract,
                     PropertyPins: PropertyPinsWire.Read(r.PropertyPins)));
         }).ToList();

@@ -517,7 +517,7 @@ output Timestamp tracks, for multi-row functions).")]
             Name: f.Name,
             Label: f.Label ?? f.Name,
             Comment: f.Comment,
-            Uri: null,
+            Library: null!,
             Parameters: FunctionToolSupport.BuildParameters(domain, f.Parameters),
             Output: FunctionToolSupport.BuildOutput(domain, f.OutputName, f.OutputType),
             Implementation: new FunctionImplementation(f.ImplementationBody),
@@ -561,7 +561,7 @@ optional and null-means-keep (mirroring the create body's field meanings).")]
             new UpdateFunctionRequest(
                 Label: f.Label,
                 Comment: f.Comment,
-                Function: null,
+                Library: null,
                 Parameters: f.Parameters is null ? null : FunctionToolSupport.BuildParameters(domain, f.Parameters),
                 Output: FunctionToolSupport.BuildOutput(domain, f.OutputName, f.OutputType),
                 Implementation: f.ImplementationBody is null ? null : new FunctionImplementation(f.ImplementationBody),
@@ -826,7 +826,7 @@ item by its ARRAY INDEX. Fix that element and resend the whole array.")]
                 Comment: p.Comment,
                 AttachToTypes: p.AttachToTypes ?? [],
                 Range: range ?? "xsd:string",
-                IsCompound: !IsXsdRange(range),
+                IsObjectProperty: !IsXsdRange(range),
                 DefaultConfig: p.DefaultConfig,
                 // Pin keys are the BARE Data Type field names the caller writes
                 // (e.g. {"Value": "xsd:double"}); only the values are normalised.
@@ -888,7 +888,7 @@ committed and the error names the failing item by its ARRAY INDEX.")]
         var items = properties.Select(p =>
         {
             // Same range dispatch as Create. When a new range is supplied, also update the
-            // isCompound flag; with no range, the flag is left unchanged.
+            // IsObjectProperty flag; with no range, the flag is left unchanged.
             var normalized = XsdTypes.NormalizeBareDatatypeName(p.Range);
 
             return new PropertyUpdateItem(p.Name, new UpdatePropertyApiRequest(
@@ -896,7 +896,7 @@ committed and the error names the failing item by its ARRAY INDEX.")]
                 Comment: p.Comment,
                 AttachToTypes: p.AttachToTypes,
                 Range: normalized,
-                IsCompound: normalized != null ? !IsXsdRange(normalized) : null,
+                IsObjectProperty: normalized != null ? !IsXsdRange(normalized) : null,
                 // Pin keys are the BARE Data Type field names — see Create above.
                 FieldTypeOverrides: NormalizeFieldTypeOverrides(p.FieldTypeOverrides),
                 SubPropertyOf: p.SubPropertyOf,

@@ -104,8 +104,8 @@ namespace Selravo.Atlas.Infrastructure.Commissioning
                     WriteMarker(worktreePath, new CommissioningState(
                         Completed: true,
                         ImportedExamples: imported,
-                        CommissionedAtUtc: now,
-                        CommissionedAtBuild: version));
+                        At: now,
+                        AtlasVersion: version));
                     _logger.LogInformation("Commissioning import: {Examples} example(s), {Libraries} library file(s) copied.",
                         selected.Count, copiedLibraries);
                     return Result.Success(true);
@@ -126,8 +126,8 @@ namespace Selravo.Atlas.Infrastructure.Commissioning
                     WriteMarker(worktreePath, new CommissioningState(
                         Completed: false,
                         ImportedExamples: existing?.ImportedExamples ?? Array.Empty<string>(),
-                        CommissionedAtUtc: now,
-                        CommissionedAtBuild: AtlasVersion.AssemblyBuild));
+                        At: now,
+                        AtlasVersion: AtlasVersion.AssemblyBuild));
                     return Result.Success(true);
                 }, ct);
             if (apply.IsFailure)

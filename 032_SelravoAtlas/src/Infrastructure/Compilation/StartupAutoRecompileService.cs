@@ -291,9 +291,8 @@ public sealed class StartupAutoRecompileService : BackgroundService
         // disposed per domain rather than held by this long-lived service.
         using var scope = _scopeFactory.CreateScope();
         var mediator = scope.ServiceProvider.GetRequiredService<ISender>();
-        // Persist is set to true, so the recompiled result is written back just as an explicit
-        // recompile would be.
-        return await mediator.Send(new CompileDomainCommand(domain, branch, Persist: true), ct);
+        // Automatic marks the compile as started by the host rather than by a user.
+        return await mediator.Send(new CompileDomainCommand(domain, branch, Automatic: true), ct);
     }
 
     private void HandleConnectorAdvertised(ConnectorAdvertised evt)

@@ -633,6 +633,7 @@ namespace Selravo.Atlas.Infrastructure.Compilation
         private static void StampEnumBindings(World world,
             IOntologyStore ontology, IReadOnlyList<PropertyDefinition> properties)
         {
+            var propertyByUri = properties.ToDictionary(p => p.Uri, StringComparer.Ordinal);
             foreach (var prop in properties)
             {
                 // An inline compound range on the property takes precedence over the one the
@@ -640,19 +641,32 @@ namespace Selravo.Atlas.Infrastructure.Compilation
                 Visit(prop.Uri, prop.CompoundRange ?? ontology.GetCompoundRange(prop.Uri));
             }
 
-            void Visit(string bareUri, CompoundTypeDescriptor? descriptor)
+            void Visit(string bareUri, CompoundRangeSpec? range)
             {
-                if (descriptor is null) { return; }
-                var leaves = descriptor.EnumerateLeaves();
-                foreach (var (segments, leaf) in leaves)
+                if (range is null) { return; }
+                // A base compound field takes its field property's enum type; the range's own
+                // enum overrides win over it.
+                var enumByField = new Dictionary<string, string>(StringComparer.Ordinal);
+                foreach (var field in ontology.GetCompoundType(range.BaseCompoundUri)?.Fields ?? [])
                 {
-                    if (leaf.EnumTypeUri is null) { continue; }
-                    var leafUri = bareUri + "." + string.Join(".", segments);
+                    if (propertyByUri.TryGetValue(field.PropertyUri, out var fieldProperty)
+                        && fieldProperty.EnumType is { } fieldEnum)
+                    {
+                        enumByField[field.Name] = fieldEnum;
+                    }
+                }
+                foreach (var (field, enumUri) in range.FieldEnumOverrides ?? new Dictionary<string, string>())
+                {
+                    enumByField[field] = enumUri;
+                }
+                foreach (var (field, enumUri) in enumByField)
+                {
+                    var leafUri = bareUri + "." + field;
                     if (world.Components.TryGetId(leafUri, out var leafId))
                     {
                         // This sets the global enum type; ApplyArchetypeTypeResolution later adds
                         // per-archetype values only where a pin differs.
-                        world.SetComponentEnumType(leafId, leaf.EnumTypeUri);
+                        world.SetComponentEnumType(leafId, enumUri);
                     }
                 }
             }
@@ -670,17 +684,17 @@ namespace Selravo.Atlas.Infrastructure.Compilation
         {
             foreach (var node in nodeTypes)
             {
-                // Only the node kind is registered from this list; other pattern kinds in
+                // Only entity types are registered from this list; data and enum types in
                 // nodeTypes are skipped.
-                if (node.Kind != PatternKind.Node) continue;
+                if (node.Kind != NodeKind.Entity) continue;
                 if (!world.HasArchetype(node.Uri)) continue;
                 world.RegisterArchetypeTypeInfo(new ArchetypeTypeInfo(
                     node.Uri,
                     node.Label,
                     IsRelationship: false,
-                    ParentTypeUri: ParentOrNull(node.ParentType, node.Uri),
-                    SourceEndpointMembers: Array.Empty<string>(),
-                    TargetEndpointMembers: Array.Empty<string>()));
+                    ParentUri: ParentOrNull(node.ParentType, node.Uri),
+                    SourceTypes: Array.Empty<string>(),
+                    TargetTypes: Array.Empty<string>()));
             }
             foreach (var rel in relationships)
             {
@@ -689,9 +703,9 @@ namespace Selravo.Atlas.Infrastructure.Compilation
                     rel.Uri,
                     rel.Label,
                     IsRelationship: true,
-                    ParentTypeUri: ParentOrNull(rel.Parent, rel.Uri),
-                    SourceEndpointMembers: rel.SourceEndpointMembers.ToArray(),
-                    TargetEndpointMembers: rel.TargetEndpointMembers.ToArray()));
+                    ParentUri: ParentOrNull(rel.Parent, rel.Uri),
+                    SourceTypes: rel.SourceEndpointMembers.ToArray(),
+                    TargetTypes: rel.TargetEndpointMembers.ToArray()));
             }
 
             static string? ParentOrNull(string? parentType, string uri) =>

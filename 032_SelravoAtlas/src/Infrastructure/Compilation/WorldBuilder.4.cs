@@ -509,7 +509,7 @@ public static partial class WorldBuilder
                 // URI, not its display name.
                 bool linked = fnEdges != null && fnEdges.Any(e => e.ParameterName == parameter.PredicateUri);
                 parameterModes[(function.Uri, parameter.PredicateUri)] =
-                    linked ? ParameterMode.Linked : ParameterMode.Unlinked;
+                    linked ? ParameterMode.PointAligned : ParameterMode.RangeArray;
             }
 
             if (hasContributingEdge && fnEdges != null)

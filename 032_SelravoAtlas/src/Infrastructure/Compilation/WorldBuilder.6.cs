@@ -71,7 +71,7 @@ public static partial class WorldBuilder
         {
             var groups = functions
                 .Where(f => !collided.Contains(f.Uri))
-                .GroupBy(f => targets[f.Uri] with { Key = keySelector(f) }, new TargetKeyComparer(StringComparer.Ordinal))
+                .GroupBy(keySelector, StringComparer.Ordinal)
                 .Where(g => g.Count() > 1)
                 .ToList();
             if (groups.Count == 0) return;
@@ -94,7 +94,7 @@ public static partial class WorldBuilder
 
         // Signature clashes are checked first; a function dropped here is skipped by the adapter
         // class check below.
-        UniqifyKeys(f => FunctionCodeExtractor.BuildMethodSignatureKey(f), "method signature");
+        UniqifyKeys(f => FunctionSignatureKey(f, targets[f.Uri], compoundNames, fieldProvenance), "method signature");
         // Two distinct URIs can sanitise to the same identifier, for example when they differ only
         // in characters Sanitise replaces, giving duplicate adapter class names.
         UniqifyKeys(f => "CompiledFunctions.F_" + Sanitise(f.Uri), "adapter class name");
@@ -258,8 +258,8 @@ public static partial class WorldBuilder
 
         // Roslyn positions are zero-based; for example line 0, character 4 becomes line 1, column
         // 5.
-        var (startLine, startColumn) = ToOneBasedLineCol(location.StartLinePosition);
-        var (endLine, endColumn) = ToOneBasedLineCol(location.EndLinePosition);
+        var (startLine, startColumn) = (location.StartLinePosition.Line + 1, location.StartLinePosition.Character + 1);
+        var (endLine, endColumn) = (location.EndLinePosition.Line + 1, location.EndLinePosition.Character + 1);
         return new FunctionCompileDiagnostic(diagnostic.Id, severity, diagnostic.GetMessage(), startLine, startColumn, endLine, endColumn);
     }
 

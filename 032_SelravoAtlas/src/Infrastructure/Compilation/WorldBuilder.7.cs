@@ -157,7 +157,7 @@ public static partial class WorldBuilder
 
         // The anchor type falls back to long when the anchor field type is not a known XSD
         // primitive.
-        if (fieldProvenance.GetFunctionMode(func.Uri) == FunctionMode.Static)
+        if (fieldProvenance.GetFunctionMode(func.Uri) == FunctionMode.MultiRow)
             paramTypeList.Add(PrimitiveCsType(fieldProvenance.GetAnchorTypeUri(func.Uri)) ?? "long");
 
         return paramTypeList;
@@ -199,7 +199,7 @@ public static partial class WorldBuilder
 
         // The anchor argument is added last, matching its position as the trailing parameter in
         // BuildParamTypeList.
-        if (fieldProvenance.GetFunctionMode(func.Uri) == FunctionMode.Static)
+        if (fieldProvenance.GetFunctionMode(func.Uri) == FunctionMode.MultiRow)
         {
             // The anchor value is read under the function URI plus "/param/anchor", a key distinct
             // from the predicate URIs used for ordinary parameters.
@@ -289,7 +289,7 @@ public static partial class WorldBuilder
             var hasProvenance = fieldProvenance.HasAnyProvenance(functionUri);
             // The list form is used only when the function has some provenance and this parameter
             // is per-sample; otherwise a compound parameter is a single value.
-            return hasProvenance && mode is ParameterMode.PerSample
+            return hasProvenance && mode is ParameterMode.PointAligned
                 ? $"System.Collections.Generic.IReadOnlyList<{compoundCsName}>"
                 : compoundCsName;
         }
@@ -316,7 +316,7 @@ public static partial class WorldBuilder
             var hasProvenance = fieldProvenance.HasAnyProvenance(functionUri);
             // This test must stay identical to the one in BuildParamCsType, or the coercion
             // produces a value whose type differs from the parameter.
-            return hasProvenance && mode is ParameterMode.PerSample
+            return hasProvenance && mode is ParameterMode.PointAligned
                 ? $"CompoundCoercion.ToListOf{compoundCsName}(args.GetValueOrDefault(\"{argKey}\"))"
                 : $"CompoundCoercion.To{compoundCsName}(args.GetValueOrDefault(\"{argKey}\"))";
         }

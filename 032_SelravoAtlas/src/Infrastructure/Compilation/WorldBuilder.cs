@@ -403,7 +403,7 @@ public static partial class WorldBuilder
                 compositePlans.Add(PlanCompositeOverCompound(registry, childUri, field.NestedCompound, bindingPlans, compositePlans));
                 // Nested anchors are always recorded as statically stored, whatever strategy the
                 // outer property declares.
-                bindingPlans.Add(new CompoundBindingPlan(childUri, field.NestedCompound, leaves, isStaticStored: true));
+                bindingPlans.Add(new CompoundBindingPlan(childUri, field.NestedCompound, leaves, IsStaticStored: true));
             }
             memberFields.Add((field.Name, childUri));
         }

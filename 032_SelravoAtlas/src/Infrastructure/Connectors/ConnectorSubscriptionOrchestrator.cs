@@ -507,8 +507,8 @@ public sealed class ConnectorSubscriptionOrchestrator : IConnectorSubscriptionIn
     {
         switch (evt.Status)
         {
-            case SubscriptionStatus.Disconnected:
-            case SubscriptionStatus.Failed:
+            case SubscriptionStatus.Faulted:
+            case SubscriptionStatus.Removed:
             {
                 // Watermarks are reset from the entry read first; TryRemove then decides who
                 // cleans up. The last-emit cache is kept here, unlike an orphan removal.
@@ -534,8 +534,8 @@ public sealed class ConnectorSubscriptionOrchestrator : IConnectorSubscriptionIn
                     _byId.TryGetValue(evt.SubscriptionId, out var s) ? s.BindingPath : "(unknown)");
                 break;
             // These statuses are only expected in the subscribe ack, not in the stream.
-            case SubscriptionStatus.Retained:
-            case SubscriptionStatus.Rejected:
+            case SubscriptionStatus.Pending:
+            case SubscriptionStatus.NotSupported:
                 _log.LogWarning(
                     "Unexpected mid-stream status {Status} for subscription {SubscriptionId}.",
                     evt.Status, evt.SubscriptionId);
@@ -622,7 +622,7 @@ public sealed class ConnectorSubscriptionOrchestrator : IConnectorSubscriptionIn
                 var p = pendings[i];
                 requests[i] = new SubscriptionRequest(
                     SubscriptionId: p.Id,
-                    WirePath:       p.WirePath,
+                    BindingPath:    p.WirePath,
                     Pushdown:       PushdownRequest.Empty,
                     DiagnosticLabel: BuildDiagnosticLabel(p.Key.BindingPath, p.Targets));
             }
@@ -650,9 +650,9 @@ public sealed class ConnectorSubscriptionOrchestrator : IConnectorSubscriptionIn
                 var pending = pendings[i];
                 switch (ack.Status)
                 {
-                    // Active and Retained are both kept as live subscriptions; any other ack drops
+                    // Active and Pending are both kept as live subscriptions; any other ack drops
                     // the pending.
-                    case SubscriptionStatus.Active or SubscriptionStatus.Retained:
+                    case SubscriptionStatus.Active or SubscriptionStatus.Pending:
                         var fanout = new SubscriptionFanout(
                             SubscriptionId: pending.Id,
                             ConnectionId:   connectionId,

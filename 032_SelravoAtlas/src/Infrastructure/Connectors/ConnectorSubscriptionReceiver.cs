@@ -36,8 +36,8 @@ public sealed class ConnectorSubscriptionReceiver : IConnectorSubscriptionReceiv
         Fan(StatusReceived, evt);
 
         // Labels are dropped only after listeners have seen the final status, so a handler
-        // reacting to Closed or Rejected can still look them up.
-        if (status is SubscriptionStatus.Closed or SubscriptionStatus.Rejected)
+        // reacting to Removed or NotSupported can still look them up.
+        if (status is SubscriptionStatus.Removed or SubscriptionStatus.NotSupported)
         {
             _labels.Remove(subscriptionId);
         }

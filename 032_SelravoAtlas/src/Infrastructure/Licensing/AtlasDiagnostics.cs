@@ -193,9 +193,9 @@ namespace Selravo.Atlas.Infrastructure.Licensing;
                     };
 
                     _sender.Send(beatMessage);
-                    // freshInstance is true only for the first pass that gets this far; an earlier
+                    // seed is true only for the first pass that gets this far; an earlier
                     // failure leaves it true for the next pass.
-                    _consumption.Report(counts, freshInstance: firstBeat);
+                    _consumption.Report(counts, seed: firstBeat);
                     firstBeat = false;
                     // The license cache is resolved on each pass, so a cache registered or updated
                     // after startup is picked up.

@@ -271,12 +271,12 @@ public sealed class AtlasOntologyCounts
             types.PropertyTypes,
             ConnectorCount: connectorCount,
             WorldCount: loadedWorlds,
-            Entities: aBox.Entities,
-            AuthoredEntityTypes: types.EntityTypes,
+            InstanceCount: aBox.Entities,
+            AuthoredEntityTypeCount: types.EntityTypes,
             LibraryCount: libraryCount,
             BranchCount: branchCount,
             CommitCount: commitCount,
-            Relationships: aBox.Relationships,
-            InstanceProperties: aBox.Properties);
+            EdgeCount: aBox.Relationships,
+            PropertyInstanceCount: aBox.Properties);
     }
 }

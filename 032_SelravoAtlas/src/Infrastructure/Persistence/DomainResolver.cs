@@ -33,10 +33,10 @@ public class DomainResolver : IDomainResolver
 
         return Directory.GetDirectories(_domainsPath)
             .Select(path => new DomainInfo(
-                name: Path.GetFileName(path),
-                path: path,
-                hasOntologyFile: HasOntologyFile(path),
-                description: OntologyMetadataReader.ReadDescriptionFromPath(Path.Combine(path, "ontology.jsonld"))
+                Name: Path.GetFileName(path),
+                Path: path,
+                HasOntology: HasOntologyFile(path),
+                Description: OntologyMetadataReader.ReadDescriptionFromPath(Path.Combine(path, "ontology.jsonld"))
             ))
             .OrderBy(d => d.Name);
     }
@@ -71,10 +71,10 @@ public class DomainResolver : IDomainResolver
                 : null;
 
             return new DomainInfo(
-                name: name,
-                path: domainRoot,
-                hasOntologyFile: source.Exists(entryPointPath),
-                description: description);
+                Name: name,
+                Path: domainRoot,
+                HasOntology: source.Exists(entryPointPath),
+                Description: description);
         }).ToList();
     }
 

@@ -6,7 +6,7 @@ namespace Selravo.Atlas.Infrastructure.Persistence;
 /// Read-only access to files by path relative to the source root, so stores load the same way from
 /// disk or from a git commit.
 /// </summary>
-public interface IContentSource
+public interface IContentSource : IDisposable
 {
     string ReadText(string relativePath);
     /// <summary>
@@ -15,5 +15,8 @@ public interface IContentSource
     bool TryReadText(string relativePath, out string? content);
 
     bool Exists(string relativePath);
-    IReadOnlyList<string> List(string prefix, string pattern, bool recursive);
+    IReadOnlyList<string> List(string prefix, string pattern, bool recursive = false);
+
+    /// <summary>Sources that hold nothing to release need not implement disposal.</summary>
+    void IDisposable.Dispose() { }
 }

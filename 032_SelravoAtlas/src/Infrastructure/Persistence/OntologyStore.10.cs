@@ -400,6 +400,28 @@ public partial class OntologyStore : IOntologyStore
         return terms;
     }
 
+    // Walks every object and array: a key whose value is an object typed xsd:boolean (a term
+    // definition or a typed literal) is a boolean-coerced term.
+    private static void CollectBooleanCoercedTerms(JToken token, HashSet<string> terms)
+    {
+        if (token is JArray array)
+        {
+            foreach (var item in array) CollectBooleanCoercedTerms(item, terms);
+            return;
+        }
+        if (token is not JObject obj) return;
+        foreach (var property in obj.Properties())
+        {
+            if (property.Value is JObject definition
+                && definition["@type"]?.Type == JTokenType.String
+                && definition["@type"]!.ToString() is "xsd:boolean" or "http://www.w3.org/2001/XMLSchema#boolean")
+            {
+                terms.Add(property.Name);
+            }
+            CollectBooleanCoercedTerms(property.Value, terms);
+        }
+    }
+
     private static JToken RestoreCoercedBooleans(JToken token) =>
         token switch
         {

@@ -57,7 +57,7 @@ public partial class OntologyStore : IOntologyStore
                 Name: LocalName(x.FieldUri),
                 TypeUri: x.Property!.Range ?? string.Empty,
                 IsTimeAxis: string.Equals(x.FieldUri, axisFieldUri, StringComparison.Ordinal),
-                FieldUri: x.FieldUri))
+                PropertyUri: x.FieldUri))
             .ToList();
 
         // 2. Walk the parent (the first compound-typed superclass).

@@ -59,6 +59,14 @@ public partial class OntologyStore : IOntologyStore
         return result;
     }
 
+    // Same keys with ordinally equal values; a null map equals an empty one.
+    private static bool DictEqual(IReadOnlyDictionary<string, string>? a, IReadOnlyDictionary<string, string>? b)
+    {
+        if ((a?.Count ?? 0) != (b?.Count ?? 0)) return false;
+        if (a is null || b is null) return true;
+        return a.All(kv => b.TryGetValue(kv.Key, out var other) && string.Equals(kv.Value, other, StringComparison.Ordinal));
+    }
+
     private static bool PinsEqual(IReadOnlyList<PropertyPin> a, IReadOnlyList<PropertyPin> b)
     {
         // Assumes both lists hold unique PropertyUris, as normalized pins do. With duplicates in
@@ -235,7 +243,7 @@ public partial class OntologyStore : IOntologyStore
         {
             var superUri = frontier.Dequeue();
             // Only ancestors are checked, never the class itself.
-            if (ReadRestrictionTypes(superUri).Ranges.Contains(propertyUri, StringComparer.Ordinal))
+            if (ReadRestrictionTypes(superUri).RequiredPropertyUris.Contains(propertyUri, StringComparer.Ordinal))
                 return true;
             foreach (var next in GetAssertedSuperClassUris(superUri))
                 if (seen.Add(next)) frontier.Enqueue(next);

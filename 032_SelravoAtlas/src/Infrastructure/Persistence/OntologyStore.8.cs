@@ -351,7 +351,7 @@ namespace Selravo.Atlas.Infrastructure.Persistence
                 sourceFilter,
                 targetFilter,
                 isAbstract,
-                pins: ReadEffectivePinsRaw(subjectUri))
+                PropertyPins: ReadEffectivePinsRaw(subjectUri))
             {
                 IsContainment = isContainment
             };
@@ -471,6 +471,26 @@ namespace Selravo.Atlas.Infrastructure.Persistence
                 return members.Count > 0 ? (IReadOnlyList<string>)members : null;
             }
             return null;
+        }
+
+        // The hasProp restrictions of a class and of its asserted ancestors, own first, each
+        // property once.
+        private IReadOnlyList<string> GetAllRestrictions(string classUri)
+        {
+            var properties = new List<string>();
+            var seenProperties = new HashSet<string>(StringComparer.Ordinal);
+            var seenClasses = new HashSet<string>(StringComparer.Ordinal) { classUri };
+            var queue = new Queue<string>();
+            queue.Enqueue(classUri);
+            while (queue.Count > 0)
+            {
+                var current = queue.Dequeue();
+                foreach (var propertyUri in ReadRestrictionTypes(current).RequiredPropertyUris)
+                    if (seenProperties.Add(propertyUri)) properties.Add(propertyUri);
+                foreach (var superUri in GetAssertedSuperClassUris(current))
+                    if (seenClasses.Add(superUri)) queue.Enqueue(superUri);
+            }
+            return properties;
         }
 
         private (IReadOnlyList<string>? SourceTypes, IReadOnlyList<string>? TargetTypes, IReadOnlyList<string> RequiredPropertyUris)

@@ -474,11 +474,11 @@ public partial class OntologyStore
 
         return new TraversalProjection(
             PropertyUri: propUri,
-            PropertyIsObjectProperty: propertyIsObject,
-            Source: domain,
-            Target: range,
-            SourceUnion: domainUnion,
-            TargetUnion: rangeUnion);
+            IsObjectProperty: propertyIsObject,
+            Domain: domain,
+            Range: range,
+            DomainUnion: domainUnion,
+            RangeUnion: rangeUnion);
     }
 
     /// <summary>
@@ -603,13 +603,13 @@ public partial class OntologyStore
             .OfType<IUriNode>()
             .Any(n => string.Equals(n.Uri.ToString(), OwlObjectProperty, StringComparison.Ordinal));
 
-        // ForwardUri is read back from owl:inverseOf, not recomputed, so it reflects what was
+        // InverseOf is read back from owl:inverseOf, not recomputed, so it reflects what was
         // actually stored.
         var forward = GetUriValue(inverseUri, OwlInverseOf);
         return new InverseProjection(
-            InverseUri: inverseUri,
-            InverseIsObjectProperty: isObject,
-            ForwardUri: forward);
+            PropertyUri: inverseUri,
+            IsObjectProperty: isObject,
+            InverseOf: forward);
     }
 
     /// <summary>

@@ -290,13 +290,13 @@ public sealed class CalculatedPropertyReactor : IAsyncDisposable
             {
                 continue;
             }
-            // Without provenance, compiled mode or any recorded provenance for the function, the
+            // Without provenance, multi-row mode or any recorded provenance for the function, the
             // calc is treated as per-T and gets a worker.
             if (!world.TryGetFieldProvenance(out var idx))
             {
                 return false;
             }
-            if (idx.GetFunctionMode(functionUri) != FunctionMode.Compiled)
+            if (idx.GetFunctionMode(functionUri) != FunctionMode.MultiRow)
             {
                 return false;
             }
@@ -315,7 +315,7 @@ public sealed class CalculatedPropertyReactor : IAsyncDisposable
                     hasPropRef = true;
                     // A single scalar property reference is enough to give the calc a per-T
                     // cadence, so it is not range-array-input.
-                    if (idx.ClassifyParameter(functionUri, argument.ParameterName) == ParameterMode.Scalar)
+                    if (idx.ClassifyParameter(functionUri, argument.ParameterName) == ParameterMode.PointAligned)
                     {
                         return false;
                     }

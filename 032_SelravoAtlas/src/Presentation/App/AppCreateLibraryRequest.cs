@@ -13,8 +13,9 @@ public record AppCreateLibraryRequest(
     string? Branch = null)
 {
     /// <summary>
-    /// Author is always null here; the request body gives the client no way to set it.
+    /// Content and CreatedBy are always null here; the request body gives the client no way to
+    /// set them.
     /// </summary>
     public CreateLibraryCommand ToCommand()
-        => new(Name, Dependencies, Author: null, Description, Branch);
+        => new(Name, Dependencies, Content: null, Description, Branch);
 }

@@ -82,7 +82,7 @@ public static class AppInstanceEndpoints
         // The instance is found by fetching the entire listing in a single page (PageSize =
         // int.MaxValue) and filtering in memory, so the cost grows with the domain's instance
         // count. Page 1 with the maximum size ensures no instance is cut off by paging.
-        var result = await sender.Send(new GetDomainInstancesQuery(branch, domain, Type: null, Roots: null, Page: 1, PageSize: int.MaxValue), ct);
+        var result = await sender.Send(new GetDomainInstancesQuery(branch, domain, TypeUri: null, Roots: null, Page: 1, PageSize: int.MaxValue), ct);
         if (!result.IsSuccess)
             return result.Error.ToHttpResult();
 

@@ -42,7 +42,7 @@ internal static class ConnectorCatalogMapper
             ConnectorId: registered.Advertisement.ConnectorId,
             DisplayName: registered.Advertisement.DisplayName,
             RegisteredAt: registered.RegisteredAt,
-            CurrentConnectionId: registered.ConnectionId,
+            TransportId: registered.ConnectionId,
             Datasources: datasources);
     }
 

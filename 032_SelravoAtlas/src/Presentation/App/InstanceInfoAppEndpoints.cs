@@ -124,7 +124,7 @@ public static class InstanceInfoAppEndpoints
         // Metrics has no configuration key of its own. It is always reported as a computed
         // default, and the origin resolver is never asked about it.
         var origin = row.Key == "Metrics"
-            ? new ConfigurationOrigin(ConfigurationOriginKind.ComputedDefault, "none")
+            ? new ConfigurationOrigin(ConfigurationOriginKind.Derived, "none")
             : ConfigurationOriginResolver.Resolve(root, row.Key, starterChild);
 
         var raw = root[row.Key];

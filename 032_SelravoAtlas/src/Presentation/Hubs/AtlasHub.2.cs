@@ -143,15 +143,12 @@ public sealed partial class AtlasHub : Hub
         long toTicks,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        var resolution = await ResolveInstanceAsync(instanceUri, ct);
-        var entityId   = resolution.EntityId;
-        var world      = resolution.Cached.World;
-
-        // A binding from the cached property map takes priority. Otherwise the component is looked
-        // up by the property's local name.
-        int componentId = resolution.Cached.PropertyBindings.TryGetValue(propertyUri, out var binding)
-            ? binding
-            : world.Components.GetId(Selravo.Shared.Ingestion.DataTypeMapping.LocalName(propertyUri));
+        var (branch, domain) = Pinned();
+        var resolution = _resolver.ResolveInstanceProperty(branch, domain, instanceUri, propertyUri)
+            ?? throw new HubException($"Could not resolve ({branch}/{domain}, {instanceUri}, {propertyUri}).");
+        var entityId    = resolution.EntityId;
+        var componentId = resolution.ComponentId;
+        var world       = resolution.Cached.World;
 
         var svc = _retrievalFactory.Create(world, resolution.Cached.FunctionRegistry);
 
@@ -172,7 +169,9 @@ public sealed partial class AtlasHub : Hub
         long toTicks,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        var resolution = await ResolveInstanceAsync(instanceUri, ct);
+        var (branch, domain) = Pinned();
+        var resolution = _resolver.ResolveInstance(branch, domain, instanceUri)
+            ?? throw new HubException($"Could not resolve ({branch}/{domain}, {instanceUri}).");
         var archetype  = resolution.Archetype;
         var entityId   = resolution.EntityId;
         var world      = resolution.Cached.World;
@@ -199,27 +198,16 @@ public sealed partial class AtlasHub : Hub
         long toTicks,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        var (activeCache, entry) = await WaitForActiveWorldAsync(typeUri, ct);
+        var (branch, domain) = Pinned();
+        // The property must be declared on the type; otherwise the type property does not resolve
+        // and no data is read.
+        var resolution = _resolver.ResolveTypeProperty(branch, domain, typeUri, propertyUri)
+            ?? throw new HubException($"Could not resolve ({branch}/{domain}, {typeUri}, {propertyUri}).");
+        var world       = resolution.Cached.World;
+        var archetype   = resolution.Archetype;
+        var componentId = resolution.ComponentId;
 
-        var world    = activeCache.World;
-        var branch   = activeCache.Branch;
-
-        var archetype = DomainOntologyService.ResolveArchetypeByTypeUri(
-            entry, world, activeCache.NormalizedArchetypeTypeIds, activeCache.OntologyClassUriByTypeId);
-        if (archetype is null)
-            throw new HubException($"No archetype found for type '{typeUri}' on branch '{branch}'.");
-
-        var expected = DomainOntologyService.ComputeDeclaredPropertyUris(entry, activeCache.AbstractSuperUris, archetype, world);
-        // The property must be among the URIs declared for the type, inherited abstract supertypes
-        // included, before any data is read.
-        if (!expected.Contains(propertyUri))
-            throw new HubException("0x0010004F Property not declared on type.");
-
-        int componentId = activeCache.PropertyBindings.TryGetValue(propertyUri, out var compId)
-            ? compId
-            : world.Components.GetId(Selravo.Shared.Ingestion.DataTypeMapping.LocalName(propertyUri));
-
-        var svc = _retrievalFactory.Create(world, activeCache.FunctionRegistry);
+        var svc = _retrievalFactory.Create(world, resolution.Cached.FunctionRegistry);
 
         await foreach (var dto in
             StreamRangeMulti(svc, world, EntitiesOfArchetype(world, archetype.Id), componentId, propertyUri, fromTicks, toTicks, ct))
@@ -238,17 +226,13 @@ public sealed partial class AtlasHub : Hub
         long toTicks,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        var (activeCache, entry) = await WaitForActiveWorldAsync(typeUri, ct);
+        var (branch, domain) = Pinned();
+        var resolution = _resolver.ResolveType(branch, domain, typeUri)
+            ?? throw new HubException($"Could not resolve ({branch}/{domain}, {typeUri}).");
+        var world     = resolution.Cached.World;
+        var archetype = resolution.Archetype;
 
-        var world    = activeCache.World;
-        var branch   = activeCache.Branch;
-
-        var archetype = DomainOntologyService.ResolveArchetypeByTypeUri(
-            entry, world, activeCache.NormalizedArchetypeTypeIds, activeCache.OntologyClassUriByTypeId);
-        if (archetype is null)
-            throw new HubException($"No archetype found for type '{typeUri}' on branch '{branch}'.");
-
-        var svc = _retrievalFactory.Create(world, activeCache.FunctionRegistry);
+        var svc = _retrievalFactory.Create(world, resolution.Cached.FunctionRegistry);
 
         var (series, constants) = InstanceProjection.EnumerateUnits(world, archetype);
 
@@ -287,18 +271,8 @@ public sealed partial class AtlasHub : Hub
         long toTicks,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        // Two requests over the same bounds: window is used for the inner slices and tail for the
-        // last one, so that toTicks itself is included exactly once.
-        var window  = WindowRequest(propertyUri, fromTicks, toTicks, finalSlice: false);
-        var tail    = WindowRequest(propertyUri, fromTicks, toTicks, finalSlice: true);
-        // The retriever always queries with the full window predicate, whatever context is passed
-        // in. The ctx argument is ignored.
-        var adapter = new AtomicValueRetriever(async (eid, cid, ctx, token) =>
-            (await svc.ResolveRangeAsync(eid, cid, window, token)).Column);
-
-        // A single-instance source carries no extra instance labels, hence the empty string array.
-        var source = new RangeChunkSource(adapter, componentId, entityId, propertyUri, window, tail, Array.Empty<string>(), ct);
-        await foreach (var dto in StreamChunksAsync(source, ct))
+        // Sliced along the property's time axis, each slice one row set.
+        await foreach (var dto in StreamEntityRange(svc, world, entityId, componentId, propertyUri, fromTicks, toTicks, ct))
             yield return dto;
     }
 
@@ -312,13 +286,7 @@ public sealed partial class AtlasHub : Hub
         long toTicks,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        var window  = WindowRequest(propertyUri, fromTicks, toTicks, finalSlice: false);
-        var tail    = WindowRequest(propertyUri, fromTicks, toTicks, finalSlice: true);
-        var adapter = new AtomicValueRetriever(async (eid, cid, ctx, token) =>
-            (await svc.ResolveRangeAsync(eid, cid, window, token)).Column);
-
-        var source = new RangeMultiChunkSource(adapter, componentId, entityIds, propertyUri, window, tail, ct);
-        await foreach (var dto in StreamChunksAsync(source, ct))
+        await foreach (var dto in StreamEntitiesRange(svc, world, entityIds, componentId, propertyUri, fromTicks, toTicks, ct))
             yield return dto;
     }
 
@@ -348,7 +316,7 @@ public sealed partial class AtlasHub : Hub
         {
             var r = await svc.ResolveRangeAsync(
                 entityId, u.ParentCompId, WindowRequest(u.AxisField ?? AtomicAxisFallback, segStart, segUpper, finalSlice), ct);
-            inputs.Add(new Selravo.Atlas.QueryEngine.Pushdown.PointNormalizer.SeriesInput(u.ParentUri, r, periodPositions: true));
+            inputs.Add(new Selravo.Atlas.QueryEngine.Pushdown.PointNormalizer.SeriesInput(u.ParentUri, r, ContributesToAnchor: true));
         }
         foreach (var u in constants)
         {
@@ -371,15 +339,11 @@ public sealed partial class AtlasHub : Hub
         long toTicks,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        // This path uses the single-entity ProjectionSource constructor. The type path passes the
-        // entity list and no svc.
-        await foreach (var dto in HistoryEmitter.StreamAlignedAsync(new ProjectionSource(svc, entityId, series, constants, fromTicks, toTicks), ct))
+        // One entity's aligned rows, slice by slice.
+        await foreach (var dto in StreamEntitySlicesAsync(svc, entityId, series, constants, fromTicks, toTicks, ct))
             yield return dto;
     }
 
-    /// <summary>
-    /// The world parameter is not used in this method's body.
-    /// </summary>
     private static async IAsyncEnumerable<ValueRowSetDto> StreamTypeAligned(
         IPropertyRetrievalService svc,
         World world,
@@ -390,7 +354,7 @@ public sealed partial class AtlasHub : Hub
         long toTicks,
         [EnumeratorCancellation] CancellationToken ct)
     {
-        await foreach (var dto in HistoryEmitter.StreamAlignedAsync(new ProjectionSource(entityIds, series, constants, fromTicks, toTicks), ct))
+        await foreach (var dto in StreamAlignedRowsAsync(svc, world, entityIds, series, constants, fromTicks, toTicks, ct))
             yield return dto;
     }
 

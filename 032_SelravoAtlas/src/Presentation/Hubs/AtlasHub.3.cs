@@ -33,8 +33,8 @@ public sealed partial class AtlasHub : Hub
         ArgumentNullException.ThrowIfNull(instanceUri);
         var identity = Pinned();
         // An unresolvable URI ends the stream with a HubException before any row is sent.
-        var resolution = _resolver.ResolveInstance(identity.Dataset, identity.Workspace, instanceUri)
-            ?? throw new HubException($"Could not resolve ({identity.Dataset}/{identity.Workspace}, {instanceUri}).");
+        var resolution = _resolver.ResolveInstance(identity.Branch, identity.Domain, instanceUri)
+            ?? throw new HubException($"Could not resolve ({identity.Branch}/{identity.Domain}, {instanceUri}).");
         var world = resolution.Cached.World;
         var retrieval = _retrievalFactory.Create(world, resolution.Cached.FunctionRegistry);
         var (real, constants) = InstanceProjection.EnumerateUnits(world, resolution.Archetype);
@@ -61,21 +61,16 @@ public sealed partial class AtlasHub : Hub
         ArgumentNullException.ThrowIfNull(instanceUri);
         ArgumentNullException.ThrowIfNull(propertyUri);
         var identity = Pinned();
-        var resolution = _resolver.ResolveInstance(identity.Dataset, identity.Workspace, instanceUri)
-            ?? throw new HubException($"Could not resolve ({identity.Dataset}/{identity.Workspace}, {instanceUri}).");
         // The property must be a value property of this instance's entity. Otherwise the call
         // fails instead of streaming empty blocks.
-        var unit = FindValueUnit(resolution.Cached.World, resolution.EntityId, propertyUri)
+        var resolution = _resolver.ResolveInstanceProperty(identity.Branch, identity.Domain, instanceUri, propertyUri)
             ?? throw new HubException($"'{propertyUri}' is not a value property of '{instanceUri}'.");
+        var world = resolution.Cached.World;
+        var retrieval = _retrievalFactory.Create(world, resolution.Cached.FunctionRegistry);
 
-        await foreach (var block in ProjectByBlocks(
-                           [unit],
-                           fromTicks,
-                           toTicks,
-                           _ => [resolution.EntityId],
-                           ProjectionMapping.Single(resolution.EntityId),
-                           logger,
-                           ct))
+        await foreach (var block in StreamEntityRange(
+                           retrieval, world, resolution.EntityId, resolution.ComponentId, propertyUri,
+                           fromTicks, toTicks, ct))
         {
             yield return block;
         }

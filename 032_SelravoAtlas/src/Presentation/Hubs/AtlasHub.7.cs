@@ -84,8 +84,8 @@ public sealed partial class AtlasHub : Hub
         if (typeUri is null)
             throw new ArgumentNullException(nameof(typeUri));
         var pinned = Pinned();
-        string branch = pinned.branch;
-        string domain = pinned.domain;
+        string branch = pinned.Branch;
+        string domain = pinned.Domain;
 
         // Subscribe before seeding so no re-materialization falls in the gap.
         var channel = Channel.CreateUnbounded<Atlas.Infrastructure.Compilation.CachedWorld>(
@@ -94,8 +94,8 @@ public sealed partial class AtlasHub : Hub
         {
             // Only worlds for the branch and domain pinned at subscription time are forwarded.
             // Other pins share the same event.
-            if (stored.Pin.Branch == branch && stored.Pin.Domain == domain)
-                channel.Writer.TryWrite(stored.CachedWorld);
+            if (stored.Cached.Branch == branch && stored.Cached.Domain == domain)
+                channel.Writer.TryWrite(stored.Cached);
         }
         _worldCacheEvents.WorldStored += Forward;
         try

@@ -330,89 +330,23 @@ public sealed partial class AtlasHub : Hub
 	/// then the full description again on every change that touches the
 	/// type. Evaluated against the cached compiled world.
 	/// </summary>
-	public async IAsyncEnumerable<TypeDescriptionDto> SubscribeToTypeDescription(
+	public IAsyncEnumerable<TypeDescriptionDto> SubscribeToTypeDescription(
 		string typeUri,
-		[EnumeratorCancellation] CancellationToken ct)
+		CancellationToken ct)
 	{
 		ArgumentNullException.ThrowIfNull(typeUri);
-		var (branch, domain) = Pinned();
-
-		// Cancellation propagates out of the iterator; the session is
-		// released by its using declaration.
-		using var session = await _retrievalFactory.OpenSessionAsync(branch, domain, ct);
-		// The loop ends only when cancellation is thrown from AwaitChangesAsync. The using
-		// declaration then releases the session.
-		while (true)
-		{
-			// The description snapshot is taken BEFORE the wait; a change
-			// that lands during the snapshot still wakes the next iteration.
-			yield return session.DescribeType(typeUri);
-			// This waits on the type URI as its key, not on a group name.
-			await _projectionLifecycle.AwaitChangesAsync(Groups, typeUri, ct);
-		}
+		// Seed description, then one per re-materialisation that changes the type's shape.
+		return StreamTypeAsync(typeUri, ct);
 	}
 
-	private async IAsyncEnumerable<ValueRowSetDto> StreamLive(
+	private IAsyncEnumerable<ValueRowSetDto> StreamLive(
 		string key,
 		Func<CancellationToken, IAsyncEnumerable<ValueRowSetDto>> snapshot,
 		FullRowWorkerKey? workerKey,
-		[EnumeratorCancellation] CancellationToken ct)
-	{
-		// The lifecycle pins the projection domains and owns the worker
-		// binding for full-row subscribers.
-		var session = await _projectionLifecycle.BeginSessionAsync(Groups, key, workerKey, ct);
-		try
-		{
-			// Snapshot first.
-			await foreach (var snap in snapshot(ct))
-				yield return snap;
-
-			// Sessions with no projection source end after the snapshot.
-			if (session.NoProjectionSource) yield break;
-
-			// The task is captured once. The loop checks it only between change waits, so a
-			// teardown that completes during a wait is seen after that wait's deltas have been
-			// sent.
-			var teardownTask = session.Teardown;
-			while (!teardownTask.IsCompleted && !ct.IsCancellationRequested)
-			{
-				// Block until a change lands.
-				await _projectionLifecycle.AwaitChangesAsync(Groups, key, ct);
-
-				// Every delta ready after each wake-up is drained before the teardown and
-				// cancellation checks run again.
-				await foreach (var delta in session.Deltas)
-					yield return delta;
-			}
-
-			// Alerts are sent only for sessions that spawned a worker. A cancelled teardown task
-			// sends neither alert.
-			if (session.WorkerSpawned && teardownTask.IsCompletedSuccessfully)
-			{
-				// ---- END OF SUBSCRIPTION: ALERT ----
-				yield return ValueRowSetDto.Alert($"ATLAS_END_OF_SUBSCRIPTION:{key}", DateTime.UtcNow.Ticks);
-			}
-			else if (session.WorkerSpawned && teardownTask.IsFaulted)
-			{
-				// The teardown did not finish, so the worker may still be
-				// alive. It is logged here, plus a distinct alert variant on
-				// the wire for clients that want to react.
-				_log.LogError(
-					teardownTask.Exception,
-					"Carmen worker teardown FAULTED for {GroupKey} after the final DATA_COMPLETE commit — worker handle may still be alive until AppView/host restart (TEAR-244).",
-					key);
-				// A distinct alert prefix lets clients tell a faulted teardown from a normal end
-				// of subscription.
-				yield return ValueRowSetDto.Alert($"ATLAS_TEARDOWN_FAULTED:{key}", DateTime.UtcNow.Ticks);
-			}
-		}
-		finally
-		{
-			// Disposal runs on every exit path, including cancellation, an exception, and a
-			// consumer that stops early.
-			await session.DisposeAsync();
-		}
-	}
+		CancellationToken ct)
+		// The live feed is registered before the snapshot runs, and the full-row worker (when
+		// there is one) is held for the life of the stream.
+		=> SnapshotThenLiveAsync(key, snapshot, workerKey, ct);
 
 	/// <summary>
 	/// Wraps an initial-snapshot enumerable as an async stream, checking for
@@ -439,48 +373,29 @@ public sealed partial class AtlasHub : Hub
 		bool includeWatermarks,
 		[EnumeratorCancellation] CancellationToken ct)
 	{
-		var collected = await _projectionLifecycle.CollectForEntityAsync(
-			resolution.Cached.Branch, resolution.Cached.Domain, ct);
-		// When no per-entity data was collected, this yields no snapshot batches at all, not even
-		// an empty row set.
-		if (collected.PerEntity.Count == 0) yield break;
-
-		var (series, constants) = InstanceProjection.ApplyWatermarks(
-			InstanceProjection.ProjectSeries(resolution.Cached.World, resolution.Archetype, resolution.EntityId,
-				collected.ProjectionPath, collected.IllegalDiffPath, collected.LiveProjectionPath),
-			InstanceProjection.ProjectConstants(resolution.Cached.World, resolution.Archetype, resolution.EntityId),
-			collected);
-
-		var instanceUri = RowSetBuilder.ResolveInstanceUri(resolution.Cached.World, resolution.EntityId);
-		// One timestamp is shared by every batch of this snapshot.
+		var world = resolution.Cached.World;
+		var retrieval = _retrievalFactory.Create(world, resolution.Cached.FunctionRegistry);
+		var (series, constants) = InstanceProjection.EnumerateUnits(world, resolution.Archetype);
+		// One timestamp serves as the snapshot instant and the emit time.
 		var now = DateTime.UtcNow.Ticks;
-		// Batches are sent in the order OrderedBatches returns them, one ValueRowSetDto per row
-		// set.
-		foreach (var rs in collected.OrderedBatches())
-        {
-	        yield return AlignedBatch(series, constants,
-		        [(instanceUri, rs.Rows)],
-		        includeWatermarks, now);
-        }
-    }
+		var row = await InstanceProjection.SnapshotRowAsync(retrieval, resolution.EntityId, series, constants, now, ct);
+		// An instance with no snapshot row yields no batch at all, not even an empty row set.
+		if (row is null) yield break;
+
+		var instanceUri = RowSetBuilder.ResolveInstanceUri(world, resolution.EntityId);
+		yield return AlignedBatch(series, constants,
+			[(instanceUri, new[] { row })],
+			includeWatermarks, now);
+	}
 
 	private async IAsyncEnumerable<ValueRowSetDto> AlignedTypeSnapshot(
 		TypeResolution resolution,
 		bool includeWatermarks,
 		[EnumeratorCancellation] CancellationToken ct)
 	{
-		var collected = await _projectionLifecycle.CollectForTypeAsync(
-			resolution.Cached.Branch, resolution.Cached.Domain, ct);
-		if (collected.PerEntity.Count == 0) yield break;
-
-		var (series, constants) = InstanceProjection.ApplyWatermarks(
-			InstanceProjection.ProjectSeries(resolution.Cached.World, resolution.Archetype, null,
-				collected.ProjectionPath, collected.IllegalDiffPath, collected.LiveProjectionPath),
-			InstanceProjection.ProjectConstants(resolution.Cached.World, resolution.Archetype, null),
-			collected);
-
-		var now = DateTime.UtcNow.Ticks;
-		foreach (var rs in collected.OrderedBatches()) yield return AlignedBatch(series, constants, rs.Rows, includeWatermarks, now);
+		// The batched per-instance snapshot of every instance of the type.
+		await foreach (var batch in StreamTypeSnapshot(resolution, includeWatermarks, ct))
+			yield return batch;
 	}
 
 	private static ValueRowSetDto AlignedBatch(
@@ -491,7 +406,7 @@ public sealed partial class AtlasHub : Hub
 		long now)
 	{
 		var rs = InstanceProjection.BuildAlignedRowset(series, constants, perEntity,
-			parityFull: true, now);
+			typeMode: true, now);
 		// The watermarks are dropped after the rowset is built, not before. Projection is
 		// therefore the same whether or not the client asked for watermarks.
 		return includeWatermarks ? rs : rs with { Watermarks = null };
@@ -517,9 +432,9 @@ public sealed partial class AtlasHub : Hub
 		var xsdRange = RowSetBuilder.GetColumnXsdRange(world, resolution.Archetype, resolution.ComponentId);
 		return new ValueRowSetDto(
 			InstanceUris: null,
-			Columns: RowSetBuilder.SingleColumn(propertyUri, column, row, xsdRange),
+			Rows: RowSetBuilder.SingleColumn(propertyUri, column, row, xsdRange),
 			Watermarks: includeWatermarks ? [diag.LastWatermarkT] : null,
-			AsOfTicks: DateTime.UtcNow.Ticks);
+			T: DateTime.UtcNow.Ticks);
 	}
 
 	private ValueRowSetDto BuildInstanceCompoundSnapshot(
@@ -544,9 +459,9 @@ public sealed partial class AtlasHub : Hub
 
 		return new ValueRowSetDto(
 			InstanceUris: null,
-			Columns: compoundRow,
+			Rows: compoundRow,
 			Watermarks: includeWatermarks ? [minW] : null,
-			AsOfTicks: DateTime.UtcNow.Ticks);
+			T: DateTime.UtcNow.Ticks);
 	}
 
 	/// <summary>
@@ -563,9 +478,9 @@ public sealed partial class AtlasHub : Hub
 		var minW = MinLeafWatermark(resolution.EntityId, leafComponentIds);
 		return new ValueRowSetDto(
 			InstanceUris: null,
-			Columns: compoundRow,
+			Rows: compoundRow,
 			Watermarks: includeWatermarks ? [minW] : null,
-			AsOfTicks: DateTime.UtcNow.Ticks);
+			T: DateTime.UtcNow.Ticks);
 	}
 
 	private ValueRowSetDto BuildInstanceSnapshot(
@@ -579,9 +494,9 @@ public sealed partial class AtlasHub : Hub
 		var compoundRow = RowSetBuilder.FullRow(world, resolution.EntityId, resolution.Archetype);
 		return new ValueRowSetDto(
 			InstanceUris: null,
-			Columns: compoundRow,
+			Rows: compoundRow,
 			Watermarks: includeWatermarks ? [minWatermark] : null,
-			AsOfTicks: DateTime.UtcNow.Ticks);
+			T: DateTime.UtcNow.Ticks);
 	}
 
 	/// <summary>
@@ -757,9 +672,9 @@ public sealed partial class AtlasHub : Hub
 
 		return new ValueRowSetDto(
 			InstanceUris: uris,
-			Columns: batchRow,
+			Rows: batchRow,
 			Watermarks: watermarks,
-			AsOfTicks: DateTime.UtcNow.Ticks);
+			T: DateTime.UtcNow.Ticks);
 	}
 
 	private long MinLeafWatermark(int entityId, int[] leafComponentIds)

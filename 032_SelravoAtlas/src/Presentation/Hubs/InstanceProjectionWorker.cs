@@ -1014,8 +1014,8 @@ internal sealed class InstanceProjectionWorker
             _series,
             _constants,
             entities,
-            isType: _key.IsType,
-            generated: _time.GetUtcNow().Ticks);
+            typeMode: _key.IsType,
+            emitTicks: _time.GetUtcNow().Ticks);
 
         // The base group receives the same rows with watermarks removed; the sidecar group gets
         // the full frame.
@@ -1043,8 +1043,8 @@ internal sealed class InstanceProjectionWorker
             _series,
             _constants,
             entities,
-            isType: _key.IsType,
-            generated: _time.GetUtcNow().Ticks);
+            typeMode: _key.IsType,
+            emitTicks: _time.GetUtcNow().Ticks);
 
         // Overwrite Anchors/Watermarks: the constructor would size them off the (empty) row count or
         // the minimum-watermark policy. The heartbeat needs a single anchor at readyUpTo and a single

@@ -33,7 +33,7 @@ public sealed class ConnectorContextProvider : IContextProvider
         fragments.Add(new ContextFragment(
             "Connector Overview",
             BuildOverview(),
-            priority: 10));
+            Priority: 10));
 
         return Task.FromResult<IEnumerable<ContextFragment>>(fragments);
     }

@@ -80,7 +80,7 @@ public sealed class ConnectorWriteToolProvider : IToolProvider
   {
     // The auth-mode paths come from the plugin type, so the config service can check the
     // connection auth fields that type declares while creating the instance.
-    var result = await _config.AddConnectorAsync(type, name, alias, authPaths: _plugins.AuthModePathsFor(type));
+    var result = await _config.AddConnectorAsync(type, name, alias, authModePaths: _plugins.AuthModePathsFor(type));
     var instance = result.Instance;
   
     // A null instance means the config service refused the request; its error text goes back to

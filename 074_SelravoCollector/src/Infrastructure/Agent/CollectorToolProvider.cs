@@ -157,7 +157,7 @@ public sealed class CollectorToolProvider : IToolProvider
         if (_config.FindById(id) is null) return $"Collector '{id}' not found.";
 
         // Plugin-declared secrets are blanked by the config layer; the masker redacts the rest.
-        var json = await _config.GetInstanceSettingsAsJsonAsync(id, secretKeys: _plugins.SecretKeysFor(_config.FindById(id)?.Type));
+        var json = await _config.GetInstanceSettingsAsJsonAsync(id, redactSecretKeys: _plugins.SecretKeysFor(_config.FindById(id)?.Type));
         return string.IsNullOrWhiteSpace(json)
             ? $"No settings stored for '{id}'."
             : $"Settings for '{id}' (secrets blanked):\n```json\n{ToolOutputSecretMasker.Mask(json)}\n```";
@@ -293,8 +293,8 @@ public sealed class CollectorToolProvider : IToolProvider
 
         // Average and Max would throw on an empty sequence; the check for zero samples above
         // guards against that.
-        var avg  = history.Average(h => h.Rate);
-        var peak = history.Max(h => h.Rate);
+        var avg  = history.Average(h => h.TagsPerSecond);
+        var peak = history.Max(h => h.TagsPerSecond);
 
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"Throughput for '{instanceId}' (last {history.Count} samples):");

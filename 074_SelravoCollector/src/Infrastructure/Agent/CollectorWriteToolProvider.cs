@@ -219,7 +219,7 @@ namespace Selravo.Collector.Infrastructure.Agent
                 // The null argument is passed in place of any unsaved settings, so the probe runs
                 // with the settings already saved for this instance.
                 outcome = await CollectorTestProbe.ProbeAsync(
-                    instance.Type, null, id, _config, _plugins, _loggerFactory);
+                    instance.Type, null, id, _config, _plugins, _loggerFactory, default);
             }
             catch (Exception ex)
             {

@@ -37,8 +37,8 @@ public sealed class HistorianConfig
     public string Name { get; set; } = "";
 
     /// <summary>
-    /// New connections authenticate in Pulse mode unless configured otherwise; this auth feeds the
+    /// New connections authenticate in Host mode unless configured otherwise; this auth feeds the
     /// collector fingerprint.
     /// </summary>
-    public AuthConfig Auth { get; set; } = new AuthConfig { Mode = ConnectionAuthMode.Pulse };
+    public AuthConfig Auth { get; set; } = new AuthConfig { Mode = ConnectionAuthMode.Host };
 }

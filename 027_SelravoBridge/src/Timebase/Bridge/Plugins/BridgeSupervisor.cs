@@ -330,9 +330,9 @@ public sealed class BridgeSupervisor : IAsyncDisposable
                 // Suspended entries stay suspended, and entries whose retry time has not come yet
                 // are left alone. Otherwise every reconcile would count as a new failure and climb
                 // the retry ladder early.
-                if (knownFault?.State == PluginInstanceState.PermanentlyFailed)
+                if (knownFault?.State == PluginInstanceState.RetryExhausted)
                     continue;
-                if (knownFault?.State == PluginInstanceState.WaitingForRetry
+                if (knownFault?.State == PluginInstanceState.CoolingDown
                     && knownFault.NextAttemptUtc is not null
                     && !_runtime.IsRetryDue(entry.Id, DateTimeOffset.UtcNow))
                     continue;
@@ -366,9 +366,9 @@ public sealed class BridgeSupervisor : IAsyncDisposable
                     if (sameType && versionMatch)
                     {
                         var rt = _runtime.Get(entry.Id);
-                        if (rt?.State == PluginInstanceState.PermanentlyFailed)
+                        if (rt?.State == PluginInstanceState.RetryExhausted)
                             continue;
-                        if (rt?.State == PluginInstanceState.WaitingForRetry
+                        if (rt?.State == PluginInstanceState.CoolingDown
                             && rt.NextAttemptUtc is not null
                             && !_runtime.IsRetryDue(entry.Id, DateTimeOffset.UtcNow))
                             continue;
@@ -387,7 +387,7 @@ public sealed class BridgeSupervisor : IAsyncDisposable
                 var rt = _runtime.Get(entry.Id);
                 // No retained record exists, for example after undeploy or first sight of the id.
                 // Stale retry state is cleared so this deploy is treated as a fresh first attempt.
-                if (rt is { State: PluginInstanceState.PermanentlyFailed or PluginInstanceState.WaitingForRetry })
+                if (rt is { State: PluginInstanceState.RetryExhausted or PluginInstanceState.CoolingDown })
                     _runtime.ResetRetries(entry.Id);
             }
 
@@ -401,7 +401,7 @@ public sealed class BridgeSupervisor : IAsyncDisposable
             {
                 _runtime.SetFaulted(entry.Id, module.TypeName, outcome.FailureReason ?? "unknown", "", 0);
                 var rt = _runtime.Get(entry.Id);
-                if (rt?.State == PluginInstanceState.PermanentlyFailed)
+                if (rt?.State == PluginInstanceState.RetryExhausted)
                     _log.LogError("Failed to create plugin instance '{Id}' of Type '{Type}' after {Failures} consecutive attempts. It is SUSPENDED and will not be retried automatically; edit its configuration to try again.",
                         entry.Id, module.TypeName, rt.ConsecutiveFailures);
                 else

@@ -246,7 +246,7 @@ public static partial class InstanceMapExpander
         // Column lookup by name for the placeholder resolution closure — avoid O(n2).
         var columnLookup = new Dictionary<string, Column>(StringComparer.Ordinal);
         foreach (var c in transformed.Columns)
-            columnLookup[c.GetColumnName()] = c;
+            columnLookup[CompoundRowSetHelpers.GetColumnName(c)] = c;
 
         var expanded = new List<ExpandedInstance>(transformed.RowCount);
         for (int rowIndex = 0; rowIndex < transformed.RowCount; rowIndex++)
@@ -407,7 +407,7 @@ public static partial class InstanceMapExpander
                 FunctionUri: entry.FunctionUri,
                 Arguments: entry.Arguments?.Select(a => new ExpandedStrategyArgument(
                     a.Type, a.Parameter, a.Order,
-                    a.Value, a.PropertyUri, a.InstanceUri)).ToList(),
+                    Convert.ToString(a.Value, CultureInfo.InvariantCulture), a.PropertyUri, a.InstanceUri)).ToList(),
                 Members: expandedMembers,
                 InstanceUri: entry.InstanceUri is null ? null : InterpolatePlaceholders(entry.InstanceUri, fieldValues),
                 PropertyUri: entry.PropertyUri));

@@ -30,7 +30,7 @@ internal sealed class RowsetFetcher
         // page.
         var envelope = new PushdownRequest(
             Predicate: null,
-            Sort: Array.Empty<PushdownSortKey>(),
+            SortKeys: Array.Empty<PushdownSortKey>(),
             null,
             null);
         var response = await _store.GetRowsetAsync(bindingPath, envelope, ct);

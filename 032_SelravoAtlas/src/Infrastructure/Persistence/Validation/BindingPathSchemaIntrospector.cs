@@ -42,7 +42,7 @@ public sealed class BindingPathSchemaIntrospector
         if (_cache.TryGetValue(bindingPath, out var hit)) return hit;
         // Limit 0 asks for no rows, so only the column layout comes back, even for an empty
         // source.
-        var request = new PushdownRequest(Predicate: null, Sort: [], Offset: 0, Limit: 0);
+        var request = new PushdownRequest(Predicate: null, SortKeys: [], Limit: 0, Skip: 0);
         // Blocks on the async read because the static check has no async caller.
         var response = _store.GetRowsetAsync(bindingPath, request, ct).GetAwaiter().GetResult();
         // A response without columns yields an empty schema, which is cached like any other

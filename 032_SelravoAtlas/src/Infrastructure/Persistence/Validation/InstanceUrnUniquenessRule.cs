@@ -85,7 +85,7 @@ public sealed class InstanceUrnUniquenessRule : IValidationRule
 
             UrnOccurrence occurrence = collision.Occurrences[i];
             // "edge on" reads together with the producing instance id, as in "edge on 'X'".
-            string kind = occurrence.Kind == UrnOperatorKind.Node ? "node" : "edge on";
+            string kind = occurrence.Kind == UrnEntityKind.Node ? "node" : "edge on";
             builder.Append(kind).Append(" '").Append(occurrence.ProducingInstanceId).Append("'");
         }
 

@@ -87,13 +87,13 @@ public static class V1DomainsEndpoints
             CreatedBy = WriteAuthorResolver.ResolveWriteAuthor(context)
         };
         var result = await sender.Send(command, ct);
-        // The response echoes the requested name rather than a value from the handler, and Exists
-        // is always false on this path.
+        // The response echoes the requested name rather than a value from the handler; a created
+        // domain always has its ontology file.
         return result.IsFailure
             ? result.Error.ToHttpResult()
             : Results.Created(
                 $"/api/v1/domains/{request.name}",
-                new V1DomainCreatedResponse(request.name, Exists: false));
+                new V1DomainCreatedResponse(request.name, HasOntology: true));
     }
 
     private static async Task<IResult> UpdateDomain(

@@ -1395,20 +1395,19 @@ public static class I3xEndpoints
             if (values.IsFailure)
             {
                 readings.Add(new I3xPolledReading(
-                    new I3xSyncUpdate(elementId, null, "GoodNoData", UtcNow()), HasChanges: false));
+                    new I3xSyncUpdate(elementId, null, "GoodNoData", UtcNow())));
                 continue;
             }
 
-            // One retrieval serves both the queued value (value/quality/timestamp) and the change
-            // signal.
+            // One retrieval serves the queued value (value/quality/timestamp); the store compares it
+            // with the element's last delivered reading to decide whether it is queued.
             var vqt = I3xProjectors.ProjectValues(values.Value);
-            // A nonzero PreviousTimestamp on any property is read as a sign that the value
-            // changed. An element whose properties all carry 0 is reported with HasChanges false,
-            // and the store decides whether that reading is queued.
-            var hasChanges = values.Value.Items.Any(item => item.PreviousTimestamp != 0);
+            // The timestamp came from the data source when any property carries one; otherwise it is
+            // wall-clock and does not count as a change on its own.
+            var timestampIsSource = values.Value.Items.Any(item => item.Timestamp is not null);
 
             readings.Add(new I3xPolledReading(
-                new I3xSyncUpdate(elementId, vqt.Value, vqt.Quality, vqt.Timestamp), HasChanges: hasChanges));
+                new I3xSyncUpdate(elementId, vqt.Value, vqt.Quality, vqt.Timestamp), TimestampIsSource: timestampIsSource));
         }
 
         // Sync performs three steps in one call: it acknowledges up to LastSequenceNumber,

@@ -30,8 +30,8 @@ public static class I3xProjectors
         ServerName: serverName,
         Capabilities: new I3xCapabilities(
             new I3xQueryCapabilities(History: true),
-            new I3xUpdateCapabilities(Values: false, History: false),
-            new I3xSubscribeCapabilities(History: false)));
+            new I3xUpdateCapabilities(Current: false, History: false),
+            new I3xSubscribeCapabilities(Stream: false)));
 
     /// <summary>Synthetic telemetry namespace URI used when emitting I3x data.</summary>
     public const string SyntheticNamespace = "https://vendor.example/atlas";
@@ -106,9 +106,9 @@ public static class I3xProjectors
         IReadOnlyCollection<string>? childIds = null) => new(
         ElementId: I3xElementId.ForDomain(domain),
         DisplayName: domain,
-        TypeId: DomainTypeId,
+        TypeElementId: DomainTypeId,
         ParentId: null,
-        IsRoot: false,
+        IsExtended: false,
         IsComposition: false,
         Metadata: includeMetadata
             ? new I3xObjectMetadata(
@@ -275,9 +275,9 @@ public static class I3xProjectors
         return new I3xObjectInstance(
             ElementId: instance.ElementId,
             DisplayName: instance.Label ?? ExtractLocalName(instance.ElementId) ?? instance.ElementId,
-            TypeId: instance.TypeUri,
+            TypeElementId: instance.TypeUri,
             ParentId: parentId,
-            IsRoot: false,
+            IsExtended: false,
             IsComposition: false,
             Metadata: metadata);
     }
@@ -307,7 +307,7 @@ public static class I3xProjectors
                 : resolve(rel.RelationshipTypeUri);
 
             results.Add(new I3xRelatedObjectResult(
-                RelationshipId: relId,
+                SourceRelationship: relId,
                 Object: ProjectInstance(related, includeMetadata, null, null)));
         }
 

@@ -19,12 +19,12 @@ public sealed record I3xSyncResponse(bool Success, IReadOnlyList<I3xSyncBatch> R
 /// <summary>
 /// Bulk result wrapper for POST endpoints.
 /// </summary>
-public sealed record I3xBulkResult<T>(bool Success, IReadOnlyList<I3xBulkItem<T>> Results, I3xErrorDetail? ResponseDetail = null);
+public sealed record I3xBulkResult<T>(bool Success, IReadOnlyList<I3xBulkItem<T>> Results, I3xErrorDetail? Error = null);
 
 /// <summary>
 /// Bulk item with success status per elementId. Generic T preserves type info.
 /// </summary>
-public sealed record I3xBulkItem<T>(bool Success, string ElementId, [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] T Result, I3xErrorDetail ResponseDetail);
+public sealed record I3xBulkItem<T>(bool Success, string ElementId, [property: JsonIgnore(Condition = JsonIgnoreCondition.Never)] T Result, I3xErrorDetail? Error);
 
 /// <summary>
 /// Error detail for per-item failures.

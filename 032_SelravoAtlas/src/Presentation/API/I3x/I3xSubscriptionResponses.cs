@@ -47,12 +47,12 @@ public sealed record I3xMonitoredObject(
 /// <param name="Success">Indicates whether the item succeeded.</param>
 /// <param name="SubscriptionId">Subscription identifier.</param>
 /// <param name="Result">Successful result payload.</param>
-/// <param name="ResponseDetail">Error detail for failures.</param>
+/// <param name="Error">Error detail for failures.</param>
 public sealed record I3xSubscriptionBulkItem<T>(
     bool Success,
     string SubscriptionId,
     [property: System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.Never)] T? Result,
-    I3xErrorDetail? ResponseDetail);
+    I3xErrorDetail? Error);
 
 /// <summary>
 /// Bulk subscription response envelope wrapper.

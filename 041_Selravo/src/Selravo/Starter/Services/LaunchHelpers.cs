@@ -48,7 +48,9 @@ public static class LaunchHelpers
                 return Resolved[launch] = found;
         }
 
-        var exeName = Path.GetFileNameWithoutExtension(Normalize(launch.Release));
+        var exeName = Path.GetFileName(Normalize(launch.Release));
+        if (exeName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            exeName = exeName[..^4];
         if (FindInCheckout(baseDir, exeName) is { } built)
             return Resolved[launch] = built;
 

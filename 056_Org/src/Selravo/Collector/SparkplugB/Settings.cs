@@ -47,7 +47,7 @@ namespace Selravo.Collector.SparkplugB
         /// Shown only when UseTls is true. An object stored while TLS is off stays in the settings.
         /// </summary>
         [Display(GroupName = "Connection", Name = "Certificate", Description = "The certificate required to communicate with the MQTT broker", Order = 5)]
-        [DisplayWhen(nameof(UseTls), Condition.IsEqual, true)]
+        [DisplayWhen(nameof(UseTls), Condition.EqualTo, true)]
         public MqttCertificateProvider? Certificate { get; set; }
 
         [Group("Authentication", Order = 1, Label = "Authentication")]

@@ -23,14 +23,14 @@ internal sealed record ConfigFileBootstrap(
     DocumentChangeKind             MigrationKind)
 {
     /// <summary>True when the migration ladder actually ran.</summary>
-    public bool Migrated => MigrationKind != DocumentChangeKind.None;
+    public bool Migrated => MigrationKind != DocumentChangeKind.Unchanged;
 
     /// <summary>False when a migration left the file to be written at bind time.</summary>
     public bool Persisted => UnpersistedJson is null;
 
     /// <summary>True when an existing (not composed) file was migrated but its result was not yet written.</summary>
     public bool Superseded =>
-        !Composed && MigrationKind == DocumentChangeKind.Migrated && UnpersistedJson is not null;
+        !Composed && MigrationKind == DocumentChangeKind.Reshaped && UnpersistedJson is not null;
 
     /// <summary>True when a changed, persisted file is on disk before binding.</summary>
     public bool Wrote => Persisted && (Composed || Migrated || ToppedUpKeys.Count > 0);

@@ -4,7 +4,7 @@ namespace Selravo.Core.Host;
 
 /// <summary>
 /// Starter lifecycle contract shared between the Service Starter, which
-/// spawns these Windows services, and the child processes themselves.
+/// spawns these services, and the child processes themselves.
 /// All values are stable BOM contract strings.
 /// </summary>
 public static class StarterContract
@@ -17,8 +17,7 @@ public static class StarterContract
 
     /// <summary>True when this process was spawned by the Service Starter.</summary>
     public static bool IsStarterChild()
-        => OperatingSystem.IsWindows()
-           && Environment.GetEnvironmentVariable(ParentEnvVar) == ParentValue;
+        => Environment.GetEnvironmentVariable(ParentEnvVar) == ParentValue;
 }
 
 /// <summary>

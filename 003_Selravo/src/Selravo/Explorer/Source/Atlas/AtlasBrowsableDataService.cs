@@ -180,14 +180,14 @@ internal sealed class AtlasBrowsableDataService : ICanBrowse
             // holds one instance node per distinct instance, so it can be longer than pageSize.
             var pageMatches = matches.Take(pageSize).ToList();
             return Result.Success<SearchResultPage<SourceNode>>(
-                new SearchResultPage<SourceNode>(BuildParentClosed(pageMatches), null, Truncated: truncated));
+                new SearchResultPage<SourceNode>(BuildParentClosed(pageMatches), null, TotalCount: null, Truncated: truncated));
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "AtlasBrowsableDataService: SearchAsync failed for source '{SourceId}'", _sourceId);
             // A failed search returns an empty page flagged as truncated, not an error.
             return Result.Success<SearchResultPage<SourceNode>>(
-                new SearchResultPage<SourceNode>(Array.Empty<SourceNode>(), null, Truncated: true));
+                new SearchResultPage<SourceNode>(Array.Empty<SourceNode>(), null, TotalCount: null, Truncated: true));
         }
     }
 
@@ -411,29 +411,29 @@ internal sealed class AtlasBrowsableDataService : ICanBrowse
     {
         Id = WorldSeg(world.Branch, world.Domain),
         Text = $"{world.Domain} @ {world.Branch}",
-        Kind = SourceNodeKind.Structural,          // § 6.7: World — container, no measurement
-        Icon = NodeIcon.Structural,
+        Kind = SourceNodeKind.Folder,              // § 6.7: World — container, no measurement
+        Icon = NodeIcon.Folder,
         ParentId = null,
         Children = true,
     };
 
     /// <summary>
     /// Instance node — Substructure/Hierarchical (an Instance is an element/substructure):
-    /// loadable child-load node (Instance* / Measure*), Instance icon. Id =
+    /// loadable child-load node (Instance* / Measure*), default icon. Id =
     /// <c>{viewPrefix}␟I␟{typeUri}␟{elementId}</c> where viewPrefix = W-anchored W␟branch␟domain␟V␟view.
     /// </summary>
     private static SourceNode MakeInstanceNode(string idPrefix, string? parentId, AtlasInstance instance) => new()
     {
         Id = InstanceId(idPrefix, instance.TypeUri, instance.ElementId),
         Text = instance.Label,
-        Kind = SourceNodeKind.Structural,         // an Instance IS an element/substructure
-        Icon = NodeIcon.Instance,
+        Kind = SourceNodeKind.Folder,             // an Instance IS an element/substructure
+        Icon = NodeIcon.Default,
         ParentId = parentId,
         Children = true,                           // contained Instance* + Measure* items — loadable
     };
 
     /// <summary>
-    /// Measure leaf — "Access Sample Data on a Threshold": Kind = Leaf (sample-data access),
+    /// Measure leaf — "Access Sample Data on a Threshold": Kind = Item (sample-data access),
     /// icon by measure kind. Id = child-load id injective over (view, tail element, property): prefix
     /// (…V␟view[␟I␟…], EXCLUDING the measured element) + <c>␟M␟{element}␟{property}</c>. Binding
     /// = { branch, domain, element, property } per ATLAS § 6.7.
@@ -448,7 +448,7 @@ internal sealed class AtlasBrowsableDataService : ICanBrowse
         {
             Id = MeasureId(instanceNodeId, elementId, measure.PropertyUri),
             Text = $"{AtlasMeasureSelector.LocalName(elementId)}.{measure.Label}",
-            Kind = SourceNodeKind.Leaf,
+            Kind = SourceNodeKind.Item,
             Icon = IconFor(measure.Kind),
             ParentId = instanceNodeId,
             Children = false,
@@ -465,7 +465,7 @@ internal sealed class AtlasBrowsableDataService : ICanBrowse
         AtlasMeasureKind.State => NodeIcon.State,
         AtlasMeasureKind.Boolean => NodeIcon.Boolean,
         AtlasMeasureKind.Text => NodeIcon.Text,
-        _ => NodeIcon.Value,
+        _ => NodeIcon.Numeric,
     };
 
     //

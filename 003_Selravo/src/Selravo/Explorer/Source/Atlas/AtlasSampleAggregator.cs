@@ -165,9 +165,9 @@ public static class AtlasSampleAggregator
                     stringTimestamp!.Value,
                     Value: null,
                     stringValue,
-                    Min: null,
-                    Max: null,
-                    AggregatedValue: null,
+                    Minimum: null,
+                    Maximum: null,
+                    Average: null,
                     quality);
             }
 
@@ -175,7 +175,7 @@ public static class AtlasSampleAggregator
             // its time.
             if (yMax == yMin)
             {
-                return new TVQ(previousTimestamp!.Value, previousValue, null, Min: null, Max: null, AggregatedValue: null, quality);
+                return new TVQ(previousTimestamp!.Value, previousValue, null, Minimum: null, Maximum: null, Average: null, quality);
             }
 
             if (previousValue is not null)

@@ -63,7 +63,7 @@ public sealed class AtlasSourceProvider : IAsyncDisposable
         // Pushes this source's reachability to the host's Sources UI (when not wired,
         // the reporter is the no-op).
         Connection = new LiveConnectionTracker(connection ?? NullPluginConnectionReporter.Instance, ConnectionResultOf,
-            ProbeIdleAsync, logger: logger);
+            ProbeIdleAsync, log: logger);
 
         // Per request it resolves the connection's auth configuration, together with the host's identity when
         // one is available.
@@ -287,7 +287,10 @@ public sealed class AtlasSourceProvider : IAsyncDisposable
             IdPPort = (int?)auth?.IdP?.Port,
             IdPUseTls = auth?.IdP?.UseTls,
         };
-        return ConnectionAuthResolver.Resolve(block, host?.AsHostIdentity(), DefaultClientId, connection, SourcesPage);
+        var hostIdentity = host is null
+            ? null
+            : new PulseHostIdentity(host.Enabled, host.ClientId, host.ClientSecret, host.IdPHost, host.IdPPort, host.IdPUseTls);
+        return ConnectionAuthResolver.Resolve(block, hostIdentity, DefaultClientId, connection, SourcesPage);
     }
 
     /// <summary>

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using Selravo.Core.Auth;
-using Selravo.Explorer.Shared.Atlas;
 
 namespace Selravo.Explorer.Source.Atlas;
 

@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 
 using Selravo.Atlas.Client;
 using Selravo.Core.Auth;
-using Selravo.Explorer.Source.Abstractions.Connection;
+using Selravo.Explorer.Source.Abstractions.Interfaces;
 
 namespace Selravo.Explorer.Source.Atlas;
 
@@ -44,8 +44,8 @@ internal static class AtlasClientFactoryProvider
 /// Adapts an <see cref="AtlasClient"/>'s connection-resilience surface to the canonical
 /// transport's <see cref="ILiveLink"/>: the hub already reconnects itself, so this forwards its
 /// Reconnecting/Reconnected/Closed events through unchanged and maps
-/// <see cref="AtlasClient.State"/> (Connected → Connected, Connecting/Reconnecting → Connecting,
-/// otherwise Disconnected).
+/// <see cref="AtlasClient.State"/> (Connected → Connected, Connecting/Reconnecting → Reconnecting,
+/// otherwise Closed).
 /// </summary>
 internal sealed class AtlasClientLink : ILiveLink
 {
@@ -74,14 +74,14 @@ internal sealed class AtlasClientLink : ILiveLink
 	}
 
 	/// <summary>
-	/// Reconnecting counts as Connecting, so a hub that is retrying is never shown as Disconnected.
+	/// Connecting counts as Reconnecting, so a hub that is retrying is never shown as Closed.
 	/// </summary>
 	public LiveLinkState State => _client.State switch
 	{
 		Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Connected => LiveLinkState.Connected,
 		Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Connecting or
-			Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Reconnecting => LiveLinkState.Connecting,
-		_ => LiveLinkState.Disconnected
+			Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Reconnecting => LiveLinkState.Reconnecting,
+		_ => LiveLinkState.Closed
 	};
 
 	public event Action<Exception?>? Reconnecting;

@@ -31,8 +31,8 @@ internal static class AtlasMeasureSelector
 			.Where(IsMeasure)
 			.Where(p => AppliesToType(p, applicableTypeUris))
 			.Select(p => new AtlasMeasure(
-				Uri: p.Uri,
-				LocalName: LabelOrLocalName(p.Label, p.Uri),
+				PropertyUri: p.Uri,
+				Label: LabelOrLocalName(p.Label, p.Uri),
 				Kind: AtlasMeasureKind_FromRange(p.Range, p.Label)))
 			.ToList();
 

@@ -7,7 +7,7 @@ using Selravo.Explorer.Shared;
 
 namespace Selravo.Explorer.Source.Atlas;
 
-public sealed class AtlasModule : ISourcePluginModule
+public sealed class AtlasModule : ISourcePluginModule, ITestablePlugin<ISourcePluginContext>
 {
     public string TypeName { get; } = typeof(AtlasModule).Assembly.GetName().Name!;
 
@@ -98,7 +98,7 @@ public sealed class AtlasModule : ISourcePluginModule
             context.LoggerFactory.CreateLogger<AtlasSourceProvider>(),
             () => context.HostIdentity,
             connection: null,
-            nameAccessor: () => context.Name);
+            name: () => context.Name);
 
         try
         {

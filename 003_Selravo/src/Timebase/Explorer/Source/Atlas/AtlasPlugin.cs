@@ -8,7 +8,14 @@ namespace Selravo.Explorer.Source.Atlas;
 /// <summary>
 /// Facade that routes each plug-in call to one service; only the realtime service is built lazily.
 /// </summary>
-public sealed class AtlasPlugin : ISourcePlugin
+public sealed class AtlasPlugin :
+    ISourcePlugin,
+    IConnectablePlugin,
+    ICanBrowse,
+    ICanReadHistorical,
+    ICanReadStats,
+    ICanReadRaw,
+    ICanSubscribeRealtime
 {
     private readonly string _sourceId;
     private readonly AtlasSourceProvider _provider;

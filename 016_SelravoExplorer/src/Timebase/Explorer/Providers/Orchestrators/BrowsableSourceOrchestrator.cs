@@ -112,7 +112,7 @@ internal sealed class BrowsableSourceOrchestrator
                     t.Id, _timeoutMs);
                 // A timeout is logged but not reported to the health tracker, so the source's last
                 // reading on the browse surface stays as it was.
-                return new SourceSearchGroup(t.Id, EmptyPage(), SourceSearchStatus.Timeout);
+                return new SourceSearchGroup(t.Id, EmptyPage(), SourceSearchStatus.TimedOut);
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {

@@ -127,14 +127,14 @@ internal sealed class CompileDomainCommandHandler : ICommandHandler<CompileDomai
                 // during the build are the ones a query calls.
                 var functionRegistry = new FunctionRegistry();
                 var expanded = await persistence.ExpandAllAsync(innerCt);
-                // The result size cap is fixed here rather than taken from configuration.
-                var world = WorldBuilder.Build(persistence.Ontology, expanded, resultSizeCap: 50000,
+                // The entity cap is fixed here rather than taken from configuration.
+                var world = WorldBuilder.Build(persistence.Ontology, expanded, maxEntities: 50000,
                     functionRegistry: functionRegistry, libraryPaths: _libraryPaths);
 
                 // The engine comes off the same freshly built world it wraps, so a
                 // query reads the data the world was built from. Building it here
                 // keeps the build-then-wrap coupling out of each query handler.
-                var engine = new CypherEngine(world, functionRegistry: functionRegistry, external: _externalStore);
+                var engine = new CypherEngine(world, functionRegistry: functionRegistry, externalStore: _externalStore);
                 // A single timestamp serves as both the cache entry's time and the response's
                 // CompiledAt, so the two always match.
                 var now = DateTime.UtcNow;
@@ -143,8 +143,8 @@ internal sealed class CompileDomainCommandHandler : ICommandHandler<CompileDomai
                 // it with the branch head.
                 var cached = new CachedWorld(world, engine, functionRegistry,
                     request.Domain, request.Branch, now, world.EntityCount, world.EdgeCount,
-                    world.Archetypes.Count, compiledAtSha: pinnedSha,
-                    nodeInstanceCount: world.NodeInstanceCount, propertyCount: world.InstancePropertyCount);
+                    world.Archetypes.Count, CompiledAtSha: pinnedSha,
+                    InstanceCount: world.NodeInstanceCount, PropertyCount: world.InstancePropertyCount);
 
                 // A draft-routed read is neither checked against the licence
                 // nor stored in the world cache.
@@ -169,7 +169,7 @@ internal sealed class CompileDomainCommandHandler : ICommandHandler<CompileDomai
                     EdgeCount: world.EdgeCount,
                     ArchetypeCount: world.Archetypes.Count,
                     CompiledAt: now,
-                    FunctionCompilationErrors: compilationErrors,
+                    FunctionErrors: compilationErrors,
                     PropertyCount: cached.PropertyCount));
             }
             // An invalid authoring state is the caller's error, not a failed

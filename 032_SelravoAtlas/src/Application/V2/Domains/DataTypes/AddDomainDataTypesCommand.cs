@@ -35,9 +35,9 @@ internal sealed class AddDomainDataTypesCommandHandler(IAtlasWriteOrchestrator o
         return await orchestrator.ExecuteDomainWriteAsync(
             domain: request.Domain,
             branch: request.Branch,
-            actor: request.Author,
-            constructCommitMessage: DataTypeBatchCommitMessage.Add(request.Items),
-            operation: persistence => BatchWriter.Apply(
+            author: request.Author,
+            commitMessage: DataTypeBatchCommitMessage.Add(request.Items),
+            mutate: persistence => BatchWriter.Apply(
                 request.Items,
                 item => DataTypeWriter.Create(persistence.Ontology, request.Domain, item)),
             ct: ct);

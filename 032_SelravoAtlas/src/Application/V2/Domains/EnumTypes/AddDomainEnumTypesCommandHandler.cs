@@ -25,7 +25,7 @@ internal sealed class AddDomainEnumTypesCommandHandler(
         return await orchestrator.ExecuteDomainWriteAsync(
             request.Domain, request.Branch, request.Author,
             commitMessage: EnumTypeBatchCommitMessage.Add(request.Items),
-            operation: persistence => BatchWriter.Apply(
+            mutate: persistence => BatchWriter.Apply(
                 request.Items,
                 item => EnumTypeWriter.Create(persistence.Ontology, request.Domain, item)),
             ct);

@@ -18,7 +18,7 @@ internal sealed class GetDomainEnumTypeQueryHandler(
     {
         return await orchestrator.ExecuteCachedDomainReadAsync(
             request.Domain, request.Branch,
-            operation: persistence =>
+            query: persistence =>
             {
                 // Name may be bare or a URN; it resolves to an existing type's URI, or null when
                 // nothing matches.

@@ -21,6 +21,6 @@ internal sealed class GetDomainEnumTypesQueryHandler(IAtlasWriteOrchestrator orc
     public async Task<Result<IEnumerable<EnumerationType>>> Handle(
         GetDomainEnumTypesQuery request,
         CancellationToken ct) =>
-        await orchestrator.ExecuteCachedDomainReadAsync(domain: request.Domain, branch: request.Branch, read: persistence => Result.Success<IEnumerable<EnumerationType>>(persistence.Ontology.GetEnumTypes().ToList()), ct:
+        await orchestrator.ExecuteCachedDomainReadAsync(domain: request.Domain, branch: request.Branch, query: persistence => Result.Success<IEnumerable<EnumerationType>>(persistence.Ontology.GetEnumTypes().ToList()), ct:
             ct);
 }

@@ -37,9 +37,9 @@ internal sealed class RemoveDomainEnumTypesCommandHandler(IAtlasWriteOrchestrato
         return await orchestrator.ExecuteDomainWriteAsync(
             domain: request.Domain,
             branch: request.Branch,
-            actor: request.Author,
-            constructCommitMessage: EnumTypeBatchCommitMessage.Remove(request.Names),
-            operation: persistence => BatchWriter.Apply(
+            author: request.Author,
+            commitMessage: EnumTypeBatchCommitMessage.Remove(request.Names),
+            mutate: persistence => BatchWriter.Apply(
                 request.Names,
                 name => EnumTypeWriter.Remove(persistence.Ontology, request.Domain, name)),
             ct: ct);

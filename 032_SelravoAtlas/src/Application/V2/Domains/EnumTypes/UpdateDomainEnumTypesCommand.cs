@@ -34,9 +34,9 @@ internal sealed class UpdateDomainEnumTypesCommandHandler(IAtlasWriteOrchestrato
         return await orchestrator.ExecuteDomainWriteAsync(
             domain: request.Domain,
             branch: request.Branch,
-            actor: request.Author,
-            constructCommitMessage: EnumTypeBatchCommitMessage.Update(request.Items),
-            operation: persistence => BatchWriter.Apply(
+            author: request.Author,
+            commitMessage: EnumTypeBatchCommitMessage.Update(request.Items),
+            mutate: persistence => BatchWriter.Apply(
                 request.Items,
                 item => EnumTypeWriter.Update(persistence.Ontology, request.Domain, item.Name,
                     item.Update)),

@@ -28,7 +28,7 @@ internal sealed class RemoveDomainFunctionsCommandHandler(
         return await orchestrator.ExecuteDomainWriteAsync(
             request.Domain, request.Branch, request.Author,
             commitMessage: FunctionBatchCommitMessage.Remove(request.Names),
-            operation: persistence => BatchWriter.Apply(
+            mutate: persistence => BatchWriter.Apply(
                 request.Names,
                 name => FunctionWriter.Remove(persistence.Ontology, persistence.InstanceMaps, request.Domain, name)),
             ct);

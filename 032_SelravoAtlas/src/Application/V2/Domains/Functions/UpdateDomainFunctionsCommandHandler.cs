@@ -27,7 +27,7 @@ internal sealed class UpdateDomainFunctionsCommandHandler(
         return await orchestrator.ExecuteDomainWriteAsync(
             request.Domain, request.Branch, request.Author,
             commitMessage: FunctionBatchCommitMessage.Update(request.Items),
-            operation: persistence => BatchWriter.Apply(
+            mutate: persistence => BatchWriter.Apply(
                 request.Items,
                 item => FunctionWriter.Update(persistence.Ontology, request.Domain, item.Name, item.Update)),
             ct);

@@ -31,7 +31,7 @@ internal sealed class AddDomainNodeCommandHandler(IAtlasWriteOrchestrator orches
                 // another kind (Attribute or Relationship).
                 var collision = KeyCollisionGuard.CrossKind(
                     persistence.Ontology, fullUri,
-                    expectedKind: "Type", expectedKindPhrase: "Node", verb: "create");
+                    creatingKind: "Type", errorPrefix: "Node", verb: "create");
                 if (collision is not null) return Result.Failure<NodeDefinition>(collision);
 
                 // Runs after the cross-kind check so a URI held by an Attribute or Relationship

@@ -73,10 +73,9 @@ internal sealed class GetInstanceHistoryQueryHandler : IQueryHandler<GetInstance
             var samples = new List<PropertyHistorySample>(points.Count);
             foreach (var point in points)
             {
-                long axisTicks = 0;
                 // Points whose axis field yields no timestamp are dropped, so a series can hold
                 // fewer samples than the retrieval returned.
-                if (!RangeRetrievalResult.TryGetTimestampTicks(point, unit.AxisField, ref axisTicks))
+                if (!RangeRetrievalResult.TryGetTimestampTicks(point, unit.AxisField, out var axisTicks))
                     continue;
                 var q = point.GetField("Quality");
                 // A sample without a quality field counts as 192; a boxed int is taken as is, and
@@ -112,8 +111,8 @@ internal sealed class GetInstanceHistoryQueryHandler : IQueryHandler<GetInstance
         FieldRefExpr axis = new(new[] { axisField });
         AndPredicate range = new(new PushdownPredicate[]
         {
-            new ComparePredicate(PushdownCompareOp.GreaterThanOrEqual, axis, new DateTimeLiteralExpr(fromTicks)),
-            new ComparePredicate(PushdownCompareOp.LessThanOrEqual, axis, new DateTimeLiteralExpr(toTicks))
+            new ComparePredicate(PushdownCompareOp.Gte, axis, new DateTimeLiteralExpr(fromTicks)),
+            new ComparePredicate(PushdownCompareOp.Lte, axis, new DateTimeLiteralExpr(toTicks))
         });
         // No sort, limit or skip: the window predicate alone bounds the read.
         return new PushdownRequest(range, Array.Empty<PushdownSortKey>(), null, null);

@@ -42,8 +42,8 @@ internal sealed class UpdateLibraryDataTypesCommandHandler
         // message built from the whole batch, rather than one commit per item.
         return await _orchestrator.ExecuteLibraryWriteAsync(
             request.Library, request.Branch, request.Author,
-            message: DataTypeBatchCommitMessage.Update(request.Items),
-            write: p => BatchWriter.Apply(request.Items, item => DataTypeWriter.Update(p.Ontology, request.Library, item.Name, item.Update)),
+            commitMessage: DataTypeBatchCommitMessage.Update(request.Items),
+            mutate: p => BatchWriter.Apply(request.Items, item => DataTypeWriter.Update(p.Ontology, request.Library, item.Name, item.Update)),
             ct: ct);
     }
 }

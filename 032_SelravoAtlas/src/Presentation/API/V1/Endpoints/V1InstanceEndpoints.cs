@@ -77,7 +77,7 @@ public static class V1InstanceEndpoints
         // BypassCache is always false on this route, so listings may be served from a cached
         // compiled World rather than a fresh compile.
         var result = await sender.Send(
-            new GetDomainInstancesQuery(branch, domain, type, roots, page, pageSize, BypassCache: false), ct);
+            new GetDomainInstancesQuery(branch, domain, type, roots, page, pageSize), ct);
 
         return result.IsSuccess
             ? Results.Ok(result.Value)
@@ -97,7 +97,7 @@ public static class V1InstanceEndpoints
         // Delegate to the instances query with page=1 & pageSize=int.MaxValue, then
         // filter for the matching elementId so we read one instance from the compiled World.
         var result = await sender.Send(
-            new GetDomainInstancesQuery(branch, domain, Type: null, Roots: null, Page: 1, PageSize: int.MaxValue, BypassCache: false),
+            new GetDomainInstancesQuery(branch, domain, TypeUri: null, Roots: null, Page: 1, PageSize: int.MaxValue),
             ct);
 
         // A failed query (such as a domain that has not been compiled) is passed through as its

@@ -197,7 +197,7 @@ public static class V1OntologyEntityTypeEndpoints
         var result = await sender.Send(
             new AddDomainEntityTypesCommand(
                 Domain: domain, Branch: branch, Author: author,
-                Requests: [request]),
+                Items: [request]),
             ct);
 
         // The add command takes a list of requests and returns a list of results. A single request
@@ -222,7 +222,7 @@ public static class V1OntologyEntityTypeEndpoints
         var result = await sender.Send(
             new UpdateDomainEntityTypesCommand(
                 Domain: domain, Branch: branch, Author: author,
-                Updates: [new EntityTypeUpdateItem(name, update)]),
+                Items: [new EntityTypeUpdateItem(name, update)]),
             ct);
 
         // This holds one merged entity type, which matches the single item sent. The PATCH is a
@@ -260,7 +260,7 @@ public static class V1OntologyEntityTypeEndpoints
         var result = await sender.Send(
             new AttachDomainEntityTypePropertyCommand(
                 Domain: domain, Branch: branch, Author: author,
-                NodeName: name, PropertyName: property),
+                EntityType: name, PropertyName: property),
             ct);
 
         return result.IsSuccess ? Results.NoContent() : result.Error.ToHttpResult();
@@ -277,7 +277,7 @@ public static class V1OntologyEntityTypeEndpoints
         var result = await sender.Send(
             new DetachDomainEntityTypePropertyCommand(
                 Domain: domain, Branch: branch, Author: author,
-                NodeName: name, PropertyName: property),
+                EntityType: name, PropertyName: property),
             ct);
 
         return result.IsSuccess ? Results.NoContent() : result.Error.ToHttpResult();
@@ -311,7 +311,7 @@ public static class V1OntologyEntityTypeEndpoints
         var result = await sender.Send(
             new AddLibraryEntityTypesCommand(
                 Library: library, Branch: branch, Author: author,
-                Requests: [request]),
+                Items: [request]),
             ct);
 
         // As with the domain add, the single request is wrapped, and index 0 is the only result
@@ -333,7 +333,7 @@ public static class V1OntologyEntityTypeEndpoints
         var result = await sender.Send(
             new UpdateLibraryEntityTypesCommand(
                 Library: library, Branch: branch, Author: author,
-                Updates: [new EntityTypeUpdateItem(name, update)]),
+                Items: [new EntityTypeUpdateItem(name, update)]),
             ct);
 
         return result.IsSuccess
@@ -368,7 +368,7 @@ public static class V1OntologyEntityTypeEndpoints
         var result = await sender.Send(
             new AttachLibraryEntityTypePropertyCommand(
                 Library: library, Branch: branch, Author: author,
-                NodeName: name, PropertyName: property),
+                EntityType: name, PropertyName: property),
             ct);
 
         return result.IsSuccess ? Results.NoContent() : result.Error.ToHttpResult();
@@ -385,7 +385,7 @@ public static class V1OntologyEntityTypeEndpoints
         var result = await sender.Send(
             new DetachLibraryEntityTypePropertyCommand(
                 Library: library, Branch: branch, Author: author,
-                NodeName: name, PropertyName: property),
+                EntityType: name, PropertyName: property),
             ct);
 
         return result.IsSuccess ? Results.NoContent() : result.Error.ToHttpResult();

@@ -7,13 +7,15 @@ namespace Selravo.Starter.Application.Processes;
 /// <summary>
 /// One supervised child process, run through CliWrap. The child gets <c>SELRAVO_PARENT=Starter</c>;
 /// its stdout and stderr go to the <see cref="ServiceLogSink"/>. A stop first writes a line to the
-/// child's stdin (the graceful-stop signal Starter children listen for) and kills the child if it
-/// has not exited within <see cref="GracefulStopTimeout"/>.
+/// child's stdin (the graceful-stop signal Starter children listen for); a child still running after
+/// <see cref="StdinStopTimeout"/> is interrupted (Ctrl+C / SIGINT), and killed if it has not exited
+/// within <see cref="GracefulStopTimeout"/>.
 /// </summary>
 public sealed class ProcessInfo
 {
     public const string ParentEnvVar = "SELRAVO_PARENT";
     public const string ParentValue = "Starter";
+    public static readonly TimeSpan StdinStopTimeout = TimeSpan.FromSeconds(5);
     public static readonly TimeSpan GracefulStopTimeout = TimeSpan.FromSeconds(15);
 
     private readonly ILogger _logger;
@@ -28,6 +30,7 @@ public sealed class ProcessInfo
     private Task? _run;
     private TaskCompletionSource? _stopSignal;
     private CancellationTokenSource? _kill;
+    private CancellationTokenSource? _interrupt;
     private IReadOnlyList<string> _arguments = [];
 
     public ProcessInfo(ILogger logger, string path, string name, string key, string stackId, string stackName, ServiceLogSink logSink)
@@ -67,6 +70,7 @@ public sealed class ProcessInfo
             _arguments = arguments;
             var stopSignal = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
             var kill = new CancellationTokenSource();
+            var interrupt = new CancellationTokenSource();
 
             // A .dll (no apphost beside it) runs through the dotnet host.
             var runsThroughHost = _path.EndsWith(".dll", StringComparison.OrdinalIgnoreCase);
@@ -88,19 +92,20 @@ public sealed class ProcessInfo
 
             var started = DateTimeOffset.Now;
             // Throws here when the executable cannot be spawned; the caller counts that as a failed start.
-            var task = command.ExecuteAsync(kill.Token);
+            var task = command.ExecuteAsync(kill.Token, interrupt.Token);
             ProcessId = task.ProcessId;
             StartTime = started.LocalDateTime;
             _stopSignal = stopSignal;
             _kill = kill;
-            _run = WatchAsync(task, started, kill);
+            _interrupt = interrupt;
+            _run = WatchAsync(task, started, kill, interrupt);
         }
 
         _logger.LogInformation("Started {Process} (id {Key}) as pid {Pid}: {Path}", _name, _key, ProcessId, _path);
         return Task.CompletedTask;
     }
 
-    private async Task WatchAsync(CommandTask<CommandResult> task, DateTimeOffset started, CancellationTokenSource kill)
+    private async Task WatchAsync(CommandTask<CommandResult> task, DateTimeOffset started, CancellationTokenSource kill, CancellationTokenSource interrupt)
     {
         CommandResult result;
         try
@@ -109,7 +114,7 @@ public sealed class ProcessInfo
         }
         catch (OperationCanceledException)
         {
-            // Killed after the graceful stop timed out.
+            // Interrupted or killed after the stdin stop timed out.
             result = new CommandResult(-1, started, DateTimeOffset.Now);
         }
         catch (Exception ex)
@@ -120,6 +125,7 @@ public sealed class ProcessInfo
         finally
         {
             kill.Dispose();
+            interrupt.Dispose();
         }
 
         _logSink.Flush(_key);
@@ -130,24 +136,30 @@ public sealed class ProcessInfo
         _ = Task.Run(() => Exited?.Invoke(this, result));
     }
 
-    /// <summary>Asks the child to stop (stdin line), then kills it after the timeout.</summary>
+    /// <summary>Asks the child to stop (stdin line), then interrupts and at last kills it.</summary>
     public async Task StopAsync()
     {
         Task? run;
         TaskCompletionSource? stopSignal;
         CancellationTokenSource? kill;
+        CancellationTokenSource? interrupt;
         lock (_lock)
         {
             run = _run;
             stopSignal = _stopSignal;
             kill = _kill;
+            interrupt = _interrupt;
         }
 
         if (run is null || run.IsCompleted)
             return;
 
         stopSignal?.TrySetResult();
-        if (await Task.WhenAny(run, Task.Delay(GracefulStopTimeout)) != run)
+        if (await Task.WhenAny(run, Task.Delay(StdinStopTimeout)) != run)
+        {
+            try { interrupt?.Cancel(); } catch (ObjectDisposedException) { }
+        }
+        if (await Task.WhenAny(run, Task.Delay(GracefulStopTimeout - StdinStopTimeout)) != run)
         {
             _logger.LogWarning("{Process} (id {Key}) did not stop within {Timeout}; killing it", _name, _key, GracefulStopTimeout);
             try { kill?.Cancel(); } catch (ObjectDisposedException) { }

@@ -2,6 +2,7 @@ using System.Globalization;
 using MediatR;
 using Selravo.Historian.Application.Data;
 using Selravo.Historian.Application.Datasets;
+using Selravo.Historian.Application.Licensing;
 using Selravo.Historian.Application.Tags;
 using Selravo.Historian.PGWire.Protocol;
 using PostgresOids = Selravo.Historian.PGWire.Protocol.PgOids;
@@ -536,6 +537,11 @@ internal static class QueryDispatcher
                     ]);
                 }
             }
+        }
+        else if (response.Error == HistorianLicenseErrors.Lapsed())
+        {
+            // A lapsed licence is reported to the client rather than passed off as an empty result.
+            throw new InvalidOperationException(response.Error.Message);
         }
 
         return result;

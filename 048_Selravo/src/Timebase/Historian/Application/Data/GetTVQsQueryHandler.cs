@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using Selravo.Core.Application.Abstractions.Queries;
 using Selravo.Core.Application.Utilities;
 using Selravo.Core.Domain.Abstractions;
+using Selravo.Historian.Application.Licensing;
 using Selravo.Historian.Domain.Datasets;
 using Selravo.Historian.Shared;
 using Selravo.Storage;
@@ -11,13 +12,21 @@ using Dataset = Selravo.Storage.Dataset;
 
 namespace Selravo.Historian.Application.Data;
 
-internal sealed class GetTVQsQueryHandler(IHistorian historian)
+internal sealed class GetTVQsQueryHandler(IHistorian historian, IHistorianLicenseGate licenseGate)
     : IQueryHandler<GetTVQsQuery, TVQsResponse>
 {
     private readonly IHistorian _historian = historian;
+    private readonly IHistorianLicenseGate _licenseGate = licenseGate;
 
     public async Task<Result<TVQsResponse>> Handle(GetTVQsQuery request, CancellationToken cancellationToken)
     {
+        // Data egress is refused once the licence has lapsed; ingest goes on.
+        var egress = _licenseGate.CheckEgress();
+        if (egress.IsFailure)
+        {
+            return Result.Failure<TVQsResponse>(egress.Error);
+        }
+
         // A blank dataset name is reported as not found before any lookup is made.
         if (string.IsNullOrWhiteSpace(request.Dataset))
         {

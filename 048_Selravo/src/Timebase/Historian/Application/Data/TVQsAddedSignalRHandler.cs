@@ -2,6 +2,7 @@ using MediatR;
 
 using Microsoft.AspNetCore.SignalR;
 
+using Selravo.Historian.Application.Licensing;
 using Selravo.Historian.Shared;
 using Selravo.Storage.Notifications;
 
@@ -12,14 +13,22 @@ namespace Selravo.Historian.Application.Data;
 /// </summary>
 internal sealed class TVQsAddedSignalRHandler(
     IHubContext<HistorianHub> hub,
-    SignalRSubscriptionManager subscriptionManager) : INotificationHandler<TVQsAddedNotification>
+    SignalRSubscriptionManager subscriptionManager,
+    IHistorianLicenseGate licenseGate) : INotificationHandler<TVQsAddedNotification>
 {
     private readonly IHubContext<HistorianHub> _hub = hub;
     private readonly SignalRSubscriptionManager _subscriptionManager = subscriptionManager;
+    private readonly IHistorianLicenseGate _licenseGate = licenseGate;
 
 
     public async Task Handle(TVQsAddedNotification notification, CancellationToken cancellationToken)
     {
+        // No live data leaves once the licence has lapsed; the samples are still stored.
+        if (_licenseGate.CheckEgress().IsFailure)
+        {
+            return;
+        }
+
         // Each sample is sent separately and in batch order, first to the exact tag group, then to
         // every matching wildcard group.
         foreach (var tvq in notification.TVQs)

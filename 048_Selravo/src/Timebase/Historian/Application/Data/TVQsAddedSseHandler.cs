@@ -1,5 +1,6 @@
 using MediatR;
 
+using Selravo.Historian.Application.Licensing;
 using Selravo.Historian.Shared;
 using Selravo.Historian.Sse;
 using Selravo.Storage.Notifications;
@@ -10,13 +11,21 @@ namespace Selravo.Historian.Application.Data;
 /// Handles TVQsAddedNotification and pushes data to SSE connections subscribed to the specific tagname.
 /// </summary>
 internal sealed class TVQsAddedSseHandler(
-    ISseConnectionManager sseManager) : INotificationHandler<TVQsAddedNotification>
+    ISseConnectionManager sseManager,
+    IHistorianLicenseGate licenseGate) : INotificationHandler<TVQsAddedNotification>
 {
     private readonly ISseConnectionManager _sseManager = sseManager;
+    private readonly IHistorianLicenseGate _licenseGate = licenseGate;
 
 
     public Task Handle(TVQsAddedNotification notification, CancellationToken cancellationToken)
     {
+        // No live data leaves once the licence has lapsed; the samples are still stored.
+        if (_licenseGate.CheckEgress().IsFailure)
+        {
+            return Task.CompletedTask;
+        }
+
         var matchingConnections = _sseManager.GetMatchingDataConnections(notification.Dataset, notification.Tagname);
 
         // Each connection receives the whole batch, in sample order, before the next connection

@@ -117,7 +117,7 @@ internal sealed class AvevaTemplate
         var pattern = new StringBuilder("^")
             .Append(Regex.Escape(instanceId)).Append('/')
             .Append(Regex.Escape(tagFilter)).Append('/')
-            .Append("(?<Tag>").Append(TemplateParameterTypes.MatchPattern(TemplateParameterType.Tag)).Append(")$")
+            .Append("(?<Tag>").Append(TemplateParameterTypes.MatchPattern(TemplateParameterType.Path)).Append(")$")
             .ToString();
 
         // Each filter's regex is compiled once and reused for every match.

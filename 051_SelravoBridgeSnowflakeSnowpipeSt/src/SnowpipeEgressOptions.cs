@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using Selravo.Bridge.Abstractions;
 using Selravo.Core.UI;
-using Selravo.Core.UI.Abstractions;
 using Selravo.Core.UI.Annotations;
 
 namespace Selravo.Bridge.Snowflake.SnowpipeStreaming;

@@ -1,5 +1,4 @@
-using MQTTnet.Adapter;
-using MQTTnet.Client;
+using MQTTnet;
 using Selravo.Core.Plugins.Abstractions;
 
 namespace Selravo.Bridge.MQTT;
@@ -53,13 +52,14 @@ internal static class MqttConnectionClassifier
                 $"The TLS handshake with MQTT broker {broker} was rejected: " + TlsRejection.Describe(exception, tlsFailure));
         }
 
-        if (exception is MqttConnectingFailedException connecting)
+        if (exception is MqttConnectRejectedException connecting)
         {
+            var resultCode = connecting.ResultCode;
             // Only the five codes in IsRefusal count as credential problems; any other result code
             // the broker returns is treated as transient.
-            return IsRefusal(connecting.ResultCode)
-                ? PluginConnectionResult.Refused($"MQTT broker {broker} refused the connection: {connecting.ResultCode}.")
-                : PluginConnectionResult.Unreachable($"MQTT broker {broker} is not accepting connections: {connecting.ResultCode}.");
+            return IsRefusal(resultCode)
+                ? PluginConnectionResult.Refused($"MQTT broker {broker} refused the connection: {resultCode}.")
+                : PluginConnectionResult.Unreachable($"MQTT broker {broker} is not accepting connections: {resultCode}.");
         }
 
         // Every cancellation lands here and is reported as a timeout, including one the caller

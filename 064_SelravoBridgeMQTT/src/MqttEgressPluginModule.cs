@@ -37,9 +37,9 @@ public sealed class MqttEgressPluginModule : IBridgePluginModule, ITestablePlugi
         var sw = System.Diagnostics.Stopwatch.StartNew();
         // A throwaway client separate from any instance's publisher, so a test does not touch a
         // running connection.
-        var factory = new MQTTnet.MqttFactory();
+        var factory = new MQTTnet.MqttClientFactory();
         using var client = factory.CreateMqttClient();
-        var builder = new MQTTnet.Client.MqttClientOptionsBuilder()
+        var builder = new MQTTnet.MqttClientOptionsBuilder()
             .WithTcpServer(opts.Host, opts.Port)
             .WithCleanSession(true)
             .WithKeepAlivePeriod(opts.KeepAlive);
@@ -60,7 +60,8 @@ public sealed class MqttEgressPluginModule : IBridgePluginModule, ITestablePlugi
 
         try
         {
-            await client.ConnectAsync(builder.Build(), cancellationToken).ConfigureAwait(false);
+            MqttConnectRejectedException.ThrowIfRejected(
+                await client.ConnectAsync(builder.Build(), cancellationToken).ConfigureAwait(false));
             // The result and its elapsed time are captured before the finally block runs.
             // Disconnect time is therefore not counted, and a failed disconnect cannot turn a pass
             // into a failure.
@@ -77,7 +78,7 @@ public sealed class MqttEgressPluginModule : IBridgePluginModule, ITestablePlugi
                     // Uses the caller's token; if it is cancelled, the resulting exception is
                     // swallowed below.
                     await client.DisconnectAsync(
-                            new MQTTnet.Client.MqttClientDisconnectOptionsBuilder().Build(),
+                            new MQTTnet.MqttClientDisconnectOptionsBuilder().Build(),
                             cancellationToken)
                         .ConfigureAwait(false);
                 }
@@ -117,17 +118,18 @@ public sealed class MqttEgressPluginModule : IBridgePluginModule, ITestablePlugi
             return new PluginTestError("TLS handshake", TlsRejection.Describe(exception, tlsFailure));
         }
 
-        if (exception is MQTTnet.Adapter.MqttConnectingFailedException connecting)
+        if (exception is MqttConnectRejectedException connecting)
         {
-            return connecting.ResultCode switch
+            var resultCode = connecting.ResultCode;
+            return resultCode switch
             {
-                MQTTnet.Client.MqttClientConnectResultCode.ClientIdentifierNotValid or
-                MQTTnet.Client.MqttClientConnectResultCode.BadUserNameOrPassword or
-                MQTTnet.Client.MqttClientConnectResultCode.NotAuthorized or
-                MQTTnet.Client.MqttClientConnectResultCode.Banned or
-                MQTTnet.Client.MqttClientConnectResultCode.BadAuthenticationMethod
-                    => new PluginTestError("Authentication", connecting.ResultCode.ToString()),
-                _ => new PluginTestError("Broker reachable", connecting.ResultCode.ToString()),
+                MQTTnet.MqttClientConnectResultCode.ClientIdentifierNotValid or
+                MQTTnet.MqttClientConnectResultCode.BadUserNameOrPassword or
+                MQTTnet.MqttClientConnectResultCode.NotAuthorized or
+                MQTTnet.MqttClientConnectResultCode.Banned or
+                MQTTnet.MqttClientConnectResultCode.BadAuthenticationMethod
+                    => new PluginTestError("Authentication", resultCode.ToString()),
+                _ => new PluginTestError("Broker reachable", resultCode.ToString()),
             };
         }
 

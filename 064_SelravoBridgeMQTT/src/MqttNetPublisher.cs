@@ -1,6 +1,5 @@
 using System.Buffers;
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 using Microsoft.Extensions.Logging;
 using Selravo.Core.Plugins.Abstractions;
@@ -30,7 +29,7 @@ internal sealed class MqttNetPublisher : IMqttPublisher
 
     private readonly ILogger _log;
     private readonly IPluginConnectionReporter _connection;
-    private readonly MqttFactory _factory = new();
+    private readonly MqttClientFactory _factory = new();
     private readonly SemaphoreSlim _gate = new(1, 1);
     private IMqttClient? _client;
     private MqttConnectionSettings? _connected;
@@ -91,7 +90,7 @@ internal sealed class MqttNetPublisher : IMqttPublisher
             var msg = new MqttApplicationMessageBuilder()
                 .WithTopic(m.Topic)
                 .WithPayload(m.Payload)
-                .WithQualityOfServiceLevel(m.Qos)
+                .WithQualityOfServiceLevel((MqttQualityOfServiceLevel)m.Qos)
                 .WithRetainFlag(m.Retain)
                 .Build();
             await client.PublishAsync(msg, ct).ConfigureAwait(false);
@@ -162,7 +161,8 @@ internal sealed class MqttNetPublisher : IMqttPublisher
 
             try
             {
-                await client.ConnectAsync(builder.Build(), ct).ConfigureAwait(false);
+                MqttConnectRejectedException.ThrowIfRejected(
+                    await client.ConnectAsync(builder.Build(), ct).ConfigureAwait(false));
             }
             catch (Exception ex) when (ex is not OperationCanceledException and not ObjectDisposedException || !ct.IsCancellationRequested)
             {

@@ -18,7 +18,7 @@ public interface IDraftSessionRegistry
 
     Task<DraftSession> AcquireAsync(CommitIdentity identity, string targetBranch, CancellationToken ct);
 
-    Task<DraftSession> ResumeAsync(CommitIdentity identity, string targetBranch, CancellationToken ct);
+    Task<DraftSession?> ResumeAsync(CommitIdentity identity, string targetBranch, CancellationToken ct);
 
     /// <summary>
     /// Starts the session from an existing commit instead of the branch tip.

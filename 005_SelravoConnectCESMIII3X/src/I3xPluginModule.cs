@@ -9,7 +9,7 @@ namespace Selravo.Connect.CESMII.I3X
     /// test the chosen settings (<see cref="TestAsync"/>), and describe itself. Code-declared
     /// settings live on <see cref="I3xOptions"/>, a plain <see cref="IConnectorSettings"/>.
     /// </summary>
-    public sealed class I3xPluginModule : IConnectorPluginModule
+    public sealed class I3xPluginModule : IConnectorPluginModule, ITestablePlugin<IConnectorPluginContext>
     {
         /// <summary>Stable type key.</summary>
         public string TypeName => "CESMII.I3X";

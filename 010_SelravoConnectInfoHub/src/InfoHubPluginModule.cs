@@ -9,14 +9,12 @@ using System.Threading.Tasks;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Selravo.Atlas.Shared.DTOs;
 using Selravo.Atlas.Shared.Ingestion;
 using Selravo.Connect.Abstractions;
 using Selravo.Connect.InfoHub;
 using Selravo.Connect.InfoHub.Client;
 using Selravo.Connect.InfoHub.Client.Http;
 using Selravo.Core.Plugins.Abstractions;
-using Selravo.Core.UI.Abstractions;
 
 namespace Selravo.Connect.InfoHub
 {
@@ -27,7 +25,7 @@ namespace Selravo.Connect.InfoHub
     /// <see cref="PreviewAsync"/> probes over
     /// <see cref="PluginProbe"/>.
     /// </summary>
-    public sealed class InfoHubPluginModule : IConnectorPluginModule
+    public sealed class InfoHubPluginModule : IConnectorPluginModule, ITestablePlugin<IConnectorPluginContext>, IPreviewablePlugin<IConnectorPluginContext>
     {
         /// <inheritdoc />
         public string TypeName => "InfoHub";

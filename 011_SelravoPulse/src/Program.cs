@@ -115,6 +115,13 @@ var authentication = services.AddAuthentication(options =>
         };
     });
 authentication.AddIdentityCookies();
+// The app's pages and API are called by the SPA and by tools: they answer 401/403 rather than
+// redirecting to a login page that Pulse does not serve.
+services.ConfigureApplicationCookie(options =>
+{
+    options.Events.OnRedirectToLogin = context => { context.Response.StatusCode = StatusCodes.Status401Unauthorized; return Task.CompletedTask; };
+    options.Events.OnRedirectToAccessDenied = context => { context.Response.StatusCode = StatusCodes.Status403Forbidden; return Task.CompletedTask; };
+});
 // The OAuth server's own browser session (/auth/login, then /auth/authorize).
 authentication.AddCookie(CookieAuthenticationDefaults.AuthenticationScheme, options => options.LoginPath = "/login");
 

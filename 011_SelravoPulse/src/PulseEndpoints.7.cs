@@ -148,7 +148,7 @@ public static partial class PulseEndpoints
                 logger.LogDebug("{Endpoint} query parameters validated", httpContext.Request.Path);
 
                 // The "sub" claim becomes the code's UserName. The login endpoint below sets "sub"
-                // to the submitted username. It is null if the principal has no such claim.
+                // to the user's id. It is null if the principal has no such claim.
                 var claim = httpContext.User.Claims.FirstOrDefault(c => c.Type == "sub")?.Value;
 
                 // 32 hex characters with no dashes, which can go into the redirect query without
@@ -286,11 +286,11 @@ public static partial class PulseEndpoints
                     return Results.Redirect($"/login?Error={escapedErrorMessage}&ReturnUrl={escapedReturnUrl}");
                 }
 
-                // The claims here shape every later request: "sub" is the username used by
-                // /auth/authorize and /identity/user/me, and the role claim drives the revocation
-                // check.
+                // The claims here shape every later request: "sub" is the user's id, which
+                // /auth/authorize puts into the code and /identity/user/me and the token grants
+                // look the user up by, and the role claim drives the revocation check.
                 var claimsIdentity = new ClaimsIdentity("Cookies");
-                claimsIdentity.AddClaim(new Claim("sub", username.ToString()));
+                claimsIdentity.AddClaim(new Claim("sub", authUserResult.Value.Id));
                 claimsIdentity.AddClaim(new Claim("name", authUserResult.Value.Firstname + " " + authUserResult.Value.Lastname));
                 // A null IsAdministrator counts as false, so only an explicit true adds the role.
                 if (authUserResult.Value.IsAdministrator.GetValueOrDefault())

@@ -35,7 +35,7 @@ public sealed class PiSystemOptions : IConnectorSettings
     /// <summary>Basic-auth username.</summary>
     [Display(GroupName = "Authentication", Name = "Username", Order = 2,
         Description = "Basic-auth username.")]
-    [DisplayWhen("AuthMode", Condition.Equals, PiAuthMode.Basic)]
+    [DisplayWhen("AuthMode", Condition.EqualTo, PiAuthMode.Basic)]
     public string? Username { get; set; }
 
     /// <summary>
@@ -46,20 +46,20 @@ public sealed class PiSystemOptions : IConnectorSettings
         Description = "Basic-auth password. Leave blank to keep the stored secret.")]
     [PropertyFieldType(PropertyFieldType.ArrayText)]
     [DataType(DataType.Password)]
-    [DisplayWhen("AuthMode", Condition.Equals, PiAuthMode.Basic)]
+    [DisplayWhen("AuthMode", Condition.EqualTo, PiAuthMode.Basic)]
     public string? Password { get; set; }
 
     /// <summary>OIDC token endpoint the connector POSTs the client-credentials grant to.</summary>
     [Display(GroupName = "Authentication", Name = "Token endpoint", Order = 4, Prompt = "e.g. https://idp.example.com/connect/token",
         Description = "OIDC token endpoint the connector POSTs the client-credentials grant to.")]
     [PropertyFieldType(PropertyFieldType.Text)]
-    [DisplayWhen("AuthMode", Condition.Equals, PiAuthMode.Bearer)]
+    [DisplayWhen("AuthMode", Condition.EqualTo, PiAuthMode.Bearer)]
     public string? TokenEndpoint { get; set; }
 
     /// <summary>Client-credentials client id.</summary>
     [Display(GroupName = "Authentication", Name = "Client ID", Order = 5,
         Description = "Client-credentials client id.")]
-    [DisplayWhen("AuthMode", Condition.Equals, PiAuthMode.Bearer)]
+    [DisplayWhen("AuthMode", Condition.EqualTo, PiAuthMode.Bearer)]
     public string? ClientId { get; set; }
 
     /// <summary>
@@ -70,13 +70,13 @@ public sealed class PiSystemOptions : IConnectorSettings
         Description = "Client-credentials client secret. Leave blank to keep the stored secret.")]
     [PropertyFieldType(PropertyFieldType.ArrayText)]
     [DataType(DataType.Password)]
-    [DisplayWhen("AuthMode", Condition.Equals, PiAuthMode.Bearer)]
+    [DisplayWhen("AuthMode", Condition.EqualTo, PiAuthMode.Bearer)]
     public string? ClientSecret { get; set; }
 
     /// <summary>Optional OIDC scope requested with the token.</summary>
     [Display(GroupName = "Authentication", Name = "Scope", Order = 7,
         Description = "Optional OIDC scope requested with the client-credentials grant.")]
-    [DisplayWhen("AuthMode", Condition.Equals, PiAuthMode.Bearer)]
+    [DisplayWhen("AuthMode", Condition.EqualTo, PiAuthMode.Bearer)]
     public string? Scope { get; set; }
 
     /// <summary>

@@ -8,7 +8,7 @@ namespace Selravo.Connect.Aveva.PiSystem;
 /// Plugin module for the PI System connector, identified by its <see cref="TypeName"/>. Creates a
 /// <see cref="PiSystemInstance"/> per configured instance.
 /// </summary>
-public sealed class PiSystemPluginModule : IConnectorPluginModule
+public sealed class PiSystemPluginModule : IConnectorPluginModule, ITestablePlugin<IConnectorPluginContext>, IPreviewablePlugin<IConnectorPluginContext>
 {
     /// <inheritdoc />
     public string TypeName => "Aveva.PiSystem";

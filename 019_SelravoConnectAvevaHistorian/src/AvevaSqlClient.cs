@@ -104,17 +104,9 @@ internal sealed class AvevaSqlClient : IAvevaHistorianClient
         var timestamp = DateTime.SpecifyKind(reader.GetDateTime(0), DateTimeKind.Utc);
         object? value = reader.IsDBNull(2) ? null : reader.GetValue(2);
         var quality = reader.IsDBNull(3) ? AvevaQuality.Bad : (AvevaQuality)Convert.ToInt32(reader.GetValue(3));
-        return new AvevaTvq(timestamp, value, DataTypeOf(value), quality);
+        // vValue is a sql_variant: the CLR type of the value read is its declared type.
+        return new AvevaTvq(timestamp, value, value?.GetType().FullName ?? string.Empty, quality);
     }
-
-    private static string DataTypeOf(object? value) => value switch
-    {
-        null => "String",
-        double or float or decimal => "Double",
-        long or int or short or byte => "Int64",
-        bool => "Boolean",
-        _ => "String",
-    };
 
     private async Task QueryAsync((string Sql, AvevaQueryParameter[] Parameters) query, Action<SqlDataReader> onRow, CancellationToken cancellationToken)
     {

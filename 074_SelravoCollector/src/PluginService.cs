@@ -197,10 +197,13 @@ public sealed class PluginService
     }
 
     /// <summary>
-    /// The examples a module ships. None of the plug-in contracts declares examples yet, so a
-    /// type has none and cannot be reset.
+    /// The examples a module ships: those of a module that declares
+    /// <see cref="IResettablePlugin{TContext}"/>; any other type has none and cannot be reset.
     /// </summary>
-    private static IReadOnlyList<PluginExample> ExamplesOf(ICollectorPluginModule module) => [];
+    private static IReadOnlyList<PluginExample> ExamplesOf(ICollectorPluginModule module) =>
+        module is IResettablePlugin<ICollectorPluginContext> resettable
+            ? resettable.Examples.Select(e => new PluginExample(e.Id, e.Name, e.Description, e.Json)).ToList()
+            : [];
 
     /// <summary>
     /// The first concrete <see cref="ICollectorSettings"/> type in the module's assembly.

@@ -46,6 +46,8 @@ public sealed class ExplorerSourceHost : IAsyncDisposable
             "Selravo.Explorer.Shared",
             "Selravo.Core.Domain",
             "Selravo.Core.UI.Abstractions",
+            // Plug-in settings carry ConnectionAuthMode, which the host reflects on.
+            "Selravo.Core.Auth",
         }
         .Concat(PluginFrameworkAssemblies.All)
         .ToArray();

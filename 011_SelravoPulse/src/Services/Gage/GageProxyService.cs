@@ -81,8 +81,9 @@ public sealed partial class GageProxyService
     {
         var stopwatch = Stopwatch.StartNew();
 
-        // The authenticated client — same claim the agent API keys on.
-        string clientId = ctx.User.FindFirstValue( ClaimTypes.NameIdentifier ) ?? "";
+        // The authenticated client — same claim the agent API keys on (the token's "sub" where
+        // inbound claims are not mapped to the name identifier).
+        string clientId = ctx.User.FindFirstValue( ClaimTypes.NameIdentifier ) ?? ctx.User.FindFirstValue( "sub" ) ?? "";
 
         // Optional end-user identity for per-user access control (see GageOptions for the
         // trust caveat: only honour this from our own first-party callers).

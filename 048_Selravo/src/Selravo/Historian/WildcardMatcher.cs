@@ -132,7 +132,7 @@ public class WildcardMatcher : IWildcardMatcher
         regexPattern = regexPattern
             .Replace("\\+", "[^\\]\\/.]+")             // + matches single segment
             .Replace("/\\#", "(/.*)?")                 // /# matches / or any path suffix
-            .Replace("\\]\\#", "(].*)?")               // ]# matches ] or any remaining path
+            .Replace("]\\#", "(].*)?")                 // ]# matches ] or any remaining path (Regex.Escape leaves ']' as is)
             .Replace("\\.\\#", "(\\..*)?")             // .# matches . or any remaining path
             .Replace("\\#", ".*");                     // # matches everything (fallback for # without preceding separator)
 

@@ -156,11 +156,11 @@ public sealed class Plugin : CollectorPlugin
             await SubscribeAsync(client, cancellationToken);
         };
 
-        client.DisconnectedAsync += async e =>
+        client.DisconnectedAsync += e =>
         {
             if (_disposed || cancellationToken.IsCancellationRequested || client != _connection || !e.ClientWasConnected)
             {
-                return;
+                return Task.CompletedTask;
             }
 
             _logger.LogWarning("{Component} disconnected unexpectedly from {Broker} — reason: {Reason}", Component, Broker, e.Reason);
@@ -176,14 +176,24 @@ public sealed class Plugin : CollectorPlugin
             }
             _nodes.Clear();
 
-            try
+            // Not awaited, so the client finishes its own disconnect handling while the pause runs.
+            _ = Task.Run(async () =>
             {
-                await Task.Delay(RetryInterval, cancellationToken);
-                await ConnectUntilConnectedAsync(client, cancellationToken);
-            }
-            catch (OperationCanceledException)
-            {
-            }
+                try
+                {
+                    await Task.Delay(RetryInterval, cancellationToken);
+                    await ConnectUntilConnectedAsync(client, cancellationToken);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "{Component} reconnect failed: {Exception}", Component, ex.Message);
+                }
+            });
+
+            return Task.CompletedTask;
         };
 
         try

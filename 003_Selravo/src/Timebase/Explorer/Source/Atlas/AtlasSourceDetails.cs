@@ -31,7 +31,7 @@ public record AtlasSourceDetails : SourceDetails
 
     [Display(GroupName = "General", Name = "Port", Order = 2)]
     [Range(1, 65535)]
-    [PropertyFieldType(PropertyFieldType.Password)]
+    [PropertyFieldType(PropertyFieldType.Number)]
     [DefaultValue(4551)]
     public int Port { get; init; } = 4551;
 

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Diagnostics;
-using Selravo.Atlas.Shared.DTOs;
 using Selravo.Atlas.Shared.Ingestion;
 using Selravo.Atlas.Shared.Pushdown;
 using Selravo.Connect.Abstractions;
@@ -299,9 +298,9 @@ internal sealed class CanaryInstance : IConnectorPlugin, IPluginInstance, IAsync
     }
 
     /// <summary>
-    /// Admit each request: no sink attached -> <see cref="SubscriptionStatus.Failed"/>; per-tag template -> Ok + register +
+    /// Admit each request: no sink attached -> <see cref="SubscriptionStatus.Faulted"/>; per-tag template -> Active + register +
     /// reserve a single Canary stream + schedule a per-tag snapshot push. Catalog / node paths and anything unmatched
-    /// -> Failed with a reason. Idempotent re-attach: a duplicate id replies Ok without disturbing the existing stream.
+    /// -> NotSupported with a reason. Idempotent re-attach: a duplicate id replies Active without disturbing the existing stream.
     /// M10: per-tag fan-out — N subscribers for one tag share one live stream.
     /// </summary>
     public IReadOnlyList<SubscriptionAck> Subscribe(IReadOnlyList<SubscriptionRequest> requests)
@@ -333,21 +332,21 @@ internal sealed class CanaryInstance : IConnectorPlugin, IPluginInstance, IAsync
 
             if (sink is null)
             {
-                acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Failed, PushdownResidual.Empty,
+                acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Faulted, PushdownResidual.Empty,
                     "Canary datasource: subscription sink has not been attached to this plugin instance.");
                 continue;
             }
 
-            // Catalog / node paths: snapshot-only (Failed + reason).
+            // Catalog / node paths: snapshot-only (NotSupported + reason).
             if (catalog.Resolutions.ContainsKey(req.BindingPath))
             {
-                acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Failed, PushdownResidual.Empty,
+                acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.NotSupported, PushdownResidual.Empty,
                     "Canary datasource: catalog/topic paths do not support live subscriptions.");
                 continue;
             }
             if (!TryMatchTag(catalog, req.BindingPath, out var tag))
             {
-                acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Failed, PushdownResidual.Empty,
+                acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.NotSupported, PushdownResidual.Empty,
                     "Canary datasource: only per-tag template paths ({Id}/{NodePath}/{Tag}) support live subscriptions.");
                 continue;
             }
@@ -358,18 +357,18 @@ internal sealed class CanaryInstance : IConnectorPlugin, IPluginInstance, IAsync
             {
                 if (_disposed)
                 {
-                    acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Failed, PushdownResidual.Empty,
+                    acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Faulted, PushdownResidual.Empty,
                         "Canary datasource: instance is disposing.");
                     continue;
                 }
 
-                // A duplicate id is acked Ok without heartbeat re-registration or a new snapshot.
+                // A duplicate id is acked Active without heartbeat re-registration or a new snapshot.
                 // A duplicate of the same id inside one batch also lands here and is not
                 // snapshotted twice.
                 if (_subToTag.ContainsKey(req.SubscriptionId))
                 {
                     // Idempotent re-subscribe: same id already attached, leave its stream untouched.
-                    acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Ok, PushdownResidual.Empty,
+                    acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Active, PushdownResidual.Empty, null,
                         AllowedLatency: opts.AllowedLatency);
                     continue;
                 }
@@ -397,7 +396,7 @@ internal sealed class CanaryInstance : IConnectorPlugin, IPluginInstance, IAsync
                 _heartbeat.Register(req.SubscriptionId, opts.HeartbeatInterval, opts.AllowedLatency);
             }
 
-            acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Ok, PushdownResidual.Empty,
+            acks[i] = new SubscriptionAck(req.SubscriptionId, SubscriptionStatus.Active, PushdownResidual.Empty, null,
                 AllowedLatency: opts.AllowedLatency);
             toSnapshot.Add((req.SubscriptionId, tag));
         }
@@ -504,7 +503,7 @@ internal sealed class CanaryInstance : IConnectorPlugin, IPluginInstance, IAsync
                     await streamClient.SubscribeLiveAsync(
                         tag,
                         onTvq: tvq => FanOutUpdate(tag, tvq),
-                        onStreamCompletedWithNoTvq: () => ReSnapshotTagDetached(streamClient, tag),
+                        onReconnected: () => ReSnapshotTagDetached(streamClient, tag),
                         cancellationToken: streamToken).ConfigureAwait(false);
                     // A clean end or a cancellation passes a null fault, so OnStreamCompleted
                     // returns at once. Only the path that swept the entry (disconnect, reconfigure
@@ -814,7 +813,7 @@ internal sealed class CanaryInstance : IConnectorPlugin, IPluginInstance, IAsync
     /// <summary>Emits the terminal SnapshotComplete status frame for <paramref name="subId"/>.</summary>
     private void EmitSnapshotComplete(ISubscriptionSink sink, Guid subId)
     {
-        try { sink.OnStatus(subId, SubscriptionStatus.SnapshotComplete, FailureUtf8: null); }
+        try { sink.OnStatus(subId, SubscriptionStatus.SnapshotComplete, reason: null); }
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Canary sink.OnStatus threw on SnapshotComplete for {SubscriptionId}.", subId);

@@ -24,9 +24,9 @@ internal sealed class SaveConfigCommandHandler
         JsonObject root;
         try
         {
-            // A top-level array or scalar makes AsObject throw, and a null literal yields null;
-            // both are meant to end as an invalid-JSON failure.
-            if (JsonNode.Parse(request.Json, documentOptions: ConfigurationJson.ReadOptions)?.AsObject() is not { } parsed)
+            // A top-level array, scalar or null literal is no object; all end as an invalid-JSON
+            // failure.
+            if (JsonNode.Parse(request.Json, documentOptions: ConfigurationJson.ReadOptions) is not JsonObject parsed)
                 throw new JsonException("Top-level JSON value is not an object.");
             root = parsed;
         }

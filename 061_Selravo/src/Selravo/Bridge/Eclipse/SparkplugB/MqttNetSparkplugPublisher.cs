@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using Microsoft.Extensions.Logging;
 
 using MQTTnet;
-using MQTTnet.Client;
 using MQTTnet.Protocol;
 
 using Org.Eclipse.Tahu.Protobuf;
@@ -29,7 +28,7 @@ internal sealed class MqttNetSparkplugPublisher(
     CancellationToken lifetime,
     IPluginConnectionReporter? connection = null) : ISparkplugPublisher, IAsyncDisposable
 {
-    private readonly MqttFactory _factory = new();
+    private readonly MqttClientFactory _factory = new();
     private readonly SemaphoreSlim _gate = new(1, 1);
     private readonly SparkplugSession _session = session;
     private readonly ILogger _log = log;
@@ -93,7 +92,7 @@ internal sealed class MqttNetSparkplugPublisher(
 
             try
             {
-                await probe.ConnectAsync(options.Build(), budget.Token).ConfigureAwait(false);
+                SparkplugConnectRejectedException.ThrowIfRejected(await probe.ConnectAsync(options.Build(), budget.Token).ConfigureAwait(false));
 
                 try
                 {
@@ -257,7 +256,7 @@ internal sealed class MqttNetSparkplugPublisher(
 
         try
         {
-            await client.ConnectAsync(options.Build(), ct).ConfigureAwait(false);
+            SparkplugConnectRejectedException.ThrowIfRejected(await client.ConnectAsync(options.Build(), ct).ConfigureAwait(false));
             // If the subscribe below fails, _connected already matches but the catch rethrows. The
             // next publish still reuses this connected client and goes straight to NBIRTH without
             // the NCMD subscription.
@@ -307,7 +306,7 @@ internal sealed class MqttNetSparkplugPublisher(
             {
                 // A malformed NCMD is logged and dropped. It must not fault the MQTTnet receive
                 // loop.
-                command = Payload.Parser.ParseFrom(e.ApplicationMessage.PayloadSegment);
+                command = Payload.Parser.ParseFrom(e.ApplicationMessage.Payload);
             }
             catch (Exception ex)
             {
@@ -373,7 +372,7 @@ internal sealed class MqttNetSparkplugPublisher(
         var app = new MqttApplicationMessageBuilder()
             .WithTopic(m.Topic)
             .WithPayload(m.Payload)
-            .WithQualityOfServiceLevel(qos)
+            .WithQualityOfServiceLevel((MqttQualityOfServiceLevel)qos)
             .WithRetainFlag(m.Retain)
             .Build();
 

@@ -1,8 +1,6 @@
 namespace Selravo.Bridge.Eclipse.SparkplugB;
 
 using MQTTnet;
-using MQTTnet.Adapter;
-using MQTTnet.Client;
 using Selravo.Core.Plugins.Abstractions;
 
 /// <summary>
@@ -69,7 +67,7 @@ internal static class SparkplugConnectionClassifier
                 $"The TLS handshake with Sparkplug broker {endpoint} was rejected: {TlsRejection.Describe(exception, tlsFailure)}");
         }
 
-        if (exception is MqttConnectingFailedException connectFailure)
+        if (exception is SparkplugConnectRejectedException connectFailure)
         {
             // Only identity and credential results are refused; any other result code, such as
             // server unavailable, stays retryable.

@@ -1,7 +1,7 @@
 namespace Selravo.Bridge.Eclipse.SparkplugB;
 
 /// <summary>
-/// The broker settings a <see cref="MQTTnet.Client.IMqttClient"/> is built from. The password is
+/// The broker settings a <see cref="MQTTnet.IMqttClient"/> is built from. The password is
 /// redacted from the record's text form.
 /// </summary>
 internal sealed record SparkplugConnectionSettings(

@@ -14,11 +14,11 @@ internal static class SparkplugMetricMapping
     /// </summary>
     public static uint DataTypeFor(EgressColumnType type) => type switch
     {
-        EgressColumnType.Float64 => 10,
-        EgressColumnType.Int64 => 4,
-        EgressColumnType.Float32 => 9,
-        EgressColumnType.Int32 => 3,
-        EgressColumnType.Boolean => 11,
+        EgressColumnType.Double => 10,
+        EgressColumnType.Long => 4,
+        EgressColumnType.Float => 9,
+        EgressColumnType.Int => 3,
+        EgressColumnType.Bool => 11,
         EgressColumnType.String => 12,
         EgressColumnType.DateTime => 13,
         _ => 12,
@@ -39,7 +39,7 @@ internal static class SparkplugMetricMapping
 
         switch (type)
         {
-            case EgressColumnType.Float64:
+            case EgressColumnType.Double:
                 {
                     double d = Convert.ToDouble(value);
                     if (double.IsNaN(d) || double.IsInfinity(d))
@@ -52,7 +52,7 @@ internal static class SparkplugMetricMapping
                     break;
                 }
 
-            case EgressColumnType.Float32:
+            case EgressColumnType.Float:
                 {
                     float f = Convert.ToSingle(value);
                     if (float.IsNaN(f) || float.IsInfinity(f))
@@ -65,18 +65,18 @@ internal static class SparkplugMetricMapping
                     break;
                 }
 
-            case EgressColumnType.Int64:
+            case EgressColumnType.Long:
                 // Sparkplug carries integers in unsigned fields; the unchecked cast keeps the
                 // two's-complement bits, so -1 goes out as 18446744073709551615.
                 metric.LongValue = unchecked((ulong)Convert.ToInt64(value));
                 break;
 
-            case EgressColumnType.Int32:
+            case EgressColumnType.Int:
                 // Same bit-preserving cast for 32-bit values: -1 becomes 4294967295.
                 metric.IntValue = unchecked((uint)Convert.ToInt32(value));
                 break;
 
-            case EgressColumnType.Boolean:
+            case EgressColumnType.Bool:
                 metric.BooleanValue = Convert.ToBoolean(value);
                 break;
 

@@ -1,0 +1,63 @@
+using System.Net.Http.Json;
+using Npgsql;
+
+namespace Selravo.Historian.Tests;
+
+public sealed class PgWireTests(PgWireHistorianHost host) : IClassFixture<PgWireHistorianHost>
+{
+    private string ConnectionString(string password) =>
+        $"Host=127.0.0.1;Port={host.PgPort};Username={PgWireHistorianHost.User};Password={password};Database=historian;SSL Mode=Disable;Pooling=false;Timeout=5;Server Compatibility Mode=NoTypeLoading";
+
+    [Fact]
+    public async Task Sql_over_the_postgres_wire_reads_datasets_tags_and_data()
+    {
+        var client = host.CreateClient();
+        var t0 = new DateTime(DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, DateTimeKind.Utc).AddMinutes(-10);
+        var write = await client.PostAsJsonAsync("/api/datasets/Sql/data", new Dictionary<string, object[]>
+        {
+            ["Mixer/Speed"] = [new { t = t0, v = 120.0, q = 192 }, new { t = t0.AddMinutes(1), v = 125.5, q = 192 }],
+        });
+        write.EnsureSuccessStatusCode();
+
+        // The wire server emulates the catalog psql reads, not Npgsql's type loader.
+        await using var connection = new NpgsqlConnection(ConnectionString(PgWireHistorianHost.Password));
+        await connection.OpenAsync();
+
+        Assert.Contains("Sql", await Column<string>(connection, "SELECT name FROM datasets"));
+        Assert.Equal(["Mixer/Speed"], await Column<string>(connection, "SELECT name FROM tags WHERE dataset = 'Sql' AND name = 'Mixer/Speed'"));
+        Assert.Contains("Mixer/Speed", await Column<string>(connection, "SELECT name FROM tags WHERE dataset = 'Sql'"));
+
+        await using var data = new NpgsqlCommand(
+            "SELECT timestamp, value, quality FROM data WHERE dataset = 'Sql' AND tag = 'Mixer/Speed' AND timestamp >= @from ORDER BY timestamp", connection);
+        data.Parameters.AddWithValue("from", t0);
+        var rows = new List<(DateTime, double, int)>();
+        await using (var reader = await data.ExecuteReaderAsync())
+            while (await reader.ReadAsync())
+                rows.Add((reader.GetDateTime(0).ToUniversalTime(), reader.GetDouble(1), reader.GetInt32(2)));
+        Assert.Equal([(t0, 120.0, 192), (t0.AddMinutes(1), 125.5, 192)], rows);
+
+        // The interface is read-only.
+        var refused = await Assert.ThrowsAsync<PostgresException>(() => Column<string>(connection, "DELETE FROM tags"));
+        Assert.Contains("SELECT", refused.MessageText);
+    }
+
+    [Fact]
+    public async Task A_wrong_password_is_refused()
+    {
+        await using var connection = new NpgsqlConnection(ConnectionString("not-the-password"));
+
+        var refused = await Assert.ThrowsAsync<PostgresException>(() => connection.OpenAsync());
+
+        Assert.Equal("28P01", refused.SqlState);
+    }
+
+    private static async Task<List<T>> Column<T>(NpgsqlConnection connection, string sql)
+    {
+        await using var command = new NpgsqlCommand(sql, connection);
+        await using var reader = await command.ExecuteReaderAsync();
+        var values = new List<T>();
+        while (await reader.ReadAsync())
+            values.Add(reader.GetFieldValue<T>(0));
+        return values;
+    }
+}

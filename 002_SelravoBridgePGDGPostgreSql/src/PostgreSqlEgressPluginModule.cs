@@ -11,7 +11,7 @@ namespace Selravo.Bridge.PGDG.PostgreSql;
 /// PostgreSQL egress bridge plugin module. One <see cref="SqlEgressInstance"/>
 /// is created per configured plugin instance.
 /// </summary>
-public sealed class PostgreSqlEgressPluginModule : IBridgePluginModule
+public sealed class PostgreSqlEgressPluginModule : IBridgePluginModule, ITestablePlugin<IBridgePluginContext>
 {
     public string TypeName => "PGDG.PostgreSql";
 

@@ -11,9 +11,9 @@ internal static class InfoHubCatalog
     /// </summary>
     internal const int MaxWalkNodes = 5000;
     private static readonly IReadOnlyCollection<InfoHubIntervalType> TagsOnly =
-        [InfoHubIntervalType.TagValue];
+        [InfoHubIntervalType.Timestamp];
     private static readonly IReadOnlyCollection<InfoHubIntervalType> MeasuresOnly =
-        Enum.GetValues<InfoHubIntervalType>().Where(i => i != InfoHubIntervalType.TagValue).ToArray();
+        Enum.GetValues<InfoHubIntervalType>().Where(i => i != InfoHubIntervalType.Timestamp).ToArray();
     public static async Task<InfoHubCatalogResult> BuildAsync(
         string instanceId,
         InfoHubOptions opts,
@@ -62,7 +62,7 @@ internal static class InfoHubCatalog
                 .ConfigureAwait(false);
 
             var resolution = new InfoHubCatalogResolution(
-                ReferenceKey: referenceKey,
+                ReferenceName: referenceKey,
                 Kind: reference.Kind,
                 Id: reference.Id,
                 Tags: tags,
@@ -119,13 +119,13 @@ internal static class InfoHubCatalog
         switch (kind)
         {
             case InfoHubEntityKind.Metric:
-                var metricTags = await client.GetMetricMeasuresAsync(id, TagsOnly, ct: ct).ConfigureAwait(false);
-                var metricMeasures = await client.GetMetricMeasuresAsync(id, MeasuresOnly, ct: ct).ConfigureAwait(false);
+                var metricTags = await client.GetMetricMeasuresAsync(id, TagsOnly, cancellationToken: ct).ConfigureAwait(false);
+                var metricMeasures = await client.GetMetricMeasuresAsync(id, MeasuresOnly, cancellationToken: ct).ConfigureAwait(false);
                 return (metricTags, metricMeasures, Array.Empty<InfoHubEventScheme>());
 
             case InfoHubEntityKind.Event:
-                var eventTags = await client.GetEventSchemeMeasuresAsync(id, TagsOnly, ct: ct).ConfigureAwait(false);
-                var eventMeasures = await client.GetEventSchemeMeasuresAsync(id, MeasuresOnly, ct: ct).ConfigureAwait(false);
+                var eventTags = await client.GetEventSchemeMeasuresAsync(id, TagsOnly, cancellationToken: ct).ConfigureAwait(false);
+                var eventMeasures = await client.GetEventSchemeMeasuresAsync(id, MeasuresOnly, cancellationToken: ct).ConfigureAwait(false);
                 // The referenced scheme itself is the only event scheme. Only its id comes from
                 // configuration, and its name is left empty.
                 var eventSchemes = new[] { new InfoHubEventScheme(id, string.Empty, null) };
@@ -170,8 +170,8 @@ internal static class InfoHubCatalog
             // Returning here keeps whatever this folder already added, so the lists stay partial.
             // Capped is now true, so callers up the recursion stop as well.
             if (!walk.TryVisit()) return;
-            tags.AddRange(await client.GetMetricMeasuresAsync(metric.Id, TagsOnly, ct: ct).ConfigureAwait(false));
-            measures.AddRange(await client.GetMetricMeasuresAsync(metric.Id, MeasuresOnly, ct: ct).ConfigureAwait(false));
+            tags.AddRange(await client.GetMetricMeasuresAsync(metric.Id, TagsOnly, cancellationToken: ct).ConfigureAwait(false));
+            measures.AddRange(await client.GetMetricMeasuresAsync(metric.Id, MeasuresOnly, cancellationToken: ct).ConfigureAwait(false));
         }
 
         var eventSchemes = await client.GetEventSchemesAsync(folderId, ct).ConfigureAwait(false);
@@ -179,8 +179,8 @@ internal static class InfoHubCatalog
         {
             if (!walk.TryVisit()) return;
             walk.EventSchemes.Add(eventScheme);
-            tags.AddRange(await client.GetEventSchemeMeasuresAsync(eventScheme.Id, TagsOnly, ct: ct).ConfigureAwait(false));
-            measures.AddRange(await client.GetEventSchemeMeasuresAsync(eventScheme.Id, MeasuresOnly, ct: ct).ConfigureAwait(false));
+            tags.AddRange(await client.GetEventSchemeMeasuresAsync(eventScheme.Id, TagsOnly, cancellationToken: ct).ConfigureAwait(false));
+            measures.AddRange(await client.GetEventSchemeMeasuresAsync(eventScheme.Id, MeasuresOnly, cancellationToken: ct).ConfigureAwait(false));
         }
 
         var children = await client.GetChildFoldersAsync(folderId, ct).ConfigureAwait(false);

@@ -368,10 +368,10 @@ internal sealed class InfoHubPeriodTemplate
     public InfoHubDataOptions DataOptions => Shape switch
     {
         InfoHubPeriodShape.MeasureCalendar =>
-            new InfoHubDataOptions(IncludeAttributes: false, IncludeComments: true, IncludeUsers: true, IncludeLimits: true),
+            new InfoHubDataOptions(Attributes: false, Comments: true, Users: true, Limits: true),
         InfoHubPeriodShape.MeasureCalendarAttributes or InfoHubPeriodShape.MeasureEvent =>
-            new InfoHubDataOptions(IncludeAttributes: true, IncludeComments: true, IncludeUsers: true, IncludeLimits: true),
+            new InfoHubDataOptions(Attributes: true, Comments: true, Users: true, Limits: true),
         _ =>
-            new InfoHubDataOptions(IncludeAttributes: true, IncludeComments: true, IncludeUsers: false, IncludeLimits: true),
+            new InfoHubDataOptions(Attributes: true, Comments: true, Users: false, Limits: true),
     };
 }

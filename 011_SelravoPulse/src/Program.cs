@@ -190,7 +190,9 @@ services.AddGageTokenProvider(agentGage.TokenEndpoint, agentGage.ClientId,
     sp => sp.GetRequiredService<IPulse>().Clients.GetAsync(agentGage.ClientId).GetAwaiter().GetResult()?.ClientSecret ?? "");
 services.AddGageModelRegistry(configuration, GageSectionPaths.PulseRoot.Root, agentGage.ProxyEndpoint,
     GageCatalogPropagation.InProcess, authEnabled);
-services.AddSelravoAgent(GageSectionPaths.PulseRoot);
+// The agent keeps its sessions under Data/Agent, as the other hosts do, not in the working directory.
+var dataPath = SelravoPathResolver.Resolve(configuration["Data"], Component, "Data");
+services.AddSelravoAgent(options => options.DataDirectory = Path.Combine(dataPath, "Agent"), GageSectionPaths.PulseRoot);
 services.AddPulseAgentTools();
 services.AddPulseAgentInterpreter();
 services.AddSingleton<IAgentReadinessProbe, PulseAgentReadinessProbe>();

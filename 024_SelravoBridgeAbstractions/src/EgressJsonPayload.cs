@@ -63,6 +63,8 @@ public static class EgressJsonPayload
         writer.WriteString("emitTime", batch.EmitTime);
         WriteChildren(writer, root);
         writer.WriteEndObject();
+        // The writer buffers until flushed; its bytes must reach the buffer before they are copied.
+        writer.Flush();
         return buffer.WrittenSpan.ToArray();
     }
 

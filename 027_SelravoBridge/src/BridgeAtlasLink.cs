@@ -10,7 +10,8 @@ namespace Selravo.Bridge;
 /// <summary>
 /// The Bridge's link to its Atlas, presented as one <c>Atlas</c> status over the framework
 /// <see cref="HostLinkStatus"/>, like the other hosts' Atlas links. The value-hub pool reports
-/// each world connection's (branch/domain) edges here; the link's health is the worst of them.
+/// each world connection's (branch/domain) edges here; the link's health is the worst of them,
+/// and the link is idle while no world connection is open.
 /// A change of the stored Atlas connection settings raises <see cref="SettingsChanged"/> so the
 /// pool reconnects with them.
 /// </summary>
@@ -30,7 +31,8 @@ public sealed class BridgeAtlasLink : IConnectablePlugin, IAsyncDisposable
         _currentAuth = () => factory?.TokenHandler.CurrentResult();
         _status = new HostLinkStatus(log);
         _status.Changed += _ => Changed?.Invoke();
-        _status.Track(Id, Kind, AtlasClientFactory.Connection, this);
+        // Idle until a world connection opens: with none, nothing talks to Atlas.
+        _status.Idle(Id, Kind, AtlasClientFactory.Connection);
         _status.Start();
 
         _fingerprint = Fingerprint(configuration);
@@ -73,8 +75,14 @@ public sealed class BridgeAtlasLink : IConnectablePlugin, IAsyncDisposable
 
     public void WorldReleased(string key)
     {
-        _worlds.TryRemove(key, out _);
-        _status.Report(Id, Aggregate());
+        lock (_worlds)
+        {
+            _worlds.TryRemove(key, out _);
+            if (_worlds.IsEmpty)
+                _status.Idle(Id, Kind, AtlasClientFactory.Connection);
+            else
+                _status.Report(Id, Aggregate());
+        }
     }
 
     public Task<PluginConnectionResult> ProbeConnectionAsync(CancellationToken cancellationToken)
@@ -82,8 +90,13 @@ public sealed class BridgeAtlasLink : IConnectablePlugin, IAsyncDisposable
 
     private void Set(string key, PluginConnectionResult result)
     {
-        _worlds[key] = result;
-        _status.Report(Id, Aggregate());
+        lock (_worlds)
+        {
+            if (_worlds.IsEmpty)
+                _status.Track(Id, Kind, AtlasClientFactory.Connection, this);
+            _worlds[key] = result;
+            _status.Report(Id, Aggregate());
+        }
     }
 
     // Worst first: a failure (a refusal before an unreachable host), then a world still

@@ -716,7 +716,7 @@ public sealed class BridgeWorker : BackgroundService
     /// </summary>
     private EgressBatch SubstituteEnumValues(SubConsumer consumer, EgressBatch batch)
     {
-        // With EnumValues set to None the batch is returned unchanged, and no lookup or warning
+        // With EnumValues set to Key the batch is returned unchanged, and no lookup or warning
         // happens.
         if (batch.Subscription.EnumValues == EgressEnumValues.Key)
             return batch;

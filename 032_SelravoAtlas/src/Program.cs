@@ -27,6 +27,7 @@ using Selravo.Atlas.Shared.Subscriptions;
 using Selravo.Core.Agent;
 using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.UiMap;
+using Selravo.Core.API.I3x.Subscriptions;
 using Selravo.Core.Configuration;
 using Selravo.Core.Host;
 using Selravo.Core.Logging.Sinks;
@@ -86,7 +87,7 @@ services.AddAtlasPersistence(options =>
     options.SavePath = configPath;
 });
 services.AddGitServices();
-services.Configure<GitOptions>(configuration.GetSection(GitOptions.SectionName));
+services.AddSingleton(configuration.GetSection(GitOptions.SectionName).Get<GitOptions>() ?? new GitOptions());
 services.AddV2Services();
 services.Configure<DraftSessionOptions>(options => options.DataDirectory = dataPath);
 services.Configure<ViewStoreOptions>(options => options.DataDirectory = Path.Combine(dataPath, "Views"));
@@ -94,6 +95,10 @@ services.Configure<CompiledWorldRecordStoreOptions>(options => options.DataDirec
 services.AddSingleton(configuration.GetSection(CompilationOptions.SectionName).Get<CompilationOptions>() ?? new CompilationOptions());
 services.AddSingleton(configuration.GetSection(LiveProjectionOptions.SectionName).Get<LiveProjectionOptions>() ?? new LiveProjectionOptions());
 services.AddAtlasCommissioning();
+services.Configure<I3xOptions>(configuration.GetSection(I3xOptions.SectionName));
+services.AddSingleton<I3xSubscriptionStore>();
+services.AddSingleton<II3xSubscriptionSweeper>(sp => sp.GetRequiredService<I3xSubscriptionStore>());
+services.AddHostedService<I3xSubscriptionReaper>();
 
 // Connectors: Connect instances advertise over the connector hub and answer ranges and subscriptions.
 services.AddSingleton<IConnectorRegistry, ConnectorRegistry>();
@@ -145,6 +150,8 @@ services.AddAtlasJsonOptions();
 services.AddAtlasProblemDetails();
 services.AddAtlasResponseCompression();
 services.AddExceptionHandler<AtlasExceptionHandler>();
+// The i3X routes carry their own CORS policy; the middleware applies it.
+services.AddCors();
 services.AddEndpointsApiExplorer();
 services.AddSwaggerGen(options =>
 {
@@ -179,6 +186,7 @@ app.UseAtlasRequestLogging();
 app.UseAtlasResponseCompression();
 app.UseSwagger();
 app.UseSwaggerUI();
+app.UseCors();
 app.UseAuthentication();
 app.UseAuthorization();
 app.UseRepositoryChangeOrigin();

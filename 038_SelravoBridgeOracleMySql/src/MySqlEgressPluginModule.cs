@@ -12,7 +12,7 @@ namespace Selravo.Bridge.Oracle.MySql;
 /// <b>MySQL</b> egress. Binds its options, builds the dialect-agnostic egress
 /// instance via <see cref="SqlEgressInstance"/>.
 /// </summary>
-public sealed class MySqlEgressPluginModule : IBridgePluginModule
+public sealed class MySqlEgressPluginModule : IBridgePluginModule, ITestablePlugin<IBridgePluginContext>
 {
     public string TypeName => "Oracle.MySql";
     public string DisplayName => "MySQL";

@@ -151,7 +151,7 @@ services.AddHostedService<CollectorPluginFileWatcher>();
 var uiMap = new UiMapOptions();
 CollectorUiMap.AddBuiltIn(uiMap);
 services.AddSingleton(uiMap);
-services.AddSelravoAgent(GageSectionPaths.UnderPulse);
+services.AddSelravoAgent(options => options.DataDirectory = Path.Combine(dataPath, "Agent"), GageSectionPaths.UnderPulse);
 services.AddSelravoGageHost(configuration, Component, "collector.md");
 services.AddSelravoAgentApi();
 services.AddSelravoGetLogsTool(logsPath);

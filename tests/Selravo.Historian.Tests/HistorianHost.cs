@@ -64,7 +64,12 @@ public class HistorianHost : WebApplicationFactory<Program>
     public override async ValueTask DisposeAsync()
     {
         await base.DisposeAsync();
-        try { Directory.Delete(Root, recursive: true); } catch (IOException) { }
+        // The datasets' write loops may still flush once as they wind down: try again briefly.
+        for (var attempt = 0; Directory.Exists(Root) && attempt < 50; attempt++)
+        {
+            try { Directory.Delete(Root, recursive: true); }
+            catch (IOException) { await Task.Delay(100); }
+        }
     }
 }
 

@@ -231,18 +231,20 @@ public sealed class HistorianJobTests(HistorianHost host) : IClassFixture<Histor
     {
         // With authentication off the caller is the local user.
         var me = await _client.GetFromJsonAsync<JsonObject>("/app/me");
-        Assert.Equal("local", me!["userId"]!.GetValue<string>());
+        Assert.Equal(("local", true), (me!["userId"]!.GetValue<string>(), me["isAdmin"]!.GetValue<bool>()));
         Assert.Equal(HttpStatusCode.NoContent, (await _client.GetAsync("/app/_authcheck")).StatusCode);
 
-        var instance = await _client.GetAsync("/app/instance");
-        Assert.Equal(HttpStatusCode.OK, instance.StatusCode);
+        var instance = await _client.GetFromJsonAsync<JsonObject>("/app/instance");
+        Assert.Equal("Historian", instance!["component"]!.GetValue<string>());
         var renamed = await _client.PutAsJsonAsync("/app/instance", new { name = "Test historian", description = "in a test" });
         Assert.Equal(HttpStatusCode.OK, renamed.StatusCode);
-        Assert.Contains("Test historian", await _client.GetStringAsync("/app/instance"));
+        var saved = await _client.GetFromJsonAsync<JsonObject>("/app/instance");
+        Assert.Equal(("Test historian", "in a test"), (saved!["name"]!.GetValue<string>(), saved["description"]!.GetValue<string>()));
 
-        // No licence was ever installed: the page says so rather than failing.
-        var licence = await _client.GetAsync("/app/license");
-        Assert.Equal(HttpStatusCode.OK, licence.StatusCode);
+        // No licence was ever installed: the page says so, with the default tier in its grace period.
+        var licence = await _client.GetFromJsonAsync<JsonObject>("/app/license");
+        Assert.False(licence!["licensed"]!.GetValue<bool>());
+        Assert.True(licence["defaultTier"]!["inGrace"]!.GetValue<bool>());
     }
 
     private async Task Write(string dataset, string tag, DateTime t, double v)

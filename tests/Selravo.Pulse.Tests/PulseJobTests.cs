@@ -172,6 +172,23 @@ public sealed class PulseJobTests(PulseHost host)
     }
 
     [Fact]
+    public async Task Pulses_own_TLS_certificate_is_issued_by_its_root_CA_and_exported_to_the_Administrator()
+    {
+        var admin = await host.AdministratorAsync();
+        using var root = X509CertificateLoader.LoadCertificate(await host.CreateClient().GetByteArrayAsync("/api/ca"));
+
+        // The certificate service makes the certificate as it starts: wait for it, within a bound.
+        HttpResponseMessage export;
+        var deadline = DateTime.UtcNow.AddSeconds(20);
+        while (!(export = await admin.GetAsync("/app/certificates/download/cer")).IsSuccessStatusCode && DateTime.UtcNow < deadline)
+            await Task.Delay(100);
+        Assert.Equal(HttpStatusCode.OK, export.StatusCode);
+        using var own = X509CertificateLoader.LoadCertificate(await export.Content.ReadAsByteArrayAsync());
+        Assert.Equal(root.Subject, own.Issuer);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.CreateClient().GetAsync("/app/certificates/download/pfx")).StatusCode);
+    }
+
+    [Fact]
     public async Task A_component_message_is_taken_in_and_listed_a_refused_kind_is_not()
     {
         var component = host.CreateClient();
@@ -187,8 +204,14 @@ public sealed class PulseJobTests(PulseHost host)
         });
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
 
-        var rows = await (await host.AdministratorAsync()).GetFromJsonAsync<JsonArray>("/app/messages");
-        Assert.Single(rows!, r => r!["instance"]?.GetValue<string>() == "HIST-MSG-1");
+        var admin = await host.AdministratorAsync();
+        var rows = await admin.GetFromJsonAsync<JsonArray>("/app/messages");
+        var row = Assert.Single(rows!, r => r!["instance"]?.GetValue<string>() == "HIST-MSG-1");
+        var stored = await admin.GetFromJsonAsync<JsonObject>($"/app/messages/{row!["id"]!.GetValue<string>()}");
+        Assert.Equal("Startup", stored!["message"]!.GetValue<string>());
+        // The Portal is not reached here, so the message stays buffered for forwarding.
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/app/messages/overview")).StatusCode);
+        Assert.NotNull(await host.Pulse.Messages.GetAsync(row!["id"]!.GetValue<string>()));
     }
 
     [Fact]
@@ -224,6 +247,7 @@ public sealed class PulseJobTests(PulseHost host)
         Assert.Equal(HttpStatusCode.Created, provider.StatusCode);
 
         var proxy = host.BearerClient(await host.ClientTokenAsync("Explorer"));
+        Assert.Contains("local/chat", await proxy.GetStringAsync("/api/gage/models"));
         var call = await proxy.PostAsJsonAsync("/api/gage/proxy/v1/chat/completions", new
         {
             model = "local/chat", messages = new[] { new { role = "user", content = "hello" } },

@@ -13,7 +13,7 @@ public sealed class ConfigurationTests
     public async Task Stacks_and_service_instances_are_created_edited_and_deleted_with_seeded_and_validated_values()
     {
         await using var host = new StarterHost(Document([]));
-        var client = host.CreateClient();
+        var client = await host.ClientAsync();
 
         Assert.Equal(HttpStatusCode.Created, (await client.PostAsJsonAsync("/app/stacks", new { name = " Line 2 " })).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsJsonAsync("/app/stacks", new { name = "line 2" })).StatusCode);
@@ -56,7 +56,7 @@ public sealed class ConfigurationTests
     public async Task The_type_catalogue_lists_every_module_with_its_schema_and_defaults()
     {
         await using var host = new StarterHost(Document([]));
-        var client = host.CreateClient();
+        var client = await host.ClientAsync();
 
         var types = await client.GetFromJsonAsync<JsonArray>("/app/types");
         Assert.Equal(StandIns.Modules.Select(m => m.TypeName), types!.Select(t => t!["type"]!.GetValue<string>()));
@@ -75,7 +75,7 @@ public sealed class ConfigurationTests
     public async Task The_raw_config_and_the_host_settings_are_read_and_saved()
     {
         await using var host = new StarterHost(Document([]));
-        var client = host.CreateClient();
+        var client = await host.ClientAsync();
 
         var raw = JsonNode.Parse((await client.GetFromJsonAsync<string>("/app/config"))!)!;
         raw["stacks"]!["stk_line9"] = new JsonObject { ["name"] = "Line 9" };

@@ -17,7 +17,7 @@ public sealed class LifecycleTests
         var host = new StarterHost();
         await using var _ = host;
         File.WriteAllText(host.ServicesPath, Document(new JsonObject { ["svc_talker"] = host.StandIn("talker", enabled: false) }));
-        var client = host.CreateClient();
+        var client = await host.ClientAsync();
 
         var running = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var activated = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -59,7 +59,7 @@ public sealed class LifecycleTests
     public async Task A_first_start_writes_services_config_with_a_default_stack_of_the_services_found_and_starts_them()
     {
         await using var host = new StarterHost();
-        var client = host.CreateClient();
+        var client = await host.ClientAsync();
 
         var file = JsonNode.Parse(File.ReadAllText(host.ServicesPath))!;
         Assert.Equal(ReleaseVersion.Current.ToString(), file["version"]!.GetValue<string>());
@@ -80,10 +80,9 @@ public sealed class LifecycleTests
         const string old = """{ "stacks": { "stk_legacy": { "name": "Legacy" } } }""";
         var host = new StarterHost(old);
         await using var _ = host;
-        var client = host.CreateClient();
+        var client = await host.ClientAsync();
 
-        await Eventually(async () => (await client.GetFromJsonAsync<JsonArray>("/app/stacks"))!.Any(s => s!["name"]!.GetValue<string>() == "Legacy"),
-            "migrated stack loaded");
+        Assert.Contains(await client.GetFromJsonAsync<JsonArray>("/app/stacks"), s => s!["name"]!.GetValue<string>() == "Legacy");
         Assert.Equal(old, File.ReadAllText(host.ServicesPath + ".v0.0.0.bak"));
         var migrated = JsonNode.Parse(File.ReadAllText(host.ServicesPath))!;
         Assert.Equal(ReleaseVersion.Current.ToString(), migrated["version"]!.GetValue<string>());
@@ -92,7 +91,8 @@ public sealed class LifecycleTests
         // An edit made on disk is picked up and acted on.
         migrated["services"]!["svc_edited"] = host.StandIn("edited");
         migrated["services"]!["svc_edited"]!["stack"] = "stk_legacy";
-        File.WriteAllText(host.ServicesPath, migrated.ToJsonString());
+        File.WriteAllText(host.ServicesPath + ".edit", migrated.ToJsonString());
+        File.Move(host.ServicesPath + ".edit", host.ServicesPath, overwrite: true);
         await Eventually(async () => await Status(client, "svc_edited") == "Running", "service added on disk running");
 
         // The Starter's own writes replace the file in one move and leave nothing beside it.

@@ -20,7 +20,7 @@ public sealed class RuleTests
     }
 
     private static IReadOnlyList<DesiredService> Desired(JsonObject services) =>
-        DocumentProjection.ReadServices(new JsonObject { ["services"] = services })
+        DocumentProjection.ReadServices(JsonNode.Parse(new JsonObject { ["services"] = services }.ToJsonString())!.AsObject())
             .Select(r => new DesiredService(r.Id, r.Stack, r.Stack, r.Type, r.Name, r.Enabled, new JsonObject(), r.DependsOn))
             .ToList();
 

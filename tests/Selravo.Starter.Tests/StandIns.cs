@@ -30,8 +30,8 @@ public sealed class StandIns : IDisposable
         done
         [ -n "$log" ] && echo "$$" >> "$log"
         case "$mode" in
-          crash) sleep 0.3; exit 3 ;;
-          crash-once) if [ ! -e "$log.crashed" ]; then : > "$log.crashed"; sleep 0.3; exit 3; fi ;;
+          crash) sleep 1; exit 3 ;;
+          crash-once) if [ ! -e "$log.crashed" ]; then : > "$log.crashed"; sleep 1; exit 3; fi ;;
         esac
         echo "stand-in $$ up"
         read -r line

@@ -29,6 +29,14 @@ public sealed class StarterHost : WebApplicationFactory<Program>
         Environment.SetEnvironmentVariable("Config", ConfigFolder);
     }
 
+    /// <summary>A client once the Starter has loaded services.config (every document here has a stack).</summary>
+    public async Task<HttpClient> ClientAsync()
+    {
+        var client = CreateClient();
+        await Eventually(async () => (await client.GetFromJsonAsync<JsonArray>("/app/stacks"))!.Count > 0, "services.config loaded");
+        return client;
+    }
+
     /// <summary>A current services.config with one stack (<see cref="StackId"/>) holding the given services.</summary>
     public static string Document(JsonObject services)
     {

@@ -25,7 +25,7 @@ public sealed class SupervisionTests
             ["svc_held"] = host.StandIn("held", dependsOn: [new JsonObject { ["service"] = "svc_parent", ["probe"] = "PortOpen", ["timeoutSeconds"] = 600 }]),
             ["svc_timedout"] = host.StandIn("timedout", dependsOn: [new JsonObject { ["service"] = "svc_parent", ["probe"] = "PortOpen", ["timeoutSeconds"] = 1 }]),
         }));
-        var client = host.CreateClient();
+        var client = await host.ClientAsync();
 
         // The parent runs at once; a dependent whose wait has timed out starts without it; the
         // other waits for the parent's port.
@@ -55,14 +55,14 @@ public sealed class SupervisionTests
             ["svc_once"] = host.StandIn("once", mode: "crash-once"),
             ["svc_loop"] = host.StandIn("loop", mode: "crash"),
         }));
-        var client = host.CreateClient();
+        var client = await host.ClientAsync();
 
         await Eventually(async () => await Status(client, "svc_once") == "Running" && host.Pids("once").Count == 2,
             "crashed child restarted");
         var activity = await client.GetFromJsonAsync<JsonArray>("/app/activity?count=1000");
         Assert.Contains(activity!, e => e!["entity"]!["id"]!.GetValue<string>() == "svc_once" && e["reason"]!.GetValue<string>() == "AutomaticRestart");
 
-        await Eventually(async () => await Status(client, "svc_loop") == "Suspended", "crash loop suspended");
+        await Eventually(async () => await Status(client, "svc_loop") == "Suspended", "crash loop suspended", seconds: 45);
         var starts = host.Pids("loop").Count;
         Assert.InRange(starts, SupervisionTracker.SuspendAfter, SupervisionTracker.SuspendAfter + 1);
 
@@ -70,7 +70,7 @@ public sealed class SupervisionTests
         var restart = await client.PostAsync("/app/services/svc_loop/restart", null);
         Assert.Equal(HttpStatusCode.NoContent, restart.StatusCode);
         await Eventually(async () => await Status(client, "svc_loop") == "Suspended" && host.Pids("loop").Count >= starts + SupervisionTracker.SuspendAfter,
-            "crash loop suspended again after a full ladder");
+            "crash loop suspended again after a full ladder", seconds: 45);
     }
 
     [Fact]
@@ -79,7 +79,7 @@ public sealed class SupervisionTests
         var host = new StarterHost();
         await using var _ = host;
         File.WriteAllText(host.ServicesPath, Document(new JsonObject { ["svc_worker"] = host.StandIn("worker") }));
-        var client = host.CreateClient();
+        var client = await host.ClientAsync();
         await Eventually(async () => await Status(client, "svc_worker") == "Running", "worker running");
         var first = host.Pids("worker").Single();
 

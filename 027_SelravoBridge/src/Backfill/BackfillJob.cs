@@ -61,7 +61,7 @@ public static class BackfillJob
         {
             var rows = EgressRowSetDecoder.Decode(row, sub);
             var batch = new EgressBatch(sub, rows, row);
-            // AsStored needs no metadata, so substitution and its cold-cache warnings are skipped
+            // Key needs no metadata, so substitution and its cold-cache warnings are skipped
             // entirely.
             if (sub.EnumValues != EgressEnumValues.Key)
                 batch = SubstituteEnumValues(batch, metadata, warned, log);

@@ -50,6 +50,7 @@ var configuration = builder.Configuration;
 var certificatesPath = SelravoPathResolver.Resolve(configuration["Certificates"], Component, "Certificates");
 var authEnabled = configuration.IsAuthEnabled();
 
+builder.AddStarterShutdownSignal();
 builder.AddSelravoKestrelLimits();
 builder.AddSelravoDataProtection(certificatesPath, Component);
 builder.AddPulseCertificateManagement(certificatesPath);

@@ -55,6 +55,12 @@ public static class SchemaGenerator
         return [.. fields.OrderBy(f => f.Order)];
     }
 
+    /// <summary>A bound of a numeric range; a range over another type (a TimeSpan, say) gives none.</summary>
+    private static double? NumericBound(RangeAttribute? range, object? bound) =>
+        range?.OperandType == typeof(int) || range?.OperandType == typeof(double)
+            ? Convert.ToDouble(bound, CultureInfo.InvariantCulture)
+            : null;
+
     private static PropertyMetadata FieldOf(PropertyInfo property, Type owner, object? instance, string prefix, int index,
         List<PropertyGroup> groups, HashSet<Type> path)
     {
@@ -75,8 +81,8 @@ public static class SchemaGenerator
             ReadOnly = property.GetCustomAttribute<ReadOnlyAttribute>()?.IsReadOnly == true
                 || property.GetCustomAttribute<EditableAttribute>()?.AllowEdit == false,
             Hidden = property.GetCustomAttribute<BrowsableAttribute>()?.Browsable == false,
-            Min = range is null ? null : Convert.ToDouble(range.Minimum, CultureInfo.InvariantCulture),
-            Max = range is null ? null : Convert.ToDouble(range.Maximum, CultureInfo.InvariantCulture),
+            Min = NumericBound(range, range?.Minimum),
+            Max = NumericBound(range, range?.Maximum),
             Pattern = property.GetCustomAttribute<RegularExpressionAttribute>()?.Pattern,
             AlwaysEnabled = property.GetCustomAttribute<AlwaysEnabledAttribute>() is not null,
             Type = TypeOf(property, valueType),

@@ -60,7 +60,7 @@ public sealed class ConfigurationTests
 
         var types = await client.GetFromJsonAsync<JsonArray>("/app/types");
         Assert.Equal(StandIns.Modules.Select(m => m.TypeName), types!.Select(t => t!["type"]!.GetValue<string>()));
-        Assert.All(types, t => Assert.False(string.IsNullOrEmpty(t!["icon"]!.GetValue<string>())));
+        Assert.All(types!, t => Assert.False(string.IsNullOrEmpty(t!["icon"]!.GetValue<string>())));
 
         var schema = await client.GetStringAsync("/app/types/Selravo.Historian/schema");
         Assert.Contains("Kestrel", schema);
@@ -82,7 +82,7 @@ public sealed class ConfigurationTests
         var text = raw.ToJsonString();
         Assert.Equal(HttpStatusCode.NoContent, (await client.PutAsync("/app/config", new StringContent(text, Encoding.UTF8, "application/json"))).StatusCode);
         Assert.Equal(text, File.ReadAllText(host.ServicesPath));
-        Assert.Contains(await client.GetFromJsonAsync<JsonArray>("/app/stacks"), s => s!["name"]!.GetValue<string>() == "Line 9");
+        Assert.Contains((await client.GetFromJsonAsync<JsonArray>("/app/stacks"))!, s => s!["name"]!.GetValue<string>() == "Line 9");
 
         foreach (var bad in new[] { """{"version":"2.0.1","stacks":{}}""", "[1,2]", "null" })
             Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsync("/app/config", new StringContent(bad, Encoding.UTF8, "application/json"))).StatusCode);

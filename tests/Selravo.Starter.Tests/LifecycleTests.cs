@@ -82,7 +82,7 @@ public sealed class LifecycleTests
         await using var _ = host;
         var client = await host.ClientAsync();
 
-        Assert.Contains(await client.GetFromJsonAsync<JsonArray>("/app/stacks"), s => s!["name"]!.GetValue<string>() == "Legacy");
+        Assert.Contains((await client.GetFromJsonAsync<JsonArray>("/app/stacks"))!, s => s!["name"]!.GetValue<string>() == "Legacy");
         Assert.Equal(old, File.ReadAllText(host.ServicesPath + ".v0.0.0.bak"));
         var migrated = JsonNode.Parse(File.ReadAllText(host.ServicesPath))!;
         Assert.Equal(ReleaseVersion.Current.ToString(), migrated["version"]!.GetValue<string>());

@@ -101,6 +101,9 @@ public sealed class CollectorConfig : IServiceConfig, IHasNetwork
     {
         // Default ports 4521 and 4522 for the network endpoints.
         Kestrel = KestrelConfig.CreateDefault(4521, 4522);
+        // The folders are Windows paths; elsewhere they stay empty and the Collector resolves its own.
+        if (!OperatingSystem.IsWindows())
+            return;
         Config = CollectorDefaults.ConfigPath;
         Data = CollectorDefaults.DataPath;
         Logs = CollectorDefaults.LogsPath;

@@ -106,6 +106,15 @@ public static class DependencyInjection
     {
         var options = new AgentOptions();
         configure(options);
+        // A host that names no folders gets the layout its readiness checklist describes: built-in
+        // definitions shipped with the build output, the user's own under its data path (last root).
+        if (options.DataDirectory is { } data)
+        {
+            if (options.AgentDirectories.Count == 0)
+                options.AgentDirectories = [Path.Combine(AppContext.BaseDirectory, "agents"), Path.Combine(data, "agents")];
+            if (options.SkillDirectories.Count == 0)
+                options.SkillDirectories = [Path.Combine(AppContext.BaseDirectory, "skills"), Path.Combine(data, "skills")];
+        }
         // Registered before the core call so the TryAddSingleton default for AgentOptions is
         // skipped.
         services.AddSingleton(options);

@@ -13,6 +13,9 @@ namespace Selravo.Core.Agent.UiMap;
 /// <param name="RequiredRole">Authority role the caller must carry for this element, when known.</param>
 /// <param name="VerifiedIn">Scenario id that exercised it end-to-end.</param>
 /// <param name="Repeated">True when identified from a representative rendered row.</param>
+/// <param name="VisibleWhen">When the element is on screen, where that is not always.</param>
+/// <param name="LocalOnly">True when the element works only on the machine the service runs on.</param>
+/// <param name="MenuItems">The labels a menu element shows.</param>
 public sealed record UiElement(
     string Id,
     string Product,
@@ -25,4 +28,7 @@ public sealed record UiElement(
     string? Requires = null,
     string? RequiredRole = null,
     string? VerifiedIn = null,
-    bool Repeated = false);
+    bool Repeated = false,
+    string? VisibleWhen = null,
+    bool LocalOnly = false,
+    string[]? MenuItems = null);

@@ -1,0 +1,129 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Extensions.Logging.Abstractions;
+using Selravo.Historian.Client;
+
+namespace Selravo.Collector.Tests;
+
+/// <summary>
+/// One Historian, one Collector linked to it and one Mosquitto broker, shared by the tests of the
+/// collection. Each test makes its own collector instances writing to datasets of its own.
+/// </summary>
+public sealed class CollectorFixture : IAsyncLifetime
+{
+    public HistorianServer Historian { get; private set; } = null!;
+    public CollectorServer Collector { get; private set; } = null!;
+    public MosquittoBroker Broker { get; private set; } = null!;
+    public HttpClient Api { get; private set; } = null!;
+    public string HistorianId { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Broker = new MosquittoBroker();
+        Historian = new HistorianServer();
+        Collector = new CollectorServer();
+        Api = Collector.CreateClient();
+        HistorianId = await AddHistorianAsync("Main", Historian.Port);
+    }
+
+    public async Task DisposeAsync()
+    {
+        Api.Dispose();
+        await Collector.DisposeAsync();
+        await Historian.DisposeAsync();
+        await Broker.DisposeAsync();
+    }
+
+    /// <summary>A historian catalogue entry for a Historian on this machine, without sign-in.</summary>
+    public async Task<string> AddHistorianAsync(string name, int port)
+    {
+        var created = await Api.PostAsJsonAsync("/app/historians", new { name });
+        created.EnsureSuccessStatusCode();
+        var id = (await created.Content.ReadFromJsonAsync<JsonObject>())!["id"]!.GetValue<string>();
+        var updated = await Api.PutAsJsonAsync($"/app/historians/{id}", new
+        {
+            name, host = "127.0.0.1", port, useTls = false, auth = new { mode = "Off" },
+        });
+        updated.EnsureSuccessStatusCode();
+        return id;
+    }
+
+    /// <summary>Adds an instance of <paramref name="type"/> sending to <paramref name="dataset"/>, and switches it on.</summary>
+    public async Task<string> StartCollectorAsync(string type, string name, JsonNode settings, string dataset, string? historianId = null)
+    {
+        var created = await Api.PostAsJsonAsync("/app/collectors", new
+        {
+            type, name, settings,
+            historians = new[] { new { id = historianId ?? HistorianId, dataset } },
+        });
+        created.EnsureSuccessStatusCode();
+        var id = (await created.Content.ReadFromJsonAsync<JsonObject>())!["id"]!.GetValue<string>();
+        (await Api.PatchAsJsonAsync($"/app/collectors/{id}/active", new { active = true })).EnsureSuccessStatusCode();
+        return id;
+    }
+
+    /// <summary>The instance's preview: tag name to its entry (fields, lastValue, ...).</summary>
+    public async Task<Dictionary<string, JsonObject>> PreviewAsync(string id)
+    {
+        var response = await Api.GetAsync($"/app/collectors/{id}/preview");
+        if (!response.IsSuccessStatusCode) return [];
+        var preview = await response.Content.ReadFromJsonAsync<JsonObject>();
+        return preview!["tags"]!.AsArray().Select(t => t!.AsObject()).ToDictionary(t => t["name"]!.GetValue<string>());
+    }
+
+    /// <summary>Polls the preview until <paramref name="done"/> holds.</summary>
+    public async Task<Dictionary<string, JsonObject>> PreviewUntilAsync(string id, Func<Dictionary<string, JsonObject>, bool> done, int seconds = 20)
+    {
+        Dictionary<string, JsonObject> preview = [];
+        await Poll.UntilAsync(async () => done(preview = await PreviewAsync(id)), seconds, $"the preview of {id}");
+        return preview;
+    }
+
+    public Client HistorianClient() =>
+        new(new ClientConfig { Host = "127.0.0.1", Port = (uint)Historian.Port, UseTls = false }, "tests", NullLogger.Instance);
+
+    /// <summary>The values the Historian holds for a tag over the last two days, once <paramref name="done"/> holds.</summary>
+    public Task<List<TVQ>> HistorianDataUntilAsync(string dataset, string tag, Func<List<TVQ>, bool> done, int seconds = 30) =>
+        HistorianDataUntilAsync(Historian.Port, dataset, tag, done, seconds);
+
+    public static async Task<List<TVQ>> HistorianDataUntilAsync(int port, string dataset, string tag, Func<List<TVQ>, bool> done, int seconds = 30)
+    {
+        await using var client = new Client(new ClientConfig { Host = "127.0.0.1", Port = (uint)port, UseTls = false }, "tests", NullLogger.Instance);
+        List<TVQ> values = [];
+        await Poll.UntilAsync(async () =>
+        {
+            try
+            {
+                var data = await client.GetDataAsync(dataset, [tag], start: DateTime.UtcNow.AddDays(-2), end: DateTime.UtcNow.AddMinutes(1));
+                values = [.. data.Tags.SelectMany(t => t.Data).Where(p => p.Value is not null)];
+            }
+            catch (HttpRequestException)
+            {
+                // The dataset is made by the first write.
+            }
+            return done(values);
+        }, seconds, $"{tag} in the Historian's dataset {dataset}");
+        return values;
+    }
+}
+
+[CollectionDefinition(Name)]
+public sealed class CollectorCollection : ICollectionFixture<CollectorFixture>
+{
+    public const string Name = "Collector";
+}
+
+internal static class Poll
+{
+    /// <summary>Checks every 200 ms until <paramref name="check"/> holds, failing after <paramref name="seconds"/>.</summary>
+    public static async Task UntilAsync(Func<Task<bool>> check, int seconds, string what)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        while (!await check())
+        {
+            if (DateTime.UtcNow > deadline)
+                throw new TimeoutException($"Gave up waiting for {what} after {seconds} s.");
+            await Task.Delay(200);
+        }
+    }
+}

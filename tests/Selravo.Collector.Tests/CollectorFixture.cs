@@ -2,6 +2,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging.Abstractions;
 using Selravo.Historian.Client;
+using Selravo.Historian.Shared;
 
 namespace Selravo.Collector.Tests;
 

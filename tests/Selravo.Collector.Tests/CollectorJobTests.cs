@@ -1,0 +1,78 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+
+namespace Selravo.Collector.Tests;
+
+[Collection(CollectorCollection.Name)]
+public sealed class CollectorJobTests(CollectorFixture fixture)
+{
+    private HttpClient Api => fixture.Api;
+
+    [Fact]
+    public async Task Instances_are_created_configured_reset_and_removed_against_the_plugin_catalogue()
+    {
+        // The catalogue lists the four plug-ins built beside the Collector, with their schemas.
+        var plugins = (await Api.GetFromJsonAsync<JsonArray>("/app/plugins"))!.Select(p => p!.AsObject())
+            .ToDictionary(p => p["typeName"]!.GetValue<string>());
+        Assert.Superset(new HashSet<string> { "Simulator", "Telegraf", "MQTT", "SparkplugB" }, plugins.Keys.ToHashSet());
+        Assert.True(plugins["Simulator"]["supportsReset"]!.GetValue<bool>());
+        Assert.True(plugins["MQTT"]["supportsTest"]!.GetValue<bool>());
+        Assert.Contains("Backfill", await Api.GetStringAsync("/app/plugins/Simulator/schema"));
+
+        // A new instance without settings starts from the plug-in's first example.
+        var created = await Api.PostAsJsonAsync("/app/collectors", new { type = "Simulator", name = "Crud" });
+        Assert.Equal(HttpStatusCode.OK, created.StatusCode);
+        var id = (await created.Content.ReadFromJsonAsync<JsonObject>())!["id"]!.GetValue<string>();
+        Assert.Equal(1, (await Settings(id))["Backfill"]!.GetValue<int>());
+        Assert.Contains("Backfill", await Api.GetStringAsync($"/app/collectors/{id}/settings/schema"));
+
+        // Edited settings, record and links are kept; a reset brings back the example.
+        Assert.Equal(HttpStatusCode.NoContent, (await Api.PutAsync($"/app/collectors/{id}/settings",
+            JsonContent.Create(new { Backfill = 5 }))).StatusCode);
+        Assert.Equal(5, (await Settings(id))["Backfill"]!.GetValue<int>());
+        Assert.Equal(HttpStatusCode.NoContent, (await Api.PutAsJsonAsync($"/app/collectors/{id}",
+            new { name = "Crud renamed", description = "edited" })).StatusCode);
+        Assert.Equal(HttpStatusCode.NoContent, (await Api.PutAsJsonAsync($"/app/collectors/{id}/historians",
+            new { historians = new[] { new { id = fixture.HistorianId, dataset = "CrudSet" } } })).StatusCode);
+        var row = (await Api.GetFromJsonAsync<JsonArray>("/app/collectors"))!.Single(c => c!["id"]!.GetValue<string>() == id)!;
+        Assert.Equal(("Crud renamed", "edited", false), (row["name"]!.GetValue<string>(), row["description"]!.GetValue<string>(), row["active"]!.GetValue<bool>()));
+        Assert.Equal("CrudSet", row["historians"]![0]!["dataset"]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.NoContent, (await Api.PostAsync($"/app/collectors/{id}/settings/reset?example=lines", null)).StatusCode);
+        Assert.Equal(1, (await Settings(id))["Backfill"]!.GetValue<int>());
+
+        // The historian catalogue shows the linked Historian, never a secret.
+        var historian = (await Api.GetFromJsonAsync<JsonArray>("/app/historians"))!.Single(h => h!["id"]!.GetValue<string>() == fixture.HistorianId)!;
+        Assert.Equal(fixture.Historian.Port, historian["port"]!.GetValue<int>());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await Api.DeleteAsync($"/app/collectors/{id}")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await Api.GetAsync($"/app/collectors/{id}/settings")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Simulator_backfills_its_sequences_into_the_Historian_and_stops_when_switched_off()
+    {
+        // Two lines from one sequence; a step of 7 every hour, backfilled over the past day.
+        var settings = JsonNode.Parse("""
+            {"Backfill":1,"Sequences":{"Lines":{"Map":[{"Name":"Line","Data":"1-2"}],
+              "Steps":[{"Value":"7","Duration":"60"}],
+              "Tags":[{"Name":"Line[Line].Speed","Values":["step"]}]}}}
+            """)!;
+        var id = await fixture.StartCollectorAsync("Simulator", "Simulated", settings, "SimJob");
+
+        foreach (var tag in new[] { "Line1.Speed", "Line2.Speed" })
+        {
+            var values = await fixture.HistorianDataUntilAsync("SimJob", tag, v => v.Count >= 24);
+            Assert.All(values, v => Assert.Equal(7.0, Convert.ToDouble(v.Value)));
+            Assert.True(values.Min(v => v.Timestamp) < DateTime.UtcNow.AddHours(-23), "the past day is backfilled");
+        }
+
+        // Switched off, the supervisor undeploys the instance.
+        (await Api.PatchAsJsonAsync($"/app/collectors/{id}/active", new { active = false })).EnsureSuccessStatusCode();
+        await Poll.UntilAsync(async () => (await Api.GetAsync($"/app/collectors/{id}/preview")).StatusCode == HttpStatusCode.NotFound,
+            10, "the instance to be undeployed");
+    }
+
+    private async Task<JsonObject> Settings(string id) =>
+        (await Api.GetFromJsonAsync<JsonObject>($"/app/collectors/{id}/settings"))!;
+}

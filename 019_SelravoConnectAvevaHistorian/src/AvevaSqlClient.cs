@@ -111,12 +111,24 @@ internal sealed class AvevaSqlClient : IAvevaHistorianClient
     private async Task QueryAsync((string Sql, AvevaQueryParameter[] Parameters) query, Action<SqlDataReader> onRow, CancellationToken cancellationToken)
     {
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
-        await using var command = new SqlCommand(query.Sql, connection);
-        foreach (var parameter in query.Parameters)
-            command.Parameters.AddWithValue(parameter.Name, parameter.Value ?? DBNull.Value);
+        await using var command = BuildCommand(query, connection);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
             onRow(reader);
+    }
+
+    internal static SqlCommand BuildCommand((string Sql, AvevaQueryParameter[] Parameters) query, SqlConnection connection)
+    {
+        var command = new SqlCommand(query.Sql, connection);
+        foreach (var parameter in query.Parameters)
+        {
+            var sqlParameter = command.Parameters.AddWithValue(parameter.Name, parameter.Value ?? DBNull.Value);
+            // A DateTime would go as the inferred datetime, rounded to 1/300 s, so a window's
+            // bounds would move; History.DateTime is compared at full precision.
+            if (parameter.Value is DateTime)
+                sqlParameter.SqlDbType = System.Data.SqlDbType.DateTime2;
+        }
+        return command;
     }
 
     private async Task<SqlConnection> OpenAsync(CancellationToken cancellationToken)

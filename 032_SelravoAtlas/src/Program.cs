@@ -101,6 +101,7 @@ services.AddSingleton<II3xSubscriptionSweeper>(sp => sp.GetRequiredService<I3xSu
 services.AddHostedService<I3xSubscriptionReaper>();
 
 // Connectors: Connect instances advertise over the connector hub and answer ranges and subscriptions.
+services.AddSingleton<AtlasSessionId>();
 services.AddSingleton<IConnectorRegistry, ConnectorRegistry>();
 services.AddSingleton<IConnectorRegistryEvents, ConnectorRegistryEvents>();
 services.AddSingleton<IConnectorSubscriptionDispatcher, ConnectorSubscriptionDispatcher>();

@@ -9,7 +9,7 @@ using Selravo.Core.Plugins.Abstractions;
 
 namespace Selravo.Collector.OPCUA;
 
-public sealed class Module : ICollectorPluginModule
+public sealed class Module : ICollectorPluginModule, ITestablePlugin<ICollectorPluginContext>
 {
   /// <summary>
   /// Upper bound for waiting on the probe session's close acknowledgement, so a

@@ -25,8 +25,8 @@ internal static class OpcUaTopicMatcher
   internal static List<string>? ParseBasePath(string topic)
   {
     var basePath = topic.Split(TopicSplitSeparators, StringSplitOptions.None)[0];
-    // A top-level wildcard such as "#.Temp" leaves "#" here, which gives no anchor.
-    if (string.IsNullOrWhiteSpace(basePath) || basePath == "#" || basePath == "+")
+    // A top-level wildcard such as "#" or "+.Temp" leads the base path, which gives no anchor.
+    if (string.IsNullOrWhiteSpace(basePath) || basePath.Split('.')[0] is "#" or "+")
       return null;
     return basePath.Split('.').ToList();
   }

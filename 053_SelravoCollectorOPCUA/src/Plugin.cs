@@ -1143,7 +1143,7 @@ namespace Selravo.Collector.OPCUA
               isSimpleName: false);
 
             var fieldSegments = OpcUaTopicMatcher.BuildTopicSegmentDictionary(
-              topic: nodeInfo.Segments,
+              nodeSegments: nodeInfo.Segments,
               topicDefinition: currentSettings?.TopicDefinition);
 
             var fields = ReplaceMetadataPlaceholders(
@@ -2447,7 +2447,7 @@ namespace Selravo.Collector.OPCUA
         fields: subscription?.Fields ?? new Dictionary<string, string>(),
         topicSegments: topicSegments,
         json: json,
-        owner: subscription == null ? null : DescribeSubscription(subscription));
+        subscription: subscription == null ? null : DescribeSubscription(subscription));
     }
 
     internal static string DescribeSubscription(Settings.Subscription subscription)

@@ -665,11 +665,13 @@ public class ConnectorWorker : BackgroundService, IConnectablePlugin
         // connection again while it is being stopped.
         _connectCts?.Cancel();
 
-        if (_connection is not null)
+        // Read once: a second stop running at the same time clears the field under this one.
+        var connection = _connection;
+        if (connection is not null)
         {
             try
             {
-                await _connection.StopAsync(cancellationToken);
+                await connection.StopAsync(cancellationToken);
             }
             catch (Exception ex)
             {
@@ -680,7 +682,7 @@ public class ConnectorWorker : BackgroundService, IConnectablePlugin
                 // Dispose runs in finally, so the connection is released even when StopAsync
                 // throws, and _connection is cleared so the status handlers ignore its later
                 // events.
-                await _connection.DisposeAsync();
+                await connection.DisposeAsync();
                 _connection = null;
             }
         }

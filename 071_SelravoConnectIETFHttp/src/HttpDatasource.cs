@@ -714,9 +714,9 @@ internal sealed class HttpDatasource : IDatasource, IAsyncDisposable
     private static Regex CompileTemplatePattern(string template)
     {
         var escaped = Regex.Escape(template);
-        // A bracketed name such as "[id]" becomes a named group matching one segment with no
-        // slash. Example: "dev/[id]/temp" matches "dev/42/temp" with id = 42.
-        var pattern = Regex.Replace(escaped, @"\\\[(\w+)\\?\]", "(?<$1>[^/]+)");
+        // A bracketed name such as "[id]" or "[id:string]" becomes a named group matching one
+        // segment with no slash. Example: "dev/[id]/temp" matches "dev/42/temp" with id = 42.
+        var pattern = Regex.Replace(escaped, @"\\\[(\w+)(?::\w+)?\\?\]", "(?<$1>[^/]+)");
         return new Regex("^" + pattern + "$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     }
 

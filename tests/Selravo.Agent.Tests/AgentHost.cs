@@ -106,16 +106,7 @@ public sealed class AgentHost : WebApplicationFactory<Program>, IAsyncLifetime
     {
         try
         {
-            // The program's own Run stops the host when the application stops, and the factory stops
-            // it again: let the first stop end before the second begins.
-            var lifetime = Services.GetRequiredService<IHostApplicationLifetime>();
-            var stopped = new TaskCompletionSource();
-            using (lifetime.ApplicationStopped.Register(() => stopped.TrySetResult()))
-            {
-                lifetime.StopApplication();
-                await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
-            }
-            await base.DisposeAsync();
+            await HostShutdown.StopAsync(Services, base.DisposeAsync);
             await _standIn.DisposeAsync();
         }
         finally { try { Directory.Delete(Root, recursive: true); } catch (IOException) { } }
@@ -126,4 +117,43 @@ public sealed class AgentHost : WebApplicationFactory<Program>, IAsyncLifetime
 public sealed class AgentCollection : ICollectionFixture<AgentHost>
 {
     public const string Name = "Agent";
+}
+
+/// <summary>What a chat's event stream holds, read back.</summary>
+public static class ChatEvents
+{
+    public static IEnumerable<JsonObject> OfType(this IEnumerable<JsonObject> events, string type)
+        => events.Where(e => e["type"]?.GetValue<string>() == type);
+
+    /// <summary>The reply's text, its streamed pieces joined.</summary>
+    public static string Reply(this IEnumerable<JsonObject> events)
+        => string.Concat(events.OfType("text").Select(e => e["content"]!.GetValue<string>()));
+}
+
+public static class HostShutdown
+{
+    /// <summary>
+    /// A program's own Run stops the host when the application stops, and the factory stops it
+    /// again: lets the first stop end before the factory's begins.
+    /// </summary>
+    private static async Task StopApplicationAsync(IServiceProvider services)
+    {
+        var lifetime = services.GetRequiredService<IHostApplicationLifetime>();
+        var stopped = new TaskCompletionSource();
+        using (lifetime.ApplicationStopped.Register(() => stopped.TrySetResult()))
+        {
+            lifetime.StopApplication();
+            await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+    }
+
+    /// <summary>Stops the program's application, then disposes the factory (<paramref name="disposeFactory"/>).</summary>
+    public static async Task StopAsync(IServiceProvider services, Func<ValueTask> disposeFactory)
+    {
+        await StopApplicationAsync(services);
+        try { await disposeFactory(); }
+        // The program's own Run disposes its host once stopped; the factory's second stop may then
+        // find it disposed. The host has stopped either way.
+        catch (ObjectDisposedException) { }
+    }
 }

@@ -1,25 +1,129 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Selravo.Agent.Tests;
 
+/// <summary>
+/// The agent's jobs through Pulse's own Program: its agent reaches the LLM stand-in only through
+/// Pulse's Gage proxy, as every host's agent does.
+/// </summary>
 [Collection(AgentCollection.Name)]
 public sealed class AgentJobTests(AgentHost host)
 {
     [Fact]
-    public async Task Explore()
+    public async Task A_chat_streams_the_answer_and_the_called_tools_result_reaches_the_reply_on_both_wires()
     {
         var admin = await host.AdministratorAsync();
-        var c = await admin.PostAsJsonAsync("/app/v1/agent/agents", new { name = "helper", description = "Stand-in helper kumquat", instructions = "Help.", tools = new[] { "AgentToolProvider" } });
-        Console.WriteLine(c.StatusCode + " " + await c.Content.ReadAsStringAsync());
-        var events = await AgentHost.ChatAsync(admin, new { threadId = "t1", message = "please call ListAgents", agentId = "helper" });
-        foreach (var e in events) Console.WriteLine("EVT " + e.ToJsonString());
-        var u = await admin.PatchAsJsonAsync("/app/v1/agent/agents/helper", new { model = AgentHost.OpenAiHandle });
-        Console.WriteLine(u.StatusCode + " " + await u.Content.ReadAsStringAsync());
-        events = await AgentHost.ChatAsync(admin, new { threadId = "t2", message = "please call ListAgents", agentId = "helper" });
-        foreach (var e in events) Console.WriteLine("EVT2 " + e.ToJsonString());
-        Console.WriteLine("THREADS " + await admin.GetStringAsync("/app/v1/agent/threads"));
-        Console.WriteLine("MSGS " + await admin.GetStringAsync("/app/v1/agent/threads/t1/messages"));
+        foreach (var (agent, model) in new[] { ("anthropic-wire", "default"), ("openai-wire", AgentHost.OpenAiHandle) })
+        {
+            var created = await admin.PostAsJsonAsync("/app/v1/agent/agents", new
+            {
+                name = agent, description = $"Kumquat {agent}", instructions = "Answer briefly.", model, tools = new[] { "AgentToolProvider" },
+            });
+            Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+
+            var events = await AgentHost.ChatAsync(admin, new { threadId = $"chat-{agent}", agentId = agent, message = "Please call ListAgents." });
+
+            Assert.Empty(events.OfType("error"));
+            Assert.Equal("ListAgents", Assert.Single(events.OfType("tool_call"))["toolName"]!.GetValue<string>());
+            Assert.Contains($"Kumquat {agent}", Assert.Single(events.OfType("tool_result"))["result"]!.GetValue<string>());
+            Assert.StartsWith("The tool answered:", events.Reply());
+            Assert.Contains($"Kumquat {agent}", events.Reply());
+        }
+
+        // Both went out through the Gage proxy, each on its own provider's wire.
+        var usage = await host.Pulse.GageUsageLog.ReadAllAsync();
+        Assert.Contains(usage, e => e.Model == AgentHost.AnthropicHandle && e.ClientId == "Pulse" && e.Status == 200);
+        Assert.Contains(usage, e => e.Model == AgentHost.OpenAiHandle && e.ClientId == "Pulse" && e.Status == 200);
+    }
+
+    [Fact]
+    public async Task Threads_are_listed_read_and_deleted_and_session_files_are_uploaded_listed_and_deleted()
+    {
+        var admin = await host.AdministratorAsync();
+        await admin.PostAsJsonAsync("/app/v1/agent/agents", new { name = "threads", description = "Threads", instructions = "Answer briefly." });
+        var events = await AgentHost.ChatAsync(admin, new { threadId = "thread-1", agentId = "threads", message = "Hello there" });
+        Assert.Equal("Echo: Hello there", events.Reply());
+
+        var threads = (await admin.GetFromJsonAsync<JsonArray>("/app/v1/agent/threads"))!;
+        Assert.Contains(threads, t => t!["threadId"]!.GetValue<string>() == "thread-1");
+        var messages = (await admin.GetFromJsonAsync<JsonArray>("/app/v1/agent/threads/thread-1/messages"))!;
+        Assert.Equal(["user", "assistant"], messages.Select(m => m!["role"]!.GetValue<string>()));
+        Assert.Equal("Echo: Hello there", messages[1]!["text"]!.GetValue<string>());
+
+        Assert.True((await admin.DeleteAsync("/app/v1/agent/threads/thread-1")).IsSuccessStatusCode);
+        threads = (await admin.GetFromJsonAsync<JsonArray>("/app/v1/agent/threads"))!;
+        Assert.DoesNotContain(threads, t => t!["threadId"]!.GetValue<string>() == "thread-1");
+
+        var session = await admin.PostAsync("/app/v1/agent/sessions/", null);
+        Assert.Equal(HttpStatusCode.Created, session.StatusCode);
+        var sessionId = (await session.Content.ReadFromJsonAsync<JsonObject>())!["sessionId"]!.GetValue<string>();
+        var files = $"/app/v1/agent/sessions/{sessionId}/files";
+        using var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("a,b\n1,2\n")), "files", "notes.csv" } };
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync(files + "/", form)).StatusCode);
+        Assert.Contains("notes.csv", await admin.GetStringAsync(files + "/"));
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync(files + "/notes.csv")).StatusCode);
+        Assert.DoesNotContain("notes.csv", await admin.GetStringAsync(files + "/"));
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync(files + "/notes.csv")).StatusCode);
+        Assert.True((await admin.DeleteAsync($"/app/v1/agent/sessions/{sessionId}")).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task Agents_and_skills_are_created_patched_duplicated_and_deleted_with_their_files()
+    {
+        var admin = await host.AdministratorAsync();
+        Assert.Equal(HttpStatusCode.Created, (await admin.PostAsJsonAsync("/app/v1/agent/agents", new { name = "authored", description = "First", instructions = "Be brief." })).StatusCode);
+        Assert.True((await admin.PatchAsJsonAsync("/app/v1/agent/agents/authored", new { description = "Second" })).IsSuccessStatusCode);
+        Assert.Contains("Second", (await admin.GetFromJsonAsync<JsonObject>("/app/v1/agent/agents/authored"))!["description"]!.GetValue<string>());
+        Assert.True((await admin.PostAsJsonAsync("/app/v1/agent/agents/authored/duplicate", new { newName = "authored-copy" })).IsSuccessStatusCode);
+        var agents = await admin.GetStringAsync("/app/v1/agent/agents");
+        Assert.Contains("\"authored\"", agents);
+        Assert.Contains("\"authored-copy\"", agents);
+        foreach (var name in new[] { "authored", "authored-copy" })
+            Assert.True((await admin.DeleteAsync($"/app/v1/agent/agents/{name}")).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/app/v1/agent/agents/authored")).StatusCode);
+
+        Assert.True((await admin.PostAsJsonAsync("/app/v1/agent/skills", new { name = "summarise", description = "Summarise", instructions = "Summarise the data." })).IsSuccessStatusCode);
+        Assert.True((await admin.PatchAsJsonAsync("/app/v1/agent/skills/summarise", new { description = "Summarise briefly" })).IsSuccessStatusCode);
+        Assert.Contains("Summarise briefly", await admin.GetStringAsync("/app/v1/agent/skills/summarise"));
+        using var form = new MultipartFormDataContent { { new ByteArrayContent(Encoding.UTF8.GetBytes("template")), "files", "template.txt" } };
+        Assert.True((await admin.PostAsync("/app/v1/agent/skills/summarise/files", form)).IsSuccessStatusCode);
+        Assert.Contains("template.txt", await admin.GetStringAsync("/app/v1/agent/skills/summarise/files"));
+        Assert.True((await admin.DeleteAsync("/app/v1/agent/skills/summarise/files/template.txt")).IsSuccessStatusCode);
+        Assert.DoesNotContain("template.txt", await admin.GetStringAsync("/app/v1/agent/skills/summarise/files"));
+        Assert.True((await admin.DeleteAsync("/app/v1/agent/skills/summarise")).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/app/v1/agent/skills/summarise")).StatusCode);
+    }
+
+    [Fact]
+    public async Task The_models_come_from_Gages_catalogue_and_status_tools_and_ui_map_answer()
+    {
+        var admin = await host.AdministratorAsync();
+        var models = (await admin.GetFromJsonAsync<JsonObject>("/app/v1/agent/models"))!;
+        Assert.True(models["managed"]!.GetValue<bool>());
+        Assert.Equal(AgentHost.AnthropicHandle, models["default"]!.GetValue<string>());
+        var handles = models["models"]!.AsArray().Select(m => m!["handle"]!.GetValue<string>()).ToList();
+        Assert.Contains(AgentHost.AnthropicHandle, handles);
+        Assert.Contains(AgentHost.OpenAiHandle, handles);
+
+        // Pulse ships no built-in agent definition, so only that step is open; the model is pinned
+        // and the proxy answers a token exchange.
+        var status = (await admin.GetFromJsonAsync<JsonObject>("/app/v1/agent/status"))!;
+        var steps = status["steps"]!.AsArray().ToDictionary(s => s!["title"]!.GetValue<string>(), s => s!["satisfied"]!.GetValue<bool>());
+        Assert.True(steps["Configure a model"]);
+        Assert.True(steps["Reach the Gage proxy"]);
+        Assert.False(status["dictationAvailable"]!.GetValue<bool>());
+
+        var tools = (await admin.GetFromJsonAsync<JsonArray>("/app/v1/agent/tools"))!;
+        var providers = tools.Select(p => p!["name"]!.GetValue<string>()).ToList();
+        Assert.Contains("PulseAdminReadToolProvider", providers);
+        Assert.Contains("FileSystemToolProvider", providers);
+        Assert.Contains(tools, p => p!["tools"]!.AsArray().Any(t => t!["name"]!.GetValue<string>() == "GetCurrentTime"));
+
+        Assert.True((await admin.GetAsync("/app/ui-map/")).IsSuccessStatusCode);
+        // The agent surface is the Administrator's: an anonymous caller is refused.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await host.CreateClient().GetAsync("/app/v1/agent/models")).StatusCode);
     }
 }

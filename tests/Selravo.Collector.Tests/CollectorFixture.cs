@@ -7,46 +7,83 @@ using Selravo.Historian.Shared;
 namespace Selravo.Collector.Tests;
 
 /// <summary>
-/// One Historian, one Collector linked to it and one Mosquitto broker, shared by the tests of the
+/// One Historian, one Collector linked to it and a Mosquitto broker, shared by the tests of the
 /// collection. Each test makes its own collector instances writing to datasets of its own.
 /// </summary>
 public sealed class CollectorFixture : IAsyncLifetime
 {
     public HistorianServer Historian { get; private set; } = null!;
     public CollectorServer Collector { get; private set; } = null!;
-    public MosquittoBroker Broker { get; private set; } = null!;
+    private readonly Lazy<MosquittoBroker> _broker = new(() => new MosquittoBroker());
+
+    /// <summary>Started by the first test that needs it.</summary>
+    public MosquittoBroker Broker => _broker.Value;
     public HttpClient Api { get; private set; } = null!;
-    public string HistorianId { get; private set; } = null!;
+    /// <summary>The catalogue entry of the running Historian.</summary>
+    public string HistorianId => "hst_00000a";
+
+    /// <summary>A catalogue entry for a Historian that is down until a test starts it on <see cref="LaterPort"/>.</summary>
+    public string LaterHistorianId => "hst_00000b";
+    public int LaterPort { get; } = Loopback.FreePort();
 
     public async Task InitializeAsync()
     {
-        Broker = new MosquittoBroker();
+        try
+        {
+            Start();
+        }
+        catch
+        {
+            // xunit does not dispose a fixture whose start failed.
+            await DisposeAsync();
+            throw;
+        }
+    }
+
+    private void Start()
+    {
         Historian = new HistorianServer();
-        Collector = new CollectorServer();
+        // The historian catalogue is laid down before the start: edits of historians.config and
+        // collectors.config in quick succession would race the two files' reloads.
+        Collector = new CollectorServer(new Dictionary<string, string>
+        {
+            ["historians.config"] = new JsonObject
+            {
+                ["version"] = "2.0.0",
+                ["historians"] = new JsonObject
+                {
+                    [HistorianId] = Catalogued("Main", Historian.Port),
+                    [LaterHistorianId] = Catalogued("Later", LaterPort),
+                },
+            }.ToJsonString(),
+        });
         Api = Collector.CreateClient();
-        HistorianId = await AddHistorianAsync("Main", Historian.Port);
+
+        static JsonObject Catalogued(string name, int port) => new()
+        {
+            ["name"] = name,
+            ["config"] = new JsonObject { ["host"] = "127.0.0.1", ["port"] = port, ["useTls"] = false, ["auth"] = new JsonObject { ["mode"] = "Off" } },
+        };
     }
 
     public async Task DisposeAsync()
     {
-        Api.Dispose();
-        await Collector.DisposeAsync();
-        await Historian.DisposeAsync();
-        await Broker.DisposeAsync();
-    }
-
-    /// <summary>A historian catalogue entry for a Historian on this machine, without sign-in.</summary>
-    public async Task<string> AddHistorianAsync(string name, int port)
-    {
-        var created = await Api.PostAsJsonAsync("/app/historians", new { name });
-        created.EnsureSuccessStatusCode();
-        var id = (await created.Content.ReadFromJsonAsync<JsonObject>())!["id"]!.GetValue<string>();
-        var updated = await Api.PutAsJsonAsync($"/app/historians/{id}", new
+        Api?.Dispose();
+        try
         {
-            name, host = "127.0.0.1", port, useTls = false, auth = new { mode = "Off" },
-        });
-        updated.EnsureSuccessStatusCode();
-        return id;
+            if (Collector is not null) await Collector.DisposeAsync();
+        }
+        finally
+        {
+            try
+            {
+                if (Historian is not null) await Historian.DisposeAsync();
+            }
+            finally
+            {
+                if (_broker.IsValueCreated) await _broker.Value.DisposeAsync();
+            }
+        }
     }
 
     /// <summary>Adds an instance of <paramref name="type"/> sending to <paramref name="dataset"/>, and switches it on.</summary>
@@ -62,6 +99,14 @@ public sealed class CollectorFixture : IAsyncLifetime
         (await Api.PatchAsJsonAsync($"/app/collectors/{id}/active", new { active = true })).EnsureSuccessStatusCode();
         return id;
     }
+
+    /// <summary>Waits until the supervisor has stopped an instance that was switched off.</summary>
+    public Task StoppedAsync(string id) => Poll.UntilAsync(async () =>
+    {
+        var row = (await Api.GetFromJsonAsync<JsonArray>("/app/collectors"))!.Single(c => c!["id"]!.GetValue<string>() == id)!;
+        var preview = await Api.GetFromJsonAsync<JsonObject>($"/app/collectors/{id}/preview");
+        return row["status"]!["state"]!.GetValue<string>() == "Disabled" && !preview!["isActive"]!.GetValue<bool>();
+    }, 15, $"{id} to stop");
 
     /// <summary>The instance's preview: tag name to its entry (fields, lastValue, ...).</summary>
     public async Task<Dictionary<string, JsonObject>> PreviewAsync(string id)
@@ -80,8 +125,12 @@ public sealed class CollectorFixture : IAsyncLifetime
         return preview;
     }
 
-    public Client HistorianClient() =>
-        new(new ClientConfig { Host = "127.0.0.1", Port = (uint)Historian.Port, UseTls = false }, "tests", NullLogger.Instance);
+    /// <summary>The Historian's description of a tag (its fields, data type).</summary>
+    public async Task<Tag> HistorianTagAsync(string dataset, string name)
+    {
+        await using var client = new Client(new ClientConfig { Host = "127.0.0.1", Port = (uint)Historian.Port, UseTls = false }, "tests", NullLogger.Instance);
+        return (await client.GetTagsAsync(dataset)).Values.SelectMany(t => t).Single(t => t.Name == name);
+    }
 
     /// <summary>The values the Historian holds for a tag over the last two days, once <paramref name="done"/> holds.</summary>
     public Task<List<TVQ>> HistorianDataUntilAsync(string dataset, string tag, Func<List<TVQ>, bool> done, int seconds = 30) =>

@@ -46,33 +46,57 @@ public sealed class CollectorJobTests(CollectorFixture fixture)
         Assert.Equal(fixture.Historian.Port, historian["port"]!.GetValue<int>());
 
         Assert.Equal(HttpStatusCode.NoContent, (await Api.DeleteAsync($"/app/collectors/{id}")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await Api.GetAsync($"/app/collectors/{id}/settings")).StatusCode);
+        Assert.DoesNotContain(await Api.GetFromJsonAsync<JsonArray>("/app/collectors"), c => c!["id"]!.GetValue<string>() == id);
+        Assert.Equal(HttpStatusCode.NotFound, (await Api.DeleteAsync($"/app/collectors/{id}")).StatusCode);
     }
 
     [Fact]
     public async Task Simulator_backfills_its_sequences_into_the_Historian_and_stops_when_switched_off()
     {
-        // Two lines from one sequence; a step of 7 every hour, backfilled over the past day.
+        // Two lines from one sequence stepping 1, 2, 1, ... every half hour, backfilled over the past day.
         var settings = JsonNode.Parse("""
             {"Backfill":1,"Sequences":{"Lines":{"Map":[{"Name":"Line","Data":"1-2"}],
-              "Steps":[{"Value":"7","Duration":"60"}],
+              "Steps":[{"Value":"1","Duration":"30"},{"Value":"2","Duration":"30"}],
               "Tags":[{"Name":"Line[Line].Speed","Values":["step"]}]}}}
             """)!;
         var id = await fixture.StartCollectorAsync("Simulator", "Simulated", settings, "SimJob");
 
         foreach (var tag in new[] { "Line1.Speed", "Line2.Speed" })
         {
-            var values = await fixture.HistorianDataUntilAsync("SimJob", tag, v => v.Count >= 24);
-            Assert.All(values, v => Assert.Equal(7.0, Convert.ToDouble(v.Value)));
+            var values = await fixture.HistorianDataUntilAsync("SimJob", tag, v => v.Count >= 48);
+            Assert.All(values, v => Assert.Contains(Convert.ToDouble(v.Value), new[] { 1.0, 2.0 }));
             Assert.True(values.Min(v => v.Timestamp) < DateTime.UtcNow.AddHours(-23), "the past day is backfilled");
         }
 
-        // Switched off, the supervisor undeploys the instance.
+        // Switched off, the supervisor stops the instance.
         (await Api.PatchAsJsonAsync($"/app/collectors/{id}/active", new { active = false })).EnsureSuccessStatusCode();
-        await Poll.UntilAsync(async () => (await Api.GetAsync($"/app/collectors/{id}/preview")).StatusCode == HttpStatusCode.NotFound,
-            10, "the instance to be undeployed");
+        await fixture.StoppedAsync(id);
+    }
+
+    [Fact]
+    public async Task Data_for_a_Historian_that_is_down_is_kept_in_files_and_delivered_once_it_is_up()
+    {
+        var settings = JsonNode.Parse("""
+            {"Backfill":1,"Sequences":{"Buffered":{"Map":[{"Name":"Unit","Data":"1"}],"Steps":[{"Value":"1","Duration":"30"},{"Value":"2","Duration":"30"}],
+              "Tags":[{"Name":"Unit[Unit].Value","Values":["step"]}]}}}
+            """)!;
+        var id = await fixture.StartCollectorAsync("Simulator", "Buffered", settings, "LaterSet", fixture.LaterHistorianId);
+
+        // The first send fails: the client's store-and-forward files appear under the instance's folder.
+        var folder = Path.Combine(fixture.Collector.DataPath, id, fixture.LaterHistorianId);
+        await Poll.UntilAsync(() => Task.FromResult(Directory.Exists(folder) && Directory.EnumerateFiles(folder, "*.faulted").Any()),
+            30, "store-and-forward files");
+
+        await using var later = new HistorianServer(fixture.LaterPort);
+        var values = await CollectorFixture.HistorianDataUntilAsync(later.Port, "LaterSet", "Unit1.Value", v => v.Count >= 48);
+        Assert.True(values.Min(v => v.Timestamp) < DateTime.UtcNow.AddHours(-23), "the whole backfill is delivered");
+        // Delivered, the files are removed so that a restart sends nothing twice.
+        await Poll.UntilAsync(() => Task.FromResult(!Directory.EnumerateFiles(folder).Any()), 15, "the files to be removed");
+
+        (await Api.PatchAsJsonAsync($"/app/collectors/{id}/active", new { active = false })).EnsureSuccessStatusCode();
+        await fixture.StoppedAsync(id);
     }
 
     private async Task<JsonObject> Settings(string id) =>
-        (await Api.GetFromJsonAsync<JsonObject>($"/app/collectors/{id}/settings"))!;
+        (await Api.GetFromJsonAsync<JsonObject>($"/app/collectors/{id}/settings"))!["Settings"]!.AsObject();
 }

@@ -22,14 +22,22 @@ internal static class Loopback
         return ((IPEndPoint)listener.LocalEndpoint).Port;
     }
 
-    /// <summary>Sets <paramref name="settings"/> as environment variables only while <paramref name="start"/> runs.</summary>
-    public static void WithEnvironment(IDictionary<string, string?> settings, Action start)
+    /// <summary>
+    /// Sets <paramref name="settings"/> as environment variables only while <paramref name="start"/>
+    /// runs; a start that fails leaves no <paramref name="root"/> folder behind.
+    /// </summary>
+    public static void WithEnvironment(IDictionary<string, string?> settings, Action start, string root)
     {
         foreach (var (name, value) in settings)
             Environment.SetEnvironmentVariable(name, value);
         try
         {
             start();
+        }
+        catch
+        {
+            Directory.Delete(root, recursive: true);
+            throw;
         }
         finally
         {
@@ -67,13 +75,13 @@ public sealed class HistorianServer : WebApplicationFactory<historian::Program>
         foreach (var folder in new[] { "Settings", "Data", "Logs", "Certificates" })
             settings[folder] = Path.Combine(Root, folder);
         UseKestrel();
-        Loopback.WithEnvironment(settings, StartServer);
+        Loopback.WithEnvironment(settings, StartServer, Root);
     }
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
-        await Loopback.DeleteAsync(Root);
+        try { await base.DisposeAsync(); }
+        finally { await Loopback.DeleteAsync(Root); }
     }
 }
 
@@ -89,8 +97,13 @@ public sealed class CollectorServer : WebApplicationFactory<Program>
     public static string PluginsPath { get; } = typeof(CollectorServer).Assembly
         .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "CollectorPlugins").Value!;
 
-    public CollectorServer()
+    /// <param name="configFiles">Config documents (file name to JSON) laid down before the first start.</param>
+    public CollectorServer(IReadOnlyDictionary<string, string> configFiles)
     {
+        Directory.CreateDirectory(Path.Combine(Root, "Config"));
+        foreach (var (name, json) in configFiles)
+            File.WriteAllText(Path.Combine(Root, "Config", name), json);
+
         var settings = new Dictionary<string, string?>
         {
             ["Pulse__Cert__Enabled"] = "false",
@@ -98,13 +111,13 @@ public sealed class CollectorServer : WebApplicationFactory<Program>
         };
         foreach (var folder in new[] { "Settings", "Config", "Data", "Logs", "Certificates" })
             settings[folder] = Path.Combine(Root, folder);
-        Loopback.WithEnvironment(settings, StartServer);
+        Loopback.WithEnvironment(settings, StartServer, Root);
     }
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
-        await Loopback.DeleteAsync(Root);
+        try { await base.DisposeAsync(); }
+        finally { await Loopback.DeleteAsync(Root); }
     }
 }
 
@@ -112,7 +125,7 @@ public sealed class CollectorServer : WebApplicationFactory<Program>
 public sealed class MosquittoBroker : IAsyncDisposable
 {
     private readonly Process _process;
-    private readonly string _root = Directory.CreateTempSubdirectory("selravo-mosquitto-").FullName;
+    private readonly string _root;
 
     public int Port { get; } = Loopback.FreePort();
 
@@ -123,6 +136,7 @@ public sealed class MosquittoBroker : IAsyncDisposable
             .Select(dir => Path.Combine(dir, "mosquitto"))
             .FirstOrDefault(File.Exists)
             ?? throw new InvalidOperationException("mosquitto is not installed (apt-get install mosquitto).");
+        _root = Directory.CreateTempSubdirectory("selravo-mosquitto-").FullName;
         var config = Path.Combine(_root, "mosquitto.conf");
         File.WriteAllText(config, $"listener {Port} 127.0.0.1\nallow_anonymous true\n");
         _process = Process.Start(new ProcessStartInfo(executable, ["-c", config])
@@ -149,16 +163,27 @@ public sealed class MosquittoBroker : IAsyncDisposable
             {
                 Thread.Sleep(50);
             }
+            catch
+            {
+                DisposeAsync().AsTask().GetAwaiter().GetResult();
+                throw;
+            }
         }
+    }
+
+    /// <summary>A client of the test's own, connected to the broker.</summary>
+    public async Task<MQTTnet.IMqttClient> ClientAsync()
+    {
+        var client = new MQTTnet.MqttClientFactory().CreateMqttClient();
+        await client.ConnectAsync(new MQTTnet.MqttClientOptionsBuilder().WithTcpServer("127.0.0.1", Port).Build());
+        return client;
     }
 
     public async ValueTask DisposeAsync()
     {
         if (!_process.HasExited)
-        {
             _process.Kill();
-            await _process.WaitForExitAsync();
-        }
+        await _process.WaitForExitAsync();
         _process.Dispose();
         await Loopback.DeleteAsync(_root);
     }

@@ -3,6 +3,8 @@ extern alias historian;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 
 // Hosts hand their folders and settings to the Program through environment variables, which are
 // process-wide: the test classes run one after another so that no two hosts start at once.
@@ -34,19 +36,39 @@ public class ExplorerHost : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
+        await Folders.StopAsync(Services);
         await base.DisposeAsync();
         await Folders.DeleteAsync(Root);
     }
 }
 
-/// <summary>A first start over config files an older version wrote.</summary>
+/// <summary>A first start over the sources and folders files an older version wrote.</summary>
 public sealed class LegacyConfigExplorerHost() : ExplorerHost(host =>
 {
     Directory.CreateDirectory(Path.Combine(host.Root, "Config"));
-    File.WriteAllText(host.ConfigFile("folders.config"), """
-        { "version": "1.0.0", "folders": { "f1": { "name": "Area", "parentId": null } } }
+    // Sections keyed by the retired type name, the auth block still in its Enabled flag.
+    File.WriteAllText(host.ConfigFile("sources.config"), $$"""
+        { "Historians": { "Plant historian": { "Host": "127.0.0.1", "Port": {{LegacyPort}}, "Auth": { "Enabled": false } } } }
         """);
-});
+    // Folders listed with integer ids, a child before its parent.
+    File.WriteAllText(host.ConfigFile("folders.config"), """
+        { "folders": [ { "id": 2, "name": "Line", "parentId": 1 }, { "id": 1, "name": "Area" } ] }
+        """);
+})
+{
+    /// <summary>A port nothing listens on: the migrated source deploys, and finds nothing there.</summary>
+    public static readonly int LegacyPort = KestrelHistorianHost.FreeLoopbackPort();
+}
+
+/// <summary>A start over a trends file that lost its version header: no migration can read it.</summary>
+public sealed class UnreadableTrendsExplorerHost() : ExplorerHost(host =>
+{
+    Directory.CreateDirectory(Path.Combine(host.Root, "Config"));
+    File.WriteAllText(host.ConfigFile("trends.config"), Text);
+})
+{
+    public const string Text = """{ "trends": { "trd_kept": { "name": "Kept" } } }""";
+}
 
 /// <summary>
 /// The Historian's own Program on loopback ports of its own, for the Explorer's Historian source
@@ -80,6 +102,7 @@ public sealed class KestrelHistorianHost : WebApplicationFactory<historian::Prog
 
     public override async ValueTask DisposeAsync()
     {
+        await Folders.StopAsync(Services);
         await base.DisposeAsync();
         await Folders.DeleteAsync(Root);
     }
@@ -108,6 +131,20 @@ internal static class Folders
             foreach (var name in all.Keys)
                 Environment.SetEnvironmentVariable(name, null);
         }
+    }
+
+    /// <summary>
+    /// Stops the Program as a signal stops it and waits until it has stopped: the factory's own
+    /// stop would otherwise run beside the one the Program's run loop starts, and the hosted
+    /// services' StopAsync would run twice at once (LicenseBreachMonitor.Dispose is not safe for that).
+    /// </summary>
+    public static async Task StopAsync(IServiceProvider services)
+    {
+        var lifetime = services.GetRequiredService<IHostApplicationLifetime>();
+        var stopped = new TaskCompletionSource();
+        using var registration = lifetime.ApplicationStopped.Register(() => stopped.TrySetResult());
+        lifetime.StopApplication();
+        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
     /// <summary>Deletes a host's folder, trying again briefly while its writers wind down.</summary>

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Selravo.Explorer.Tests;
 
@@ -12,7 +13,7 @@ public sealed class ExplorerJobTests(ExplorerHost host) : IClassFixture<Explorer
 
     private readonly HttpClient _client = host.CreateClient();
 
-    /// <summary>A Historian source's details, its auth switched off, at a port nothing listens on unless given.</summary>
+    /// <summary>A Historian source's details: the Historian at 127.0.0.1:<paramref name="port"/>, sign-in as <paramref name="mode"/>.</summary>
     internal static JsonObject HistorianDetails(int port, string mode = "Off") => new()
     {
         // Spelt as the schema's field ids, as the UI sends them.
@@ -62,7 +63,8 @@ public sealed class ExplorerJobTests(ExplorerHost host) : IClassFixture<Explorer
 
         Assert.Equal(HttpStatusCode.NoContent, (await _client.PatchAsJsonAsync($"/app/sources/{id}/enabled", new { enabled = false })).StatusCode);
         var status = await _client.GetFromJsonAsync<JsonArray>("/app/sources/status");
-        Assert.Contains(status!, s => s!.ToJsonString().Contains(id));
+        Assert.False(status!.Single(s => s!["id"]!.GetValue<string>() == id)!["enabled"]!.GetValue<bool>());
+        Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync($"/app/sources/{id}/metrics")).StatusCode);
 
         Assert.Equal(HttpStatusCode.NoContent, (await _client.DeleteAsync($"/app/sources/{id}")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/app/sources/{id}")).StatusCode);
@@ -105,7 +107,7 @@ public sealed class ExplorerJobTests(ExplorerHost host) : IClassFixture<Explorer
         var refused = await _client.DeleteAsync($"/app/sources/{sourceId}");
         Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
         Assert.Contains(visualId, (await refused.Content.ReadFromJsonAsync<JsonObject>())!["referencingVisualIds"]!.AsArray().Select(v => v!.GetValue<string>()));
-        Assert.False((await _client.DeleteAsync($"/app/folders/{lineId}")).IsSuccessStatusCode);
+        Assert.Equal(HttpStatusCode.Conflict, (await _client.DeleteAsync($"/app/folders/{lineId}")).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await _client.DeleteAsync($"/app/sources/{sourceId}?confirm=true")).StatusCode);
 
         Assert.Equal(HttpStatusCode.NoContent, (await _client.DeleteAsync($"/app/visuals/{visualId}")).StatusCode);
@@ -133,5 +135,27 @@ public sealed class ExplorerJobTests(ExplorerHost host) : IClassFixture<Explorer
         Assert.Contains("Type", (await unknownType.Content.ReadFromJsonAsync<JsonObject>())!["errors"]!.AsObject().Select(e => e.Key), StringComparer.OrdinalIgnoreCase);
 
         Assert.DoesNotContain("Bad mode", await _client.GetStringAsync("/app/sources"));
+    }
+
+    [Fact]
+    public async Task The_host_glue_answers_who_is_signed_in_the_instance_and_its_licence_and_keeps_sign_in_redirects_local()
+    {
+        // With auth off every caller is the local administrator.
+        var me = await _client.GetFromJsonAsync<JsonObject>("/app/me");
+        Assert.Equal(("local", true), (me!["userId"]!.GetValue<string>(), me["isAdmin"]!.GetValue<bool>()));
+        Assert.Equal(HttpStatusCode.NoContent, (await _client.GetAsync("/app/_authcheck")).StatusCode);
+
+        var instance = await _client.GetFromJsonAsync<JsonObject>("/app/instance");
+        Assert.Equal("Explorer", instance!["component"]!.GetValue<string>());
+        Assert.Matches("^[0-9a-f]{32}$", instance["serial"]!.GetValue<string>());
+        // No licence was ever installed, and the stand-in Portal grants none.
+        var license = await _client.GetFromJsonAsync<JsonObject>("/app/license");
+        Assert.False(license!["licensed"]!.GetValue<bool>());
+
+        using var noRedirects = host.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+        var away = await noRedirects.GetAsync("/app/login?returnUrl=https://elsewhere.example/steal");
+        Assert.Equal((HttpStatusCode.Redirect, "/"), (away.StatusCode, away.Headers.Location!.OriginalString));
+        var local = await noRedirects.GetAsync("/app/login?returnUrl=/trends/1");
+        Assert.Equal("/trends/1", local.Headers.Location!.OriginalString);
     }
 }

@@ -78,16 +78,18 @@ internal sealed class HttpClientGageUpstream : IGageUpstream
                 // stripped, so "data:  x" keeps " x".
                 if (payload.StartsWith(' '))
                     payload = payload.Substring(1);
-                // Empty payloads and the OpenAI "[DONE]" sentinel are dropped rather than
-                // forwarded, and the pending event name is discarded with them.
-                if (payload.Length == 0 || payload == "[DONE]")
+                // Empty payloads are dropped rather than forwarded, and the pending event name is
+                // discarded with them. The OpenAI "[DONE]" sentinel is forwarded: it marks the
+                // stream complete.
+                if (payload.Length == 0)
                 {
                     currentEvent = null;
                     continue;
                 }
                 parsed += 1;
                 // Keeps the first stop reason found; later chunks are not parsed once one is set.
-                stopReason ??= TryExtractStopReason(payload);
+                if (payload != "[DONE]")
+                    stopReason ??= TryExtractStopReason(payload);
                 yield return new GageSseChunk(currentEvent, payload);
                 currentEvent = null;
             }

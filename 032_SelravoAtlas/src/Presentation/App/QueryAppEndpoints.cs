@@ -102,7 +102,7 @@ public static class QueryAppEndpoints
     {
         // Non-validation errors keep their own status mapping; only validation failures are
         // rewritten as 400 with the error key exposed as "code".
-        if (error.ErrorCode is not ErrorType.Validation)
+        if (error.ErrorCode is not (ErrorType.Validation or ErrorType.Failure))
         {
             return error.ToHttpResult();
         }

@@ -101,11 +101,12 @@ public static class V1QueryEndpoints
     }
 
     /// <summary>Maps a query failure to its wire form.
-    /// A validation failure gets a plain 400 with the error key carried in
+    /// A validation failure, or a Failure of the query itself (not compiled, syntax,
+    /// semantics), gets a plain 400 with the error key carried in
     /// the `code` extension; every other failure keeps the standard
     /// ErrorType→status mapping.</summary>
     private static IResult ToQueryProblem(Core.Domain.Abstractions.Error error) =>
-        error.ErrorCode == Core.Domain.Abstractions.ErrorType.Validation
+        error.ErrorCode is Core.Domain.Abstractions.ErrorType.Validation or Core.Domain.Abstractions.ErrorType.Failure
             ? Results.Problem(
                 title: "Invalid Request",
                 detail: error.Message,

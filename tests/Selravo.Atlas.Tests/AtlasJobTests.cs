@@ -1,0 +1,190 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using static Selravo.Atlas.Tests.PlantModel;
+
+namespace Selravo.Atlas.Tests;
+
+/// <summary>
+/// One test per job of the Atlas service, each through the real Program on its own domain of a
+/// shared host (the model repository is one git repository at the host's config root).
+/// </summary>
+public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
+{
+    private readonly HttpClient _http = host.CreateClient();
+
+    [Fact]
+    public async Task Domains_are_created_listed_exported_deleted_and_imported_back()
+    {
+        await Created(_http.PostAsJsonAsync("/app/domains", new { name = "exported", description = "Round trip" }));
+        var list = await _http.GetFromJsonAsync<JsonElement>("/app/domains");
+        Assert.Contains(list.EnumerateArray(), d => d.GetProperty("name").GetString() == "exported"
+            && d.GetProperty("hasOntology").GetBoolean() && d.GetProperty("description").GetString() == "Round trip");
+
+        var archive = await _http.GetByteArrayAsync("/app/domains/exported/export");
+        using (var zip = new ZipArchive(new MemoryStream(archive)))
+            Assert.Contains(zip.Entries, e => e.FullName == "domains/exported/ontology.jsonld");
+
+        Assert.Equal(HttpStatusCode.NoContent, (await _http.DeleteAsync("/app/domains/exported")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync("/app/domains/exported")).StatusCode);
+
+        var (status, inspection) = await Send(_http.PostAsync("/app/domains/import/inspect", new ByteArrayContent(archive)));
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal("new", inspection.GetProperty("items")[0].GetProperty("status").GetString());
+
+        (status, _) = await Send(_http.PostAsync("/app/domains/import?name=exported", new ByteArrayContent(archive)));
+        Assert.Equal(HttpStatusCode.OK, status);
+        var domain = await _http.GetFromJsonAsync<JsonElement>("/app/domains/exported");
+        Assert.Equal("Round trip", domain.GetProperty("description").GetString());
+    }
+
+    [Fact]
+    public async Task Entity_types_properties_and_relationship_types_are_edited_in_a_domain()
+    {
+        await CreateTypesAsync(_http, "types");
+        var root = "/app/branches/main/domains/types";
+
+        var types = await _http.GetFromJsonAsync<JsonElement>($"{root}/entity-types");
+        var pump = Assert.Single(types.EnumerateArray(), t => t.GetProperty("uri").GetString() == Uri("types", "Pump"));
+        Assert.Equal(Uri("types", "Speed"), Assert.Single(pump.GetProperty("properties").EnumerateArray()).GetProperty("uri").GetString());
+
+        var relationship = await _http.GetFromJsonAsync<JsonElement>($"{root}/relationship-types/HasPump");
+        Assert.True(relationship.GetProperty("isContainment").GetBoolean());
+        Assert.Equal(Uri("types", "Site"), relationship.GetProperty("sourceNodeType").GetString());
+        Assert.Equal(Uri("types", "Pump"), relationship.GetProperty("targetNodeType").GetString());
+
+        var patch = await _http.PatchAsJsonAsync($"{root}/entity-types/Pump",
+            new { label = "Pump", comment = "A centrifugal pump", parentType = "atlas:NodeBase" });
+        Assert.Equal(HttpStatusCode.OK, patch.StatusCode);
+        var updated = await _http.GetFromJsonAsync<JsonElement>($"{root}/entity-types/Pump");
+        Assert.Equal("A centrifugal pump", updated.GetProperty("comment").GetString());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await _http.DeleteAsync($"{root}/entity-types/Site")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync($"{root}/entity-types/Site")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_library_is_imported_by_a_domain_whose_types_derive_from_it()
+    {
+        await Created(_http.PostAsJsonAsync("/app/libraries", new { name = "mech", description = "Mechanical parts" }));
+        await Created(_http.PostAsJsonAsync("/app/branches/main/libraries/mech/entity-types",
+            new { name = "Motor", label = "Motor", comment = "A motor", parentType = "atlas:NodeBase" }));
+        await Created(_http.PostAsJsonAsync("/app/domains", new { name = "drives" }));
+
+        await Created(_http.PostAsJsonAsync("/app/branches/main/domains/drives/imports", new { library = "mech" }));
+        var imports = await _http.GetFromJsonAsync<string[]>("/app/branches/main/domains/drives/imports");
+        Assert.Equal(["atlas-core", "mech"], imports);
+
+        var derived = await Created(_http.PostAsJsonAsync("/app/branches/main/domains/drives/entity-types",
+            new { name = "BigMotor", label = "Big motor", comment = "x", parentType = "mech:Motor" }));
+        Assert.Equal("urn:atlas:ontology:mech:Motor", derived.GetProperty("parentType").GetString());
+
+        // A library in use is not deleted: the refusal names the domain that imports it.
+        var (status, problem) = await Send(_http.DeleteAsync("/app/libraries/mech"));
+        Assert.Equal(HttpStatusCode.Conflict, status);
+        Assert.Equal("drives", problem.GetProperty("dependents")[0].GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task Instance_maps_bind_instances_and_are_updated_and_removed_by_id()
+    {
+        await CreateTypesAsync(_http, "mapped");
+        await CreateInstancesAsync(_http, "mapped");
+        var maps = "/app/branches/main/domains/mapped/instance-maps";
+
+        Assert.Equal(["assets"], await _http.GetFromJsonAsync<string[]>($"{maps}/"));
+        var definitions = await _http.GetFromJsonAsync<JsonElement>($"{maps}/assets/instances");
+        Assert.Equal(["site", "pumps", "haspump"], definitions.EnumerateArray().Select(d => d.GetProperty("id").GetString()));
+
+        var patch = await _http.PatchAsJsonAsync($"{maps}/instances/site", new { label = "North site" });
+        Assert.Equal(HttpStatusCode.OK, patch.StatusCode);
+        var site = await _http.GetFromJsonAsync<JsonElement>($"{maps}/instances/site");
+        Assert.Equal("North site", site.GetProperty("label").GetString());
+        Assert.Equal("S-1", site.GetProperty("instanceId").GetString());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await _http.DeleteAsync($"{maps}/instances/haspump")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync($"{maps}/instances/haspump")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_compiled_world_answers_cypher_queries_and_unloads()
+    {
+        await CreateTypesAsync(_http, "world");
+        await CreateInstancesAsync(_http, "world");
+
+        var compiled = await CompileAsync(_http, "world");
+        Assert.Equal(4, compiled.GetProperty("instanceCount").GetInt32());
+        Assert.Equal(3, compiled.GetProperty("edgeCount").GetInt32());
+        var status = await _http.GetFromJsonAsync<JsonElement>("/app/branches/main/domains/world/world");
+        Assert.False(status.GetProperty("isStale").GetBoolean());
+
+        var rows = await QueryAsync(_http, "world",
+            "MATCH (s:Site)-[:HasPump]->(p:Pump) WHERE p.Speed > 1000 RETURN s.entityId, p.entityId, p.Speed ORDER BY p.entityId");
+        Assert.Equal(["s.entityId", "p.entityId", "p.Speed"], rows.GetProperty("columns").EnumerateArray().Select(c => c.GetString()));
+        Assert.Equal(
+            ["S-1|P-1|1450", "S-1|P-2|1450", "S-1|P-3|1450"],
+            rows.GetProperty("data").EnumerateArray().Select(r => string.Join('|', r.EnumerateArray().Select(v => v.ToString()))));
+
+        Assert.Equal(HttpStatusCode.NoContent, (await _http.DeleteAsync("/app/branches/main/domains/world/world")).StatusCode);
+        var (code, problem) = await Send(_http.PostAsJsonAsync("/app/branches/main/domains/world/queries",
+            new { cypher = "MATCH (p:Pump) RETURN count(p)" }));
+        Assert.Equal(HttpStatusCode.BadRequest, code);
+        Assert.Equal("Query.NotCompiled", problem.GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task Branches_carry_commits_that_compare_diff_and_merge()
+    {
+        await Created(_http.PostAsJsonAsync("/app/domains", new { name = "versioned" }));
+        await Created(_http.PostAsJsonAsync("/app/branches/", new { name = "feature", from = "main" }));
+        var branches = await _http.GetFromJsonAsync<JsonElement>("/app/branches/");
+        Assert.Contains(branches.EnumerateArray(), b => b.GetProperty("name").GetString() == "feature");
+
+        await Created(_http.PostAsJsonAsync("/app/branches/feature/domains/versioned/entity-types",
+            new { name = "Valve", label = "Valve", comment = "A valve", parentType = "atlas:NodeBase" }));
+
+        var compare = await _http.GetFromJsonAsync<JsonElement>("/app/branches/feature/compare?base=main");
+        Assert.Equal(1, compare.GetProperty("aheadCount").GetInt32());
+        Assert.Equal("domains/versioned/ontology.jsonld", compare.GetProperty("changedFiles")[0].GetProperty("path").GetString());
+
+        var head = (await _http.GetFromJsonAsync<JsonElement>("/app/branches/feature/commits?limit=1")).GetProperty("commits")[0];
+        Assert.Contains("Valve", head.GetProperty("message").GetString());
+        var sha = head.GetProperty("hash").GetString();
+        var files = await _http.GetFromJsonAsync<JsonElement>($"/app/commits/{sha}/files");
+        Assert.Equal("domains/versioned/ontology.jsonld", files[0].GetProperty("path").GetString());
+        var diff = await _http.GetFromJsonAsync<JsonElement>($"/app/commits/{sha}/diff?path=domains/versioned/ontology.jsonld&base=main");
+        Assert.DoesNotContain("versioned:Valve", diff.GetProperty("beforeContent").GetString());
+
+        var merge = await _http.PostAsJsonAsync("/app/branches/feature/merge", new { target = "main" });
+        var merged = await merge.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(merged.GetProperty("success").GetBoolean());
+        Assert.Equal(HttpStatusCode.OK, (await _http.GetAsync("/app/branches/main/domains/versioned/entity-types/Valve")).StatusCode);
+    }
+
+    [Fact]
+    public async Task I3x_serves_namespaces_objects_and_their_values()
+    {
+        await CreateTypesAsync(_http, "i3x");
+        await CreateInstancesAsync(_http, "i3x");
+        await CompileAsync(_http, "i3x");
+
+        var info = await _http.GetFromJsonAsync<JsonElement>("/i3x/v1/info");
+        Assert.Equal("Atlas", info.GetProperty("result").GetProperty("serverName").GetString());
+        var namespaces = await _http.GetFromJsonAsync<JsonElement>("/i3x/v1/namespaces");
+        Assert.Contains(namespaces.GetProperty("result").EnumerateArray(), n => n.GetProperty("uri").GetString() == "urn:atlas:ontology:i3x");
+
+        var objects = await _http.GetFromJsonAsync<JsonElement>("/i3x/v1/objects");
+        var pump = Assert.Single(objects.GetProperty("result").EnumerateArray(),
+            o => o.GetProperty("elementId").GetString() == "urn:atlas:i3x:instance:i3x:P-2");
+        Assert.Equal("urn:atlas:i3x:instance:i3x:S-1", pump.GetProperty("parentId").GetString());
+        Assert.Equal(Uri("i3x", "Pump"), pump.GetProperty("typeElementId").GetString());
+
+        var (_, values) = await Send(_http.PostAsJsonAsync("/i3x/v1/objects/value",
+            new { elementIds = new[] { "urn:atlas:i3x:instance:i3x:P-2", "urn:atlas:i3x:instance:i3x:P-9" } }));
+        var results = values.GetProperty("results");
+        Assert.Equal(1450, results[0].GetProperty("result").GetProperty("value").GetProperty("Speed").GetDouble());
+        Assert.False(results[1].GetProperty("success").GetBoolean());
+        Assert.Equal(404, results[1].GetProperty("error").GetProperty("status").GetInt32());
+    }
+}

@@ -7,8 +7,6 @@ namespace Opc.Ua
     public sealed class NotificationMessage
     {
         public uint SequenceNumber { get; init; }
-
-        public DateTime PublishTime { get; init; }
     }
 
     /// <summary>A data change of one monitored item.</summary>
@@ -80,18 +78,15 @@ namespace Opc.Ua.Client
         private int _keepAliveInterval = 5000;
         private bool _closed;
 
-        internal Session(StandInServer server, string sessionName)
+        internal Session(StandInServer server)
         {
             Server = server;
-            SessionName = sessionName;
             SessionId = new NodeId((uint)Interlocked.Increment(ref s_nextId), 1);
             Connected = true;
             StartKeepAlive();
         }
 
         internal StandInServer Server { get; }
-
-        public string SessionName { get; }
 
         public NodeId SessionId { get; }
 
@@ -245,7 +240,7 @@ namespace Opc.Ua.Client
                 if (!users.TryGetValue(identity.Username, out var password) || password != (identity.Password ?? ""))
                     throw new ServiceResultException(StatusCodes.BadUserAccessDenied, "The user name or password is not accepted.");
             }
-            return Task.FromResult<ISession>(new Session(server, sessionName));
+            return Task.FromResult<ISession>(new Session(server));
         }
     }
 
@@ -362,7 +357,7 @@ namespace Opc.Ua.Client
         public bool DiscardOldest { get; set; } = true;
 
         /// <summary>True once the server accepted the item (ApplyChanges).</summary>
-        public bool Created { get; internal set; }
+        internal bool Created { get; set; }
 
         internal DateTime LastSent { get; set; } = DateTime.MinValue;
 
@@ -410,11 +405,9 @@ namespace Opc.Ua.Client
 
         public bool SequentialPublishing { get; set; }
 
-        public bool Created => _timer is not null;
-
         internal Session? Session { get; set; }
 
-        public IReadOnlyList<MonitoredItem> MonitoredItems
+        internal IReadOnlyList<MonitoredItem> MonitoredItems
         {
             get { lock (_items) return _items.ToArray(); }
         }
@@ -484,7 +477,7 @@ namespace Opc.Ua.Client
                     item.Raise(new MonitoredItemNotification
                     {
                         Value = value,
-                        Message = new NotificationMessage { SequenceNumber = sequence, PublishTime = DateTime.UtcNow },
+                        Message = new NotificationMessage { SequenceNumber = sequence },
                     });
                 }
             }

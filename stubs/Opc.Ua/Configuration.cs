@@ -98,23 +98,15 @@ namespace Opc.Ua
 
     public sealed class EndpointConfiguration
     {
-        public int OperationTimeout { get; private init; }
-
-        public static EndpointConfiguration Create(ApplicationConfiguration applicationConfiguration) =>
-            new() { OperationTimeout = applicationConfiguration.TransportQuotas.OperationTimeout };
+        public static EndpointConfiguration Create(ApplicationConfiguration applicationConfiguration) => new();
     }
 
     public sealed class ConfiguredEndpoint
     {
-        public ConfiguredEndpoint(object? collection, EndpointDescription description, EndpointConfiguration? configuration)
-        {
+        public ConfiguredEndpoint(object? collection, EndpointDescription description, EndpointConfiguration? configuration) =>
             Description = description;
-            Configuration = configuration;
-        }
 
-        public EndpointDescription Description { get; }
-
-        public EndpointConfiguration? Configuration { get; }
+        internal EndpointDescription Description { get; }
     }
 
     /// <summary>Anonymous (no arguments) or a user name and password.</summary>
@@ -128,7 +120,7 @@ namespace Opc.Ua
             Password = password;
         }
 
-        public string? Username { get; }
+        internal string? Username { get; }
 
         internal string? Password { get; }
     }

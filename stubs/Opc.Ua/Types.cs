@@ -9,14 +9,14 @@ namespace Opc.Ua;
 /// <summary>A node id: namespace index plus a numeric or string identifier ("ns=2;s=Plant.Temp", "i=85").</summary>
 public sealed class NodeId : IEquatable<NodeId>
 {
-    public NodeId(uint value, ushort namespaceIndex = 0) { Identifier = value; NamespaceIndex = namespaceIndex; }
+    internal NodeId(uint value, ushort namespaceIndex = 0) { Identifier = value; NamespaceIndex = namespaceIndex; }
 
-    public NodeId(string value, ushort namespaceIndex) { Identifier = value; NamespaceIndex = namespaceIndex; }
+    internal NodeId(string value, ushort namespaceIndex) { Identifier = value; NamespaceIndex = namespaceIndex; }
 
-    public ushort NamespaceIndex { get; }
+    internal ushort NamespaceIndex { get; }
 
     /// <summary>A <see cref="uint"/> or a <see cref="string"/>.</summary>
-    public object Identifier { get; }
+    internal object Identifier { get; }
 
     /// <summary>Parses "ns=N;i=123" or "ns=N;s=text" (the "ns=N;" part may be left out for namespace 0).</summary>
     public static NodeId Parse(string text)
@@ -60,7 +60,7 @@ public sealed class ExpandedNodeId
 
     internal NodeId NodeId { get; }
 
-    public string? NamespaceUri { get; }
+    internal string? NamespaceUri { get; }
 
     /// <summary>The local node id, or null when its namespace URI is not in <paramref name="namespaceTable"/>.</summary>
     public static NodeId? ToNodeId(ExpandedNodeId? nodeId, NamespaceTable namespaceTable)
@@ -81,23 +81,23 @@ public sealed class NamespaceTable
 
     internal NamespaceTable(IEnumerable<string> uris) => _uris = uris.ToList();
 
-    public int GetIndex(string uri) => _uris.IndexOf(uri);
+    internal int GetIndex(string uri) => _uris.IndexOf(uri);
 }
 
 public sealed class QualifiedName
 {
-    public QualifiedName(string name, ushort namespaceIndex = 0) { Name = name; NamespaceIndex = namespaceIndex; }
+    internal QualifiedName(string name, ushort namespaceIndex = 0) { Name = name; NamespaceIndex = namespaceIndex; }
 
     public string Name { get; }
 
-    public ushort NamespaceIndex { get; }
+    internal ushort NamespaceIndex { get; }
 
     public override string ToString() => NamespaceIndex == 0 ? Name : $"{NamespaceIndex}:{Name}";
 }
 
 public sealed class LocalizedText
 {
-    public LocalizedText(string text) => Text = text;
+    internal LocalizedText(string text) => Text = text;
 
     public string Text { get; }
 
@@ -170,7 +170,7 @@ public static class StatusCodes
 /// <summary>A result of a service call: a status code and an optional inner result.</summary>
 public class ServiceResult
 {
-    public ServiceResult(StatusCode statusCode, string? additionalInfo = null, ServiceResult? innerResult = null)
+    internal ServiceResult(StatusCode statusCode, string? additionalInfo = null, ServiceResult? innerResult = null)
     {
         StatusCode = statusCode;
         AdditionalInfo = additionalInfo;
@@ -350,10 +350,7 @@ public sealed class DiagnosticInfoCollection : List<DiagnosticInfo>;
 
 public sealed class RequestHeader;
 
-public sealed class ResponseHeader
-{
-    public DateTime Timestamp { get; init; } = DateTime.UtcNow;
-}
+public sealed class ResponseHeader;
 
 /// <summary>Details of a raw history read: the values stored between the two times.</summary>
 public sealed class ReadRawModifiedDetails

@@ -34,6 +34,20 @@ internal static class Loopback
         }
     }
 
+    /// <summary>
+    /// Stops the program's host through its own lifetime and waits until it has stopped, before the
+    /// factory stops it again: the program's run loop and the factory would otherwise stop the
+    /// same hosted services at the same moment.
+    /// </summary>
+    public static async Task StopAsync(IServiceProvider services)
+    {
+        var lifetime = services.GetRequiredService<global::Microsoft.Extensions.Hosting.IHostApplicationLifetime>();
+        var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var registration = lifetime.ApplicationStopped.Register(() => stopped.TrySetResult());
+        lifetime.StopApplication();
+        await Task.WhenAny(stopped.Task, Task.Delay(TimeSpan.FromSeconds(30)));
+    }
+
     /// <summary>Polls <paramref name="probe"/> until it gives a value, for at most <paramref name="seconds"/>.</summary>
     public static async Task<T> UntilAsync<T>(Func<Task<T?>> probe, string what, int seconds = 20)
     {
@@ -125,6 +139,7 @@ public sealed class BridgeHost : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
+        await Loopback.StopAsync(Services);
         await base.DisposeAsync();
         await Loopback.DeleteAsync(Root);
     }

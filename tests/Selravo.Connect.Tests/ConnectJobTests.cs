@@ -120,6 +120,28 @@ public sealed class ConnectJobTests(Stack stack)
     }
 
     [Fact]
+    public async Task The_host_glue_answers_who_is_signed_in_keeps_logins_local_and_records_activity()
+    {
+        var me = (await _connect.GetFromJsonAsync<JsonObject>("/app/me"))!;
+        // Sign-in is off: every caller is the local administrator.
+        Assert.Equal(("local", true), (me["userId"]!.GetValue<string>(), me["isAdmin"]!.GetValue<bool>()));
+        Assert.Equal(HttpStatusCode.NoContent, (await _connect.GetAsync("/app/_authcheck")).StatusCode);
+        var noRedirect = stack.Connect.CreateClient(new() { AllowAutoRedirect = false });
+        Assert.Equal("/connectors", (await noRedirect.GetAsync("/app/login?returnUrl=/connectors")).Headers.Location!.OriginalString);
+        Assert.Equal("/", (await noRedirect.GetAsync("/app/login?returnUrl=//elsewhere.example")).Headers.Location!.OriginalString);
+
+        await using var server = new ReadingsServer();
+        var (id, _) = await DeployAsync("IETF.Http", "Recorded", HttpSettings(server), i => i + "/readings");
+        var activity = await Loopback.Until(async () =>
+        {
+            var text = await _connect.GetStringAsync("/app/activity");
+            return text.Contains(id) ? text : null;
+        }, 20, "the deploy in the activity history");
+        Assert.Contains("Running", activity);
+        await _connect.DeleteAsync($"/app/connectors/{id}");
+    }
+
+    [Fact]
     public async Task The_link_to_Atlas_advertises_the_datasources_and_follows_their_changes()
     {
         await using var server = new ReadingsServer();

@@ -4,10 +4,7 @@ extern alias historian;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 
 // Hosts take their folders and settings from environment variables, which are process-wide: the
 // test classes run one after another so that no two hosts start at once.
@@ -89,11 +86,6 @@ public sealed class AtlasServer : WebApplicationFactory<atlas::Program>
         UseKestrel();
         Loopback.WithEnvironment(Loopback.ServiceSettings(Root, Port), StartServer);
     }
-
-    // Atlas's Program registers no AtlasSessionId, which its connector hub needs for every
-    // handshake; until it does, the test host adds the one the hub expects (a no-op once it is there).
-    protected override void ConfigureWebHost(IWebHostBuilder builder) =>
-        builder.ConfigureServices(services => services.TryAddSingleton<atlas::Selravo.Atlas.Infrastructure.Connectors.AtlasSessionId>());
 
     public override async ValueTask DisposeAsync()
     {

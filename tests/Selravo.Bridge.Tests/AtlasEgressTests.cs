@@ -122,7 +122,6 @@ public sealed class AtlasServer : WebApplicationFactory<atlas::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await Loopback.StopAsync(Services);
         await base.DisposeAsync();
         await Loopback.DeleteAsync(Root);
     }

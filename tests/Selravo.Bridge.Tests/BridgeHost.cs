@@ -34,20 +34,6 @@ internal static class Loopback
         }
     }
 
-    /// <summary>
-    /// Stops the program's host through its own lifetime and waits until it has stopped, before the
-    /// factory stops it again: the program's run loop and the factory would otherwise stop the
-    /// same hosted services at the same moment.
-    /// </summary>
-    public static async Task StopAsync(IServiceProvider services)
-    {
-        var lifetime = services.GetRequiredService<global::Microsoft.Extensions.Hosting.IHostApplicationLifetime>();
-        var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        using var registration = lifetime.ApplicationStopped.Register(() => stopped.TrySetResult());
-        lifetime.StopApplication();
-        await Task.WhenAny(stopped.Task, Task.Delay(TimeSpan.FromSeconds(30)));
-    }
-
     /// <summary>Polls <paramref name="probe"/> until it gives a value, for at most <paramref name="seconds"/>.</summary>
     public static async Task<T> UntilAsync<T>(Func<Task<T?>> probe, string what, int seconds = 20)
     {
@@ -77,8 +63,10 @@ public sealed class BridgeHost : WebApplicationFactory<Program>
     public static string PluginsPath { get; } = typeof(BridgeHost).Assembly
         .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "BridgePlugins").Value!;
 
+    public BridgeHost() : this(null) { }
+
     /// <param name="atlasPort">The loopback port of an Atlas to read from; a closed one when none is given.</param>
-    public BridgeHost(int? atlasPort = null)
+    internal BridgeHost(int? atlasPort)
     {
         var settings = new Dictionary<string, string?>
         {
@@ -139,7 +127,6 @@ public sealed class BridgeHost : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await Loopback.StopAsync(Services);
         await base.DisposeAsync();
         await Loopback.DeleteAsync(Root);
     }

@@ -14,17 +14,9 @@ namespace Selravo.Bridge.Tests;
 /// instance CRUD, and rows that an instance's subscription hands to its pump landing in PostgreSQL,
 /// MariaDB and an HTTP endpoint.
 /// </summary>
-public sealed class BridgeJobTests : IAsyncLifetime
+public sealed class BridgeJobTests(BridgeHost bridge) : IClassFixture<BridgeHost>
 {
-    private BridgeHost _bridge = null!;
-
-    public Task InitializeAsync()
-    {
-        _bridge = new BridgeHost();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync() => await _bridge.DisposeAsync();
+    private readonly BridgeHost _bridge = bridge;
 
     [Fact]
     public async Task Catalogue_connection_test_and_instance_crud()

@@ -15,17 +15,9 @@ namespace Selravo.Bridge.Tests;
 /// Issue 12's jobs: an instance of each message plug-in, loaded by the Bridge's own Program, sends
 /// the rows its subscription hands to its pump to a broker the test runs and reads back.
 /// </summary>
-public sealed class MessageJobTests : IAsyncLifetime
+public sealed class MessageJobTests(BridgeHost bridge) : IClassFixture<BridgeHost>
 {
-    private BridgeHost _bridge = null!;
-
-    public Task InitializeAsync()
-    {
-        _bridge = new BridgeHost();
-        return Task.CompletedTask;
-    }
-
-    public async Task DisposeAsync() => await _bridge.DisposeAsync();
+    private readonly BridgeHost _bridge = bridge;
 
     [Fact]
     public async Task Kafka_rows_are_produced_to_the_templated_topic()
@@ -104,6 +96,11 @@ public sealed class MessageJobTests : IAsyncLifetime
         await using var broker = new MosquittoBroker();
         await using var host = await Subscriber.ConnectAsync(broker.Port, "spBv1.0/plant/#");
 
+        using var client = _bridge.CreateClient();
+        var test = await client.PostAsJsonAsync("/app/plugins/Eclipse.SparkplugB/test",
+            new { Settings = new { Host = "127.0.0.1", broker.Port, ClientId = "bridge-probe", GroupId = "plant", EdgeNodeId = "probe" } });
+        Assert.Contains("\"success\":true", await test.Content.ReadAsStringAsync());
+
         var id = await _bridge.CreateInstanceAsync("Eclipse.SparkplugB", new
         {
             Host = "127.0.0.1",
@@ -136,6 +133,9 @@ public sealed class MessageJobTests : IAsyncLifetime
         var rebirth = (await host.TakeAsync(3)).Where(m => !m.Topic.Contains("/NCMD/")).ToArray();
         Assert.Equal(["spBv1.0/plant/NBIRTH/bridge", "spBv1.0/plant/DBIRTH/bridge/pump1"], rebirth.Select(m => m.Topic));
         Assert.Equal([0UL, 1UL], rebirth.Select(m => Payload.Parser.ParseFrom(m.Payload).Seq));
+        // A rebirth keeps the MQTT session, so its node birth carries the same bdSeq.
+        Assert.Equal(payloads[0].Metrics.Single(m => m.Name == "bdSeq").LongValue,
+            Payload.Parser.ParseFrom(rebirth[0].Payload).Metrics.Single(m => m.Name == "bdSeq").LongValue);
     }
 }
 

@@ -165,6 +165,27 @@ public sealed class ConnectJobTests(Stack stack)
     }
 
     [Fact]
+    public async Task After_Atlas_restarts_behind_its_address_the_connector_advertises_again_to_the_new_Atlas()
+    {
+        await using var relay = new TcpSwitch(stack.Atlas.Port);
+        await using var restarted = new AtlasServer();
+        await using var connect = new ConnectServer(relay.Port);
+        await using var server = new ReadingsServer();
+        var client = connect.CreateClient();
+        var created = await client.PostAsJsonAsync("/app/connectors", new { type = "IETF.Http", name = "Restart", settings = HttpSettings(server) });
+        var id = (await created.Content.ReadFromJsonAsync<JsonObject>())!["id"]!.GetValue<string>();
+        await client.PatchAsJsonAsync($"/app/connectors/{id}/enabled", new { enabled = true });
+        var before = stack.Atlas.Services.GetRequiredService<AtlasConnectors.IConnectorRegistry>();
+        await Loopback.Until(() => Task.FromResult(before.TryResolve(id + "/readings", out var r) ? r : null), 30, "the first Atlas to route it");
+
+        relay.Switch(restarted.Port);
+
+        var after = restarted.Services.GetRequiredService<AtlasConnectors.IConnectorRegistry>();
+        await Loopback.Until(() => Task.FromResult(after.TryResolve(id + "/readings", out var r) ? r : null), 30, "the restarted Atlas to route it");
+        await Loopback.Until(() => Task.FromResult(before.TryResolve(id + "/readings", out _) ? null : "gone"), 30, "the first Atlas to drop it");
+    }
+
+    [Fact]
     public async Task An_Atlas_range_read_of_the_HTTP_connector_pushes_the_time_window_and_returns_the_rest_as_residual()
     {
         await using var server = new ReadingsServer();

@@ -89,8 +89,8 @@ public sealed class AtlasServer : WebApplicationFactory<atlas::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
-        await Loopback.DeleteAsync(Root);
+        try { await base.DisposeAsync(); }
+        finally { await Loopback.DeleteAsync(Root); }
     }
 }
 
@@ -108,8 +108,8 @@ public sealed class HistorianServer : WebApplicationFactory<historian::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
-        await Loopback.DeleteAsync(Root);
+        try { await base.DisposeAsync(); }
+        finally { await Loopback.DeleteAsync(Root); }
     }
 }
 
@@ -139,8 +139,8 @@ public sealed class ConnectServer : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
-        await Loopback.DeleteAsync(Root);
+        try { await base.DisposeAsync(); }
+        finally { await Loopback.DeleteAsync(Root); }
     }
 }
 
@@ -167,11 +167,21 @@ public sealed class Stack : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        if (Connect is not null) await Connect.DisposeAsync();
-        if (Historian is not null) await Historian.DisposeAsync();
-        if (Atlas is not null) await Atlas.DisposeAsync();
-        Environment.SetEnvironmentVariable("TMPDIR", _tmpdir);
-        await Loopback.DeleteAsync(_root);
+        // Each host is stopped and its folder removed even when one before it fails to stop.
+        try
+        {
+            try { if (Connect is not null) await Connect.DisposeAsync(); }
+            finally
+            {
+                try { if (Historian is not null) await Historian.DisposeAsync(); }
+                finally { if (Atlas is not null) await Atlas.DisposeAsync(); }
+            }
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", _tmpdir);
+            await Loopback.DeleteAsync(_root);
+        }
     }
 }
 

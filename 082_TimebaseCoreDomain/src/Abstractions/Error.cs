@@ -36,7 +36,7 @@ public record Error(string Key, string Message = "", ErrorType ErrorCode = Error
     /// </summary>
     public static Error EntityNotFound (string entity, string name) => new("Error." + entity + "NotFound",entity + " '" + name + "' could not be found", ErrorType.NotFound);
     public static Error EntityNotRetrieved (string entity, string name, string message) => new("Error." + entity + "NotRetrieved", $"{entity} '{name}' could not be retrieved: {message}" , ErrorType.InternalError);
-    public static Error EntityInvalidData (string entity, string name, string message) => new("Error." + entity + "InvalidData", entity + " '" + name + "' could not be found", ErrorType.Invalid);
+    public static Error EntityInvalidData (string entity, string name, string message) => new("Error." + entity + "InvalidData", $"{entity} '{name}' has invalid data: {message}", ErrorType.Invalid);
     public static Error EntityInvalidOperation(string entity, string message) => new("Error." + entity + "InvalidOperation", entity + " invalid operation: " + message, ErrorType.Invalid);
     public static Error EntityInvalidName(string entity, string name) => new("Error." + entity + "InvalidName", $"'{name}' is an invalid {entity} name. Please check for the use of disallowed special characters.", ErrorType.Invalid);
     public static Error EntityAlreadyExists(string entity, string name) => new("Error." + entity + "AlreadyExists", $"A {entity} named '{name}' already exists. Please choose a different name.", ErrorType.Invalid);

@@ -327,12 +327,18 @@ public sealed class LicenseBreachMonitor : ILicenseBreachState, IDisposable
     public void Dispose()
     {
         // Removes only the tracker subscriptions; consumer listeners are released only by their
-        // own subscription tokens.
-        foreach (IDisposable subscription in _subscriptions)
+        // own subscription tokens. The list is taken under the lock, so a host that stops twice at
+        // once disposes each subscription once.
+        IDisposable[] subscriptions;
+        lock (_gate)
+        {
+            subscriptions = [.. _subscriptions];
+            _subscriptions.Clear();
+        }
+        foreach (IDisposable subscription in subscriptions)
         {
             subscription.Dispose();
         }
-        _subscriptions.Clear();
     }
 
     private sealed class Subscription : IDisposable

@@ -14,7 +14,7 @@ public static class ErrorExtensions
         error.ErrorCode switch
         {
             ErrorType.NotFound => Results.NotFound(error),
-            ErrorType.Validation => Results.BadRequest(error),
+            ErrorType.Validation or ErrorType.Invalid => Results.BadRequest(error),
             ErrorType.Conflict => Results.Conflict(error),
             ErrorType.Unauthorized => Results.Unauthorized(),
             ErrorType.Forbidden => Results.Forbid(),

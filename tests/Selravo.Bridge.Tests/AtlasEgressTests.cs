@@ -122,7 +122,13 @@ public sealed class AtlasServer : WebApplicationFactory<atlas::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
-        await Loopback.DeleteAsync(Root);
+        try
+        {
+            await base.DisposeAsync();
+        }
+        finally
+        {
+            await Loopback.DeleteAsync(Root);
+        }
     }
 }

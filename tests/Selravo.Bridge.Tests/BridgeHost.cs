@@ -127,8 +127,14 @@ public sealed class BridgeHost : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
-        await Loopback.DeleteAsync(Root);
+        try
+        {
+            await base.DisposeAsync();
+        }
+        finally
+        {
+            await Loopback.DeleteAsync(Root);
+        }
     }
 }
 

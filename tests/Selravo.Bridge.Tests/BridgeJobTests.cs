@@ -42,7 +42,7 @@ public sealed class BridgeJobTests(BridgeHost bridge) : IClassFixture<BridgeHost
             new { Settings = new { ConnectionString = database.ConnectionString.Replace("Password=selravo", "Password=wrong") } });
         Assert.Contains("\"success\":false", await bad.Content.ReadAsStringAsync());
 
-        // Create, read, its settings and schema, disable, delete.
+        // Create (disabled), read, its settings and schema, enable, delete.
         Assert.Equal(HttpStatusCode.BadRequest,
             (await client.PostAsJsonAsync("/app/instances", new { Name = " ", Type = "PGDG.PostgreSql" })).StatusCode);
         var id = await _bridge.CreateInstanceAsync("PGDG.PostgreSql", new { database.ConnectionString }, enable: false);

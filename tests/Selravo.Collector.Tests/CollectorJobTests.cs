@@ -35,7 +35,13 @@ public sealed class CollectorJobTests(CollectorFixture fixture)
             new { name = "Crud renamed", description = "edited" })).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await Api.PutAsJsonAsync($"/app/collectors/{id}/historians",
             new { historians = new[] { new { id = fixture.HistorianId, dataset = "CrudSet" } } })).StatusCode);
-        var row = (await Api.GetFromJsonAsync<JsonArray>("/app/collectors"))!.Single(c => c!["id"]!.GetValue<string>() == id)!;
+        // Each edit lands through a reload of its own config file, so the row is read until both have.
+        JsonNode row = null!;
+        await Poll.UntilAsync(async () =>
+        {
+            row = (await Api.GetFromJsonAsync<JsonArray>("/app/collectors"))!.Single(c => c!["id"]!.GetValue<string>() == id)!;
+            return row["description"]?.GetValue<string>() == "edited" && row["historians"]?.AsArray().Count == 1;
+        }, 10, "the edits to be reloaded");
         Assert.Equal(("Crud renamed", "edited", false), (row["name"]!.GetValue<string>(), row["description"]!.GetValue<string>(), row["active"]!.GetValue<bool>()));
         Assert.Equal("CrudSet", row["historians"]![0]!["dataset"]!.GetValue<string>());
         Assert.Equal(HttpStatusCode.NoContent, (await Api.PostAsync($"/app/collectors/{id}/settings/reset?example=lines", null)).StatusCode);

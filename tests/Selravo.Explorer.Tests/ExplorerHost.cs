@@ -1,3 +1,4 @@
+extern alias atlas;
 extern alias historian;
 
 using System.Net;
@@ -108,6 +109,40 @@ public sealed class KestrelHistorianHost : WebApplicationFactory<historian::Prog
     }
 }
 
+/// <summary>
+/// Atlas's own Program on loopback ports of its own, for the Explorer's Atlas source to reach over
+/// HTTP and SignalR. Its model repository (Config) is a real git repository: git must be on PATH.
+/// </summary>
+public sealed class KestrelAtlasHost : WebApplicationFactory<atlas::Program>
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("selravo-atlas-").FullName;
+
+    public KestrelAtlasHost()
+    {
+        // settings.config names 4551/4552; both endpoints move to free loopback ports, and Pulse
+        // (licence messages) is looked for on a closed loopback port.
+        HttpPort = KestrelHistorianHost.FreeLoopbackPort();
+        var settings = new Dictionary<string, string?>
+        {
+            ["Kestrel__Endpoints__Http__Url"] = $"http://127.0.0.1:{HttpPort}",
+            ["Kestrel__Endpoints__Https__Url"] = $"http://127.0.0.1:{KestrelHistorianHost.FreeLoopbackPort()}",
+            ["Pulse__Host"] = "127.0.0.1",
+            ["Pulse__Port"] = KestrelHistorianHost.FreeLoopbackPort().ToString(),
+        };
+        UseKestrel();
+        Folders.Run(Root, ["Settings", "Config", "Data", "Logs", "Certificates"], StartServer, settings);
+    }
+
+    public int HttpPort { get; }
+
+    public override async ValueTask DisposeAsync()
+    {
+        await Folders.StopAsync(Services);
+        await base.DisposeAsync();
+        await Folders.DeleteAsync(Root);
+    }
+}
+
 internal static class Folders
 {
     /// <summary>Runs <paramref name="start"/> with the folders and settings set as environment variables.</summary>
@@ -153,7 +188,7 @@ internal static class Folders
         for (var attempt = 0; Directory.Exists(root) && attempt < 50; attempt++)
         {
             try { Directory.Delete(root, recursive: true); }
-            catch (IOException) { await Task.Delay(100); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { await Task.Delay(100); }
         }
     }
 }

@@ -1,3 +1,5 @@
+extern alias atlas;
+extern alias connect;
 extern alias historian;
 
 using System.Net;
@@ -5,6 +7,8 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Selravo.Historian.Client;
 using Selravo.Historian.Shared;
@@ -38,6 +42,24 @@ internal static class Loopback
             foreach (var name in settings.Keys)
                 Environment.SetEnvironmentVariable(name, null);
         }
+    }
+
+    /// <summary>
+    /// Stops the Program as a signal stops it, waits until it has stopped, then disposes the factory:
+    /// the factory's own stop would otherwise run beside the one the Program's run loop starts.
+    /// </summary>
+    public static async Task StopAsync(IServiceProvider services, Func<ValueTask> dispose)
+    {
+        var lifetime = services.GetRequiredService<IHostApplicationLifetime>();
+        var stopped = new TaskCompletionSource();
+        using (lifetime.ApplicationStopped.Register(() => stopped.TrySetResult()))
+        {
+            lifetime.StopApplication();
+            await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+        // The Program's run disposes its host once stopped; the factory's second stop may find it so.
+        try { await dispose(); }
+        catch (ObjectDisposedException) { }
     }
 
     public static async Task DeleteAsync(string root)
@@ -208,5 +230,66 @@ public sealed class CollectorServer : WebApplicationFactory<Program>
     {
         await base.DisposeAsync();
         await Loopback.DeleteAsync(Root);
+    }
+}
+
+/// <summary>Atlas's own Program on a loopback port, its model repository and state in a temp folder.</summary>
+public sealed class AtlasServer : WebApplicationFactory<atlas::Program>
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("selravo-opcua-atlas-").FullName;
+    public int Port { get; } = Loopback.FreePort();
+
+    public AtlasServer()
+    {
+        var settings = new Dictionary<string, string?>
+        {
+            ["Pulse__Cert__Enabled"] = "false",
+            ["Kestrel__Endpoints__Http__Url"] = $"http://127.0.0.1:{Port}",
+            ["Kestrel__Endpoints__Https__Url"] = $"http://127.0.0.1:{Loopback.FreePort()}",
+        };
+        foreach (var folder in new[] { "Settings", "Config", "Data", "Logs", "Certificates" })
+            settings[folder] = Path.Combine(Root, folder);
+        UseKestrel();
+        Loopback.WithEnvironment(settings, StartServer);
+    }
+
+    public override async ValueTask DisposeAsync()
+    {
+        try { await Loopback.StopAsync(Services, base.DisposeAsync); }
+        finally { await Loopback.DeleteAsync(Root); }
+    }
+}
+
+/// <summary>
+/// Connect's own Program on the in-process test server, its folders in a temp folder, its plug-ins
+/// loaded from Connect's build output, and its one Atlas target pointing at <paramref name="atlasPort"/>.
+/// </summary>
+public sealed class ConnectServer : WebApplicationFactory<connect::Program>
+{
+    public string Root { get; } = Directory.CreateTempSubdirectory("selravo-opcua-connect-").FullName;
+
+    public static string PluginsPath { get; } = typeof(ConnectServer).Assembly
+        .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ConnectPlugins").Value!;
+
+    public ConnectServer(int atlasPort)
+    {
+        var settings = new Dictionary<string, string?>
+        {
+            ["Pulse__Cert__Enabled"] = "false",
+            ["PluginManager__PluginsPath"] = PluginsPath,
+            ["atlases__atlas1__name"] = "Test Atlas",
+            ["atlases__atlas1__config__host"] = "127.0.0.1",
+            ["atlases__atlas1__config__port"] = atlasPort.ToString(),
+            ["atlases__atlas1__config__useTls"] = "false",
+        };
+        foreach (var folder in new[] { "Settings", "Config", "Data", "Logs", "Certificates" })
+            settings[folder] = Path.Combine(Root, folder);
+        Loopback.WithEnvironment(settings, StartServer);
+    }
+
+    public override async ValueTask DisposeAsync()
+    {
+        try { await Loopback.StopAsync(Services, base.DisposeAsync); }
+        finally { await Loopback.DeleteAsync(Root); }
     }
 }

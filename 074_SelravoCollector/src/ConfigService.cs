@@ -70,6 +70,22 @@ public sealed class ConfigService : IDisposable
     public Func<string, CancellationToken, Task>? OnBeforeInstanceMutation { get; set; }
 
     private readonly SemaphoreSlim _reloadGate = new(1, 1);
+
+    /// <summary>
+    /// Holds the reload gate over one edit: an edit changes the rows in memory before its save writes them,
+    /// and a reload landing in between (its snapshot read before the write) would put the old rows back for
+    /// the next edit to save. Such a reload stands down; the edit's own write brings the next one.
+    /// </summary>
+    private async Task<IDisposable> EditScopeAsync(CancellationToken ct)
+    {
+        await _reloadGate.WaitAsync(ct);
+        return new GateRelease(_reloadGate);
+    }
+
+    private sealed class GateRelease(SemaphoreSlim gate) : IDisposable
+    {
+        public void Dispose() => gate.Release();
+    }
     private readonly SemaphoreSlim _saveLock = new(1, 1);
 
     /// <summary>All collector instances.</summary>
@@ -114,7 +130,7 @@ public sealed class ConfigService : IDisposable
     private async Task OnConfigurationChangedAsync()
     {
         if (_selfSaving) return;
-        if (!await _reloadGate.WaitAsync(0)) return; // a reload is already in flight — coalesce
+        if (!await _reloadGate.WaitAsync(0)) return; // a reload or an edit is already in flight — coalesce
 
         try
         {
@@ -266,6 +282,7 @@ public sealed class ConfigService : IDisposable
     /// </summary>
     public async Task<HistorianConfig> AddHistorianAsync(string name, CancellationToken ct = default)
     {
+        using var _ = await EditScopeAsync(ct);
         string baseName = string.IsNullOrWhiteSpace(name) ? "Historian" : name;
         string id = HistorianId.MintUnique(Historians.Select(h => h.Id).ToHashSet(StringComparer.Ordinal), null);
         HistorianConfig historian = new() { Id = id, Name = baseName };
@@ -290,6 +307,7 @@ public sealed class ConfigService : IDisposable
     /// <summary>Updates the display name, optional description, historian connection address/TLS, and optional historian auth config of a historian. Raises ConfigChanged.</summary>
     public async Task<bool> UpdateHistorianAsync(string id, string name, string? description, string? host, uint? port, bool? useTls, AuthConfig? auth = null, CancellationToken ct = default)
     {
+        using var _ = await EditScopeAsync(ct);
         HistorianConfig? historian = Historians.FirstOrDefault(h => h.Id == id);
         if (historian is null) return false;
         historian.Name = name;
@@ -310,6 +328,7 @@ public sealed class ConfigService : IDisposable
     /// </summary>
     public async Task<bool> RemoveHistorianAsync(string id, CancellationToken ct = default)
     {
+        using var _ = await EditScopeAsync(ct);
         bool removed = Historians.RemoveAll(h => h.Id == id) > 0;
         if (!removed) return false;
         _logger.LogInformation("{Component} removed historian '{Id}'", Component, id);
@@ -377,6 +396,7 @@ public sealed class ConfigService : IDisposable
     /// </summary>
     public async Task<bool> SetCollectorHistoriansAsync(string id, List<HistorianLink>? historians, CancellationToken ct = default)
     {
+        using var _ = await EditScopeAsync(ct);
         CollectorInstanceConfig? instance = FindById(id);
         if (instance is null) return false;
         instance.Historians = historians;
@@ -400,6 +420,7 @@ public sealed class ConfigService : IDisposable
     /// </summary>
     public async Task<CollectorInstanceConfig?> AddCollectorAsync(string type, string? name = null, string? description = null, List<HistorianLink>? historians = null, CancellationToken ct = default)
     {
+        using var _ = await EditScopeAsync(ct);
         if (string.IsNullOrWhiteSpace(type))
         {
             throw new ArgumentException("A plugin type is required. It is set when the instance is added and cannot be changed later.", nameof(type));
@@ -449,6 +470,7 @@ public sealed class ConfigService : IDisposable
     /// </summary>
     public async Task<bool> RenameCollectorAsync(string id, string newName, CancellationToken ct = default)
     {
+        using var _ = await EditScopeAsync(ct);
         if (string.IsNullOrWhiteSpace(newName)) return false;
         CollectorInstanceConfig? instance = FindById(id);
         if (instance is null) return false;
@@ -493,6 +515,7 @@ public sealed class ConfigService : IDisposable
         CancellationToken ct = default,
         IReadOnlySet<string>? secretKeys = null)
     {
+        using var _ = await EditScopeAsync(ct);
         CollectorInstanceConfig? instance = FindById(id);
         if (instance is null) return UpdateRecordOutcome.NotFound;
         if (string.IsNullOrWhiteSpace(name)) return UpdateRecordOutcome.NameRequired;
@@ -561,6 +584,7 @@ public sealed class ConfigService : IDisposable
     /// </summary>
     public async Task<bool> RemoveCollectorAsync(string id, CancellationToken ct = default)
     {
+        using var _ = await EditScopeAsync(ct);
         if (FindById(id) is null) return false;
         if (OnBeforeInstanceMutation is not null) await OnBeforeInstanceMutation(id, ct); // release the runtime first
         Collectors.RemoveAll(c => c.Id == id);
@@ -578,6 +602,7 @@ public sealed class ConfigService : IDisposable
     /// </summary>
     public async Task<bool> SetCollectorActiveAsync(string id, bool active, CancellationToken ct = default)
     {
+        using var _ = await EditScopeAsync(ct);
         CollectorInstanceConfig? instance = FindById(id);
         if (instance is null) return false;
         instance.Active = active;

@@ -6,7 +6,6 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Selravo.Pulse;
 using standin::Selravo.Stubs.Llm;
 
@@ -128,32 +127,4 @@ public static class ChatEvents
     /// <summary>The reply's text, its streamed pieces joined.</summary>
     public static string Reply(this IEnumerable<JsonObject> events)
         => string.Concat(events.OfType("text").Select(e => e["content"]!.GetValue<string>()));
-}
-
-public static class HostShutdown
-{
-    /// <summary>
-    /// A program's own Run stops the host when the application stops, and the factory stops it
-    /// again: lets the first stop end before the factory's begins.
-    /// </summary>
-    private static async Task StopApplicationAsync(IServiceProvider services)
-    {
-        var lifetime = services.GetRequiredService<IHostApplicationLifetime>();
-        var stopped = new TaskCompletionSource();
-        using (lifetime.ApplicationStopped.Register(() => stopped.TrySetResult()))
-        {
-            lifetime.StopApplication();
-            await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        }
-    }
-
-    /// <summary>Stops the program's application, then disposes the factory (<paramref name="disposeFactory"/>).</summary>
-    public static async Task StopAsync(IServiceProvider services, Func<ValueTask> disposeFactory)
-    {
-        await StopApplicationAsync(services);
-        try { await disposeFactory(); }
-        // The program's own Run disposes its host once stopped; the factory's second stop may then
-        // find it disposed. The host has stopped either way.
-        catch (ObjectDisposedException) { }
-    }
 }

@@ -70,7 +70,7 @@ public class AtlasHost : WebApplicationFactory<Program>
     {
         try
         {
-            await base.DisposeAsync();
+            await HostShutdown.StopAsync(Services, base.DisposeAsync);
         }
         finally
         {

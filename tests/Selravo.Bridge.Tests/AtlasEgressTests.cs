@@ -124,7 +124,7 @@ public sealed class AtlasServer : WebApplicationFactory<atlas::Program>
     {
         try
         {
-            await base.DisposeAsync();
+            await HostShutdown.StopAsync(Services, base.DisposeAsync);
         }
         finally
         {

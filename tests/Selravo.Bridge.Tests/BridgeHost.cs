@@ -129,7 +129,7 @@ public sealed class BridgeHost : WebApplicationFactory<Program>
     {
         try
         {
-            await base.DisposeAsync();
+            await HostShutdown.StopAsync(Services, base.DisposeAsync);
         }
         finally
         {

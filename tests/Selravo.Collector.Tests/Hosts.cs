@@ -80,7 +80,7 @@ public sealed class HistorianServer : WebApplicationFactory<historian::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        try { await base.DisposeAsync(); }
+        try { await HostShutdown.StopAsync(Services, base.DisposeAsync); }
         finally { await Loopback.DeleteAsync(Root); }
     }
 }
@@ -116,7 +116,7 @@ public sealed class CollectorServer : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
-        try { await base.DisposeAsync(); }
+        try { await HostShutdown.StopAsync(Services, base.DisposeAsync); }
         finally { await Loopback.DeleteAsync(Root); }
     }
 }

@@ -89,7 +89,7 @@ public sealed class AtlasServer : WebApplicationFactory<atlas::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        try { await base.DisposeAsync(); }
+        try { await HostShutdown.StopAsync(Services, base.DisposeAsync); }
         finally { await Loopback.DeleteAsync(Root); }
     }
 }
@@ -108,7 +108,7 @@ public sealed class HistorianServer : WebApplicationFactory<historian::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        try { await base.DisposeAsync(); }
+        try { await HostShutdown.StopAsync(Services, base.DisposeAsync); }
         finally { await Loopback.DeleteAsync(Root); }
     }
 }
@@ -139,7 +139,7 @@ public sealed class ConnectServer : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
-        try { await base.DisposeAsync(); }
+        try { await HostShutdown.StopAsync(Services, base.DisposeAsync); }
         finally { await Loopback.DeleteAsync(Root); }
     }
 }

@@ -4,8 +4,6 @@ extern alias historian;
 using System.Net;
 using System.Net.Sockets;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 
 // Hosts hand their folders and settings to the Program through environment variables, which are
 // process-wide: the test classes run one after another so that no two hosts start at once.
@@ -37,8 +35,7 @@ public class ExplorerHost : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await Folders.StopAsync(Services);
-        await base.DisposeAsync();
+        await HostShutdown.StopAsync(Services, base.DisposeAsync);
         await Folders.DeleteAsync(Root);
     }
 }
@@ -103,8 +100,7 @@ public sealed class KestrelHistorianHost : WebApplicationFactory<historian::Prog
 
     public override async ValueTask DisposeAsync()
     {
-        await Folders.StopAsync(Services);
-        await base.DisposeAsync();
+        await HostShutdown.StopAsync(Services, base.DisposeAsync);
         await Folders.DeleteAsync(Root);
     }
 }
@@ -137,8 +133,7 @@ public sealed class KestrelAtlasHost : WebApplicationFactory<atlas::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await Folders.StopAsync(Services);
-        await base.DisposeAsync();
+        await HostShutdown.StopAsync(Services, base.DisposeAsync);
         await Folders.DeleteAsync(Root);
     }
 }
@@ -166,20 +161,6 @@ internal static class Folders
             foreach (var name in all.Keys)
                 Environment.SetEnvironmentVariable(name, null);
         }
-    }
-
-    /// <summary>
-    /// Stops the Program as a signal stops it and waits until it has stopped: the factory's own
-    /// stop would otherwise run beside the one the Program's run loop starts, and the hosted
-    /// services' StopAsync would run twice at once (LicenseBreachMonitor.Dispose is not safe for that).
-    /// </summary>
-    public static async Task StopAsync(IServiceProvider services)
-    {
-        var lifetime = services.GetRequiredService<IHostApplicationLifetime>();
-        var stopped = new TaskCompletionSource();
-        using var registration = lifetime.ApplicationStopped.Register(() => stopped.TrySetResult());
-        lifetime.StopApplication();
-        await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
     }
 
     /// <summary>Deletes a host's folder, trying again briefly while its writers wind down.</summary>

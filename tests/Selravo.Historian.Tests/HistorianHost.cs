@@ -63,7 +63,7 @@ public class HistorianHost : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
+        await HostShutdown.StopAsync(Services, base.DisposeAsync);
         // The datasets' write loops may still flush once as they wind down: try again briefly.
         for (var attempt = 0; Directory.Exists(Root) && attempt < 50; attempt++)
         {

@@ -7,8 +7,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Selravo.Historian.Client;
 using Selravo.Historian.Shared;
@@ -42,24 +40,6 @@ internal static class Loopback
             foreach (var name in settings.Keys)
                 Environment.SetEnvironmentVariable(name, null);
         }
-    }
-
-    /// <summary>
-    /// Stops the Program as a signal stops it, waits until it has stopped, then disposes the factory:
-    /// the factory's own stop would otherwise run beside the one the Program's run loop starts.
-    /// </summary>
-    public static async Task StopAsync(IServiceProvider services, Func<ValueTask> dispose)
-    {
-        var lifetime = services.GetRequiredService<IHostApplicationLifetime>();
-        var stopped = new TaskCompletionSource();
-        using (lifetime.ApplicationStopped.Register(() => stopped.TrySetResult()))
-        {
-            lifetime.StopApplication();
-            await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
-        }
-        // The Program's run disposes its host once stopped; the factory's second stop may find it so.
-        try { await dispose(); }
-        catch (ObjectDisposedException) { }
     }
 
     public static async Task DeleteAsync(string root)
@@ -183,7 +163,7 @@ public sealed class HistorianServer : WebApplicationFactory<historian::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
+        await HostShutdown.StopAsync(Services, base.DisposeAsync);
         await Loopback.DeleteAsync(Root);
     }
 }
@@ -228,7 +208,7 @@ public sealed class CollectorServer : WebApplicationFactory<Program>
 
     public override async ValueTask DisposeAsync()
     {
-        await base.DisposeAsync();
+        await HostShutdown.StopAsync(Services, base.DisposeAsync);
         await Loopback.DeleteAsync(Root);
     }
 }
@@ -255,7 +235,7 @@ public sealed class AtlasServer : WebApplicationFactory<atlas::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        try { await Loopback.StopAsync(Services, base.DisposeAsync); }
+        try { await HostShutdown.StopAsync(Services, base.DisposeAsync); }
         finally { await Loopback.DeleteAsync(Root); }
     }
 }
@@ -289,7 +269,7 @@ public sealed class ConnectServer : WebApplicationFactory<connect::Program>
 
     public override async ValueTask DisposeAsync()
     {
-        try { await Loopback.StopAsync(Services, base.DisposeAsync); }
+        try { await HostShutdown.StopAsync(Services, base.DisposeAsync); }
         finally { await Loopback.DeleteAsync(Root); }
     }
 }

@@ -17,7 +17,8 @@ public static class HostShutdown
         using (lifetime.ApplicationStopped.Register(() => stopped.TrySetResult()))
         {
             lifetime.StopApplication();
-            await stopped.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            // Longer than the host's own 30-second shutdown timeout, which a slow machine may use up.
+            await stopped.Task.WaitAsync(TimeSpan.FromMinutes(2));
         }
         try { await disposeFactory(); }
         // The program's own Run disposes its host once stopped; the factory's second stop may then

@@ -38,8 +38,10 @@ public sealed class DatasetTests : IDisposable
     [Fact]
     public async Task A_block_whose_header_disagrees_with_its_name_is_refused_with_the_resource_message()
     {
+        // At the top of this hour, so that the point and its block stay in one hour whenever the test runs.
+        var now = DateTime.UtcNow;
         var dataset = await Dataset.CreateAsync(_path, NullLoggerFactory.Instance);
-        dataset!.AddTVQs("Pump.Speed", [new TVQ(DateTime.UtcNow.AddMinutes(-1), 1450.0)]);
+        dataset!.AddTVQs("Pump.Speed", [new TVQ(now.Date.AddHours(now.Hour), 1450.0)]);
         dataset.Dispose();
 
         var dataPath = Path.Combine(_path, "data");

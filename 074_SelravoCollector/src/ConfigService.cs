@@ -70,22 +70,6 @@ public sealed class ConfigService : IDisposable
     public Func<string, CancellationToken, Task>? OnBeforeInstanceMutation { get; set; }
 
     private readonly SemaphoreSlim _reloadGate = new(1, 1);
-
-    /// <summary>
-    /// Holds the reload gate over one edit: an edit changes the rows in memory before its save writes them,
-    /// and a reload landing in between (its snapshot read before the write) would put the old rows back for
-    /// the next edit to save. Such a reload stands down; the edit's own write brings the next one.
-    /// </summary>
-    private async Task<IDisposable> EditScopeAsync(CancellationToken ct)
-    {
-        await _reloadGate.WaitAsync(ct);
-        return new GateRelease(_reloadGate);
-    }
-
-    private sealed class GateRelease(SemaphoreSlim gate) : IDisposable
-    {
-        public void Dispose() => gate.Release();
-    }
     private readonly SemaphoreSlim _saveLock = new(1, 1);
 
     /// <summary>All collector instances.</summary>
@@ -180,6 +164,22 @@ public sealed class ConfigService : IDisposable
         }
 
         await RaiseConfigChangedAsync();
+    }
+
+    /// <summary>
+    /// Holds the reload gate over one edit: an edit changes the rows in memory before its save writes them,
+    /// and a reload landing in between (its snapshot read before the write) would put the old rows back for
+    /// the next edit to save. Such a reload stands down; the edit's own write brings the next one.
+    /// </summary>
+    private async Task<IDisposable> EditScopeAsync(CancellationToken ct)
+    {
+        await _reloadGate.WaitAsync(ct);
+        return new GateRelease(_reloadGate);
+    }
+
+    private sealed class GateRelease(SemaphoreSlim gate) : IDisposable
+    {
+        public void Dispose() => gate.Release();
     }
 
     public void Dispose()

@@ -69,7 +69,8 @@ public static partial class PulseEndpoints
                 : serving;
             // The issuer comes from configuration, not the request, so the advertised issuer is
             // the same whichever host the discovery document is fetched through.
-            return Results.Ok(BuildOpenIdConfiguration(serving, tokenIssuer, presented));
+            // Written by the handler library's own serializer, which the services' OpenID Connect handler reads.
+            return Results.Text(OpenIdConnectConfiguration.Write(BuildOpenIdConfiguration(serving, tokenIssuer, presented)), "application/json");
         });
     }
 

@@ -5,6 +5,7 @@ using Selravo.Core.Agent.Abstractions;
 using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.Tools;
 using Selravo.Core.Agent.UiMap;
+using Selravo.Core.Certificates;
 using Selravo.Core.Configuration;
 using Selravo.Core.Host;
 using Selravo.Core.Host.Plugins;
@@ -71,7 +72,8 @@ builder.Services.AddSerilog();
 
 builder.AddStarterShutdownSignal();
 builder.AddSelravoKestrelLimits();
-builder.AddSelravoCertificateManagement(certificatesPath, Component);
+builder.AddSelravoCertificateManagement(
+    Path.Combine(certificatesPath, SelravoCertificateManager.GeneratedCertificateFileName), Component, Path.Combine(settingsDirectory, ExplorerConfigTemplates.Settings));
 builder.AddExplorerAuth();
 
 var services = builder.Services;

@@ -14,6 +14,7 @@ using Selravo.Core.Agent;
 using Selravo.Core.Agent.Abstractions;
 using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.UiMap;
+using Selravo.Core.Certificates;
 using Selravo.Core.Configuration;
 using Selravo.Core.Configuration.Abstractions;
 using Selravo.Core.Host;
@@ -62,7 +63,8 @@ AtlasClientFactory.ReportUnreadableMode(configuration, Log.Logger, preparedSetti
 
 builder.AddStarterShutdownSignal();
 builder.AddSelravoKestrelLimits();
-builder.AddSelravoCertificateManagement(certificatesPath, Component);
+builder.AddSelravoCertificateManagement(
+    Path.Combine(certificatesPath, SelravoCertificateManager.GeneratedCertificateFileName), Component, preparedSettings.Path);
 builder.AddBridgeAuth();
 
 var services = builder.Services;

@@ -28,6 +28,7 @@ using Selravo.Core.Agent;
 using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.UiMap;
 using Selravo.Core.API.I3x.Subscriptions;
+using Selravo.Core.Certificates;
 using Selravo.Core.Configuration;
 using Selravo.Core.Host;
 using Selravo.Core.Logging.Sinks;
@@ -70,7 +71,8 @@ builder.Services.AddSerilog();
 
 builder.AddStarterShutdownSignal();
 builder.AddSelravoKestrelLimits();
-builder.AddSelravoCertificateManagement(certificatesPath, Component);
+builder.AddSelravoCertificateManagement(
+    Path.Combine(certificatesPath, SelravoCertificateManager.GeneratedCertificateFileName), Component, settings.Path);
 builder.AddAtlasAuth();
 
 var services = builder.Services;

@@ -172,7 +172,8 @@ public static class SelravoCertificateStore
     /// <summary>
     /// Puts <paramref name="root"/> among the operating system's trusted roots, as far as
     /// <paramref name="mode"/> allows. <see cref="OsTrustInstallMode.Auto"/> writes the machine store
-    /// on Windows and leaves the Linux system store, which takes root, alone;
+    /// on Windows and, on Linux, leaves the system store, which takes root, alone and trusts the root
+    /// in the current user's store instead;
     /// <see cref="OsTrustInstallMode.Always"/> writes both and throws when it cannot.
     /// </summary>
     /// <param name="root">The root certificate (public part only).</param>
@@ -207,7 +208,13 @@ public static class SelravoCertificateStore
         if (OperatingSystem.IsLinux())
         {
             if (mode == OsTrustInstallMode.Auto)
+            {
+                // The current user's Root store needs no root, and .NET's chain building honours it.
+                using var userRoots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+                userRoots.Open(OpenFlags.ReadWrite);
+                userRoots.Add(root);
                 return OsTrustInstallOutcome.ProcessStoreOnly;
+            }
 
             if (!Environment.IsPrivilegedProcess)
                 throw new UnauthorizedAccessException("Installing into the system trust store needs root.");

@@ -23,6 +23,9 @@ namespace Selravo.Core.Certificates;
 /// </summary>
 public static class SelravoCertificateManager
 {
+    /// <summary>The file name of the certificate a host generates and serves, in its Certificates folder.</summary>
+    public const string GeneratedCertificateFileName = "selravo-generated.pfx";
+
     private static readonly object _certificateLock = new();
     private static X509Certificate2? _pulseCertificate;
 

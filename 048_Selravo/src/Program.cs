@@ -3,6 +3,7 @@ using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.UiMap;
 using Selravo.Core.API.Compression;
 using Selravo.Core.API.I3x.Subscriptions;
+using Selravo.Core.Certificates;
 using Selravo.Core.Configuration;
 using Selravo.Core.Host;
 using Selravo.Core.Metrics;
@@ -45,7 +46,8 @@ var certificatesPath = SelravoPathResolver.Resolve(configuration["Certificates"]
 
 builder.AddStarterShutdownSignal();
 builder.AddSelravoKestrelLimits();
-builder.AddSelravoCertificateManagement(certificatesPath, Component);
+builder.AddSelravoCertificateManagement(
+    Path.Combine(certificatesPath, SelravoCertificateManager.GeneratedCertificateFileName), Component, settingsFile.Path);
 builder.AddHistorianAuth();
 builder.AddPgWireServer();
 

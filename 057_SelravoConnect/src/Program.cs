@@ -11,6 +11,7 @@ using Selravo.Core.Activity;
 using Selravo.Core.Agent;
 using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.UiMap;
+using Selravo.Core.Certificates;
 using Selravo.Core.Configuration;
 using Selravo.Core.Host;
 using Selravo.Core.Host.Plugins;
@@ -53,7 +54,8 @@ builder.Services.AddSerilog();
 
 builder.AddStarterShutdownSignal();
 builder.AddSelravoKestrelLimits();
-builder.AddSelravoCertificateManagement(certificatesPath, Component);
+builder.AddSelravoCertificateManagement(
+    Path.Combine(certificatesPath, SelravoCertificateManager.GeneratedCertificateFileName), Component, Path.Combine(settingsDirectory, ConnectorConfigTemplates.Settings));
 builder.AddConnectorAuth();
 
 var services = builder.Services;

@@ -13,6 +13,7 @@ using Selravo.Core.Agent;
 using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.Tools;
 using Selravo.Core.Agent.UiMap;
+using Selravo.Core.Certificates;
 using Selravo.Core.Configuration;
 using Selravo.Core.Host;
 using Selravo.Core.Host.Plugins;
@@ -93,7 +94,8 @@ builder.Services.AddSerilog();
 
 builder.AddStarterShutdownSignal();
 builder.AddSelravoKestrelLimits();
-builder.AddSelravoCertificateManagement(certificatesPath, Component);
+builder.AddSelravoCertificateManagement(
+    Path.Combine(certificatesPath, SelravoCertificateManager.GeneratedCertificateFileName), Component, settingsPath);
 builder.AddCollectorAuth();
 
 var services = builder.Services;

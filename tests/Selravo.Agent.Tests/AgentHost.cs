@@ -15,10 +15,10 @@ using standin::Selravo.Stubs.Llm;
 namespace Selravo.Agent.Tests;
 
 /// <summary>
-/// Pulse's own Program on loopback ports (its agent reaches its own Gage proxy over HTTP, as any
-/// host's does), with the LLM stand-in on a loopback port of its own as the upstream of two Gage
-/// providers: <c>standin/chat</c> on the Anthropic wire (the default model) and
-/// <c>standin-openai/chat</c> on the OpenAI-compatible wire.
+/// Pulse's own Program on loopback ports, HTTPS with its own certificate (its agent reaches its own
+/// Gage proxy there, trusting its own root), with the LLM stand-in on a loopback port of its own as
+/// the upstream of two Gage providers: <c>standin/chat</c> on the Anthropic wire (the default model)
+/// and <c>standin-openai/chat</c> on the OpenAI-compatible wire.
 /// </summary>
 public sealed class AgentHost : WebApplicationFactory<Program>, IAsyncLifetime
 {
@@ -27,6 +27,7 @@ public sealed class AgentHost : WebApplicationFactory<Program>, IAsyncLifetime
 
     public string Root { get; } = Directory.CreateTempSubdirectory("selravo-agent-").FullName;
     public int HttpPort { get; } = FreeLoopbackPort();
+    public int HttpsPort { get; } = FreeLoopbackPort();
     private readonly WebApplication _standIn;
     private readonly Dictionary<string, string?> _settings;
 
@@ -36,9 +37,7 @@ public sealed class AgentHost : WebApplicationFactory<Program>, IAsyncLifetime
         _settings = new Dictionary<string, string?>
         {
             ["Kestrel__Endpoints__Http__Url"] = $"http://127.0.0.1:{HttpPort}",
-            ["Kestrel__Endpoints__Https__Url"] = $"http://127.0.0.1:{FreeLoopbackPort()}",
-            ["Gage__SelfAddress"] = $"http://127.0.0.1:{HttpPort}",
-            ["Cert__Enabled"] = "false",
+            ["Kestrel__Endpoints__Https__Url"] = $"https://127.0.0.1:{HttpsPort}",
         };
         foreach (var folder in new[] { "Settings", "Config", "Data", "Logs", "Certificates" })
             _settings[folder] = Path.Combine(Root, folder);

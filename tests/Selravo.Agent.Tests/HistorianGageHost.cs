@@ -12,25 +12,33 @@ namespace Selravo.Agent.Tests;
 /// <summary>
 /// The Historian's own Program in the test host, its Gage host wired to the Pulse of
 /// <paramref name="pulse"/> (sign-in on unless told otherwise, its seeded client credentials), its
-/// folders in a temp folder of its own.
+/// folders in a temp folder of its own. With <c>tls</c>, it reaches Pulse over HTTPS, manages its
+/// certificate and listens on loopback ports of its own, HTTPS among them.
 /// </summary>
 public sealed class HistorianGageHost : WebApplicationFactory<historian::Program>
 {
     public string Root { get; } = Directory.CreateTempSubdirectory("selravo-agent-historian-").FullName;
+    public int HttpsPort { get; } = AgentHost.FreeLoopbackPort();
 
-    public HistorianGageHost(AgentHost pulse, string clientSecret, bool authEnabled = true)
+    public HistorianGageHost(AgentHost pulse, string clientSecret, bool authEnabled = true, bool tls = false)
     {
         var settings = new Dictionary<string, string?>
         {
             ["Pulse__Host"] = "127.0.0.1",
-            ["Pulse__Port"] = pulse.HttpPort.ToString(),
-            ["Pulse__UseTls"] = "false",
+            ["Pulse__Port"] = (tls ? pulse.HttpsPort : pulse.HttpPort).ToString(),
+            ["Pulse__UseTls"] = tls ? "true" : "false",
             ["Pulse__Auth__Enabled"] = authEnabled ? "true" : "false",
             ["Pulse__Auth__ClientId"] = "Historian",
             ["Pulse__Auth__ClientSecret"] = clientSecret,
-            ["Pulse__Cert__Enabled"] = "false",
+            ["Pulse__Cert__Enabled"] = tls ? "true" : "false",
             ["Pulse__Gage__Enabled"] = "true",
         };
+        if (tls)
+        {
+            settings["Kestrel__Endpoints__Http__Url"] = $"http://127.0.0.1:{AgentHost.FreeLoopbackPort()}";
+            settings["Kestrel__Endpoints__Https__Url"] = $"https://127.0.0.1:{HttpsPort}";
+            UseKestrel();
+        }
         foreach (var folder in new[] { "Settings", "Data", "Logs", "Certificates" })
             settings[folder] = Path.Combine(Root, folder);
         foreach (var (name, value) in settings)

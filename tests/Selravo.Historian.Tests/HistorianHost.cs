@@ -34,7 +34,7 @@ public class HistorianHost : WebApplicationFactory<Program>
             // settings.config names 4511/4512; both endpoints move to free loopback ports.
             HttpPort = FreeLoopbackPort();
             settings["Kestrel__Endpoints__Http__Url"] = $"http://127.0.0.1:{HttpPort}";
-            settings["Kestrel__Endpoints__Https__Url"] = $"http://127.0.0.1:{FreeLoopbackPort()}";
+            settings.TryAdd("Kestrel__Endpoints__Https__Url", $"http://127.0.0.1:{FreeLoopbackPort()}");
             UseKestrel();
         }
 
@@ -75,6 +75,23 @@ public class HistorianHost : WebApplicationFactory<Program>
 
 /// <summary>The Program on loopback ports, for clients that open their own connections.</summary>
 public sealed class KestrelHistorianHost() : HistorianHost(new Dictionary<string, string?>(), kestrel: true);
+
+/// <summary>The Program on loopback ports with its certificate managed: HTTPS on a free port.</summary>
+public sealed class TlsHistorianHost : HistorianHost
+{
+    public TlsHistorianHost() : this(FreeLoopbackPort()) { }
+
+    private TlsHistorianHost(int port) : base(new Dictionary<string, string?>
+    {
+        ["Pulse__Cert__Enabled"] = "true",
+        ["Kestrel__Endpoints__Https__Url"] = $"https://127.0.0.1:{port}",
+    }, kestrel: true)
+    {
+        HttpsPort = port;
+    }
+
+    public int HttpsPort { get; }
+}
 
 /// <summary>The Program with its PostgreSQL wire server switched on, on a free port.</summary>
 public sealed class PgWireHistorianHost : HistorianHost

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -245,6 +246,23 @@ public sealed class HistorianJobTests(HistorianHost host) : IClassFixture<Histor
         var licence = await _client.GetFromJsonAsync<JsonObject>("/app/license");
         Assert.False(licence!["licensed"]!.GetValue<bool>());
         Assert.True(licence["defaultTier"]!["inGrace"]!.GetValue<bool>());
+    }
+
+    [Fact]
+    public async Task The_HTTPS_port_serves_the_certificate_the_Historian_made_for_itself()
+    {
+        await using var historian = new TlsHistorianHost();
+        X509Certificate2? served = null;
+        using var client = new HttpClient(new SocketsHttpHandler
+        {
+            SslOptions = { RemoteCertificateValidationCallback = (_, certificate, _, _) => (served = new X509Certificate2(certificate!)) is not null },
+        });
+
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"https://127.0.0.1:{historian.HttpsPort}/api/datasets")).StatusCode);
+        var file = Path.Combine(historian.Root, "Certificates", "selravo-generated.pfx");
+        using var made = X509CertificateLoader.LoadPkcs12FromFile(file, File.ReadAllText(file + ".password"));
+        Assert.Equal(made.Thumbprint, served!.Thumbprint);
+        Assert.Equal(served.Subject, served.Issuer);
     }
 
     private async Task Write(string dataset, string tag, DateTime t, double v)

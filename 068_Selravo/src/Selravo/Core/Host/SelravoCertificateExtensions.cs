@@ -65,10 +65,15 @@ public static class SelravoCertificateExtensions
     /// <param name="componentName">
     /// Component identifier used to look up the bootstrap Pulse address.
     /// </param>
+    /// <param name="settingsFilePath">
+    /// The host's settings file; when given, a self-signed certificate is made at
+    /// <paramref name="certificatePath"/> before it is first loaded, if none valid is there.
+    /// </param>
     public static WebApplicationBuilder AddSelravoCertificateManagement(
         this WebApplicationBuilder builder,
         string certificatePath,
-        string componentName = "Component")
+        string componentName = "Component",
+        string? settingsFilePath = null)
     {
         ArgumentNullException.ThrowIfNull(builder);
         // Returns the builder unchanged when management is off, so calling this is harmless for
@@ -86,6 +91,9 @@ public static class SelravoCertificateExtensions
             // The password location is resolved from the final service configuration, which
             // already includes the blank overrides added above.
             var password = SelravoCertificateStore.ResolvePasswordPath(certificatePath, config);
+            if (settingsFilePath is not null)
+                SelravoCertificateManager.EnsureValidCertificateExists(
+                    config, sp.GetRequiredService<ILoggerFactory>(), certificatePath, settingsFilePath, componentName);
             var reloadService = new SelravoCertificateReloadService(sp.GetRequiredService<ILoggerFactory>());
             reloadService.Initialize(certificatePath, password);
 

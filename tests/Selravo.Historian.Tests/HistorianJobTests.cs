@@ -227,6 +227,16 @@ public sealed class HistorianJobTests(HistorianHost host) : IClassFixture<Histor
     }
 
     [Fact]
+    public async Task The_i3x_object_types_are_found_under_the_advertised_namespace()
+    {
+        var namespaces = await _client.GetFromJsonAsync<JsonObject>("/i3x/v1/namespaces");
+        var uri = namespaces!["result"]!.AsArray().Single()!["uri"]!.GetValue<string>();
+
+        var types = await _client.GetFromJsonAsync<JsonObject>($"/i3x/v1/objecttypes?namespaceUri={Uri.EscapeDataString(uri)}");
+        Assert.NotEmpty(types!["result"]!.AsArray());
+    }
+
+    [Fact]
     public async Task The_app_back_end_reports_the_user_the_instance_and_the_licence()
     {
         // With authentication off the caller is the local user.

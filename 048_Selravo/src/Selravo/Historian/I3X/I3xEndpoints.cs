@@ -125,7 +125,7 @@ public static class I3xEndpoints
         {
             new()
             {
-                Uri = "https://vendor.example/historian",
+                Uri = I3xHelpers.SelravoNamespace,
                 DisplayName = "Selravo Historian"
             }
         };
@@ -217,7 +217,7 @@ public static class I3xEndpoints
         var datasets = datasetsResult.Value.AsEnumerable();
 
         // Filter by namespace if specified (namespace = dataset name in historian)
-        if (!string.IsNullOrEmpty(namespaceUri) && namespaceUri != "https://vendor.example/historian")
+        if (!string.IsNullOrEmpty(namespaceUri) && namespaceUri != I3xHelpers.SelravoNamespace)
         {
             datasets = datasets.Where(d => d.Name == namespaceUri);
         }

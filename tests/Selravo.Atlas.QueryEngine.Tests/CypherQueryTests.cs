@@ -48,6 +48,13 @@ public sealed class CypherQueryTests
     }
 
     [Fact]
+    public void A_list_comprehension_reads_the_built_in_properties_of_its_elements()
+    {
+        var types = (IEnumerable<object?>)_queries.Execute("MATCH (p:Pump) WITH collect(p) AS ps RETURN [x IN ps | x.typeId]").Data[0][0]!;
+        Assert.Equal(Enumerable.Repeat<object?>("urn:test:Pump", 4), types);
+    }
+
+    [Fact]
     public void A_syntax_error_is_reported_as_the_engines_error()
     {
         Assert.Throws<CypherSyntaxException>(() => _queries.Execute("MATCH (n:Pump) RETURN n.name LIMT 3"));

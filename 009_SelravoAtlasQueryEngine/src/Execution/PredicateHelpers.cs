@@ -123,7 +123,7 @@ internal static class ListComprehensionHelper
                 return ctx.ResolvePropertyAsync(entityId, compId).GetAwaiter().GetResult();
             }
 
-            return null;
+            return PropertyAccessHelper.GetVirtualProperty(new Row(1) { [0] = element }, ctx, 0, propertyName);
         }
 
         return element.GetType().GetProperty(propertyName)?.GetValue(element);

@@ -120,6 +120,27 @@ public sealed class ConnectJobTests(Stack stack)
     }
 
     [Fact]
+    public async Task The_connection_check_shows_a_reachable_connector_connected_and_an_unreachable_one_retrying()
+    {
+        await using var server = new ReadingsServer();
+        var (reachable, _) = await DeployAsync("IETF.Http", "Reachable", HttpSettings(server), i => i + "/readings");
+        var deadSettings = HttpSettings(server);
+        deadSettings["BaseUrl"] = $"http://127.0.0.1:{Loopback.FreePort()}";
+        var (unreachable, _) = await DeployAsync("IETF.Http", "Unreachable", deadSettings, i => i + "/readings");
+
+        JsonObject StatusOf(JsonArray list, string id) => list.Single(c => c!["id"]!.GetValue<string>() == id)!["status"]!.AsObject();
+        await Loopback.Until(async () =>
+        {
+            var list = (await _connect.GetFromJsonAsync<JsonArray>("/app/connectors"))!;
+            var (up, down) = (StatusOf(list, reachable), StatusOf(list, unreachable));
+            return up["overall"]!.GetValue<string>() == "Running" && up["connection"]?.GetValue<string>() == "Connected"
+                && down["connection"]?.GetValue<string>() == "Retrying" && down["connectionReason"] is not null ? list : null;
+        }, 20, "the connection checks to land in the connector list");
+        await _connect.DeleteAsync($"/app/connectors/{reachable}");
+        await _connect.DeleteAsync($"/app/connectors/{unreachable}");
+    }
+
+    [Fact]
     public async Task The_host_glue_answers_who_is_signed_in_keeps_logins_local_and_records_activity()
     {
         var me = (await _connect.GetFromJsonAsync<JsonObject>("/app/me"))!;

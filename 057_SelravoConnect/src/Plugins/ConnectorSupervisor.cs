@@ -52,6 +52,7 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
         _inProcessModulesByType = new(StringComparer.Ordinal);
     private readonly PluginInstanceRegistry<PluginInstanceRecord> _instances;
     readonly PluginRuntimeStore _runtime;
+    private readonly PluginConnectionMonitor _connectionMonitor;
     private readonly IConnectorDeployer _deployer;
     readonly ConcurrentDictionary<string, byte>
         _instancesNeedingSnapshotRebuild = new(StringComparer.Ordinal);
@@ -141,6 +142,7 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
         // #1559). Owned by PluginRuntimeStore.
         _runtime = new PluginRuntimeStore(retryPolicy);
         _instances = instances ?? new(r => r.Binding);
+        _connectionMonitor = new PluginConnectionMonitor(_runtime, LiveInstances, log: loggerFactory.CreateLogger<PluginConnectionMonitor>());
         PluginHostOptions effective = new()
         {
             PluginsPath = _options.PluginsPath,
@@ -563,7 +565,7 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
 
     /// <summary>
     /// Initializes the plugin engine, runs the first reconcile, starts the
-    /// retry pump, and arms <see cref="ChangeToken.OnChange"/> on the
+    /// connection monitor and the retry pump, and arms <see cref="ChangeToken.OnChange"/> on the
     /// configuration's reload token so every configuration change resets
     /// the retry schedules and runs a reconcile pass.
     /// </summary>
@@ -579,6 +581,7 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
             ct => ReconcileUnderLockAsync(ct),
             cancellationToken).ConfigureAwait(false);
 
+        _connectionMonitor.Start();
         _retryPump = RetryPumpAsync(
             CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token, cancellationToken).Token);
 
@@ -1220,6 +1223,7 @@ public sealed class ConnectorSupervisor : IAsyncDisposable
         _disposed = true;
 
         _configChangeSubscription?.Dispose();
+        await _connectionMonitor.DisposeAsync().ConfigureAwait(false);
 
         await _lifetime.CancelAsync().ConfigureAwait(false);
         if (_retryPump is not null)

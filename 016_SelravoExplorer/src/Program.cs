@@ -125,11 +125,13 @@ app.MapAppEndpoints(configuration);
 var appHub = app.MapHub<AppHub>("/app/subscribe");
 var logHub = app.MapHub<SelravoLogHub>(ExplorerLogStream.HubRoute);
 var logHistory = app.MapSelravoLogs(ExplorerLogStream.HistoryRoute).ExcludeFromDescription();
+var activity = app.MapSelravoActivity().ExcludeFromDescription();
 if (authEnabled)
 {
     appHub.RequireAuthorization("UiAccess");
     logHub.RequireAuthorization("UiAccess");
     logHistory.RequireAuthorization("UiAccess");
+    activity.RequireAuthorization("UiAccess");
     app.MapSelravoAgentEndpoints(
         standard => standard.RequireAuthorization("UiAccess"),
         authoring => authoring.RequireAuthorization("UiAdministratorAccess"));

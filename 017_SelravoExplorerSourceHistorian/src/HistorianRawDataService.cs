@@ -22,7 +22,7 @@ namespace Selravo.Explorer.Source.Historian;
 /// </para>
 /// <para>
 /// Fetch strategy per distinct dataset: one preceding-boundary probe (start − 10 ms .. start)
-/// for all of that dataset's items plus one closed-range [start..end] read for the same items.
+/// for all of that dataset's items plus one [start, end) range read for the same items.
 /// The boundary probe is awaited before the range read. Values are type-faithful
 /// (double? / string?).
 /// </para>
@@ -73,7 +73,7 @@ internal sealed class HistorianRawDataService : ICanReadRaw
     }
 
     /// <summary>
-    /// Probe the preceding boundary and read the closed range for a dataset and all its items.
+    /// Probe the preceding boundary and read the range for a dataset and all its items.
     /// </summary>
     private async Task<DatasetData> FetchDatasetAsync(
         Selravo.Historian.Client.Client client,
@@ -93,7 +93,7 @@ internal sealed class HistorianRawDataService : ICanReadRaw
                 .GetDataAsync(dataset, items, start - BoundaryProbe, start, cancellationToken: ct)
                 .ConfigureAwait(false);
 
-            // [start, end] closed range.
+            // [start, end) range.
             var inRange = await client
                 .GetDataAsync(dataset, items, start, end, cancellationToken: ct)
                 .ConfigureAwait(false);
@@ -115,13 +115,13 @@ internal sealed class HistorianRawDataService : ICanReadRaw
     }
 
     /// <summary>
-    /// Shared artifact for one dataset: its boundary probe and closed range.
+    /// Shared artifact for one dataset: its boundary probe and range read.
     /// </summary>
     private sealed record DatasetData(TVQsResponse Boundary, TVQsResponse InRange);
 
     /// <summary>
     /// Lazily stream one item from its dataset's shared fetch: first the nearest point at or
-    /// before start from the boundary probe, then the closed range without points exactly at start.
+    /// before start from the boundary probe and range read, then the range after start.
     /// </summary>
     private static async IAsyncEnumerable<TVQBase> StreamPointsAsync(
         Task<DatasetData> datasetFetch,
@@ -134,8 +134,10 @@ internal sealed class HistorianRawDataService : ICanReadRaw
         // stream of that dataset.
         var data = await datasetFetch.ConfigureAwait(false);
 
-        // Boundary candidates: the probe's points for this item at or before start.
-        var preceding = data.Boundary.Tags
+        // Boundary candidates: the probe's and the range read's points for this item at or before
+        // start. The range read is [start, end) and leads with the value in force at start, which
+        // is the sample at start when there is one.
+        var preceding = data.Boundary.Tags.Concat(data.InRange.Tags)
             .Where(e => e.TagInfo.Name == item)
             .SelectMany(e => e.Data)
             .Where(tvq => tvq.Timestamp <= start)
@@ -146,9 +148,8 @@ internal sealed class HistorianRawDataService : ICanReadRaw
         // unless it already lies exactly at start.
         if (preceding.Count > 0)
         {
-            // The probe covers start − 10 ms .. start, so the latest point may precede start by up
-            // to 10 ms. For example, a point at start − 3 ms is emitted at start and flagged as a
-            // boundary point.
+            // The latest point may precede start. For example, a point at start − 3 ms is emitted
+            // at start and flagged as a boundary point.
             var last = preceding[^1];
             var exactAtStart = last.Timestamp == start;
             // The timestamp is moved to start, so the first point never falls before the requested
@@ -156,7 +157,7 @@ internal sealed class HistorianRawDataService : ICanReadRaw
             yield return ToBaseAt(last, start, boundary: !exactAtStart);
         }
 
-        // Stream the closed range.
+        // Stream the range after start.
         foreach (var tagData in data.InRange.Tags.Where(e => e.TagInfo.Name == item))
         {
             foreach (var tvq in tagData.Data)
@@ -164,10 +165,9 @@ internal sealed class HistorianRawDataService : ICanReadRaw
                 // Cancellation is checked per point because the shared fetch has already finished
                 // and the loop does no other awaits.
                 ct.ThrowIfCancellationRequested();
-                // Points exactly at start are skipped here because the boundary step already
-                // emitted the probe's point at start. If the probe returned nothing for this item,
-                // a range point at start is dropped as well.
-                if (tvq.Timestamp == start)
+                // Points at or before start are skipped here because the boundary step already
+                // emitted the latest of them at start.
+                if (tvq.Timestamp <= start)
                 {
                     continue; // already emitted as boundary
                 }

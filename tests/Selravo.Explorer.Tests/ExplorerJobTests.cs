@@ -118,6 +118,22 @@ public sealed class ExplorerJobTests(ExplorerHost host) : IClassFixture<Explorer
     }
 
     [Fact]
+    public async Task A_sources_deploy_is_listed_in_the_activity_history()
+    {
+        var create = await _client.PostAsJsonAsync("/app/sources",
+            new { type = HistorianType, name = "Recorded historian", details = HistorianDetails(KestrelHistorianHost.FreeLoopbackPort()) });
+        var id = (await create.Content.ReadFromJsonAsync<JsonObject>())!["i"]!.GetValue<string>();
+
+        // The source deploys in the background: read the history until its event shows.
+        var deadline = DateTime.UtcNow.AddSeconds(15);
+        while (!(await _client.GetFromJsonAsync<JsonArray>("/app/activity"))!.Any(e => e!["entity"]!["id"]!.GetValue<string>() == id))
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The source's deploy never showed in the activity history.");
+            await Task.Delay(100);
+        }
+    }
+
+    [Fact]
     public async Task A_source_with_an_unknown_auth_mode_or_no_type_is_refused_naming_the_field()
     {
         var badMode = await _client.PostAsJsonAsync("/app/sources",

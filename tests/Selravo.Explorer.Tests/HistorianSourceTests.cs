@@ -58,6 +58,27 @@ public sealed class HistorianSourceTests(KestrelHistorianHost historian, Explore
     }
 
     [Fact]
+    public async Task A_raw_csv_export_opens_with_the_sample_at_its_start()
+    {
+        var start = await WriteAsync("Raw", "Pressure", 10, 11);
+        var sourceId = await AddSourceAsync("Raw historian");
+        var reference = Trends.Reference(sourceId, "Raw", "Pressure");
+
+        // The window opens on the second sample: its row carries 11, not the 10 in force before it.
+        var from = start.AddMinutes(1);
+        var export = new
+        {
+            headers = new[] { new { id = "c1", title = "Pressure", r = reference } },
+            requests = new[] { new { r = new[] { reference }, start = from, end = from.AddMinutes(1) } },
+        };
+        // The source deploys in the background: wait until it serves the window, then export it.
+        await ReadDataAsync(from, from.AddMinutes(1), reference, points: 100);
+        var csv = await (await _explorer.PostAsJsonAsync("/app/table/export/csv", export)).Content.ReadAsStringAsync();
+
+        Assert.Equal($"Timestamp,Pressure\n{from:yyyy-MM-dd HH:mm:ss.fff},11\n", csv.ReplaceLineEndings("\n"));
+    }
+
+    [Fact]
     public async Task The_historian_sources_nodes_are_browsed_and_its_connection_is_tested()
     {
         await WriteAsync("Browsed", "Pump.Speed", 1);

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json.Nodes;
 using Google.Protobuf;
@@ -64,6 +65,21 @@ public sealed class PluginJobTests(CollectorFixture fixture)
 
         var flow = await fixture.HistorianDataUntilAsync("MqttJob", "Flow", v => v.Count > 0);
         Assert.Equal((12.5, (byte)64, time), (Convert.ToDouble(flow.Single().Value), flow.Single().Quality, flow.Single().Timestamp));
+    }
+
+    [Fact]
+    public async Task An_MQTT_tag_whose_name_holds_slashes_is_read_back_from_the_preview_by_its_name()
+    {
+        var settings = JsonNode.Parse($$"""
+            {"Host":"127.0.0.1","Port":{{fixture.Broker.Port}},"Subscriptions":[{"Topics":["preview/#"],"Type":"Simple"}]}
+            """)!;
+        var id = await fixture.StartCollectorAsync("MQTT", "MQTT preview", settings, "MqttPreview");
+        using (var publisher = await fixture.Broker.ClientAsync())
+            await Publish(publisher, "preview/line1/temp", "21.5");
+
+        await fixture.PreviewUntilAsync(id, p => p.ContainsKey("preview/line1/temp"));
+        var tag = await fixture.Api.GetFromJsonAsync<JsonObject>($"/app/collectors/{id}/preview/tags/{Uri.EscapeDataString("preview/line1/temp")}");
+        Assert.Equal(("preview/line1/temp", "21.5"), (tag!["name"]!.GetValue<string>(), tag["entries"]![0]!["value"]!.GetValue<string>()));
     }
 
     [Fact]

@@ -19,10 +19,11 @@ public sealed class RuleTests(CollectorFixture fixture)
         var created = await Api.PostAsJsonAsync("/app/collectors", new { type = "Telegraf", name = "Rules" });
         var id = (await created.Content.ReadFromJsonAsync<JsonObject>())!["id"]!.GetValue<string>();
 
-        // No type, a taken name (in any case), a change of type, a blank name.
+        // No type, a type no plug-in serves, a taken name (in any case), a change of type, a blank name.
         var untyped = await Api.PostAsJsonAsync("/app/collectors", new { type = " ", name = "Untyped" });
         Assert.Equal(HttpStatusCode.BadRequest, untyped.StatusCode);
         Assert.Equal("type", (await untyped.Content.ReadFromJsonAsync<JsonObject>())!["field"]!.GetValue<string>());
+        Assert.Equal(HttpStatusCode.BadRequest, (await Api.PostAsJsonAsync("/app/collectors", new { type = "NoSuch", name = "Unloaded" })).StatusCode);
         Assert.Equal(HttpStatusCode.Conflict, (await Api.PostAsJsonAsync("/app/collectors", new { type = "Telegraf", name = "RULES" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Api.PutAsJsonAsync($"/app/collectors/{id}", new { name = "Rules", description = "", type = "MQTT" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Api.PutAsJsonAsync($"/app/collectors/{id}", new { name = " ", description = "" })).StatusCode);

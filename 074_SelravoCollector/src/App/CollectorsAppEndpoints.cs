@@ -66,7 +66,7 @@ public static class CollectorsAppEndpoints
             if (denied != null) return denied;
 
             // Missing, empty, or not a loaded plugin type.
-            IResult? refused = PluginTypeRule.RefuseCreate(body?.Type);
+            IResult? refused = PluginTypeRule.RefuseCreate(plugins, body?.Type);
             // The lines below use body and body.Type without a null check. They depend on this
             // refusal being returned for a null body or type.
             if (refused != null) return refused;
@@ -303,6 +303,9 @@ public static class CollectorsAppEndpoints
         // GET /collectors/{id}/preview/tags/{tagname} — all TVQ buffered for a tag
         RouteHandlerBuilder previewTag = group.MapGet("/collectors/{id}/preview/tags/{tagname}", (string id, string tagname, [FromServices] CollectorSupervisor manager) =>
         {
+            // Routing decodes the path but leaves "%2F" as is: the '/' in MQTT and Sparkplug B tag
+            // names is restored here.
+            tagname = tagname.Replace("%2F", "/", StringComparison.OrdinalIgnoreCase);
             CollectorInstance? instance = manager.Instances.FirstOrDefault(i => i.Id == id);
             // An unknown id or tag gives 200 with count 0. The empty fallback takes the type that
             // GetPreviewBufferForTag returns.

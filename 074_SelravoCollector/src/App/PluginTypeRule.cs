@@ -10,9 +10,9 @@ internal static class PluginTypeRule
     internal const string RequiredMessage = "A plugin type is required. It is set when the instance is added and cannot be changed later.";
     internal const string ChangeMessage = "The plugin type cannot be changed. Remove the instance and add it again with the plugin you want.";
 
-    /// <summary>A blank type on add is refused with 400.</summary>
-    internal static IResult? RefuseCreate(string? type) =>
-        string.IsNullOrWhiteSpace(type) ? ToResult(RequiredMessage) : null;
+    /// <summary>A blank type on add, or one no loaded plugin serves, is refused with 400.</summary>
+    internal static IResult? RefuseCreate(PluginService plugins, string? type) =>
+        plugins.TryGetModule(type) is null ? ToResult(RequiredMessage) : null;
 
     /// <summary>
     /// An update passes when it omits the type or no stored record exists; only a type differing

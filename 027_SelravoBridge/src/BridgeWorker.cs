@@ -83,8 +83,8 @@ public sealed class BridgeWorker : BackgroundService
     /// <summary>Running consumers keyed by (plugin instance id, subscription key).</summary>
     private readonly Dictionary<(string Instance, string Sub), SubConsumer> _consumers = new();
 
-    /// <summary>Plugin instances whose dispatcher has been started (and not yet stopped).</summary>
-    private readonly HashSet<string> _pumpedInstances = new(StringComparer.Ordinal);
+    /// <summary>Plugin instances whose dispatcher has been started (and not yet stopped), with the target it sends through.</summary>
+    private readonly Dictionary<string, IEgressTarget> _pumpedInstances = new(StringComparer.Ordinal);
 
     public BridgeWorker(
         BridgeSupervisor manager,
@@ -195,9 +195,9 @@ public sealed class BridgeWorker : BackgroundService
             // same desired set.
             var instances = _manager.GetInstances();
 
-            // Instance ids compare ordinally, which matches the ordinal HashSet used for
+            // Instance ids compare ordinally, which matches the ordinal dictionary used for
             // _pumpedInstances.
-            var desiredInstanceIds = instances.Select(i => i.Id).ToHashSet(StringComparer.Ordinal);
+            var desiredTargets = instances.ToDictionary(i => i.Id, i => i.Target, StringComparer.Ordinal);
 
             // Desired: one consumer per (instance id, subscription key); desired worlds fall out of it.
             var desiredConsumers = new Dictionary<(string, string), (string InstanceId, EgressSubscription Sub)>();
@@ -226,16 +226,17 @@ public sealed class BridgeWorker : BackgroundService
                 }
             }
 
-            // Phase 2 — retire the outputs whose instance is gone.
-            foreach (var instanceId in _pumpedInstances.ToArray())
+            // Phase 2 — retire the outputs whose instance is gone, or was redeployed (a plugin reload)
+            // with a new target; phase 3 then starts a fresh one for the redeployed instance.
+            foreach (var (instanceId, target) in _pumpedInstances.ToArray())
             {
                 // Phase 2 runs after phase 1, so the consumers of a removed instance have already
                 // stopped feeding its dispatcher when the instance is removed.
-                if (!desiredInstanceIds.Contains(instanceId))
+                if (!desiredTargets.TryGetValue(instanceId, out var desiredTarget) || !ReferenceEquals(desiredTarget, target))
                 {
-                    // A removed instance is passed true here, while the shutdown sweep passes
-                    // false for the same call.
-                    await _dispatcher.RemoveInstanceAsync(instanceId, true).ConfigureAwait(false);
+                    // A removed instance is passed true here; a redeployed one, like the shutdown
+                    // sweep, passes false.
+                    await _dispatcher.RemoveInstanceAsync(instanceId, desiredTarget is null).ConfigureAwait(false);
                     _pumpedInstances.Remove(instanceId);
                 }
             }
@@ -243,9 +244,9 @@ public sealed class BridgeWorker : BackgroundService
             // Phase 3 -  start output writers, regardless of whether the instance has subscriptions yet.
             foreach (var instance in instances)
             {
-                // HashSet.Add returns false for an instance that is already started, so
+                // TryAdd returns false for an instance that is already started, so
                 // AddInstance runs once per instance until phase 2 removes it.
-                if (_pumpedInstances.Add(instance.Id))
+                if (_pumpedInstances.TryAdd(instance.Id, instance.Target))
                     _dispatcher.AddInstance(instance.Id,
                         instance.Target,
                         _manager.HealthReporterFor(instance.Id));
@@ -950,7 +951,7 @@ public sealed class BridgeWorker : BackgroundService
             foreach (var consumer in _consumers.Values.ToArray())
                 await TeardownConsumerAsync(consumer).ConfigureAwait(false);
 
-            foreach (var instanceId in _pumpedInstances.ToArray())
+            foreach (var instanceId in _pumpedInstances.Keys.ToArray())
             {
                 // The sweep passes false here, where phase 2 passes true for a removed instance.
                 await _dispatcher.RemoveInstanceAsync(instanceId, false).ConfigureAwait(false);

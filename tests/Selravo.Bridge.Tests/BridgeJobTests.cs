@@ -150,6 +150,40 @@ public sealed class BridgeJobTests(BridgeHost bridge) : IClassFixture<BridgeHost
         Assert.Contains("stopped", rows[1].GetRawText());
     }
 
+    [Fact]
+    public async Task An_HTTP_instance_still_posts_after_its_plug_in_is_reloaded()
+    {
+        var received = new ConcurrentQueue<string>();
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        builder.Logging.ClearProviders();
+        await using var endpoint = builder.Build();
+        endpoint.MapPost("/{**path}", (HttpRequest request) => { received.Enqueue(request.Path); return Results.Ok(); });
+        await endpoint.StartAsync();
+        using var client = _bridge.CreateClient();
+        var id = await _bridge.CreateInstanceAsync("IETF.Http", new
+        {
+            BaseUrl = endpoint.Urls.First(),
+            Subscriptions = new Dictionary<string, object> { ["pump"] = Rows.Subscription(new { Path = "/ingest/pumps" }) },
+        });
+        await _bridge.EgressAsync(id, Rows.Of((21.5, "running")));
+        await Loopback.UntilAsync(() => Task.FromResult(received.IsEmpty ? null : ""), "an HTTP post");
+        var version = (await client.GetFromJsonAsync<JsonElement>($"/app/instances/{id}")).GetProperty("bindingVersion").GetInt64();
+
+        // A plug-in file written in Plugins/ reloads the plug-in, and its instance is redeployed on the new binding.
+        File.SetLastWriteTimeUtc(Path.Combine(BridgeHost.PluginsPath, "Selravo.Bridge.IETF.Http", "Selravo.Bridge.IETF.Http.dll"), DateTime.UtcNow);
+        await Loopback.UntilAsync(async () => (await client.GetFromJsonAsync<JsonElement>($"/app/instances/{id}"))
+            .GetProperty("bindingVersion").GetInt64() > version ? "" : null, "the instance to be redeployed");
+
+        // The redeployed instance's rows are posted through its new target.
+        await Loopback.UntilAsync(async () =>
+        {
+            await _bridge.EgressAsync(id, Rows.Of((22.0, "stopped")));
+            await Task.Delay(200);
+            return received.Count > 1 ? "" : null;
+        }, "an HTTP post after the reload");
+    }
+
     private static object Normalise(object value) => value switch
     {
         DateTime time => DateTime.SpecifyKind(time.ToUniversalTime(), DateTimeKind.Utc),

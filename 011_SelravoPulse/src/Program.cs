@@ -8,6 +8,7 @@ using Selravo.Core.Agent;
 using Selravo.Core.Agent.Abstractions;
 using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.Providers;
+using Selravo.Core.Agent.UiMap;
 using Selravo.Core.Configuration;
 using Selravo.Core.Host;
 using Selravo.Core.Licensing;
@@ -193,6 +194,9 @@ services.AddGageModelRegistry(configuration, GageSectionPaths.PulseRoot.Root, ag
     GageCatalogPropagation.InProcess, authEnabled);
 // The agent keeps its sessions under Data/Agent, as the other hosts do, not in the working directory.
 var dataPath = SelravoPathResolver.Resolve(configuration["Data"], Component, "Data");
+var uiMap = new UiMapOptions();
+PulseUiMap.AddBuiltIn(uiMap);
+services.AddSingleton(uiMap);
 services.AddSelravoAgent(options => options.DataDirectory = Path.Combine(dataPath, "Agent"), GageSectionPaths.PulseRoot);
 services.AddPulseAgentTools();
 services.AddPulseAgentInterpreter();

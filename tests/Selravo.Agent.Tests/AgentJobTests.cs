@@ -40,6 +40,33 @@ public sealed class AgentJobTests(AgentHost host)
     }
 
     [Fact]
+    public async Task A_chat_naming_no_agent_runs_the_shipped_agent_on_Pulses_own_tools()
+    {
+        var admin = await host.AdministratorAsync();
+        // Only the shipped definition is left: the agents other tests made are removed first.
+        foreach (var made in (await admin.GetFromJsonAsync<JsonArray>("/app/v1/agent/agents"))!.Where(a => a!["isUserDefined"]!.GetValue<bool>()))
+            Assert.True((await admin.DeleteAsync($"/app/v1/agent/agents/{made!["name"]}")).IsSuccessStatusCode);
+
+        var events = await AgentHost.ChatAsync(admin, new { threadId = "shipped", message = "Please call ListClients." });
+
+        Assert.Empty(events.OfType("error"));
+        Assert.Equal("ListClients", Assert.Single(events.OfType("tool_call"))["toolName"]!.GetValue<string>());
+        Assert.Contains("Historian", Assert.Single(events.OfType("tool_result"))["result"]!.GetValue<string>());
+        Assert.Contains("Historian", events.Reply());
+        var messages = (await admin.GetFromJsonAsync<JsonArray>("/app/v1/agent/threads/shipped/messages"))!;
+        Assert.Equal(("user", "assistant"), (messages[0]!["role"]!.GetValue<string>(), messages[^1]!["role"]!.GetValue<string>()));
+    }
+
+    [Fact]
+    public async Task A_session_id_that_is_no_folder_name_is_refused_when_its_files_are_listed_cleared_or_deleted()
+    {
+        var admin = await host.AdministratorAsync();
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync("/app/v1/agent/sessions/a..b/files/")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.DeleteAsync("/app/v1/agent/sessions/a..b/files/")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await admin.DeleteAsync("/app/v1/agent/sessions/a..b/files/notes.csv")).StatusCode);
+    }
+
+    [Fact]
     public async Task Threads_are_listed_read_and_deleted_and_session_files_are_uploaded_listed_and_deleted()
     {
         var admin = await host.AdministratorAsync();
@@ -108,12 +135,10 @@ public sealed class AgentJobTests(AgentHost host)
         Assert.Contains(AgentHost.AnthropicHandle, handles);
         Assert.Contains(AgentHost.OpenAiHandle, handles);
 
-        // Pulse ships no built-in agent definition, so only that step is open; the model is pinned
-        // and the proxy answers a token exchange.
+        // The model is pinned, the proxy answers a token exchange over HTTPS and the shipped agent
+        // definition is loaded.
         var status = (await admin.GetFromJsonAsync<JsonObject>("/app/v1/agent/status"))!;
-        var steps = status["steps"]!.AsArray().ToDictionary(s => s!["title"]!.GetValue<string>(), s => s!["satisfied"]!.GetValue<bool>());
-        Assert.True(steps["Configure a model"]);
-        Assert.True(steps["Reach the Gage proxy"]);
+        Assert.True(status["ready"]!.GetValue<bool>());
         Assert.False(status["dictationAvailable"]!.GetValue<bool>());
 
         var tools = (await admin.GetFromJsonAsync<JsonArray>("/app/v1/agent/tools"))!;
@@ -122,7 +147,7 @@ public sealed class AgentJobTests(AgentHost host)
         Assert.Contains("FileSystemToolProvider", providers);
         Assert.Contains(tools, p => p!["tools"]!.AsArray().Any(t => t!["name"]!.GetValue<string>() == "GetCurrentTime"));
 
-        Assert.True((await admin.GetAsync("/app/ui-map/")).IsSuccessStatusCode);
+        Assert.Contains("pulse.clients.new", await admin.GetStringAsync("/app/ui-map/"));
         // The agent surface is the Administrator's: an anonymous caller is refused.
         Assert.Equal(HttpStatusCode.Unauthorized, (await host.CreateClient().GetAsync("/app/v1/agent/models")).StatusCode);
     }

@@ -59,23 +59,46 @@ internal static class AgentSessionFileEndpoints
 
         group.MapGet("/", async (string sessionId, ISessionFileStore fileStore, CancellationToken ct) =>
         {
-            var files = await fileStore.ListAsync(sessionId, ct);
-            return Results.Ok(files.Select(ToResponse).ToList());
+            try
+            {
+                var files = await fileStore.ListAsync(sessionId, ct);
+                return Results.Ok(files.Select(ToResponse).ToList());
+            }
+            catch (InvalidSessionFileNameException ex)
+            {
+                return AgentProblemResults.BadRequest(ex.Message);
+            }
         })
             .WithName("ListAgentSessionFiles")
             .WithSummary("List a session's files");
 
         group.MapDelete("/{fileName}", async (string sessionId, string fileName, ISessionFileStore fileStore, CancellationToken ct) =>
-            await fileStore.DeleteAsync(sessionId, fileName, ct)
-                ? Results.NoContent()
-                : AgentProblemResults.NotFound($"File '{fileName}' not found in session '{sessionId}'."))
+        {
+            try
+            {
+                return await fileStore.DeleteAsync(sessionId, fileName, ct)
+                    ? Results.NoContent()
+                    : AgentProblemResults.NotFound($"File '{fileName}' not found in session '{sessionId}'.");
+            }
+            catch (InvalidSessionFileNameException ex)
+            {
+                return AgentProblemResults.BadRequest(ex.Message);
+            }
+        })
             .WithName("DeleteAgentSessionFile")
             .WithSummary("Delete a single session file");
 
         group.MapDelete("/", async (string sessionId, ISessionFileStore fileStore, CancellationToken ct) =>
         {
-            await fileStore.ClearAsync(sessionId, ct);
-            return Results.NoContent();
+            try
+            {
+                await fileStore.ClearAsync(sessionId, ct);
+                return Results.NoContent();
+            }
+            catch (InvalidSessionFileNameException ex)
+            {
+                return AgentProblemResults.BadRequest(ex.Message);
+            }
         })
             .WithName("ClearAgentSessionFiles")
             .WithSummary("Delete all files in a session");

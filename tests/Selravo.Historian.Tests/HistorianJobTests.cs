@@ -265,7 +265,7 @@ public sealed class HistorianJobTests(HistorianHost host) : IClassFixture<Histor
         X509Certificate2? served = null;
         using var client = new HttpClient(new SocketsHttpHandler
         {
-            SslOptions = { RemoteCertificateValidationCallback = (_, certificate, _, _) => (served = new X509Certificate2(certificate!)) is not null },
+            SslOptions = { RemoteCertificateValidationCallback = (_, certificate, _, _) => { served = new X509Certificate2(certificate!); return true; } },
         });
 
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"https://127.0.0.1:{historian.HttpsPort}/api/datasets")).StatusCode);

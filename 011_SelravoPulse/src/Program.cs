@@ -221,6 +221,8 @@ services.AddHostedService<PulseUsageSampler>();
 services.AddHostedService<GageUsageRetentionService>();
 services.AddHostedService<GageCounterService>();
 
+builder.AddSelravoConfigurationValidation();
+
 var app = builder.Build();
 
 // The stores open (and a first run seeds its clients, Administrator and Gage defaults) before the

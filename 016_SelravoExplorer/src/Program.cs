@@ -1,4 +1,5 @@
 using FluentValidation;
+using Selravo.Core.API.PulseSetup;
 using Selravo.Core.Activity;
 using Selravo.Core.Agent;
 using Selravo.Core.Agent.Abstractions;
@@ -108,6 +109,8 @@ services.AddSingleton<IToolProvider, ExplorerWriteToolProvider>();
 services.AddExceptionHandler<BodyParseExceptionHandler>();
 services.AddProblemDetails();
 
+builder.AddSelravoConfigurationValidation();
+
 var app = builder.Build();
 
 // The plug-in reload callback and in-use check resolve services through this holder.
@@ -123,6 +126,7 @@ app.UseOutputCache();
 ExplorerEndpoints.Map(app, configuration);
 app.MapAuthEndpoints();
 app.MapAppEndpoints(configuration);
+app.MapSelravoPulseSetup(configuration, Component, Path.Combine(settingsDirectory, ExplorerConfigTemplates.Settings));
 
 var appHub = app.MapHub<AppHub>("/app/subscribe");
 var logHub = app.MapHub<SelravoLogHub>(ExplorerLogStream.HubRoute);

@@ -10,6 +10,7 @@ using Selravo.Bridge.Infrastructure.Agent;
 using Selravo.Bridge.Licensing;
 using Selravo.Bridge.Migration;
 using Selravo.Bridge.Plugins;
+using Selravo.Core.API.PulseSetup;
 using Selravo.Core.Agent;
 using Selravo.Core.Agent.Abstractions;
 using Selravo.Core.Agent.Api;
@@ -133,6 +134,8 @@ services.AddSingleton<IToolProvider, BridgeWriteToolProvider>();
 services.AddSignalR();
 services.AddProblemDetails();
 
+builder.AddSelravoConfigurationValidation();
+
 var app = builder.Build();
 
 app.UseExceptionHandler();
@@ -140,6 +143,7 @@ app.UseAuthentication();
 app.UseAuthorization();
 
 BridgeEndpoints.Map(app, configuration, preparedSettings.Path);
+app.MapSelravoPulseSetup(configuration, Component, preparedSettings.Path);
 
 // Plug-ins load and reconcile once the container is built.
 await app.Services.GetRequiredService<BridgeSupervisor>().InitializeAsync(app.Lifetime.ApplicationStopping);

@@ -24,6 +24,7 @@ using Selravo.Atlas.QueryEngine;
 using Selravo.Atlas.QueryEngine.Subscriptions;
 using Selravo.Atlas.Shared.Ingestion;
 using Selravo.Atlas.Shared.Subscriptions;
+using Selravo.Core.API.PulseSetup;
 using Selravo.Core.Agent;
 using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.UiMap;
@@ -168,6 +169,8 @@ services.AddHostedService<AtlasValueReactor>();
 services.AddHostedService<StartupAutoRecompileService>();
 services.AddHostedService<AtlasDiagnostics>();
 
+builder.AddSelravoConfigurationValidation();
+
 var app = builder.Build();
 
 var logger = app.Services.GetRequiredService<ILogger<Program>>();
@@ -197,6 +200,7 @@ app.UseSaveValidationHeader();
 
 var authEnabled = configuration.IsAuthEnabled();
 app.MapAppEndpoints(configuration);
+app.MapSelravoPulseSetup(configuration, Component, settings.Path);
 app.MapAppDomainsEndpoints(configuration);
 app.MapAppDomainImportsEndpoints(configuration);
 app.MapAppDomainWorldEndpoints(configuration);

@@ -11,7 +11,7 @@ public enum OsTrustInstallOutcome
 {
   /// <summary>System store write succeeded.</summary>
   Installed,
-  /// <summary>System store write failed — the root is in this process's own trust store only.</summary>
+  /// <summary>The system store was left alone — on Linux the root is trusted in the current user's store.</summary>
   ProcessStoreOnly,
   /// <summary>Nothing was attempted.</summary>
   Skipped,

@@ -262,7 +262,7 @@ public static class SelravoCertificateManager
 
                     case OsTrustInstallOutcome.ProcessStoreOnly:
                         logger.LogInformation(
-                            "Trusted Pulse Root CA in this process only; the system trust store needs root, so it was skipped. {Guidance}",
+                            "Trusted Pulse Root CA for the current user; the system trust store needs root, so it was left alone. {Guidance}",
                             SelravoCertificateStore.DescribeManualTrust(caFilePath));
                         break;
 

@@ -1,3 +1,4 @@
+using Selravo.Core.API.PulseSetup;
 using Selravo.Core.Agent;
 using Selravo.Core.Agent.Api;
 using Selravo.Core.Agent.UiMap;
@@ -96,6 +97,8 @@ services.AddSelravoResponseCompression();
 services.AddExceptionHandler<BodyParseExceptionHandler>();
 services.AddProblemDetails();
 
+builder.AddSelravoConfigurationValidation();
+
 var app = builder.Build();
 
 app.UseExceptionHandler();
@@ -113,6 +116,7 @@ app.UseSwaggerUI(options =>
 HistorianEndpoints.Map(app, configuration);
 app.MapI3X(configuration);
 app.MapAppEndpoints(configuration);
+app.MapSelravoPulseSetup(configuration, Component, settingsFile.Path);
 app.MapUiHub(configuration);
 app.MapAgent(configuration);
 app.MapHub<HistorianHub>("/api/subscribe").RequireHistorianHubAuth(configuration);

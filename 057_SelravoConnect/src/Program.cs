@@ -7,6 +7,7 @@ using Selravo.Connect.Hubs;
 using Selravo.Connect.Infrastructure.Agent;
 using Selravo.Connect.Infrastructure.Mcp;
 using Selravo.Connect.Plugins;
+using Selravo.Core.API.PulseSetup;
 using Selravo.Core.Activity;
 using Selravo.Core.Agent;
 using Selravo.Core.Agent.Api;
@@ -102,6 +103,8 @@ services.AddSignalR();
 services.AddExceptionHandler<BodyParseExceptionHandler>();
 services.AddProblemDetails();
 
+builder.AddSelravoConfigurationValidation();
+
 var app = builder.Build();
 
 app.UseExceptionHandler();
@@ -109,6 +112,7 @@ app.UseAuthentication();
 app.UseAuthorization();
 
 ConnectorEndpoints.Map(app, configuration);
+app.MapSelravoPulseSetup(configuration, "Connect", Path.Combine(settingsDirectory, ConnectorConfigTemplates.Settings));
 app.MapUiHub(configuration);
 app.MapAgent(configuration);
 app.MapMcp("/mcp");

@@ -8,6 +8,7 @@ using Selravo.Collector.Infrastructure.Agent;
 using Selravo.Collector.Infrastructure.Mcp;
 using Selravo.Collector.Infrastructure.OpenApi;
 using Selravo.Collector.Plugins;
+using Selravo.Core.API.PulseSetup;
 using Selravo.Core.Activity;
 using Selravo.Core.Agent;
 using Selravo.Core.Agent.Api;
@@ -164,6 +165,8 @@ services.AddOpenApi(options => options.ConfigureCollectorOpenApi());
 services.AddExceptionHandler<BodyParseExceptionHandler>();
 services.AddProblemDetails();
 
+builder.AddSelravoConfigurationValidation();
+
 var app = builder.Build();
 
 // Plug-ins load before the supervisor is created: its constructor starts the reconcile loop.
@@ -177,6 +180,7 @@ app.UseAuthorization();
 
 app.MapOpenApi();
 CollectorEndpoints.Map(app, configuration);
+app.MapSelravoPulseSetup(configuration, Component, settingsPath);
 app.MapUiHub(configuration);
 app.MapCollectorHub(configuration);
 app.MapAgent(configuration);

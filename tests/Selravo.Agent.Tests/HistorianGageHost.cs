@@ -11,7 +11,8 @@ namespace Selravo.Agent.Tests;
 
 /// <summary>
 /// The Historian's own Program in the test host, its Gage host wired to the Pulse of
-/// <paramref name="pulse"/> (sign-in on unless told otherwise, its seeded client credentials), its
+/// <paramref name="pulse"/> (sign-in on unless told otherwise, its seeded client credentials or, with no
+/// secret, none set outside its settings file), its
 /// folders in a temp folder of its own. With <c>tls</c>, it reaches Pulse over HTTPS, manages its
 /// certificate and listens on loopback ports of its own, HTTPS among them.
 /// </summary>
@@ -20,7 +21,7 @@ public sealed class HistorianGageHost : WebApplicationFactory<historian::Program
     public string Root { get; } = Directory.CreateTempSubdirectory("selravo-agent-historian-").FullName;
     public int HttpsPort { get; } = AgentHost.FreeLoopbackPort();
 
-    public HistorianGageHost(AgentHost pulse, string clientSecret, bool authEnabled = true, bool tls = false)
+    public HistorianGageHost(AgentHost pulse, string? clientSecret, bool authEnabled = true, bool tls = false)
     {
         var settings = new Dictionary<string, string?>
         {

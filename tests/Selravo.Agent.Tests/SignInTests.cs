@@ -47,4 +47,17 @@ public sealed class SignInTests(AgentHost pulse)
         using var signedIn = new HttpRequestMessage(HttpMethod.Get, "/api/datasets") { Headers = { Authorization = new AuthenticationHeaderValue("Bearer", token) } };
         Assert.Equal(HttpStatusCode.OK, (await tls.SendAsync(signedIn)).StatusCode);
     }
+
+    [Fact]
+    public async Task A_client_secret_given_on_the_setup_route_is_proved_against_Pulse_before_it_is_saved()
+    {
+        var secret = (await pulse.Pulse.Clients.GetAsync("Historian"))!.ClientSecret;
+        await using var historian = new HistorianGageHost(pulse, clientSecret: null);
+        var client = historian.CreateClient();
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("/app/setup/pulse", new { clientSecret = " " })).StatusCode);
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, (await client.PostAsJsonAsync("/app/setup/pulse", new { clientSecret = "wrong" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/app/setup/pulse", new { clientSecret = secret })).StatusCode);
+        Assert.Contains(secret, File.ReadAllText(Path.Combine(historian.Root, "Settings", "settings.config")));
+    }
 }

@@ -22,8 +22,12 @@ public sealed class RuleTests(CollectorFixture fixture)
         // No type, a type no plug-in serves, a taken name (in any case), a change of type, a blank name.
         var untyped = await Api.PostAsJsonAsync("/app/collectors", new { type = " ", name = "Untyped" });
         Assert.Equal(HttpStatusCode.BadRequest, untyped.StatusCode);
-        Assert.Equal("type", (await untyped.Content.ReadFromJsonAsync<JsonObject>())!["field"]!.GetValue<string>());
-        Assert.Equal(HttpStatusCode.BadRequest, (await Api.PostAsJsonAsync("/app/collectors", new { type = "NoSuch", name = "Unloaded" })).StatusCode);
+        var untypedBody = (await untyped.Content.ReadFromJsonAsync<JsonObject>())!;
+        Assert.Equal("type", untypedBody["field"]!.GetValue<string>());
+        Assert.StartsWith("A plugin type is required.", untypedBody["error"]!.GetValue<string>());
+        var unloaded = await Api.PostAsJsonAsync("/app/collectors", new { type = "NoSuch", name = "Unloaded" });
+        Assert.Equal(HttpStatusCode.BadRequest, unloaded.StatusCode);
+        Assert.Equal("No loaded plugin serves type 'NoSuch'.", (await unloaded.Content.ReadFromJsonAsync<JsonObject>())!["error"]!.GetValue<string>());
         Assert.Equal(HttpStatusCode.Conflict, (await Api.PostAsJsonAsync("/app/collectors", new { type = "Telegraf", name = "RULES" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Api.PutAsJsonAsync($"/app/collectors/{id}", new { name = "Rules", description = "", type = "MQTT" })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Api.PutAsJsonAsync($"/app/collectors/{id}", new { name = " ", description = "" })).StatusCode);

@@ -76,6 +76,9 @@ public class HistorianHost : WebApplicationFactory<Program>
 /// <summary>The Program on loopback ports, for clients that open their own connections.</summary>
 public sealed class KestrelHistorianHost() : HistorianHost(new Dictionary<string, string?>(), kestrel: true);
 
+/// <summary>The Program started with a Kestrel limit misspelt.</summary>
+public sealed class MisspeltLimitHistorianHost() : HistorianHost(new Dictionary<string, string?> { ["Kestrel__Limits__MaxConcurentConnections"] = "5" }, kestrel: false);
+
 /// <summary>The Program on loopback ports with its certificate managed: HTTPS on a free port.</summary>
 public sealed class TlsHistorianHost : HistorianHost
 {

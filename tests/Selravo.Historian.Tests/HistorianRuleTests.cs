@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.DependencyInjection;
+using Selravo.Core.Host;
 
 namespace Selravo.Historian.Tests;
 
@@ -30,6 +31,15 @@ public sealed class HistorianRuleTests(HistorianHost host) : IClassFixture<Histo
 
         Assert.True(matcher.IsWildcardPattern(pattern));
         Assert.Equal(matches, matcher.MatchesPattern(tag, pattern));
+    }
+
+    [Fact]
+    public async Task A_misspelt_setting_is_reported_at_start_with_the_name_it_resembles()
+    {
+        await using var misspelt = new MisspeltLimitHistorianHost();
+
+        var findings = misspelt.Services.GetRequiredService<ConfigurationValidationReport>().Findings;
+        Assert.Contains(findings, f => f.Key == "Kestrel:Limits:MaxConcurentConnections" && f.Message.EndsWith("Did you mean MaxConcurrentConnections?"));
     }
 
     [Fact]

@@ -12,7 +12,8 @@ internal static class PluginTypeRule
 
     /// <summary>A blank type on add, or one no loaded plugin serves, is refused with 400.</summary>
     internal static IResult? RefuseCreate(PluginService plugins, string? type) =>
-        plugins.TryGetModule(type) is null ? ToResult(RequiredMessage) : null;
+        plugins.TryGetModule(type) is not null ? null
+        : ToResult(string.IsNullOrWhiteSpace(type) ? RequiredMessage : $"No loaded plugin serves type '{type}'.");
 
     /// <summary>
     /// An update passes when it omits the type or no stored record exists; only a type differing

@@ -134,7 +134,7 @@ public sealed class PulseRootCAService : IPulseRootCAService
                     break;
                 case OsTrustInstallOutcome.ProcessStoreOnly:
                     _logger.LogInformation(
-                        "{Component} trusted Root CA in this process only; the system trust store needs root, so it was skipped. {Guidance}",
+                        "{Component} trusted Root CA for the current user; the system trust store needs root, so it was left alone. {Guidance}",
                         Component, SelravoCertificateStore.DescribeManualTrust("the Root CA (GET /api/ca, or the Certificates page)"));
                     break;
                 case OsTrustInstallOutcome.AlreadyTrusted:

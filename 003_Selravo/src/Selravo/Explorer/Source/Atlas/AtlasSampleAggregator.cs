@@ -75,6 +75,10 @@ public static class AtlasSampleAggregator
         {
             var sample = ordered[index];
             var sampleTimestamp = new DateTime(sample.TimestampTicks, DateTimeKind.Utc);
+            if (sampleTimestamp >= end)
+            {
+                break;
+            }
             // Closes every bucket that ends at or before this sample. A bucket is emitted only if
             // it saw a timestamp, a numeric bound or a string, so empty slices produce no point.
             while (pointEnd <= sampleTimestamp)
@@ -100,7 +104,7 @@ public static class AtlasSampleAggregator
                 stringValue = null;
             }
 
-            if (sample.Quality < quality)
+            if (sampleTimestamp >= start && sample.Quality < quality)
             {
                 // Quality is kept as the lowest seen in the bucket. The clamp keeps the cast to
                 // Byte from wrapping on values outside 0..255.
@@ -112,7 +116,7 @@ public static class AtlasSampleAggregator
                 // While the earlier reading had no value, the time since it is removed from the
                 // averaging span rather than weighted as zero. For example, a 10 s bucket with 4 s
                 // of null averages over 6 s.
-                if (index > firstInWindow && previousValue is null)
+                if (previousValue is null && (index > firstInWindow || sampleTimestamp > previousValueTimestamp))
                 {
                     timeWeightedSpan -= sampleTimestamp - previousValueTimestamp;
                 }
@@ -124,16 +128,16 @@ public static class AtlasSampleAggregator
                     weightedSum += previousValue * (sampleTimestamp - previousValueTimestamp).TotalSeconds;
                 }
 
-                if (yMax is null || value > yMax)
+                if (sampleTimestamp >= start && (yMax is null || value > yMax))
                 {
                     yMax = value;
                 }
-                if (yMin is null || value < yMin)
+                if (sampleTimestamp >= start && (yMin is null || value < yMin))
                 {
                     yMin = value;
                 }
             }
-            else if (stringValue is null && sample.StringValue is not null)
+            else if (sampleTimestamp >= start && stringValue is null && sample.StringValue is not null)
             {
                 stringTimestamp = sampleTimestamp;
                 stringValue = sample.StringValue;

@@ -268,13 +268,13 @@ internal sealed class AtlasV1Client : IAtlasApiClient, IAsyncDisposable
     /// </summary>
     private async Task<T?> GetJsonAsync<T>(string route, CancellationToken ct)
     {
-        // Any exception, including cancellation through ct, is logged and turned into null, so
-        // callers see cancellation as missing data.
+        // Any exception other than cancellation through ct is logged and turned into null;
+        // cancellation through ct propagates to the caller.
         try
         {
             return await _http.GetFromJsonAsync<T>(route, JsonOptions, ct).ConfigureAwait(false);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             _logger.LogWarning(ex, "AtlasV1Client: GET '{Route}' failed", route);
             return default;

@@ -60,9 +60,8 @@ internal sealed class AtlasValueStreams : IAtlasValueStreams
     private async Task<AtlasClient> ConnectedClientAsync(string branch, string domain, CancellationToken ct)
     {
         var client = _pool.GetOrCreate(branch, domain);
-        // Fast path without the gate; any state other than Disconnected, including Connecting or
-        // Reconnecting, returns the client as is.
-        if (client.State != Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Disconnected) return client;
+        // Fast path without the gate; only a client that is already Connected is returned as is.
+        if (client.State == Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Connected) return client;
         // Collapse parallel callers for the same hub onto one connect — concurrent
         // HubConnection.StartAsync on a single instance throws.
         var gate = _connectGates.GetOrAdd((branch, domain), static _ => new SemaphoreSlim(1, 1));

@@ -117,7 +117,8 @@ public sealed class CalculatedRangeResolver
             var key = (entityId: inputEntityId, componentId: inputCompId);
             // Add returns false when this (entity, component) is already being resolved further up
             // the recursion, so revisiting it here means the chain loops back on itself.
-            if (!visitedDeps.Add(key))
+            // A sibling parameter that already added this key in this call is not a cycle.
+            if (!visitedThisCall.Contains(key) && !visitedDeps.Add(key))
             {
                 throw new InvalidOperationException(
                     $"Circular calculated-range dependency detected resolving " +
@@ -389,13 +390,25 @@ public sealed class CalculatedRangeResolver
             // group is dropped.
             OrPredicate @or when @or.Children.Count > 0 =>
                 CollectOrRewrite(@or.Children, pathMap),
-            NotPredicate not when not.Child is not null =>
+            NotPredicate not when not.Child is not null && IsFullyRewritable(not.Child, pathMap) =>
                 RewritePredicate(not.Child, pathMap) is { } r
                     ? new NotPredicate(r)
                     : null,
             ComparePredicate cmp =>
                 RewriteCompare(cmp, pathMap),
             _ => null,
+        };
+
+    private static bool IsFullyRewritable(
+        PushdownPredicate predicate,
+        IReadOnlyDictionary<string, IReadOnlyList<string>> pathMap) =>
+        predicate switch
+        {
+            AndPredicate and => and.Children.All(c => IsFullyRewritable(c, pathMap)),
+            OrPredicate @or => @or.Children.Count > 0 && @or.Children.All(c => IsFullyRewritable(c, pathMap)),
+            NotPredicate not => not.Child is not null && IsFullyRewritable(not.Child, pathMap),
+            ComparePredicate cmp => RewriteCompare(cmp, pathMap) is not null,
+            _ => false,
         };
 
     private static PushdownPredicate? CollectAndRewrite(
@@ -769,11 +782,12 @@ public sealed class CalculatedRangeResolver
         if (outerRequest.IsEmpty) return PushdownResidual.Empty;
 
         var coveredOutputFields = new HashSet<string>(StringComparer.Ordinal);
-        // Coverage is decided per function and not per parameter, so a field covered by any
-        // parameter counts as covered.
-        foreach ((string fn, string outField, _) in index.AllEdges())
+        // Only driving (point-aligned) parameters receive a rewritten request, so a field counts as covered
+        // when any driving parameter has an edge for it.
+        foreach ((string fn, string outField, FieldProvenanceEdge edge) in index.AllEdges())
         {
             if (!string.Equals(fn, functionUri, StringComparison.Ordinal)) continue;
+            if (index.ClassifyParameter(functionUri, edge.ParameterName) != ParameterMode.PointAligned) continue;
             coveredOutputFields.Add(outField);
         }
 

@@ -182,7 +182,7 @@ public class CypherEngine
         return element.ValueKind switch
         {
             System.Text.Json.JsonValueKind.String => element.GetString(),
-            System.Text.Json.JsonValueKind.Number => element.TryGetInt64(out var i64) ? i64 : element.GetDouble(),
+            System.Text.Json.JsonValueKind.Number => element.TryGetInt64(out var i64) ? (object)i64 : element.GetDouble(),
             System.Text.Json.JsonValueKind.True => true,
             System.Text.Json.JsonValueKind.False => false,
             System.Text.Json.JsonValueKind.Array => element.EnumerateArray()

@@ -12,6 +12,8 @@ public static class ArithmeticHelper
     /// </summary>
     private static bool IsIntegral(object? v) => v is sbyte or byte or short or ushort or int or uint or long or ulong;
 
+    private static bool IsNumeric(object? v) => IsIntegral(v) || v is float or double or decimal;
+
     /// <summary>
     /// Cypher <c>+</c>. Numeric addition when both operands are numeric; otherwise
     /// string concatenation via the operand's <see cref="object.ToString"/>. If either
@@ -29,6 +31,9 @@ public static class ArithmeticHelper
         // Numeric addition. Keep integral types integral; promote to double otherwise.
         if (IsIntegral(a) && IsIntegral(b))
             return Convert.ToInt64(a) + Convert.ToInt64(b);
+
+        if (!IsNumeric(a) || !IsNumeric(b))
+            return a.ToString() + b.ToString();
 
         return Convert.ToDouble(a) + Convert.ToDouble(b);
     }

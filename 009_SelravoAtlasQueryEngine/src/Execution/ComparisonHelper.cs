@@ -75,9 +75,15 @@ public static class ComparisonHelper
         // Fallback: compare via IComparable if possible
         if (a is IComparable ca)
         {
-            // The IComparable path may throw when the two types differ, for example an int
-            // compared with a string.
-            return ca.CompareTo(b);
+            // When the two types differ and CompareTo rejects them, for example an int compared
+            // with a string, the equality check below decides instead.
+            try
+            {
+                return ca.CompareTo(b);
+            }
+            catch (ArgumentException)
+            {
+            }
         }
 
         // Non-comparable, unequal values give -1 in both directions, so neither ordering is stable

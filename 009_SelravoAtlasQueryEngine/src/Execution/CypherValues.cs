@@ -84,7 +84,12 @@ public static class CypherValues
                 if (m == Math.Floor(m) && m >= long.MinValue && m <= long.MaxValue)
                     sb.Append("n:").Append((long)m);
                 else
-                    sb.Append("n:").Append(m.ToString(CultureInfo.InvariantCulture));
+                {
+                    // Trailing fractional zeros are dropped so 1.50m and 1.5m give the same key.
+                    var text = m.ToString(CultureInfo.InvariantCulture);
+                    if (text.Contains('.')) text = text.TrimEnd('0').TrimEnd('.');
+                    sb.Append("n:").Append(text);
+                }
                 break;
             case System.Collections.IDictionary dict:
                 var kvPairs = new List<string>();

@@ -295,7 +295,9 @@ public class ExpressionCompiler
             throw new NotSupportedException(
                 $"valueAt references unbound variable '{vae.EntityVariable}'.");
 
-        int componentId = ResolveValueAtComponentId(vae.PropertyName, propertyComponentIds);
+        int componentId = TryGetComponentId(propertyComponentIds, vae.EntityVariable, vae.PropertyName, out int mappedId)
+            ? mappedId
+            : ResolveValueAtComponentId(vae.PropertyName, propertyComponentIds);
 
         var tsExpr = CompileExpression(vae.TimestampExpression, rowParam, ctxParam, variableSlots, propertyComponentIds);
 

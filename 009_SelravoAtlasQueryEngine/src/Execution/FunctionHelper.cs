@@ -105,11 +105,10 @@ public static class FunctionHelper
     {
         if (value is EntityRef e)
         {
-            var (archetype, _) = ctx.World.GetEntity(e.EntityId);
+            var (archetype, row) = ctx.World.GetEntity(e.EntityId);
             var result = new Dictionary<string, object?>();
-            // Node reads use the row stored in the reference; the edge branch below uses the row
-            // from the world lookup.
-            foreach (var (name, propValue) in NodePropertyReader.ReadEntries(ctx.World, archetype, e.Row))
+            // Node reads use the row from the world lookup, as does the edge branch below.
+            foreach (var (name, propValue) in NodePropertyReader.ReadEntries(ctx.World, archetype, row))
                 result[name] = propValue;
             return result;
         }

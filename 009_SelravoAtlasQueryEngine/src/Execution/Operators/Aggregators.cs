@@ -48,7 +48,7 @@ public class MinAggregator : IAggregator
     public void Accumulate(object? value)
     {
         if (value is null) return;
-        if (!_hasValue || Comparer<object>.Default.Compare(value, _min) < 0)
+        if (!_hasValue || CompareValues(value, _min) < 0)
         {
             _min = value;
             _hasValue = true;
@@ -56,6 +56,12 @@ public class MinAggregator : IAggregator
     }
     public object? Result => _min;
     public IAggregator CreateNew() => new MinAggregator();
+    private static int CompareValues(object a, object? b) =>
+        a.GetType() != b?.GetType()
+        && a is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
+        && b is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
+            ? Convert.ToDouble(a).CompareTo(Convert.ToDouble(b))
+            : Comparer<object>.Default.Compare(a, b);
 }
 
 public class MaxAggregator : IAggregator
@@ -66,7 +72,7 @@ public class MaxAggregator : IAggregator
     public void Accumulate(object? value)
     {
         if (value is null) return;
-        if (!_hasValue || Comparer<object>.Default.Compare(value, _max) > 0)
+        if (!_hasValue || CompareValues(value, _max) > 0)
         {
             _max = value;
             _hasValue = true;
@@ -74,6 +80,12 @@ public class MaxAggregator : IAggregator
     }
     public object? Result => _max;
     public IAggregator CreateNew() => new MaxAggregator();
+    private static int CompareValues(object a, object? b) =>
+        a.GetType() != b?.GetType()
+        && a is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
+        && b is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
+            ? Convert.ToDouble(a).CompareTo(Convert.ToDouble(b))
+            : Comparer<object>.Default.Compare(a, b);
 }
 
 public class CollectAggregator : IAggregator

@@ -41,8 +41,8 @@ public class ExpandAllOperator : PhysicalOperator
     // DFS frame state
     private readonly List<DfsFrame> _dfsStack = new();
     /// <summary>
-    /// Edge keys already traversed from the current source row; an edge is followed at most once
-    /// per source row, across all branches.
+    /// Edge keys on the current DFS path from the source row; an edge is followed at most once
+    /// per path, and is released when the DFS backtracks past it.
     /// </summary>
     private readonly HashSet<long> _visitedEdges = new();
 
@@ -95,6 +95,8 @@ public class ExpandAllOperator : PhysicalOperator
                 if (frame.EdgeIdx >= frame.Neighbors.Length)
                 {
                     _dfsStack.RemoveAt(frameIdx);
+                    if (frame.HasIncomingEdge)
+                        _visitedEdges.Remove(EdgeKey(frame.IncomingSrcId, frame.IncomingTgtId, frame.IncomingTypeId, frame.IncomingEdgeEntityId));
                     continue;
                 }
 
@@ -116,6 +118,10 @@ public class ExpandAllOperator : PhysicalOperator
                 // the same key; for one direction, the key follows the edge's real direction.
                 if (_direction == RelationshipDirection.Both)
                 {
+                    // A self-loop is listed among both the outgoing and the incoming edges, so
+                    // only its outgoing occurrence is followed.
+                    if (targetId == frame.EntityId && frame.EdgeIdx - 1 >= frame.OutgoingCount)
+                        continue;
                     srcId = Math.Min(frame.EntityId, targetId);
                     tgtId = Math.Max(frame.EntityId, targetId);
                 }
@@ -130,9 +136,8 @@ public class ExpandAllOperator : PhysicalOperator
                     tgtId = frame.EntityId;
                 }
                 // Packs source into the high 32 bits and target into the low 32 bits, then mixes
-                // in the type. For example, src 1 and tgt 2 give 0x1_00000002 before mixing.
-                long edgeKey = (long)srcId << 32 | (tgtId & 0xFFFFFFFFL);
-                edgeKey = edgeKey * 397 ^ localEdgeTypeId;
+                // in the type and edge id. For example, src 1 and tgt 2 give 0x1_00000002 before mixing.
+                long edgeKey = EdgeKey(srcId, tgtId, localEdgeTypeId, edgeEntityId);
                 if (!_visitedEdges.Add(edgeKey))
                     continue;
 
@@ -146,11 +151,15 @@ public class ExpandAllOperator : PhysicalOperator
                     // below the emitted node.
                     if (depth < _maxHops)
                         PushFrame(targetId, depth, srcId, tgtId, localEdgeTypeId, edgeEntityId, hasIncomingEdge: true);
+                    else
+                        _visitedEdges.Remove(edgeKey);
                     return true;
                 }
 
                 if (depth < _maxHops)
                     PushFrame(targetId, depth, srcId, tgtId, localEdgeTypeId, edgeEntityId, hasIncomingEdge: true);
+                else
+                    _visitedEdges.Remove(edgeKey);
                 continue;
             }
 
@@ -186,9 +195,17 @@ public class ExpandAllOperator : PhysicalOperator
         return localIndex < ids.Length ? ids[localIndex] : -1;
     }
 
+    private static long EdgeKey(int srcId, int tgtId, int typeId, int edgeEntityId)
+    {
+        long edgeKey = (long)srcId << 32 | (tgtId & 0xFFFFFFFFL);
+        edgeKey = edgeKey * 397 ^ typeId;
+        return edgeKey * 397 ^ edgeEntityId;
+    }
+
     private void PushFrame(int entityId, int depth, int incomingSrcId = 0, int incomingTgtId = 0, int incomingTypeId = 0, int incomingEdgeEntityId = -1, bool hasIncomingEdge = true)
     {
         int[] neighbors, edgeTypes, entityIds;
+        int outgoingCount = 0;
 
         if (_direction == RelationshipDirection.Both)
         {
@@ -207,6 +224,7 @@ public class ExpandAllOperator : PhysicalOperator
             inN.CopyTo(neighbors.AsSpan(outN.Length));
             outT.CopyTo(edgeTypes);
             inT.CopyTo(edgeTypes.AsSpan(outT.Length));
+            outgoingCount = outN.Length;
 
             for (int i = 0; i < outN.Length; i++)
                 entityIds[i] = GetForwardEdgeEntityId(entityId, i);
@@ -243,6 +261,7 @@ public class ExpandAllOperator : PhysicalOperator
             Neighbors = neighbors,
             EdgeTypes = edgeTypes,
             EdgeEntityIds = entityIds,
+            OutgoingCount = outgoingCount,
             VisitedEdgesSnapshot = _visitedEdges.Count,
             IncomingSrcId = incomingSrcId,
             IncomingTgtId = incomingTgtId,
@@ -313,6 +332,7 @@ public class ExpandAllOperator : PhysicalOperator
         public int[] Neighbors;
         public int[] EdgeTypes;
         public int[] EdgeEntityIds;
+        public int OutgoingCount;
         public int VisitedEdgesSnapshot;
         public int IncomingSrcId;
         public int IncomingTgtId;

@@ -83,8 +83,8 @@ public class ExpandOperator : PhysicalOperator
                 // For Both direction: deduplicate self-loops (radj contains forward neighbors)
                 if (_direction == RelationshipDirection.Both && _seenEdges is not null)
                 {
-                    // For Both, a self-loop appears in both the outgoing and incoming lists with
-                    // the same key, so it is emitted only once.
+                    // For Both, a self-loop appears in both the outgoing and incoming lists,
+                    // so only its outgoing occurrence is emitted.
                     EntityRef? both = (EntityRef?)_currentInputRow![_sourceSlot];
                     int srcId = both!.EntityId;
                     int tgtId = targetId;
@@ -94,7 +94,7 @@ public class ExpandOperator : PhysicalOperator
                     // bits, the larger in the low 32 bits, mixed with the type.
                     long edgeKey = (long)canonSrc << 32 | (canonTgt & 0xFFFFFFFFL);
                     edgeKey = edgeKey * 397 ^ localEdgeTypeId;
-                    if (!_seenEdges.Add(edgeKey))
+                    if (srcId == tgtId && _edgeIdx - 1 >= _outgoingCount)
                         continue; // duplicate — skip
                 }
 

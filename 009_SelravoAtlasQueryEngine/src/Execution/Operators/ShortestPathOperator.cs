@@ -229,7 +229,7 @@ public class ShortestPathOperator : PhysicalOperator
                             if (nb == targetId)
                                 foundDepth = depth + 1;
                         }
-                        else if (foundDepth < 0 && nextFrontier.Contains(nb))
+                        else if (nextFrontier.Contains(nb))
                         {
                             // Same depth — record this alternative parent
                             parentMap[nb].Add((current, edgeParent, sourceArch, type, globalIdx));

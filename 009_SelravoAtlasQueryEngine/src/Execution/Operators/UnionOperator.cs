@@ -43,11 +43,26 @@ public class UnionOperator : PhysicalOperator
         for (var i = 0; i < row.SlotCount; i++)
         {
             if (i > 0) sb.Append('|');
-            // Keys depend on ToString, so values with equal text are merged. A null and the
-            // literal text "<null>" also collide, as do values containing '|'.
-            sb.Append(row[i]?.ToString() ?? "<null>");
+            // Keys are built from tagged, length-prefixed text; lists and paths are expanded element by element.
+            AppendValue(sb, row[i]);
         }
         return sb.ToString();
+    }
+
+    private static void AppendValue(System.Text.StringBuilder sb, object? value)
+    {
+        if (value is null) { sb.Append('N'); return; }
+        if (value is string s) { sb.Append('S').Append(s.Length).Append(':').Append(s); return; }
+        if (value is PathRef path) { sb.Append('P'); AppendValue(sb, path.Nodes); AppendValue(sb, path.Relationships); return; }
+        if (value is System.Collections.IEnumerable items)
+        {
+            sb.Append('L').Append(value.GetType().FullName).Append('[');
+            foreach (var item in items) { AppendValue(sb, item); sb.Append(','); }
+            sb.Append(']');
+            return;
+        }
+        var text = value.ToString() ?? string.Empty;
+        sb.Append('V').Append(text.Length).Append(':').Append(text);
     }
 
     public override void Dispose()

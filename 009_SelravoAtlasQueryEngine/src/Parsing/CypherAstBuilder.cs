@@ -209,15 +209,18 @@ public class CypherAstBuilder : CypherParserBaseVisitor<CypherNode>
         return names;
     }
 
-    // The last clause of the inner query must be RETURN — every item needs an explicit or implicit alias.
+    // The inner query must end with RETURN (optionally followed by ORDER BY, SKIP, LIMIT) — every item needs an explicit or implicit alias.
     private static IReadOnlyList<string> ExtractExportAliases(CypherQuery inner)
     {
         if (inner.Clauses.Count == 0)
         { return Array.Empty<string>(); }
 
-        // An inner query that does not end in RETURN yields no aliases, which
-        // BuildCallSubqueryClause reports as a SemanticException.
-        if (inner.Clauses[^1] is not ReturnClause returnClause)
+        // An inner query that does not end in RETURN (after any trailing ORDER BY, SKIP or LIMIT)
+        // yields no aliases, which BuildCallSubqueryClause reports as a SemanticException.
+        var last = inner.Clauses.Count - 1;
+        while (last > 0 && inner.Clauses[last] is OrderByClause or SkipClause or LimitClause)
+        { last--; }
+        if (inner.Clauses[last] is not ReturnClause returnClause)
         { return Array.Empty<string>(); }
 
         var aliases = new List<string>(returnClause.Items.Count);
@@ -744,24 +747,27 @@ public class CypherAstBuilder : CypherParserBaseVisitor<CypherNode>
         var signs = context.comparisonSigns();
 
         CypherExpression result = (CypherExpression)Visit(exprs[0]);
+        CypherExpression left = result;
 
-        // Chained comparisons fold left, so "a < b < c" becomes ((a < b) < c) rather than a
-        // pairwise AND.
+        // Chained comparisons become a pairwise AND, so "a < b < c" becomes (a < b) AND (b < c).
         for (int i = 0; i < signs.Length; i++)
         {
             var right = (CypherExpression)Visit(exprs[i + 1]);
+            CypherExpression test;
 
             // =~ is checked before the other operators because MapComparisonOp has no case for it
             // and would throw.
             if (signs[i].REGEX_MATCH() != null)
             {
-                result = new RegexExpression(result, right);
+                test = new RegexExpression(left, right);
             }
             else
             {
                 var op = MapComparisonOp(signs[i]);
-                result = new ComparisonExpression(result, op, right);
+                test = new ComparisonExpression(left, op, right);
             }
+            result = i == 0 ? test : new AndExpression(result, test);
+            left = right;
         }
 
         return result;

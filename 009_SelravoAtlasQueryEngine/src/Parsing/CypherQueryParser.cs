@@ -22,12 +22,28 @@ public static class CypherQueryParser
         // Default console listeners are removed so syntax errors surface only as exceptions, not
         // as printed text followed by a partial tree.
         lexer.RemoveErrorListeners();
+        lexer.AddErrorListener(new ThrowingLexerErrorListener());
         parser.RemoveErrorListeners();
         parser.AddErrorListener(new ThrowingErrorListener());
 
         var tree = parser.script();
         var builder = new CypherAstBuilder();
         return builder.Visit(tree);
+    }
+
+    private sealed class ThrowingLexerErrorListener : IAntlrErrorListener<int>
+    {
+        public void SyntaxError(
+            System.IO.TextWriter output,
+            IRecognizer recognizer,
+            int offendingSymbol,
+            int line,
+            int charPositionInLine,
+            string msg,
+            RecognitionException e)
+        {
+            throw new CypherSyntaxException($"Syntax error at line {line}:{charPositionInLine} - {msg}");
+        }
     }
 }
 

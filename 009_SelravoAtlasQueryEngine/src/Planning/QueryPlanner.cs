@@ -61,9 +61,9 @@ public class QueryPlanner
         {
             var clause = clauses[i];
 
-            // A RETURN or WITH with no input, such as "RETURN 1", needs one empty row to evaluate
+            // A RETURN, WITH or CALL with no input, such as "RETURN 1", needs one empty row to evaluate
             // against. Without it the query would produce no rows at all.
-            if (currentOp == null && clause is (ReturnClause or WithClause))
+            if (currentOp == null && clause is (ReturnClause or WithClause or CallSubqueryClause))
                 currentOp = new SingleRowSourceOperator();
 
             if (clause is MatchClause m)
@@ -268,11 +268,17 @@ public class QueryPlanner
                 // This copy is taken after the inner slots are assigned. The inner filter and the
                 // per-row expand chain compile against the same layout.
                 var slotSnapshot = _ctx.GetVariableSlotsCopy();
+                // Anonymous nodes get their slots now, keyed by element position in this snapshot
+                // only, so every input row writes the same planned slots.
+                for (var e = 0; e < pattern.Elements.Count; e++)
+                    if (pattern.Elements[e] is NodePattern { Variable: null })
+                        slotSnapshot[$"__anon_elem_{e}"] = _ctx.AssignSlot($"__anon_{_ctx.SlotCount}");
 
                 Func<Row, ExecutionContext, ValueTask<bool>>? innerFilter = null;
                 // The WHERE is compiled into the optional branch itself. A row with no match is
-                // then null-filled, not dropped.
-                if (nextWhere != null)
+                // then null-filled, not dropped. It goes into the last pattern's branch, where
+                // every pattern's variables are bound.
+                if (nextWhere != null && ReferenceEquals(pattern, match.Patterns[match.Patterns.Count - 1]))
                 {
                     var compId = BuildPropertyComponentIds(nextWhere.Predicate);
                     innerFilter = _exprCompiler.CompilePredicate(
@@ -285,7 +291,7 @@ public class QueryPlanner
                 // The expand chain is rebuilt for each input row and starts from that row.
                 // nullFillSlots lists only the newly bound slots, so variables from outer clauses
                 // keep their values.
-                result = new OptionalOperator(existing, inputRow =>
+                result = new OptionalOperator(result!, inputRow =>
                     BuildExpandChainForOptional(pattern, inputRow, outerScope,
                         slotSnapshot, boundTargetSlots, nodeLabelIds, innerFilter),
                     nullFillSlots);
@@ -524,14 +530,14 @@ public class QueryPlanner
             {
                 // A node variable missing from the snapshot adds nothing to the chain; only the
                 // following relationship then binds a target.
-                if (node.Variable != null && slotSnapshot.TryGetValue(node.Variable, out var slot))
+                if (slotSnapshot.TryGetValue(node.Variable ?? $"__anon_elem_{i}", out var slot))
                 {
                     sourceSlot = slot;
 
                     // Outer-bound entities already arrive in the input row — emit a scan only
                     // for inner-only entities. An outer-bound node still gets the label filter,
                     // so a labeled pattern node never binds an entity of the wrong archetype.
-                    var isOuterBound = outerScope.Contains(node.Variable);
+                    var isOuterBound = node.Variable != null && outerScope.Contains(node.Variable);
                     if (!isOuterBound)
                     {
                         PhysicalOperator scan = node.Labels.Count > 0
@@ -576,7 +582,7 @@ public class QueryPlanner
                 {
                     int targetSlot;
                     if (nodeAfter.Variable == null)
-                        targetSlot = _ctx.AssignSlot($"__anon_{_ctx.SlotCount}");
+                        targetSlot = slotSnapshot[$"__anon_elem_{i + 1}"];
                     else if (!slotSnapshot.TryGetValue(nodeAfter.Variable, out targetSlot))
                         targetSlot = _ctx.AssignSlot(nodeAfter.Variable);
 
@@ -1357,7 +1363,7 @@ public class QueryPlanner
             current = new DistinctOperator(current, accessors);
         }
 
-        // Every exported name is bound to its output slot IN ITEM ORDER, so later clauses can
+        // Every exported name is bound to its output slot, so later clauses can
         // refer to any name the WITH exports.
         ResetSlotsForWith(with.Items);
 
@@ -1387,13 +1393,16 @@ public class QueryPlanner
         // The non-entity set is rebuilt from the exported items alone. Variables that are not
         // exported drop out of it.
         _ctx.ResetNonEntityVariables(nonEntityNames);
+        var aggSlots = items.Any(item => IsAggregateExpression(item.Expression))
+            ? BuildAggregationOutputSlots(items)
+            : null;
 
         for (var i = 0; i < items.Count; i++)
         {
             var name = GetProjectedName(items[i]);
-            // Each exported name is bound to its item position. This matches ProjectOperator's
-            // output, and an aggregating WITH with keys listed before aggregates.
-            _ctx.ForceSlot(name, i);
+            // Each exported name is bound to its output column. A projection keeps item order; an
+            // aggregation puts the keys first, then the aggregates.
+            _ctx.ForceSlot(name, aggSlots?[name] ?? i);
         }
     }
 

@@ -141,8 +141,9 @@ public static class PushdownAnalyzer
         private int? _limit;
         private int? _skip;
         /// <summary>
-        /// This starts true, and any ORDER BY with a non-liftable item clears it for the rest of
-        /// the window. From then on, every later LIMIT and SKIP stays in the pipeline.
+        /// This starts true, and any ORDER BY with a non-liftable item or any WHERE with a
+        /// residual clears it for the rest of the window. From then on, every later LIMIT and
+        /// SKIP stays in the pipeline.
         /// </summary>
         private bool _orderByFullyPushed = true;
 
@@ -217,7 +218,10 @@ public static class PushdownAnalyzer
                 _predicates.Add(p);
 
             if (residual is not null)
+            {
+                _orderByFullyPushed = false;
                 RewrittenClauses.Add(new WhereClause(residual));
+            }
         }
 
         private void HandleWith(WithClause with)
@@ -233,6 +237,9 @@ public static class PushdownAnalyzer
             var (pushed, residual) = SplitAnd(with.Where.Predicate);
             foreach (var p in pushed)
                 _predicates.Add(p);
+
+            if (residual is not null)
+                _orderByFullyPushed = false;
 
             // The WITH keeps its projection. Only its WHERE is replaced by the residual, or
             // removed when everything was lifted.
@@ -257,14 +264,15 @@ public static class PushdownAnalyzer
                 else
                     keep.Add(item);
             }
-            // Pushed keys are appended even when other items stay behind. For ORDER BY a.x, f(a)
-            // the provider gets x while f(a) is still re-sorted in the pipeline.
-            _sortKeys.AddRange(pushedSorts);
+            // Pushed keys are appended only when no item stays behind. For ORDER BY a.x, f(a)
+            // the whole ORDER BY is re-sorted in the pipeline.
+            if (keep.Count == 0)
+                _sortKeys.AddRange(pushedSorts);
 
             if (keep.Count > 0)
             {
                 _orderByFullyPushed = false;
-                RewrittenClauses.Add(new OrderByClause(keep));
+                RewrittenClauses.Add(orderBy);
             }
         }
 

@@ -85,7 +85,7 @@ public sealed class CalculatedPropertyWorker
             SingleReader = true,
             SingleWriter = false,
             AllowSynchronousContinuations = false
-        });
+        }, _ => Interlocked.Decrement(ref _pendingMergedDepth));
     }
 
     public int CalcComponentId => _calcComponentId;
@@ -141,8 +141,8 @@ public sealed class CalculatedPropertyWorker
             {
                 // The depth counter goes up before the write so RunAsync cannot see zero while
                 // this event is in flight. If the write fails the count is undone. A write that
-                // drops the oldest queued event still succeeds, so that dropped event stays
-                // counted.
+                // drops the oldest queued event still succeeds; the channel's drop callback
+                // removes that dropped event from the count.
                 Interlocked.Increment(ref _pendingMergedDepth);
                 if (!_merged.Writer.TryWrite(evt))
                 {

@@ -372,6 +372,13 @@ public sealed class PropertyChangeBus : IPropertyChangeBus
         // accurate; this is purely log-volume mitigation.
         if (total == 1L)
         {
+            foreach (var staleKey in _lateDropAggregator.Keys)
+            {
+                if (staleKey.MinuteBucket < nowMinuteBucket)
+                {
+                    _lateDropAggregator.TryRemove(staleKey, out _);
+                }
+            }
             _logger.LogWarning(
                 "Late events dropped on componentId={ComponentId} starting at minute bucket {MinuteBucket}; see Debug logs for per-event detail. First drop: entityId={EntityId} eventT={EventT} watermarkAtArrival={WatermarkAtArrival}",
                 componentId, nowMinuteBucket, entityId, eventT, watermarkAtArrival);

@@ -49,7 +49,7 @@ public class KeyProvider : IKeyProvider
         if (_cachedKeysTask is null || (DateTime.UtcNow - _keysLastFetched) > _cacheDuration)
         {
             // Set before the fetch so callers arriving during the fetch reuse the in-flight task.
-            // A failed or empty fetch is therefore also cached for the full five minutes.
+            // An empty fetch is therefore also cached for the full five minutes; a storage failure is retried on the next call.
             _keysLastFetched = DateTime.UtcNow; // Update timestamp before starting fetch
             _cachedKeysTask = FetchAndPrepareKeysAsync();
         }
@@ -130,8 +130,9 @@ public class KeyProvider : IKeyProvider
         catch (Exception ex)
         {
              _logger.LogError(ex, "Failed to retrieve signing keys from storage.");
-             // A storage failure gives an empty key set, so every token fails validation until the
-             // cache expires and the fetch succeeds.
+             // A storage failure gives an empty key set for callers of this fetch; the timestamp is
+             // cleared so the next call starts a new fetch.
+             _keysLastFetched = DateTime.MinValue;
              return Enumerable.Empty<SecurityKey>(); // Return empty list on error
         }
 

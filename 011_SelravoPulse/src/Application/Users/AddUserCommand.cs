@@ -37,6 +37,9 @@ internal sealed class AddUserCommandHandler : ICommandHandler<AddUserCommand, Us
             return Result.Failure<UserDto>(UserErrors.UserInvalidPassword);
 
         var users = await _pulse.Users.GetAllAsync();
+        // Matched like sign-in matches names: trimmed and case-insensitive.
+        if (users.Any(u => string.Equals(u.Username?.Trim(), request.User.Username, StringComparison.OrdinalIgnoreCase)))
+            return Result.Failure<UserDto>(Error.EntityAlreadyExists(Entity, request.User.Username ?? ""));
         // Null fields become empty strings, and a missing IsAdministrator becomes false.
         var user = User.Create(request.User.Username ?? string.Empty, request.User.Firstname ?? string.Empty,
             request.User.Lastname ?? string.Empty, request.User.Password ?? string.Empty,

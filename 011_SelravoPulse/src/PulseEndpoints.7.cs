@@ -170,7 +170,8 @@ public static partial class PulseEndpoints
                 var issuer = PulseIssuer.Resolve(configuration).Issuer;
 
                 logger.LogDebug("{Endpoint} redirected to {RedirectUri}", httpContext.Request.Path, redirectUri.ToString());
-                return Results.Redirect($"{redirectUri}?code={code}&state={state}&iss={issuer}");
+                var separator = redirectUri.ToString().Contains('?') ? "&" : "?";
+                return Results.Redirect($"{redirectUri}{separator}code={code}&state={Uri.EscapeDataString(state.ToString())}&iss={Uri.EscapeDataString($"{issuer}")}");
 
             })
             .WithName("Authorize")

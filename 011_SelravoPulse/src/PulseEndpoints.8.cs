@@ -476,7 +476,8 @@ public static partial class PulseEndpoints
             // the SIN tag takes it.
             if (payload.Tag == MessageTags.SIN.Value && payload.Source is not null && payload.Registration is not null)
             {
-                message = Message.Create(payload);
+                var created = Message.Create(payload);
+                message = created.IsSuccess ? created.Value : null;
 
                 // The null check here answers 400 rather than mapping a domain error, so every
                 // failure on this endpoint is reported as "Message invalid".
@@ -516,7 +517,8 @@ public static partial class PulseEndpoints
 
             if (instance is not null && payload.Name is not null)
             {
-                message = Message.Create(payload);
+                var created = Message.Create(payload);
+                message = created.IsSuccess ? created.Value : null;
                 if (message is not null)
                 {
                     // This endpoint always uses the fallback writer and never the forward queue,

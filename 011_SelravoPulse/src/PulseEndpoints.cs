@@ -423,7 +423,7 @@ public static partial class PulseEndpoints
 
                 result = await sender.Send(new ClientCredentialsGrantCommand(clientId, clientSecret));
             }
-            else if ((request.IsAuthorizationCodeGrantType() || request.IsRefreshTokenGrantType()) && request.ClientId is not null)
+            else if ((request.IsAuthorizationCodeGrantType() || request.IsRefreshTokenGrantType()) && !string.IsNullOrEmpty(clientId))
             {
                 var redirectUri = request.RedirectUri;
 
@@ -433,7 +433,7 @@ public static partial class PulseEndpoints
                 }
 
                 result = request.IsRefreshTokenGrantType()
-                    ? await sender.Send(new RedeemRefreshTokenCommand(request.ClientId, request.RefreshToken))
+                    ? await sender.Send(new RedeemRefreshTokenCommand(clientId, request.RefreshToken))
                     : await sender.Send(new CodeExchangeGrantCommand(clientId, clientSecret, redirectUri!, request.Code));
             }
             else
@@ -579,14 +579,18 @@ public static partial class PulseEndpoints
         .Accepts<object>("application/x-www-form-urlencoded")
         .ExcludeFromDescription();
 
-        app.MapPost("/LinkExternalLogin", async Task<ChallengeHttpResult> (HttpContext context, SignInManager<Domain.Users.User> signInManager, string returnUrl) =>
+        app.MapMethods("/LinkExternalLogin", [HttpMethods.Get, HttpMethods.Post], async Task<ChallengeHttpResult> (HttpContext context, SignInManager<Domain.Users.User> signInManager, string returnUrl) =>
         {
+            var info = await signInManager.GetExternalLoginInfoAsync();
             var user = signInManager.UserManager.GetUserAsync(context.User);
 
-            await user.RecycleOnceContinueWith(found =>
+            if (info is not null)
             {
-                return signInManager.UserManager.AddLoginAsync(found, new(context.User.FindFirstValue(ClaimTypes.AuthenticationMethod), context.User.FindFirstValue(Claims.NameIdentifier), context.User.FindFirstValue(Claims.PreferredUsername)));
-            });
+                await user.RecycleOnceContinueWith(found =>
+                {
+                    return signInManager.UserManager.AddLoginAsync(found, info);
+                });
+            }
 
             return Challenge(new AuthenticationProperties { RedirectUri = SafeReturnUrl(returnUrl) });
         })

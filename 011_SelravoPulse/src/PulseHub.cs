@@ -54,6 +54,8 @@ public class PulseHub : Hub
 
 
 
+	[Authorize(Policy = "ApiAccess")]
+
 	public async Task CertificateNotificationAsync(string thumbprint)
 
 	{

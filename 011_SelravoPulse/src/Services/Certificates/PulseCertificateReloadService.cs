@@ -95,12 +95,13 @@ public sealed class PulseCertificateReloadService : IDisposable
     {
         try
         {
-            // The old certificate is disposed before the new one is read, so a failed load leaves
-            // a disposed instance in the cache.
-            _currentCertificate?.Dispose();
+            // The old certificate is disposed only after the new one is read, so a failed load
+            // leaves the previous certificate usable in the cache.
+            var previousCertificate = _currentCertificate;
 
             var password = SelravoCertificateStore.LoadCertificatePassword(certFilePath, _configuration);
             _currentCertificate = new X509Certificate2(certFilePath, password, X509KeyStorageFlags.Exportable);
+            previousCertificate?.Dispose();
             // This is the same UTC write time that GetCertificate compares against, so both sides
             // must keep using File.GetLastWriteTimeUtc.
             _lastLoadTime = File.GetLastWriteTimeUtc(certFilePath);

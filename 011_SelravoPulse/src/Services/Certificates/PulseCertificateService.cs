@@ -555,6 +555,7 @@ public sealed class PulseCertificateService : IPulseCertificateService, IDisposa
             // Store the uploaded file's own password beside it first, as
             // generation does. An empty password is a definite password.
             var passwordPath = SelravoCertificateStore.ResolvePasswordPath(certPath, _configuration);
+            var previousPasswordFile = File.Exists(passwordPath) ? File.ReadAllBytes(passwordPath) : null;
             // The upload's password is stored before the file is moved into place, so the
             // certificate on disk is never paired with an older password.
             SelravoCertificateStore.SavePassword(passwordPath, password ?? string.Empty);
@@ -563,8 +564,18 @@ public sealed class PulseCertificateService : IPulseCertificateService, IDisposa
             var tempPath = certPath + ".tmp";
             // Writing to a temporary file and moving it over the target means readers see either
             // the old file or the whole new one, never a partly written file.
-            SelravoCertificateStore.WriteOwnerOnly(tempPath, certificateData);
-            File.Move(tempPath, certPath, overwrite: true);
+            try
+            {
+                SelravoCertificateStore.WriteOwnerOnly(tempPath, certificateData);
+                File.Move(tempPath, certPath, overwrite: true);
+            }
+            catch
+            {
+                // Put back the password stored for the certificate still on disk.
+                if (previousPasswordFile != null) SelravoCertificateStore.WriteOwnerOnly(passwordPath, previousPasswordFile);
+                else File.Delete(passwordPath);
+                throw;
+            }
 
             _logger.LogInformation(
                 "{Component} replaced {Type} from uploaded file",

@@ -284,9 +284,9 @@ public sealed class PulseRootCAService : IPulseRootCAService
         serialBytes[0] &= 0x7F; // ensure non-negative
 
         // Back-dated one day to tolerate clock skew between signer and verifier; the leaf is
-        // therefore valid for validityDays + 1 days in total.
+        // therefore valid for validityDays + 1 days in total, capped at LeafValidityDays.
         var notBefore = DateTimeOffset.UtcNow.AddDays(-1);
-        var notAfter = DateTimeOffset.UtcNow.AddDays(validityDays);
+        var notAfter = notBefore.AddDays(Math.Min(validityDays + 1, LeafValidityDays));
 
         // Throws if the loaded PFX has no RSA private key, for example a CA file replaced with a
         // public-only certificate.

@@ -27,8 +27,8 @@ public sealed class GageCounterService : BackgroundService
 
     /// <summary>
     /// Recovery runs here, ahead of <see cref="BackgroundService.StartAsync"/> returning, so counter state
-    /// is rebuilt before the host starts serving. A recovery failure is logged but not rethrown — the
-    /// service starts with empty counters rather than crash-looping.
+    /// is rebuilt before the host starts serving. A recovery failure is logged and the flush loop is
+    /// not started, so empty counters are never flushed over the stored snapshots.
     /// </summary>
     public override async Task StartAsync(CancellationToken cancellationToken)
     {
@@ -41,9 +41,10 @@ public sealed class GageCounterService : BackgroundService
         }
         catch (Exception ex)
         {
-            // Swallowed: with no restore, counters start empty and the next flush overwrites the
-            // stored snapshots with that empty state.
-            _logger.LogError(ex, "{Component} counter recovery failed; starting with empty counters.", Component);
+            // No flush loop: with no restore, counters start empty and a flush would overwrite
+            // the stored snapshots with that empty state.
+            _logger.LogError(ex, "{Component} counter recovery failed; counters are not flushed.", Component);
+            return;
         }
 
         await base.StartAsync(cancellationToken);

@@ -63,8 +63,8 @@ public class UserStorage(MpacStorageOptions options) : EntityStorage<User, UserE
 	/// </summary>
 	public async Task<User> DeleteAsync(string id)
 	{
-		// The entity is a struct, so these edits change a local copy; whether the stored record
-		// changes depends on how _entities holds it.
+		// The entity is a struct, so these edits change a local copy; the copy is written back
+		// to _entities before saving.
 		if (_entities.TryGetValue(id, out var entity))
 		{
 			entity.Username = "";
@@ -74,6 +74,7 @@ public class UserStorage(MpacStorageOptions options) : EntityStorage<User, UserE
 			entity.IsAdministrator = false;
 			entity.ExternalLogins = Array.Empty<UserEnt.ExternalLoginEnt>();
 			entity.Status = User.UserStatus.Deleted;
+			_entities[id] = entity;
 			await base.SaveAsync();
 			_logger.LogInformation("{Component}: {Id} marked as deleted.", _file, id);
 			return ToDomain(id, entity);

@@ -94,7 +94,7 @@ public static class AppEndpoints
         if (string.IsNullOrEmpty(returnUrl))
             return DefaultReturnUrl;
         // Open-redirect guard: accept only a single-slash-leading local path.
-        if (!returnUrl.StartsWith('/') || returnUrl.StartsWith("//"))
+        if (!returnUrl.StartsWith('/') || returnUrl.StartsWith("//") || returnUrl.StartsWith("/\\"))
             return DefaultReturnUrl;
         return returnUrl;
     }

@@ -442,7 +442,7 @@ internal sealed class ExplorerToolProvider : IToolProvider
             var binding = n.Kind == SourceNodeKind.Item && n.Binding is { } b
                 ? "  binding=" + Compact(b)
                 : "";
-            sb.AppendLine($"{Truncate(n.Id, 30),-30} {n.Kind,-8} {n.Children,-11} {n.Type ?? "—",-12} {Truncate(n.Text, 30)}{binding}");
+            sb.AppendLine($"{n.Id,-30} {n.Kind,-8} {n.Children,-11} {n.Type ?? "—",-12} {Truncate(n.Text, 30)}{binding}");
         }
 
         return sb.ToString();
@@ -481,9 +481,9 @@ internal sealed class ExplorerToolProvider : IToolProvider
     private static string Compact(JsonElement element)
     {
         // Null options mean default serializer settings, giving single-line JSON. That text is
-        // then cut to 60 characters for the table column.
+        // returned whole so it can be copied back into QueryData.
         var inner = JsonSerializer.Serialize(element, (JsonSerializerOptions?)null);
-        return Truncate(inner, 60);
+        return inner;
     }
 
     /// <summary>

@@ -263,7 +263,7 @@ internal sealed partial class TrendsStep(Func<string>? visualIdFactory = null, I
         };
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(@"^([yMwdhm])?(([-+])?(\d+)([yMdhms]))?$")]
+    [System.Text.RegularExpressions.GeneratedRegex(@"^([yMwdhm])?(([-+])?(\d+)([yMdhms])?)?$")]
     private static partial System.Text.RegularExpressions.Regex RelativeGrammar();
 
     private readonly record struct RelSpan(int Value, string Unit);

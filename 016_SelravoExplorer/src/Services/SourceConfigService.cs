@@ -506,6 +506,13 @@ internal sealed class SourceConfigService : IDisposable
         {
             _configChangedLock.Release();
         }
+
+        // A request raised after the last check but before the release found the lock held and
+        // returned; take the lock again so that request is still loaded.
+        if (Volatile.Read(ref _pendingReload) == 1)
+        {
+            await HandleConfigChangedAsync();
+        }
     }
 
     /// <summary>

@@ -71,8 +71,8 @@ internal static class TableBatchProjector
             sources.Add(ToDataPoints(points, ct));
         }
 
-        List<long> timestamps = new(batchRows);
-        List<Cell[]> rows = new(batchRows);
+        List<long> timestamps = new(Math.Max(batchRows, 1));
+        List<Cell[]> rows = new(Math.Max(batchRows, 1));
         Stopwatch interval = Stopwatch.StartNew();
 
         await foreach (TranslationRow row in Translations<IDataPoint>.TransposeStreaming(sources, periodStart, ct).ConfigureAwait(false))

@@ -87,7 +87,7 @@ internal static class TableDataHelper
                     var value = cell.StringValue ??
                                 cell.Value?.ToString(CultureInfo.InvariantCulture) ??
                                 "";
-                    sb.Append(EscapeCsv(value));
+                    sb.Append(cell.StringValue == null ? value : EscapeCsv(value));
                 }
             }
 

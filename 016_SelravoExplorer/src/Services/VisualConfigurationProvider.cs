@@ -202,6 +202,10 @@ internal sealed class VisualConfigurationProvider : IHostedService
             string? parentId = null;
             Folder? leaf = null;
 
+            var invalidSegment = segments.FirstOrDefault(s => !IsValidSegment(s));
+            if (invalidSegment is not null)
+                return Result.Failure<Folder>(Core.Domain.Abstractions.Error.EntityInvalidData("Folder", invalidSegment, "Folder name contains invalid characters"));
+
             foreach (var segment in segments)
             {
                 // Reject characters that would corrupt the path separator or
@@ -411,6 +415,9 @@ internal sealed class VisualConfigurationProvider : IHostedService
 
     private static bool VisualReferencesSource(TrendVisual trend, string sourceId)
     {
+        if (trend.Context?.Items?.Values.Any(item =>
+                string.Equals(item.Reference?.Id, sourceId, StringComparison.OrdinalIgnoreCase)) == true)
+            return true;
         var bands = trend.Bands;
         if (bands is null) return false;
         return bands.Values.Any(band =>

@@ -22,6 +22,11 @@ internal static class SourceDetailsDeserializer
     /// </summary>
     public static SourceDetails? TryDeserialize (JsonElement details, ISourcePluginModule module)
     {
+        if (details.ValueKind == JsonValueKind.Undefined)
+        {
+            return null;
+        }
+
         if (details.ValueKind == JsonValueKind.Object && details.GetRawText () is var raw &&
             JsonNode.Parse (raw) is JsonObject body)
         {

@@ -153,7 +153,7 @@ internal sealed class HistorianHistoricalDataService(
             var asDouble = tvq.Value is double value ? value : (double?)null;
             if (asDouble != null)
             {
-                if (rawDataIndex > 0)
+                if (rawDataIndex > startIndex)
                 {
                     if (specificValue == null)
                     {

@@ -23,11 +23,13 @@ internal sealed class HistorianRealtimeDataService : ICanSubscribeRealtime, IAsy
     private readonly ILogger<HistorianRealtimeDataService> _logger;
     private readonly CancellationToken _appStoppingCt;
     private readonly SemaphoreSlim _connectGate = new(1, 1);
+    private readonly SemaphoreSlim _subscriptionGate = new(1, 1);
     private readonly ConcurrentDictionary<ItemReference, ConcurrentDictionary<string, byte>> _subscriptions = new();
     private Client? _client;
     private HistorianHubLink? _hubLink;
     private CancellationTokenSource? _reconnectLoop;
     private volatile bool _disposed;
+    private volatile bool _evictBeforeConnect;
 
     public HistorianRealtimeDataService(
         string sourceId,
@@ -69,45 +71,62 @@ internal sealed class HistorianRealtimeDataService : ICanSubscribeRealtime, IAsy
         }
 
         var binding = HistorianBindings.From(item);
+        await _subscriptionGate.WaitAsync(ct);
         try
         {
-            await client.Subscribe(binding.Dataset, binding.Item, ct);
+            try
+            {
+                await client.Subscribe(binding.Dataset, binding.Item, ct);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogWarning(ex, "Failed to subscribe to {Dataset}/{Item}.", binding.Dataset, binding.Item);
+                throw;
+            }
+
+            // Recorded only after the server call succeeds, so a failed subscribe leaves no entry that
+            // a reconnect would later restore.
+            _subscriptions.GetOrAdd(item, _ => new ConcurrentDictionary<string, byte>()).TryAdd(connectionId, 0);
         }
-        catch (Exception ex)
+        finally
         {
-            _logger.LogWarning(ex, "Failed to subscribe to {Dataset}/{Item}.", binding.Dataset, binding.Item);
-            throw;
+            _subscriptionGate.Release();
         }
 
-        // Recorded only after the server call succeeds, so a failed subscribe leaves no entry that
-        // a reconnect would later restore.
-        _subscriptions.GetOrAdd(item, _ => new ConcurrentDictionary<string, byte>()).TryAdd(connectionId, 0);
         return Result.Success();
     }
 
     public async Task<Result> UnsubscribeAsync(string connectionId, ItemReference item, CancellationToken ct)
     {
-        if (_subscriptions.TryGetValue(item, out var connectionIds))
+        await _subscriptionGate.WaitAsync();
+        try
         {
-            connectionIds.TryRemove(connectionId, out _);
-            if (connectionIds.IsEmpty)
+            if (_subscriptions.TryGetValue(item, out var connectionIds))
             {
-                _subscriptions.TryRemove(item, out _);
-                // With no live client there is nothing to unsubscribe upstream; a later reconnect
-                // restores only the keys still present.
-                if (_client is { } client)
+                connectionIds.TryRemove(connectionId, out _);
+                if (connectionIds.IsEmpty)
                 {
-                    var binding = HistorianBindings.From(item);
-                    try
+                    _subscriptions.TryRemove(item, out _);
+                    // With no live client there is nothing to unsubscribe upstream; a later reconnect
+                    // restores only the keys still present.
+                    if (_client is { } client)
                     {
-                        await client.Unsubscribe(binding.Dataset, binding.Item, ct);
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.LogWarning(ex, "Failed to unsubscribe from {Dataset}/{Item}.", binding.Dataset, binding.Item);
+                        var binding = HistorianBindings.From(item);
+                        try
+                        {
+                            await client.Unsubscribe(binding.Dataset, binding.Item, ct);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogWarning(ex, "Failed to unsubscribe from {Dataset}/{Item}.", binding.Dataset, binding.Item);
+                        }
                     }
                 }
             }
+        }
+        finally
+        {
+            _subscriptionGate.Release();
         }
 
         return Result.Success();
@@ -143,10 +162,17 @@ internal sealed class HistorianRealtimeDataService : ICanSubscribeRealtime, IAsy
                 return client;
             }
 
+            if (_evictBeforeConnect)
+            {
+                // The cached client is closed; evict it so GetClient builds a fresh one.
+                await _sourceProvider.EvictAsync();
+            }
+
             var newClient = _sourceProvider.GetClient();
             try
             {
                 await newClient.ConnectAsync(OnClientDataChanged, ct);
+                _evictBeforeConnect = false;
                 _logger.LogInformation("Historian realtime connected.");
             }
             catch (Exception ex)
@@ -157,7 +183,11 @@ internal sealed class HistorianRealtimeDataService : ICanSubscribeRealtime, IAsy
 
             // Hooked only after a successful connect, so a failed attempt never triggers the
             // reconnect loop.
-            newClient.ConnectionClosed += _ => OnClientConnectionClosed();
+            newClient.ConnectionClosed += _ =>
+            {
+                Interlocked.CompareExchange(ref _client, null, newClient);
+                OnClientConnectionClosed();
+            };
             _client = newClient;
             AttachHub(newClient);
             return newClient;
@@ -198,6 +228,8 @@ internal sealed class HistorianRealtimeDataService : ICanSubscribeRealtime, IAsy
         {
             return;
         }
+
+        _evictBeforeConnect = true;
 
         // Retain subscriptions so they can be restored after reconnect. Only spawn one loop.
         if (Interlocked.CompareExchange(ref _reconnectLoop, null, null) is not null)
@@ -254,7 +286,11 @@ internal sealed class HistorianRealtimeDataService : ICanSubscribeRealtime, IAsy
                     // Published before resubscribing, so subscribes and unsubscribes made
                     // meanwhile use the new client.
                     _client = client;
-                    client.ConnectionClosed += _ => OnClientConnectionClosed();
+                    client.ConnectionClosed += _ =>
+                    {
+                        Interlocked.CompareExchange(ref _client, null, client);
+                        OnClientConnectionClosed();
+                    };
                     AttachHub(client);
 
                     var subscribed = _subscriptions.Keys.ToList();

@@ -20,6 +20,10 @@ sealed class ConfluentKafkaProducer (ILogger log) : IKafkaProducer, IAsyncDispos
     private
     readonly SemaphoreSlim _gate = new(1, 1);
 
+    // Held for a whole batch, so the producer in use is not rebuilt or disposed under it.
+    private
+    readonly SemaphoreSlim _useGate = new(1, 1);
+
     /// <inheritdoc/>
     public
     async Task ProduceAsync (KafkaConnectionSettings connection, IReadOnlyList<KafkaMessage> messages, CancellationToken ct)
@@ -28,6 +32,9 @@ sealed class ConfluentKafkaProducer (ILogger log) : IKafkaProducer, IAsyncDispos
         // connection.
         if (messages.Count == 0) return;
 
+        await _useGate.WaitAsync(ct).ConfigureAwait(false);
+        try
+            {
         var producer = await EnsureProducerAsync(connection, ct).ConfigureAwait(false);
         // Produce is fire-and-forget into librdkafka's queue, so we collect
         // delivery statuses and wait for the flush to drain them, which is the
@@ -65,6 +72,11 @@ sealed class ConfluentKafkaProducer (ILogger log) : IKafkaProducer, IAsyncDispos
         lock (failureLock)
             if (failures.Count > 0)
                 throw new InvalidOperationException($"Kafka delivery failed for {failures.Count} or more record(s): {string.Join("; ", failures)}");
+            }
+        finally
+            {
+            _useGate.Release();
+            }
         }
 
     private
@@ -223,6 +235,7 @@ sealed class ConfluentKafkaProducer (ILogger log) : IKafkaProducer, IAsyncDispos
         {
         // Waits without a token so disposal can't be abandoned part-way; it serialises with any
         // in-flight EnsureProducerAsync.
+        await _useGate.WaitAsync().ConfigureAwait(false);
         await _gate.WaitAsync().ConfigureAwait(false);
         try
             {
@@ -242,6 +255,8 @@ sealed class ConfluentKafkaProducer (ILogger log) : IKafkaProducer, IAsyncDispos
             // The semaphore is disposed here, so a second DisposeAsync or a later ProduceAsync
             // call fails at the gate rather than at the disposed check.
             _gate.Dispose();
+            _useGate.Release();
+            _useGate.Dispose();
             }
         }
     }

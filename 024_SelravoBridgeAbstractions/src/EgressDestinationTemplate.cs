@@ -611,9 +611,9 @@ public static class EgressDestinationTemplate
     private static string LocalName(string? uri)
     {
         if (string.IsNullOrEmpty(uri)) return string.Empty;
-        var hash = uri.LastIndexOf(':');
-        // Returns the text after the last ':'. For example, "a:b:c" gives "c". A URI with no ':'
-        // or ending in ':' is returned whole, so "abc:" stays "abc:".
+        var hash = uri.LastIndexOfAny(new[] { '#', '/', ':' });
+        // Returns the text after the last '#', '/' or ':'. For example, "a:b:c" gives "c". A URI
+        // with none of these, or ending in one, is returned whole, so "abc:" stays "abc:".
         return hash < 0 || hash >= uri.Length - 1 ? uri : uri[(hash + 1)..];
     }
 }

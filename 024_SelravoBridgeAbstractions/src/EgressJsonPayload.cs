@@ -383,7 +383,7 @@ public static class EgressRowSetDecoder
         Selravo.Atlas.Shared.Ingestion.LongColumn c => r < c.Values.Length ? c.Values[r] : null,
         Selravo.Atlas.Shared.Ingestion.StringColumn c => r < c.Values.Length ? c.Values[r] : null,
         Selravo.Atlas.Shared.Ingestion.BoolColumn c => r < c.Values.Length ? c.Values[r] : null,
-        Selravo.Atlas.Shared.Ingestion.DateTimeColumn c => r < c.Ticks.Length ? new DateTime(c.Ticks[r], DateTimeKind.Utc) : null,
+        Selravo.Atlas.Shared.Ingestion.DateTimeColumn c => r < c.Ticks.Length ? TryDecodeUtcTicks(c.Ticks[r]) : null,
         Selravo.Atlas.Shared.Ingestion.FloatColumn c => r < c.Values.Length ? c.Values[r] : null,
         Selravo.Atlas.Shared.Ingestion.IntColumn c => r < c.Values.Length ? c.Values[r] : null,
         _ => null,

@@ -56,6 +56,7 @@ internal sealed class GageModelRegistryInitializerHostedService : BackgroundServ
             _logger.LogWarning(
                 "{Component} is enabled in {Key}, but this host does not sign in to Pulse (Pulse:Auth:Enabled is off), so Gage stays off: no token is requested, no catalog is pinned and the assistant is not offered. Set Pulse:Auth:Enabled=true and restart to use it.",
                 Component, _enabledKey);
+            _options.Enabled = false;
         }
 
         // Pin before wiring the reload watch; the handler's own pin then serializes behind this

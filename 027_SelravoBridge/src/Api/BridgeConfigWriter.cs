@@ -141,7 +141,7 @@ public sealed class BridgeConfigWriter
             // A payload whose Settings or settings value is not an object still fails below,
             // because the null-coalescing only falls through to the bare node when the key is
             // absent or JSON null.
-            var wrapped = node?["Settings"] ?? node?["settings"] ?? node;
+            var wrapped = (node as JsonObject)?["Settings"] ?? (node as JsonObject)?["settings"] ?? node;
             if (wrapped is not JsonObject obj)
             {
                 return WriteResult.Invalid("Settings payload must be a JSON object.");
@@ -611,7 +611,7 @@ public sealed class BridgeConfigWriter
             return WriteResult.Invalid("Settings payload is not valid JSON: " + ex.Message);
         }
 
-        var wrapped = parsed?["Settings"] ?? parsed?["settings"] ?? parsed;
+        var wrapped = (parsed as JsonObject)?["Settings"] ?? (parsed as JsonObject)?["settings"] ?? parsed;
         if (wrapped is not JsonObject settingsNode)
         {
             return WriteResult.Invalid("Settings payload must be a JSON object.");

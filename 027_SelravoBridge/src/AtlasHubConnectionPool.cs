@@ -40,6 +40,12 @@ public sealed class AtlasHubConnectionPool : IAtlasHubConnectionPool, IAsyncDisp
         }
         foreach (var entry in snapshot)
         {
+            // A no-host entry has nothing to reconnect to; its gate keeps the HostNotSet fault.
+            if (entry.Client is UnconfiguredAtlasClient)
+            {
+                continue;
+            }
+
             entry.Restart();
         }
     }
@@ -90,7 +96,8 @@ public sealed class AtlasHubConnectionPool : IAtlasHubConnectionPool, IAsyncDisp
             // The count drops and the entry leaves the map under one lock, so a Borrow racing this
             // release either finds the entry still counted or creates a fresh one; it never
             // revives an entry that is about to be disposed.
-            if (--entry.RefCount > 0)
+            // After the pool is disposed every entry has already been disposed by DisposeAsync.
+            if (_disposed || --entry.RefCount > 0)
             {
                 return;
             }

@@ -191,7 +191,7 @@ internal sealed class EgressHoldStage
         for (var i = 0; i < rows.Count; i++)
         {
             var row = rows[i];
-            var key = KeyOf(row.InstanceUri);
+            var key = KeyOf(row.InstanceUri ?? _sub.InstanceUri);
 
             // Once an instance has any held rows, everything after them waits too. Admitting
             // a later row ahead of an earlier one would write the younger value first, and the

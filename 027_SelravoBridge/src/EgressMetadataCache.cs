@@ -176,12 +176,16 @@ public sealed class EgressMetadataCache : IAsyncDisposable
 
         // A declaration already known checks the new subscription at once and starts
         // the rosters it needs.
-        if (sub.TypeUri != null && world.Declarations.TryGetValue(sub.TypeUri, out EgressTypeDeclaration? declaration))
+        // A pinned subscription uses the type its instance already resolved to.
+        string? declaredType = sub.Mode is SubscriptionMode.InstanceProperty or SubscriptionMode.Instance
+            ? (sub.InstanceUri is not null && world.Instances.TryGetValue(sub.InstanceUri, out InstanceMetadata? pinned) ? pinned.TypeUri : null)
+            : sub.TypeUri;
+        if (declaredType != null && world.Declarations.TryGetValue(declaredType, out EgressTypeDeclaration? declaration))
         {
             ValidateSubscription(world, sub, declaration);
             lock (_gate)
             {
-                EnsureEnumLoopsLocked(world, sub.TypeUri, declaration);
+                EnsureEnumLoopsLocked(world, declaredType, declaration);
             }
         }
     }

@@ -117,7 +117,8 @@ internal sealed class BridgeStep : IDocumentMigration
 
         // The v0 id value becomes the name when it is non-empty so the operator's label survives;
         // a missing/empty v0 id falls back to the minted id.
-        reshaped[BridgeConfigSchemas.NameProperty] = ValueOf(entry, V0IdProperty)?.GetValue<string>() is { Length: > 0 } id
+        reshaped[BridgeConfigSchemas.NameProperty] = ValueOf(entry, V0IdProperty) is JsonValue idValue
+            && idValue.TryGetValue<string>(out var id) && id is { Length: > 0 }
             ? id
             : mintedId;
 

@@ -87,8 +87,25 @@ internal sealed class BridgeDeployer : IBridgeDeployer
             }
 
             // Awaiting the already completed start rethrows its fault or cancellation into the
-            // catch below.
-            await start.ConfigureAwait(false);
+            // catch below, after the instance the registry never took is disposed.
+            try
+            {
+                await start.ConfigureAwait(false);
+            }
+            catch
+            {
+                try
+                {
+                    await instance.DisposeAsync().ConfigureAwait(false);
+                }
+                catch (Exception disposeEx)
+                {
+                    _logger.LogWarning(disposeEx, "Plugin instance '{Id}' threw while being disposed after a failed start.",
+                        request.Id);
+                }
+
+                throw;
+            }
             // Hooked only after a successful start, so a failed or abandoned instance never raises
             // subscription changes.
             instance.SubscriptionsChanged += OnInstanceSubscriptionsChanged;

@@ -98,7 +98,7 @@ public sealed class BridgeSupervisor : IAsyncDisposable
     public event Action? InstancesChanged;
 
     public IReadOnlyList<IBridgePlugin> GetInstances()
-        => _registry.Snapshot().Select(r => r.Instance).ToArray();
+        => _registry.Snapshot().Where(r => r.Instance is not null).Select(r => r.Instance!).ToArray();
 
     public IReadOnlyList<PluginStatus> GetStatuses()
         => _registry.All().Select(r => new PluginStatus(

@@ -231,7 +231,7 @@ public static class SkillManagementApi
                 return Results.BadRequest(new { error = ex.Message });
             }
         })
-        .Accepts<IFormFile>("image/*")
+        .Accepts<IFormFile>("*/*")
         .WithName("UploadSkillAsset")
         .WithSummary("Upload an executable asset file (script, binary) to a skill (user and constitution tiers)");
 

@@ -51,15 +51,17 @@ internal static class SseEventPump
 
                 tickTask = null;
                 // False means the timer was disposed; either that or cancellation ends heartbeats,
-                // leaving the pending move to be awaited below.
+                // leaving the pending move to be awaited below, or by the finally block on cancellation.
                 if (!await first.ConfigureAwait(false) || ct.IsCancellationRequested)
                     break;
 
                 yield return ": keepalive\n\n";
             }
 
+            ct.ThrowIfCancellationRequested();
             while (await nextTask.ConfigureAwait(false))
             {
+                ct.ThrowIfCancellationRequested();
                 yield return source.Current;
 
                 // Same race as before the first item, repeated after every yielded item so silence
@@ -79,6 +81,7 @@ internal static class SseEventPump
 
                     yield return ": keepalive\n\n";
                 }
+                ct.ThrowIfCancellationRequested();
             }
         }
         finally

@@ -235,8 +235,8 @@ public sealed class FileSystemSessionFileStore : ISessionFileStore
 
     public void DeleteSessionDirectory(string sessionId)
     {
-        // Bypasses GetFilesDirectory, so this session id is not checked for separators or "..".
-        var sessionDir = Path.Combine(_sessionsRoot, sessionId);
+        // Goes through GetFilesDirectory, so separators and ".." in the session id are rejected.
+        var sessionDir = Path.GetDirectoryName(GetFilesDirectory(sessionId))!;
         if (Directory.Exists(sessionDir))
         {
             Directory.Delete(sessionDir, recursive: true);

@@ -54,13 +54,19 @@ public class JsonThreadStore : IThreadStore
         // The factory may run more than once under contention, with only one result kept; any
         // extra thread is never written because PersistThreadAsync checks it is still the cached
         // instance.
+        AgentThread? created = null;
         var thread = _cache.GetOrAdd(threadId, id =>
         {
             var t = new AgentThread(id) { Owner = _executionContext.ActingUser };
-            // Persist the fresh thread so its owner is on disk.
-            _ = PersistThreadAsync(t);
+            created = t;
             return t;
         });
+
+        // Persist the fresh thread so its owner is on disk.
+        if (ReferenceEquals(thread, created))
+        {
+            _ = PersistThreadAsync(thread);
+        }
 
         // An existing thread owned by someone else throws here rather than returning null as
         // GetThread does.

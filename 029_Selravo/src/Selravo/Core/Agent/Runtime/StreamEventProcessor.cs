@@ -220,6 +220,7 @@ internal static class StreamEventProcessor
                     {
                         foreach (string pendingCallId in pendingToolCallIds)
                         {
+                            toolResultContents.Add(new FunctionResultContent(pendingCallId, null));
                             await emit(Serialize(new
                             {
                                 type = "tool_result",
@@ -229,8 +230,8 @@ internal static class StreamEventProcessor
                                 result = (string?)null
                             }), ct);
                         }
-                        // Nothing is added to toolResultContents for these calls, so only the
-                        // assistant side of the round is written to the thread here.
+                        // An empty result is added to toolResultContents for each of these calls,
+                        // so every call written to the thread here pairs with a result.
                         FlushRoundToThread(thread, currentText, reasoningContents, assistantContents, toolResultContents);
                         currentText.Clear();
                         reasoningContents.Clear();

@@ -72,7 +72,7 @@ internal static class WavAudioInspector
             throw new InvalidAudioException("Audio is not a valid WAV file (missing or malformed 'fmt '/'data' chunk).");
         }
 
-        var bytesPerSecond = byteRate * channels * (bitsPerSample / 8.0);
+        var bytesPerSecond = (double)byteRate;
         return bytesPerSecond > 0 ? dataSize / bytesPerSecond : 0;
     }
 

@@ -74,6 +74,7 @@ public sealed class SkillFileStore : ISkillFileStore
         Directory.CreateDirectory(skillRoot);
 
         var written = new List<string>();
+        var backups = new List<(string Path, string Backup)>();
         try
         {
             var saved = new List<SkillFileMetadata>();
@@ -87,6 +88,12 @@ public sealed class SkillFileStore : ISkillFileStore
                 // differently-cased duplicate. On a case-sensitive filesystem a re-upload
                 // with different casing would otherwise create two distinct entries.
                 var existingPath = FindExistingPath(skillRoot, fileName);
+                if (existingPath is not null && !written.Contains(existingPath))
+                {
+                    var backupPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                    File.Copy(existingPath, backupPath);
+                    backups.Add((existingPath, backupPath));
+                }
                 // The delete happens only when the casing differs. An exact match is simply
                 // overwritten by File.Create below.
                 if (existingPath is not null && !string.Equals(Path.GetFileName(existingPath), fileName, StringComparison.Ordinal))
@@ -123,6 +130,11 @@ public sealed class SkillFileStore : ISkillFileStore
                     IsExecutable = ExecutableExtensions.Contains(Path.GetExtension(fileName))
                 });
             }
+            foreach (var backup in backups)
+            {
+                try { File.Delete(backup.Backup); }
+                catch { /* suppress — cleanup is best-effort */ }
+            }
             return saved;
         }
         catch
@@ -131,9 +143,14 @@ public sealed class SkillFileStore : ISkillFileStore
             foreach (var path in written)
             {
                 // Cleanup covers every file in this batch, including ones already completed, so a
-                // failure leaves no new files. Files removed earlier for a casing clash are not
-                // restored.
+                // failure leaves no new files. Files that existed before the batch are restored
+                // below.
                 try { if (File.Exists(path)) File.Delete(path); }
+                catch { /* suppress — cleanup is best-effort */ }
+            }
+            for (var b = backups.Count - 1; b >= 0; b--)
+            {
+                try { File.Move(backups[b].Backup, backups[b].Path, overwrite: true); }
                 catch { /* suppress — cleanup is best-effort */ }
             }
             throw;
@@ -179,6 +196,8 @@ public sealed class SkillFileStore : ISkillFileStore
         // a missing file.
         try { sanitized = SanitizeFileName(fileName ?? string.Empty); }
         catch (InvalidSkillFileNameException) { return Task.FromResult(false); }
+        if (string.Equals(sanitized, SkillDefinitionFileName, StringComparison.OrdinalIgnoreCase))
+            return Task.FromResult(false);
 
         // The lookup is case-insensitive, so deleting "Data.csv" also removes "data.csv".
         var path = FindExistingPath(skillDirectory, sanitized);

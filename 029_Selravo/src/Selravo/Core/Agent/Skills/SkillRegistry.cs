@@ -108,7 +108,16 @@ public class SkillRegistry : ISkillRegistry
                 if (unresolved.Contains(skillDir))
                     continue;
 
-                var manifest = SkillParser.ParseMetadata(skillDir);
+                SkillManifest? manifest;
+                try
+                {
+                    manifest = SkillParser.ParseMetadata(skillDir);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "{Component} could not read skill header, skipping: {Path}", Component, skillDir);
+                    continue;
+                }
                 if (manifest is not null)
                 {
                     _index[manifest.Name] = manifest with { IsUserDefined = dir == userDirectory };

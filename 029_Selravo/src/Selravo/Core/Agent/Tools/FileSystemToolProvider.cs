@@ -327,9 +327,11 @@ public sealed class FileSystemToolProvider : IToolProvider
         }
 
         // Matcher paths are relative to the root, so they are combined and normalized here. Files
-        // removed since matching are dropped before sorting by last write time.
+        // outside the allowed roots or removed since matching are dropped before sorting by last
+        // write time.
         var entries = result.Files
             .Select(m => Path.GetFullPath(Path.Combine(resolvedRoot, m.Path)))
+            .Where(p => TryResolvePath(p, out _, out _))
             .Where(File.Exists)
             .Select(p => new FileInfo(p))
             .OrderByDescending(fi => fi.LastWriteTimeUtc)
@@ -343,7 +345,7 @@ public sealed class FileSystemToolProvider : IToolProvider
         }
 
         // The truncation count uses the raw matcher total, so it may include files that the
-        // File.Exists filter above already removed.
+        // filters above already removed.
         var totalMatches = result.Files.Count();
         if (totalMatches > MaxGlobResults)
         {
@@ -406,12 +408,20 @@ public sealed class FileSystemToolProvider : IToolProvider
                 // This sequence is lazy, but Execute has already walked the tree inside this try.
                 // Files that vanish afterwards are skipped by the File.Exists check in the loop.
                 filePaths = matcher.Execute(wrapper).Files
-                    .Select(m => Path.GetFullPath(Path.Combine(resolvedRoot, m.Path)));
+                    .Select(m => Path.GetFullPath(Path.Combine(resolvedRoot, m.Path)))
+                    .Where(p => TryResolvePath(p, out _, out _));
             }
             else
             {
                 filePaths = Directory.EnumerateFiles(
-                    resolvedRoot, "*", SearchOption.AllDirectories);
+                    resolvedRoot, "*", new EnumerationOptions
+                    {
+                        RecurseSubdirectories = true,
+                        IgnoreInaccessible = true,
+                        AttributesToSkip = 0,
+                        MatchType = MatchType.Win32,
+                    })
+                    .Where(p => TryResolvePath(p, out _, out _));
             }
         }
         catch (Exception ex)

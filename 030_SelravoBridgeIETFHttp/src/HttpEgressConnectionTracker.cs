@@ -44,9 +44,9 @@ internal sealed class HttpEgressConnectionTracker
     {
         // An aborted request is the message pump stopping, not a reading that
         // failed, and the journal would otherwise say the endpoint fell over at
-        // every shutdown. A timeout subclasses OperationCanceledException too but
-        // is one of the endpoint's transport failures and is recorded.
-        if (exception is OperationCanceledException && exception is not TaskCanceledException)
+        // every shutdown. A timeout arrives as an OperationCanceledException too, with a
+        // TimeoutException inside, but is one of the endpoint's transport failures and is recorded.
+        if (exception is OperationCanceledException && exception.InnerException is not TimeoutException)
         {
             // Nothing is recorded, so Current keeps showing the last real reading across a
             // shutdown.

@@ -113,7 +113,8 @@ internal sealed class HttpEgressHttpSender : IHttpEgressSender, IAsyncDisposable
             // it and retry with a fresh one rather than failing the whole rowset.
             if (response.StatusCode == HttpStatusCode.Unauthorized
                 && conn.AuthType == HttpEgressAuthType.OAuth2ClientCredentials
-                && attempt == 1)
+                && attempt == 1
+                && attempt < conn.MaxAttempts)
             {
                 _tokenExpiresAt = DateTimeOffset.MinValue;
                 continue;

@@ -135,10 +135,12 @@ internal sealed class AddDomainImportCommandHandler(IAtlasWriteOrchestrator orch
 
         writer.WriteStartObject();
 
+        var contextWritten = false;
         foreach (var property in root.EnumerateObject())
         {
             if (property.Name == "@context")
             {
+                contextWritten = true;
                 writer.WritePropertyName("@context");
                 writer.WriteStartArray();
 
@@ -192,6 +194,14 @@ internal sealed class AddDomainImportCommandHandler(IAtlasWriteOrchestrator orch
             {
                 property.WriteTo(writer);
             }
+        }
+
+        if (!contextWritten)
+        {
+            writer.WritePropertyName("@context");
+            writer.WriteStartArray();
+            writer.WriteStringValue(libraryRef);
+            writer.WriteEndArray();
         }
 
         writer.WriteEndObject();

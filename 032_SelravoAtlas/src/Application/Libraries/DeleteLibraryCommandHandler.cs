@@ -258,6 +258,14 @@ internal sealed class DeleteLibraryCommandHandler : ICommandHandler<DeleteLibrar
                     }
                 }
             }
+            else if (context.ValueKind == JsonValueKind.String)
+            {
+                var single = context.GetString();
+                if (!string.IsNullOrEmpty(single))
+                {
+                    yield return single;
+                }
+            }
         }
     }
 }

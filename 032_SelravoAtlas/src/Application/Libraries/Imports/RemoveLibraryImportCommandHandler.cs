@@ -51,11 +51,14 @@ internal sealed class RemoveLibraryImportCommandHandler : ICommandHandler<Remove
       author,
       $"Remove library import: {request.Import} from {request.Library}",
       worktreePath => {
-        var context = Path.Combine(
-          worktreePath,
-          "libraries",
+        var librariesRoot = Path.GetFullPath(Path.Combine(worktreePath, "libraries"));
+        var context = Path.GetFullPath(Path.Combine(
+          librariesRoot,
           LibraryContextImports.FileRef(request.Library)
-        );
+        ));
+        if (!context.StartsWith(librariesRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal)) {
+          return Result.Failure<bool>(LibraryErrors.LibraryInvalidName);
+        }
         if (!File.Exists(context)) {
           return Result.Failure<bool>(LibraryErrors.LibraryNotFound(request.Library));
         }

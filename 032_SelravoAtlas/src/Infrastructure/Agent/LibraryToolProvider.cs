@@ -836,8 +836,8 @@ public class LibraryToolProvider : IToolProvider
     }
 
     /// <summary>
-    /// A blank range defaults to xsd:string. A value that already starts with xsd: is only
-    /// lowercased. An embedded "xsd:" is cut from that point, so "urn:a:xsd:double" becomes
+    /// A blank range defaults to xsd:string. A value that already starts with xsd: only has its
+    /// prefix lowercased. An embedded "xsd:" is cut from that point, so "urn:a:xsd:double" becomes
     /// "xsd:double".
     /// </summary>
     private static string NormalizeRange(string range)
@@ -847,12 +847,12 @@ public class LibraryToolProvider : IToolProvider
 
         // Already xsd: prefixed
         if (range.StartsWith("xsd:", StringComparison.OrdinalIgnoreCase))
-            return range.ToLowerInvariant();
+            return "xsd:" + range["xsd:".Length..];
 
         // Strip URN prefix and check for xsd type name
         var xsdIndex = range.IndexOf("xsd:", StringComparison.OrdinalIgnoreCase);
         if (xsdIndex >= 0)
-            return range[xsdIndex..].ToLowerInvariant();
+            return "xsd:" + range[(xsdIndex + "xsd:".Length)..];
 
         // Plain short name — map to xsd:
         return range.ToLowerInvariant() switch

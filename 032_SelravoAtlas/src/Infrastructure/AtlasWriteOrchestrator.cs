@@ -1523,10 +1523,10 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
         IDraftSessionRegistry? adoption,
         CancellationToken ct)
     {
-        // The cut to 48 characters can shorten or drop the GUID part for long branch names; the
-        // per-branch lock keeps two of these from existing at once.
-        var transientBranch = $"v2-write/{branch}/{Guid.NewGuid():N}";
-        transientBranch = transientBranch[..Math.Min(transientBranch.Length, 48)];
+        // The GUID comes first, so the cut to 48 characters only shortens the branch part and the
+        // name stays unique; a trailing slash or dot left by the cut is trimmed.
+        var transientBranch = $"v2-write/{Guid.NewGuid():N}/{branch}";
+        transientBranch = transientBranch[..Math.Min(transientBranch.Length, 48)].TrimEnd('/', '.');
         var guid = Guid.NewGuid().ToString("N")[..12];
         var worktreePath = Path.Combine(rootPath, ".worktrees", ".v2", guid);
 

@@ -161,6 +161,17 @@ public static class CompoundCodeGen
         return "object";
     }
 
+    private static bool TryGetCompoundName(
+        CompoundFieldDescriptor field,
+        IReadOnlyDictionary<string, string> typeNames,
+        out string? name)
+    {
+        if (field.NestedCompound != null && typeNames.TryGetValue(field.NestedCompound.Uri, out name))
+            return true;
+        name = null;
+        return !string.IsNullOrEmpty(field.TypeUri) && typeNames.TryGetValue(field.TypeUri, out name);
+    }
+
     private static string FormatClrTypeName(Type t)
     {
         if (t == typeof(string)) return "string";
@@ -348,7 +359,7 @@ public static class CompoundCodeGen
         string fieldType = ClrTypeNameForField(field, typeNames);
         string key = EscapeStringLiteral(field.Name);
         sb.Append("                ");
-        if (field.NestedCompound != null && typeNames.TryGetValue(field.NestedCompound.Uri, out string? nestedName))
+        if (TryGetCompoundName(field, typeNames, out string? nestedName))
         {
             sb.Append("To").Append(nestedName).Append("(cv.GetField(\"").Append(key).Append("\"))");
         }
@@ -368,7 +379,7 @@ public static class CompoundCodeGen
         string fieldType = ClrTypeNameForField(field, typeNames);
         string key = EscapeStringLiteral(field.Name);
         sb.Append("                ");
-        if (field.NestedCompound != null && typeNames.TryGetValue(field.NestedCompound.Uri, out string? nestedName))
+        if (TryGetCompoundName(field, typeNames, out string? nestedName))
         {
             // The out-variable name includes the sanitised field name to keep it unique among the
             // arguments of one constructor call.
@@ -390,7 +401,7 @@ public static class CompoundCodeGen
         string fieldType = ClrTypeNameForField(field, typeNames);
         string key = EscapeStringLiteral(field.Name);
         sb.Append("                ");
-        if (field.NestedCompound != null && typeNames.TryGetValue(field.NestedCompound.Uri, out string? nestedName))
+        if (TryGetCompoundName(field, typeNames, out string? nestedName))
         {
             sb.Append("To").Append(nestedName).Append("(idict.Contains(\"").Append(key).Append("\") ? idict[\"").Append(key).Append("\"] : null)");
         }

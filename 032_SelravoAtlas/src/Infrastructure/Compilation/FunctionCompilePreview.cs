@@ -79,9 +79,8 @@ internal sealed class FunctionCompilePreview : IFunctionCompilePreview
 
     private IReadOnlyList<FunctionCompileDiagnostic> RunPreview(IOntologyStore ontology, FunctionDefinition function)
     {
-        // Prefers the function already stored under the same URI, using the submitted definition
-        // only when the store has none.
-        var effective = ontology.GetFunction(function.Uri) ?? function;
+        // Compiles the submitted definition, so diagnostics reflect the body being saved.
+        var effective = function;
         return WorldBuilder.CompileFunctionPreview(effective, ontology, _libraryPaths);
     }
 }

@@ -46,14 +46,25 @@ public class WorldCache : IWorldCache
     public void Store(CachedWorld cached)
     {
         var key = MakeKey(cached.Branch, cached.Domain);
-        // Replacing an existing world disposes the previous one first. The
-        // supersede publishes no WorldInvalidated of its own; only WorldStored
-        // is raised below.
-        if (_cache.TryGetValue(key, out var previous))
-            previous.Dispose();
-        // The indexer overwrites whatever is there now. If another thread stored the same key
-        // after the lookup above, that entry is replaced without being disposed.
-        _cache[key] = cached;
+        // Replacing an existing world disposes the previous one once it is no
+        // longer in the dictionary. The supersede publishes no WorldInvalidated
+        // of its own; only WorldStored is raised below.
+        CachedWorld previous;
+        while (true)
+        {
+            // The swap only succeeds against the entry just read, so the entry this call
+            // replaces is the one it disposes.
+            if (_cache.TryGetValue(key, out previous))
+            {
+                if (_cache.TryUpdate(key, cached, previous)) break;
+            }
+            else if (_cache.TryAdd(key, cached))
+            {
+                previous = null;
+                break;
+            }
+        }
+        previous?.Dispose();
         // Raised after the dictionary holds the new world, so a subscriber that calls Get from its
         // handler already sees the new world.
         _events.OnStored(cached);

@@ -26,8 +26,8 @@ internal static class ConfigRootStateRelocation
             OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
         if (sameRoot)
         {
-            // Config and Data share one root: there is nothing to migrate.
-            return;
+            // Config and Data share one root: legacy dirs still move under its Agent subfolder.
+            logger.LogDebug("Atlas Config and Data roots are the same directory: {Root}", dataPath);
         }
 
         string agentData = Path.Combine(dataPath, "Agent");

@@ -605,12 +605,12 @@ public class GitService : IGitService
     {
         using var _ = await _repoLock.LockAsync(repoPath, ct);
         // Example: limit 10 passes "-10". Log is read from the current HEAD.
-        var result = await ExecuteGitAsync(repoPath, ["log", $"-{limit}", "--format=%H|%s|%an|%aI"], ct);
+        var result = await ExecuteGitAsync(repoPath, ["log", $"-{limit}", "--format=%H%x1f%s%x1f%an%x1f%aI"], ct);
         var commits = new List<GitCommit>();
 
         foreach (var line in result.StandardOutput.Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
-            var parts = line.Split('|', 4);
+            var parts = line.Split('\x1f', 4);
             if (parts.Length >= 4)
             {
                 commits.Add(new GitCommit(parts[0], parts[1], parts[2], DateTimeOffset.Parse(parts[3])));
@@ -657,13 +657,13 @@ public class GitService : IGitService
         using var _ = await _repoLock.LockAsync(repoPath, ct);
         // --end-of-options keeps the branch argument from being read as an option; the trailing
         // `--` ends the revision list.
-        var args = new List<string> { "log", $"-{fetchCount}", $"--skip={skip}", "--format=%H|%s|%an|%aI", "--end-of-options", branch, "--" };
+        var args = new List<string> { "log", $"-{fetchCount}", $"--skip={skip}", "--format=%H%x1f%s%x1f%an%x1f%aI", "--end-of-options", branch, "--" };
         var result = await ExecuteGitAsync(repoPath, args, ct);
         var commits = new List<GitCommit>();
 
         foreach (var line in result.StandardOutput.Split('\n', StringSplitOptions.RemoveEmptyEntries))
         {
-            var parts = line.Split('|', 4);
+            var parts = line.Split('\x1f', 4);
             if (parts.Length >= 4)
             {
                 commits.Add(new GitCommit(parts[0], parts[1], parts[2], DateTimeOffset.Parse(parts[3])));

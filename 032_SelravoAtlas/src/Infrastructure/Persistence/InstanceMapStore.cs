@@ -14,6 +14,9 @@ public class InstanceMapStore : IInstanceMapStore
     private readonly Dictionary<string, List<InstanceMapDefinition>> _files =
         new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>Stems of map files that could not be read; SaveAll keeps them on disk.</summary>
+    private readonly HashSet<string> _unreadableFiles = new(StringComparer.OrdinalIgnoreCase);
+
     public bool IsDirty { get; private set; }
     public DateTime? LastSavedAt { get; private set; }
     public string? CurrentDomainName { get; private set; }
@@ -53,6 +56,7 @@ public class InstanceMapStore : IInstanceMapStore
     {
         // A load replaces the store's contents and never merges into them.
         _files.Clear();
+        _unreadableFiles.Clear();
 
         var domainPath = ContentPath.Normalize(domainRelativePath);
         var instancesPrefix = ContentPath.Normalize(domainPath + "/instances");
@@ -71,10 +75,10 @@ public class InstanceMapStore : IInstanceMapStore
 
             List<InstanceMapDefinition>? defs;
             // A file that fails to parse, or holds a JSON null, is left out of the store. SaveAll
-            // on the same directory would then delete it, because it counts as gone.
+            // leaves it on disk, because it is remembered as unreadable.
             try { defs = JsonSerializer.Deserialize<List<InstanceMapDefinition>>(json, JsonOptions); }
-            catch (JsonException) { continue; }
-            if (defs == null) continue;
+            catch (JsonException) { _unreadableFiles.Add(fileName); continue; }
+            if (defs == null) { _unreadableFiles.Add(fileName); continue; }
 
             // Keys compare case-insensitively, so "A.map.json" and "a.map.json" share one entry
             // and the file read later wins.
@@ -102,7 +106,7 @@ public class InstanceMapStore : IInstanceMapStore
         foreach (var f in existing)
         {
             var name = GetFileStem(f);
-            if (!_files.ContainsKey(name))
+            if (!_files.ContainsKey(name) && !_unreadableFiles.Contains(name))
                 File.Delete(f);
         }
 
@@ -122,6 +126,7 @@ public class InstanceMapStore : IInstanceMapStore
     public void Clear()
     {
         _files.Clear();
+        _unreadableFiles.Clear();
         CurrentDomainName = null;
         IsDirty = false;
         LastSavedAt = null;

@@ -51,7 +51,8 @@ internal static class OntologyMetadataReader
             using var document = JsonDocument.Parse(content);
             // Only the "@graph" array form is read; a document whose root is a single node yields
             // null.
-            if (!document.RootElement.TryGetProperty("@graph", out var graph)
+            if (document.RootElement.ValueKind != JsonValueKind.Object
+                || !document.RootElement.TryGetProperty("@graph", out var graph)
                 || graph.ValueKind != JsonValueKind.Array)
             {
                 return null;
@@ -122,7 +123,8 @@ internal static class OntologyMetadataReader
         {
             using var document = JsonDocument.Parse(content);
             // A single string or object "@context" is not an array, so it yields no dependencies.
-            if (!document.RootElement.TryGetProperty("@context", out var context)
+            if (document.RootElement.ValueKind != JsonValueKind.Object
+                || !document.RootElement.TryGetProperty("@context", out var context)
                 || context.ValueKind != JsonValueKind.Array)
             {
                 // The empty list goes back through the same path as the not-found case, keeping

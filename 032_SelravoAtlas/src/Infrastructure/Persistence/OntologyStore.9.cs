@@ -449,9 +449,10 @@ public partial class OntologyStore : IOntologyStore
 
     private static string LocalName(string uri)
     {
-        var hash = uri.LastIndexOf('/');
+        var hash = uri.LastIndexOf('#');
+        var slash = uri.LastIndexOf('/');
         var colon = uri.LastIndexOf(':');
-        var idx = Math.Max(hash, colon);
+        var idx = Math.Max(Math.Max(hash, slash), colon);
         // A URI with no separator, or one ending in a separator, is returned whole, so the result
         // is never empty for non-empty input.
         return (idx < 0 || idx >= uri.Length - 1) ? uri : uri.Substring(idx + 1);

@@ -148,10 +148,10 @@ public static partial class DataParser
             // Detect leading-zero preservation
             var leadingZeroFormat = DetectLeadingZeroFormat(startStr);
 
-            // With a zero or negative step this loop never ends when start is at or below stop,
-            // and when start is greater than stop it yields nothing. Decimal stepping keeps
+            // A zero or negative step yields nothing, and so does a start greater than stop.
+            // Decimal stepping keeps
             // "0-1/0.1" exact, giving 0, 0.1 through 1 with no drift.
-            for (var val = start; val <= stop; val += step)
+            for (var val = start; step > 0 && val <= stop; val += step)
             {
                 // Whole values are cast to int before formatting, so a value outside the int range
                 // will not format as the decimal it came from.
@@ -210,7 +210,7 @@ public static partial class DataParser
     [GeneratedRegex(@"^([a-zA-Z][a-zA-Z0-9]*\*\d+)(,\s*[a-zA-Z][a-zA-Z0-9]*\*\d+)*$")]
     private static partial Regex StringMultiplierRegex();
 
-    [GeneratedRegex(@"^(-?\d+(\.\d+)?\*\d+)(,\s*-?\d+(\.\d+)?\*\d+)*$")]
+    [GeneratedRegex(@"^(-?\d+(\.\d+)?(/\d+(\.\d+)?)?\*\d+)(,\s*-?\d+(\.\d+)?(/\d+(\.\d+)?)?\*\d+)*$")]
     private static partial Regex NumberMultiplierRegex();
 
     [GeneratedRegex(@"^((-?\d+(\.\d+)?)-(-?\d+(\.\d+)?)(/(-?\d+(\.\d+)?))?)(,\s*((-?\d+(\.\d+)?)-(-?\d+(\.\d+)?)(/(-?\d+(\.\d+)?))?))*$")]

@@ -558,10 +558,12 @@ public static partial class InstanceMapExpander
         if (!decimal.TryParse(value, out var num)) return value;
 
         // Integral values are formatted as int so a spec like "0000" pads "7" to "0007"; with
-        // "S0000" the result is "S0007". An integral value outside the int range does not fit this
-        // cast.
-        if (num == Math.Truncate(num))
+        // "S0000" the result is "S0007". An integral value outside the int range is formatted as
+        // long, or as decimal beyond that.
+        if (num == Math.Truncate(num) && num >= int.MinValue && num <= int.MaxValue)
             return alpha + ((int)num).ToString(numberSpec);
+        if (num == Math.Truncate(num) && num >= long.MinValue && num <= long.MaxValue)
+            return alpha + ((long)num).ToString(numberSpec);
         // A fractional value keeps decimal precision with the same spec, e.g. "2.5" with "0.0"
         // gives "2.5" and with "S000" gives "S002" or "S003" per the numeric rounding of ToString.
         return alpha + num.ToString(numberSpec);

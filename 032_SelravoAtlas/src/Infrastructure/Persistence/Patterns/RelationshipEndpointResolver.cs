@@ -187,7 +187,9 @@ public static class RelationshipEndpointResolver
             // materializing. A relationship whose endpoint type does not satisfy the
             // archetype's structural constraint remains typed but is rejected (no edge,
             // no social agent).
-            RelationshipDefinition? archetype = archetypesByType.GetValueOrDefault(instance.InstanceType);
+            RelationshipDefinition? archetype = instance.InstanceType is null
+                ? null
+                : archetypesByType.GetValueOrDefault(instance.InstanceType);
             // This runs only after both endpoints are confirmed in known, so the null-forgiving
             // operators hold. It also means a dangling endpoint is never type-checked.
             bool sourceTypeOk = EndpointTypeSatisfied(

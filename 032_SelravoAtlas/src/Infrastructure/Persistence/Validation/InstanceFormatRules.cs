@@ -574,7 +574,7 @@ public sealed class InstanceFormatRules : IValidationRule
             // If there is no directory to read, I-A1 reports nothing and every file goes on to the
             // later rules.
             if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir)) return failedFiles;
-            var synthesisedRoot = Directory.GetParent(dir)?.FullName ?? dir;
+            var synthesisedRoot = Directory.GetParent(Path.TrimEndingDirectorySeparator(dir))?.FullName ?? dir;
             contentSource = new DiskContentSource(synthesisedRoot);
             // The ending separator is trimmed first; without that, GetFileName of
             // "/data/instances/" returns an empty string and the prefix check below would skip

@@ -1449,7 +1449,9 @@ public sealed class OntologySemanticRules : IValidationRule
             }
 
             // Loaded at most once, and only when some owner declares its own pins.
-            enumByUri ??= _ontology.GetEnumTypes().ToDictionary(e => e.Uri, StringComparer.Ordinal);
+            enumByUri ??= _ontology.GetEnumTypes()
+                .GroupBy(e => e.Uri, StringComparer.Ordinal)
+                .ToDictionary(g => g.Key, g => g.Last(), StringComparer.Ordinal);
 
             // The pins the direct superclasses declare, with the class that declares each.
             var ancestorPins = _ontology.GetDirectSuperClasses(classUri)

@@ -197,16 +197,26 @@ public sealed class CalculatedPropertyReactor : IAsyncDisposable
             // recorded when the World was compiled.
             var inputs = depIndex.GetInputs(calcComp);
 
-            var worker = new CalculatedPropertyWorker(
-                world,
-                calcComp,
-                inputs,
-                _bus,
-                registry,
-                workerLogger);
-            // Each worker is started before it is added; if a later constructor or Start throws,
-            // the workers already started are not in the returned list and are not tracked.
-            worker.Start();
+            CalculatedPropertyWorker worker;
+            try
+            {
+                worker = new CalculatedPropertyWorker(
+                    world,
+                    calcComp,
+                    inputs,
+                    _bus,
+                    registry,
+                    workerLogger);
+                // Each worker is started before it is added; if a later constructor or Start throws,
+                // the workers already started are stopped before the exception propagates.
+                worker.Start();
+            }
+            catch
+            {
+                var started = workers;
+                _ = Task.Run(() => StopWorkersAsync(started));
+                throw;
+            }
             workers.Add(worker);
         }
 

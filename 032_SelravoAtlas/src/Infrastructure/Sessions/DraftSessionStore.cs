@@ -66,8 +66,13 @@ public sealed class DraftSessionStore : IDraftSessionStore
                 // The sidecar could not be read, so `sessions` is empty — but the file itself is
                 // still on disk, holding every session this one failure cost us to enumerate.
                 // Preserve it rather than letting the write below silently replace it: recovery is
-                // a human's decision, not this method's.
-                QuarantineUnlocked();
+                // a human's decision, not this method's. A file that cannot be moved aside is not
+                // written over.
+                if (!QuarantineUnlocked())
+                {
+                    return;
+                }
+
                 // The list is already empty after a failed load; clearing keeps the write below
                 // from reviving anything whatever the load reported.
                 sessions.Clear();
@@ -150,7 +155,7 @@ public sealed class DraftSessionStore : IDraftSessionStore
     /// and every recorded session would become unrecoverable without anyone having asked for
     /// that to happen. The quarantined copy keeps the bytes a human can still inspect.
     /// </remarks>
-    private void QuarantineUnlocked()
+    private bool QuarantineUnlocked()
     {
         // The random suffix gives each quarantine its own file, so a second corruption never
         // overwrites the first set-aside copy.
@@ -159,10 +164,12 @@ public sealed class DraftSessionStore : IDraftSessionStore
         {
             File.Move(_filePath, aside, overwrite: true);
             _logger.LogWarning("Moved malformed draft-session index aside to {Path}; starting a fresh index.", aside);
+            return true;
         }
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Could not quarantine malformed draft-session index {File}", _filePath);
+            return false;
         }
     }
 }

@@ -116,7 +116,7 @@ public static class V1BranchEndpoints
 
     private static async Task<IResult> DeleteBranch(
         string branchName,
-        [FromQuery] bool force,
+        [FromQuery] bool? force,
         HttpContext context,
         ISender sender,
         CancellationToken ct)
@@ -125,7 +125,7 @@ public static class V1BranchEndpoints
         // mistaken for a separator or left as "%2F".
         var name = context.DecodeRouteValue(nameof(branchName), branchName);
         var result = await sender.Send(
-            new DeleteGitBranchCommand(name, force),
+            new DeleteGitBranchCommand(name, force ?? false),
             ct);
 
         return result.IsSuccess
@@ -152,16 +152,16 @@ public static class V1BranchEndpoints
 
     private static async Task<IResult> GetBranchCommits(
         string branchName,
-        [FromQuery] int limit,
+        [FromQuery] int? limit,
         [FromQuery] string? cursor,
         HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
         var name = context.DecodeRouteValue(nameof(branchName), branchName);
-        // A missing, zero, negative or over-100 limit falls back to 10; an int query value that is
-        // absent binds to 0 here and so takes the default.
-        var take = limit is > 0 and <= 100 ? limit : 10;
+        // A missing, zero, negative or over-100 limit falls back to 10; an absent query value binds
+        // to null here and so takes the default.
+        var take = limit is > 0 and <= 100 ? limit.Value : 10;
         var result = await sender.Send(
             new GetBranchCommitsQuery(name, take, cursor),
             ct);

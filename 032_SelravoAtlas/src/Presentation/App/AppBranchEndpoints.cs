@@ -75,12 +75,12 @@ public static class AppBranchEndpoints
             .ExcludeFromDescription()
             .AllowAnonymous();
 
-        var commits = group.MapGet("/{branchName}/commits", async (string branchName, [FromQuery] int limit, [FromQuery] string? cursor, HttpContext ctx, ISender sender, CancellationToken ct) =>
+        var commits = group.MapGet("/{branchName}/commits", async (string branchName, [FromQuery] int? limit, [FromQuery] string? cursor, HttpContext ctx, ISender sender, CancellationToken ct) =>
         {
             branchName = RouteSegmentDecoder.DecodeRouteValue(ctx, "branchName", branchName);
             // Out-of-range page sizes fall back to 10 instead of failing: limit=0, limit=-5 or
             // limit=101 all give 10, while limit=100 stays 100.
-            var l = limit > 0 && limit <= 100 ? limit : 10;
+            var l = limit > 0 && limit <= 100 ? limit.Value : 10;
             // A null cursor is passed through unchanged; nextCursor from the response feeds the
             // next request.
             var result = await sender.Send(new GetBranchCommitsQuery(branchName, l, cursor), ct);

@@ -645,7 +645,21 @@ internal sealed class InstanceProjectionWorker
                 // Each pass drains every entity, both after events and on floor timeouts.
                 foreach (var (entityId, state) in _perEntity)
                 {
-                    await DrainEntityAsync(entityId, state, now, ct).ConfigureAwait(false);
+                    try
+                    {
+                        await DrainEntityAsync(entityId, state, now, ct).ConfigureAwait(false);
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        _log.LogError(
+                            ex,
+                            "InstanceProjectionWorker[{Branch}/{Domain} {Scope}={Uri}]: error draining entityId {EntityId}",
+                            _key.Branch,
+                            _key.Domain,
+                            _key.IsType ? "type" : "inst",
+                            _key.Uri,
+                            entityId);
+                    }
                 }
 
                 // A wake fed by the merge channel means the events that woke us were just drained.

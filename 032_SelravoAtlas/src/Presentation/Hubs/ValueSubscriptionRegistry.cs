@@ -20,7 +20,7 @@ public sealed class ValueSubscriptionRegistry : IValueSubscriptionRegistry
         var token=Guid.NewGuid();
         // Retry against a concurrent Unregister's key removal; adding ON a removed inner map would be a silent lost subscription.
         ConcurrentDictionary<Guid,ChannelWriter<ValueRowSetDto>> map;
-        do{map=_byKey.GetOrAdd(groupKey,_=>new ConcurrentDictionary<Guid,ChannelWriter<ValueRowSetDto>>());map[token]=writer;}
+        do{map=_byKey.GetOrAdd(groupKey,_=>new ConcurrentDictionary<Guid,ChannelWriter<ValueRowSetDto>>());lock(map){map[token]=writer;}}
         while(!_byKey.TryGetValue(groupKey,out var now)||!ReferenceEquals(now,map));
         return token;
     }
@@ -32,7 +32,7 @@ public sealed class ValueSubscriptionRegistry : IValueSubscriptionRegistry
         map.TryRemove(token,out _);
         // Removes the key only if it still maps to this exact inner map, so a map Register has
         // just swapped in is never dropped.
-        if(map.IsEmpty)_byKey.TryRemove(new KeyValuePair<string,ConcurrentDictionary<Guid,ChannelWriter<ValueRowSetDto>>>(groupKey,map));
+        lock(map){if(map.IsEmpty)_byKey.TryRemove(new KeyValuePair<string,ConcurrentDictionary<Guid,ChannelWriter<ValueRowSetDto>>>(groupKey,map));}
     }
 
     public void Dispatch(string groupKey,ValueRowSetDto dto)

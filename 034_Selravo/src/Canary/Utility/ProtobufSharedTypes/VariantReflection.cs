@@ -46,7 +46,7 @@ namespace Canary.Utility.ProtobufSharedTypes {
       descriptor = pbr::FileDescriptor.FromGeneratedCode(descriptorData,
           new pbr::FileDescriptor[] { global::Google.Protobuf.WellKnownTypes.TimestampReflection.Descriptor, },
           new pbr::GeneratedClrTypeInfo(null, null, new pbr::GeneratedClrTypeInfo[] {
-            new pbr::GeneratedClrTypeInfo(typeof(global::Canary.Utility.ProtobufSharedTypes.Variant), global::Canary.Utility.ProtobufSharedTypes.Variant.Parser, new[]{ "BoolValue", "Int8", "Int16", "Int32Value", "Int64Value", "UInt8", "UInt16", "UInt32", "UInt64", "FloatValue", "DoubleValue", "StringValue", "DecimalValue" }, new[]{ "Kind" }, null, null, null, null),
+            new pbr::GeneratedClrTypeInfo(typeof(global::Canary.Utility.ProtobufSharedTypes.Variant), global::Canary.Utility.ProtobufSharedTypes.Variant.Parser, new[]{ "BoolValue", "Int8", "Int16", "Int32Value", "Int64Value", "UInt8", "UInt16", "UInt32", "UInt64", "FloatValue", "DoubleValue", "StringValue", "DecimalValue" }, new[]{ "Kind" }, null, null, null),
             new pbr::GeneratedClrTypeInfo(typeof(global::Canary.Utility.ProtobufSharedTypes.GrpcTvq), global::Canary.Utility.ProtobufSharedTypes.GrpcTvq.Parser, new[]{ "Timestamp", "Value", "Quality" }, null, null, null, null)
           }));
     }

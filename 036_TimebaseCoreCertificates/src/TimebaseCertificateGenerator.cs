@@ -44,7 +44,7 @@ public static class SelravoCertificateGenerator
         // Setting notBefore a day back keeps the certificate valid on peers whose clocks run
         // slightly behind.
         var notBefore = DateTimeOffset.UtcNow.AddDays(-1);
-        var notAfter = DateTimeOffset.UtcNow.AddDays(validityDays);
+        var notAfter = notBefore.AddDays(Math.Min(validityDays + 1, MaxValidityDays));
 
         var cert = request.CreateSelfSigned(notBefore, notAfter);
         return cert;

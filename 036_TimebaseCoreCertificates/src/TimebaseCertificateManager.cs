@@ -753,6 +753,7 @@ public sealed class SelravoCertificateReloadService : IDisposable
     private string? _certificatePath;
     private String? _passwordPath;
     private X509Certificate2? _currentCertificate;
+    private readonly List<X509Certificate2> _retiredCertificates = new();
     private DateTime? _lastLoadTime;
     
     private const string Component = "Certificate Reload";
@@ -834,9 +835,11 @@ public sealed class SelravoCertificateReloadService : IDisposable
                 password,
                 X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
 
-            // The old certificate is disposed only after the new one loads, so a failed load keeps
-            // the last good one.
-            _currentCertificate?.Dispose();
+            // The old certificate is retired only after the new one loads, so a failed load keeps
+            // the last good one. Retired certificates may still be in use by callers, so they are
+            // disposed with the service.
+            if (_currentCertificate != null)
+                _retiredCertificates.Add(_currentCertificate);
             _currentCertificate = loaded;
             // The file's write time is stored, not the current clock, so comparison with later
             // write times stays on the same timeline.
@@ -854,6 +857,9 @@ public sealed class SelravoCertificateReloadService : IDisposable
         {
             _currentCertificate?.Dispose();
             _currentCertificate = null;
+            foreach (var retired in _retiredCertificates)
+                retired.Dispose();
+            _retiredCertificates.Clear();
         }
     }
 }

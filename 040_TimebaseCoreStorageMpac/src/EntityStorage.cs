@@ -217,7 +217,8 @@ public abstract class EntityStorage<T, TEnt, TId>: IStorage<T, TId>
             // fails.
             await using (var fileStream = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                await MessagePackSerializer.SerializeAsync(fileStream, _entities, _serializerOptions);
+                var snapshot = new ConcurrentDictionary<TId, TEnt>(_entities.ToArray());
+                await MessagePackSerializer.SerializeAsync(fileStream, snapshot, _serializerOptions);
                 await fileStream.FlushAsync();
             }
 

@@ -72,7 +72,7 @@ public sealed class ConfigService : IDesiredServiceSet, IDisposable
                 TaskContinuationOptions.OnlyOnFaulted));
 
         // Initial load.
-        HandleConfigChangedAsync();
+        HandleConfigChangedAsync().GetAwaiter().GetResult();
     }
 
     public void Dispose()
@@ -566,16 +566,27 @@ public sealed class ConfigService : IDesiredServiceSet, IDisposable
         await _saveLock.WaitAsync(cancellationToken);
         try
         {
-            ConfigFileWriter.WriteAtomic(filePath, json);
-
             // Ordinal comparison of the combined paths: the managed file is only recognised when
             // configFile matches its name exactly, so "./services.config" or a different letter
-            // case writes the file without swapping the in-memory document. No graph validation or
-            // migration runs on this path.
+            // case writes the file without swapping the in-memory document. No migration runs on
+            // this path.
+            JsonObject? document = null;
             if (string.Equals(filePath, _configPath, StringComparison.Ordinal))
             {
-                var document = JsonNode.Parse(json, documentOptions: ConfigurationJson.ReadOptions)
-                               ?.AsObject() ?? new JsonObject();
+                document = JsonNode.Parse(json, documentOptions: ConfigurationJson.ReadOptions)
+                           ?.AsObject() ?? new JsonObject();
+                var result = StartupGraph.Build(ProjectDesiredSet(document));
+                if (result.IsFailure)
+                {
+                    _logger.LogError("{Component} rejected {File}: {Error}", Component, configFile, result.Error.Message);
+                    return false;
+                }
+            }
+
+            ConfigFileWriter.WriteAtomic(filePath, json);
+
+            if (document is not null)
+            {
                 lock (_documentLock)
                 {
                     _document = document;

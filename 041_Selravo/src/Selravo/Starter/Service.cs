@@ -173,7 +173,7 @@ namespace Selravo.Starter
                 // was not already marked Stopped. StopProcessAsync and RestartProcessAsync set
                 // Stopped (or the outcome status) themselves, so deliberate stops and disables
                 // land in the else branch.
-                if (service.Active && service.Status != Status.Stopped)
+                if (!_shuttingDown && service.Active && service.Status != Status.Stopped)
                 {
                     _usage?.Increment(StarterUsageMetrics.ExitsOf(service.Key), 1);
                     var detail = $"exited with code {result.ExitCode} after {result.RunTime:g}";

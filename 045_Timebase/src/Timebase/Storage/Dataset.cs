@@ -273,8 +273,9 @@ namespace Selravo.Storage
                             var lt = taglast.Timestamp;
                             // Suppose a tag's last point is at 10:05 and the previous shutdown was
                             // stamped 10:07. The gap marker goes at 10:07, so it never lands
-                            // before a value that was already stored.
-                            var t = lt > previousShutdownTimestamp ? lt : previousShutdownTimestamp;
+                            // before a value that was already stored. A last point at or after
+                            // the stamp puts it one microsecond (the stored resolution) later.
+                            var t = lt >= previousShutdownTimestamp && lt > DateTime.MinValue ? lt.AddTicks(10) : previousShutdownTimestamp;
 
                             // Unless the tag is marked as deleted, record the gap since the last shutdown
                             if ((tag.State ?? 0) != -1)
@@ -1160,8 +1161,8 @@ namespace Selravo.Storage
                 //~ Handle tvqs for obect tags
                 if (IsObject(tagInfo))
                 {
-                    // This is resolved from the last value once per batch and is what the
-                    // object-change test below compares against.
+                    // This starts from the last value and follows each stored point; it is what
+                    // the object-change test below compares against.
                     object lastValue = GetObjectValue(last);
 
                     foreach (var tvq in tvqs)
@@ -1232,6 +1233,7 @@ namespace Selravo.Storage
                                     if (last.Value != null || tvq.Quality != last.Quality) //~ TVQ is a change
                                     {
                                         last = AddTVQ(id, baseTVQ);
+                                        lastValue = null;
 
                                         changedPoints ??= [];
                                         changedPoints.Add(tvq);
@@ -1294,6 +1296,7 @@ namespace Selravo.Storage
                                     if ((!object.Equals(tvq.Value, lastValue)) || baseTVQ.Quality != last.Quality) //~ TVQ is a change
                                     {
                                         last = AddTVQ(id, baseTVQ);
+                                        lastValue = tvq.Value;
 
                                         changedPoints ??= [];
                                         changedPoints.Add(tvq);
@@ -2158,9 +2161,9 @@ namespace Selravo.Storage
                 {
                     double? currentSize = Size;
                     // Deletes the oldest hour of data and object blocks on each pass and rechecks
-                    // the size until it is within PurgeSize GB. Size counts every file in the data
-                    // directory.
-                    while (currentSize > _datasetConfig.PurgeSize)
+                    // the size until it is within PurgeSize GB or no data block remains. Size counts
+                    // every file in the data directory.
+                    while (currentSize > _datasetConfig.PurgeSize && !_blockList.IsEmpty)
                     {
                         purgepoint = _blockList.Min(b => b.Value.End);
                         var files = _blockList.Where(b => b.Value.End == purgepoint).ToArray();

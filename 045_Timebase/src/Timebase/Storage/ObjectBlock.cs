@@ -150,6 +150,7 @@ namespace Selravo.Storage
     {
       if (!_writeLoop.IsCancellationRequested) return;   // already active
       await HydrateReverseAsync();                        // ensures _objectValueLookup is populated
+      _objectValueLookup ??= new ConcurrentDictionary<uint, object>(); // no file yet: start empty
 
       // Derive the forward map from the reverse lookup to ensure _data.Data is always consistent.
       var forwardMap = new Dictionary<object, uint>(_objectValueLookup!.Count);
@@ -373,11 +374,15 @@ namespace Selravo.Storage
         throw new InvalidOperationException($"Cannot AddAsync on Inactive ObjectBlock '{_path}'");
       }
 
-      // Lock-free lookup first. The check is repeated under the semaphore so that two callers
+      // Lookup without the semaphore first. The check is repeated under the semaphore so that two callers
       // adding the same value get the same key.
-      if (data.TryGetValue(objectValue, out var key))
+      uint key;
+      lock (data)
       {
-        return key;
+        if (data.TryGetValue(objectValue, out key))
+        {
+          return key;
+        }
       }
 
       await _semaphore.WaitAsync(cancellationToken);
@@ -398,7 +403,7 @@ namespace Selravo.Storage
         // Keys are one-based and follow insertion order: the first value gets 1 and the third gets
         // 3. Key 0 is never assigned here.
         var newKey = (uint)(data.Count + 1);
-        data.Add(objectValue, newKey);
+        lock (data) { data.Add(objectValue, newKey); }
         _objectValueLookup!.TryAdd(newKey, objectValue);
         // The write loop persists the new entry on its next pass.
         _writeRequired = true;

@@ -375,6 +375,16 @@ internal sealed class MessageOutbox : System.IAsyncDisposable
         var delivered = 0;
         foreach (var entry in held)
         {
+            lock (_gate)
+            {
+                // Accepted or replaced since the copy was taken: the host
+                // already has something newer of this key.
+                if (!_held.Exists(h => ReferenceEquals(h, entry)))
+                {
+                    continue;
+                }
+            }
+
             SendAttempt result;
             try
             {

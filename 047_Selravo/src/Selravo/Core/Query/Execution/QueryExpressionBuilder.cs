@@ -159,7 +159,9 @@ public sealed class QueryExpressionBuilder<T>
             // matches if any one of its fields contains the term, ignoring case.
             var containsExpr = node.HasWildcard
                 ? BuildContainsExpression(propertyAccess, node.Term, field)
-                : BuildStringContainsExpression(propertyAccess, node.Term);
+                : BuildStringContainsExpression(
+                    propertyAccess.Type == typeof(string) ? propertyAccess : BuildToStringExpression(propertyAccess),
+                    node.Term);
 
             combined = combined == null ? containsExpr : Expression.OrElse(combined, containsExpr);
         }

@@ -262,7 +262,7 @@ public sealed class QueryLexer
     private bool IsIdentifierContinuation(char ch)
     {
         // Unconditional word-continuation characters
-        if (char.IsLetter(ch) || ch == '_' || ch == '/' || ch == '~')
+        if (char.IsLetter(ch) || ch == '_' || ch == '/' || ch == '~' || ch == '.')
             return true;
         // Hyphen only when it looks like part of a hostname/name (e.g. "192-168", "machine-1")
         // rather than an arithmetic expression (e.g. "5 - ")

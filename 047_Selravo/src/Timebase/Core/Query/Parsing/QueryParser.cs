@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Selravo.Core.Query.Metadata;
 
@@ -432,7 +433,7 @@ public sealed class QueryParser<T>
         var fullValue = sb.ToString();
 
         // Don't convert to number if wildcard or quoted (must remain as string)
-        if (!hasWildcard && !isQuoted && decimal.TryParse(fullValue, out var numValue))
+        if (!hasWildcard && !isQuoted && decimal.TryParse(fullValue, NumberStyles.Number, CultureInfo.InvariantCulture, out var numValue))
         {
             // Whole numbers in short range become short, other whole numbers in
             // int range become int; everything else stays decimal.

@@ -94,7 +94,14 @@ public sealed class CollectorStatusMonitor : BackgroundService
                 change.Removed ? " (removed)" : string.Empty);
 
             // Every change is published, removals included, before the dataset check below.
-            await _mediator.Publish(new CollectorStatusChangedNotification(change.Plugin, change.Removed), cancellationToken);
+            try
+            {
+                await _mediator.Publish(new CollectorStatusChangedNotification(change.Plugin, change.Removed), cancellationToken);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.LogError("{Component} publish for {Collector}/{Plugin} failed: {Exception}", Component, change.Plugin.CollectorId, change.Plugin.PluginId, ex.Message);
+            }
 
             // Only a plugin that has just turned Disconnected can stop its dataset's feed;
             // removals and other kinds are skipped.
@@ -110,9 +117,16 @@ public sealed class CollectorStatusMonitor : BackgroundService
 
             // The timestamp is the sweep time, so every dataset stopped in this pass gets the same
             // stamp.
-            await _mediator.Send(
-                new UpdateDatasetStatusCommand(change.Plugin.Dataset, new TVQ { Timestamp = now, Quality = 64 }),
-                cancellationToken);
+            try
+            {
+                await _mediator.Send(
+                    new UpdateDatasetStatusCommand(change.Plugin.Dataset, new TVQ { Timestamp = now, Quality = 64 }),
+                    cancellationToken);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _logger.LogError("{Component} dataset status update for {Dataset} failed: {Exception}", Component, change.Plugin.Dataset, ex.Message);
+            }
         }
 
         // Gauge tracks the roster, not just the events.

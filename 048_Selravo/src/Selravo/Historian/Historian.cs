@@ -336,16 +336,19 @@ public sealed class Historian : BackgroundService, IHistorian
     public async Task<bool> DeleteDatasetAsync(string datasetName, CancellationToken cancellationToken)
     {
         Dataset? dataset;
+        var holdLock = false;
         await _datasetSemaphore.WaitAsync(cancellationToken);
         try
         {
-            // The entry is removed and usage adjusted under the lock, but disposal and directory
-            // deletion happen after it is released, so a CreateDatasetAsync for the same name can
-            // start while the old folder is still being deleted.
+            // The entry is removed and usage adjusted under the lock, and the lock is held through
+            // disposal and directory deletion, so a CreateDatasetAsync for the same name waits
+            // until the old folder is gone.
             if (!_datasets.TryRemove(datasetName, out dataset))
             {
                 return false;
             }
+
+            UntrackDataset(datasetName);
 
             TrackUsage("Datasets", -1);
             // The dataset's tags go with it.
@@ -353,10 +356,12 @@ public sealed class Historian : BackgroundService, IHistorian
             // Zero the deleted dataset's per-dataset tag count immediately.
             SeedUsage(HistorianUsageMetrics.TagsIn(datasetName), 0);
             _logger.LogInformation("{Component} removed dataset {DatasetName} from in-memory collection", Component, datasetName);
+            holdLock = true;
         }
         finally
         {
-            _datasetSemaphore.Release();
+            if (!holdLock)
+                _datasetSemaphore.Release();
         }
 
         try
@@ -381,6 +386,10 @@ public sealed class Historian : BackgroundService, IHistorian
         {
             _logger.LogError("{Component} error deleting dataset '{DatasetName}': {Exception}", Component, datasetName, ex.Message);
             return false;
+        }
+        finally
+        {
+            _datasetSemaphore.Release();
         }
 
         return true;

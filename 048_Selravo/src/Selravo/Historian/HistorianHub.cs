@@ -18,6 +18,8 @@ namespace Selravo.Historian
         private readonly IWildcardMatcher _wildcardMatcher;
         private readonly SignalRSubscriptionManager _subscriptionManager;
         private readonly ILogger<HistorianHub> _logger;
+        private static readonly Dictionary<string, HashSet<string>> _patternConnections = new();
+        private static readonly object _patternLock = new();
 
         public HistorianHub(
             ISender sender,
@@ -71,6 +73,7 @@ namespace Selravo.Historian
                 }
 
                 _subscriptionManager.AddDataPattern(dataset, pattern);
+                TrackPattern(group, Context.ConnectionId);
                 // Joins the group before sending the snapshot so updates published during the
                 // snapshot query are not lost; the client may see a value twice.
                 await Groups.AddToGroupAsync(Context.ConnectionId, group);
@@ -94,9 +97,12 @@ namespace Selravo.Historian
             await Groups.RemoveFromGroupAsync(Context.ConnectionId, $"data-{dataset}-{pattern}");
             if (_wildcardMatcher.IsWildcardPattern(pattern))
             {
-                // The pattern is removed for the whole dataset, not per connection, so one client
-                // unsubscribing stops routing for every other client still using that pattern.
-                _subscriptionManager.RemoveDataPattern(dataset, pattern);
+                // The pattern is removed for the whole dataset only once no tracked connection
+                // still uses it.
+                if (UntrackPattern($"data-{dataset}-{pattern}", Context.ConnectionId))
+                {
+                    _subscriptionManager.RemoveDataPattern(dataset, pattern);
+                }
             }
         }
 
@@ -115,6 +121,7 @@ namespace Selravo.Historian
                 }
 
                 _subscriptionManager.AddTagPattern(dataset, pattern);
+                TrackPattern(group, Context.ConnectionId);
                 await Groups.AddToGroupAsync(Context.ConnectionId, group);
 
                 var matchingTags = await _wildcardMatcher.GetMatchingTagsAsync(dataset, pattern);
@@ -132,7 +139,41 @@ namespace Selravo.Historian
             await Groups.RemoveFromGroupAsync(Context.ConnectionId, $"tag-{dataset}-{pattern}");
             if (_wildcardMatcher.IsWildcardPattern(pattern))
             {
-                _subscriptionManager.RemoveTagPattern(dataset, pattern);
+                if (UntrackPattern($"tag-{dataset}-{pattern}", Context.ConnectionId))
+                {
+                    _subscriptionManager.RemoveTagPattern(dataset, pattern);
+                }
+            }
+        }
+
+        private static void TrackPattern(string key, string connectionId)
+        {
+            lock (_patternLock)
+            {
+                if (!_patternConnections.TryGetValue(key, out var ids))
+                {
+                    ids = new HashSet<string>();
+                    _patternConnections[key] = ids;
+                }
+                ids.Add(connectionId);
+            }
+        }
+
+        private static bool UntrackPattern(string key, string connectionId)
+        {
+            lock (_patternLock)
+            {
+                if (!_patternConnections.TryGetValue(key, out var ids))
+                {
+                    return true;
+                }
+                ids.Remove(connectionId);
+                if (ids.Count > 0)
+                {
+                    return false;
+                }
+                _patternConnections.Remove(key);
+                return true;
             }
         }
 

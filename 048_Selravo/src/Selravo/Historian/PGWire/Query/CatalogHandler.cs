@@ -165,7 +165,7 @@ internal static class CatalogHandler
     private static QueryResult SchemaQuery(string sql)
     {
         // Catalog bootstrap probes that need a typed, non-string answer to continue
-        if (Contains(sql, "pg_is_in_recovery"))
+        if (Contains(sql, "pg_is_in_recovery") && !(Contains(sql, "pg_user") && Contains(sql, "inrecovery")))
         {
             return SingleValue("pg_is_in_recovery", "f", Oids.Bool);
         }

@@ -601,7 +601,7 @@ internal static class QueryDispatcher
         {
             result.Rows.RemoveRange(0, Math.Min(parsed.Offset.Value, result.Rows.Count));
         }
-        if (parsed.Limit is > 0 && result.Rows.Count > parsed.Limit)
+        if (parsed.Limit is >= 0 && result.Rows.Count > parsed.Limit)
         {
             result.Rows.RemoveRange(parsed.Limit.Value, result.Rows.Count - parsed.Limit.Value);
         }

@@ -32,7 +32,7 @@ internal static partial class SqlParser
     [GeneratedRegex(@"(?<![\w""])""?timestamp""?\s*>(?!=)\s*(?:'((?:[^']|'')*)'|\$\d+)", RegexOptions.IgnoreCase)]
     private static partial Regex TimestampGtPattern();
 
-    [GeneratedRegex(@"(?<![\w""])""?timestamp""?\s*<=?\s*(?:'((?:[^']|'')*)'|\$\d+)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(?<![\w""])""?timestamp""?\s*<(?<inclusive>=)?\s*(?:'((?:[^']|'')*)'|\$\d+)", RegexOptions.IgnoreCase)]
     private static partial Regex TimestampLtPattern();
 
     [GeneratedRegex(@"(?<![\w""])""?tag""?\s+IN\s*\(([^)]*)\)", RegexOptions.IgnoreCase)]
@@ -158,7 +158,11 @@ internal static partial class SqlParser
         }
         if (TryTimestampBound(sql, TimestampLtPattern(), result, out var end))
         {
-            result.End = end;
+            // an inclusive <= bound is kept as an exclusive end one microsecond (the stored
+            // resolution) later.
+            result.End = TimestampLtPattern().Match(sql).Groups["inclusive"].Success && end < DateTime.MaxValue.AddTicks(-10)
+                ? end.AddTicks(10)
+                : end;
         }
 
         var orderMatch = OrderByPattern().Match(sql);

@@ -21,6 +21,7 @@ internal sealed class SnowflakeJwtProvider : IDisposable
     private string? _cachedScopedToken;
     private string? _cachedScope;
     private DateTimeOffset _cachedUntil = DateTimeOffset.MinValue;
+    private volatile CachedEntry? _cachedEntry;
     private bool _disposed;
 
     public SnowflakeJwtProvider(string accountIdentifier, string user, string privateKeyPem, string privateKeyPassphrase)
@@ -51,8 +52,8 @@ internal sealed class SnowflakeJwtProvider : IDisposable
         ObjectDisposedException.ThrowIf(_disposed, this);
         // Unlocked fast path. The check is repeated under the gate so that concurrent misses send
         // only one exchange.
-        if (IsCachedTokenUsable(scope))
-            return _cachedScopedToken!;
+        if (TryGetCachedToken(scope, out var cachedToken))
+            return cachedToken;
 
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
@@ -87,6 +88,7 @@ internal sealed class SnowflakeJwtProvider : IDisposable
             // The local expiry is 50 minus 5 minutes, so 45 minutes after the response arrives.
             // Any lifetime sent by the server is ignored.
             _cachedUntil = DateTimeOffset.UtcNow.Add(JwtLifetime) - RefreshMargin;
+            _cachedEntry = new CachedEntry(token, scope, _cachedUntil);
             return token;
         }
         finally
@@ -99,7 +101,21 @@ internal sealed class SnowflakeJwtProvider : IDisposable
     /// The token and scope are kept, but the expiry check now fails, so the next call exchanges
     /// again.
     /// </summary>
-    public void InvalidateCachedToken() => _cachedUntil = DateTimeOffset.MinValue;
+    public void InvalidateCachedToken()
+    {
+        _cachedUntil = DateTimeOffset.MinValue;
+        _cachedEntry = null;
+    }
+
+    private sealed record CachedEntry(string Token, string Scope, DateTimeOffset Until);
+
+    private bool TryGetCachedToken(string scope, out string token)
+    {
+        var entry = _cachedEntry;
+        var usable = entry is not null && string.Equals(entry.Scope, scope, StringComparison.Ordinal) && DateTimeOffset.UtcNow < entry.Until;
+        token = usable ? entry!.Token : string.Empty;
+        return usable;
+    }
 
     /// <summary>
     /// A hit needs the same scope (ordinal) and an unexpired token. Another scope replaces the

@@ -264,6 +264,7 @@ internal sealed class SnowpipeRestClient : ISnowpipeClient
 
             // The old signer is disposed and channels are cleared before the new signer is built,
             // so no cached channel outlives the connection it was opened on.
+            _connected = null;
             _jwt?.Dispose();
             lock (_channels)
             {

@@ -172,14 +172,33 @@ public static class SecretFields
             }
         }
 
-        // Only objects are descended, under any key that is not itself a secret.
+        // Objects and the objects inside arrays are descended, under any key that is not itself a secret.
         foreach (var (key, node) in incoming.ToList())
         {
             // Secret-keyed objects were settled above and are not walked again.
-            if (node is not JsonObject child || secretKeys.Contains(key))
+            if (node is not (JsonObject or JsonArray) || secretKeys.Contains(key))
                 continue;
 
             var storedKey = stored == null ? null : FindKey(stored, key, comparer);
+            if (node is JsonArray items)
+            {
+                // Array items are matched to the stored items by position, and only while the
+                // item count is unchanged, so an added or removed item never takes another's secret.
+                var storedItems = storedKey == null ? null : stored![storedKey] as JsonArray;
+                if (storedItems != null && storedItems.Count != items.Count)
+                    storedItems = null;
+                for (var i = 0; i < items.Count; i++)
+                {
+                    if (items[i] is JsonObject item)
+                        CarryStored(item,
+                            storedItems != null && i < storedItems.Count ? storedItems[i] as JsonObject : null,
+                            secretKeys);
+                }
+
+                continue;
+            }
+
+            var child = (JsonObject)node;
             // A stored value that is not an object gives null, so the child walk then only sees
             // incoming values.
             CarryStored(child, storedKey == null ? null : stored![storedKey] as JsonObject, secretKeys);

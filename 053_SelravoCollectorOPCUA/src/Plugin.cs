@@ -46,6 +46,7 @@ namespace Selravo.Collector.OPCUA
     private CancellationToken _lifetime;
     private volatile bool _disposed;
     private int _connecting;
+    private int _subscribeLoopStarted;
     private volatile bool _reconnecting;
     private uint _nextClientHandle;
     private readonly Dictionary<uint, ComplexItemFieldMapping> _complexItemMappings;
@@ -212,6 +213,11 @@ namespace Selravo.Collector.OPCUA
             fieldPathMap,
             subSettings);
 
+          continue;
+        }
+
+        if (propType.IsArray || typeof(IEnumerable).IsAssignableFrom(propType) || propType == currentType)
+        {
           continue;
         }
 
@@ -452,7 +458,14 @@ namespace Selravo.Collector.OPCUA
         {
           // Not awaited: SubscribeAsync loops until cancellation, so awaiting it would hold the
           // connect flag for the plugin's lifetime and block every later connect.
-          SubscribeAsync(cancellationToken);
+          if (Interlocked.Exchange(ref _subscribeLoopStarted, 1) == 0)
+          {
+            SubscribeAsync(cancellationToken);
+          }
+          else
+          {
+            RequestBrowseCycle();
+          }
         }
       }
       catch (OperationCanceledException e)
@@ -575,6 +588,18 @@ namespace Selravo.Collector.OPCUA
 
             if (toRelease != null && toRelease != session)
             {
+              foreach (var sub in _subscriptions.Values)
+              {
+                sub.Dispose();
+              }
+
+              _subscriptions.Clear();
+              _subscribedNodes.Clear();
+              lock (_complexItemMappings)
+              {
+                _complexItemMappings.Clear();
+              }
+
               toRelease.Dispose();
             }
 
@@ -1087,9 +1112,8 @@ namespace Selravo.Collector.OPCUA
             {
               tagsForThisBatch.AddRange(createdTags);
 
-              // Handles are allocated here only for complex items, and the same handle keys
+              // Handles come from the same counter for complex and simple items, and the handle keys
               // _complexItemMappings, which is how ProcessNotification tells complex items apart.
-              // Simple items use the library's default handle.
               uint allocatedClientHandle = _nextClientHandle++;
 
               var flattenedItem = new MonitoredItem(allocatedClientHandle)
@@ -1109,7 +1133,10 @@ namespace Selravo.Collector.OPCUA
 
               monitoredItemsToAdd.Add(flattenedItem);
 
-              _complexItemMappings[allocatedClientHandle] = mapping;
+              lock (_complexItemMappings)
+              {
+                _complexItemMappings[allocatedClientHandle] = mapping;
+              }
 
               nodesBatchProcessed.Add(nodeInfo);
 
@@ -1158,7 +1185,7 @@ namespace Selravo.Collector.OPCUA
 
             tagsForThisBatch.Add(simpleTag);
 
-            var simpleItem = new MonitoredItem
+            var simpleItem = new MonitoredItem(_nextClientHandle++)
             {
               StartNodeId = (NodeId)nodeInfo.NodeId,
               AttributeId = Attributes.Value,
@@ -1503,7 +1530,14 @@ namespace Selravo.Collector.OPCUA
 
       // Items with a complex mapping are decoded field by field; every other item is buffered as
       // one value.
-      if (_complexItemMappings.TryGetValue(item.ClientHandle, out ComplexItemFieldMapping mapping))
+      ComplexItemFieldMapping mapping;
+      bool isComplex;
+      lock (_complexItemMappings)
+      {
+        isComplex = _complexItemMappings.TryGetValue(item.ClientHandle, out mapping);
+      }
+
+      if (isComplex)
       {
         try
         {
@@ -1925,6 +1959,7 @@ namespace Selravo.Collector.OPCUA
           // The new session is stored before the old one is disposed, as in CreateSessionAsync.
           var previous = _session;
           _session = _reconnectHandler.Session;
+          _complexTypeSystem = new ComplexTypeSystem(_session);
           previous?.Dispose();
 
           _logger.LogInformation("{Component} connected to a new session, Id: {SessionId}", Component, _reconnectHandler.Session.SessionId);
@@ -2342,8 +2377,8 @@ namespace Selravo.Collector.OPCUA
         return SecurityPolicies.None;
       }
 
-      // Unknown names fall back to None rather than failing, which also forces the mode to None
-      // below.
+      // Both the option values (with underscores) and the plain names are accepted; an unknown
+      // name fails rather than falling back to None.
       return settings.SecurityPolicy switch
       {
         "Basic256" => SecurityPolicies.Basic256,
@@ -2351,9 +2386,10 @@ namespace Selravo.Collector.OPCUA
         "Basic128Rsa15" => SecurityPolicies.Basic128Rsa15,
 #pragma warning restore CS0618
         "Basic256Sha256" => SecurityPolicies.Basic256Sha256,
-        "Aes128Sha256RsaOaep" => SecurityPolicies.Aes128_Sha256_RsaOaep,
-        "Aes256Sha256RsaPss" => SecurityPolicies.Aes256_Sha256_RsaPss,
-        _ => SecurityPolicies.None
+        "Aes128Sha256RsaOaep" or "Aes128_Sha256_RsaOaep" => SecurityPolicies.Aes128_Sha256_RsaOaep,
+        "Aes256Sha256RsaPss" or "Aes256_Sha256_RsaPss" => SecurityPolicies.Aes256_Sha256_RsaPss,
+        "None" => SecurityPolicies.None,
+        _ => throw new ArgumentException($"Unknown security policy '{settings.SecurityPolicy}'.")
       };
     }
 

@@ -49,7 +49,7 @@ namespace Selravo.Starter
             if (command == SERVICE_CONTROL_PRESHUTDOWN)
             {
                 Console.WriteLine("Bootstrap pre-shutdown received");
-                this.OnStop();
+                this.Stop();
                 return;
             }
 

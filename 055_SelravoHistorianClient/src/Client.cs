@@ -1,6 +1,7 @@
 using System.Net;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net.Http.Json;
 using System.Net.WebSockets;
 using MessagePack;
@@ -37,6 +38,8 @@ public class Client : IAsyncDisposable
     private readonly ConcurrentDictionary<string, ConcurrentDictionary<string, TVQ>> _previous = [];
     private ConcurrentDictionary<string, ConcurrentDictionary<string, ConcurrentQueue<TVQ>>> _buffer = [];
     private Dictionary<string, Dictionary<string, List<TVQ>>> _failedToSend = [];
+    private readonly object _failedToSendLock = new();
+    private bool _stateHandlersRegistered;
     private readonly SemaphoreSlim _faultedSemaphor = new(1, 1);
     private readonly SemaphoreSlim _storeForwardSemaphor = new(1, 1);
     private bool _clientLoopsStarted;
@@ -276,7 +279,7 @@ public class Client : IAsyncDisposable
         _buffer.Clear();
         _tagBuffers.Clear();
         _tagCaches.Clear();
-        _failedToSend.Clear();
+        lock (_failedToSendLock) _failedToSend.Clear();
 
         _httpClient?.Dispose();
 
@@ -403,10 +406,11 @@ public class Client : IAsyncDisposable
         await _faultedSemaphor.WaitAsync();
         try
         {
-            foreach (var dataset in _failedToSend.Keys)
+            var failedToSend = FailedToSendSnapshot();
+            foreach (var dataset in failedToSend.Keys)
             {
                 var filename = Path.Combine(_storeForewardPath, dataset + faultedFileExtension);
-                var count = _failedToSend[dataset].Values.Sum(q => q.Count);
+                var count = failedToSend[dataset].Values.Sum(q => q.Count);
                 // Empty buffers are not written. A file from an earlier save stays until a restore
                 // or the cleanup after recovery removes it.
                 if (count > 0)
@@ -419,7 +423,7 @@ public class Client : IAsyncDisposable
                         using var filestream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.ReadWrite);
                         // The whole failed-send dictionary is written into each dataset's faulted
                         // file, which matches how restore reads it.
-                        await MessagePackSerializer.SerializeAsync(filestream, _failedToSend, _mpacOptions);
+                        await MessagePackSerializer.SerializeAsync(filestream, failedToSend, _mpacOptions);
                         _logger.LogDebug("{Component} {Dataset} faulted buffer saved", Component, dataset);
                     }
                     catch (Exception e)
@@ -498,7 +502,26 @@ public class Client : IAsyncDisposable
     /// </summary>
 
     public long BufferCount => 0 + _buffer.Values.Sum(d => d.Values.Sum(q => q.Count))
-                               + _failedToSend.Values.Sum(d => d.Values.Sum(q => q.Count));
+                               + FailedToSendSnapshot().Values.Sum(d => d.Values.Sum(q => q.Count));
+
+    private Dictionary<string, Dictionary<string, List<TVQ>>> FailedToSendSnapshot()
+    {
+        lock (_failedToSendLock)
+        {
+            return new Dictionary<string, Dictionary<string, List<TVQ>>>(_failedToSend);
+        }
+    }
+
+    private Dictionary<string, List<TVQ>>? TakeFailedToSend(string dataset)
+    {
+        lock (_failedToSendLock)
+        {
+            if (!_failedToSend.TryGetValue(dataset, out var failed) || failed.Values.Sum(q => q.Count) == 0)
+                return null;
+            _failedToSend[dataset] = [];
+            return failed;
+        }
+    }
 
     /// <summary>
     /// Fetch a list of existing available datasets from the server
@@ -1037,8 +1060,8 @@ public class Client : IAsyncDisposable
         {
             ["start"] = start.HasValue ? $"{start.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.ffffff}Z" : null,
             ["end"] = end.HasValue ? $"{end.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.ffffff}Z" : null,
-            ["unixStart"] = unixStart?.ToString(),
-            ["unixEnd"] = unixEnd?.ToString(),
+            ["unixStart"] = unixStart?.ToString(CultureInfo.InvariantCulture),
+            ["unixEnd"] = unixEnd?.ToString(CultureInfo.InvariantCulture),
             ["relativeStart"] = relativeStart,
             ["relativeEnd"] = relativeEnd
         };
@@ -1073,11 +1096,16 @@ public class Client : IAsyncDisposable
             await _hubConnection.StartAsync();
             // The handlers are registered right after StartAsync returns. A message that arrives
             // before that point has no handler yet.
+            _hubConnection.Remove("Data");
+            _hubConnection.Remove("TagChanged");
             _hubConnection.On("Data", handler);
             if (tagHandler != null)
             {
                 _hubConnection.On("TagChanged", tagHandler);
             }
+
+            if (_stateHandlersRegistered) return;
+            _stateHandlersRegistered = true;
 
             // Connection state handlers
 
@@ -1501,13 +1529,12 @@ public class Client : IAsyncDisposable
             var data = new Dictionary<string, List<TVQ>>();
 
             // Failed sends take priority over new data.
-            if (_failedToSend.TryGetValue(dataset, out var failed) && failed.Values.Sum(q => q.Count) > 0)
+            if (TakeFailedToSend(dataset) is { } failed)
             {
                 data = failed;
                 chunk = data.Values.Sum(q => q.Count);
                 // The failed entry is cleared before sending. If this send also fails, the catch
                 // blocks put the same batch back.
-                _failedToSend[dataset] = [];
                 _logger.LogDebug("{Component} failed to send chunk for dataset {Dataset} ready to send: {Chunk}", Component, dataset, chunk);
             }
             else
@@ -1575,14 +1602,14 @@ public class Client : IAsyncDisposable
                     _logger.LogTrace("{Component} [{Dataset}] send cancelled, re-queuing data", Component, dataset);
                     // A batch interrupted by cancellation is kept as failed, so disposal can
                     // persist it instead of losing it.
-                    _failedToSend[dataset] = data;
+                    lock (_failedToSendLock) _failedToSend[dataset] = data;
                     break;
                 }
                 catch (Exception exception)
                 {
                     // The batch is kept whole for the next pass, because the priority branch above
                     // resends it before any new data.
-                    _failedToSend[dataset] = data;
+                    lock (_failedToSendLock) _failedToSend[dataset] = data;
                     _logger.LogTrace("{Component} [{Dataset}] send failed, persisting buffers ...", Component, dataset);
                     // Buffers are written to disk on every failed send. If the process dies during
                     // the outage, the unsent data survives.

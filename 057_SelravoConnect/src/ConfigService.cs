@@ -532,9 +532,10 @@ public sealed class ConfigService : IDisposable
 #pragma warning disable CA1031
 		catch (Exception ex)
 		{
-			// The failure is not rethrown, so ChangeAtlasesAsync still returns the change's result
-			// and callers go on to raise ConfigChanged.
+			// The failure is rethrown, so ChangeAtlasesAsync restores the previous table and callers
+			// do not raise ConfigChanged.
 			_logger.LogCritical("{Component} could not save atlases config: {Exception}", Component, ex.Message);
+			throw;
 		}
 #pragma warning restore CA1031
 	}
@@ -558,8 +559,17 @@ public sealed class ConfigService : IDisposable
 			{
 				// The swap must come before the save, because SaveAtlasesConfigAsync serializes
 				// Atlases rather than the working list.
+				var previous = Atlases;
 				Atlases = working;
-				await SaveAtlasesConfigAsync(ct);
+				try
+				{
+					await SaveAtlasesConfigAsync(ct);
+				}
+				catch
+				{
+					Atlases = previous;
+					throw;
+				}
 			}
 			return result;
 		}
@@ -1455,6 +1465,7 @@ public sealed class ConfigService : IDisposable
 		catch (Exception ex)
 		{
 			_logger.LogCritical("{Component} could not save connectors config: {Exception}", Component, ex.Message);
+			throw;
 		}
 #pragma warning restore CA1031
 		finally

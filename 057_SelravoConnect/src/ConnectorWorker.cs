@@ -529,7 +529,7 @@ public class ConnectorWorker : BackgroundService, IConnectablePlugin
                     break;
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }

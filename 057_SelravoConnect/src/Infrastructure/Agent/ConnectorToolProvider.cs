@@ -251,7 +251,7 @@ public sealed class ConnectorToolProvider : IToolProvider
             foreach (var dir in Directory.GetDirectories(pluginsDir))
             {
                 var readmePath = Path.Combine(dir, "README.md");
-                if (File.Exists(readmePath))
+                if (string.Equals(Path.GetFileName(dir), type, StringComparison.OrdinalIgnoreCase) && File.Exists(readmePath))
                     return File.ReadAllText(readmePath);
             }
         }

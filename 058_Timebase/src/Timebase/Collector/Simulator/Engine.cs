@@ -197,7 +197,7 @@ namespace Selravo.Collector.Simulator
 
                         // Both ends are inclusive, so "5-10/2" gives 5, 7 and 9, and "5-10" gives
                         // 5 through 10. A range whose minimum is above its maximum adds nothing.
-                        for (var n = minimum; n <= maximum; n += step)
+                        for (var n = minimum; step > 0 && n <= maximum; n += step)
                         {
                             sequence.Add(n.ToString());
                         }
@@ -281,6 +281,11 @@ namespace Selravo.Collector.Simulator
 
                     foreach (var mapping in fieldSequences)
                     {
+                        if (mapping.Value.Count == 0)
+                        {
+                            continue;
+                        }
+
                         Sequence.Field mappingField = new()
                         {
                             Name = mapping.Key,
@@ -697,7 +702,7 @@ namespace Selravo.Collector.Simulator
                                         var rampDestination = rampTo;
                                         if (windowDuration > 0 && sliceEnd < stepEnd)
                                         {
-                                            var elapsedFraction = (sliceEnd - stepStart).TotalSeconds / windowDuration;
+                                            var elapsedFraction = (sliceEnd - sliceStart).TotalSeconds / (stepEnd - sliceStart).TotalSeconds;
                                             // Consider a step of 3,600 s ramping from 0 to 100
                                             // with a slice ending at 1,800 s. The slice ramps to
                                             // 50. The next slice continues from about 50 to 100.
@@ -1146,7 +1151,8 @@ namespace Selravo.Collector.Simulator
             // Environment.TickCount64 is monotonic, so changes to the wall clock cannot stretch or
             // shorten the cache window. The long.MinValue start forces a fresh sample on the first
             // call.
-            if (now - Interlocked.Read(in _memorySampleStampMs) < MemorySampleTtlMs)
+            var stamp = Interlocked.Read(in _memorySampleStampMs);
+            if (stamp != long.MinValue && now - stamp < MemorySampleTtlMs)
             {
                 return Interlocked.Read(in _memoryUsedSample);
             }

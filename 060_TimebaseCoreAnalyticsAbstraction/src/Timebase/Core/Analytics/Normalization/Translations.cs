@@ -97,8 +97,14 @@ namespace Selravo.Core.Analytics.Normalization
                         }
                     }
 
+                    if (!currentSet)
+                    {
+                        break;
+                    }
+
                     TranslationRow firstRow = new TranslationRow(current, rowPoints);
                     _translationRows.Add(firstRow);
+                    last = current;
                 }
                 else
                 {
@@ -233,7 +239,14 @@ namespace Selravo.Core.Analytics.Normalization
 
             // When the last row seen is before the window, a copy of its points is emitted stamped
             // with periodStart so the window opens with the carried values.
-            if (_translationRowPrevious != null && _translationRowPrevious.Timestamp < periodStart)
+            while (!_enumeratorFinished && ((TranslationRow)_enumerator.Current).Timestamp < periodStart)
+            {
+                _translationRowPrevious = (TranslationRow)_enumerator.Current;
+                _enumeratorFinished = _enumerator.MoveNext() == false;
+            }
+
+            if (_translationRowPrevious != null && _translationRowPrevious.Timestamp < periodStart
+                && (_enumeratorFinished || ((TranslationRow)_enumerator.Current).Timestamp != periodStart))
             {
                 // No exact match: return previous row with requested timestamp
                 TranslationRow translationRow = new TranslationRow(periodStart, _translationRowPrevious.Points.ToList());

@@ -210,6 +210,7 @@ internal sealed class MqttNetSparkplugPublisher(
         // The new client is stored before connecting, so the drop handler below recognises it as
         // current.
         _client = client;
+        _connected = null;
 
         client.ApplicationMessageReceivedAsync += OnMessageReceivedAsync;
         client.DisconnectedAsync += args =>
@@ -257,10 +258,8 @@ internal sealed class MqttNetSparkplugPublisher(
         try
         {
             SparkplugConnectRejectedException.ThrowIfRejected(await client.ConnectAsync(options.Build(), ct).ConfigureAwait(false));
-            // If the subscribe below fails, _connected already matches but the catch rethrows. The
-            // next publish still reuses this connected client and goes straight to NBIRTH without
-            // the NCMD subscription.
-            _connected = conn; // only a SUCCESSFUL connect commits the settings as the cache key
+            // _connected is committed only after the subscribe and the NBIRTH below succeed, so a
+            // failure there makes the next publish rebuild the connection.
 
             // Subscribe to the node command topic BEFORE announcing birth so a rebirth request is not missed.
             var subscribe = new MqttTopicFilterBuilder()
@@ -286,6 +285,7 @@ internal sealed class MqttNetSparkplugPublisher(
         var birth = _session.BuildNodeBirth(DateTime.UtcNow);
 
         await PublishOneAsync(birth, conn.Qos, ct).ConfigureAwait(false);
+        _connected = conn; // only a SUCCESSFUL connect, subscribe and birth commit the settings as the cache key
     }
 
     /// <summary>Handles inbound NCMDs: a "Node Control/Rebirth" request re-issues NBIRTH + every DBIRTH.</summary>

@@ -274,7 +274,7 @@ public sealed class PluginHost<TModule> : IAsyncDisposable
             {
                 // In-use bindings go to the deferred list so their contexts are not unloaded under
                 // a running job; the watchdog sweep retires them later.
-                if (_isBindingInUse(binding))
+                if (IsLoadContextInUse(binding, displaced))
                 {
                     lock (_deferredLock) _deferredRetirement.Add(binding);
                     _log.LogDebug(
@@ -317,10 +317,12 @@ public sealed class PluginHost<TModule> : IAsyncDisposable
         // still be draining).
         foreach (var binding in removed)
         {
-            // In-use bindings are not added to the deferred list here, so nothing later retires
-            // them.
-            if (!_isBindingInUse(binding))
-                RetireBindingUnderLock(binding);
+            // In-use bindings go to the deferred list; the watchdog sweep retires them later.
+            if (IsLoadContextInUse(binding, removed))
+            {
+                lock (_deferredLock) _deferredRetirement.Add(binding);
+            }
+            else RetireBindingUnderLock(binding);
         }
     }
 
@@ -545,7 +547,7 @@ public sealed class PluginHost<TModule> : IAsyncDisposable
 
         // The probe runs outside _deferredLock, so a callback that takes other locks cannot
         // deadlock against adds to the list.
-        var ready = pending.Where(b => !_isBindingInUse(b)).ToList();
+        var ready = pending.Where(b => !IsLoadContextInUse(b, pending)).ToList();
         if (ready.Count == 0) return;
         // Re-checked under the lock. Remove succeeds only once, so a binding reached by two
         // overlapping sweeps is retired only once.
@@ -559,6 +561,19 @@ public sealed class PluginHost<TModule> : IAsyncDisposable
                 binding.TypeName, binding.Version);
             RetireBindingUnderLock(binding);
         }
+    }
+
+    private bool IsLoadContextInUse(ModuleBinding<TModule> binding, IEnumerable<ModuleBinding<TModule>> others)
+    {
+        if (_isBindingInUse(binding)) return true;
+        if (binding.LoadContext is null) return false;
+        List<ModuleBinding<TModule>> siblings;
+        lock (_modulesByType) siblings = _modulesByType.Values.ToList();
+        lock (_deferredLock) siblings.AddRange(_deferredRetirement);
+        siblings.AddRange(others);
+        return siblings.Any(b => !ReferenceEquals(b, binding)
+                                 && ReferenceEquals(b.LoadContext, binding.LoadContext)
+                                 && _isBindingInUse(b));
     }
 
     private void RetireBindingUnderLock(ModuleBinding<TModule> binding)

@@ -68,9 +68,10 @@ public sealed class PluginInstanceRegistry<TInstance>
 
         if (!ReferenceEquals(current, instance))
         {
-            // A concurrent Set/Remove raced ahead of this discard; restore whatever is
-            // there now and drop the stale instance we were asked to retain.
-            _running[id] = current;
+            // A concurrent Set/Remove raced ahead of this discard; restore what was there
+            // unless a newer instance has since taken the slot, and drop the stale instance
+            // we were asked to retain.
+            _running.TryAdd(id, current);
             return false;
         }
 

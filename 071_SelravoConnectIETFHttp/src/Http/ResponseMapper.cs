@@ -226,10 +226,10 @@ internal static class ResponseMapper
             case "Custom":
             {
                 // Falls back to raw text for a numeric JSON value, since GetString on a number
-                // throws before ?? is reached. With no custom format, "o" is the round-trip
+                // throws. With no custom format, "o" is the round-trip
                 // pattern.
                 var ts = DateTime.ParseExact(
-                    el.GetString() ?? el.GetRawText(),
+                    el.ValueKind == JsonValueKind.String ? el.GetString()! : el.GetRawText(),
                     customFormat ?? "o",
                     CultureInfo.InvariantCulture,
                     DateTimeStyles.AssumeUniversal);

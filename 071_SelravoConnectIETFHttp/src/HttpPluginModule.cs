@@ -152,13 +152,10 @@ internal sealed class HttpInstance : IConnectorPlugin, IConnectablePlugin
         try
         {
             // A non-null result means an outstanding step was retried; with no failure attached
-            // the check returns NoResult rather than going on to probe the Base URL.
-            if (await _stepRunner.RetryOutstandingStepsAsync(budget.Token) is (var step, var failure))
+            // the check goes on to probe the Base URL.
+            if (await _stepRunner.RetryOutstandingStepsAsync(budget.Token) is (var step, var failure)
+                && failure is not null)
             {
-                if (failure is null)
-                {
-                    return PluginConnectionResult.NoResult;
-                }
                 // A 401/403, a 400 from the authentication step or a TLS rejection refuses the credentials.
                 var text = $"Step '{step.Name}' failed: {PluginFailure.Describe(failure.Exception)}";
                 // Only the step named "__auth" turns a 400 into Refused; a 400 from any other step

@@ -107,6 +107,8 @@ internal sealed class StepRunner : IAsyncDisposable
                     break;
 
                 case "ApiKey":
+                case "ApiKeyHeader":
+                case "ApiKeyQuery":
                     if (auth.Header != null)
                         _defaultHeaders[auth.Header] = auth.Value ?? "";
                     else if (auth.QueryParam != null)
@@ -413,6 +415,7 @@ internal sealed class StepRunner : IAsyncDisposable
         lock (_failedGate)
         {
             _failed[step.Name] = new StepFailure(lastException!, lastStatus);
+            _ok.Remove(step.Name);
         }
     }
 

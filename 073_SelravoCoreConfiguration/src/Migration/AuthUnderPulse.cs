@@ -79,7 +79,8 @@ public static class AuthUnderPulse
       {
         // Detaching happens before the Contains check, so a legacy value is removed from the old
         // block even when Pulse already has its own and the legacy value is dropped.
-        if (JsonCase.Detach(legacy, key) is not JsonNode moved)
+        if ((JsonCase.Detach(legacy, key) ?? (idP is null ? null : JsonCase.Detach(idP, key)))
+            is not JsonNode moved)
           continue;
 
         // Fetched inside the loop so the Auth block under Pulse is only created when at least one

@@ -111,6 +111,7 @@ public sealed class CollectorDeployer : ICollectorDeployer
                 // The instance is not disposed here; the observer disposes it once the abandoned
                 // start settles, so disposal never runs alongside a start still in flight.
                 _ = ObserveAbandonedStartAsync(start, instance, config.Id);
+                instance = null;
                 throw new TimeoutException($"Collector '{config.Id}' did not start within {_deployTimeout.TotalSeconds:0}s.");
             }
             // Awaiting the completed start here is what surfaces a faulted start.

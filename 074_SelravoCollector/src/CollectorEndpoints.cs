@@ -19,11 +19,11 @@ public static class CollectorEndpoints
         // Signs out of both the OpenID Connect scheme and the local cookie scheme, so neither
         // session survives a logout.
         builder.MapGet("/auth/logout", async httpContext =>
-            Results.SignOut(properties: null,
+            await Results.SignOut(properties: null,
             [
                 "OpenIdConnect",
                 "Selravo.Collector.Auth"
-            ])
+            ]).ExecuteAsync(httpContext)
         ).ExcludeFromDescription();
 
         builder.MapAppEndpoints(configuration);

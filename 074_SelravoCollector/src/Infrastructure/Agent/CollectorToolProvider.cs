@@ -179,7 +179,7 @@ public sealed class CollectorToolProvider : IToolProvider
     private string GetPluginExampleSettings([Description("Plugin type name, e.g. OpcUa, Mqtt, SparkplugB, Simulator, Telegraf")] string type)
     {
         if (!_plugins.Settings.TryGetValue(type, out var json))
-            return $"No example settings found for plugin type '{type}'. Available types: {string.Join(", ", _plugins.Plugins.Values)}.";
+            return $"No example settings found for plugin type '{type}'. Available types: {string.Join(", ", _plugins.Plugins.Keys)}.";
 
         return $"Example settings for '{type}':\n```json\n{json}\n```";
     }

@@ -579,7 +579,7 @@ internal sealed class HistorianInstance :
 
         // A failed fetch leaves response null. This then yields no rows, but subscribers still get
         // SnapshotComplete.
-        var tagEnv = response?.Tags?.FirstOrDefault(e => e.TagInfo.Name == key.Tagname);
+        var tagEnv = response?.Tags?.Where(e => e.TagInfo.Name == key.Tagname).Select(e => (TagDataEnvelope?)e).FirstOrDefault();
         if (tagEnv is not null)
         {
             // Cache the tag's data type so live updates from OnDataReceived build the same Value

@@ -442,7 +442,7 @@ public sealed class OpcUaClient : IOpcUaClient, IAsyncDisposable
             // null again, so it is rebuilt on the new session.
             if (_subscription is null)
             {
-                _subscription = new Subscription(session.DefaultSubscription)
+                var subscription = new Subscription(session.DefaultSubscription)
                 {
                     DisplayName = "Selravo connector",
                     PublishingEnabled = true,
@@ -451,8 +451,18 @@ public sealed class OpcUaClient : IOpcUaClient, IAsyncDisposable
                     LifetimeCount = 30,
                     SequentialPublishing = true
                 };
-                session.AddSubscription(_subscription);
-                await _subscription.CreateAsync(cancellationToken).ConfigureAwait(false);
+                session.AddSubscription(subscription);
+                try
+                {
+                    await subscription.CreateAsync(cancellationToken).ConfigureAwait(false);
+                }
+                catch
+                {
+                    try { session.RemoveSubscription(subscription); }
+                    catch (Exception ex) { _log.LogDebug(ex, "OPC UA: removing the uncreated subscription threw."); }
+                    throw;
+                }
+                _subscription = subscription;
             }
 
             List<MonitoredItem> added = new();
@@ -577,6 +587,25 @@ public sealed class OpcUaClient : IOpcUaClient, IAsyncDisposable
             // Assign the new session before disposing the old one, so IsConnected and the other
             // callers never see the disposed session as current.
             _session = newSession;
+            // Rebind the subscription and tracked items to the copies now owned by the new session.
+            _gate.Wait();
+            try
+            {
+                _subscription = null;
+                _monitored.Clear();
+                foreach (Subscription sub in newSession.Subscriptions)
+                {
+                    if (sub.DisplayName != "Selravo connector") continue;
+                    _subscription = sub;
+                    foreach (MonitoredItem mi in sub.MonitoredItems)
+                    {
+                        mi.Notification -= OnNotification;
+                        mi.Notification += OnNotification;
+                        _monitored[mi.DisplayName] = mi;
+                    }
+                }
+            }
+            finally { _gate.Release(); }
             oldSession?.Dispose();
             _log.LogInformation("OPC UA reconnected (new session {SessionId}).", newSession.SessionId);
         }

@@ -647,11 +647,10 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
         DraftSession session,
         CancellationToken ct)
     {
-        // The 48-character cut keeps the "v2-write/" prefix the reaper matches on. On long branch
-        // names it can shorten or drop the GUID part, so uniqueness then relies on the branch lock
-        // being held.
-        var scratchBranch = $"v2-write/{branch}/{Guid.NewGuid():N}";
-        scratchBranch = scratchBranch[..Math.Min(scratchBranch.Length, 48)];
+        // The 48-character cut keeps the "v2-write/" prefix the reaper matches on. The GUID comes
+        // first, so the cut only shortens the branch part; a trailing slash or dot is trimmed.
+        var scratchBranch = $"v2-write/{Guid.NewGuid():N}/{branch}";
+        scratchBranch = scratchBranch[..Math.Min(scratchBranch.Length, 48)].TrimEnd('/', '.');
         // The twelve-hex-character folder name keeps worktree paths short. Each folder lives under
         // .worktrees/.v2 in the root, and cleanup later deletes that parent once it is empty.
         var worktreePath = Path.Combine(rootPath, ".worktrees", ".v2", Guid.NewGuid().ToString("N")[..12]);
@@ -1093,8 +1092,8 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
         CommitIdentity author,
         CancellationToken ct)
     {
-        var transientBranch = $"v2-write/{targetBranch}/{Guid.NewGuid():N}";
-        transientBranch = transientBranch[..Math.Min(transientBranch.Length, 48)];
+        var transientBranch = $"v2-write/{Guid.NewGuid():N}/{targetBranch}";
+        transientBranch = transientBranch[..Math.Min(transientBranch.Length, 48)].TrimEnd('/', '.');
         var worktreePath = Path.Combine(rootPath, ".worktrees", ".v2", Guid.NewGuid().ToString("N")[..12]);
 
         try

@@ -222,7 +222,7 @@ public sealed class DeleteDomainCommandHandler : ICommandHandler<DeleteDomainCom
     }
 
     // Pull every string entry from the document's @context when it is an array
-    // (a list of imports plus prefix objects).
+    // (a list of imports plus prefix objects), or the @context itself when it is one string.
     // Tolerant: malformed documents are skipped, not surfaced as a scan failure.
     private static IEnumerable<string> ParseContextStrings(string content)
     {
@@ -232,10 +232,19 @@ public sealed class DeleteDomainCommandHandler : ICommandHandler<DeleteDomainCom
 
         using (doc)
         {
-            // A @context that is a single string or an object yields nothing, so such a file never
-            // blocks a delete.
-            if (!doc.RootElement.TryGetProperty("@context", out var context) ||
-                context.ValueKind != JsonValueKind.Array)
+            // A @context that is an object yields nothing, so such a file never blocks a delete.
+            if (!doc.RootElement.TryGetProperty("@context", out var context))
+                yield break;
+
+            if (context.ValueKind == JsonValueKind.String)
+            {
+                var single = context.GetString();
+                if (!string.IsNullOrEmpty(single))
+                    yield return single!;
+                yield break;
+            }
+
+            if (context.ValueKind != JsonValueKind.Array)
                 yield break;
 
             foreach (var element in context.EnumerateArray())

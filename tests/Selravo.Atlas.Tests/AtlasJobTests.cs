@@ -163,6 +163,19 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
     }
 
     [Fact]
+    public async Task A_branch_with_a_long_slashed_name_takes_writes()
+    {
+        await Created(_http.PostAsJsonAsync("/app/libraries", new { name = "valves", description = "Valves" }));
+        await Created(_http.PostAsJsonAsync("/app/domains", new { name = "upgraded" }));
+        const string branch = "plant/north-site/pump-upgrades-2026-q1/motors";
+        await Created(_http.PostAsJsonAsync("/app/branches/", new { name = branch, from = "main" }));
+
+        var imports = $"/app/branches/{System.Uri.EscapeDataString(branch)}/domains/upgraded/imports";
+        await Created(_http.PostAsJsonAsync(imports, new { library = "valves" }));
+        Assert.Equal(["atlas-core", "valves"], await _http.GetFromJsonAsync<string[]>(imports));
+    }
+
+    [Fact]
     public async Task I3x_serves_namespaces_objects_and_their_values()
     {
         await CreateTypesAsync(_http, "i3x");

@@ -17,7 +17,8 @@ internal static class JsonLdMetadata
             using var doc = JsonDocument.Parse(jsonldContent);
             // A missing "@graph", or one that is not an array, gives no metadata instead of an
             // error.
-            if (!doc.RootElement.TryGetProperty("@graph", out var graph) ||
+            if (doc.RootElement.ValueKind != JsonValueKind.Object ||
+                !doc.RootElement.TryGetProperty("@graph", out var graph) ||
                 graph.ValueKind != JsonValueKind.Array)
             {
                 return (null, null);

@@ -233,7 +233,8 @@ public sealed class DeleteDomainCommandHandler : ICommandHandler<DeleteDomainCom
         using (doc)
         {
             // A @context that is an object yields nothing, so such a file never blocks a delete.
-            if (!doc.RootElement.TryGetProperty("@context", out var context))
+            if (doc.RootElement.ValueKind != JsonValueKind.Object ||
+                !doc.RootElement.TryGetProperty("@context", out var context))
                 yield break;
 
             if (context.ValueKind == JsonValueKind.String)

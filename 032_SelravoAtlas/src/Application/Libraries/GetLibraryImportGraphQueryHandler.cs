@@ -113,7 +113,8 @@ internal sealed class GetLibraryImportGraphQueryHandler : IQueryHandler<GetLibra
             using var doc = JsonDocument.Parse(libraryJson);
             // Only an array-valued "@context" carries imports; an object or string context gives
             // an empty list.
-            if (!doc.RootElement.TryGetProperty("@context", out var context) || context.ValueKind != JsonValueKind.Array)
+            if (doc.RootElement.ValueKind != JsonValueKind.Object
+                || !doc.RootElement.TryGetProperty("@context", out var context) || context.ValueKind != JsonValueKind.Array)
             {
                 return Array.Empty<string>();
             }

@@ -153,18 +153,18 @@ public static partial class DataParser
             // "0-1/0.1" exact, giving 0, 0.1 through 1 with no drift.
             for (var val = start; step > 0 && val <= stop; val += step)
             {
-                // Whole values are cast to int before formatting, so a value outside the int range
-                // will not format as the decimal it came from.
+                // Whole values are cast to long before formatting, so a stepped value such as 1.0
+                // prints as "1".
                 if (leadingZeroFormat is not null
                     && val == Math.Truncate(val))
                 {
                     // Reformat with leading zeros preserved
-                    result.Add(((int)val).ToString(leadingZeroFormat, CultureInfo.InvariantCulture));
+                    result.Add(((long)val).ToString(leadingZeroFormat, CultureInfo.InvariantCulture));
                 }
                 else if (val == Math.Truncate(val) && leadingZeroFormat is null)
                 {
                     // Whole number without leading-zero context
-                    result.Add(((int)val).ToString(CultureInfo.InvariantCulture));
+                    result.Add(((long)val).ToString(CultureInfo.InvariantCulture));
                 }
                 else
                 {

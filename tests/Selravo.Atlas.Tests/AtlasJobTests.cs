@@ -108,6 +108,25 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
     }
 
     [Fact]
+    public async Task Instance_maps_expand_serial_numbers_past_the_int_range()
+    {
+        await CreateTypesAsync(_http, "serials");
+        var maps = "/app/branches/main/domains/serials/instance-maps";
+        await Created(_http.PostAsJsonAsync($"{maps}/", new { name = "assets" }));
+        await Created(_http.PostAsJsonAsync($"{maps}/assets/instances", new
+        {
+            id = "pumps", name = "Pumps", type = Uri("serials", "Pump"), instanceId = "P-[n, S0000000000]", label = "Pump [n]",
+            map = new[] { new { name = "n", data = "4000000001-4000000002" } },
+        }));
+
+        Assert.Equal(2, (await CompileAsync(_http, "serials")).GetProperty("instanceCount").GetInt32());
+        var rows = await QueryAsync(_http, "serials", "MATCH (p:Pump) RETURN p.entityId ORDER BY p.entityId");
+        Assert.Equal(
+            ["P-S4000000001", "P-S4000000002"],
+            rows.GetProperty("data").EnumerateArray().Select(r => r[0].GetString()));
+    }
+
+    [Fact]
     public async Task A_compiled_world_answers_cypher_queries_and_unloads()
     {
         await CreateTypesAsync(_http, "world");
@@ -173,6 +192,21 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
         var imports = $"/app/branches/{System.Uri.EscapeDataString(branch)}/domains/upgraded/imports";
         await Created(_http.PostAsJsonAsync(imports, new { library = "valves" }));
         Assert.Equal(["atlas-core", "valves"], await _http.GetFromJsonAsync<string[]>(imports));
+    }
+
+    [Fact]
+    public async Task Branch_commits_and_deletes_need_no_query_options()
+    {
+        await Created(_http.PostAsJsonAsync("/app/branches/", new { name = "plain", from = "main" }));
+        foreach (var url in new[] { "/app/branches/plain/commits", "/api/v1/branches/plain/commits" })
+        {
+            var page = await _http.GetFromJsonAsync<JsonElement>(url);
+            Assert.NotEmpty(page.GetProperty("commits").EnumerateArray());
+        }
+
+        Assert.Equal(HttpStatusCode.NoContent, (await _http.DeleteAsync("/api/v1/branches/plain")).StatusCode);
+        var branches = await _http.GetFromJsonAsync<JsonElement>("/app/branches/");
+        Assert.DoesNotContain(branches.EnumerateArray(), b => b.GetProperty("name").GetString() == "plain");
     }
 
     [Fact]

@@ -19,6 +19,7 @@ public sealed class PulseCertificateReloadService : IDisposable
     
     private string _certificatesPath;
     private X509Certificate2? _currentCertificate;
+    private readonly List<X509Certificate2> _retiredCertificates = new();
     private DateTime _lastLoadTime = DateTime.MinValue;
     private bool _reloadRequired;
 
@@ -95,13 +96,15 @@ public sealed class PulseCertificateReloadService : IDisposable
     {
         try
         {
-            // The old certificate is disposed only after the new one is read, so a failed load
-            // leaves the previous certificate usable in the cache.
+            // The old certificate is retired only after the new one is read, so a failed load
+            // leaves the previous certificate usable in the cache. Retired certificates may still
+            // be in use by a TLS handshake, so they are disposed with the service.
             var previousCertificate = _currentCertificate;
 
             var password = SelravoCertificateStore.LoadCertificatePassword(certFilePath, _configuration);
             _currentCertificate = new X509Certificate2(certFilePath, password, X509KeyStorageFlags.Exportable);
-            previousCertificate?.Dispose();
+            if (previousCertificate != null)
+                _retiredCertificates.Add(previousCertificate);
             // This is the same UTC write time that GetCertificate compares against, so both sides
             // must keep using File.GetLastWriteTimeUtc.
             _lastLoadTime = File.GetLastWriteTimeUtc(certFilePath);
@@ -119,6 +122,9 @@ public sealed class PulseCertificateReloadService : IDisposable
         {
             _currentCertificate?.Dispose();
             _currentCertificate = null;
+            foreach (var retired in _retiredCertificates)
+                retired.Dispose();
+            _retiredCertificates.Clear();
         }
     }
 }

@@ -69,6 +69,22 @@ public sealed class PulseRuleTests(PulseHost host)
     }
 
     [Fact]
+    public async Task The_authorize_redirect_returns_the_clients_state_unchanged()
+    {
+        var browser = await OAuthSessionAsync();
+        var verifier = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
+        var challenge = Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+        const string state = "page=2&tab=users";
+
+        var authorize = await browser.GetAsync($"/auth/authorize?response_type=code&client_id=Historian&redirect_uri={Uri.EscapeDataString(Redirect)}" +
+            $"&state={Uri.EscapeDataString(state)}&code_challenge={challenge}&code_challenge_method=S256");
+
+        var query = System.Web.HttpUtility.ParseQueryString(authorize.Headers.Location!.Query);
+        Assert.Equal(state, query["state"]);
+        Assert.NotNull(query["code"]);
+    }
+
+    [Fact]
     public async Task Admin_api_routes_refuse_component_tokens_and_certificate_signing_refuses_user_tokens()
     {
         var component = host.BearerClient(await host.ClientTokenAsync("Connect"));
@@ -141,6 +157,19 @@ public sealed class PulseRuleTests(PulseHost host)
 
         var self = (await host.Pulse.Users.GetAllAsync()).Single(u => u.Username == "Administrator").Id;
         Assert.Equal(HttpStatusCode.Forbidden, (await admin.DeleteAsync($"/app/users/{self}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_username_already_taken_is_refused_whatever_its_case()
+    {
+        var admin = await host.AdministratorAsync();
+        Assert.Equal(HttpStatusCode.Created, (await admin.PostAsJsonAsync("/app/users",
+            new { username = "twin", firstName = "T", lastName = "W", password = "Twinning123" })).StatusCode);
+
+        foreach (var taken in new[] { "twin", "Twin" })
+            Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsJsonAsync("/app/users",
+                new { username = taken, firstName = "O", lastName = "T", password = "Another123" })).StatusCode);
+        Assert.Single(await host.Pulse.Users.GetAllAsync(), u => string.Equals(u.Username, "twin", StringComparison.OrdinalIgnoreCase));
     }
 
     [Fact]

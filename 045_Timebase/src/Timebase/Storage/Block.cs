@@ -419,7 +419,7 @@ internal class Block
         {
             using (FileStream fileStream = new(_lastTempPath, FileMode.Create, FileAccess.Write, FileShare.None))
             {
-                await MessagePackSerializer.SerializeAsync(fileStream, _tagLast, _mpacOptions);
+                await MessagePackSerializer.SerializeAsync(fileStream, new ConcurrentDictionary<uint, BaseTVQ>(_tagLast.ToArray()), _mpacOptions);
                 await fileStream.FlushAsync();
             }
 

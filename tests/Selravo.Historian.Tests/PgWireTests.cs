@@ -42,6 +42,27 @@ public sealed class PgWireTests(PgWireHistorianHost host) : IClassFixture<PgWire
     }
 
     [Fact]
+    public async Task An_inclusive_end_bound_keeps_its_row_and_limit_zero_returns_none()
+    {
+        var client = host.CreateClient();
+        var t0 = new DateTime(DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, DateTimeKind.Utc).AddMinutes(-10);
+        var write = await client.PostAsJsonAsync("/api/datasets/SqlBounds/data", new Dictionary<string, object[]>
+        {
+            ["Mixer/Speed"] = [new { t = t0, v = 120.0, q = 192 }, new { t = t0.AddMinutes(1), v = 125.5, q = 192 }],
+        });
+        write.EnsureSuccessStatusCode();
+
+        await using var connection = new NpgsqlConnection(ConnectionString(PgWireHistorianHost.Password));
+        await connection.OpenAsync();
+
+        var from = t0.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        var to = t0.AddMinutes(1).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        var query = $"SELECT value FROM data WHERE dataset = 'SqlBounds' AND tag = 'Mixer/Speed' AND timestamp >= '{from}' AND timestamp <= '{to}' ORDER BY timestamp";
+        Assert.Equal([120.0, 125.5], await Column<double>(connection, query));
+        Assert.Empty(await Column<double>(connection, query + " LIMIT 0"));
+    }
+
+    [Fact]
     public async Task A_wrong_password_is_refused()
     {
         await using var connection = new NpgsqlConnection(ConnectionString("not-the-password"));

@@ -118,6 +118,31 @@ public sealed class ExplorerJobTests(ExplorerHost host) : IClassFixture<Explorer
     }
 
     [Fact]
+    public async Task A_source_only_a_trend_context_item_uses_is_guarded_too()
+    {
+        var folder = await (await _client.PostAsJsonAsync("/app/folders", new { path = "Context" })).Content.ReadFromJsonAsync<JsonObject>();
+        var source = await (await _client.PostAsJsonAsync("/app/sources", new
+        {
+            type = HistorianType, name = "Context source", details = HistorianDetails(KestrelHistorianHost.FreeLoopbackPort()),
+        })).Content.ReadFromJsonAsync<JsonObject>();
+        var sourceId = source!["i"]!.GetValue<string>();
+
+        var trend = Trends.Visual("Context only", folder!["id"]!.GetValue<string>(), sourceId, "Plant", "T1");
+        var item = new Shared.TrendContextItem(Trends.Reference(sourceId, "Plant", "T2"), "T2", "degC", 0, true, new Shared.TrendContextItemDisplay(null, null, null, null));
+        var add = await _client.PostAsJsonAsync("/app/visuals", trend with
+        {
+            Bands = new Dictionary<string, Shared.TrendBand>(),
+            Context = trend.Context with { Items = new Dictionary<string, Shared.TrendContextItem> { ["context1"] = item } },
+        });
+        Assert.Equal(HttpStatusCode.Created, add.StatusCode);
+        var visualId = await add.Content.ReadFromJsonAsync<string>();
+
+        var refused = await _client.DeleteAsync($"/app/sources/{sourceId}");
+        Assert.Equal(HttpStatusCode.Conflict, refused.StatusCode);
+        Assert.Contains(visualId, (await refused.Content.ReadFromJsonAsync<JsonObject>())!["referencingVisualIds"]!.AsArray().Select(v => v!.GetValue<string>()));
+    }
+
+    [Fact]
     public async Task A_sources_deploy_is_listed_in_the_activity_history()
     {
         var create = await _client.PostAsJsonAsync("/app/sources",

@@ -36,6 +36,26 @@ public sealed class DatasetTests : IDisposable
     }
 
     [Fact]
+    public async Task A_restart_records_a_gap_marker_even_after_a_last_point_stamped_past_the_shutdown()
+    {
+        // A device clock a little ahead stamps the last point after the shutdown time.
+        var now = DateTime.UtcNow;
+        var start = new DateTime(now.Year, now.Month, now.Day, now.Hour, now.Minute, 0, DateTimeKind.Utc).AddMinutes(2);
+        var dataset = await Dataset.CreateAsync(_path, NullLoggerFactory.Instance);
+        dataset!.AddTVQs("Line1.Pressure", [new TVQ(start, 3.5)]);
+        dataset.Dispose();
+
+        var reopened = await Dataset.CreateAsync(_path, NullLoggerFactory.Instance);
+        var window = await reopened!.GetTVQsAsync("Line1.Pressure", start, start.AddMinutes(1));
+        reopened.Dispose();
+
+        // The restart leaves a null point of quality 28 after the last stored value.
+        var marker = Assert.Single(window, p => p.Quality == 28);
+        Assert.Null(marker.Value);
+        Assert.True(marker.Timestamp > start);
+    }
+
+    [Fact]
     public async Task A_block_whose_header_disagrees_with_its_name_is_refused_with_the_resource_message()
     {
         // At the top of this hour, so that the point and its block stay in one hour whenever the test runs.

@@ -446,7 +446,7 @@ public sealed class BridgeConfigWriter
                 return WriteResult.Invalid("Settings payload is not valid JSON: " + ex.Message);
             }
 
-            var wrapped = node?["Settings"] ?? node?["settings"] ?? node;
+            var wrapped = (node as JsonObject)?["Settings"] ?? (node as JsonObject)?["settings"] ?? node;
             if (wrapped is not JsonObject obj)
             {
                 return WriteResult.Invalid("Settings payload must be a JSON object.");

@@ -151,6 +151,21 @@ public sealed class BridgeJobTests(BridgeHost bridge) : IClassFixture<BridgeHost
     }
 
     [Fact]
+    public async Task Settings_that_are_not_a_JSON_object_are_a_bad_request()
+    {
+        using var client = _bridge.CreateClient();
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await client.PostAsJsonAsync("/app/instances", new { Name = "pg", Type = "PGDG.PostgreSql", Settings = new[] { 1 } })).StatusCode);
+
+        var id = await _bridge.CreateInstanceAsync("PGDG.PostgreSql", new { ConnectionString = "Host=127.0.0.1" }, enable: false);
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await client.PutAsJsonAsync($"/app/instances/{id}", new { Name = "pg", Settings = new[] { 1 } })).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest,
+            (await client.PutAsync($"/app/instances/{id}/settings", new StringContent("[1]", System.Text.Encoding.UTF8, "application/json"))).StatusCode);
+        Assert.True((await client.DeleteAsync($"/app/instances/{id}")).IsSuccessStatusCode);
+    }
+
+    [Fact]
     public async Task An_HTTP_instance_still_posts_after_its_plug_in_is_reloaded()
     {
         var received = new ConcurrentQueue<string>();

@@ -35,6 +35,11 @@ public sealed class BridgeRuleTests
         Assert.False(EgressDestinationTemplate.TryResolve("plant/[instance.flow]", Rows.Instance, Subscription, null!, out _, out var missing));
         Assert.Equal("instance.flow", missing);
 
+        // A name is the last segment of its URI, whatever separates it.
+        Assert.True(EgressDestinationTemplate.TryResolve("types/[type.name]", Rows.Instance, Subscription with { TypeUri = "http://example.org/plant#Pump" },
+            null!, out var typeName, out _));
+        Assert.Equal("types/Pump", typeName);
+
         // A retired single-word token is refused with its replacement; an unknown namespace too.
         Assert.Contains("instance.uri", Assert.Throws<FormatException>(() =>
             EgressDestinationTemplate.TryResolve("[instanceUri]", Rows.Instance, Subscription, null!, out _, out _)).Message);

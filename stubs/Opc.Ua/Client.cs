@@ -54,7 +54,13 @@ namespace Opc.Ua.Client
 
         event KeepAliveEventHandler KeepAlive;
 
+        /// <summary>The subscriptions added to this session (after a reconnect, the ones carried over to it).</summary>
+        IEnumerable<Subscription> Subscriptions { get; }
+
         bool AddSubscription(Subscription subscription);
+
+        /// <summary>Takes a subscription off this session, stopping its publishing; false when the session does not hold it.</summary>
+        bool RemoveSubscription(Subscription subscription);
 
         ResponseHeader Read(RequestHeader? requestHeader, double maxAge, TimestampsToReturn timestampsToReturn,
             ReadValueIdCollection nodesToRead, out DataValueCollection results, out DiagnosticInfoCollection diagnosticInfos);
@@ -164,6 +170,22 @@ namespace Opc.Ua.Client
                 _subscriptions.Add(subscription);
             }
             subscription.Session = this;
+            return true;
+        }
+
+        public IEnumerable<Subscription> Subscriptions
+        {
+            get { lock (_subscriptions) return _subscriptions.ToArray(); }
+        }
+
+        public bool RemoveSubscription(Subscription subscription)
+        {
+            lock (_subscriptions)
+            {
+                if (!_subscriptions.Remove(subscription)) return false;
+            }
+            subscription.Dispose();
+            subscription.Session = null;
             return true;
         }
 
@@ -407,7 +429,7 @@ namespace Opc.Ua.Client
 
         internal Session? Session { get; set; }
 
-        internal IReadOnlyList<MonitoredItem> MonitoredItems
+        public IReadOnlyList<MonitoredItem> MonitoredItems
         {
             get { lock (_items) return _items.ToArray(); }
         }

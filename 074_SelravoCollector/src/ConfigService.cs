@@ -381,6 +381,7 @@ public sealed class ConfigService : IDisposable
         catch (Exception ex)
         {
             _logger.LogCritical("{Component} could not save historians config: {Exception}", Component, ex.Message);
+            throw;
         }
         finally
         {
@@ -791,6 +792,7 @@ public sealed class ConfigService : IDisposable
         catch (Exception ex)
         {
             _logger.LogCritical("{Component} could not save collectors config: {Exception}", Component, ex.Message);
+            throw;
         }
         finally
         {

@@ -61,4 +61,18 @@ public sealed class RuleTests
         Assert.NotNull(Plugin.UrlProblem("http://plc01:4840"));
         Assert.NotNull(Plugin.UrlProblem("plc01"));
     }
+
+    [Fact]
+    public void Every_security_policy_the_settings_offer_resolves_to_that_policy_and_keeps_its_mode()
+    {
+        foreach (var option in new Settings().GetSecurityPolicyOptions().Where(o => o.Value is not null))
+        {
+            var settings = new Settings { SecurityPolicy = (string)option.Value!, SecurityMode = "SignAndEncrypt" };
+            var policy = Plugin.ResolveSecurityPolicy(settings);
+            Assert.NotEqual(SecurityPolicies.None, policy);
+            Assert.Equal(MessageSecurityMode.SignAndEncrypt, Plugin.ResolveSecurityMode(settings, policy));
+        }
+        Assert.Equal(SecurityPolicies.Aes128_Sha256_RsaOaep, Plugin.ResolveSecurityPolicy(new Settings { SecurityPolicy = "Aes128_Sha256_RsaOaep" }));
+        Assert.Equal(SecurityPolicies.None, Plugin.ResolveSecurityPolicy(new Settings()));
+    }
 }

@@ -241,6 +241,26 @@ public sealed class ConnectJobTests(Stack stack)
     }
 
     [Fact]
+    public async Task An_API_key_set_as_a_query_parameter_goes_out_with_the_range_read()
+    {
+        await using var server = new ReadingsServer();
+        var settings = HttpSettings(server);
+        settings["Auth"] = new JsonObject { ["Type"] = "ApiKeyQuery", ["QueryParam"] = "key", ["Value"] = "k-123" };
+        var (id, route) = await DeployAsync("IETF.Http", "Keyed", settings, i => i + "/readings");
+        while (server.Queries.TryDequeue(out _)) { }
+
+        var now = DateTime.UtcNow;
+        var pushdown = new PushdownRequest(new AndPredicate([
+            Cmp(PushdownCompareOp.Gte, "Timestamp", new DateTimeLiteralExpr(now.AddMinutes(-5).Ticks)),
+            Cmp(PushdownCompareOp.Lte, "Timestamp", new DateTimeLiteralExpr(now.Ticks))]), [], null, null);
+        await AtlasService<AtlasConnectors.IConnectorBackfillDispatcher>()
+            .GetRangeAsync(route, new ConnectorRangeRequest(id + "/readings", pushdown), CancellationToken.None);
+
+        Assert.Equal("k-123", Assert.Single(server.Queries)["key"].ToString());
+        await _connect.DeleteAsync($"/app/connectors/{id}");
+    }
+
+    [Fact]
     public async Task An_Atlas_range_read_of_the_Historian_connector_returns_the_written_values()
     {
         var historian = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{stack.Historian.Port}") };

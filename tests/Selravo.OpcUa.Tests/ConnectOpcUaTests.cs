@@ -66,6 +66,24 @@ public sealed class ConnectOpcUaTests : IAsyncLifetime
         Assert.True(live.SequenceEqual(live.Order()) && live.Distinct().Count() >= 3, string.Join(",", live));
     }
 
+    [Fact]
+    public async Task Monitoring_asked_for_while_the_server_is_down_goes_live_once_it_is_back()
+    {
+        await using var client = new OpcUaClient(new OpcUaOptions { Url = PlantServer.Url, AutoAcceptUntrusted = true, PublishingInterval = 100, KeepAlivePeriod = 100 },
+            NullLogger.Instance, _certificates);
+        var samples = new ConcurrentQueue<OpcUaSample>();
+        client.ValueChanged += samples.Enqueue;
+        await client.ConnectAsync(CancellationToken.None);
+
+        _plant.TakeDown();
+        await Assert.ThrowsAnyAsync<Exception>(() => client.AddMonitoredItemsAsync(["ns=2;s=Plant.Line1.Temp"], CancellationToken.None));
+        _plant.BringUp();
+        await Poll.UntilAsync(() => client.IsConnected, 15, "the session to come back");
+
+        await client.AddMonitoredItemsAsync(["ns=2;s=Plant.Line1.Temp"], CancellationToken.None);
+        await Poll.UntilAsync(() => samples.Count >= 2, 15, "live values");
+    }
+
     private PluginContext Context(string url) => new(url, _certificates, _lifetime.Token);
 
     private sealed class PluginContext(string url, string certificatesPath, CancellationToken lifetime) : IConnectorPluginContext

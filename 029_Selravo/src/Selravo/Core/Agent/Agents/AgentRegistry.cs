@@ -105,7 +105,16 @@ public class AgentRegistry : IAgentRegistry
                 if (unresolved.Contains(file))
                     continue;
 
-                var manifest = AgentParser.ParseMetadata(file);
+                AgentManifest? manifest;
+                try
+                {
+                    manifest = AgentParser.ParseMetadata(file);
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogWarning(ex, "{Component} could not read agent header, skipping: {Path}", Component, file);
+                    continue;
+                }
                 if (manifest != null)
                 {
                     // Later folders overwrite earlier ones with the same name, which is how the

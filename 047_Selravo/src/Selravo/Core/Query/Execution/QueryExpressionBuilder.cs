@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Reflection;
 using Selravo.Core.Query.Metadata;
@@ -842,9 +843,11 @@ public sealed class QueryExpressionBuilder<T>
 
             try
             {
-                // Convert.ChangeType uses the current culture for strings. Failures such as a bad
-                // format or overflow are rethrown as query errors with the cause attached.
-                return Convert.ChangeType(str, actualTargetType);
+                // Numbers are read with the invariant culture, as the parser reads them, so "2.5"
+                // is never taken as 25; other strings use the current culture. Failures such as a
+                // bad format or overflow are rethrown as query errors with the cause attached.
+                return Convert.ChangeType(str, actualTargetType,
+                    IsNumericType(actualTargetType) ? CultureInfo.InvariantCulture : CultureInfo.CurrentCulture);
             }
             catch (Exception ex)
             {

@@ -125,6 +125,31 @@ public sealed class AgentJobTests(AgentHost host)
     }
 
     [Fact]
+    public async Task A_skill_or_agent_file_whose_header_does_not_parse_is_skipped_and_the_others_still_load()
+    {
+        var admin = await host.AdministratorAsync();
+        var data = Path.Combine(host.Root, "Data", "Agent");
+        Directory.CreateDirectory(Path.Combine(data, "skills", "hand-edited"));
+        File.WriteAllText(Path.Combine(data, "skills", "hand-edited", "SKILL.md"), "---\ndescription: Hand edited\nuser-invocable: sometimes\n---\nBody.\n");
+        Directory.CreateDirectory(Path.Combine(data, "agents"));
+        File.WriteAllText(Path.Combine(data, "agents", "hand-edited.md"), "---\ndescription: Hand edited\nmaxToolRounds: many\n---\nBody.\n");
+        try
+        {
+            Assert.Equal(HttpStatusCode.Created, (await admin.PostAsJsonAsync("/app/v1/agent/agents", new { name = "beside", description = "Beside", instructions = "Be brief." })).StatusCode);
+            Assert.True((await admin.PostAsJsonAsync("/app/v1/agent/skills", new { name = "beside", description = "Beside", instructions = "Be brief." })).IsSuccessStatusCode);
+            Assert.Contains("\"beside\"", await admin.GetStringAsync("/app/v1/agent/agents"));
+            Assert.Contains("Beside", await admin.GetStringAsync("/app/v1/agent/skills/beside"));
+        }
+        finally
+        {
+            Directory.Delete(Path.Combine(data, "skills", "hand-edited"), recursive: true);
+            File.Delete(Path.Combine(data, "agents", "hand-edited.md"));
+            await admin.DeleteAsync("/app/v1/agent/agents/beside");
+            await admin.DeleteAsync("/app/v1/agent/skills/beside");
+        }
+    }
+
+    [Fact]
     public async Task The_models_come_from_Gages_catalogue_and_status_tools_and_ui_map_answer()
     {
         var admin = await host.AdministratorAsync();

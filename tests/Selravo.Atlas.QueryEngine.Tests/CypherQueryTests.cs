@@ -66,6 +66,39 @@ public sealed class CypherQueryTests
         Assert.Equal(["7,True"], Column("RETURN 1 + 2 * 3, NOT 1 > 2"));
     }
 
+    [Fact]
+    public void A_chained_comparison_tests_each_neighbouring_pair()
+    {
+        Assert.Equal(["P2", "P3"], Column("MATCH (n:Pump) WHERE 1 < n.x < 4 RETURN n.name ORDER BY n.name"));
+    }
+
+    [Fact]
+    public void A_variable_length_match_follows_an_edge_again_on_another_branch()
+    {
+        // A feeds B and C, both feed D, and D feeds E: E is reached through B and through C.
+        var registry = new ComponentRegistry();
+        registry.Define<string>("name");
+        var world = new World(registry, 16);
+        var node = world.DefineArchetype("urn:test:Node", ("name", typeof(string)));
+        int nameId = registry.GetId("name");
+        var ids = new Dictionary<string, int>();
+        foreach (var name in new[] { "A", "B", "C", "D", "E" })
+        {
+            var entity = world.CreateEntity(node);
+            var (archetype, row) = world.GetEntity(entity);
+            archetype.Set(row, nameId, name);
+            ids[name] = entity;
+        }
+        var feeds = world.GetOrRegisterRelType("Feeds");
+        world.BuildTopology([ids["A"], ids["A"], ids["B"], ids["C"], ids["D"]], [ids["B"], ids["C"], ids["D"], ids["D"], ids["E"]],
+            [feeds, feeds, feeds, feeds, feeds]);
+        var queries = new QueryManager(world);
+
+        var reached = queries.Execute("MATCH (a:Node)-[:Feeds*1..3]->(b:Node) WHERE a.name = 'A' RETURN b.name ORDER BY b.name").Data
+            .Select(row => row[0]?.ToString()).ToList();
+        Assert.Equal(["B", "C", "D", "D", "E", "E"], reached);
+    }
+
     [Theory]
     [InlineData("-1h", "2024-05-17T09:34:00")]
     [InlineData("d+6h", "2024-05-17T06:00:00")]

@@ -86,10 +86,16 @@ public class SortOperator : PhysicalOperator
         if (a is null) return -1;
         if (b is null) return 1;
 
+        // Numbers of different types, for example an int and a double, compare as doubles.
+        if (a.GetType() != b.GetType()
+            && a is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
+            && b is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal)
+            return Convert.ToDouble(a).CompareTo(Convert.ToDouble(b));
+
         if (a is IComparable ca)
             return ca.CompareTo(b);
 
-        // Non-comparable values count as equal. CompareTo on mismatched types may throw.
+        // Non-comparable values count as equal. CompareTo on other mismatched types may throw.
         return 0;
     }
 

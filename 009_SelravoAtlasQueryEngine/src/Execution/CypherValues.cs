@@ -106,6 +106,12 @@ public static class CypherValues
                 kvPairs.Sort(StringComparer.Ordinal);
                 sb.Append('{').Append(string.Join(',', kvPairs)).Append('}');
                 break;
+            // A path is keyed by its nodes and relationships, not by its type name.
+            case PathRef path:
+                sb.Append("p:");
+                AppendList(sb, path.Nodes.Cast<object?>().ToArray());
+                AppendList(sb, path.Relationships.Cast<object?>().ToArray());
+                break;
             // Must stay after the dictionary and string cases, since both are also IEnumerable.
             case System.Collections.IEnumerable list:
                 AppendList(sb, Materialize(list));

@@ -61,7 +61,8 @@ public class UnionOperator : PhysicalOperator
             sb.Append(']');
             return;
         }
-        var text = value.ToString() ?? string.Empty;
+        // Scalars take CypherValues' key, so equal numbers such as 1.50m and 1.5m give one key.
+        var text = CypherValues.ToKeyString(value);
         sb.Append('V').Append(text.Length).Append(':').Append(text);
     }
 

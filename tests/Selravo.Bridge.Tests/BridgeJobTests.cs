@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 namespace Selravo.Bridge.Tests;
 
 /// <summary>
-/// Issue 11's jobs through the Bridge's own Program: the plug-in catalogue and connection test, the
+/// The Bridge's jobs through its own Program: the plug-in catalogue and connection test, the
 /// instance CRUD, and rows that an instance's subscription hands to its pump landing in PostgreSQL,
 /// MariaDB and an HTTP endpoint.
 /// </summary>

@@ -12,7 +12,7 @@ using Org.Eclipse.Tahu.Protobuf;
 namespace Selravo.Bridge.Tests;
 
 /// <summary>
-/// Issue 12's jobs: an instance of each message plug-in, loaded by the Bridge's own Program, sends
+/// The message plug-ins' jobs: an instance of each message plug-in, loaded by the Bridge's own Program, sends
 /// the rows its subscription hands to its pump to a broker the test runs and reads back.
 /// </summary>
 public sealed class MessageJobTests(BridgeHost bridge) : IClassFixture<BridgeHost>

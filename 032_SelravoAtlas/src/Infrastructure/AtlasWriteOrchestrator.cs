@@ -48,11 +48,11 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
     });
 
     /// <summary>
-    /// Committed-SHA hydrated read cache (issue #1027): lazily hydrated persistence instances keyed by
+    /// Committed-SHA hydrated read cache: lazily hydrated persistence instances keyed by
     /// root + sha + cache key, reused by <see cref="ExecuteCachedDomainReadAsync{T}"/>. A commit moves the
     /// branch to a new sha and therefore to a new entry, so an old entry is never served for new content.
     ///
-    /// Capacity is bounded (issue #1076) by <see cref="_readCacheCapacity"/> (default
+    /// Capacity is bounded by <see cref="_readCacheCapacity"/> (default
     /// <see cref="DefaultReadCacheCapacity"/>); past it the least-recently-used entry is evicted and its
     /// dedicated <see cref="ReadCacheEntry.Source"/> disposed (see <see cref="TrimReadCache"/>). An entry
     /// whose load failed is removed again, so the next caller with the same key retries. Uncached reads
@@ -388,7 +388,7 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
     }
 
     /// <summary>
-    /// Execute a cached read-through-cache query against a specific domain at the current branch SHA (issue #1027).
+    /// Execute a cached read-through-cache query against a specific domain at the current branch SHA.
     /// </summary>
     public Task<Result<T>> ExecuteCachedDomainReadAsync<T>(
         string domain,
@@ -1151,7 +1151,7 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
 
     /// <summary>
     /// Runs a typed save in a worktree: loads the persistence, applies the mutation, saves it, and
-    /// validates the saved content (issue #1001) so the write path can block or adopt the commit
+    /// validates the saved content so the write path can block or adopt the commit
     /// when Error-severity violations result.
     /// </summary>
     private async Task<Result<T>> ExecuteInWorktreeAsync<T>(
@@ -1196,7 +1196,7 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
                 persistence.SaveInstanceMaps(instancesDir);
             }
 
-            // Validate exactly what is being committed, from the content just loaded and saved (issue #1001).
+            // Validate exactly what is being committed, from the content just loaded and saved.
             validation.Record(await persistence.ValidateAsync(ct: innerCt), persistence.FatalRuleIds);
 
             return result;
@@ -1217,7 +1217,7 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
     /// <summary>
     /// Core worktree write path. With draft sessions disabled the write runs on a transient
     /// worktree and advances <paramref name="branch"/>. Otherwise it runs in the author's resumed
-    /// draft session (issue #1076), leaving the target branch where it was; when no session could
+    /// draft session, leaving the target branch where it was; when no session could
     /// be opened it falls back to a transient worktree, whose save — if it leaves outstanding
     /// violations — is adopted into a new draft session instead of advancing the branch.
     /// </summary>
@@ -1269,8 +1269,8 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
     }
 
     /// <summary>
-    /// Commits to the author's persistent draft-session branch rather than the target branch
-    /// (issue #1076): the save is committed to the session's worktree and branch, while the
+    /// Commits to the author's persistent draft-session branch rather than the target branch:
+    /// the save is committed to the session's worktree and branch, while the
     /// target branch is left exactly where it is — publishing is an explicit later action.
     /// </summary>
     private async Task<Result<T>> WithDraftWorktreeAsync<T>(
@@ -1368,7 +1368,7 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
 
     /// <summary>
     /// A write whose directory has fallen out of the draft worktree is almost always a deletion
-    /// parked in the author's draft (issue #1093). When that directory still resolves on the
+    /// parked in the author's draft. When that directory still resolves on the
     /// target branch, the failure is reclassified to a Conflict naming the deletion and the way
     /// out, instead of failing as an opaque internal error.
     ///
@@ -1474,7 +1474,7 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
 
     /// <summary>
     /// A save left Error-severity design-time violations outstanding and outstanding-violation
-    /// adoption is enabled (issue #1076): record this save's commit as a draft session on
+    /// adoption is enabled: record this save's commit as a draft session on
     /// <paramref name="branch"/> for its author and leave the target branch where it was. If
     /// adoption fails, the save is rejected with a <see cref="ValidationException"/>.
     /// </summary>
@@ -1542,7 +1542,7 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
             if (result.IsFailure)
                 return result;
 
-            // Under adoption an outstanding error is an answer, not a stop (issue #1076): the work is
+            // Under adoption an outstanding error is an answer, not a stop: the work is
             // adopted on a draft branch below rather than rejected.
             var adopting = adoption is not null && validation?.HasOutstandingErrors == true;
             if (!adopting)
@@ -1686,7 +1686,7 @@ public class AtlasWriteOrchestrator : IAtlasWriteOrchestrator
     }
 
     /// <summary>
-    /// Cached read path (issue #1027): serves the query from the persistence instance hydrated for a
+    /// Cached read path: serves the query from the persistence instance hydrated for a
     /// committed sha, caching it per (root, sha, cache key) with bounded LRU capacity. A failed load is
     /// removed from the cache so the next caller retries.
     /// </summary>

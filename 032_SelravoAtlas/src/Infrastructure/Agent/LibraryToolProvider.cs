@@ -644,7 +644,7 @@ public class LibraryToolProvider : IToolProvider
     }
 
     /// <summary>
-    /// Renders the declaring-library provenance annotation (issue #473) — appended only for
+    /// Renders the declaring-library provenance annotation — appended only for
     /// entities imported from a dependency, so local entities stay unchanged in the output.
     /// </summary>
     private static string FormatProvenance(string? sourceLibrary) =>
@@ -659,7 +659,7 @@ public class LibraryToolProvider : IToolProvider
     };
 
     /// <summary>
-    /// Scope-first local-name resolution for the per-library detail tools (issue #473):
+    /// Scope-first local-name resolution for the per-library detail tools:
     /// a plain local name resolves to the library's OWN entity first, falling back to the
     /// single candidate with that local name. A name that matches none stays unresolved;
     /// a name matching MORE THAN ONE yields the candidate list rather than a guess. An

@@ -40,7 +40,7 @@ public static class AtlasStartupGit
     /// .<c>git</c> folders left inside domain directories are detected and
     /// warned about, but never repaired or removed. Bundled system
     /// libraries are seeded from the resources embedded in the assembly.
-    /// <para>Issue #1713 — after provisioning, a <c>LibGit2Sharp</c> native probe verifies that
+    /// <para>After provisioning, a <c>LibGit2Sharp</c> native probe verifies that
     /// libgit2 is loadable and functional. A failure <b>aborts startup with a clear cause</b>
     /// unless a caller passes <paramref name="abortOnProbeFailure"/> = false, in which case
     /// the failure is logged as a warning.</para>
@@ -138,7 +138,7 @@ public static class AtlasStartupGit
         await git.SetConfigAsync(rootPath, "core.autocrlf", "false", ct);
 
         // On a fresh repository everything is committed as the initial import. An existing checkout only
-        // has its non-deleted changes committed (issue #1434).
+        // has its non-deleted changes committed.
         if (!repoExists)
         {
             await git.StageAllAsync(rootPath, ct);
@@ -170,7 +170,7 @@ public static class AtlasStartupGit
             var status = await git.GetStatusAsync(rootPath, ct);
             if (status.HasChanges)
             {
-                // SURFACE absences, never repair them (issue #1695). A tracked file missing from the
+                // SURFACE absences, never repair them. A tracked file missing from the
                 // working tree is a real gap to investigate; startup names the divergence and leaves the
                 // working tree exactly as it is.
                 var absent = status.Files
@@ -207,7 +207,7 @@ public static class AtlasStartupGit
             }
         }
 
-        // ── LibGit2Sharp native probe (issue #1713) ──
+        // ── LibGit2Sharp native probe ──
         // Run once at startup, after the repository is provisioned.
         RunProbe(rootPath, logger, probe, abortOnProbeFailure);
     }
@@ -238,7 +238,7 @@ public static class AtlasStartupGit
         File.AppendAllText(gitIgnorePath, appended);
     }
 
-    /// <summary>Runs the libgit2 native probe, honoring abort-vs-warn policy (issue #1713).</summary>
+    /// <summary>Runs the libgit2 native probe, honoring abort-vs-warn policy.</summary>
     private static void RunProbe(string rootPath, ILogger logger, Func<string, LibGit2ProbeResult>? probe, bool abortOnProbeFailure)
     {
         try

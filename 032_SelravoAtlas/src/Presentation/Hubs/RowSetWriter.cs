@@ -7,8 +7,8 @@ internal static class RowSetWriter
 {
     // Wrap one IColumn's single cell into a 1-row Ingestion column, preserving the
     // type AND null structure so upload->download round-trips cleanly: a true SQL
-    // NULL re-serializes as an absent/empty cell rather than 0 / the empty string
-    // (issue #398). `row` ≥ 0. For an explicit range (#399) the native column type
+    // NULL re-serializes as an absent/empty cell rather than 0 / the empty string.
+    // `row` ≥ 0. For an explicit range the native column type
     // is FORCED from the declared xsd:<T> — never by guessing from the cell value —
     // and coerced via XsdCoercion (PER-CELL try/catch); an un-coercible cell becomes
     // a null cell with the declared type's zero in its slot. Falls back to the

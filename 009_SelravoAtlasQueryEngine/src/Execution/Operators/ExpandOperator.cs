@@ -88,12 +88,6 @@ public class ExpandOperator : PhysicalOperator
                     EntityRef? both = (EntityRef?)_currentInputRow![_sourceSlot];
                     int srcId = both!.EntityId;
                     int tgtId = targetId;
-                    int canonSrc = Math.Min(srcId, tgtId);
-                    int canonTgt = Math.Max(srcId, tgtId);
-                    // Same packing as the multi-hop expand: the smaller id goes in the high 32
-                    // bits, the larger in the low 32 bits, mixed with the type.
-                    long edgeKey = (long)canonSrc << 32 | (canonTgt & 0xFFFFFFFFL);
-                    edgeKey = edgeKey * 397 ^ localEdgeTypeId;
                     if (srcId == tgtId && _edgeIdx - 1 >= _outgoingCount)
                         continue; // duplicate — skip
                 }

@@ -18,8 +18,8 @@ namespace Selravo.Explorer.Services;
 /// and seed defaults — with hot-reload and atomic-file write coordination.
 ///
 /// Instances are keyed by an app-managed immutable id (<see cref="SourceId"/>), with the
-/// display name a unique editable attribute. The file holds a v2 list
-/// (<c>{ "sources": [ { id, name, type, config } ] }</c>); a pre-list document is still read
+/// display name a unique editable attribute. The file holds a v2 map keyed by id
+/// (<c>{ "sources": { id: { name, type, config } } }</c>); a pre-list document is still read
 /// through its per-type sections. The public CRUD surface goes through
 /// <see cref="SourcesProjection"/>, and the document is rendered to disk through
 /// <see cref="ConfigurationJson.WriteOptions"/>.

@@ -188,8 +188,8 @@ internal sealed class HttpEgressWriter : IEgressTarget
     private static readonly EgressSegmentRules PathRules = EgressSegmentRules.UriPathSegment;
 
     /// <summary>
-    /// Joins the connection base URL with the resolved destination, which may itself be absolute or
-    /// root-relative (then it replaces rather than extends the base path).
+    /// Joins the connection base URL with the resolved destination, which may itself be absolute
+    /// (then it replaces the base URL); any other path, a leading '/' included, is appended to it.
     /// </summary>
     internal static string CombineUrl(string baseUrl, string path)
     {

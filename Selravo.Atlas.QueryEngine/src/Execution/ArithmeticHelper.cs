@@ -12,8 +12,6 @@ public static class ArithmeticHelper
     /// </summary>
     private static bool IsIntegral(object? v) => v is sbyte or byte or short or ushort or int or uint or long or ulong;
 
-    private static bool IsNumeric(object? v) => IsIntegral(v) || v is float or double or decimal;
-
     /// <summary>
     /// Cypher <c>+</c>. Numeric addition when both operands are numeric; otherwise
     /// string concatenation via the operand's <see cref="object.ToString"/>. If either
@@ -32,7 +30,7 @@ public static class ArithmeticHelper
         if (IsIntegral(a) && IsIntegral(b))
             return Convert.ToInt64(a) + Convert.ToInt64(b);
 
-        if (!IsNumeric(a) || !IsNumeric(b))
+        if (!ComparisonHelper.IsNumeric(a) || !ComparisonHelper.IsNumeric(b))
             return a.ToString() + b.ToString();
 
         return Convert.ToDouble(a) + Convert.ToDouble(b);

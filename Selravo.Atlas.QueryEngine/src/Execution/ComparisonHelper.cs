@@ -91,7 +91,7 @@ public static class ComparisonHelper
         return a.Equals(b) ? 0 : -1;
     }
 
-    private static bool IsNumeric(object value)
+    internal static bool IsNumeric(object value)
     {
         return value is int or long or float or double or decimal or
                short or byte or uint or ulong or ushort or sbyte;

@@ -87,9 +87,7 @@ public class SortOperator : PhysicalOperator
         if (b is null) return 1;
 
         // Numbers of different types, for example an int and a double, compare as doubles.
-        if (a.GetType() != b.GetType()
-            && a is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
-            && b is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal)
+        if (a.GetType() != b.GetType() && ComparisonHelper.IsNumeric(a) && ComparisonHelper.IsNumeric(b))
             return Convert.ToDouble(a).CompareTo(Convert.ToDouble(b));
 
         if (a is IComparable ca)

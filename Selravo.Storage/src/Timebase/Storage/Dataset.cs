@@ -275,7 +275,7 @@ namespace Selravo.Storage
                             // stamped 10:07. The gap marker goes at 10:07, so it never lands
                             // before a value that was already stored. A last point at or after
                             // the stamp puts it one microsecond (the stored resolution) later.
-                            var t = lt >= previousShutdownTimestamp && lt > DateTime.MinValue ? lt.AddTicks(10) : previousShutdownTimestamp;
+                            var t = lt >= previousShutdownTimestamp && lt > DateTime.MinValue ? lt.AddTicks(TimeSpan.TicksPerMicrosecond) : previousShutdownTimestamp;
 
                             // Unless the tag is marked as deleted, record the gap since the last shutdown
                             if ((tag.State ?? 0) != -1)

@@ -160,8 +160,8 @@ internal static partial class SqlParser
         {
             // an inclusive <= bound is kept as an exclusive end one microsecond (the stored
             // resolution) later.
-            result.End = TimestampLtPattern().Match(sql).Groups["inclusive"].Success && end < DateTime.MaxValue.AddTicks(-10)
-                ? end.AddTicks(10)
+            result.End = TimestampLtPattern().Match(sql).Groups["inclusive"].Success && end < DateTime.MaxValue.AddTicks(-TimeSpan.TicksPerMicrosecond)
+                ? end.AddTicks(TimeSpan.TicksPerMicrosecond)
                 : end;
         }
 

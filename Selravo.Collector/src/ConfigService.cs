@@ -39,6 +39,11 @@ public sealed class ConfigService : IDisposable
     // otherwise our own save fires the reload.
     private volatile bool _selfSaving;
 
+    // When our last deliberate write began. A file provider reloads a file ReloadDelay after it changes,
+    // so a reload raised sooner may hold a read from before that write.
+    private long _ownWriteTicks;
+    private static readonly TimeSpan ReloadDelay = TimeSpan.FromMilliseconds(250);
+
     /// <summary>The document's schema version, for re-stamping a rewritten file; <c>0.0.0</c> if missing or corrupt.</summary>
     private static SemVer DocumentVersionOnDisk(string path)
     {
@@ -114,6 +119,9 @@ public sealed class ConfigService : IDisposable
     private async Task OnConfigurationChangedAsync()
     {
         if (_selfSaving) return;
+        // A read from before our last write would put back what that write changed; the write's own
+        // reload follows, and what our own writes changed is already in memory.
+        if (DateTime.UtcNow.Ticks - Interlocked.Read(ref _ownWriteTicks) < ReloadDelay.Ticks) return;
         if (!await _reloadGate.WaitAsync(0)) return; // a reload or an edit is already in flight — coalesce
 
         try
@@ -175,6 +183,17 @@ public sealed class ConfigService : IDisposable
     {
         await _reloadGate.WaitAsync(ct);
         return new GateRelease(_reloadGate);
+    }
+
+    /// <summary>
+    /// Writes one of our config files and reads the configuration again at once, so an instance started
+    /// right after the write binds the settings it holds rather than waiting for the file watcher.
+    /// </summary>
+    private void WriteOwnConfigFile(string path, string json)
+    {
+        Interlocked.Exchange(ref _ownWriteTicks, DateTime.UtcNow.Ticks);
+        ConfigFileWriter.WriteAtomic(path, json);
+        (_configuration as IConfigurationRoot)?.Reload();
     }
 
     private sealed class GateRelease(SemaphoreSlim gate) : IDisposable
@@ -376,7 +395,7 @@ public sealed class ConfigService : IDisposable
             }
 
             var root = new JsonObject { ["version"] = ReleaseVersion.StampFor(DocumentVersionOnDisk(historiansFile)).ToJson(), ["historians"] = historiansSection };
-            ConfigFileWriter.WriteAtomic(historiansFile, root.ToJsonString(ConfigurationJson.WriteOptions));
+            WriteOwnConfigFile(historiansFile, root.ToJsonString(ConfigurationJson.WriteOptions));
         }
         catch (Exception ex)
         {
@@ -632,7 +651,7 @@ public sealed class ConfigService : IDisposable
             if (entry is not null)
             {
                 entry["enabled"] = active;
-                ConfigFileWriter.WriteAtomic(collectorsFile, root.ToJsonString(ConfigurationJson.WriteOptions));
+                WriteOwnConfigFile(collectorsFile, root.ToJsonString(ConfigurationJson.WriteOptions));
                 _logger.LogInformation("{Component} set collector '{Id}' active={Active}", Component, id, active);
                 saved = true;
             }
@@ -787,7 +806,7 @@ public sealed class ConfigService : IDisposable
 
             CollectorsConfigSchemas.Axis.Restamp(root, recordKindTypes, _currentSchemaVersion);
 
-            ConfigFileWriter.WriteAtomic(collectorsFile, root.ToJsonString(ConfigurationJson.WriteOptions));
+            WriteOwnConfigFile(collectorsFile, root.ToJsonString(ConfigurationJson.WriteOptions));
         }
         catch (Exception ex)
         {
@@ -884,7 +903,7 @@ public sealed class ConfigService : IDisposable
                 SecretFields.CarryStored(newConfigObject, entry["config"] as JsonObject, secretKeys);
 
             entry["config"] = newConfigNode;
-            ConfigFileWriter.WriteAtomic(collectorsFile, fileRoot.ToJsonString(ConfigurationJson.WriteOptions));
+            WriteOwnConfigFile(collectorsFile, fileRoot.ToJsonString(ConfigurationJson.WriteOptions));
             return true;
         }
         catch (Exception ex)

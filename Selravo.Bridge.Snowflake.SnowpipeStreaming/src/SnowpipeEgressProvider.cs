@@ -18,9 +18,6 @@ internal sealed class SnowflakeJwtProvider : IDisposable
     private readonly string _subject;
     private readonly string _issuer;
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private string? _cachedScopedToken;
-    private string? _cachedScope;
-    private DateTimeOffset _cachedUntil = DateTimeOffset.MinValue;
     private volatile CachedEntry? _cachedEntry;
     private bool _disposed;
 
@@ -58,8 +55,8 @@ internal sealed class SnowflakeJwtProvider : IDisposable
         await _gate.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            if (IsCachedTokenUsable(scope))
-                return _cachedScopedToken!;
+            if (TryGetCachedToken(scope, out cachedToken))
+                return cachedToken;
 
             using var request = new HttpRequestMessage(HttpMethod.Post, "https://" + controlHost + "/oauth/token")
             {
@@ -83,12 +80,9 @@ internal sealed class SnowflakeJwtProvider : IDisposable
             if (string.IsNullOrWhiteSpace(token))
                 throw new InvalidOperationException("Snowflake token exchange returned an empty token.");
 
-            _cachedScopedToken = token;
-            _cachedScope = scope;
             // The local expiry is 50 minus 5 minutes, so 45 minutes after the response arrives.
             // Any lifetime sent by the server is ignored.
-            _cachedUntil = DateTimeOffset.UtcNow.Add(JwtLifetime) - RefreshMargin;
-            _cachedEntry = new CachedEntry(token, scope, _cachedUntil);
+            _cachedEntry = new CachedEntry(token, scope, DateTimeOffset.UtcNow.Add(JwtLifetime) - RefreshMargin);
             return token;
         }
         finally
@@ -98,17 +92,17 @@ internal sealed class SnowflakeJwtProvider : IDisposable
     }
 
     /// <summary>
-    /// The token and scope are kept, but the expiry check now fails, so the next call exchanges
-    /// again.
+    /// The cached token is dropped, so the next call exchanges again.
     /// </summary>
-    public void InvalidateCachedToken()
-    {
-        _cachedUntil = DateTimeOffset.MinValue;
-        _cachedEntry = null;
-    }
+    public void InvalidateCachedToken() => _cachedEntry = null;
 
+    // Token, scope and expiry are swapped as one, so an unlocked read never mixes two exchanges.
     private sealed record CachedEntry(string Token, string Scope, DateTimeOffset Until);
 
+    /// <summary>
+    /// A hit needs the same scope (ordinal) and an unexpired token. Another scope replaces the
+    /// single cached entry.
+    /// </summary>
     private bool TryGetCachedToken(string scope, out string token)
     {
         var entry = _cachedEntry;
@@ -116,12 +110,6 @@ internal sealed class SnowflakeJwtProvider : IDisposable
         token = usable ? entry!.Token : string.Empty;
         return usable;
     }
-
-    /// <summary>
-    /// A hit needs the same scope (ordinal) and an unexpired token. Another scope replaces the
-    /// single cached entry.
-    /// </summary>
-    private bool IsCachedTokenUsable(string scope) => _cachedScopedToken is not null && string.Equals(_cachedScope, scope, StringComparison.Ordinal) && DateTimeOffset.UtcNow < _cachedUntil;
 
     private static string PublicKeyFingerprint(RSA key)
     {

@@ -56,10 +56,9 @@ public class MinAggregator : IAggregator
     }
     public object? Result => _min;
     public IAggregator CreateNew() => new MinAggregator();
-    private static int CompareValues(object a, object? b) =>
-        a.GetType() != b?.GetType()
-        && a is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
-        && b is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
+    // Numbers of different types, for example an int and a double, compare as doubles.
+    internal static int CompareValues(object a, object? b) =>
+        b is not null && a.GetType() != b.GetType() && ComparisonHelper.IsNumeric(a) && ComparisonHelper.IsNumeric(b)
             ? Convert.ToDouble(a).CompareTo(Convert.ToDouble(b))
             : Comparer<object>.Default.Compare(a, b);
 }
@@ -72,7 +71,7 @@ public class MaxAggregator : IAggregator
     public void Accumulate(object? value)
     {
         if (value is null) return;
-        if (!_hasValue || CompareValues(value, _max) > 0)
+        if (!_hasValue || MinAggregator.CompareValues(value, _max) > 0)
         {
             _max = value;
             _hasValue = true;
@@ -80,12 +79,6 @@ public class MaxAggregator : IAggregator
     }
     public object? Result => _max;
     public IAggregator CreateNew() => new MaxAggregator();
-    private static int CompareValues(object a, object? b) =>
-        a.GetType() != b?.GetType()
-        && a is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
-        && b is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal
-            ? Convert.ToDouble(a).CompareTo(Convert.ToDouble(b))
-            : Comparer<object>.Default.Compare(a, b);
 }
 
 public class CollectAggregator : IAggregator

@@ -80,7 +80,6 @@ internal sealed class FunctionCompilePreview : IFunctionCompilePreview
     private IReadOnlyList<FunctionCompileDiagnostic> RunPreview(IOntologyStore ontology, FunctionDefinition function)
     {
         // Compiles the submitted definition, so diagnostics reflect the body being saved.
-        var effective = function;
-        return WorldBuilder.CompileFunctionPreview(effective, ontology, _libraryPaths);
+        return WorldBuilder.CompileFunctionPreview(function, ontology, _libraryPaths);
     }
 }

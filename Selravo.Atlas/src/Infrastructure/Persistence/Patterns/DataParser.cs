@@ -149,8 +149,7 @@ public static partial class DataParser
             var leadingZeroFormat = DetectLeadingZeroFormat(startStr);
 
             // A zero or negative step yields nothing, and so does a start greater than stop.
-            // Decimal stepping keeps
-            // "0-1/0.1" exact, giving 0, 0.1 through 1 with no drift.
+            // Decimal stepping keeps "0-1/0.1" exact, giving 0, 0.1 through 1 with no drift.
             for (var val = start; step > 0 && val <= stop; val += step)
             {
                 // Whole values are cast to long before formatting, so a stepped value such as 1.0

@@ -67,6 +67,12 @@ public sealed class CypherQueryTests
     }
 
     [Fact]
+    public void Replace_returns_null_for_a_null_search_and_the_string_unchanged_for_an_empty_one()
+    {
+        Assert.Equal(["null,abc,aXc"], Column("RETURN replace('abc', null, 'X'), replace('abc', '', 'X'), replace('abc', 'b', 'X')"));
+    }
+
+    [Fact]
     public void A_chained_comparison_tests_each_neighbouring_pair()
     {
         Assert.Equal(["P2", "P3"], Column("MATCH (n:Pump) WHERE 1 < n.x < 4 RETURN n.name ORDER BY n.name"));

@@ -56,10 +56,11 @@ public static class StringFunctions
 
     public static object? Replace(object? value, object? search, object? replacement)
     {
-        if (value is null) return null;
+        if (value is null || search is null) return null;
         var s = value.ToString()!;
-        // A null search becomes the empty string, and string.Replace throws on an empty old value.
-        var srch = search?.ToString() ?? string.Empty;
+        var srch = search.ToString()!;
+        // An empty search has nothing to replace; string.Replace would throw on it.
+        if (srch.Length == 0) return s;
         var repl = replacement?.ToString() ?? string.Empty;
         return s.Replace(srch, repl, StringComparison.Ordinal);
     }

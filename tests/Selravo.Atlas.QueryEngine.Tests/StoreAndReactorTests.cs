@@ -188,6 +188,13 @@ public sealed class StoreAndReactorTests
             new NotPredicate(new ComparePredicate(PushdownCompareOp.Eq, value, new LongLiteralExpr(50)))]), and);
     }
 
+    [Fact]
+    public void A_limit_after_an_aggregating_or_distinct_return_counts_returned_rows_not_scanned_ones()
+    {
+        Assert.Equal(["5"], Rows("MATCH (n:Pump) UNWIND n.flow AS r RETURN count(r) LIMIT 1"));
+        Assert.Equal(["False", "True"], Rows("MATCH (n:Pump) UNWIND n.flow AS r RETURN DISTINCT r.Value > 100 LIMIT 2"));
+    }
+
     /// <summary>
     /// An in-memory store that can filter on its time axis only: it applies the Timestamp
     /// comparisons of a top-level AND and hands every other part of the request back as residual.

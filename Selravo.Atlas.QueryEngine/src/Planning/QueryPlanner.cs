@@ -1442,7 +1442,7 @@ public class QueryPlanner
         return new LimitOperator(input, count);
     }
 
-    private static bool IsAggregateExpression(CypherExpression expr)
+    internal static bool IsAggregateExpression(CypherExpression expr)
     {
         return expr switch
         {

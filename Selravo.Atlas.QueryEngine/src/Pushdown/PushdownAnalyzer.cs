@@ -1,6 +1,7 @@
 namespace Selravo.Atlas.QueryEngine.Pushdown;
 
 using Selravo.Atlas.QueryEngine.Ast;
+using Selravo.Atlas.QueryEngine.Planning;
 using Selravo.Atlas.Shared.Model;
 using Selravo.Atlas.Shared.Pushdown;
 
@@ -87,9 +88,10 @@ public static class PushdownAnalyzer
     private static int FindWindowEnd(IReadOnlyList<CypherClause> clauses,
         int startIndex, string alias)
     {
-        // RETURN is kept inside the window, so a LIMIT or ORDER BY after RETURN can still be
-        // absorbed. Clauses reaching the window end are handed to the extractor, which re-emits
-        // any it does not consume.
+        // A plain RETURN is kept inside the window, so a LIMIT or ORDER BY after it can still be
+        // absorbed. A RETURN that aggregates or is DISTINCT ends the window, because its LIMIT
+        // counts output rows, not scanned ones. Clauses reaching the window end are handed to the
+        // extractor, which re-emits any it does not consume.
         for (int i = startIndex; i < clauses.Count; i++)
         {
             switch (clauses[i])
@@ -98,7 +100,9 @@ public static class PushdownAnalyzer
                 case OrderByClause:
                 case LimitClause:
                 case SkipClause:
-                case ReturnClause:
+                    continue;
+                case ReturnClause r when !r.Distinct
+                    && !r.Items.Any(item => QueryPlanner.IsAggregateExpression(item.Expression)):
                     continue;
                 // A WITH that drops or renames the alias ends the window, because later references
                 // to the old name no longer mean the scanned node.

@@ -200,4 +200,36 @@ public sealed class PulseRuleTests(PulseHost host)
             new { model = "nobody/none" });
         Assert.Equal(HttpStatusCode.NotFound, unknownModel.StatusCode);
     }
+
+    [Fact]
+    public async Task The_Gage_subject_header_names_the_user_only_on_a_components_own_token()
+    {
+        var admin = await host.AdministratorAsync();
+        await admin.PostAsJsonAsync("/app/gage/providers", new
+        {
+            id = "subject", displayName = "Subject", wire = 1, endpoint = "http://127.0.0.1:9", upstreamPath = "", enabled = true, apiKey = "k",
+            models = new[] { new { id = "m", displayName = "M", realModelId = "m-1", fallbackEnabled = false, enabled = true, isDefault = false } },
+        });
+        var body = new { model = "subject/m", messages = new[] { new { role = "user", content = "hello" } } };
+
+        var browser = await OAuthSessionAsync();
+        var verifier = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
+        var challenge = Base64UrlEncoder.Encode(SHA256.HashData(Encoding.ASCII.GetBytes(verifier)));
+        var authorize = await AuthorizeAsync(browser, $"&code_challenge={challenge}&code_challenge_method=S256");
+        var code = System.Web.HttpUtility.ParseQueryString(authorize.Headers.Location!.Query)["code"]!;
+        var userToken = (await (await RedeemAsync(code, verifier)).Content.ReadFromJsonAsync<JsonObject>())!["access_token"]!.GetValue<string>();
+
+        var (named, other) = (Guid.NewGuid().ToString(), Guid.NewGuid().ToString());
+        var component = host.BearerClient(await host.ClientTokenAsync("Atlas"));
+        component.DefaultRequestHeaders.Add("X-Gage-Subject", named);
+        await component.PostAsJsonAsync("/api/gage/proxy/v1/chat/completions", body);
+        var user = host.BearerClient(userToken);
+        user.DefaultRequestHeaders.Add("X-Gage-Subject", other);
+        await user.PostAsJsonAsync("/api/gage/proxy/v1/chat/completions", body);
+
+        var usage = await host.Pulse.GageUsageLog.ReadAllAsync();
+        Assert.Contains(usage, e => e.Model == "subject/m" && e.ClientId == "Atlas" && e.UserId == named);
+        Assert.Contains(usage, e => e.Model == "subject/m" && e.ClientId != "Atlas" && e.UserId is null);
+        Assert.DoesNotContain(usage, e => e.UserId == other);
+    }
 }

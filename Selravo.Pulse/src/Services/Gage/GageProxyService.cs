@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
 using Selravo.Core.Metrics;
+using Selravo.Pulse.Auth;
 using Selravo.Pulse.Domain.Gage;
 using Selravo.Pulse.Services.Metrics;
 
@@ -85,9 +86,10 @@ public sealed partial class GageProxyService
         // inbound claims are not mapped to the name identifier).
         string clientId = ctx.User.FindFirstValue( ClaimTypes.NameIdentifier ) ?? ctx.User.FindFirstValue( "sub" ) ?? "";
 
-        // Optional end-user identity for per-user access control (see GageOptions for the
-        // trust caveat: only honour this from our own first-party callers).
-        string? userId = ctx.Request.Headers["X-Gage-Subject"].ToString() is { Length: > 0 } subject
+        // Optional end-user identity for per-user access control, honoured only from our own
+        // first-party callers: a component authenticating as itself with client_credentials.
+        string? userId = ctx.User.IsComponentClient()
+            && ctx.Request.Headers["X-Gage-Subject"].ToString() is { Length: > 0 } subject
             && Guid.TryParse( subject, out _ ) ? subject : null;
 
         using var reader = new StreamReader( ctx.Request.Body );

@@ -185,10 +185,34 @@ public sealed class QueryExpressionBuilder<T>
 
         var propertyAccess = Expression.Property(_parameter, field.PropertyName);
 
+        // With a dictionary key, each value is compared with the value under that key, the same
+        // way "field[key]=value" compares it.
+        Expression? keyValueAccess = null;
+        if (node.DictionaryKey != null)
+        {
+            if (!field.IsDictionary)
+            {
+                throw new QueryFilterException($"Field '{node.FieldName}' is not a dictionary", node.FieldName);
+            }
+
+            keyValueAccess = BuildDictionaryAccessAsObject(propertyAccess, field, node.DictionaryKey);
+        }
+
         // Build OR expression for all values
         Expression? combined = null;
         foreach (var value in node.Values)
         {
+            if (keyValueAccess != null)
+            {
+                var keyComparison = Expression.Call(
+                    typeof(DictionaryValueComparer).GetMethod(nameof(DictionaryValueComparer.Compare))!,
+                    keyValueAccess,
+                    Expression.Constant(value.ToString()),
+                    Expression.Constant(ComparisonOperator.Equal));
+                combined = combined == null ? keyComparison : Expression.OrElse(combined, keyComparison);
+                continue;
+            }
+
             var converted = ConvertValue(value, field.PropertyType, field);
             var constant = Expression.Constant(converted, field.PropertyType);
             // Unlike ':' on a string field, IN-list matching is exact and case-sensitive, because

@@ -133,6 +133,11 @@ public sealed class InListNode : QueryNode
     public required string FieldName { get; init; }
 
     /// <summary>
+    /// Gets the optional dictionary key (e.g., "host" in "Tags[host] IN (a,b)").
+    /// </summary>
+    public string? DictionaryKey { get; init; }
+
+    /// <summary>
     /// Gets the values to match against.
     /// </summary>
     public required IReadOnlyList<object> Values { get; init; }

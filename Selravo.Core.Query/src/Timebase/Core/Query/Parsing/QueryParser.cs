@@ -302,7 +302,7 @@ public sealed class QueryParser<T>
         // Check for IN operator
         if (Match(TokenType.In))
         {
-            return ParseInList(firstValue);
+            return ParseInList(firstValue, dictKey);
         }
 
         // Check if this is a comparison operator (colon = equal, or explicit operators)
@@ -448,7 +448,7 @@ public sealed class QueryParser<T>
         return (hasWildcard ? null : fullValue, hasWildcard, hasWildcard ? fullValue : null, isQuoted, fullValue);
     }
 
-    private QueryNode ParseInList(string fieldName)
+    private QueryNode ParseInList(string fieldName, string? dictKey)
     {
         Consume(TokenType.In);
         Consume(TokenType.LeftParen);
@@ -470,7 +470,7 @@ public sealed class QueryParser<T>
 
         Consume(TokenType.RightParen);
 
-        return new InListNode { FieldName = fieldName, Values = values };
+        return new InListNode { FieldName = fieldName, DictionaryKey = dictKey, Values = values };
     }
 
     private QueryNode ParseFreeTextWithPossibleWildcards(string initialTerm)

@@ -98,6 +98,35 @@ public sealed class AgentJobTests(AgentHost host)
     }
 
     [Fact]
+    public async Task An_upload_batch_refused_for_a_file_too_large_keeps_the_files_it_would_have_replaced()
+    {
+        var admin = await host.AdministratorAsync();
+        var session = await admin.PostAsync("/app/v1/agent/sessions/", null);
+        var sessionId = (await session.Content.ReadFromJsonAsync<JsonObject>())!["sessionId"]!.GetValue<string>();
+        var files = $"/app/v1/agent/sessions/{sessionId}/files";
+        using var first = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(Encoding.UTF8.GetBytes("a,b\n1,2\n")), "files", "notes.csv" },
+            { new ByteArrayContent(Encoding.UTF8.GetBytes("plan")), "files", "Plan.txt" },
+        };
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync(files + "/", first)).StatusCode);
+
+        // The same name exactly and a case variant, then a file over the 10 MB limit.
+        using var second = new MultipartFormDataContent
+        {
+            { new ByteArrayContent(Encoding.UTF8.GetBytes("replaced")), "files", "notes.csv" },
+            { new ByteArrayContent(Encoding.UTF8.GetBytes("replaced")), "files", "plan.txt" },
+            { new ByteArrayContent(new byte[10 * 1024 * 1024 + 1]), "files", "big.bin" },
+        };
+        Assert.Equal(HttpStatusCode.RequestEntityTooLarge, (await admin.PostAsync(files + "/", second)).StatusCode);
+
+        var listed = (await admin.GetFromJsonAsync<JsonArray>(files + "/"))!
+            .Select(f => (f!["name"]!.GetValue<string>(), f["sizeBytes"]!.GetValue<long>()));
+        Assert.Equal([("notes.csv", 8L), ("Plan.txt", 4L)], listed);
+        Assert.True((await admin.DeleteAsync($"/app/v1/agent/sessions/{sessionId}")).IsSuccessStatusCode);
+    }
+
+    [Fact]
     public async Task Agents_and_skills_are_created_patched_duplicated_and_deleted_with_their_files()
     {
         var admin = await host.AdministratorAsync();

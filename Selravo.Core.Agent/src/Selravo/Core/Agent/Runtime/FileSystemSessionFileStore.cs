@@ -63,6 +63,7 @@ public sealed class FileSystemSessionFileStore : ISessionFileStore
         // evict any pre-existing file whose case-insensitive name matches
         // BEFORE writing the new content.
         var written = new List<string>();
+        var backups = new List<(string Path, string Backup)>();
         try
         {
             var saved = new List<SessionFileMetadata>();
@@ -72,6 +73,15 @@ public sealed class FileSystemSessionFileStore : ISessionFileStore
                 var path = Path.Combine(dir, name);
 
                 var existing = FindExistingPath(dir, name);
+                // A file from before this batch is copied aside first, so a rollback can put it
+                // back; the copy is removed once the batch succeeds.
+                if (existing is not null && !written.Contains(existing))
+                {
+                    var backup = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+                    File.Copy(existing, backup);
+                    backups.Add((existing, backup));
+                }
+
                 // Only a case-variant existing file needs deleting first; an exact-name match is
                 // overwritten by File.Create, and on case-insensitive file systems deleting it
                 // would leave the old casing on disk.
@@ -124,19 +134,36 @@ public sealed class FileSystemSessionFileStore : ISessionFileStore
                     sessionId, name, info.Length);
             }
 
+            foreach (var (_, backup) in backups)
+            {
+                try { File.Delete(backup); }
+                catch (Exception cleanupEx)
+                {
+                    _logger.LogWarning(cleanupEx, "Failed to remove session file backup {Path}", backup);
+                }
+            }
+
             return saved;
         }
         catch
         {
-            // All-or-nothing: roll back every file written in this batch.
+            // All-or-nothing: roll back every file written in this batch, then restore the files
+            // it replaced or evicted.
             foreach (var p in written)
             {
-                // A file evicted earlier in this batch for a case collision is not restored by the
-                // rollback.
                 try { if (File.Exists(p)) File.Delete(p); }
                 catch (Exception cleanupEx)
                 {
                     _logger.LogWarning(cleanupEx, "Failed to roll back partial session file {Path}", p);
+                }
+            }
+
+            foreach (var (p, backup) in backups)
+            {
+                try { File.Move(backup, p, overwrite: true); }
+                catch (Exception cleanupEx)
+                {
+                    _logger.LogWarning(cleanupEx, "Failed to restore session file {Path}", p);
                 }
             }
 

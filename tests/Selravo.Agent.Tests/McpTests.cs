@@ -1,8 +1,11 @@
 extern alias collector;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Logging.Abstractions;
+using ModelContextProtocol;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
+using Selravo.Core.Agent.Mcp;
+using Selravo.Core.Agent.Models;
 
 namespace Selravo.Agent.Tests;
 
@@ -57,5 +60,43 @@ public sealed class McpTests
         var result = await mcp.CallToolAsync("ListCollectors", new Dictionary<string, object?>());
         Assert.NotEqual(true, result.IsError);
         Assert.NotEmpty(Assert.IsType<TextContentBlock>(Assert.Single(result.Content)).Text);
+    }
+
+    /// <summary>A stdio server that notes its pid, completes the handshake and answers tools/list with an error.</summary>
+    private const string NoToolsServer = """
+        echo "$$" > "$1"
+        while read -r line; do
+          id=$(echo "$line" | sed -n 's/.*"id":\([^,}]*\).*/\1/p')
+          case "$line" in
+            *'"initialize"'*)
+              version=$(echo "$line" | sed -n 's/.*"protocolVersion":"\([^"]*\)".*/\1/p')
+              echo "{\"jsonrpc\":\"2.0\",\"id\":$id,\"result\":{\"protocolVersion\":\"$version\",\"capabilities\":{\"tools\":{}},\"serverInfo\":{\"name\":\"none\",\"version\":\"1\"}}}" ;;
+            *'"tools/list"'*)
+              echo "{\"jsonrpc\":\"2.0\",\"id\":$id,\"error\":{\"code\":-32603,\"message\":\"no tools\"}}" ;;
+          esac
+        done
+        """;
+
+    [Fact]
+    public async Task A_server_whose_tool_list_fails_is_not_left_running_after_the_failed_connect()
+    {
+        var pidFile = Path.GetTempFileName();
+        var connector = new DefaultMcpServerConnector(NullLoggerFactory.Instance);
+        var config = new McpServerConfig("none", "stdio", null, "sh", ["-c", NoToolsServer.ReplaceLineEndings("\n"), "none", pidFile], null);
+
+        var refused = await Assert.ThrowsAsync<McpProtocolException>(() => connector.ConnectAsync("none", config, CancellationToken.None));
+        Assert.Contains("no tools", refused.Message);
+
+        var pid = int.Parse(File.ReadAllText(pidFile));
+        File.Delete(pidFile);
+        for (var attempt = 0; attempt < 50 && Running(pid); attempt++)
+            await Task.Delay(100);
+        Assert.False(Running(pid), "the server process still runs");
+    }
+
+    private static bool Running(int pid)
+    {
+        try { using var process = System.Diagnostics.Process.GetProcessById(pid); return !process.HasExited; }
+        catch (ArgumentException) { return false; }
     }
 }

@@ -41,8 +41,18 @@ public sealed class DefaultMcpServerConnector : IMcpServerConnector
             .ConfigureAwait(false);
 
         // The full tool list is fetched once per connection; tools a server adds later are not
-        // picked up until a reconnect.
-        var tools = await client.ListToolsAsync(options: null, ct).ConfigureAwait(false);
+        // picked up until a reconnect. A failed or cancelled listing disposes the client, so its
+        // stdio subprocess or HTTP session does not outlive the failed connect.
+        IList<McpClientTool> tools;
+        try
+        {
+            tools = await client.ListToolsAsync(options: null, ct).ConfigureAwait(false);
+        }
+        catch
+        {
+            await client.DisposeAsync().ConfigureAwait(false);
+            throw;
+        }
 
         // McpClientTool : AIFunction. Wrap each to rename (prefix) + update
         // the description. AIFunction.WithName/.WithDescription are the

@@ -1,4 +1,7 @@
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using Microsoft.Extensions.Logging.Abstractions;
 using Selravo.Atlas.Shared.Ingestion;
 using Selravo.Atlas.Shared.Pushdown;
 using Selravo.Connect.Aveva.PiSystem;
@@ -91,6 +94,18 @@ public sealed class PiSystemPluginTests
         var refused = await TestAsync(module, Settings(server, "wrong"));
         Assert.False(refused.Success);
         Assert.Equal(("Authentication", "AuthMode"), (refused.Errors.Single().Criterion, refused.Errors.Single().Field));
+    }
+
+    [Fact]
+    public async Task A_token_endpoint_that_outlasts_the_http_timeout_yields_no_token()
+    {
+        // Accepts connections but never answers.
+        using var endpoint = new TcpListener(IPAddress.Loopback, 0);
+        endpoint.Start();
+        using var http = new HttpClient { Timeout = TimeSpan.FromMilliseconds(200) };
+        var tokens = new PiBearerTokenProvider(http, $"http://127.0.0.1:{((IPEndPoint)endpoint.LocalEndpoint).Port}/token", "reader", "s3cret", null, NullLogger.Instance);
+
+        Assert.Null(await tokens.GetTokenAsync(CancellationToken.None));
     }
 
     private static List<double> Updates(Deployed pi, Guid sub) =>

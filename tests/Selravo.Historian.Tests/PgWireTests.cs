@@ -1,4 +1,8 @@
+using System.Buffers.Binary;
+using System.Net;
 using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text;
 using Npgsql;
 
 namespace Selravo.Historian.Tests;
@@ -70,6 +74,45 @@ public sealed class PgWireTests(PgWireHistorianHost host) : IClassFixture<PgWire
         var refused = await Assert.ThrowsAsync<PostgresException>(() => connection.OpenAsync());
 
         Assert.Equal("28P01", refused.SqlState);
+    }
+
+    [Fact]
+    public async Task A_length_word_shorter_than_its_message_or_over_the_postgres_limits_closes_the_connection()
+    {
+        byte[] startup = Packet(null, [0, 3, 0, 0, .. Encoding.UTF8.GetBytes($"user\0{PgWireHistorianHost.User}\0\0")]);
+        byte[] password = Packet('p', Encoding.UTF8.GetBytes($"{PgWireHistorianHost.Password}\0"));
+
+        Assert.True(await ClosesAsync(Int32(1_000_000)), "startup packet over 10000 bytes");
+        Assert.True(await ClosesAsync([.. startup, (byte)'p', .. Int32(100_000)]), "password message over 65535 bytes");
+        Assert.True(await ClosesAsync([.. startup, .. password, (byte)'Q', .. Int32(2)]), "query length word shorter than itself");
+    }
+
+    private static byte[] Int32(int value)
+    {
+        var bytes = new byte[4];
+        BinaryPrimitives.WriteInt32BigEndian(bytes, value);
+        return bytes;
+    }
+
+    private static byte[] Packet(char? type, byte[] body) =>
+        [.. type is { } t ? new[] { (byte)t } : [], .. Int32(body.Length + 4), .. body];
+
+    /// <summary>Sends the bytes and reports whether the server then closes the connection within five seconds.</summary>
+    private async Task<bool> ClosesAsync(byte[] sent)
+    {
+        using var tcp = new TcpClient();
+        await tcp.ConnectAsync(IPAddress.Loopback, host.PgPort);
+        var stream = tcp.GetStream();
+        await stream.WriteAsync(sent);
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        var buffer = new byte[4096];
+        try
+        {
+            while (await stream.ReadAsync(buffer, timeout.Token) > 0) { }
+            return true;
+        }
+        catch (IOException) { return true; }
+        catch (OperationCanceledException) { return false; }
     }
 
     private static async Task<List<T>> Column<T>(NpgsqlConnection connection, string sql)

@@ -164,7 +164,7 @@ internal sealed class PgConnection
             EndMessage();
             await FlushAsync(ct);
 
-            var (type, payload) = await _reader.ReadAsync(ct);
+            var (type, payload) = await _reader.ReadAsync(ct, PgReader.MaxPasswordLength);
             var password = type == (byte)'p' ? ReadCString(payload.Span, out _) : null;
             if (password is null || !_validateCredentials(user, password))
             {

@@ -27,4 +27,11 @@ public sealed class QueryFilterTests
         Assert.Equal(["a", "b"], new QueryFilter<Item>().Apply(Items, "tags[host] IN (s1,s2)").Select(i => i.Name));
     }
 
+    [Fact]
+    public void A_page_reports_more_items_only_when_some_remain_after_the_skipped_and_returned_ones()
+    {
+        var filter = new QueryFilter<Item>();
+        Assert.True(filter.Filter(Items, null, new QueryFilterOptions { Skip = 1, Limit = 1, CountTotal = true }).HasMore);
+        Assert.False(filter.Filter(Items, null, new QueryFilterOptions { Skip = 2, Limit = 2, CountTotal = true }).HasMore);
+    }
 }

@@ -75,7 +75,8 @@ public sealed class QueryFilter<T> : IQueryFilter<T>
             return new QueryFilterResult<T>
             {
                 Items = [],
-                TotalCount = totalCount
+                TotalCount = totalCount,
+                Skip = skip
             };
         }
 
@@ -87,7 +88,8 @@ public sealed class QueryFilter<T> : IQueryFilter<T>
         return new QueryFilterResult<T>
         {
             Items = items,
-            TotalCount = totalCount
+            TotalCount = totalCount,
+            Skip = skip
         };
     }
 

@@ -18,9 +18,14 @@ public class QueryFilterResult<T>
     public int TotalCount { get; init; } = -1;
     
     /// <summary>
+    /// Number of items skipped before this page.
+    /// </summary>
+    public int Skip { get; init; }
+    
+    /// <summary>
     /// Whether there are more items after this page.
     /// </summary>
-    public bool HasMore => TotalCount >= 0 && TotalCount > Items.Count;
+    public bool HasMore => TotalCount >= 0 && TotalCount > Skip + Items.Count;
 }
 
 /// <summary>

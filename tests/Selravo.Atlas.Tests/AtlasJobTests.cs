@@ -2,6 +2,8 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Selravo.Atlas.Infrastructure.Compilation;
+using Selravo.Atlas.Shared.Model;
 using static Selravo.Atlas.Tests.PlantModel;
 
 namespace Selravo.Atlas.Tests;
@@ -150,6 +152,31 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
             new { cypher = "MATCH (p:Pump) RETURN count(p)" }));
         Assert.Equal(HttpStatusCode.BadRequest, code);
         Assert.Equal("Query.NotCompiled", problem.GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public void An_emitted_world_keeps_entity_ids_and_edges_when_two_archetypes_alternate()
+    {
+        var world = new World(new ComponentRegistry(), 8);
+        world.Components.Define<string>("name");
+        var pumps = world.DefineArchetype("Pump", ("name", typeof(string)));
+        var sites = world.DefineArchetype("Site", ("name", typeof(string)));
+        foreach (var (archetype, name) in new[] { (pumps, "P-1"), (sites, "S-1"), (pumps, "P-2") })
+            archetype.Set(world.GetEntity(world.CreateEntity(archetype)).Row, 0, name);
+        world.BuildTopology([1], [2], [world.GetOrRegisterRelType("HasPump")]);
+
+        var rebuilt = Rebuild(world);
+        Assert.Equal(["P-1", "S-1", "P-2"], Enumerable.Range(0, 3).Select(id => Cell<string>(rebuilt, id)));
+        Assert.Equal("P-2", Cell<string>(rebuilt, rebuilt.EdgeTargets[rebuilt.NodeOffsets[1]]));
+    }
+
+    private static World Rebuild(World world) =>
+        AssemblyCompiler.LoadFactory(AssemblyCompiler.Compile(WorldEmitter.Emit(world))).Create();
+
+    private static T Cell<T>(World world, int entityId, int componentId = 0)
+    {
+        var (archetype, row) = world.GetEntity(entityId);
+        return archetype.Get<T>(row, componentId);
     }
 
     [Fact]

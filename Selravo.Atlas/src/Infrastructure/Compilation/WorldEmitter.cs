@@ -15,8 +15,8 @@ public static class WorldEmitter
 {
     /// <summary>
     /// Returns the full text of one generated class. The generated Create rebuilds the registry,
-    /// every archetype's rows and the topology, in that order, so that component ids and entity ids
-    /// come out as they were in the source world.
+    /// every archetype's cells, the entities in their id order and the topology, in that order, so
+    /// that component ids, entity ids and rows come out as they were in the source world.
     /// </summary>
     public static string Emit(World world, string className = "CompiledWorldFactory", string namespaceName = "Selravo.Atlas.Generated")
     {
@@ -89,6 +89,16 @@ public static class WorldEmitter
             sb.AppendLine($"        {methodName}(world, registry);");
         }
 
+        // Entities are created in the source world's id order, whatever archetype each is in, so
+        // each gets back its id and, within its archetype, its row. The cells set above already
+        // sit in those rows, which the columns' headroom holds.
+        sb.AppendLine();
+        for (int id = 0; id < world.EntityCount; id++)
+        {
+            var archName = world.GetEntityArchetype(id).Name;
+            sb.AppendLine($"        world.CreateEntity(world.GetArchetype(\"{EscapeString(archName)}\"));");
+        }
+
         // Build topology if edges exist
         if (world.EdgeCount > 0 || world.RelTypeNames.Count > 0)
         {
@@ -145,16 +155,9 @@ public static class WorldEmitter
             columnData[compId] = (compType, values);
         }
 
-        sb.AppendLine("        int e, row;");
-        sb.AppendLine();
-
         for (int r = 0; r < archetype.Count; r++)
         {
-            // Entities are recreated in archetype-then-row order, and GetEntity supplies the row
-            // the new entity landed in.
-            sb.AppendLine("        e = world.CreateEntity(archetype);");
-            sb.AppendLine("        (_, row) = world.GetEntity(e);");
-
+            // Cells are set by their source row; Create adds the entities, in id order, afterwards.
             // Set all component values
             foreach (var compId in archetype.ComponentIds)
             {
@@ -167,7 +170,7 @@ public static class WorldEmitter
                 var literal = FormatLiteral(val, compType);
                 // compId is written as a literal; it stays valid only because the registry is
                 // redefined in the same order.
-                sb.AppendLine($"        archetype.{GenericSetCall(compType)}(row, {compId}, {literal});");
+                sb.AppendLine($"        archetype.{GenericSetCall(compType)}({r}, {compId}, {literal});");
             }
             sb.AppendLine();
         }
@@ -192,8 +195,8 @@ public static class WorldEmitter
         // Emit edge arrays
         if (world.EdgeCount > 0)
         {
-            // Edge arrays hold raw entity ids, which match only when entities are recreated in the
-            // order the source world assigned them.
+            // Edge arrays hold raw entity ids, which match because Create recreates the entities in
+            // the order the source world assigned them.
             var (sources, targets, types) = ExtractEdgesFromUnifiedCSR(world);
 
             sb.AppendLine($"        var sources = new int[] {{ {string.Join(", ", sources)} }};");

@@ -170,6 +170,25 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
         Assert.Equal("P-2", Cell<string>(rebuilt, rebuilt.EdgeTargets[rebuilt.NodeOffsets[1]]));
     }
 
+    [Fact]
+    public void An_emitted_world_keeps_enum_struct_and_object_cells()
+    {
+        var world = new World(new ComponentRegistry(), 8);
+        world.Components.Define<DayOfWeek>("day");
+        world.Components.Define<decimal>("price");
+        world.Components.Define<object>("value");
+        var shifts = world.DefineArchetype("Shift", ("day", typeof(DayOfWeek)), ("price", typeof(decimal)), ("value", typeof(object)));
+        var row = world.GetEntity(world.CreateEntity(shifts)).Row;
+        shifts.Set(row, 0, DayOfWeek.Friday);
+        shifts.Set(row, 1, 12.75m);
+        shifts.Set<object>(row, 2, 1450.5);
+
+        var rebuilt = Rebuild(world);
+        Assert.Equal(DayOfWeek.Friday, Cell<DayOfWeek>(rebuilt, 0));
+        Assert.Equal(12.75m, Cell<decimal>(rebuilt, 0, 1));
+        Assert.Equal(1450.5, Cell<object>(rebuilt, 0, 2));
+    }
+
     private static World Rebuild(World world) =>
         AssemblyCompiler.LoadFactory(AssemblyCompiler.Compile(WorldEmitter.Emit(world))).Create();
 

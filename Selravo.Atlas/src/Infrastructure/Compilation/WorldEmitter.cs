@@ -259,7 +259,7 @@ public static class WorldEmitter
     private static string FormatLiteral(object value, Type type)
     {
         // Only string, int, double, float, long and bool get typed literals; any other type is
-        // emitted as a quoted ToString() text.
+        // rebuilt from its invariant text by its type converter.
         if (type == typeof(string))
             return "\"" + EscapeString((string)value ?? "") + "\"";
         if (type == typeof(int))
@@ -288,8 +288,11 @@ public static class WorldEmitter
         if (type == typeof(bool))
             return (bool)(value ?? false) ? "true" : "false";
 
-        // Fallback: quoted string representation
-        return "\"" + EscapeString(value?.ToString() ?? "") + "\"";
+        // Fallback: the converter of the value's own type (an enum, a struct, or whatever an object
+        // column holds) turns its invariant text back into the value, cast to the column type.
+        var text = System.ComponentModel.TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value);
+        return "(" + type.FullName + ")System.ComponentModel.TypeDescriptor.GetConverter(" + TypeToSourceString(value.GetType())
+            + ").ConvertFromInvariantString(\"" + EscapeString(text ?? "") + "\")";
     }
 
     // ---- Helpers ----

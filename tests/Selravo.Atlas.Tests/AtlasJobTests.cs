@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using Selravo.Atlas.Infrastructure.Compilation;
+using Selravo.Atlas.Infrastructure.Persistence;
 using Selravo.Atlas.Shared.Model;
 using static Selravo.Atlas.Tests.PlantModel;
 
@@ -64,6 +65,29 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
 
         Assert.Equal(HttpStatusCode.NoContent, (await _http.DeleteAsync($"{root}/entity-types/Site")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync($"{root}/entity-types/Site")).StatusCode);
+    }
+
+    [Fact]
+    public void A_domain_saved_on_its_own_keeps_language_tagged_labels()
+    {
+        var root = Directory.CreateTempSubdirectory("selravo-atlas-").FullName;
+        try
+        {
+            var domain = Directory.CreateDirectory(Path.Combine(root, "domains", "tagged")).FullName;
+            var file = Path.Combine(domain, "ontology.jsonld");
+            File.WriteAllText(file, """
+                { "@context": { "rdfs": "http://www.w3.org/2000/01/rdf-schema#", "tagged": "urn:atlas:ontology:tagged:" },
+                  "@graph": [ { "@id": "tagged:Pump", "rdfs:label": { "@value": "Pumpe", "@language": "de" } } ] }
+                """);
+            var store = new OntologyStore();
+            store.LoadDomain(domain);
+            store.Save(file);
+            Assert.Contains("\"@language\": \"de\"", File.ReadAllText(file));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
     }
 
     [Fact]

@@ -107,8 +107,10 @@ public partial class OntologyStore : IOntologyStore
         {
             IUriNode u => target.CreateUriNode(u.Uri),
             IBlankNode b => target.CreateBlankNode(b.InternalID),
-            ILiteralNode l when l.DataType != null => target.CreateLiteralNode(l.Value, l.DataType),
+            // A language-tagged literal also reports rdf:langString as its datatype, so the
+            // language is checked first.
             ILiteralNode l when !string.IsNullOrEmpty(l.Language) => target.CreateLiteralNode(l.Value, l.Language),
+            ILiteralNode l when l.DataType != null => target.CreateLiteralNode(l.Value, l.DataType),
             ILiteralNode l => target.CreateLiteralNode(l.Value),
             _ => throw new ArgumentException($"Unsupported node type: {node.NodeType}")
         };

@@ -4,8 +4,10 @@ using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.SignalR.Protocol;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using Selravo.Atlas.Client;
+using Selravo.Atlas.Infrastructure.Connectors;
 using Selravo.Atlas.Shared.Ingestion;
 using static Selravo.Atlas.Tests.PlantModel;
 
@@ -69,6 +71,23 @@ public class AtlasHubTests(KestrelAtlasHost host) : IClassFixture<KestrelAtlasHo
 
         await connect.StopAsync();
         await Until(async () => !(await _http.GetStringAsync("/app/connectors")).Contains("connect-test"));
+    }
+
+    [Fact]
+    public void An_alias_returns_to_the_connector_it_shadowed_when_the_holder_leaves()
+    {
+        var registry = new ConnectorRegistry(NullLogger<ConnectorRegistry>.Instance,
+            new ConnectorRegistryEvents(NullLogger<ConnectorRegistryEvents>.Instance));
+        foreach (var id in new[] { "a", "b" })
+            registry.Register(id, new ConnectorAdvertisement($"connect-{id}", "Test Connect",
+                [new DatasourceDescriptor($"ds-{id}", [], [$"ds-{id}/speed"], [], Alias: "Boiler")]));
+        Assert.True(registry.TryResolve("Boiler/speed", out var route));
+        Assert.Equal("b", route.ConnectionId);
+
+        registry.Unregister("b");
+        Assert.True(registry.TryResolve("Boiler/speed", out route));
+        Assert.Equal("a", route.ConnectionId);
+        Assert.Empty(registry.AliasCollisions());
     }
 
     private static async Task Until(Func<Task<bool>> condition)

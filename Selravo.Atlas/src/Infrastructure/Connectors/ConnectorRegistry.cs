@@ -428,7 +428,8 @@ public sealed class ConnectorRegistry : IConnectorRegistry
     /// <summary>
     /// Drop aliases owned by a connection that is re-advertising or leaving, and any collision
     /// diagnostics that name it. A collision names exactly two owners, so losing either closes
-    /// it: the conflict ended with the departing connection.
+    /// it: the conflict ended with the departing connection. When the departing connection held
+    /// the alias, the shadowed connection, if still registered, claims it again.
     /// </summary>
     private void SweepAliases(string connectionId)
     {
@@ -446,6 +447,18 @@ public sealed class ConnectorRegistry : IConnectorRegistry
                 string.Equals(kv.Value.ShadowedConnectionId, connectionId, System.StringComparison.Ordinal))
             {
                 _aliasCollisions.TryRemove(kv);
+
+                // The shadowed connection's datasources under this alias are published again, as
+                // its own Register published them.
+                if (string.Equals(kv.Value.HoldingConnectionId, connectionId, System.StringComparison.Ordinal) &&
+                    _byConnection.TryGetValue(kv.Value.ShadowedConnectionId, out var shadowed))
+                {
+                    foreach (var datasource in shadowed.Advertisement.Datasources)
+                    {
+                        if (string.Equals(datasource.Alias, kv.Key, System.StringComparison.Ordinal))
+                            RegisterAlias(shadowed.ConnectionId, shadowed.Advertisement, datasource);
+                    }
+                }
             }
         }
     }

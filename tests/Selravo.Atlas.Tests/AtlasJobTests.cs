@@ -265,6 +265,25 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
     }
 
     [Fact]
+    public async Task A_slashed_branch_takes_entity_types_and_compiles_its_world()
+    {
+        await Created(_http.PostAsJsonAsync("/app/domains", new { name = "slashed" }));
+        const string branch = "plant/south-site";
+        await Created(_http.PostAsJsonAsync("/app/branches/", new { name = branch, from = "main" }));
+
+        var root = $"/app/branches/{System.Uri.EscapeDataString(branch)}/domains/slashed";
+        await Created(_http.PostAsJsonAsync($"{root}/entity-types",
+            new { name = "Valve", label = "Valve", comment = "A valve", parentType = "atlas:NodeBase" }));
+        var types = await _http.GetFromJsonAsync<JsonElement>($"{root}/entity-types");
+        Assert.Contains(types.EnumerateArray(), t => t.GetProperty("uri").GetString() == Uri("slashed", "Valve"));
+        Assert.Equal(HttpStatusCode.NotFound, (await _http.GetAsync("/app/branches/main/domains/slashed/entity-types/Valve")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.OK, (await _http.PutAsync($"{root}/world", null)).StatusCode);
+        var status = await _http.GetFromJsonAsync<JsonElement>($"{root}/world");
+        Assert.False(status.GetProperty("isStale").GetBoolean());
+    }
+
+    [Fact]
     public async Task Branch_commits_and_deletes_need_no_query_options()
     {
         await Created(_http.PostAsJsonAsync("/app/branches/", new { name = "plain", from = "main" }));

@@ -33,9 +33,11 @@ public static class AppDomainWorldEndpoints
         var compile = group.MapPut("/world", async (
             string domain,
             string branch,
+            HttpContext context,
             [FromServices] ISender sender,
             CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new CompileDomainCommand(domain, branch), ct);
             return result.IsSuccess
                 ? Results.Ok(result.Value)
@@ -57,6 +59,7 @@ public static class AppDomainWorldEndpoints
             [FromServices] ISender sender,
             CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             // Unload records who asked, resolved from the request context, whereas compile passes
             // no author.
             var result = await sender.Send(new UnloadDomainCommand(domain, branch, WriteAuthorResolver.ResolveWriteAuthor(context)), ct);
@@ -75,8 +78,10 @@ public static class AppDomainWorldEndpoints
         var consumers = group.MapGet("/world/consumers", (
             string domain,
             string branch,
+            HttpContext context,
             [FromServices] IWorldConsumerCounts counts) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             // The count is read synchronously from the in-process counter service rather than
             // through the mediator, so it reflects consumers at the moment of the call.
             var c = counts.For(branch, domain);
@@ -96,9 +101,11 @@ public static class AppDomainWorldEndpoints
     private static async Task<IResult> GetWorldStatus(
         string domain,
         string branch,
+        HttpContext context,
         [FromServices] ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetWorldStatusQuery(domain, branch), ct);
         return result.IsSuccess
             ? Results.Ok(result.Value)

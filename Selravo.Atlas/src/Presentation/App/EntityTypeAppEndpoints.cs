@@ -27,14 +27,16 @@ public static class EntityTypeAppEndpoints
         // command.
         var domainGroup = app.MapGroup("/app/branches/{branch}/domains/{domain}/entity-types");
         var domainList = domainGroup.MapGet("",
-            async (string domain, string branch, ISender sender, CancellationToken ct) =>
+            async (string domain, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
             {
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                 var r = await sender.Send(new GetDomainNodesQuery(domain, branch), ct);
                 return r.IsSuccess ? Results.Ok(r.Value) : r.Error.ToHttpResult();
             }).ExcludeFromDescription();
         var domainGet = domainGroup.MapGet("/{name}",
-            async (string domain, string branch, string name, ISender sender, CancellationToken ct) =>
+            async (string domain, string branch, string name, HttpContext context, ISender sender, CancellationToken ct) =>
             {
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                 var r = await sender.Send(new GetDomainNodeQuery(domain, branch, name), ct);
                 return r.IsSuccess ? Results.Ok(r.Value) : r.Error.ToHttpResult();
             }).ExcludeFromDescription();
@@ -56,6 +58,7 @@ public static class EntityTypeAppEndpoints
                 // result is returned before the author is resolved or any command is sent.
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 // The author is resolved only after the admin gate passes, so the change is
                 // recorded under the requesting user.
@@ -77,6 +80,7 @@ public static class EntityTypeAppEndpoints
             {
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 var author = WriteAuthorResolver.ResolveWriteAuthor(context);
                 // The route name is paired with the body as one update item, so the name in the
@@ -95,6 +99,7 @@ public static class EntityTypeAppEndpoints
             {
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 var author = WriteAuthorResolver.ResolveWriteAuthor(context);
                 var r = await sender.Send(new RemoveDomainEntityTypesCommand(domain, branch, author,
@@ -114,6 +119,7 @@ public static class EntityTypeAppEndpoints
             {
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 var author = WriteAuthorResolver.ResolveWriteAuthor(context);
                 var r = await sender.Send(new AttachDomainEntityTypePropertyCommand(domain, branch, author, name, property), ct);
@@ -127,6 +133,7 @@ public static class EntityTypeAppEndpoints
             {
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 var author = WriteAuthorResolver.ResolveWriteAuthor(context);
                 var r = await sender.Send(new DetachDomainEntityTypePropertyCommand(domain, branch, author, name, property), ct);
@@ -139,14 +146,16 @@ public static class EntityTypeAppEndpoints
         // UiAccess policy, and the writes use the same in-handler admin gate with AllowAnonymous.
         var libGroup = app.MapGroup("/app/branches/{branch}/libraries/{library}/entity-types");
         var libList = libGroup.MapGet("",
-            async (string library, string branch, ISender sender, CancellationToken ct) =>
+            async (string library, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
             {
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                 var r = await sender.Send(new GetLibraryNodesQuery(library, branch), ct);
                 return r.IsSuccess ? Results.Ok(r.Value) : r.Error.ToHttpResult();
             }).ExcludeFromDescription();
         var libGet = libGroup.MapGet("/{name}",
-            async (string library, string branch, string name, ISender sender, CancellationToken ct) =>
+            async (string library, string branch, string name, HttpContext context, ISender sender, CancellationToken ct) =>
             {
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                 var r = await sender.Send(new GetLibraryNodeQuery(library, branch, name), ct);
                 return r.IsSuccess ? Results.Ok(r.Value) : r.Error.ToHttpResult();
             }).ExcludeFromDescription();
@@ -164,6 +173,7 @@ public static class EntityTypeAppEndpoints
             {
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 var author = WriteAuthorResolver.ResolveWriteAuthor(context);
                 var r = await sender.Send(new AddLibraryEntityTypesCommand(library, branch, author,
@@ -180,6 +190,7 @@ public static class EntityTypeAppEndpoints
             {
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 var author = WriteAuthorResolver.ResolveWriteAuthor(context);
                 var r = await sender.Send(new UpdateLibraryEntityTypesCommand(library, branch, author,
@@ -195,6 +206,7 @@ public static class EntityTypeAppEndpoints
             {
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 var author = WriteAuthorResolver.ResolveWriteAuthor(context);
                 var r = await sender.Send(new RemoveLibraryEntityTypesCommand(library, branch, author,
@@ -210,6 +222,7 @@ public static class EntityTypeAppEndpoints
             {
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 var author = WriteAuthorResolver.ResolveWriteAuthor(context);
                 var r = await sender.Send(new AttachLibraryEntityTypePropertyCommand(library, branch, author, name, property), ct);
@@ -223,6 +236,7 @@ public static class EntityTypeAppEndpoints
             {
                 var denied = AppAuthGate.RequireAdmin(context, authEnabled);
                 if (denied is not null) return denied;
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
                 var author = WriteAuthorResolver.ResolveWriteAuthor(context);
                 var r = await sender.Send(new DetachLibraryEntityTypePropertyCommand(library, branch, author, name, property), ct);

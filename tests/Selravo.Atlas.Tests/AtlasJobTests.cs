@@ -284,6 +284,22 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
     }
 
     [Fact]
+    public async Task The_other_branch_routes_reach_a_slashed_branch_too()
+    {
+        await Created(_http.PostAsJsonAsync("/app/domains", new { name = "reached" }));
+        var branch = System.Uri.EscapeDataString("plant/east-site");
+        await Created(_http.PostAsJsonAsync("/app/branches/", new { name = "plant/east-site", from = "main" }));
+
+        await Created(_http.PostAsJsonAsync($"/app/branches/{branch}/domains/reached/properties",
+            new { name = "Flow", label = "Flow", comment = "m3/h", attachToTypes = Array.Empty<string>(), range = "xsd:double" }));
+        foreach (var scope in new[] { "/app", "/api/v1" })
+        {
+            Assert.Contains(Uri("reached", "Flow"), await _http.GetStringAsync($"{scope}/branches/{branch}/domains/reached/properties"));
+            Assert.Equal(HttpStatusCode.OK, (await _http.GetAsync($"{scope}/branches/{branch}/domains/reached/relationship-types")).StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task Branch_commits_and_deletes_need_no_query_options()
     {
         await Created(_http.PostAsJsonAsync("/app/branches/", new { name = "plain", from = "main" }));

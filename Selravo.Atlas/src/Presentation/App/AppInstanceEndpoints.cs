@@ -52,6 +52,7 @@ public static class AppInstanceEndpoints
     private static async Task<IResult> ListInstances(
         string branch,
         string domain,
+        HttpContext context,
         [FromServices] ISender sender,
         CancellationToken ct,
         [FromQuery] string? type = null,
@@ -59,6 +60,7 @@ public static class AppInstanceEndpoints
         [FromQuery] int? page = null,
         [FromQuery] int? pageSize = null)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // Filter and paging values are forwarded as given, with nulls for missing values; defaults
         // and range limits for page and pageSize are left to the query.
         var result = await sender.Send(new GetDomainInstancesQuery(branch, domain, type, roots, page, pageSize), ct);
@@ -72,9 +74,11 @@ public static class AppInstanceEndpoints
         string branch,
         string domain,
         string instanceId,
+        HttpContext context,
         [FromServices] ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // The route value is already bound from the URL-encoded path,
         // but we unescape it again defensively.
         var elementId = Uri.UnescapeDataString(instanceId);
@@ -108,10 +112,12 @@ public static class AppInstanceEndpoints
         string branch,
         string domain,
         string instanceId,
+        HttpContext context,
         [FromServices] ISender sender,
         CancellationToken ct,
         [FromQuery] string? direction = null)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // The same unescape as in the identity lookup is applied, so all instance routes resolve
         // the same element id from a given path segment.
         var elementId = Uri.UnescapeDataString(instanceId);
@@ -130,9 +136,11 @@ public static class AppInstanceEndpoints
         string branch,
         string domain,
         string instanceId,
+        HttpContext context,
         [FromServices] ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var elementId = Uri.UnescapeDataString(instanceId);
         var result = await sender.Send(new GetInstanceValuesQuery(branch, domain, elementId), ct);
         return result.IsSuccess

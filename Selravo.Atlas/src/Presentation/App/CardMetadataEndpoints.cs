@@ -43,9 +43,11 @@ public static class CardMetadataEndpoints
         string branch,
         [FromQuery] string? scope,
         [FromQuery] string? ids,
+        HttpContext context,
         [FromServices] ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // A missing or blank ids value becomes null instead of an empty list, so the query can
         // treat it as "no id filter". Example: " a, ,b " gives ["a", "b"], because blank entries
         // are dropped after trimming.

@@ -39,6 +39,7 @@ public static class DataTypeAppEndpoints
             // admin check is done here, so removing this line would leave the write open to
             // anyone.
             var auth = AppAuthGate.RequireAdmin(context, authEnabled); if (auth != null) return auth;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             // The author is resolved only after the admin check passes, and every write command
             // records it.
             var author = WriteAuthorResolver.ResolveWriteAuthor(context);
@@ -54,6 +55,7 @@ public static class DataTypeAppEndpoints
             ISender sender, CancellationToken ct) =>
         {
             var auth = AppAuthGate.RequireAdmin(context, authEnabled); if (auth != null) return auth;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var author = WriteAuthorResolver.ResolveWriteAuthor(context);
             // The route name picks the data type to update; the body holds only the changes,
             // paired with the name as a single batch item.
@@ -66,6 +68,7 @@ public static class DataTypeAppEndpoints
             ISender sender, CancellationToken ct) =>
         {
             var auth = AppAuthGate.RequireAdmin(context, authEnabled); if (auth != null) return auth;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var author = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new RemoveDomainDataTypesCommand(domain, branch, author, [name]), ct);
             // Success becomes 204 with no body, so the removed names in the result are never sent
@@ -89,6 +92,7 @@ public static class DataTypeAppEndpoints
             ISender sender, CancellationToken ct) =>
         {
             var auth = AppAuthGate.RequireAdmin(context, authEnabled); if (auth != null) return auth;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var author = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new AddLibraryDataTypesCommand(library, branch, author, [request]), ct);
             return result.IsSuccess ? Results.Json(result.Value[0], statusCode: 201) : result.Error.ToHttpResult();
@@ -99,6 +103,7 @@ public static class DataTypeAppEndpoints
             ISender sender, CancellationToken ct) =>
         {
             var auth = AppAuthGate.RequireAdmin(context, authEnabled); if (auth != null) return auth;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var author = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new UpdateLibraryDataTypesCommand(library, branch, author,
                 [new DataTypeUpdateItem(name, update)]), ct);
@@ -109,6 +114,7 @@ public static class DataTypeAppEndpoints
             ISender sender, CancellationToken ct) =>
         {
             var auth = AppAuthGate.RequireAdmin(context, authEnabled); if (auth != null) return auth;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var author = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new RemoveLibraryDataTypesCommand(library, branch, author, [name]), ct);
             return ToDeleteResult(result, name);
@@ -148,29 +154,37 @@ public static class DataTypeAppEndpoints
     /// HTTP error response.
     /// </summary>
     internal static async Task<IResult> ListDomain(string domain, string branch,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainDataTypesQuery(domain, branch), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
     internal static async Task<IResult> GetByNameDomain(string domain, string branch, string name,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainDataTypeQuery(domain, branch, name), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
     internal static async Task<IResult> ListLibrary(string library, string branch,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryDataTypesQuery(library, branch), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
     internal static async Task<IResult> GetByNameLibrary(string library, string branch, string name,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryDataTypeQuery(library, branch, name), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }

@@ -54,6 +54,7 @@ public static class DomainInstanceMapAppEndpoints
                 async (string domain, string branch, CreateInstanceMapFileRequest request,
                     HttpContext context, MediatR.ISender sender, CancellationToken ct) =>
                 {
+                    branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                     return await CreateFile(domain, branch, request, context, sender, authEnabled, ct);
                 })
             .ExcludeFromDescription()
@@ -63,6 +64,7 @@ public static class DomainInstanceMapAppEndpoints
                 async (string domain, string branch, string fileName,
                     HttpContext context, MediatR.ISender sender, CancellationToken ct) =>
                 {
+                    branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                     return await DeleteFile(domain, branch, fileName, context, sender, authEnabled, ct);
                 })
             .ExcludeFromDescription()
@@ -73,6 +75,7 @@ public static class DomainInstanceMapAppEndpoints
                     AddInstanceMapRequest instanceMap,
                     HttpContext context, MediatR.ISender sender, CancellationToken ct) =>
                 {
+                    branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                     return await AddFileInstance(domain, branch, fileName, instanceMap, context, sender,
                         authEnabled, ct);
                 })
@@ -86,6 +89,7 @@ public static class DomainInstanceMapAppEndpoints
                     UpdateInstanceMapApiRequest update,
                     HttpContext context, MediatR.ISender sender, CancellationToken ct) =>
                 {
+                    branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                     return await UpdateById(domain, branch, id, update, context, sender, authEnabled, ct);
                 })
             .ExcludeFromDescription()
@@ -95,6 +99,7 @@ public static class DomainInstanceMapAppEndpoints
                 async (string domain, string branch, string id,
                     HttpContext context, MediatR.ISender sender, CancellationToken ct) =>
                 {
+                    branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                     return await RemoveById(domain, branch, id, context, sender, authEnabled, ct);
                 })
             .ExcludeFromDescription()
@@ -108,9 +113,11 @@ public static class DomainInstanceMapAppEndpoints
     private static async Task<IResult> GetFiles(
         string domain,
         string branch,
+        HttpContext context,
         MediatR.ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         Result<IEnumerable<string>> result =
             await sender.Send(new GetInstanceMapFilesQuery(domain, branch), ct);
 
@@ -184,9 +191,11 @@ public static class DomainInstanceMapAppEndpoints
         string domain,
         string branch,
         string fileName,
+        HttpContext context,
         MediatR.ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         Result<IEnumerable<InstanceMapDefinition>> result =
             await sender.Send(new GetDomainInstanceMapsQuery(domain, branch, fileName), ct);
 
@@ -228,9 +237,11 @@ public static class DomainInstanceMapAppEndpoints
         string domain,
         string branch,
         string id,
+        HttpContext context,
         MediatR.ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         Result<InstanceMapDefinition> result =
             await sender.Send(new GetInstanceMapByIdQuery(domain, branch, id), ct);
 

@@ -25,14 +25,16 @@ public static class EnumTypeAppEndpoints
         // in the other as well.
         var domain = app.MapGroup("/app/branches/{branch}/domains/{domain}/enum-types");
 
-        var domainList = domain.MapGet("", async (string domain, string branch, ISender sender, CancellationToken ct) =>
+        var domainList = domain.MapGet("", async (string domain, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetDomainEnumTypesQuery(domain, branch), ct);
             return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
         }).ExcludeFromDescription();
 
-        var domainGet = domain.MapGet("/{name}", async (string domain, string branch, string name, ISender sender, CancellationToken ct) =>
+        var domainGet = domain.MapGet("/{name}", async (string domain, string branch, string name, HttpContext context, ISender sender, CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetDomainEnumTypeQuery(domain, branch, name), ct);
             return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
         }).ExcludeFromDescription();
@@ -53,6 +55,7 @@ public static class EnumTypeAppEndpoints
             // stops before the author is resolved or any command is sent. When sign-in is off,
             // authEnabled is passed through and the gate decides.
             var unauthorized = AppAuthGate.RequireAdmin(context, authEnabled); if (unauthorized is not null) return unauthorized;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var identity = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new AddDomainEnumTypesCommand(domain, branch, identity, [request]), ct);
             // The command takes a list, so the single request is wrapped in a one-item list. Its
@@ -64,6 +67,7 @@ public static class EnumTypeAppEndpoints
             string domain, string branch, string name, [FromBody] UpdateEnumTypeApiRequest update, HttpContext context, ISender sender, CancellationToken ct) =>
         {
             var unauthorized = AppAuthGate.RequireAdmin(context, authEnabled); if (unauthorized is not null) return unauthorized;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var identity = WriteAuthorResolver.ResolveWriteAuthor(context);
             // The route name and the body travel together as one update item, so the route name
             // identifies the enum type being changed.
@@ -75,6 +79,7 @@ public static class EnumTypeAppEndpoints
             string domain, string branch, string name, HttpContext context, ISender sender, CancellationToken ct) =>
         {
             var unauthorized = AppAuthGate.RequireAdmin(context, authEnabled); if (unauthorized is not null) return unauthorized;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var identity = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new RemoveDomainEnumTypesCommand(domain, branch, identity, [name]), ct);
             // This goes through ToDeleteResult instead of the plain error mapping so that a
@@ -86,14 +91,16 @@ public static class EnumTypeAppEndpoints
         // check admin inside the handler.
         var library = app.MapGroup("/app/branches/{branch}/libraries/{library}/enum-types");
 
-        var libraryList = library.MapGet("", async (string library, string branch, ISender sender, CancellationToken ct) =>
+        var libraryList = library.MapGet("", async (string library, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetLibraryEnumTypesQuery(library, branch), ct);
             return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
         }).ExcludeFromDescription();
 
-        var libraryGet = library.MapGet("/{name}", async (string library, string branch, string name, ISender sender, CancellationToken ct) =>
+        var libraryGet = library.MapGet("/{name}", async (string library, string branch, string name, HttpContext context, ISender sender, CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetLibraryEnumTypeQuery(library, branch, name), ct);
             return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
         }).ExcludeFromDescription();
@@ -108,6 +115,7 @@ public static class EnumTypeAppEndpoints
             string library, string branch, [FromBody] AddEnumTypeRequest request, HttpContext context, ISender sender, CancellationToken ct) =>
         {
             var unauthorized = AppAuthGate.RequireAdmin(context, authEnabled); if (unauthorized is not null) return unauthorized;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var identity = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new AddLibraryEnumTypesCommand(library, branch, identity, [request]), ct);
             return result.IsSuccess ? Results.Json(result.Value[0], statusCode: StatusCodes.Status201Created) : result.Error.ToHttpResult();
@@ -117,6 +125,7 @@ public static class EnumTypeAppEndpoints
             string library, string branch, string name, [FromBody] UpdateEnumTypeApiRequest update, HttpContext context, ISender sender, CancellationToken ct) =>
         {
             var unauthorized = AppAuthGate.RequireAdmin(context, authEnabled); if (unauthorized is not null) return unauthorized;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var identity = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new UpdateLibraryEnumTypesCommand(library, branch, identity, [new EnumTypeUpdateItem(name, update)]), ct);
             return result.IsSuccess ? Results.Ok(result.Value[0]) : result.Error.ToHttpResult();
@@ -126,6 +135,7 @@ public static class EnumTypeAppEndpoints
             string library, string branch, string name, HttpContext context, ISender sender, CancellationToken ct) =>
         {
             var unauthorized = AppAuthGate.RequireAdmin(context, authEnabled); if (unauthorized is not null) return unauthorized;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var identity = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new RemoveLibraryEnumTypesCommand(library, branch, identity, [name]), ct);
             return ToDeleteResult(result, name);

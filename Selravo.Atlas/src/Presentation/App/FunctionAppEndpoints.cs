@@ -25,14 +25,17 @@ public static class FunctionAppEndpoints
         // Every route in this group takes domain and branch from the path, so the same function
         // name can exist separately on each branch and domain.
         var functions = app.MapGroup("/app/branches/{branch}/domains/{domain}/functions");
-        var listFunctions = functions.MapGet("", async (string domain, string branch, ISender sender, CancellationToken ct) =>
+        var listFunctions = functions.MapGet("", async (string domain, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetDomainFunctionsQuery(domain, branch), ct);
             return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
         }).ExcludeFromDescription();
         var getFunction = functions.MapGet("/{name}", async (string domain, string branch, string name,
+            HttpContext context,
             ISender sender, CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetDomainFunctionQuery(domain, branch, name), ct);
             return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
         }).ExcludeFromDescription();
@@ -52,6 +55,7 @@ public static class FunctionAppEndpoints
             // instead, so a non-null gate result must return before anything is written.
             var gate = AppAuthGate.RequireAdmin(context, authEnabled);
             if (gate is not null) return gate;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             // The author is resolved only after the gate passes, so every recorded change is
             // attributed to a user who passed the admin check.
             var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
@@ -70,6 +74,7 @@ public static class FunctionAppEndpoints
         {
             var gate = AppAuthGate.RequireAdmin(context, authEnabled);
             if (gate is not null) return gate;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(
                 new UpdateDomainFunctionsCommand(domain, branch, commit,
@@ -85,6 +90,7 @@ public static class FunctionAppEndpoints
         {
             var gate = AppAuthGate.RequireAdmin(context, authEnabled);
             if (gate is not null) return gate;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
             // Deleting a function that others still reference returns a blocked error, which
             // ToDeleteResult turns into a 409-style body listing those dependents.
@@ -95,14 +101,17 @@ public static class FunctionAppEndpoints
         // This mirrors the domain group for shared libraries; any change to a domain route's auth,
         // status codes or error handling should be made here as well.
         var library = app.MapGroup("/app/branches/{branch}/libraries/{library}/functions");
-        var listLibraryFunctions = library.MapGet("", async (string library, string branch, ISender sender, CancellationToken ct) =>
+        var listLibraryFunctions = library.MapGet("", async (string library, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetLibraryFunctionsQuery(library, branch), ct);
             return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
         }).ExcludeFromDescription();
         var getLibraryFunction = library.MapGet("/{name}", async (string library, string branch, string name,
+            HttpContext context,
             ISender sender, CancellationToken ct) =>
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetLibraryFunctionQuery(library, branch, name), ct);
             return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
         }).ExcludeFromDescription();
@@ -118,6 +127,7 @@ public static class FunctionAppEndpoints
         {
             var gate = AppAuthGate.RequireAdmin(context, authEnabled);
             if (gate is not null) return gate;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(
                 new AddLibraryFunctionsCommand(library, branch, commit,
@@ -132,6 +142,7 @@ public static class FunctionAppEndpoints
         {
             var gate = AppAuthGate.RequireAdmin(context, authEnabled);
             if (gate is not null) return gate;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(
                 new UpdateLibraryFunctionsCommand(library, branch, commit,
@@ -145,6 +156,7 @@ public static class FunctionAppEndpoints
         {
             var gate = AppAuthGate.RequireAdmin(context, authEnabled);
             if (gate is not null) return gate;
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
             var result = await sender.Send(new RemoveLibraryFunctionsCommand(library, branch, commit, [name]), ct);
             return ToDeleteResult(result, name);

@@ -61,16 +61,20 @@ public static class PropertyAppEndpoints
     /// </summary>
     private static async Task<IResult> GetDomainProperties(
         string domain, string branch,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new Selravo.Atlas.Application.V2.Domains.Properties.GetDomainPropertiesQuery(domain, branch), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
     private static async Task<IResult> GetDomainProperty(
         string domain, string branch, string name,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new Selravo.Atlas.Application.V2.Domains.Properties.GetDomainPropertyQuery(domain, branch, name), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -84,6 +88,7 @@ public static class PropertyAppEndpoints
         // A non-null result is the denial response and is returned before any command is built or
         // sent.
         if (RequireAdmin(context) is { } denied) return denied;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         // The write author is resolved from the request so the change records who made it.
         var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
@@ -105,6 +110,7 @@ public static class PropertyAppEndpoints
         ISender sender, CancellationToken ct)
     {
         if (RequireAdmin(context) is { } denied) return denied;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         // As with add, the update is a one-element batch keyed by the route name, and only the
         // first result is returned.
@@ -121,6 +127,7 @@ public static class PropertyAppEndpoints
         ISender sender, CancellationToken ct)
     {
         if (RequireAdmin(context) is { } denied) return denied;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         // The route name becomes a one-element removal list; the success or failure mapping
         // happens in ToDeleteResult.
@@ -133,16 +140,20 @@ public static class PropertyAppEndpoints
 
     private static async Task<IResult> GetLibraryProperties(
         string library, string branch,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new Selravo.Atlas.Application.V2.Libraries.Properties.GetLibraryPropertiesQuery(library, branch), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
     private static async Task<IResult> GetLibraryProperty(
         string library, string branch, string name,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new Selravo.Atlas.Application.V2.Libraries.Properties.GetLibraryPropertyQuery(library, branch, name), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -158,6 +169,7 @@ public static class PropertyAppEndpoints
         ISender sender, CancellationToken ct)
     {
         if (RequireAdmin(context) is { } denied) return denied;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
@@ -175,6 +187,7 @@ public static class PropertyAppEndpoints
         ISender sender, CancellationToken ct)
     {
         if (RequireAdmin(context) is { } denied) return denied;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
@@ -191,6 +204,7 @@ public static class PropertyAppEndpoints
         // Library deletes share ToDeleteResult, so blocked removals give the same problem response
         // as on domains.
         if (RequireAdmin(context) is { } denied) return denied;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         var commit = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(

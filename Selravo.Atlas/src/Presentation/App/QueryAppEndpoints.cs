@@ -54,9 +54,11 @@ public static class QueryAppEndpoints
         string branch,
         string domain,
         [Microsoft.AspNetCore.Mvc.FromBody] AppQueryRequest request,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // Rejects null, empty and whitespace-only queries with a 400 before any handler runs.
         if (string.IsNullOrWhiteSpace(request.Cypher))
         {

@@ -35,16 +35,16 @@ public static class RelationshipTypeAppEndpoints
         // ---------------------------------------------------------
 
         var domainRelTypesGet = group.MapGet("/branches/{branch}/domains/{domain}/relationship-types",
-                (string domain, string branch, ISender sender, CancellationToken ct) =>
-                    GetDomainRelationshipTypes(domain, branch, sender, ct))
+                (string domain, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
+                    GetDomainRelationshipTypes(domain, RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch), sender, ct))
             .ExcludeFromDescription();
         // Read routes get the "UiAccess" policy only when auth is enabled; when it is off they
         // accept any caller.
         if (enabled) domainRelTypesGet.RequireAuthorization("UiAccess");
 
         var domainRelTypeGet = group.MapGet("/branches/{branch}/domains/{domain}/relationship-types/{name}",
-                (string domain, string branch, string name, ISender sender, CancellationToken ct) =>
-                    GetDomainRelationshipType(domain, branch, name, sender, ct))
+                (string domain, string branch, string name, HttpContext context, ISender sender, CancellationToken ct) =>
+                    GetDomainRelationshipType(domain, RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch), name, sender, ct))
             .ExcludeFromDescription();
         if (enabled) domainRelTypeGet.RequireAuthorization("UiAccess");
 
@@ -67,14 +67,14 @@ public static class RelationshipTypeAppEndpoints
         // ---------------------------------------------------------
 
         var libRelTypesGet = group.MapGet("/branches/{branch}/libraries/{library}/relationship-types",
-                (string library, string branch, ISender sender, CancellationToken ct) =>
-                    GetLibraryRelationshipTypes(library, branch, sender, ct))
+                (string library, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
+                    GetLibraryRelationshipTypes(library, RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch), sender, ct))
             .ExcludeFromDescription();
         if (enabled) libRelTypesGet.RequireAuthorization("UiAccess");
 
         var libRelTypeGet = group.MapGet("/branches/{branch}/libraries/{library}/relationship-types/{name}",
-                (string library, string branch, string name, ISender sender, CancellationToken ct) =>
-                    GetLibraryRelationshipType(library, branch, name, sender, ct))
+                (string library, string branch, string name, HttpContext context, ISender sender, CancellationToken ct) =>
+                    GetLibraryRelationshipType(library, RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch), name, sender, ct))
             .ExcludeFromDescription();
         if (enabled) libRelTypeGet.RequireAuthorization("UiAccess");
 
@@ -120,6 +120,7 @@ public static class RelationshipTypeAppEndpoints
         // caller causes no write.
         var authReject = RequireAdmin(context);
         if (authReject is not null) return authReject;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(new AddDomainRelationshipsCommand(domain, branch, author, [request]), ct);
@@ -136,6 +137,7 @@ public static class RelationshipTypeAppEndpoints
     {
         var authReject = RequireAdmin(context);
         if (authReject is not null) return authReject;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
@@ -150,6 +152,7 @@ public static class RelationshipTypeAppEndpoints
     {
         var authReject = RequireAdmin(context);
         if (authReject is not null) return authReject;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         // The single route name is sent as a one-item batch; success gives 204 with no body.
@@ -174,6 +177,7 @@ public static class RelationshipTypeAppEndpoints
     {
         var authReject = RequireAdmin(context);
         if (authReject is not null) return authReject;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(new AddLibraryRelationshipsCommand(library, branch, author, [request]), ct);
@@ -186,6 +190,7 @@ public static class RelationshipTypeAppEndpoints
     {
         var authReject = RequireAdmin(context);
         if (authReject is not null) return authReject;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
@@ -199,6 +204,7 @@ public static class RelationshipTypeAppEndpoints
     {
         var authReject = RequireAdmin(context);
         if (authReject is not null) return authReject;
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
 
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         // Same one-item batch and 204 reply as the domain remove.

@@ -49,9 +49,11 @@ public static class ValidationAppEndpoints
     static async Task<IResult> GetDomainValidation(
         string domain,
         string branch,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // Route values go to the query as plain strings; any not-found or invalid domain/branch
         // surfaces through the Result error.
         Result<ValidationStatusResponse> result =
@@ -66,9 +68,11 @@ public static class ValidationAppEndpoints
     static async Task<IResult> GetLibraryValidation(
         string library,
         string branch,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         Result<ValidationStatusResponse> result =
             await sender.Send(new GetLibraryValidationStatusQuery(library, branch), ct);
 

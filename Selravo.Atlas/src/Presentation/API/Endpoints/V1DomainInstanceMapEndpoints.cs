@@ -107,10 +107,12 @@ namespace Selravo.Atlas.Presentation.API.Endpoints
         static async Task<IResult> GetFiles(
             string domain,
             string branch,
+            HttpContext context,
             ISender sender,
             CancellationToken ct
         )
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetInstanceMapFilesQuery(domain, branch), ct);
             return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
         }
@@ -124,6 +126,7 @@ namespace Selravo.Atlas.Presentation.API.Endpoints
             CancellationToken ct
         )
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             // The command takes a batch of names, but this route always sends exactly one.
             var result = await sender.Send(
                 new CreateInstanceMapFilesCommand(
@@ -148,6 +151,7 @@ namespace Selravo.Atlas.Presentation.API.Endpoints
             CancellationToken ct
         )
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             // Deleting a file also removes all the definitions it holds, as the route summary
             // states.
             var result = await sender.Send(
@@ -161,10 +165,12 @@ namespace Selravo.Atlas.Presentation.API.Endpoints
             string domain,
             string branch,
             string fileName,
+            HttpContext context,
             ISender sender,
             CancellationToken ct
         )
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetDomainInstanceMapsQuery(domain, branch, fileName), ct);
             return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
         }
@@ -179,6 +185,7 @@ namespace Selravo.Atlas.Presentation.API.Endpoints
             CancellationToken ct
         )
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             // The file name from the route travels with the body item, so the file is chosen by
             // the URL rather than by the payload.
             var result = await sender.Send(
@@ -201,10 +208,12 @@ namespace Selravo.Atlas.Presentation.API.Endpoints
             string domain,
             string branch,
             string id,
+            HttpContext context,
             ISender sender,
             CancellationToken ct
         )
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             var result = await sender.Send(new GetInstanceMapByIdQuery(domain, branch, id), ct);
             return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
         }
@@ -219,6 +228,7 @@ namespace Selravo.Atlas.Presentation.API.Endpoints
             CancellationToken ct
         )
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             // One id and patch are wrapped as a single-item batch; the first result is the updated
             // definition.
             var result = await sender.Send(
@@ -242,6 +252,7 @@ namespace Selravo.Atlas.Presentation.API.Endpoints
             CancellationToken ct
         )
         {
+            branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
             // Removal takes an id list; this route sends one id and returns 204 with no body on
             // success.
             var result = await sender.Send(

@@ -27,8 +27,9 @@ public static class V1DomainWorldEndpoints
         // PUT fits because every call does a full recompile and replaces any cached World, so
         // repeating the request leaves the same state.
         group.MapPut("/world",
-            async (string domain, string branch, ISender sender, CancellationToken ct) =>
+            async (string domain, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
             {
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                 var result = await sender.Send(new CompileDomainCommand(domain, branch, false), ct);
                 // Failures come back as a Result error and are turned into an HTTP problem
                 // response, such as the 404 or 422 declared below, rather than thrown.
@@ -48,8 +49,9 @@ public static class V1DomainWorldEndpoints
         // This route only sends a status query and never a compile command, so polling it cannot
         // rebuild or replace the cached World. A 404 means the domain has not been compiled yet.
         group.MapGet("/world",
-            async (string domain, string branch, ISender sender, CancellationToken ct) =>
+            async (string domain, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
             {
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                 var result = await sender.Send(new GetWorldStatusQuery(domain, branch), ct);
                 return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
             })
@@ -66,6 +68,7 @@ public static class V1DomainWorldEndpoints
         group.MapDelete("/world",
             async (string domain, string branch, HttpContext context, ISender sender, CancellationToken ct) =>
             {
+                branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
                 // The caller's identity is resolved from the HTTP context and passed with the
                 // command as the write author. This is the only route here that takes HttpContext,
                 // so the unload is attributed to a caller while the build and status routes are

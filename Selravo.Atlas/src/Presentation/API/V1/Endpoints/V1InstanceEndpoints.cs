@@ -67,6 +67,7 @@ public static class V1InstanceEndpoints
     private static async Task<IResult> ListInstances(
         string branch,
         string domain,
+        HttpContext context,
         ISender sender,
         CancellationToken ct,
         [FromQuery] string? type     = null,
@@ -74,6 +75,7 @@ public static class V1InstanceEndpoints
         [FromQuery] int?    page     = null,
         [FromQuery] int?    pageSize = null)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // BypassCache is always false on this route, so listings may be served from a cached
         // compiled World rather than a fresh compile.
         var result = await sender.Send(
@@ -88,9 +90,11 @@ public static class V1InstanceEndpoints
         string branch,
         string domain,
         string instanceId,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // Decode the percent-encoded URN supplied by the SDK.
         var elementId = Uri.UnescapeDataString(instanceId);
 
@@ -130,10 +134,12 @@ public static class V1InstanceEndpoints
         string branch,
         string domain,
         string instanceId,
+        HttpContext context,
         ISender sender,
         CancellationToken ct,
         [FromQuery] string? direction = null)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // The path segment arrives percent-encoded because URN colons would otherwise break
         // routing; decoding here means the query always receives the raw elementId.
         var elementId = Uri.UnescapeDataString(instanceId);
@@ -150,9 +156,11 @@ public static class V1InstanceEndpoints
         string branch,
         string domain,
         string instanceId,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // Decoding matches the other instance routes so that the same encoded id resolves to the
         // same instance across them.
         var elementId = Uri.UnescapeDataString(instanceId);

@@ -118,8 +118,9 @@ public static class V1OntologyDataTypeEndpoints
     // ---- Domain data-type handlers ----
 
     private static async Task<IResult> GetDomainDataTypes(
-        string domain, string branch, ISender sender, CancellationToken ct)
+        string domain, string branch, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainDataTypesQuery(domain, branch), ct);
         // Success returns the value unwrapped with 200; any failure, including an unknown branch
         // or domain, goes through the shared error mapping.
@@ -127,8 +128,9 @@ public static class V1OntologyDataTypeEndpoints
     }
 
     private static async Task<IResult> GetDomainDataType(
-        string domain, string branch, string name, ISender sender, CancellationToken ct)
+        string domain, string branch, string name, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainDataTypeQuery(domain, branch, name), ct);
         return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -141,6 +143,7 @@ public static class V1OntologyDataTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // The author is taken from the request context on every write verb; reads never resolve
         // one.
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
@@ -163,6 +166,7 @@ public static class V1OntologyDataTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         // Update wraps the route name and body as one batch item, and success again returns the
         // single edited type at index 0.
@@ -181,6 +185,7 @@ public static class V1OntologyDataTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         // Delete is sent as a one-name batch, and the result goes through ToDeleteResult so the
         // blocked case becomes the v1 409 shape rather than the generic error.
@@ -192,15 +197,17 @@ public static class V1OntologyDataTypeEndpoints
     // ---- Library data-type handlers ----
 
     private static async Task<IResult> GetLibraryDataTypes(
-        string library, string branch, ISender sender, CancellationToken ct)
+        string library, string branch, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryDataTypesQuery(library, branch), ct);
         return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
     private static async Task<IResult> GetLibraryDataType(
-        string library, string branch, string name, ISender sender, CancellationToken ct)
+        string library, string branch, string name, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryDataTypeQuery(library, branch, name), ct);
         return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -213,6 +220,7 @@ public static class V1OntologyDataTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new AddLibraryDataTypesCommand(library, branch, author, [request]), ct);
@@ -230,6 +238,7 @@ public static class V1OntologyDataTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new UpdateLibraryDataTypesCommand(library, branch, author, [new DataTypeUpdateItem(name, update)]), ct);
@@ -246,6 +255,7 @@ public static class V1OntologyDataTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new RemoveLibraryDataTypesCommand(library, branch, author, [name]), ct);

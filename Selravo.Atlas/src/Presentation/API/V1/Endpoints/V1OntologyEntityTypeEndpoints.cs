@@ -165,8 +165,9 @@ public static class V1OntologyEntityTypeEndpoints
     // --- Domain scope handlers ---
 
     private static async Task<IResult> GetDomainEntityTypes(
-        string domain, string branch, ISender sender, CancellationToken ct)
+        string domain, string branch, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // Listing sends the general nodes query for this scope. These are the v2 handlers that the
         // class summary says it delegates to.
         var result = await sender.Send(new GetDomainNodesQuery(Domain: domain, Branch: branch), ct);
@@ -177,8 +178,9 @@ public static class V1OntologyEntityTypeEndpoints
     }
 
     private static async Task<IResult> GetDomainEntityType(
-        string domain, string branch, string name, ISender sender, CancellationToken ct)
+        string domain, string branch, string name, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // The name is the local name within the domain on this branch, the same key used by the
         // PATCH, DELETE and property routes.
         var result = await sender.Send(new GetDomainNodeQuery(Domain: domain, Branch: branch, Name: name), ct);
@@ -190,6 +192,7 @@ public static class V1OntologyEntityTypeEndpoints
         [FromBody] AddEntityTypeRequest request,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // Every write handler resolves the author from the HttpContext before sending, so the
         // recorded author is always the calling user and is never taken from the request body.
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
@@ -214,6 +217,7 @@ public static class V1OntologyEntityTypeEndpoints
         [FromBody] UpdateNodeApiRequest update,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
 
         // The update command takes a batch. The route name is paired with the body in one
@@ -236,6 +240,7 @@ public static class V1OntologyEntityTypeEndpoints
         string domain, string branch, string name,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
 
         // A single name is wrapped as a one-element batch. Success carries no body and maps to
@@ -253,6 +258,7 @@ public static class V1OntologyEntityTypeEndpoints
         string domain, string branch, string name, string property,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
 
         // The node and the property come only from the route, and PUT carries no body. The route
@@ -270,6 +276,7 @@ public static class V1OntologyEntityTypeEndpoints
         string domain, string branch, string name, string property,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
 
         // Unlike attach, detaching a property that the entity type does not declare is reported as
@@ -286,8 +293,9 @@ public static class V1OntologyEntityTypeEndpoints
     // --- Library scope handlers ---
 
     private static async Task<IResult> GetLibraryEntityTypes(
-        string library, string branch, ISender sender, CancellationToken ct)
+        string library, string branch, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // This is the library-scope twin of the domain list. It uses the same v2 query family,
         // keyed by library instead of domain.
         var result = await sender.Send(new GetLibraryNodesQuery(Library: library, Branch: branch), ct);
@@ -295,8 +303,9 @@ public static class V1OntologyEntityTypeEndpoints
     }
 
     private static async Task<IResult> GetLibraryEntityType(
-        string library, string branch, string name, ISender sender, CancellationToken ct)
+        string library, string branch, string name, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryNodeQuery(Library: library, Branch: branch, Name: name), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -306,6 +315,7 @@ public static class V1OntologyEntityTypeEndpoints
         [FromBody] AddEntityTypeRequest request,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
 
         var result = await sender.Send(
@@ -326,6 +336,7 @@ public static class V1OntologyEntityTypeEndpoints
         [FromBody] UpdateNodeApiRequest update,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
 
         // Same pairing as the domain update: the route name picks the entity, and the body carries
@@ -345,6 +356,7 @@ public static class V1OntologyEntityTypeEndpoints
         string library, string branch, string name,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
 
         // A single name is wrapped as a one-element batch. Success returns 204 with no body.
@@ -361,6 +373,7 @@ public static class V1OntologyEntityTypeEndpoints
         string library, string branch, string name, string property,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
 
         // The property name in the route may refer to a property outside this library, since the
@@ -378,6 +391,7 @@ public static class V1OntologyEntityTypeEndpoints
         string library, string branch, string name, string property,
         HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
 
         // Detaching a property that is not declared on the entity type is reported as an error,

@@ -124,8 +124,9 @@ public static class V1OntologyEnumTypeEndpoints
     // ---- Domain enumeration-type handlers ----
 
     private static async Task<IResult> GetDomainEnumTypes(
-        string domain, string branch, ISender sender, CancellationToken ct)
+        string domain, string branch, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainEnumTypesQuery(domain, branch), ct);
         // Success returns the value unwrapped with 200; any failure, including an unknown branch
         // or domain, goes through the shared error mapping.
@@ -133,8 +134,9 @@ public static class V1OntologyEnumTypeEndpoints
     }
 
     private static async Task<IResult> GetDomainEnumType(
-        string domain, string branch, string name, ISender sender, CancellationToken ct)
+        string domain, string branch, string name, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainEnumTypeQuery(domain, branch, name), ct);
         return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -147,6 +149,7 @@ public static class V1OntologyEnumTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // The author is taken from the request context on every write verb; reads never resolve
         // one.
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
@@ -169,6 +172,7 @@ public static class V1OntologyEnumTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         // Update wraps the route name and body as one batch item, and success again returns the
         // single edited type at index 0.
@@ -187,6 +191,7 @@ public static class V1OntologyEnumTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         // Delete is sent as a one-name batch, and the result goes through ToDeleteResult so the
         // blocked case becomes the v1 409 shape rather than the generic error.
@@ -198,15 +203,17 @@ public static class V1OntologyEnumTypeEndpoints
     // ---- Library enumeration-type handlers ----
 
     private static async Task<IResult> GetLibraryEnumTypes(
-        string library, string branch, ISender sender, CancellationToken ct)
+        string library, string branch, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryEnumTypesQuery(library, branch), ct);
         return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
     private static async Task<IResult> GetLibraryEnumType(
-        string library, string branch, string name, ISender sender, CancellationToken ct)
+        string library, string branch, string name, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryEnumTypeQuery(library, branch, name), ct);
         return result.IsSuccess ? TypedResults.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -219,6 +226,7 @@ public static class V1OntologyEnumTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new AddLibraryEnumTypesCommand(library, branch, author, [request]), ct);
@@ -236,6 +244,7 @@ public static class V1OntologyEnumTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new UpdateLibraryEnumTypesCommand(library, branch, author, [new EnumTypeUpdateItem(name, update)]), ct);
@@ -252,6 +261,7 @@ public static class V1OntologyEnumTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new RemoveLibraryEnumTypesCommand(library, branch, author, [name]), ct);

@@ -63,20 +63,23 @@ public static class V1OntologyFunctionEndpoints
 
     // ── Domain function handlers ──────────────────────────────────────────────
 
-    private static async Task<IResult> GetDomainFunctions(string domain, string branch, MediatR.ISender sender, CancellationToken ct)
+    private static async Task<IResult> GetDomainFunctions(string domain, string branch, HttpContext context, MediatR.ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainFunctionsQuery(domain, branch), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
-    private static async Task<IResult> GetDomainFunction(string domain, string branch, string name, MediatR.ISender sender, CancellationToken ct)
+    private static async Task<IResult> GetDomainFunction(string domain, string branch, string name, HttpContext context, MediatR.ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainFunctionQuery(domain, branch, name), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
     private static async Task<IResult> AddDomainFunction(string domain, string branch, [FromBody] AddFunctionRequest function, HttpContext context, MediatR.ISender sender, IFunctionCompilePreview compilePreview, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // The write author is taken from the request context rather than the body, so every
         // command records who made the change.
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
@@ -90,6 +93,7 @@ public static class V1OntologyFunctionEndpoints
 
     private static async Task<IResult> UpdateDomainFunction(string domain, string branch, string name, [FromBody] UpdateFunctionRequest update, HttpContext context, MediatR.ISender sender, IFunctionCompilePreview compilePreview, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         // The route name identifies which existing function the update targets; the body carries
         // the new content, including any relabel.
@@ -100,6 +104,7 @@ public static class V1OntologyFunctionEndpoints
 
     private static async Task<IResult> RemoveDomainFunction(string domain, string branch, string name, HttpContext context, MediatR.ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         // Deletion is by local name within the domain on the branch. The name is passed on so the
         // 409 body can identify the target.
@@ -109,20 +114,23 @@ public static class V1OntologyFunctionEndpoints
 
     // ── Library function handlers ─────────────────────────────────────────────
 
-    private static async Task<IResult> GetLibraryFunctions(string library, string branch, MediatR.ISender sender, CancellationToken ct)
+    private static async Task<IResult> GetLibraryFunctions(string library, string branch, HttpContext context, MediatR.ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryFunctionsQuery(library, branch), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
-    private static async Task<IResult> GetLibraryFunction(string library, string branch, string name, MediatR.ISender sender, CancellationToken ct)
+    private static async Task<IResult> GetLibraryFunction(string library, string branch, string name, HttpContext context, MediatR.ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryFunctionQuery(library, branch, name), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
 
     private static async Task<IResult> AddLibraryFunction(string library, string branch, [FromBody] AddFunctionRequest function, HttpContext context, MediatR.ISender sender, IFunctionCompilePreview compilePreview, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(new AddLibraryFunctionsCommand(library, branch, author, new[] { function }), ct);
         // Library saves are compiled through the library-scoped preview, not the domain one, so
@@ -132,6 +140,7 @@ public static class V1OntologyFunctionEndpoints
 
     private static async Task<IResult> UpdateLibraryFunction(string library, string branch, string name, [FromBody] UpdateFunctionRequest update, HttpContext context, MediatR.ISender sender, IFunctionCompilePreview compilePreview, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(new UpdateLibraryFunctionsCommand(library, branch, author, new[] { new FunctionUpdateItem(name, update) }), ct);
         return await ToFunctionSaveResultAsync(result, 200, f => compilePreview.CompileForLibraryAsync(library, branch, f, ct));
@@ -139,6 +148,7 @@ public static class V1OntologyFunctionEndpoints
 
     private static async Task<IResult> RemoveLibraryFunction(string library, string branch, string name, HttpContext context, MediatR.ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(new RemoveLibraryFunctionsCommand(library, branch, author, new[] { name }), ct);
         return ToDeleteResult(result, name);

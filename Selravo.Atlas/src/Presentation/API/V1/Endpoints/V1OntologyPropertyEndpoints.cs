@@ -114,8 +114,10 @@ public static class V1OntologyPropertyEndpoints
 
     private static async Task<IResult> GetDomainProperties(
         string domain, string branch,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var r = await sender.Send(new GetDomainPropertiesQuery(domain, branch), ct);
         // Failures are mapped by the error's own HTTP translation, so a missing domain, branch or
         // property surfaces as whatever status that error carries.
@@ -124,8 +126,10 @@ public static class V1OntologyPropertyEndpoints
 
     private static async Task<IResult> GetDomainProperty(
         string domain, string branch, string name,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var r = await sender.Send(new GetDomainPropertyQuery(domain, branch, name), ct);
         return r.IsSuccess ? Results.Ok(r.Value) : r.Error.ToHttpResult();
     }
@@ -136,6 +140,7 @@ public static class V1OntologyPropertyEndpoints
         HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // Every write resolves its author from the request before sending, so the change is
         // recorded against the caller.
         var claims = WriteAuthorResolver.ResolveWriteAuthor(context);
@@ -153,6 +158,7 @@ public static class V1OntologyPropertyEndpoints
         HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var claims = WriteAuthorResolver.ResolveWriteAuthor(context);
         // The route name identifies the property; the body carries only the fields to change, and
         // fields left out are preserved by the merge.
@@ -166,6 +172,7 @@ public static class V1OntologyPropertyEndpoints
         HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var claims = WriteAuthorResolver.ResolveWriteAuthor(context);
         // A single-name batch; the outcome goes through ToDeleteResult so a blocked delete returns
         // the V1 409 shape instead of the generic error mapping.
@@ -175,16 +182,20 @@ public static class V1OntologyPropertyEndpoints
 
     private static async Task<IResult> GetLibraryProperties(
         string library, string branch,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var r = await sender.Send(new GetLibraryPropertiesQuery(library, branch), ct);
         return r.IsSuccess ? Results.Ok(r.Value) : r.Error.ToHttpResult();
     }
 
     private static async Task<IResult> GetLibraryProperty(
         string library, string branch, string name,
+        HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var r = await sender.Send(new GetLibraryPropertyQuery(library, branch, name), ct);
         return r.IsSuccess ? Results.Ok(r.Value) : r.Error.ToHttpResult();
     }
@@ -195,6 +206,7 @@ public static class V1OntologyPropertyEndpoints
         HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var claims = WriteAuthorResolver.ResolveWriteAuthor(context);
         var r = await sender.Send(new AddLibraryPropertiesCommand(library, branch, claims, [request]), ct);
         return r.IsSuccess ? Results.Json(r.Value[0], statusCode: 201) : r.Error.ToHttpResult();
@@ -206,6 +218,7 @@ public static class V1OntologyPropertyEndpoints
         HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var claims = WriteAuthorResolver.ResolveWriteAuthor(context);
         var r = await sender.Send(new UpdateLibraryPropertiesCommand(library, branch, claims,
             [new PropertyUpdateItem(name, update)]), ct);
@@ -217,6 +230,7 @@ public static class V1OntologyPropertyEndpoints
         HttpContext context,
         ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var claims = WriteAuthorResolver.ResolveWriteAuthor(context);
         var r = await sender.Send(new RemoveLibraryPropertiesCommand(library, branch, claims, [name]), ct);
         return ToDeleteResult(r, name);

@@ -91,9 +91,11 @@ public static class V1OntologyRelationshipTypeEndpoints
     private static async Task<IResult> GetDomainRelationshipTypes(
         string domain,
         string branch,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainRelationshipsQuery(domain, branch), ct);
         // Failed results are turned into problem responses by ToHttpResult, so handlers never
         // build error bodies themselves.
@@ -104,9 +106,11 @@ public static class V1OntologyRelationshipTypeEndpoints
         string domain,
         string branch,
         string name,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainRelationshipQuery(domain, branch, name), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -123,6 +127,7 @@ public static class V1OntologyRelationshipTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // The author is resolved before sending so the command records who made the change; every
         // write handler (add, update, remove) does this the same way.
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
@@ -145,6 +150,7 @@ public static class V1OntologyRelationshipTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new UpdateDomainRelationshipsCommand(domain, branch, author,
@@ -162,6 +168,7 @@ public static class V1OntologyRelationshipTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         // The single route name is wrapped in a one-element list because the remove command
         // accepts many names; success returns 204 with no body.
@@ -173,9 +180,11 @@ public static class V1OntologyRelationshipTypeEndpoints
     private static async Task<IResult> GetLibraryRelationshipTypes(
         string library,
         string branch,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryRelationshipsQuery(library, branch), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -184,9 +193,11 @@ public static class V1OntologyRelationshipTypeEndpoints
         string library,
         string branch,
         string name,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryRelationshipQuery(library, branch, name), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }
@@ -199,6 +210,7 @@ public static class V1OntologyRelationshipTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new AddLibraryRelationshipsCommand(library, branch, author, [request]), ct);
@@ -217,6 +229,7 @@ public static class V1OntologyRelationshipTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new UpdateLibraryRelationshipsCommand(library, branch, author,
@@ -233,6 +246,7 @@ public static class V1OntologyRelationshipTypeEndpoints
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var author = WriteAuthorResolver.ResolveWriteAuthor(context);
         var result = await sender.Send(
             new RemoveLibraryRelationshipsCommand(library, branch, author, [name]), ct);

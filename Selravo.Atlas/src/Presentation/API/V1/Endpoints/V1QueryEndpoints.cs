@@ -47,9 +47,11 @@ public static class V1QueryEndpoints
         string branch,
         string domain,
         [FromBody] V1QueryRequest request,
+        HttpContext context,
         ISender sender,
         CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         // This check rejects null, empty and whitespace-only queries before any handler is
         // dispatched, so those requests never reach the compiled graph.
         if (string.IsNullOrWhiteSpace(request.Cypher))

@@ -61,8 +61,9 @@ public static class V1ValidationEndpoints
     /// doesn't matter. What counts is the order the query constructor expects.
     /// </summary>
     private static async Task<IResult> GetDomainValidation(
-        string domain, string branch, ISender sender, CancellationToken ct)
+        string domain, string branch, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetDomainValidationStatusQuery(domain, branch), ct);
         // On success the handler's status object is returned unchanged. Failures use the standard
         // error-to-status mapping, which the route declares as 404 problems.
@@ -73,8 +74,9 @@ public static class V1ValidationEndpoints
     /// This mirrors the domain read, with the library name passed where the domain would go.
     /// </summary>
     private static async Task<IResult> GetLibraryValidation(
-        string library, string branch, ISender sender, CancellationToken ct)
+        string library, string branch, HttpContext context, ISender sender, CancellationToken ct)
     {
+        branch = RouteSegmentDecoder.DecodeRouteValue(context, "branch", branch);
         var result = await sender.Send(new GetLibraryValidationStatusQuery(library, branch), ct);
         return result.IsSuccess ? Results.Ok(result.Value) : result.Error.ToHttpResult();
     }

@@ -50,6 +50,26 @@ public class AtlasHubTests(KestrelAtlasHost host) : IClassFixture<KestrelAtlasHo
     }
 
     [Fact]
+    public async Task An_instance_stream_carries_watermarks_only_when_asked()
+    {
+        await CreateTypesAsync(_http, "streamed");
+        await CreateInstancesAsync(_http, "streamed");
+        await CompileAsync(_http, "streamed");
+
+        var connection = new HubConnectionBuilder().WithUrl($"{host.BaseUrl}/hubs/v1/branches/main/domains/streamed/subscribe");
+        connection.Services.AddSingleton<IHubProtocol>(new MessagePackHubProtocol(Options.Create(
+            new MessagePackHubProtocolOptions { SerializerOptions = ConnectorMessagePackOptions.Options })));
+        await using var hub = connection.Build();
+        await hub.StartAsync();
+
+        foreach (var watermarks in new[] { false, true })
+        {
+            var rows = await hub.StreamAsync<ValueRowSetDto>("StreamInstance", "P-1", 0L, DateTime.UtcNow.Ticks, watermarks).ToListAsync();
+            Assert.Equal(watermarks, Assert.Single(rows).Watermarks is not null);
+        }
+    }
+
+    [Fact]
     public async Task A_connector_handshakes_on_the_connector_hub_and_is_listed_until_it_leaves()
     {
         // The connector hub speaks MessagePack with the shared connector options.

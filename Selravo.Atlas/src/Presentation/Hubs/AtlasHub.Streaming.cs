@@ -42,7 +42,7 @@ public sealed partial class AtlasHub : Hub
         await foreach (var row in StreamInstanceAligned(
                            retrieval, resolution.EntityId, real, constants, fromTicks, toTicks, ct))
         {
-            yield return row;
+            yield return includeWatermarks ? row : row with { Watermarks = null };
         }
     }
 

@@ -91,6 +91,22 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
     }
 
     [Fact]
+    public async Task A_property_default_config_names_the_property_it_configures()
+    {
+        await CreateTypesAsync(_http, "defaults");
+        var properties = "/app/branches/main/domains/defaults/properties";
+        await Created(_http.PostAsJsonAsync(properties, new
+        {
+            name = "Rated", label = "Rated", comment = "rpm", attachToTypes = new[] { "Pump" }, range = "xsd:double",
+            defaultConfig = new { type = "StaticStrategy", value = 1500 },
+        }));
+
+        var config = (await _http.GetFromJsonAsync<JsonElement>($"{properties}/Rated")).GetProperty("defaultConfig");
+        Assert.Equal("StaticStrategy", config.GetProperty("type").GetString());
+        Assert.Equal(Uri("defaults", "Rated"), config.GetProperty("configuresProperty").GetString());
+    }
+
+    [Fact]
     public async Task A_library_is_imported_by_a_domain_whose_types_derive_from_it()
     {
         await Created(_http.PostAsJsonAsync("/app/libraries", new { name = "mech", description = "Mechanical parts" }));

@@ -5,10 +5,11 @@ namespace Selravo.Atlas.Infrastructure.Persistence.Models;
 
 /// <summary>
 /// Write-only JSON converter for property configurations.
-/// The configuration's strategy is serialised as a JSON object with a "type" discriminator field.
+/// The configuration's strategy is serialised as a JSON object with a "type" discriminator field,
+/// followed by "configuresProperty", the URI of the property the strategy applies to.
 /// Reading is not supported: requests carry a PropertyConfigEntry instead.
 ///
-/// JSON shape examples:
+/// JSON shape examples (each also carries "configuresProperty" last):
 ///   { "type": "BoundStrategy",      "bindingPath": "/sensor/value" }
 ///   { "type": "StaticStrategy",     "value": 42 }
 ///   { "type": "CalculatedStrategy", "functionUri": "...", "arguments": [ ... ] }
@@ -38,6 +39,7 @@ public sealed class PropertyConfigurationJsonConverter
         // The strategy writes only fields, so this method owns the enclosing braces; the
         // discriminator is always the first field written.
         WriteStrategyFields(writer, value.Strategy, options);
+        writer.WriteString("configuresProperty", value.ConfiguresProperty);
         writer.WriteEndObject();
     }
 

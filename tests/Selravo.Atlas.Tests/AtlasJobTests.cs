@@ -107,6 +107,28 @@ public class AtlasJobTests(AtlasHost host) : IClassFixture<AtlasHost>
     }
 
     [Fact]
+    public async Task A_data_type_whose_fields_are_a_keyword_or_differ_only_in_punctuation_compiles()
+    {
+        await CreateTypesAsync(_http, "compound");
+        var root = "/app/branches/main/domains/compound";
+        foreach (var field in new[] { "class", "a-b", "a_b" })
+            await Created(_http.PostAsJsonAsync($"{root}/properties",
+                new { name = field, label = field, comment = "x", attachToTypes = new[] { "Pump" }, range = "xsd:double" }));
+        await Created(_http.PostAsJsonAsync($"{root}/data-types",
+            new { name = "Reading", label = "Reading", comment = "r", fields = new[] { "class", "a-b", "a_b" } }));
+
+        // The save-time compile preview of any function compiles the domain's compound types too.
+        var (status, saved) = await Send(_http.PostAsJsonAsync("/api/v1/branches/main/domains/compound/functions", new
+        {
+            name = "Two", label = "Two", comment = "t", parameters = Array.Empty<object>(),
+            output = new { name = "y", type = "xsd:double", predicateUri = Uri("compound", "Speed") },
+            implementation = new { body = "return 2.0;" },
+        }));
+        Assert.Equal(HttpStatusCode.Created, status);
+        Assert.Empty(saved.GetProperty("compileDiagnostics").EnumerateArray());
+    }
+
+    [Fact]
     public async Task A_library_is_imported_by_a_domain_whose_types_derive_from_it()
     {
         await Created(_http.PostAsJsonAsync("/app/libraries", new { name = "mech", description = "Mechanical parts" }));

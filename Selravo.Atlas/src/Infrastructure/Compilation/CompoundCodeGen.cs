@@ -141,6 +141,23 @@ public static class CompoundCodeGen
     }
 
     /// <summary>
+    /// The C# identifier of each field, in field order: its sanitised name, with a "_2", "_3", ...
+    /// suffix where an earlier field of the same compound already took that identifier.
+    /// </summary>
+    internal static string[] FieldIdentifiers(CompoundTypeDescriptor descriptor)
+    {
+        var taken = new HashSet<string>(StringComparer.Ordinal);
+        var identifiers = new string[descriptor.Fields.Length];
+        for (int i = 0; i < identifiers.Length; i++)
+        {
+            string baseName = SanitiseIdentifier(descriptor.Fields[i].Name);
+            identifiers[i] = baseName;
+            for (int n = 2; !taken.Add(identifiers[i]); n++) identifiers[i] = baseName + "_" + n;
+        }
+        return identifiers;
+    }
+
+    /// <summary>
     /// Resolution order: a public CLR type for the XSD URI first, then a nested compound, then a
     /// type URI that names another compound, else "object".
     /// </summary>
@@ -209,12 +226,15 @@ public static class CompoundCodeGen
         }
 
         sb.Append("public readonly record struct ").Append(typeName).AppendLine("(");
+        string[] fieldNames = FieldIdentifiers(descriptor);
         for (int i = 0; i < descriptor.Fields.Length; i++)
         {
             CompoundFieldDescriptor field = descriptor.Fields[i];
             string fieldType = ClrTypeNameForField(field, typeNames);
-            string fieldName = SanitiseIdentifier(field.Name);
-            sb.Append("    ").Append(fieldType).Append(' ').Append(fieldName);
+            string fieldName = fieldNames[i];
+            // A field named like a C# keyword is declared verbatim; its property keeps the bare name.
+            sb.Append("    ").Append(fieldType).Append(' ')
+                .Append(SyntaxFacts.GetKeywordKind(fieldName) == SyntaxKind.None ? "" : "@").Append(fieldName);
             if (i < descriptor.Fields.Length - 1)
             {
                 sb.AppendLine(",");
@@ -325,9 +345,10 @@ public static class CompoundCodeGen
         sb.AppendLine("        if (value is IDictionary<string, object?> d)");
         sb.AppendLine("        {");
         sb.Append("            return new ").Append(typeName).AppendLine("(");
+        string[] fieldNames = FieldIdentifiers(descriptor);
         for (int i = 0; i < descriptor.Fields.Length; i++)
         {
-            EmitFieldFromGenericDictionary(sb, descriptor.Fields[i], typeNames, isLast: i == descriptor.Fields.Length - 1);
+            EmitFieldFromGenericDictionary(sb, descriptor.Fields[i], fieldNames[i], typeNames, isLast: i == descriptor.Fields.Length - 1);
         }
         sb.AppendLine("        }");
         sb.AppendLine();
@@ -373,6 +394,7 @@ public static class CompoundCodeGen
     private static void EmitFieldFromGenericDictionary(
         StringBuilder sb,
         CompoundFieldDescriptor field,
+        string fieldName,
         IReadOnlyDictionary<string, string> typeNames,
         bool isLast)
     {
@@ -381,13 +403,13 @@ public static class CompoundCodeGen
         sb.Append("                ");
         if (TryGetCompoundName(field, typeNames, out string? nestedName))
         {
-            // The out-variable name includes the sanitised field name to keep it unique among the
+            // The out-variable name includes the field's identifier to keep it unique among the
             // arguments of one constructor call.
-            sb.Append("To").Append(nestedName).Append("(d.TryGetValue(\"").Append(key).Append("\", out var _v_").Append(SanitiseIdentifier(field.Name)).Append(") ? _v_").Append(SanitiseIdentifier(field.Name)).Append(" : null)");
+            sb.Append("To").Append(nestedName).Append("(d.TryGetValue(\"").Append(key).Append("\", out var _v_").Append(fieldName).Append(") ? _v_").Append(fieldName).Append(" : null)");
         }
         else
         {
-            sb.Append("Coerce<").Append(fieldType).Append(">(d.TryGetValue(\"").Append(key).Append("\", out var _v_").Append(SanitiseIdentifier(field.Name)).Append(") ? _v_").Append(SanitiseIdentifier(field.Name)).Append(" : null)");
+            sb.Append("Coerce<").Append(fieldType).Append(">(d.TryGetValue(\"").Append(key).Append("\", out var _v_").Append(fieldName).Append(") ? _v_").Append(fieldName).Append(" : null)");
         }
         sb.AppendLine(isLast ? ");" : ",");
     }

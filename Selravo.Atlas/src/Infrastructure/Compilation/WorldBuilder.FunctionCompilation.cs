@@ -429,11 +429,13 @@ public static partial class WorldBuilder
         Type recordStructType, CompoundTypeDescriptor descriptor)
     {
         var getters = new Dictionary<string, Func<object, object>>(descriptor.Fields.Length, StringComparer.Ordinal);
-        foreach (var field in descriptor.Fields)
+        var identifiers = CompoundCodeGen.FieldIdentifiers(descriptor);
+        for (var i = 0; i < descriptor.Fields.Length; i++)
         {
-            // Properties are looked up by the sanitised identifier, but getters are keyed by the
-            // field's original name so callers use ontology names.
-            var safeName = CompoundCodeGen.SanitiseIdentifier(field.Name);
+            var field = descriptor.Fields[i];
+            // Properties are looked up by the field's generated identifier, but getters are keyed
+            // by the field's original name so callers use ontology names.
+            var safeName = identifiers[i];
             var prop = recordStructType.GetProperty(safeName, BindingFlags.Public | BindingFlags.Instance);
             // A field with no matching public instance property gets no getter rather than
             // throwing.
